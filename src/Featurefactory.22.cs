@@ -1,0 +1,532 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine;
+
+namespace BackroomsLevel0;
+
+internal static partial class FeatureFactory
+{
+    private static void ApplyPoolrooms(TileBuildContext ctx, WallPlan plan, TileSize size)
+    {
+        var hall = ctx.Spec.Tags.Contains("hall");
+        // Stone-walled rooms get spa dressing and shrubs instead of most of the plumbing.
+        var wet = ctx.WallKey.StartsWith("pr_stone");
+
+        // Diving rooms get only their own dressing and skip all extras. Shift groups are still
+        // ensured on this exit as well.
+        if (ctx.Spec.Tags.Contains(DivingTag))
+        {
+            DivingDressing(ctx, plan);
+            Plugin.Log.LogInfo($"[Poolrooms] {ctx.Root.name}: diving room");
+            EnsureShiftGroups(ctx);
+            return;
+        }
+        if (ctx.Spec.Tags.Contains("bath")) BathSet(ctx, plan);
+        if (ctx.Spec.Tags.Contains("pipes"))
+        {
+            BentPipe(ctx, plan, TbSlab, ctx.Range(TbDepth, NookWallZ), "pr_pipe", valve: false);
+            VerticalPipes(ctx, plan);
+        }
+        if (ctx.Spec.Tags.Contains("plants"))
+        {
+            for (var i = ctx.RangeInt(2, 4); i > 0; i--)
+                WallPiece(ctx, plan, PoolroomsPieces.Plant(ctx), 0.5f);
+            VineOnWall(ctx, plan);
+        }
+        if (ctx.Spec.Tags.Contains("tables")) TableGroups(ctx, ctx.RangeInt(2, 4));
+        if (ctx.Spec.Tags.Contains("basin"))
+        {
+            Terrace(ctx);
+            BlueColumns(ctx);
+        }
+        // Spa dressing goes only into stone-walled rooms that are not halls.
+        if (wet && !hall) SpaWallDressing(ctx, plan);
+        PoolroomsNewDressing(ctx, plan);
+        PoolLockersRoll(ctx, plan, size);
+
+        // Poolrooms extras — a weighted roll over wall and floor features; each can be tried at most twice.
+        var roll = new List<(float, Func<bool>)>
+        {
+            (3.0f, () => ArchPipe(ctx, plan)),
+            (hall ? 0f : 2.0f, () => NicheBlock(ctx, plan)),
+            (hall ? 0.5f : 1.8f, () => Done(() => SignFan(ctx, plan))),
+            (2.0f, () => Done(() => VineOnWall(ctx, plan))),
+            (1.5f, () => Done(() => ConduitRun(ctx, plan))),
+            // Valve pipes stay out of halls and stone-walled rooms.
+            (hall || wet ? 0f : 1.3f, () => Done(() => BentPipe(ctx, plan, 0.15f, 0.55f, "pr_pipe", valve: true))),
+            (wet ? 0f : 1.0f, () => Done(() => VerticalPipes(ctx, plan))),
+            (wet ? 0f : 1.2f, () => Done(() => TrimLine(ctx, plan))),
+            (ctx.Spec.Tags.Contains("pool") ? 2.5f : 0f, () => Done(() => Lifebuoy(ctx, plan))),
+            (hall || wet || ctx.Spec.Tags.Contains("bath") ? 0f : 1.2f, () => SinkWall(ctx, plan)),
+            (hall ? 0f : 1.2f, () => WallPiece(ctx, plan, PoolroomsPieces.Plant(ctx), 0.5f)),
+            (wet ? 2.0f : 0f, () => Done(() => WallShrub(ctx, plan))),
+            (0.6f, () => Done(() => FakeDoor(ctx, plan))),
+            (0.8f, () => FloorDrain(ctx, plan, size))
+        };
+        // Names are matched to the roll by index, so an entry added to one list needs its name at
+        // the same position in the other.
+        var names = new[]
+        {
+            "arch pipe", "niches", "sign fan", "vines", "pipe run", "valve pipe", "vertical pipes", "trim line", "lifebuoy",
+            "sink wall", "plant", "shrub", "fake door", "drain"
+        };
+        var made = new List<string>();
+        var tries = new int[roll.Count];
+        tries[2] = 1; // the sign fan gets a single try
+        // Halls aim for 1 to 3 extras, other rooms 3 to 6.
+        var target = hall ? ctx.RangeInt(1, 3) : ctx.RangeInt(3, 6);
+        // guard caps the loop at 30 picks, because picks that fail do not advance built. Entries
+        // with two tries are left out of the total.
+        for (int built = 0, guard = 0; built < target && guard < 30; guard++)
+        {
+            float total = 0f;
+            for (var i = 0; i < roll.Count; i++) if (tries[i] < 2) total += roll[i].Item1;
+            // Every remaining entry is either used up or has zero weight, so nothing is left to
+            // pick.
+            if (total <= 0f) break;
+            var pick = ctx.Range(0f, total);
+            var idx = 0;
+            for (; idx < roll.Count; idx++)
+            {
+                if (tries[idx] >= 2) continue;
+                pick -= roll[idx].Item1;
+                if (pick <= 0f) break;
+            }
+            // Float rounding can leave pick just above zero after every weight is subtracted.
+            // Without this clamp idx would run past the end of the list.
+            if (idx >= roll.Count) idx = roll.Count - 1;
+            tries[idx]++;
+            // A failed builder still uses up one of its two tries but does not count toward
+            // target.
+            if (!roll[idx].Item2()) continue;
+            built++;
+            made.Add(names[idx]);
+        }
+        // Some pool rooms are clean; the rest get patches of grime on the floor, non-hall rooms more.
+        if (!wet && ctx.Chance(0.75f)) FloorGrime(ctx, ctx.RangeInt(1, hall ? 3 : 5));
+        // Rare trash, never in halls.
+        if (!hall && ctx.Chance(0.09f))
+        {
+            Rubbish(ctx, plan);
+            made.Add("rubbish");
+        }
+        // The chance is rolled first. WarningDoor is tried only when it passes, and is logged only
+        // if it succeeded.
+        if (!hall && ctx.Chance(0.2f) && WarningDoor(ctx, plan)) made.Add("warning door");
+        PolishWear(ctx, plan);
+        Plugin.Log.LogInfo($"[Poolrooms] {ctx.Root.name}: {string.Join(", ", made)}");
+        EnsureShiftGroups(ctx);
+    }
+
+    /// <summary>
+    /// Adapts a void builder for the roll. It always returns true, so the roll always counts that
+    /// builder as built.
+    /// </summary>
+    private static bool Done(Action a)
+    {
+        a();
+        return true;
+    }
+
+    private static bool WallPiece(TileBuildContext ctx, WallPlan plan, FurniturePiece p, float depth, float yawOffset = 0f)
+    {
+        // The slot is 1.35 times the piece's width plus 0.2. A HalfX of 0.4, with TbSlab smaller,
+        // gives 2 × 0.4 × 1.35 + 0.2 = 1.28.
+        var width = 2f * Mathf.Max(p.HalfX, TbSlab) * 1.35f + 0.2f;
+        for (var attempt = 0; attempt < 10; attempt++)
+        {
+            var face = PickFace(ctx, plan, width + 0.5f, upper: false);
+            if (face == null) return false;
+            if (!FindSpan(ctx, plan, face, width, 0f, 1.6f, 0.1f, out var start)) continue;
+            var s = start + width / 2f;
+            // The piece's centre stands out from the wall by half its scaled depth plus 0.05.
+            // Depth 0.5 gives 0.3875.
+            var c = face.Point(s, depth * 1.35f / 2f + 0.05f);
+            // The floor in front must be free to the scaled depth plus 0.2, which is 0.875 for
+            // depth 0.5.
+            if (!FrontFree(ctx, face, start, start + width, 0f, depth * 1.35f + 0.2f)) continue;
+            plan.ClaimWall(face, start, start + width, 0f, 1.6f);
+            // Atan2 of the normal's x and z gives the yaw that turns the piece to face out of the
+            // wall. yawOffset turns it further, by 90 for the bathtub.
+            var yaw = Mathf.Atan2(face.N.x, face.N.z) * Mathf.Rad2Deg + yawOffset;
+            FurnitureFactory.PlaceFixed(ctx, p, new Vector2(c.x, c.z), yaw, 0f, true);
+            return true;
+        }
+        return false;
+    }
+
+    // Bathroom set: tub, a sink (wall-mounted if possible), a fake door and sometimes a valve pipe.
+    private static void BathSet(TileBuildContext ctx, WallPlan plan)
+    {
+        WallPiece(ctx, plan, PoolroomsPieces.Bathtub(ctx), 0.8f, 90f);
+        // If no wall-mounted sink fits, a freestanding sink piece is placed instead.
+        if (!SinkWall(ctx, plan)) WallPiece(ctx, plan, PoolroomsPieces.Sink(ctx), 0.5f);
+        FakeDoor(ctx, plan);
+        if (ctx.Chance(0.6f)) BentPipe(ctx, plan, 0.15f, 0.55f, "pr_pipe", valve: true);
+    }
+
+    // Octagon tables ringed by plastic chairs at an even angular spacing.
+    private static void TableGroups(TileBuildContext ctx, int groups)
+    {
+        for (int placed = 0, guard = 0; placed < groups && guard < 20; guard++)
+        {
+            if (!RandomRect(ctx, 2.6f, 2.6f, 1.2f, out var r) || !ctx.Grid.IsWalkable(r)) continue;
+            TableGroup(ctx, r.center, 0f);
+            placed++;
+        }
+    }
+
+    // Pieces of one group are parented under a named child while they are placed.
+    private static void TableGroup(TileBuildContext ctx, Vector2 c, float baseY)
+    {
+        // FixedParent is static. The finally clears it even if placement throws, so later fixed
+        // pieces are not parented under this group.
+        FurnitureFactory.FixedParent = ctx.Child(TableGroupName);
+        try { TableGroupPieces(ctx, c, baseY); }
+        finally { FurnitureFactory.FixedParent = null; }
+    }
+
+    private static void TableGroupPieces(TileBuildContext ctx, Vector2 c, float baseY)
+    {
+        FurnitureFactory.PlaceFixed(ctx, PoolroomsPieces.OctagonTable(ctx), c, ctx.Range(0f, 45f), baseY);
+        var chairs = ctx.RangeInt(2, 4);
+        var start = ctx.Range(0f, 360f);
+        for (var i = 0; i < chairs; i++)
+        {
+            // Chairs face the table, then jitter.
+            var away = start + i * (360f / chairs) + ctx.Range(-20f, 20f);
+            // Sin and cos here follow the same yaw convention as the placement, so away + 180
+            // turns each chair back toward the table.
+            var dir = new Vector2(Mathf.Sin(away * Mathf.Deg2Rad), Mathf.Cos(away * Mathf.Deg2Rad));
+            FurnitureFactory.PlaceFixed(ctx, PoolroomsPieces.PlasticChair(ctx), c + dir * ctx.Range(1.0f, 1.25f),
+                away + 180f + ctx.Range(-25f, 25f), baseY);
+        }
+    }
+
+    // A step terrace gets its own octagon group(s), raised to its deck.
+    private static void Terrace(TileBuildContext ctx)
+    {
+        foreach (var p in ctx.Spec.Platforms)
+        {
+            var x0 = Mathf.Max(p.X0, -ctx.HalfW + 1.5f);
+            var x1 = Mathf.Min(p.X1, ctx.HalfW - 1.5f);
+            var z0 = p.Z0 + 1.4f; // clear of the riser
+            var z1 = Mathf.Min(p.Z1, ctx.HalfD - 1.5f);
+            // Platforms less than 1 wide, or with no depth left once the riser is cleared, get no
+            // tables.
+            if (x1 - x0 < 1f || z1 < z0) continue;
+            // Platforms wider than 4 get two groups, centred at one quarter and three quarters of
+            // the usable width.
+            var across = x1 - x0 > 4f ? 2 : 1;
+            for (var i = 0; i < across; i++)
+                TableGroup(ctx, new Vector2(Mathf.Lerp(x0, x1, (i + 0.5f) / across), (z0 + z1) / 2f), p.Height);
+        }
+    }
+
+    // Corrugated support columns in one corner of a basin room.
+    private static void BlueColumns(TileBuildContext ctx)
+    {
+        const float r = 0.32f;
+        var x = ctx.HalfW - 0.1f;
+        var z = ctx.HalfD - 0.1f;
+        // A row of three columns goes into the first corner whose footprint stays clear.
+        var corners = new[] { new Vector2(-1, 1), new Vector2(1, -1), new Vector2(-1, -1), new Vector2(1, 1) };
+        foreach (var corner in corners)
+        {
+            var col = new List<Vector3>();
+            for (var k = 0; k < 3; k++)
+                col.Add(new Vector3(corner.x * (x - r - 0.05f - k * 0.72f), 0f, corner.y * (z - r - 0.05f)));
+            // Min/max are taken because the corner's sign decides whether column 0 or column 2
+            // lies further out. Each side gets r plus TbSlab as margin.
+            var footprint = Rect.MinMaxRect(Mathf.Min(col[0].x, col[2].x) - r - TbSlab, col[0].z - r - TbSlab,
+                Mathf.Max(col[0].x, col[2].x) + r + TbSlab, col[0].z + r + TbSlab);
+            if (col.Exists(p => !ctx.Grid.IsWalkable(OccupancyGrid.RectFromCenter(p.x, p.z, r, r)))) continue;
+            var col1 = ctx.Mesh("pr_column");
+            var g1 = ctx.Mesh(GapKey);
+            foreach (var ct in col)
+            {
+                CorrugatedColumn(col1, ct, ctx.H, r);
+                // Two dark collars below the ceiling, plus one vent box.
+                foreach (var y in new[] { ctx.H - 0.9f, ctx.H - 0.75f })
+                    g1.Tube(ct + Vector3.up * y, ct + Vector3.up * (y + 0.05f), r + 0.02f, 14);
+                ColumnVent(ctx, ct, r, ctx.H - 0.55f);
+                ctx.Collider(ct + Vector3.up * (ctx.H / 2f), new Vector3(2 * r, ctx.H, 2 * r), 0f);
+            }
+            // The footprint is blocked only after building, so later features avoid the columns.
+            ctx.Grid.Mark(footprint, Cell.Blocked);
+            // Only the first clear corner gets columns. Corners are tried in a fixed order, not at
+            // random.
+            return;
+        }
+    }
+
+    // Vines hanging from the ceiling along a wall.
+    private static void VineOnWall(TileBuildContext ctx, WallPlan plan)
+    {
+        for (var attempt = 0; attempt < 8; attempt++)
+        {
+            var face = PickFace(ctx, plan, 2f, upper: false);
+            if (face == null) break;
+            var width = ctx.Range(0.9f, 2.2f);
+            var maxDrop = ctx.Range(0.9f, 2.4f);
+            // The span runs from the deepest possible drop up to the ceiling, so the whole vine
+            // curtain is claimed.
+            if (!FindSpan(ctx, plan, face, width, ctx.H - maxDrop, ctx.H, 0.2f, out var start)) continue;
+            plan.ClaimWall(face, start, start + width, ctx.H - maxDrop, ctx.H);
+            Vines(ctx, face.Point(start + width / 2f, 0f), face.A, face.N, width, ctx.H - 0.02f, maxDrop);
+            return;
+        }
+    }
+
+    private static void Vines(TileBuildContext ctx, Vector3 mid, Vector3 along, Vector3 n, float width, float topY, float maxDrop)
+    {
+        var leaf = ctx.Mesh(Leaf);
+        var dark = ctx.Mesh("pr_leaf_dark");
+        // Leaf count grows with both width and drop. Width 2 and drop 2.4 give 2 × 55 × 1.4 = 154
+        // leaves.
+        var count = Mathf.RoundToInt(width * 55f * (0.6f + maxDrop / 3f));
+        for (var i = 0; i < count; i++)
+        {
+            // Lowest at centre; outer strands dangle short, the centre reaches its full drop.
+            var t = ctx.Range(-1f, 1f);
+            // The envelope is 1.0 at the centre (t = 0) and 0.3 at either edge (t = ±1).
+            var envelope = (1f - t * t) * 0.7f + 0.3f;
+            // Raising a uniform value to the power 0.7 skews drops toward the envelope's full
+            // length.
+            var drop = maxDrop * envelope * Mathf.Pow(ctx.Range(0f, 1f), 0.7f);
+            var pos = new Vector3(mid.x, topY - drop, mid.z) + along * (t * width / 2f) + n * ctx.Range(0.02f, 0.11f);
+            Leaf1(ctx.Chance(0.4f) ? dark : leaf, ctx, pos, along, n, ctx.Range(0.045f, 0.085f));
+        }
+    }
+
+    /// <summary>
+    /// Two quads with opposite winding and opposite normals make each leaf visible from both sides.
+    /// </summary>
+    private static void Leaf1(MeshBuilder mb, TileBuildContext ctx, Vector3 c, Vector3 along, Vector3 n, float size)
+    {
+        var t = ctx.Range(0f, Mathf.PI * 2f);
+        var across = along * Mathf.Cos(t) + Vector3.up * Mathf.Sin(t);
+        var tang = Vector3.Cross(n, across).normalized;
+        var tilt = (n + new Vector3(ctx.Range(-0.4f, 0.4f), ctx.Range(-0.2f, 0.4f), ctx.Range(-0.4f, 0.4f))).normalized;
+        mb.Quad(c - across * size, c + tang * size * 0.55f, c + across * size, c - tang * size * 0.55f, tilt,
+            new Vector2(0f, .5f), new Vector2(.5f, 1f), new Vector2(1f, .5f), new Vector2(.5f, 0f));
+        mb.Quad(c - across * size, c - tang * size * 0.55f, c + across * size, c + tang * size * 0.55f, -tilt,
+            new Vector2(0f, .5f), new Vector2(.5f, 0f), new Vector2(1f, .5f), new Vector2(.5f, 1f));
+    }
+
+    // Leafy shrubs on the walls, built from the same leaves as the ceiling vines.
+    private static void WallShrub(TileBuildContext ctx, WallPlan plan)
+    {
+        for (var attempt = 0; attempt < 8; attempt++)
+        {
+            var face = PickFace(ctx, plan, 1.5f, upper: false);
+            if (face == null) break;
+            var r = ctx.Range(0.28f, 0.42f);
+            var y = ctx.Range(TbDepth, 2.9f);
+            var length = 2f * r + 0.2f;
+            if (!FindSpan(ctx, plan, face, length, y - r - 0.1f, y + r + 0.1f, 0.6f, out var start)) continue;
+            plan.ClaimWall(face, start, start + length, y - r - 0.1f, y + r + 0.1f);
+            var mid = face.Point(start + r + 0.1f, 0f, y);
+            var leaf = ctx.Mesh(Leaf);
+            var dark = ctx.Mesh("pr_leaf_dark");
+            for (var i = 0; i < 90; i++)
+            {
+                var dir = Random3(ctx);
+                // A direction pointing into the wall, or almost along it, is mirrored across the
+                // wall plane so the leaves sit in front of the face.
+                if (Vector3.Dot(dir, face.N) < 0.05f) dir = Vector3.Reflect(dir, face.N);
+                Leaf1(ctx.Chance(0.4f) ? dark : leaf, ctx, mid + dir * r * ctx.Range(0.55f, 1f), face.A, dir, ctx.Range(0.05f, 0.09f));
+            }
+            return;
+        }
+    }
+
+    /// <summary>
+    /// A uniform height u with a uniform angle gives directions spread evenly over the unit sphere.
+    /// </summary>
+    private static Vector3 Random3(TileBuildContext ctx)
+    {
+        var u = ctx.Range(-1f, 1f);
+        var a = ctx.Range(0f, Mathf.PI * 2f);
+        var s = Mathf.Sqrt(1f - u * u);
+        return new Vector3(s * Mathf.Cos(a), u, s * Mathf.Sin(a));
+    }
+
+    // A fan of sign placards spread like an open book on one wall.
+    private static void SignFan(TileBuildContext ctx, WallPlan plan)
+    {
+        for (var attempt = 0; attempt < 8; attempt++)
+        {
+            var face = PickFace(ctx, plan, 3.8f, upper: false);
+            if (face == null) break;
+            var w = 3.4f;
+            if (!FindSpan(ctx, plan, face, w, 0.6f, Mathf.Min(4.4f, ctx.H - 0.15f), TbSlab, out var start)) continue;
+            plan.ClaimWall(face, start, start + w, 0.6f, Mathf.Min(4.4f, ctx.H - 0.15f));
+            var mid = face.Point(start + 0.45f, 0f, ctx.Range(TbDepth, 2.4f));
+            var size = ctx.Range(1.65f, 1.85f);
+            var signs = new MeshBuilder();
+            var base_ = new MeshBuilder();
+            var go = ctx.Child("SignFan", Vector3.zero, null, 0);
+            var n = ctx.RangeInt(4, 6);
+            var a0 = ctx.Range(-45f, -38f);
+            var step = ctx.Range(15f, 19f);
+            for (var i = 0; i < n; i++)
+            {
+                // Sign angles run from a0 in steps of step. For example a0 -40, step 17 and 6
+                // signs span -40° to 45°.
+                var t = (a0 + i * step) * Mathf.Deg2Rad;
+                var u = face.A * Mathf.Cos(t) + Vector3.up * Mathf.Sin(t);
+                var v = face.A * -Mathf.Sin(t) + Vector3.up * Mathf.Cos(t);
+                // Sizes vary a little per sign so the fan never looks stamped.
+                var sc = size * ctx.Range(0.93f, 1.07f);
+                // Each later sign sits 0.014 further off the wall, so overlapping placards do not
+                // z-fight.
+                var p = mid + u * (0.62f * sc) + face.N * (0.03f + i * 0.014f);
+                signs.Quad(p - u * 0.52f * sc - v * 0.13f * sc, p - u * 0.52f * sc + v * 0.13f * sc,
+                    p + u * 0.52f * sc + v * 0.13f * sc, p + u * 0.52f * sc - v * 0.13f * sc, face.N,
+                    new Vector2(0, 0), new Vector2(0, 1), new Vector2(1, 1), new Vector2(1, 0));
+                // The backing plate sits 0.006 behind its sign and 0.01 larger on every side,
+                // forming a border.
+                var q = p - face.N * 0.006f;
+                base_.Quad(q - u * (0.52f * sc + 0.01f) - v * (0.13f * sc + 0.01f), q - u * (0.52f * sc + 0.01f) + v * (0.13f * sc + 0.01f),
+                    q + u * (0.52f * sc + 0.01f) + v * (0.13f * sc + 0.01f), q + u * (0.52f * sc + 0.01f) - v * (0.13f * sc + 0.01f), face.N, Vector2.zero, Vector2.up, Vector2.one, Vector2.right);
+            }
+            foreach (var (key, mb) in new[] { ("pr_sign", signs), (SignKey, base_) })
+            {
+                var mgo = ctx.Child("Mesh_" + key, Vector3.zero, go);
+                mgo.AddComponent<MeshFilter>().sharedMesh = Plugin.Keep(mb.ToMesh(ctx.Root.name + "_SignFan_" + key));
+                // Sign meshes cast no shadows.
+                mgo.AddComponent<MeshRenderer>().shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
+            }
+            return;
+        }
+    }
+
+    // Fake door: white trim frame and slab with two recessed panels and a knob, set against a wall
+    // with the floor in front of it kept walkable.
+    private static void FakeDoor(TileBuildContext ctx, WallPlan plan)
+    {
+        const float w = 1.5f, h = 3.1f, frame = 0.09f, trimT = 0.03f;
+        for (var attempt = 0; attempt < 8; attempt++)
+        {
+            var face = PickFace(ctx, plan, 2.5f, upper: false);
+            if (face == null) break;
+            // The claimed slot is the door plus both frame posts plus 0.1: 1.5 + 0.18 + 0.1 = 1.78
+            // wide and 3.29 tall.
+            if (!FindSpan(ctx, plan, face, w + 2f * frame + 0.1f, 0f, h + frame + 0.1f, 0.4f, out var start)) continue;
+            var center = face.Point(start + 0.05f + frame + w / 2f, 0.6f);
+            if (!ctx.Grid.IsWalkable(OccupancyGrid.RectFromCenter(center.x, center.z, w, 1f))) continue; // front lane keeps the approach open
+            plan.ClaimWall(face, start, start + w + 2f * frame + 0.1f, 0f, h + frame + 0.1f);
+            var c = start + 0.05f + frame + w / 2f;
+            float yaw() => WallPlan.Yaw(face.A);
+            var trim = ctx.Mesh("home_trim");
+            void Box(float s, float g, float y, float bw, float bh, float bt) // s along wall, g from wall face
+                => trim.SolidBox(face.Point(s, g, y), new Vector3(bw, bh, bt), yaw());
+            Box(c - w / 2f - frame / 2f, trimT / 2f, (h + frame) / 2f, frame, h + frame, trimT); // left frame post
+            Box(c + w / 2f + frame / 2f, trimT / 2f, (h + frame) / 2f, frame, h + frame, trimT); // right frame post
+            Box(c, trimT / 2f, h + frame / 2f, w + 2f * frame, frame, trimT); // head
+            Box(c, 0.02f, h / 2f, w, h, 0.04f); // door slab
+            // The lower panel spans 0.279 to 1.581 and the upper one 1.829 to 2.883, both inside
+            // the 3.1 slab.
+            Box(c, 0.046f, 0.93f, 1.2f, 1.302f, 0.012f); // recessed panel
+            Box(c, 0.046f, 2.356f, 1.2f, 1.054f, 0.012f);
+            // The knob sits 0.14 in from the slab's edge at 1.457 high and sticks 0.06 out from
+            // it.
+            var knob = face.Point(c + w / 2f - 0.14f, 0.04f, 1.457f);
+            ctx.Mesh("furn_metal").Tube(knob, knob + face.N * 0.06f, 0.028f, 10);
+            return;
+        }
+    }
+
+    // ------------------------------------------------------- decay system
+    // Faint grime stains: small decals in many variants, rotated every which way.
+    private static void FloorGrime(TileBuildContext ctx, int count)
+    {
+        for (int done = 0, guard = 0; done < count && guard < 20; guard++)
+        {
+            var r = ctx.Range(0.5f, 1.2f);
+            if (!RandomRect(ctx, r * 2f, r * 2f, 0.5f, out var rect) || !ctx.Grid.IsWalkable(rect)) continue;
+            FloorStain(ctx, new Vector3(rect.center.x, 0f, rect.center.y), r);
+            done++;
+        }
+    }
+
+    // One grime decal, randomly rolled, stretched and mirrored; a kind picks its variant family.
+    private static void FloorStain(TileBuildContext ctx, Vector3 at, float radius, int kind = -1)
+    {
+        // Without a kind the variant is 16 plus a random offset. With a kind it starts at 16 +
+        // kind and steps by 4, so kind 2 gives 18 plus a multiple of 4.
+        var variant = 16 + (kind >= 0 ? kind + 4 * ctx.RangeInt(0, 2) : ctx.RangeInt(0, 8));
+        // The decal is raised 0.05 above the floor.
+        var go = ctx.Child(GrimePrefix + variant, at + Vector3.up * 0.05f, null, 0);
+        // The decal projects down onto the floor and spins in its plane by a random roll.
+        go.transform.localRotation = Quaternion.LookRotation(Vector3.down,
+            Quaternion.Euler(0f, ctx.Range(0f, 360f), 0f) * Vector3.forward);
+        // A negative x scale mirrors the decal.
+        go.transform.localScale = new Vector3(2f * radius * (ctx.Chance(0.5f) ? 1f : -1f),
+            2f * radius * ctx.Range(0.7f, 1.3f), ctx.Range(0.7f, 1f));
+    }
+
+    // A pipe running out from the wall and bending down into a floor flange, optionally with a valve wheel.
+    private static void BentPipe(TileBuildContext ctx, WallPlan plan, float r, float y, string key, bool valve = false)
+    {
+        for (var attempt = 0; attempt < 8; attempt++)
+        {
+            var face = PickFace(ctx, plan, 2f, upper: false);
+            if (face == null) break;
+            // l is how far the pipe reaches out from the wall before turning down, 1.0 to 1.6 plus
+            // the radius.
+            var l = ctx.Range(1.0f, 1.6f) + r;
+            // A valved pipe needs 0.7 of headroom above it for the wheel, otherwise 0.1.
+            if (!FindSpan(ctx, plan, face, 2f * r + 0.6f, 0f, y + r + (valve ? 0.7f : 0.1f), TbSlab, out var start)) continue;
+            var s = start + r + TbSlab;
+            var tip = face.Point(s, l); // the T hub
+            if (!FrontFree(ctx, face, start, start + 2f * r + 0.6f, 0f, l + r + 0.2f)) continue;
+            var bottom = face.Point(s, 0f);
+            var fp = Rect.MinMaxRect(Mathf.Min(bottom.x, tip.x) - r - 0.2f, Mathf.Min(bottom.z, tip.z) - r - 0.2f,
+                Mathf.Max(bottom.x, tip.x) + r + 0.2f, Mathf.Max(bottom.z, tip.z) + r + 0.2f);
+            plan.ClaimWall(face, start, start + 2f * r + 0.6f, 0f, y + r + 0.7f);
+            var mb = ctx.Mesh(key);
+            // The bend radius is kept to at most 0.8 of the pipe height, so the bend stays above
+            // the floor. For y 0.55 that caps it at 0.44.
+            var g1 = Mathf.Min(r * TbDepth, y * 0.8f); // bend radius
+            // The pipe starts 0.05 inside the wall and ends 0.05 below the floor, so neither joint
+            // shows a seam.
+            var above = face.Point(s, -0.05f, y);
+            var curve = new List<Vector3> { above };
+            curve.AddRange(MeshBuilder.Bend(face.Point(s, l - g1, y), face.N, Vector3.down, g1, 10));
+            curve.Add(face.Point(s, l, -0.05f));
+            mb.SweepTube((IList<Vector3>)curve, r);
+            FloorFlange(mb, ctx.Mesh("furn_metal"), tip, r);
+            // A collar where the pipe leaves the wall.
+            mb.Tube(face.Point(s, 0.02f, y), face.Point(s, 0.12f, y), r * 1.25f, 12);
+            var mid = (above + face.Point(s, l, y)) / 2f;
+            // The collider box covers the run from the wall out to l, and from the floor to the
+            // top of the pipe.
+            ctx.Collider(new Vector3(mid.x, y / 2f + r / 2f, mid.z), Abs3(face.N * l) + Vector3.up * (y + r) + Abs3(face.A * 2f * r));
+            ctx.Grid.Mark(fp, Cell.Blocked);
+            // A valved run drips — a grime patch just off the wall under the T.
+            if (valve && ctx.Chance(0.6f)) FloorStain(ctx, tip + face.N * TbSlab, 0.35f, kind: 2);
+            if (valve)
+            {
+                // A valve wheel above the pipe: a ring with three spokes and a hub on a short stem.
+                var hub = face.Point(s, l * 0.45f, y + r + 0.42f);
+                // rim indexes 16 points round the ring. Integer division j*16/3 gives 0, 5 and 10,
+                // so the three spokes land 112.5° apart, not exactly 120°.
+                Vector3 rim(int j) => hub + (face.A * Mathf.Cos(j * Mathf.PI * 2f / 16f) + face.N * Mathf.Sin(j * Mathf.PI * 2f / 16f)) * 0.26f;
+                var valveMb = ctx.Mesh("pr_valve");
+                ctx.Mesh("furn_metal").Tube(face.Point(s, l * 0.45f, y + r - 0.02f), hub, 0.03f, 6);
+                valveMb.Torus(hub, Vector3.up, 0.26f, 0.025f, 26, 8);
+                for (var j = 0; j < 3; j++) valveMb.Tube(hub, rim(j * 16 / 3), 0.018f, 8);
+                valveMb.Tube(hub - Vector3.up * 0.03f, hub + Vector3.up * 0.04f, 0.045f, 12);
+            }
+            return;
+        }
+    }
+
+    /// <summary>
+    /// Face vectors can point along negative axes, and collider sizes need positive extents.
+    /// </summary>
+    private static Vector3 Abs3(Vector3 v) => new(Mathf.Abs(v.x), Mathf.Abs(v.y), Mathf.Abs(v.z));
+}

@@ -1,0 +1,512 @@
+using System;
+using System.Collections.Generic;
+using System.Runtime.InteropServices;
+using UnityEngine;
+
+namespace BackroomsLevel0;
+
+internal static partial class TileFactory {
+    // ---- lift-bank trunk ducts ----
+
+    private static void ArConcreteStrip(string key, float ua, float ub, float ea, float eb, float y0, float y1, ref RunContext a)
+    {
+        var sides = Mesh(key);
+        var trim = Mesh("home_trim");
+        RunFace(sides, ua, ub, eb, y0, y1, y0, a.n, ref a);
+        RunFace(sides, ua, ub, ea, y0, y1, y0, -a.n, ref a);
+        EndFace(sides, ua, ea, eb, y0, y1, y0, -a.a, ref a);
+        EndFace(sides, ub, ea, eb, y0, y1, y0, a.a, ref a);
+        const float rp = 0.02f;
+        const float rd = 0.135f;
+        // The trim box hugs the strip base. It is 0.135 tall and overhangs 0.02 on every side.
+        trim.SolidBox(RunPoint((ua + ub) / 2, (ea + eb) / 2, y0 + rd / 2, ref a),
+        new Vector3(ub - ua + 2f * rp, rd, eb - ea + 2f * rp), WallPlan.Yaw(a.a), 1f, true, false);
+        // Abs keeps the box size positive whichever way the run axes point.
+        a.ctx.Collider(RunPoint((ua + ub) / 2, (ea + eb) / 2, (y0 + y1) / 2, ref a),
+                           Abs(a.a * (ub - ua)) + Vector3.up * (y1 - y0) + Abs(a.n * (eb - ea)));
+        // Footprint recorded in run (u, e) space.
+        a.solids.Add(Rect.MinMaxRect(ua, ea, ub, eb));
+    }
+
+    private static void ArPitDisks(MeshBuilder discs, MeshBuilder rings, float y,
+                                   float u0, float u1, float eMin, float eMax, bool platform, ref int counter, ref RunContext a)
+    {
+        var sites = new List<Vector2>();
+        // About 1 to 3 sites per 10 units of run, at least 1. For example, a 20-unit run with
+        // factor 2 gives 4.
+        int want = Mathf.Max(1, Mathf.RoundToInt((u1 - u0) / 10f * RandRange(1f, 3f, ref a)));
+        // At most want * 8 attempts. Crowded runs can end with fewer sites than want.
+        for (int tries = 0; sites.Count < want && tries < want * 8; tries++)
+        {
+            var p = new Vector2(RandRange(u0 + 1.2f, u1 - 1.2f, ref a), RandRange(eMin, eMax, ref a));
+            // Sites closer than 2.4 to an earlier one are rejected.
+            if (sites.Exists(q => (q - p).magnitude < 2.4f)) continue;
+            sites.Add(p);
+
+            // The ring is drawn 0.004 above the disc so they don't z-fight.
+            Vector3 e = RunPoint(p.x, p.y, y - 0.012f, ref a);
+            discs.Disc(e.x, e.z, y - 0.012f, 0.16f);
+            rings.Ring(e.x, e.z, y - 0.008f, 0.16f, 0.22f);
+
+            // counter is passed by ref, so anchor names stay distinct across calls. Platform
+            // anchors get the haze suffix with probability 0.45.
+            string anchor = platform
+                ? "LightAnchor_HC" + counter + (Rand01(ref a) < 0.45f ? HomeChasmHaze : "") + HomeChasmFillLight
+                : "LightAnchor_HCg" + counter;
+            a.ctx.Child(anchor, new Vector3(e.x, y - 0.006f, e.z));
+            counter++;
+        }
+    }
+
+    // Atrium: one storey at a time. Shaft-side wall above the fascia lip, a doored room-side facade, concrete
+    // soffit and lobby ceiling.
+    private static void ArAtriumStorey(int k, float cy, float nf, ref RunContext a)
+    {
+        var (ai, bi) = StoreySpan(k, ref a);
+        float ua = ai, ub = bi;
+        float ea, eb;
+        // From storey 3 up, the facade uses the storey's own span. Lower storeys use the next
+        // storey's span.
+        if (k >= 3) { var e3 = StoreySpan(k, ref a); ea = e3.Item1; eb = e3.Item2; }
+        else        { var e4 = StoreySpan(k + 1, ref a); ea = e4.Item1; eb = e4.Item2; }
+
+        float lipI = HomeChasmLedgeAt(k);
+        // The top storey has no next ledge, so the outer lip equals the inner one.
+        float lipO = k < 3 ? HomeChasmLedgeAt(k + 1) : lipI;
+        float front = nf - HbFrontEndZ;
+        float doorTop = front - 0.24f;
+        RunFace(a.concrete, ea, eb, lipO, front, nf, front, a.n, ref a);
+        RunSlab(a.concrete, ea, eb, Inset, lipO, front, false, 2f, ref a);              // room-side facade
+        // The shaft-side wall is needed only where the inner ledge projects past the outer one.
+        if (lipI > lipO)
+        {
+            RunFace(a.concrete, ua, ub, lipI, front, nf, front, a.n, ref a);            // shaft-side below the lip
+            RunSlab(a.concrete, ua, ub, lipO, lipI, nf, true, 2f, ref a);               //   (inside edge)
+        }
+        RunFace(a.concrete, ua, ub, Inset, cy, front, cy, a.n, ref a);                  // soffit under the room
+
+        foreach (var (cu, side) in StoreyPiers(k, ref a))
+        {
+            EndFace(a.concrete, cu, 0, lipI, cy, front, cy, side, ref a);               // piers under the soffit
+            EndFace(a.concrete, cu, 0, lipO, front, nf, cy, side, ref a);               //   and the lobby depth
+        }
+        RunFace(a.ceil, ua, ub, lipI, cy, cy + 0.016f, cy, a.n, ref a);                 // soffit overhang onto the lip
+
+        RunBox(a.wood, ua, ub, lipI - 0.05f, lipI, doorTop, front, ref a);              // door jambs
+        // Mullions every 0.6, starting 0.6 in and stopping before ub - Inset.
+        for (float cu = ua + 0.6f; cu < ub - Inset; cu += 0.6f)
+            RunBox(a.wood, cu - 0.025f, cu + 0.025f, Inset, lipI - 0.05f, doorTop, front, ref a);
+        const float woodTop = 0.09f;
+        // One strip per 0.6 bay, inset 0.03 from each mullion. The last bay is clipped to ub.
+        for (float cu = ua; cu < ub - 0.05f; cu += 0.6f)                                // continuous concrete-toned strip
+            RunBox(a.kraft, cu + 0.025f + 0.005f, Mathf.Min(ub, cu + 0.6f) - 0.025f - 0.005f, 0.12f,
+                 lipI - 0.05f - 0.02f, cy + 0.016f, cy + 0.016f + woodTop, ref a);
+
+        float ductTop = cy + 0.016f + woodTop + ShaftLip;                               // ceiling thickness at the front
+        a.duct.Tube(RunPoint(ua + HbFrontEndZ, lipI - 1.1f, ductTop, ref a),
+                    RunPoint(ub - HbFrontEndZ, lipI - 1.1f, ductTop, ref a), 0.065f, 14);   // main duct, ceiling high
+        foreach (float dy in new[] { 0f, 0.035f })                                      // two small conduits
+            a.cable.Tube(RunPoint(ua + HbFrontEndZ, lipI - 0.45f - dy, doorTop - 0.02f, ref a),
+                         RunPoint(ub - HbFrontEndZ, lipI - 0.45f - dy, doorTop - 0.02f, ref a), 0.008f, 6);
+    }
+
+    // ---- trunk runs ----
+
+    private static bool ArTrunkSlotFree(float uc, float w, ref TrunkRun a)
+        => uc - w / 2 > a.u0 + 0.8f && uc + w / 2 < a.u1 - 0.8f
+           && !a.used.Exists(q => Mathf.Abs(q.Item1 - uc) < (q.Item2 + w) / 2 + 1.1f);
+
+    private static void ArTrunkWhiteRun(float ua, float ub, ref RunContext a, ref TrunkRun g)
+    {
+        // Runs narrower than 0.01 produce nothing.
+        if (ub - ua < 0.01f) return;
+        RunFace(g.wall, ua, ub, Inset, g.fy, g.cy, g.fy, a.n, ref a);                   // soffit on the atrium wall
+        g.trim.SolidBox(RunPoint((ua + ub) / 2, Inset + g.bt / 2, g.fy + g.bh / 2, ref a),   // wide clamping rail
+                        new Vector3(ub - ua, g.bh, g.bt), WallPlan.Yaw(a.a), 1f, true, false);
+        a.ctx.Collider(RunPoint((ua + ub) / 2, 0.05f, (g.fy + g.cy) / 2, ref a), Abs(a.a * (ub - ua)) + Vector3.up * a.R + Abs(a.n * Inset));
+    }
+
+    // Framed glass surround for an infill opening.
+    private static void ArTrunkCasing(float a, float b, float c, float d, ref InfillContext o)
+    {
+        // Edges flush with the opening's outer bounds (±half, top) grow outward by 0.010. Edges
+        // matching x1, x0 or y1 grow outward by 0.003. Both use a 0.001 tolerance.
+        if (a <= -o.half + 0.001f) a -= 0.010f;
+        else if (MathF.Abs(a - o.x1) < 0.001f) a -= 0.003f;
+        if (b >= o.half - 0.001f) b += 0.010f;
+        else if (MathF.Abs(b - o.x0) < 0.001f) b += 0.003f;
+        if (MathF.Abs(c - o.y1) < 0.001f) c -= 0.003f;
+        if (d >= o.top - 0.001f) d += 0.010f;
+
+        const float FrameT = 0.035f;
+        float ft = 2f * o.t * 0.7f;                                 // frame depth: 70% of the wall thickness
+        o.frame.SolidBox(new Vector3(a + FrameT / 2, (c + d) / 2, 0), new Vector3(FrameT, d - c, ft));    // left/right jambs
+        o.frame.SolidBox(new Vector3(b - FrameT / 2, (c + d) / 2, 0), new Vector3(FrameT, d - c, ft));
+        o.frame.SolidBox(new Vector3((a + b) / 2, c + FrameT / 2, 0), new Vector3(b - a, FrameT, ft));    // sill
+        o.frame.SolidBox(new Vector3((a + b) / 2, d - FrameT / 2, 0), new Vector3(b - a, FrameT, ft));
+        // Only openings taller than 2.0 get a transom at 1.05 with a solid panel below it.
+        bool hole = d - c > 2.0f;
+        if (hole)
+        {
+            o.frame.SolidBox(new Vector3((a + b) / 2, 1.05f, 0), new Vector3(b - a, FrameT, ft));   // transom
+            o.frame.SolidBox(new Vector3((a + b) / 2, (c + 1.05f) / 2, 0), new Vector3(b - a - ShaftLip, 1.05f - c, 0.02f)); // lower panel
+        }
+
+        // With a transom, the glass starts at its top edge: 1.05 + 0.035 / 2 = 1.0675.
+        float gt = hole ? 1.0675f : c + FrameT;                     // bottom edge of the glass
+        // Two quads with opposite winding and normals, so the pane shows from both sides.
+        o.glass.Quad(new Vector3(a + FrameT, gt, 0), new Vector3(a + FrameT, d - FrameT, 0),
+                     new Vector3(b - FrameT, d - FrameT, 0), new Vector3(b - FrameT, gt, 0),
+                     Vector3.back, Vector2.zero, Vector2.up, Vector2.one, Vector2.right);
+        o.glass.Quad(new Vector3(b - FrameT, gt, 0), new Vector3(b - FrameT, d - FrameT, 0),
+                     new Vector3(a + FrameT, d - FrameT, 0), new Vector3(a + FrameT, gt, 0),
+                     Vector3.forward, Vector2.zero, Vector2.up, Vector2.one, Vector2.right);
+    }
+
+    private static void ArTrunkRoofVent(float a, float b, float c, float d, ref InfillContext o)
+    {
+        var pc = new Vector3((a + b) / 2, (c + d) / 2, 0);
+        var ps = new Vector3(b - a, d - c, 2f * o.t);
+        if (o.glassSurround) ArTrunkCasing(a, b, c, d, ref o);
+        else if (o.casing)
+        {
+            // Two faces, each 0.004 inside a wall face. u is negated on the +z face so the texture
+            // reads the same way from both sides.
+            o.wall.Quad(new Vector3(b, c, o.t - 0.004f), new Vector3(b, d, o.t - 0.004f),
+                        new Vector3(a, d, o.t - 0.004f), new Vector3(a, c, o.t - 0.004f),
+                        Vector3.forward, InfillUv(-b, c, ref o), InfillUv(-b, d, ref o), InfillUv(-a, d, ref o), InfillUv(-a, c, ref o));
+            o.wall.Quad(new Vector3(a, c, 0.004f - o.t), new Vector3(a, d, 0.004f - o.t),
+                        new Vector3(b, d, 0.004f - o.t), new Vector3(b, c, 0.004f - o.t),
+                        Vector3.back, InfillUv(a, c, ref o), InfillUv(a, d, ref o), InfillUv(b, d, ref o), InfillUv(b, c, ref o));
+        }
+        else
+        {
+            // Exact float equality. Edges meeting x1, x0 or y1 are pulled in by 0.003. The top
+            // edge is never adjusted.
+            float ia = a == o.x1 ? a + 0.003f : a, ib = b == o.x0 ? b - 0.003f : b;
+            float ic = c == o.y1 ? c + 0.003f : c;
+            o.wall.SolidBox(new Vector3((ia + ib) / 2, (ic + d) / 2, 0), new Vector3(ib - ia, d - ic, 2f * o.t),
+                 0f, o.infillUv, false, false);
+        }
+
+        // The collider always spans the full 2t thickness, whichever surface branch ran.
+        var n = new GameObject("Infill") { layer = roomLayer };
+        n.transform.SetParent(o.root.transform, false);
+        n.transform.localPosition = pc;
+        n.AddComponent<BoxCollider>().size = ps;
+    }
+
+    private static Vector2 InfillUv(float x, float y, ref InfillContext a) => new(x / a.infillUv, y / a.infillUv);
+    private static Vector2 SheetUv(float x, float y, ref InfillContext a) => new(x / a.sw, (y - 0.006f) / a.sh);
+
+    // ---- door leaves ----
+
+    private static GameObject ArBuildDoubleDoor(string name, Transform parent, Vector3 at, bool knob, ref DoorSpec a)
+    {
+        var b = default(LeafBuild);
+        var root = new GameObject(name) { layer = 0 };
+        root.transform.SetParent(parent, false);
+        root.transform.localPosition = at;
+        b.mb = new MeshBuilder();
+        b.mb.SolidBox(new Vector3(0.0275f, 0.006f + a.sh / 2, 0), new Vector3(0.055f, a.sh, 0.032f));
+        b.mb.SolidBox(new Vector3(a.lw - 0.0275f, 0.006f + a.sh / 2, 0), new Vector3(0.055f, a.sh, 0.032f));
+
+        float yB = 0.146f;
+        float y4 = 0.006f + a.sh - 0.11f;
+        // The middle rail sits PlanTh above the midpoint of the bottom and top rails.
+        float yT = (yB + y4) / 2 + PlanTh;                  // middle rail
+
+        b.mb.SolidBox(new Vector3(a.lw / 2, 0.076f, 0), new Vector3(a.lw - 2 * 0.055f, 2 * 0.07f, 0.032f));
+        b.mb.SolidBox(new Vector3(a.lw / 2, y4 + 0.055f, 0), new Vector3(a.lw - 2 * 0.055f, 2 * 0.055f, 0.032f));
+        b.mb.SolidBox(new Vector3(a.lw / 2, yT, 0), new Vector3(a.lw - 2 * 0.055f, 2 * 0.04f, 0.032f));
+
+        b.sa = 0.051f;
+        b.sb = a.lw - 0.055f + 0.004f;
+        // Two louvre panels, each held SoftEdgeR clear of the middle rail.
+        ArLouvres(yB, yT - SoftEdgeR, ref b);
+        ArLouvres(yT + SoftEdgeR, y4, ref b);
+        AddConnectorMesh(root, a.key, b.mb);
+
+        if (knob)                                           // handle pair on the passage edge
+        {
+            var hw = new MeshBuilder();
+            foreach (float s in new[] { 1f, -1f })
+            {
+                var c = new Vector3(a.lw - 0.0275f, 0.006f + a.sh * 0.42f, s * 0.032f / 2f);
+                var dir = new Vector3(0, 0, s);
+                hw.Tube(c - dir * 0.002f, c + dir * 0.010f, 0.030f, ChasmStoreys);
+                hw.Tube(c + dir * 0.010f, c + dir * 0.035f, 0.010f, 8, false);
+                hw.Tube(c + dir * 0.035f, c + dir * RedTubeChance, 0.027f, ChasmStoreys);
+            }
+            AddConnectorMesh(root, a.hardwareKey, hw);
+        }
+
+        // The collider matches the leaf, which starts 0.006 above the pivot.
+        var col = root.AddComponent<BoxCollider>(); col.center = new Vector3(a.lw / 2, 0.006f + a.sh / 2, 0);
+        col.size = new Vector3(a.lw, a.sh, 0.032f);
+        // A negative interactLayer falls back to layer 9.
+        var it = new GameObject("DoorInteract") { layer = a.interactLayer >= 0 ? a.interactLayer : 9 };
+        it.transform.SetParent(root.transform, false); it.transform.localPosition = col.center;
+        SafeTag(it, "InteractTrigger");
+        var ic = it.AddComponent<BoxCollider>(); ic.isTrigger = true;
+        // The trigger is 0.332 deep against a 0.032 leaf, reaching 0.15 out on each side.
+        ic.size = new Vector3(a.lw, a.sh, 0.332f);
+        return root;
+    }
+
+    // Angled louvre slats stacked between y0 and y1.
+    private static void ArLouvres(float y0, float y1, ref LeafBuild a)
+    {
+        // Slats are tilted 40 degrees. nv runs across the slat and up is its face normal.
+        var nv = new Vector3(0, Mathf.Sin(0.6981317f), Mathf.Cos(0.6981317f));
+        var up = new Vector3(0, Mathf.Cos(0.6981317f), -Mathf.Sin(0.6981317f));
+        // Slat pitch 0.062, first centre 0.031 above y0. Each slat is 0.052 deep and 0.016 thick,
+        // with the two signs giving its upper and lower faces.
+        for (float y = y0 + 0.031f; y < y1 - 0.02f; y += 0.062f)
+        {
+            var c = new Vector3(0, y, 0);
+            foreach (float sign in new[] { 1f, -1f })
+            {
+                var b = up * (sign * 0.016f / 2f);
+                var p0 = c - nv * 0.026f + b;
+                var p1 = c + nv * 0.026f + b;
+                a.mb.Quad(new Vector3(a.sa, p0.y, p0.z), new Vector3(a.sa, p1.y, p1.z),
+                          new Vector3(a.sb, p1.y, p1.z), new Vector3(a.sb, p0.y, p0.z),
+                          up * sign, Vector2.zero, new Vector2(0, 0.05f),
+                          new Vector2(1, 0.05f), new Vector2(1, 0));
+            }
+        }
+    }
+
+    // ---- stair packs and rotation ----
+
+    private static float ArStairSlab(float z, ref StairContext a)
+    {
+        // Above the top and below the bottom, the height is flat.
+        if (z <= a.zs) return 0f;
+        if (z >= a.ze) return -a.drop;
+        // Smooth slope between the clamps, reaching -drop at zs + run.
+        return -a.drop * (z - a.zs) / a.run;
+    }
+
+    // Floor under the pack, stepped by tread.
+    private static float ArStairStep(float z, ref StairContext a)
+    {
+        if (z <= a.zs) return 0f;
+        if (z >= a.ze) return -a.drop;
+        // Stepped floor: any z past zs is already one full rise down. With tread 0.3 and rise 0.2,
+        // z - zs = 0.45 gives floor(1.5) + 1 = 2 steps, so -0.4.
+        return -(MathF.Floor((z - a.zs) / a.tread) + 1f) * a.rise;
+    }
+
+    // Riser wall at the start of the stairs, facing -z.
+    private static void ArStairWall(float xa, float xb, float ya, float yb, ref StairContext a)
+    {
+        // Walls that are empty, or given with xa below xb, are skipped.
+        if (xa - xb < 1e-3f || yb - ya < 1e-3f) return;
+        a.wall.Quad(new Vector3(xa, ya, a.zs), new Vector3(xa, yb, a.zs),
+                    new Vector3(xb, yb, a.zs), new Vector3(xb, ya, a.zs),
+                    Vector3.back, new Vector2((a.x1 - xa) / 2f, ya / a.ctx.WallV),
+                    new Vector2((a.x1 - xa) / 2f, yb / a.ctx.WallV),
+                    new Vector2((a.x1 - xb) / 2f, yb / a.ctx.WallV), new Vector2((a.x1 - xb) / 2f, ya / a.ctx.WallV));
+    }
+
+    private static Vector3 ArStairBottom(float off, ref StairContext a) => new(a.sx, off, a.zs - 0.02f);
+    private static Vector3 ArStairTop(float off, ref StairContext a) => new(a.sx, -a.drop + off, a.ze + 0.02f);
+
+    /// <summary>
+    /// Rail height follows the sloped slab. Past ze it stays at -drop + railH.
+    /// </summary>
+    private static float ArRailAt(float z, ref StairContext a) => ArStairSlab(Mathf.Min(z, a.ze), ref a) + a.railH;
+
+    // Rail run at the foot of the stairs from a to c, with gaps at the door positions.
+    private static void ArTopRail(bool alongX, float fixedAt, float a, float c, float inward,
+        IEnumerable<float> doors, [Optional, DefaultParameterValue(0f)] float pa,
+        [Optional, DefaultParameterValue(0f)] float pc, ref StairContext p)
+    {
+        var ds = new List<float>(doors); ds.Sort();
+        float s = a;
+        foreach (float d in ds)
+        {
+            // Door gaps are cut in sorted order. s only moves forward, so overlapping gaps merge.
+            // pa extends only the first segment, and Min keeps each segment inside c.
+            ArTopRunR(alongX, fixedAt, s == a ? s - pa : s, Mathf.Min(d - p.gapHalf, c), inward, ref p);
+            s = Mathf.Max(s, d + p.gapHalf);
+        }
+        ArTopRunR(alongX, fixedAt, s == a ? s - pa : s, c + pc, inward, ref p);
+    }
+
+
+    // White rail segment between x=a and x=c; alongX: fixedAt is a z coordinate.
+    private static void ArTopRunR(bool alongX, float fixedAt, float a, float c, float inward, ref StairContext p)
+    {
+        // Segments shorter than 0.05 are dropped, so a gap that swallows an end leaves nothing
+        // there.
+        if (c - a < 0.05f) return;
+        float m = (a + c) / 2;
+        float o = fixedAt + inward * p.bt / 2;
+        // This run sits at -drop, at the foot of the stairs. ArRailSeg builds the same rail at 0.
+        p.white.SolidBox(alongX ? new Vector3(m, -p.drop + p.bh / 2, o) : new Vector3(o, -p.drop + p.bh / 2, m),
+                         alongX ? new Vector3(c - a, p.bh, p.bt) : new Vector3(p.bt, p.bh, c - a), 0f, 1f, true, false);
+    }
+
+    private static void ArPlainRail(bool alongX, float fixedAt, float a, float c, float inward,
+        IEnumerable<float> doors, [Optional, DefaultParameterValue(0f)] float pa,
+        [Optional, DefaultParameterValue(0f)] float pc, ref StairContext p)
+    {
+        var ds = new List<float>(doors); ds.Sort();
+        float s = a;
+        foreach (float d in ds)
+        {
+            // Same gap cutting as ArTopRail, but the segments sit at floor level.
+            ArRailSeg(alongX, fixedAt, s == a ? s - pa : s, Mathf.Min(d - p.gapHalf, c), inward, ref p);
+            s = Mathf.Max(s, d + p.gapHalf);
+        }
+        ArRailSeg(alongX, fixedAt, s == a ? s - pa : s, c + pc, inward, ref p);
+    }
+
+
+    // White rail segment at floor level between x=a and x=c.
+    private static void ArRailSeg(bool alongX, float fixedAt, float a, float c, float inward, ref StairContext p)
+    {
+        if (c - a < 0.05f) return;
+        float m = (a + c) / 2;
+        float o = fixedAt + inward * p.bt / 2;
+        p.white.SolidBox(alongX ? new Vector3(m, p.bh / 2, o) : new Vector3(o, p.bh / 2, m),
+                         alongX ? new Vector3(c - a, p.bh, p.bt) : new Vector3(p.bt, p.bh, c - a), 0f, 1f, true, false);
+    }
+
+    // ---- ceiling ----
+
+    // Ceiling height: rises by up to 2.4 toward the middle.
+    private static float ArAtriumY(float x, float z, ref CeilingContext a)
+        => a.H + 2.4f * Mathf.Clamp01(Mathf.Min((a.a - Mathf.Abs(x)) / a.a, (a.zb - Mathf.Abs(z)) / a.a));
+
+    // Downward-facing ceiling triangle or quad with planar UVs.
+    private static void ArCeilingPoly(Vector3[] p, ref CeilingContext a)
+    {
+        var n = Vector3.Cross(p[1] - p[0], p[2] - p[0]).normalized;
+        // Force the normal to point down, since the corners may arrive in either winding.
+        if (n.y > 0f) n = -n;
+        var uv = new Vector2[p.Length];
+        for (int i = 0; i < p.Length; i++)
+            uv[i] = new Vector2(p[i].x / 1.2f, p[i].z / 1.2f);
+        int[] tris = p.Length == 3 ? new[] { 0, 1, 2 } : new[] { 0, 1, 2, 0, 2, 3 };
+        var normals = new Vector3[p.Length];
+        for (int i = 0; i < p.Length; i++)
+            normals[i] = n;
+        var idx = new List<int>();
+        for (int t = 0; t < tris.Length; t += 3)
+        {
+            int i0 = tris[t], i1 = tris[t + 1], i2 = tris[t + 2];
+            // Flip any triangle whose winding disagrees with n, so every triangle faces the same
+            // downward side whatever order the caller gave the corners in.
+            if (Vector3.Dot(Vector3.Cross(p[i1] - p[i0], p[i2] - p[i0]), n) < 0f) (i1, i2) = (i2, i1);
+            idx.Add(i0);
+            idx.Add(i1);
+            idx.Add(i2);
+        }
+        a.ceil.AddTriangles(p, normals, uv, idx);
+    }
+
+    // Rail along p0 -> p1 at height y, broken at the doors on the given side.
+    private static void ArRailLine(Vector3 p0, Vector3 p1, Vector3 n, float y, Side? side,
+        [Optional, DefaultParameterValue(null)] List<(Side, float)> at0, ref CeilingContext a, ref RailSpec b)
+    {
+        var c = default(RailSpan);
+        c.p0 = p0;
+        c.n = n;
+        c.y = y;
+        c.d = p1 - c.p0;
+        float len = c.d.magnitude;
+        // p1 must differ from p0; the direction is divided by len.
+        c.d = c.d / len;
+        // Heading in degrees about y. It is negated because a positive Unity y-rotation turns +x
+        // toward -z.
+        c.yaw = -Mathf.Atan2(c.d.z, c.d.x) * Mathf.Rad2Deg;
+        var gaps = new List<Vector2>();
+        if (side.HasValue)
+        {
+            foreach (var (s, at) in at0 ?? b.doorAt)
+            {
+                if (s != side) continue;
+                var door = side == Side.North || side == Side.South
+                    ? new Vector3(at, 0f, c.p0.z)
+                    : new Vector3(c.p0.x, 0f, at);
+                // The door's distance along the rail, measured from p0. North/South doors give x,
+                // the others give z.
+                float k = Vector3.Dot(door - new Vector3(c.p0.x, 0f, c.p0.z), c.d);
+                gaps.Add(new Vector2(k - b.gap, k + b.gap));
+            }
+        }
+        // Gaps are sorted by start, so from only advances and overlapping gaps merge.
+        gaps.Sort((p, q) => p.x.CompareTo(q.x));
+        float from = 0f;
+        foreach (var g in gaps)
+        {
+            ArRailPiece(from, Mathf.Min(g.x, len), ref a, ref b, ref c);
+            from = Mathf.Max(from, g.y);
+        }
+        ArRailPiece(from, len, ref a, ref b, ref c);
+    }
+
+    private static void ArRailPiece(float s0, float s1, ref CeilingContext a, ref RailSpec b, ref RailSpan c)
+    {
+        // Pieces shorter than 0.02 are skipped.
+        if (s1 - s0 < 0.02f) return;
+        a.wall.SolidBox(c.p0 + c.d * ((s0 + s1) / 2) + c.n * (b.bt / 2) + Vector3.up * (c.y + b.bh / 2),
+                        new Vector3(s1 - s0, b.bh, b.bt), c.yaw, 2f, true, false);
+    }
+
+    // ---- light-anchor decals ----
+
+    // Round ceiling decal with a trim ring and a light anchor, tilted to the ceiling surface.
+    private static void ArAtriumDecal(float x, float z, ref CeilingContext a)
+    {
+        const float PatchHalf = 0.05f;
+        float d = ArAtriumY(x, z, ref a);
+        // Central differences over ±0.05 give the ceiling slope. n below is the normal of that
+        // height field.
+        float gu = (ArAtriumY(x + PatchHalf, z, ref a) - ArAtriumY(x - PatchHalf, z, ref a)) / (2 * PatchHalf);
+        float gv = (ArAtriumY(x, z + PatchHalf, ref a) - ArAtriumY(x, z - PatchHalf, ref a)) / (2 * PatchHalf);
+        var n = new Vector3(-gu, 1, -gv).normalized;   // surface normal
+        var back = -n;
+        // n always has y = 1 before normalising, so it is never parallel to forward and this cross
+        // product never vanishes.
+        var up = Vector3.Cross(n, Vector3.forward).normalized;
+        var right = Vector3.Cross(up, n).normalized;
+        var cc = new Vector3(x, d, z);
+
+        var mb = a.ctx.Mesh(a.b.PanelKey);
+        var tm = a.ctx.Mesh(a.b.TrimKey);
+        const int SegN = 20;
+        for (int s = 0; s < SegN; s++)
+        {
+            float t = 2 * Mathf.PI * s / SegN, t1 = 2 * Mathf.PI * (s + 1) / SegN;
+            var p = up * Mathf.Cos(t) + right * Mathf.Sin(t);
+            var q = up * Mathf.Cos(t1) + right * Mathf.Sin(t1);
+            // The disc sits 0.012 below the surface and the ring 0.008 below, so the ring draws
+            // over the disc's edge. The ring spans radius 0.21 to 0.28.
+            var p0 = cc + back * 0.012f;
+            var r = cc + back * 0.008f;
+            mb.AddTriangles(new[] { p0, p0 + p * 0.21f, p0 + q * 0.21f }, new[] { back, back, back },
+                new[] { new Vector2(0.5f, 0.5f), new Vector2(0.5f + 0.5f * Mathf.Cos(t), 0.5f + 0.5f * Mathf.Sin(t)),
+                        new Vector2(0.5f + 0.5f * Mathf.Cos(t1), 0.5f + 0.5f * Mathf.Sin(t1)) },
+                Vector3.Dot(Vector3.Cross(p, q), back) > 0 ? new[] { 0, 1, 2 } : new[] { 0, 2, 1 });
+            tm.Quad(r + p * 0.21f, r + q * 0.21f, r + q * 0.28f, r + p * 0.28f, back, Vector2.zero, Vector2.right, Vector2.one, Vector2.up);
+        }
+        // The name depends only on z rounded to 0.1. Decals whose z rounds alike share a name.
+        a.ctx.Child("LightAnchor_T" + Mathf.RoundToInt(z * 10), cc + back * 0.03f);
+    }
+
+
+    /// <summary>
+    /// Uniform value between a and b from the context's RNG.
+    /// </summary>
+    private static float ArRand(float a, float b, ref CeilingContext c) => Mathf.Lerp(a, b, (float)c.ctx.Rng.NextDouble());
+
+    // Depth of the lift-bank fascia at x, piecewise linear through its three corners.
+    internal static float ArAtriumSteep(float x) => x <= LbProw.x
+        ? Mathf.Lerp(LbFrontW.y, LbProw.y, (x - LbFrontW.x) / (LbProw.x - LbFrontW.x))
+        : Mathf.Lerp(LbProw.y, LbFrontE.y, (x - LbProw.x) / (LbFrontE.x - LbProw.x));
+}
