@@ -230,14 +230,6 @@ namespace BackroomsLevel0
             public readonly string[] Prefer;
             public SetEntry(FeatureFn fn, params string[] prefer) { Fn = fn; Prefer = prefer; }
         }
-        private struct Cut
-        {
-            public float S0, S1, Y0, Y1, Depth;
-            public bool Arch;
-            public bool Custom;
-            public string BackKey;
-        }
-        private enum CabinetKind { Wardrobe, Sideboard, Kitchen, SteelCabinet, Credenza }
 
         private static readonly FeatureFn[] ShiftFns = { ShiftDoorAppears, ShiftSignMoves };
 

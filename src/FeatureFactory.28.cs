@@ -9,8 +9,8 @@ internal static partial class FeatureFactory
     private static void BelnotorArchRoom(TileBuildContext ctx, WallPlan plan, TileSize size)
     {
         bool dark = ctx.Biome.Id == "L0D";
-        MeshBuilder plaster = ctx.Mesh(dark ? "belnotor_offwhite_l0d" : "belnotor_offwhite_l0");
-        MeshBuilder trim = ctx.Mesh(dark ? "belnotor_tan_l0d" : "belnotor_tan_l0");
+        MeshBuilder plaster = ctx.Mesh(dark ? "rohner_offwhite_l0d" : "rohner_offwhite_l0");
+        MeshBuilder trim = ctx.Mesh(dark ? "rohner_tan_l0d" : "rohner_tan_l0");
         float h = ctx.H;
         int cOlnas = 7;
         float zEnd = ArcZ0 + cOlnas * 4f;
@@ -177,7 +177,7 @@ internal static partial class FeatureFactory
     private static FurniturePiece TrashBin(TileBuildContext ctx)
     {
         var fp = new FurniturePiece("trash_bin");
-        fp.Cylinder("belnotor_bin", Vector3.zero, FeatureFactory.RiseH, 0.72f, 18, false, true);
+        fp.Cylinder("rohner_bin", Vector3.zero, FeatureFactory.RiseH, 0.72f, 18, false, true);
         fp.Lathe("furn_rubber", new Vector3(0f, 0.64f, 0f),
             new[] { new Vector2(FeatureFactory.WallBand, 0f), new Vector2(0.255f, 0.06f), new Vector2(0.245f, 0.10f) }, 18, 0.004f);
         fp.Blob("furn_rubber", new Vector3(0f, 0.72f, 0f), new Vector3(0.22f, 0.06f, 0.22f),
@@ -197,7 +197,7 @@ internal static partial class FeatureFactory
             }
         }
         fp.Top(WoodKey, new Vector3(0f, FeatureFactory.PlatH + 0.01f, 0f), new Vector3(0.42f, 0.03f, 0.42f), 0.006f);
-        fp.Top("belnotor_teal", new Vector3(0f, FeatureFactory.PlatH + 0.045f, 0.01f), new Vector3(0.38f, 0.04f, 0.36f), 0.012f);
+        fp.Top("rohner_teal", new Vector3(0f, FeatureFactory.PlatH + 0.045f, 0.01f), new Vector3(0.38f, 0.04f, 0.36f), 0.012f);
         foreach (float sx in new[] { -0.18f, 0.18f })
         {
             fp.Rod(WoodKey, new Vector3(sx, 0.46f, -0.18f), new Vector3(sx, 0.98f, -0.22f), 0.016f, sides: 8, nodes: true);

@@ -6,6 +6,234 @@ namespace BackroomsLevel0
 {
     internal static partial class FeatureFactory
     {
+        // conversation pit: couch runs on three sides of a sunken floor with a step at the open
+        // side, a coffee table under a pendant shade, and a row of recesses in the wall behind
+        static void ConversationPit (TileBuildContext ctx, WallPlan plan)
+        {
+            var couch = new FurniturePiece("pit_couch");
+            float xMin = -3.5f, xMax = 3.5f, zMin = -2f, zMax = 3f,
+                floor = -0.5f;
+            void CouchRun (Vector3 from, Vector3 to, Vector3 facing, bool armStart, bool armEnd)
+            {
+                Vector3 run = to - from;
+                float len = run.magnitude;
+                // A zero-length run would divide by zero here. Every run below has a different
+                // start and end.
+                Vector3 dir = run / len;
+                float yaw = Quaternion.LookRotation(facing).eulerAngles.y;
+                // The 0.31 offset is half the 0.62 seat depth, so the back of the couch lies on
+                // the from–to line and the seat extends toward facing.
+                Vector3 mid = (from + to) / 2f + facing * 0.31f;
+                MeshBuilder fabric = couch.Mesh("furn_fabric_warm");
+                fabric.SolidBox(mid + Vector3.up * (floor + 0.21f), new Vector3(len, 0.42f, 0.62f), yaw, 1f, true, false);
+                fabric.SolidBox(mid - facing * 0.23f + Vector3.up * (floor + 0.6f), new Vector3(len, 0.36f, 0.16f), yaw, 1f, true, false);
+                if (armStart) fabric.SolidBox(from + facing * 0.31f + dir * 0.08f + Vector3.up * (floor + 0.3f), new Vector3(0.16f, 0.6f, 0.62f), yaw, 1f, true, false);
+                if (armEnd) fabric.SolidBox(to + facing * 0.31f - dir * 0.08f + Vector3.up * (floor + 0.3f), new Vector3(0.16f, 0.6f, 0.62f), yaw, 1f, true, false);
+            }
+            CouchRun (new Vector3(xMin, 0f, zMax), new Vector3(xMax, 0f, zMax), Vector3.back, false, false);
+            // The side runs stop at zMax - 0.62 so they butt against the back run's seat instead
+            // of overlapping it. They start 0.1 in from zMin, where the step sits.
+            CouchRun (new Vector3(xMin, 0f, zMin + 0.1f), new Vector3(xMin, 0f, zMax - 0.62f), Vector3.right, true, false);
+            // This run goes from back to front, so its armEnd is the open-side end. That matches
+            // armStart on the left run: arms appear only at the open side.
+            CouchRun (new Vector3(xMax, 0f, zMax - 0.62f), new Vector3(xMax, 0f, zMin + 0.1f), Vector3.left, false, true);
+            foreach (var part in couch.Parts) ctx.Mesh(part.Key).Append(part.Value, Matrix4x4.identity
+            );
+            // These are the seat footprints of the three runs, 0.62 deep, blocked so placed
+            // furniture stays off the couch.
+            ctx.Grid.Mark(Rect.MinMaxRect(xMin, zMax - 0.62f, xMax, zMax), Cell.Blocked);
+            ctx.Grid.Mark(Rect.MinMaxRect(xMin, zMin,	xMin + 0.62f, zMax),     Cell.Blocked);
+            ctx.Grid.Mark(Rect.MinMaxRect(xMax - 0.62f, zMin, xMax, zMax), Cell.Blocked);
+            const float slabUs = 2f;
+            // The step under the open side is half the pit depth. With floor = -0.5 the centre is
+            // (-0.5 + -0.25) / 2 = -0.375 and the height is 0.25, so the slab spans y -0.5 to
+            // -0.25.
+            var runner	= new Vector3(0f, (floor + floor / 2f) / 2f, zMin + 0.225f);
+            ctx.Mesh(ctx.FloorKey).SolidBox(  runner, new Vector3(2.2f, -floor / 2f, 0.45f), 0f, slabUs, true, false);
+            TileFactory.SafeTag(ctx.Collider(runner, new Vector3(2.2f, -floor / 2f, 0.45f), 0f, null).gameObject, ctx.Biome.FloorTag);
+            FurnitureFactory.PlaceFixed(ctx, LoungePieces.CoffeeTable(ctx), new Vector2(0f, 0.7f), 0f, floor);
+            ctx.Mesh(GapKey).Tube(new Vector3(0f, ctx.H, 0.7f), new Vector3(0f, ctx.H - ClosetW, 0.7f), 0.008f, 6, true);
+            ctx.Mesh("furn_fabric_warm").Lathe(new Vector3(0f, ctx.H - 1.75f, 0.7f), new[] { new Vector2(0.33f, 0f), new Vector2(0.335f, 0.01f), new Vector2(0.32f, 0.34f), new Vector2(0.325f, OutpostWall) }, 28, 0.006f);
+            ctx.Mesh(GapKey).Cylinder(new Vector3(0f, ctx.H - 1.42f, 0.7f), 0.05f, 0.03f, 10, true, true, 1f);
+            FurnitureFactory.PlaceFixed(ctx, LoungePieces.FloorLamp(ctx), new Vector2(xMax + BrickUv, zMax + BrickUv), 0f, 0f);
+            FurnitureFactory.PlaceFixed(ctx, HomeSeating.Armchair(ctx), new Vector2(xMin - 1.6f, 0.5f), 90f, 0f);
+            FurnitureFactory.PlaceFixed(ctx, EntryPieces.PottedPlant(ctx), new Vector2(-ctx.HalfW + BrickUv, ctx.HalfD - BrickUv), 0f, 0f);
+            WallRecesses(ctx, plan, Side.South, 0.5f, 7.5f, new[] { 2f, 4f, 6f }, 1f, 2.2f, WallBand);
+        }
+
+        static void WallRecesses (TileBuildContext ctx, WallPlan plan, Side side, float x0, float x1,
+            float[] centres, float size,
+            float yc,
+            float depth = WallBand)
+        {
+            // A side with no wall phase gets no recesses and no claims.
+            if (!ctx.WallPhase.TryGetValue(side, out float uBase)) return;
+            var inward	= -TileFactory.Outward(side);
+            var right	= TileFactory.Right(side);
+            var surface	= TileFactory.FaceCenter(ctx.Spec, side) + inward * 0.1f;
+            var front	= surface + inward * depth;
+            var y1	= ctx.H;
+            var wallV	= ctx.WallV;
+            var half	= size / 2f;
+            var y0	= yc - half;
+            var y2	= yc + half;
+            // Lateral positions are shifted by the side's wall phase so they line up with the
+            // face's own coordinate frame.
+            float Adjust (float x) => x - uBase;
+            var mn	= Mathf.Min(Adjust(x0), Adjust(x1));
+            var mx	= Mathf.Max(Adjust(x0), Adjust(x1));
+            var sortedCentres = new List<float > ();
+            foreach (var centre in centres) sortedCentres.Add(Adjust(centre));
+            // The pier walk below goes left to right and assumes ascending centres. Unsorted
+            // centres would leave a pier over a cutout and skip the real ones.
+            sortedCentres.Sort();
+            MeshBuilder wall = ctx.Mesh(ctx.WallKey);
+
+            void Fill (float u0, float u1, float v0, float v1)
+            {
+                // Zero or inverted spans are dropped, so touching or overlapping cutouts simply
+                // lose the pier between them.
+                if (u1 <= u0 || v1 <= v0) return;
+                wall.SolidBox(surface + inward * (depth / 2f) + right * ((u0 + u1) / 2f) + Vector3.up * ((v0 + v1) / 2f), Abs(right * (u1 - u0)) + Vector3.up * (v1 - v0) + Abs(inward * depth), 0f, wallV, true, false);
+            }
+            void Jamb (float u, float v0, float v1, Vector3 normal)
+            {
+                Vector3 atWall = surface + right * u, atFront = front + right * u;
+                wall.Quad(atWall + Vector3.up * v0, atFront + Vector3.up * v0, atFront + Vector3.up * v1, atWall + Vector3.up * v1, normal,
+                    new Vector2(0f, v0 * wallV), new Vector2(depth * wallV, v0 * wallV), new Vector2(depth * wallV, v1 * wallV), new Vector2(0f, v1 * wallV));
+            }
+            void Sill (float u0, float u1, float v, Vector3 normal)
+            {
+                Vector3 lift = Vector3.up * v;
+                wall.Quad(surface + right * u0 + lift, surface + right * u1 + lift, front + right * u1 + lift, front + right * u0 + lift, normal,
+                    new Vector2(u0 * wallV, 0f), new Vector2(u1 * wallV, 0f), new Vector2(u1 * wallV, depth * wallV), new Vector2(u0 * wallV, depth * wallV));
+            }
+
+            // fill the wall out to the recess depth: a strip below and above the row, and the
+            // piers between the cutouts
+            Fill (mn, mx, 0f, y0); Fill (mn, mx, y2, y1);
+            float edge = mn;
+            // Worked example with x0 = 0.5, x1 = 7.5, centres 2/4/6, size 1 and a phase of 0: the
+            // piers are 0.5–1.5, 2.5–3.5, 4.5–5.5, then 6.5–7.5 from the line after.
+            foreach (var centre in sortedCentres) { Fill(edge, centre - half, y0, y2); edge = centre + half; }
+            Fill (edge, mx, y0, y2);
+
+            // each cutout's sides, sill and head
+            foreach (var centre in sortedCentres)
+            {
+                // Each cutout gets two side faces with opposing normals, a floor facing up at y0
+                // and a head facing down at y2.
+                Jamb(centre - half, y0, y2, right); Jamb(centre + half, y0, y2, -right); Sill(centre - half, centre + half, y0, Vector3.up); Sill(centre - half, centre + half, y2, Vector3.down);
+            }
+
+            // end faces of the thickened run, and a skirting strip along its foot
+            Jamb (mn, 0f, y1, -right); Jamb (mx, 0f, y1, right);
+            float bandU	= (mn + mx) / 2f;
+            ctx.Mesh(ctx.Biome.TrimKey).SolidBox(front + right * bandU + inward * 0.01f + Vector3.up * 0.0675f, Abs(right * (mx - mn)) + Vector3.up * 0.135f + Abs(inward * PanelLift), 0f, 1f, true, false);
+
+            // keep furniture off the thickened run
+            Vector3 zp	= surface + right * mn, zn = front + right * mx + inward * 0.15f;
+            ctx.Grid.Mark(Rect.MinMaxRect(Mathf.Min(zp.x, zn.x) - 0.1f, Mathf.Min(zp.z, zn.z), Mathf.Max(zp.x, zn.x) + 0.1f, Mathf.Max(zp.z, zn.z)), Cell.Blocked);
+            WallFace face	= plan.Faces.Find(f => f.Perimeter && Vector3.Dot(f.N, inward) > 0.9f);
+            // Only a perimeter face whose normal matches inward within about 25° is claimed. The
+            // 0.2 margin each side keeps other wall details clear of the run's ends.
+            if (face != null) { float t1 = face.Lateral(surface + right * mn); float t2 = face.Lateral(surface + right * mx); plan.ClaimWall(face, Mathf.Min(t1, t2) - 0.2f, Mathf.Max(t1, t2) + 0.2f, 0f, y1); }
+        }
+        static Vector3 Abs (Vector3 v)		=> new Vector3(Mathf.Abs(v.x), Mathf.Abs(v.y), Mathf.Abs(v.z));
+
+        // chair rail at 0.8m, broken around openings that cross it
+        static void WoodRail (TileBuildContext ctx, WallPlan plan, bool rail)
+        {
+            // The caller rolls whether the tile gets a rail at all.
+            if (!rail) return;
+            MeshBuilder mb = ctx.Mesh(WoodKey);
+            foreach (var f in plan.Faces)
+            {
+                // Faces shorter than Tread are skipped. Otherwise each face gets a rail half the
+                // time.
+                if (f.Len < Tread || !ctx.Chance(0.5f)) continue;
+                var gaps = new List<(float, float)> ();
+                // Only openings that reach into the 0.8–0.845 rail band break it. The gap is
+                // padded by 0.06 on both sides of the opening.
+                foreach (var o in f.Openings) if (o.Bottom <= 0.845f && o.Top >= 0.8f) { var lo = f.Lateral(o.Center); gaps.Add((lo - o.Width / 2f - 0.06f, lo + o.Width / 2f + 0.06f)); }
+                gaps.Sort((p, q) => p.Item1.CompareTo(q.Item1));
+                float s = PanelLift;
+                // The start only ever moves forward, so overlapping gaps cannot produce a run that
+                // goes back over an opening. The end is clamped to the face's inset end.
+                foreach (var gap in gaps) { var lo = gap.Item1; var hi = gap.Item2; RailRun(mb, f, s, Mathf.Min(lo, f.Len - PanelLift), 0.8f, 0.045f, 0.022f); s = Mathf.Max(s, hi); }
+                RailRun(mb, f, s, f.Len - PanelLift, 0.8f, 0.045f, 0.022f);
+                // The whole rail band is claimed across the face, including the gaps, so nothing
+                // else is placed along that height.
+                plan.ClaimWall(f, 0f, f.Len, 0.77f, 0.875f);
+            }
+        }
+        static void RailRun (MeshBuilder mb, WallFace f, float s0, float s1, float y, float h, float proud)
+        {
+            // Pieces shorter than 0.1, and inverted spans, are not built. This also drops the
+            // slivers between close gaps.
+            if (s1 - s0 < 0.1f) return;
+            mb.SolidBox(f.Point((s0 + s1) / 2f, proud / 2f, y + h / 2f), new Vector3 (s1 - s0, h, proud), WallPlan.Yaw (f.A), 1f, true, true);
+        }
+
+        // wall outlet: a duplex plate with two slot pairs and a ground hole each
+        static bool WallOutlets (TileBuildContext ctx, WallPlan plan, TileSize size)
+        {
+            float sc	= 1.35f;
+            float pitch	= BeamT					* sc, plateT = 0.12f		* sc, plateH = 0.19f		* sc;
+            // Up to 30 face picks are tried. A null pick means no usable face, so the search stops
+            // at once.
+            for (int a = 0; a < 30; a++)
+            {
+                var f	= PickFace (ctx, plan, 1f				, false);
+                if (f == null) return false;
+                // The span is the plate width plus 0.05 each side. The vertical band adds 0.05
+                // above and below the plate. The plate is then centred in the span.
+                if (FindSpan(ctx, plan, f, plateT + 0.1f				, pitch - plateH / 2f - 0.05f				, pitch + plateH / 2f + 0.05f				, 0.2f, out float pitchU))
+                {
+                    plan.ClaimWall(f, pitchU, pitchU + plateT + 0.1f, pitch - plateH / 2f - 0.05f, pitch + plateH / 2f + 0.05f);
+                    var lateral	= pitchU + 0.05f + plateT / 2f;
+                    var yaw	= WallPlan.Yaw(f.A);
+                    ctx.Mesh(PlateKey).SolidBox(f.Point(lateral, 0.006f, pitch), new Vector3(plateT, plateH, 0.012f), yaw, 1f, true, false);
+                    MeshBuilder hole = ctx.Mesh(VoidKey);
+                    // There are two outlets, one above and one below the plate centre. Each gets
+                    // two slots and a lower ground hole.
+                    foreach (float hzn in new[] { -0.045f * sc, 0.045f * sc })
+                    {
+                        ctx.Mesh(PlateKey).SolidBox(f.Point(lateral, 0.014f, pitch + hzn), new Vector3(0.05f *		sc, 0.045f * sc, 0.006f), yaw, 1f, true, false);
+                        foreach (float side in new[] { -0.012f * sc, 0.012f * sc }) hole.SolidBox(f.Point(lateral + side, 0.0175f, pitch + hzn + 0.004f * sc), new Vector3(0.004f * sc, 0.014f * sc, 0.002f), yaw, 1f, true, false);
+                        hole.SolidBox(f.Point(lateral, 0.0175f, pitch + hzn - 0.013f * sc), new Vector3(0.006f * sc, 0.006f * sc, 0.002f), yaw, 1f, true, false);
+                    }
+                    return true;
+                }
+            }
+            return false;
+        }
+
+        // light switch: a small plate with a dark slot and the toggle
+        static bool SwitchPlate (TileBuildContext ctx, WallPlan plan, TileSize size)
+        {
+            float sc	= 1.35f;
+            float pitch	= 1.25f					* sc, plateT = 0.075f		* sc, plateH = 0.12f		* sc;
+            for (int a = 0; a < 30; a++)
+            {
+                var f	= PickFace (ctx, plan, 1f				, false);
+                if (f == null) return false;
+                if (FindSpan(ctx, plan, f, plateT + 0.1f				, pitch - plateH / 2f - 0.05f				, pitch + plateH / 2f + 0.05f				, 0.2f, out float pitchU))
+                {
+                    plan.ClaimWall(f, pitchU, pitchU + plateT + 0.1f, pitch - plateH / 2f - 0.05f, pitch + plateH / 2f + 0.05f);
+                    var lateral	= pitchU + 0.05f + plateT / 2f;
+                    var yaw	= WallPlan.Yaw(f.A);
+                    ctx.Mesh(PlateKey).SolidBox(f.Point(lateral, 0.006f, pitch), new Vector3(plateT, plateH, 0.012f), yaw, 1f, true, false);
+                    ctx.Mesh(VoidKey).SolidBox(f.Point(lateral, 0.0125f, pitch), new Vector3(0.012f * sc, 0.028f * sc, 0.002f), yaw, 1f, true, false);
+                    // The toggle sits slightly above the slot centre and stands proud of the
+                    // plate.
+                    ctx.Mesh(PlateKey).SolidBox(f.Point(lateral, PanelLift, pitch + 0.006f * sc), new Vector3(0.01f * sc, PanelLift * sc, 0.016f), yaw, 1f, true, false);
+                    return true;
+                }
+            }
+            return false;
+        }
+
         #region Decor
 
         static bool Poster(TileBuildContext ctx, WallPlan plan, TileSize size)
@@ -211,7 +439,7 @@ namespace BackroomsLevel0
         #region House building blocks
 
         /// <summary>Curtain panels, rod, finials and valance on a wall face (clothKey overrides the cloth material, null = pr_curtain).</summary>
-        internal static void Drapes(TileBuildContext ctx, WallFace f, float sc, float ww, float wh, float wy, float out0,
+        internal static void Drapes(TileBuildContext ctx, WallFace f, float sc, float ww, float wh, float wy, float out0 = 0f,
             bool sides = true, string clothKey = null)
         {
             Vector3 P(float ds, float cu, float cw) { return f.Point(sc + ds, cu, cw); }
@@ -519,7 +747,7 @@ namespace BackroomsLevel0
         }
 
         /// <summary>House door hardware: a round knob or a lever on a round escutcheon, scaled by k.</summary>
-        internal static void HouseHandle(MeshBuilder mb, WallFace f, float s, float y, float face, bool lever, float hingeSign,
+        internal static void HouseHandle(MeshBuilder mb, WallFace f, float s, float y, float face, bool lever, float hingeSign = -1f,
             float k = 1f)
         {
             Vector3 at = f.Point(s, face, y), n = f.N;

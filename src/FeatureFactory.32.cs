@@ -6,6 +6,15 @@ namespace BackroomsLevel0;
 
 internal static partial class FeatureFactory
 {
+    private struct Cut
+    {
+        public float S0, S1, Y0, Y1, Depth;
+        public bool Arch;
+        public bool Custom;
+        public string BackKey;
+    }
+    private enum CabinetKind { Wardrobe, Sideboard, Kitchen, SteelCabinet, Credenza }
+
     private static void BuildCabinet(TileBuildContext ctx, CabinetKind kind, Vector3 origin, Vector3 normal,
         int index, bool old, bool level0 = false)
     {
