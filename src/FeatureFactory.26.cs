@@ -173,6 +173,37 @@ namespace BackroomsLevel0
                 SunLight(ctx, f.Point(e, L0SoffitDrop, (sill + wy) / 2f), sun, 112f, 2600f, 26f);
             }
             SunBounce(ctx, f, entries, 0.55f, (sill + wy) / 2f, sun);
+
+            void WallStrip(MeshBuilder wall, WallFace f, float sa, float sb, float ya, float yb, float tg)
+            {
+                if (!(sb - sa < 0.01f) && !(yb - ya < 0.01f))
+                {
+                    wall.Quad(ThickPoint(sa, 0.55f, ya), ThickPoint(sa, 0.55f, yb), ThickPoint(sb, 0.55f, yb), ThickPoint(sb, 0.55f, ya), f.N, ThickUv(sa, ya), ThickUv(sa, yb), ThickUv(sb, yb), ThickUv(sb, ya));
+                    // Side UVs are offset by the 0.55 depth so the texture carries on around the corner.
+                    wall.Quad(ThickPoint(sa, 0f, ya), ThickPoint(sa, 0f, yb), ThickPoint(sa, 0.55f, yb), ThickPoint(sa, 0.55f, ya), -f.A, ThickUv(sa - 0.55f, ya), ThickUv(sa - 0.55f, yb), ThickUv(sa, yb), ThickUv(sa, ya));
+                    wall.Quad(ThickPoint(sb, 0f, ya), ThickPoint(sb, 0f, yb), ThickPoint(sb, 0.55f, yb), ThickPoint(sb, 0.55f, ya), f.A, ThickUv(sb + 0.55f, ya), ThickUv(sb + 0.55f, yb), ThickUv(sb, yb), ThickUv(sb, ya));
+                    wall.Quad(ThickPoint(sa, 0f, yb), ThickPoint(sa, 0.55f, yb), ThickPoint(sb, 0.55f, yb), ThickPoint(sb, 0f, yb), Vector3.up, ThickUv(sa, yb + 0.55f), ThickUv(sa, yb), ThickUv(sb, yb), ThickUv(sb, yb + 0.55f));
+                    // The underside is built only when the piece is lifted off the floor, for example a
+                    // lintel.
+                    if (ya > 0.01f)
+                    {
+                        wall.Quad(ThickPoint(sa, 0f, ya), ThickPoint(sa, 0.55f, ya), ThickPoint(sb, 0.55f, ya), ThickPoint(sb, 0f, ya), Vector3.down, ThickUv(sa, ya - 0.55f), ThickUv(sa, ya), ThickUv(sb, ya), ThickUv(sb, ya - 0.55f));
+                    }
+                    Vector3 position = f.Point((sa + sb) / 2f, 0.275f, (ya + yb) / 2f);
+                    // The collider spans the full 0.55 thickness, so it is centred at depth 0.275.
+                    ctx.Collider(position, new Vector3(sb - sa, yb - ya, 0.55f), yaw);
+                }
+
+                Vector3 ThickPoint(float s, float d, float y)
+                {
+                    return f.Point(s, d, y);
+                }
+
+                Vector2 ThickUv(float u, float v)
+                {
+                    return new Vector2(u / tg, v / tg);
+                }
+            }
         }
 
         /// <summary>Daylight that arrives bent: flat area lights on the floor patch under
@@ -210,6 +241,11 @@ namespace BackroomsLevel0
                 // The suffix comes from which side of 0.5 each fraction lies on.
                 Bounce(ctx, "ceil" + (frac < 0.5f ? "0" : "1"), aim, Vector3.down, LightKind.Point, 0f, 160f, FireRoomOpeningW, cool);
             }
+        }
+        // The PrLight kinds the bounce lights use: wide soft spots, and plain point lights.
+        static class LightKind
+        {
+            public const int Area = PrLight.Uplight, Point = PrLight.Glow;
         }
         static void Bounce(TileBuildContext ctx, string name, Vector3 at, Vector3 aim,
                            int kind, float angle, float lumens, float range, Color col)

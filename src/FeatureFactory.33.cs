@@ -403,6 +403,21 @@ namespace BackroomsLevel0
         private static readonly Vector3 FileUpright = new Vector3(0.46F, 1.33F, 0.71F);
         private static readonly Vector3 FileLateral = new Vector3(0.92F, 0.72F, 0.5F);
 
+        // What BuildCouch reads of the method it belongs to (not in this source): the piece the
+        // couch goes into, its floor height and the tile.
+        private struct CouchBuild
+        {
+            public FurniturePiece couch;
+            public float floor;
+            public TileBuildContext ctx;
+        }
+
+        // One couch run: its start, its direction along the wall and the inward direction.
+        private struct CouchFrame
+        {
+            public Vector3 a, along, inward;
+        }
+
         // A couch along a wall from a to b, seat facing inward. Arms stand at the ends that ask
         // for them; backA/backB carry the backrest past the seat at that end.
         private static void BuildCouch(Vector3 a, Vector3 b, Vector3 inward, bool armAtA, bool armAtB,
