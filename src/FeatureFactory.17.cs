@@ -22,12 +22,12 @@ internal static void OfficeDoorLook(TileBuildContext ctx, System.Func<string, Me
     {
         case 0:
             WallPlan.Piece(M(ctx.Biome.TrimKey), f, a, b, 0f, h, 0f, d);
-            FaceQuad(M("office_door"), f, a, b, 0f, h, d + 0.002f, above: true);
+            FaceQuad(M("office_door"), f, a, b, 0f, h, d + 0.002f, unitUv: true);
             TrimBuilder.Frame(M(ctx.Biome.TrimKey), f, sc, w, 0f, h, fake: false, 0.006f);
             FakeDoorHandle(ctx, metal, f, b - 0.15f, 1.27f, d);
             // Variant 1 is chosen when Chance(0.6f) fails.
             bool furred = !ctx.Chance(0.6f);
-            OfficeFakeDoor(M("office_fake_glass"), metal, f, sc, w, h, d, variant: furred ? 1 : 0);
+            OfficeFakeDoor(M("office_fake_glass"), metal, f, sc, w, h, d, lite: furred ? 1 : 0);
             break;
         case 1:
             WallPlan.Piece(M("off_door_steel"), f, a, b, 0f, h, 0f, d);
@@ -77,7 +77,7 @@ internal static void OfficeDoorLook(TileBuildContext ctx, System.Func<string, Me
             float mr = ml + 0.15f;
             float mb = 1.25f;
             float mt = 2.75f;
-            FaceQuad(M("office_fake_glass"), f, ml, mr, mb, mt, d + 0.003f, above: true);
+            FaceQuad(M("office_fake_glass"), f, ml, mr, mb, mt, d + 0.003f, unitUv: true);
             WallPlan.Piece(M("off_alu"), f, ml - 0.025f, ml, mb - 0.025f, mt + 0.025f, d, d + 0.012f);
             WallPlan.Piece(M("off_alu"), f, mr, mr + 0.025f, mb - 0.025f, mt + 0.025f, d, d + 0.012f);
             WallPlan.Piece(M("off_alu"), f, ml, mr, mb - 0.025f, mb, d, d + 0.012f);
@@ -312,7 +312,7 @@ internal static void OfficeDoorLook(TileBuildContext ctx, System.Func<string, Me
                             FaceQuad(ctx.Mesh("off_patch_tan"), face2, u2, u2 + hx, 0.14f, ht, 0.003f);
                             if (ctx.Chance(0.6f))
                             {
-                                PhBlankPlate(ctx, face2, u2 + hx * ctx.Range(0.3f, 0.7f), ctx.Range(0.35f, 0.55f), mesh: ctx.Chance(0.5f));
+                                PhBlankPlate(ctx, face2, u2 + hx * ctx.Range(0.3f, 0.7f), ctx.Range(0.35f, 0.55f), steel: ctx.Chance(0.5f));
                             }
                             if (ctx.Chance(0.3f))
                             {
@@ -325,7 +325,7 @@ internal static void OfficeDoorLook(TileBuildContext ctx, System.Func<string, Me
                 }
             }
             PhPlaceAgainstWall(ctx, plan, OfficeExtras.StackedChairs(ctx), 1.2f, m);
-            PhPlaceAgainstWall(ctx, plan, OfficeUnfinishedPieces.LeaningDrywall(ctx), 1.6f, m, mirror: true);
+            PhPlaceAgainstWall(ctx, plan, OfficeUnfinishedPieces.LeaningDrywall(ctx), 1.6f, m, inBay: true);
             PhCeilingHangers(ctx, ctx.RangeInt(3, 6));
         }
         /// <summary>
@@ -493,7 +493,7 @@ internal static void OfficeDoorLook(TileBuildContext ctx, System.Func<string, Me
             // Up to 10 tries. A null face ends the search at once.
             for (int attempt = 0; attempt < 10; attempt++)
             {
-                WallFace w = PickFace(ctx, plan, barX + 1f, preferOuter: true);
+                WallFace w = PickFace(ctx, plan, barX + 1f, perimeterOnly: true);
                 if (w == null)
                 {
                     return false;

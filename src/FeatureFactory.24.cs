@@ -459,7 +459,7 @@ internal static partial class FeatureFactory
             // The offset is lane on both axes, so the pair sits lane times √2 out on the diagonal;
             // .75 gives about 1.06.
             var p = new Vector3(sx > 0 ? r.xMax : r.xMin, 0f, sz > 0 ? r.yMax : r.yMin) + new Vector3(sx, 0f, sz) * lane;
-            var foot = OccupancyGrid.RectFromCenter(p.x, p.z, .8f, .8f), child = foot;
+            Rect foot = OccupancyGrid.RectFromCenter(p.x, p.z, .8f, .8f), child = foot;
             if (!ctx.Grid.IsWalkable(foot) || !ctx.Grid.IsWalkable(child)) { nCorner++; continue; }
             if (!TileFactory.DoorwaysClear(ctx.Spec, foot) || !TileFactory.DoorwaysClear(ctx.Spec, child)) { nDoor++; continue; }
             var g = ctx.Child(PoolPalmsName, Vector3.zero);

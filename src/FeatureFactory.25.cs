@@ -97,7 +97,7 @@ namespace BackroomsLevel0
             {
                 float w = ctx.Range(0.7f, 1.3f);
                 // The face must be 0.6 m longer than the decal.
-                var f = PickFace(ctx, plan, w + 0.6f, allowPillars: false);
+                var f = PickFace(ctx, plan, w + 0.6f, perimeterOnly: true);
                 if (f == null || !FindSpan(ctx, plan, f, w, 0.3f, 2.4f, 0.1f, out float s0)) continue;
                 // Decals are square, w by w, and centred 0.5 to 2 m up.
                 WallDecal(ctx, f.Point(s0 + w / 2f, 0f, ctx.Range(0.5f, 2f)), f.N, w, w,

@@ -379,7 +379,7 @@ internal static partial class FeatureFactory
             ctx.Mesh(colorKey).SolidBox(leafPos, leafSize, yaw, 1f, sides: true, top: false);
             // The glass sits at 0.052, just in front of the leaf face at 0.05.
             FaceQuad(ctx.Mesh(glass), f, center - 0.75f, center + 0.75f, 0f, 3.2f, 0.052f,
-                compact: true);
+                unitUv: true);
             ctx.Collider(leafPos, leafSize, yaw);
             if (!NoTrim(ctx))
             {
@@ -773,10 +773,10 @@ internal static partial class FeatureFactory
             }
             Vector2 c = r.center;
             var pos = new Vector3(c.x, (botY + ctx.H) * 0.5f, c.y);
-            var size = new Vector3(r.width, drop, r.height);
-            ctx.Mesh(ctx.WallKey).BoxSides(pos, size, ctx.WallV);
+            var box = new Vector3(r.width, drop, r.height);
+            ctx.Mesh(ctx.WallKey).BoxSides(pos, box, ctx.WallV);
             ctx.Mesh(ctx.CeilingKey).FlatRect(r.xMin, r.yMin, r.xMax, r.yMax, botY, false, 1.2f);
-            ctx.Collider(pos, size, 0f);
+            ctx.Collider(pos, box, 0f);
             ctx.NoPanelZones.Add(r);
             return true;
         }

@@ -14,6 +14,7 @@ internal static partial class FeatureFactory
         public string BackKey;
     }
     private enum CabinetKind { Wardrobe, Sideboard, Kitchen, SteelCabinet, Credenza }
+    private enum HomeChest { Nightstand, Dresser, TallChest }
 
     private static void BuildCabinet(TileBuildContext ctx, CabinetKind kind, Vector3 origin, Vector3 normal,
         int index, bool old, bool level0 = false)

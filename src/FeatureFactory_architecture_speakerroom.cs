@@ -67,7 +67,7 @@ namespace BackroomsLevel0 {
         }
 
         // Sparse water-stained patches on a few wall faces, either low near the floor or higher up.
-        private static void PhPatches(TileBuildContext ctx, WallPlan plan, int count, bool low) {
+        private static void PhPatches(TileBuildContext ctx, WallPlan plan, int count, bool low = false) {
             // There are at most count * 6 attempts. A failed span costs one attempt; a null face
             // ends the loop.
             for (int j = 0, placed = 0; placed < count && j < count * 6; j++) {
@@ -300,7 +300,7 @@ namespace BackroomsLevel0 {
         }
 
         // Places a furniture piece against a free wall on the requested side of bayX.
-        private static void PhPlaceAgainstWall(TileBuildContext ctx, WallPlan plan, FurniturePiece p, float w, float bayX, bool inBay) {
+        private static void PhPlaceAgainstWall(TileBuildContext ctx, WallPlan plan, FurniturePiece p, float w, float bayX, bool inBay = false) {
             if (p == null || p.IsEmpty) return;
             for (int tries = 0; tries < 10; tries++) {
                 WallFace f = PickFace(ctx, plan, w + 1f, true); if (f == null) return;
