@@ -16,9 +16,11 @@ namespace UnityEngine
         internal const BindingFlags AnyInstance = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
 
         static readonly List<GameObject> objects = new List<GameObject>();
-        static readonly HashSet<Object> awoken = new HashSet<Object>();
-        static readonly HashSet<Object> enabledCalled = new HashSet<Object>();
-        static readonly HashSet<Object> started = new HashSet<Object>();
+        static readonly List<WeakReference<Object>> everything = new List<WeakReference<Object>>();
+        static int nextId = 1, pruneAt = 1024;
+        static readonly HashSet<Object> awoken = new HashSet<Object>(ReferenceEqualityComparer.Instance);
+        static readonly HashSet<Object> enabledCalled = new HashSet<Object>(ReferenceEqualityComparer.Instance);
+        static readonly HashSet<Object> started = new HashSet<Object>(ReferenceEqualityComparer.Instance);
         static readonly List<(Object obj, float at)> pendingDestroy = new List<(Object, float)>();
         static readonly List<Routine> routines = new List<Routine>();
         static readonly List<Invocation> invocations = new List<Invocation>();
@@ -28,6 +30,38 @@ namespace UnityEngine
 
         internal static void Register(GameObject g) => objects.Add(g);
         internal static IEnumerable<GameObject> AllObjects() => objects.Where(g => !g.destroyed).ToList();
+
+        // Every object made (assets, prefabs and scene objects) for Resources.FindObjectsOfTypeAll. Unity keeps
+        // an asset until it is destroyed or unloaded; here one that nothing refers to any more is let go.
+        internal static void Track(Object o, ref int id)
+        {
+            id = nextId++;
+            everything.Add(new WeakReference<Object>(o));
+            if (everything.Count < pruneAt) return;
+            everything.RemoveAll(w => !w.TryGetTarget(out var x) || x.destroyed);
+            pruneAt = Math.Max(1024, everything.Count * 2);
+        }
+
+        internal static List<Object> AllLiveObjects()
+        {
+            var list = new List<Object>();
+            foreach (var w in everything)
+                if (w.TryGetTarget(out var o) && !o.destroyed) list.Add(o);
+            return list;
+        }
+
+        /// <summary>
+        /// Makes <paramref name="prefab"/> (and its tree) a prefab asset, as one loaded from the game's data: it
+        /// stands in no scene (scene.IsValid() is false), is found only by Resources.FindObjectsOfTypeAll, and
+        /// its scripts get no calls; Instantiate makes live copies of it. For the host's stand-ins.
+        /// </summary>
+        public static void MakePrefab(GameObject prefab)
+        {
+            bool was = prefab.activeInHierarchy;
+            prefab.transform.SetParent(null, true);
+            prefab.isAsset = true;
+            ActiveChanged(prefab, was);
+        }
 
         internal static string PathOf(GameObject g)
         {
@@ -40,18 +74,25 @@ namespace UnityEngine
         {
             foreach (var g in AllObjects())
             {
+                if (g.transform.root.gameObject.isAsset) continue;
                 if (!includeInactive && !g.activeInHierarchy) continue;
                 if (type.IsInstanceOfType(g)) { yield return g; continue; }
                 foreach (var c in g.components.ToArray())
                     if (!c.destroyed && type.IsInstanceOfType(c)) yield return c;
             }
+            if (typeof(ScriptableObject).IsAssignableFrom(type) || type.IsAssignableFrom(typeof(ScriptableObject)))
+                foreach (var o in AllLiveObjects())
+                    if (o is ScriptableObject && type.IsInstanceOfType(o)) yield return o;
         }
 
         // ---- lifecycle ----
 
+        static readonly Dictionary<(Type, string), MethodInfo> messages = new Dictionary<(Type, string), MethodInfo>();
+        static readonly Dictionary<Type, int> orders = new Dictionary<Type, int>();
+
         static void Call(Object target, string method)
         {
-            var m = FindMethod(target.GetType(), method, Type.EmptyTypes);
+            var m = Message(target.GetType(), method);
             if (m == null) return;
             try
             {
@@ -64,6 +105,12 @@ namespace UnityEngine
             }
         }
 
+        static MethodInfo Message(Type t, string name)
+        {
+            if (!messages.TryGetValue((t, name), out var m)) messages[(t, name)] = m = FindMethod(t, name, Type.EmptyTypes);
+            return m;
+        }
+
         internal static MethodInfo FindMethod(Type t, string name, Type[] args)
         {
             for (; t != null && t != typeof(object); t = t.BaseType)
@@ -74,10 +121,19 @@ namespace UnityEngine
             return null;
         }
 
+        // [DefaultExecutionOrder] orders scripts within each step of a frame.
+        static int Order(MonoBehaviour mb)
+        {
+            var t = mb.GetType();
+            if (!orders.TryGetValue(t, out int o))
+                orders[t] = o = t.GetCustomAttribute<DefaultExecutionOrder>(true)?.order ?? 0;
+            return o;
+        }
+
         internal static void Awake(ScriptableObject o)
         {
-            Call(o, "Awake");
-            Call(o, "OnEnable");
+            if (awoken.Add(o)) Call(o, "Awake");
+            if (!o.destroyed && enabledCalled.Add(o)) Call(o, "OnEnable");
         }
 
         static bool Live(Component c) => !c.destroyed && c.owner != null && c.owner.activeInHierarchy && (!(c is Behaviour b) || b.enabled);
@@ -110,14 +166,15 @@ namespace UnityEngine
         {
             bool now = g.activeInHierarchy;
             if (now == wasActive) return;
-            foreach (var c in TreeComponents(g).ToList())
+            var list = TreeComponents(g).OfType<MonoBehaviour>().ToList();
+            foreach (var mb in now ? list.Where(m => m.owner.activeInHierarchy).OrderBy(Order).ToList() : list)
             {
-                if (!(c is MonoBehaviour mb)) continue;
-                if (now && mb.owner.activeInHierarchy) Wake(mb);
-                else if (!now)
+                if (now) Wake(mb);
+                else
                 {
+                    // Deactivating an object stops its scripts' coroutines.
                     Sleep(mb);
-                    routines.RemoveAll(r => r.Owner == mb);
+                    foreach (var r in routines.Where(r => r.Owner == mb).ToList()) Finish(r);
                 }
             }
         }
@@ -168,8 +225,8 @@ namespace UnityEngine
             }
             if (obj is Transform t) { DestroyNow(t.gameObject); return; }
             if (obj is Component comp) { DestroyComponent(comp); comp.owner?.components.Remove(comp); return; }
-            Call(obj, "OnDisable");
-            Call(obj, "OnDestroy");
+            if (enabledCalled.Remove(obj)) Call(obj, "OnDisable");
+            if (awoken.Remove(obj)) Call(obj, "OnDestroy");
             obj.destroyed = true;
         }
 
@@ -180,7 +237,7 @@ namespace UnityEngine
             {
                 Sleep(mb);
                 if (awoken.Remove(mb)) Call(mb, "OnDestroy");
-                routines.RemoveAll(r => r.Owner == mb);
+                foreach (var r in routines.Where(r => r.Owner == mb).ToList()) Finish(r);
                 invocations.RemoveAll(i => i.Owner == mb);
                 started.Remove(mb);
             }
@@ -234,19 +291,24 @@ namespace UnityEngine
             {
                 t.localPosition = st.position; t.localRotation = st.rotation; t.localScale = st.localScale;
             }
+            // The copy goes live only now, whole and in place: Awake and OnEnable as Unity calls them.
+            copy.isAsset = false;
             if (copy.activeInHierarchy)
-                foreach (var c in TreeComponents(copy).ToList())
-                    if (c is MonoBehaviour mb && mb.owner.activeInHierarchy) Wake(mb);
+                foreach (var c in TreeComponents(copy).OfType<MonoBehaviour>().OrderBy(Order).ToList())
+                    if (c.owner.activeInHierarchy) Wake(c);
             return original is GameObject ? copy : (Object)map[original];
         }
 
         static GameObject CopyTree(GameObject src, Dictionary<object, object> map)
         {
             var dst = new GameObject(src.name);
+            // Held out of the scene while it is built, so that no script wakes before every field is copied.
+            dst.isAsset = true;
             map[src] = dst;
             map[src.transform] = dst.transform;
             dst.tag = src.tag;
             dst.layer = src.layer;
+            dst.isStatic = src.isStatic;
             dst.hideFlags = src.hideFlags;
             if (!src.activeSelf) dst.SetActive(false);
             foreach (var c in src.components)
@@ -254,7 +316,6 @@ namespace UnityEngine
                 if (c is Transform || c.destroyed) continue;
                 var nc = (Component)Activator.CreateInstance(c.GetType(), true);
                 nc.owner = dst;
-                nc.name = dst.name;
                 dst.components.Add(nc);
                 map[c] = nc;
             }
@@ -262,6 +323,7 @@ namespace UnityEngine
             {
                 var cd = CopyTree(child.gameObject, map);
                 cd.transform.SetParent(dst.transform, false);
+                cd.isAsset = false;
                 cd.transform.localPosition = child.localPosition;
                 cd.transform.localRotation = child.localRotation;
                 cd.transform.localScale = child.localScale;
@@ -277,20 +339,16 @@ namespace UnityEngine
         {
             for (var t = src.GetType(); t != null && t != typeof(Component) && t != typeof(Object); t = t.BaseType)
             {
+                bool engineType = t.Assembly == stubAssembly;
                 foreach (var f in t.GetFields(AnyInstance | BindingFlags.DeclaredOnly))
-                {
-                    if (f.IsInitOnly && !(t.Assembly == stubAssembly)) continue;
-                    if (!Serialized(f, t)) continue;
-                    f.SetValue(dst, Remap(f.GetValue(src), map, t.Assembly == stubAssembly));
-                }
+                    if (Serialized(f, engineType)) f.SetValue(dst, Remap(f.GetValue(src), map, engineType));
             }
-            if (src is Behaviour sb) ((Behaviour)dst).SetEnabledSilently(sb.enabled);
         }
 
-        static bool Serialized(FieldInfo f, Type owner)
+        static bool Serialized(FieldInfo f, bool engineType)
         {
-            if (owner.Assembly == stubAssembly) return true;
-            if (f.IsNotSerialized) return false;
+            if (engineType) return !f.IsNotSerialized;
+            if (f.IsNotSerialized || f.IsInitOnly) return false;
             if (!f.IsPublic && f.GetCustomAttribute<SerializeField>() == null) return false;
             return SerializableType(f.FieldType);
         }
@@ -301,7 +359,22 @@ namespace UnityEngine
             if (t.IsArray) return t.GetArrayRank() == 1 && SerializableType(t.GetElementType());
             if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>)) return SerializableType(t.GetGenericArguments()[0]);
             if (t.Namespace != null && t.Namespace.StartsWith("UnityEngine") && t.IsValueType) return true;
-            return t.IsSerializable && !t.IsGenericType && !typeof(Delegate).IsAssignableFrom(t);
+            return t.IsSerializable && t != typeof(object) && !t.IsAbstract && !t.IsInterface && !t.IsGenericTypeDefinition
+                && !(t.IsGenericType && t.Assembly != stubAssembly) && !typeof(Delegate).IsAssignableFrom(t);
+        }
+
+        static readonly Dictionary<Type, bool> plainTypes = new Dictionary<Type, bool>();
+
+        // A value that holds no reference anywhere inside it is copied as it is.
+        static bool Plain(Type t)
+        {
+            if (t.IsPrimitive || t.IsEnum || t == typeof(string)) return true;
+            if (!t.IsValueType) return false;
+            if (plainTypes.TryGetValue(t, out bool p)) return p;
+            plainTypes[t] = true;
+            p = t.GetFields(AnyInstance).All(f => Plain(f.FieldType));
+            plainTypes[t] = p;
+            return p;
         }
 
         static object Remap(object v, Dictionary<object, object> map, bool engineType)
@@ -309,34 +382,32 @@ namespace UnityEngine
             if (v == null) return null;
             if (v is Object o) return map.TryGetValue(o, out var m) ? m : o;
             var t = v.GetType();
-            if (t.IsPrimitive || t.IsEnum || v is string || v is Delegate) return v;
-            if (v is Array a)
-            {
-                var na = Array.CreateInstance(t.GetElementType(), a.Length);
-                for (int i = 0; i < a.Length; i++) na.SetValue(Remap(a.GetValue(i), map, engineType), i);
-                return na;
-            }
-            if (v is IList list && t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>))
-            {
-                var nl = (IList)Activator.CreateInstance(t);
-                foreach (var item in list) nl.Add(Remap(item, map, engineType));
-                return nl;
-            }
-            if (engineType && !t.IsValueType && !t.IsSerializable) return v;
-            if (t.IsValueType && (t.Namespace ?? "").StartsWith("UnityEngine")) return v;
-            if (!t.IsSerializable) return engineType ? v : null;
-            // a [Serializable] class or struct: copied by value, with its own fields remapped
+            if (Plain(t) || v is Delegate) return v;
+            var coll = CopyCollection(v, x => Remap(x, map, engineType));
+            if (coll != null) return coll;
+            bool own = t.Assembly == stubAssembly;
+            if (!t.IsSerializable && !t.IsValueType) return engineType ? v : null;
+            // a [Serializable] class or a struct: copied by value, with its own fields remapped
             var copy = t.IsValueType ? Activator.CreateInstance(t) : Activator.CreateInstance(t, true);
             object boxed = copy;
-            foreach (var f in t.GetFields(AnyInstance))
-                f.SetValue(boxed, Remap(f.GetValue(v), map, engineType));
+            for (var bt = t; bt != null && bt != typeof(object) && bt != typeof(ValueType); bt = bt.BaseType)
+                foreach (var f in bt.GetFields(AnyInstance | BindingFlags.DeclaredOnly))
+                    if (own || engineType ? !f.IsNotSerialized : Serialized(f, false))
+                        f.SetValue(boxed, Remap(f.GetValue(v), map, engineType || own));
             return boxed;
         }
 
         static Object CloneAsset(Object original)
         {
-            var copy = (Object)Activator.CreateInstance(original.GetType(), true);
-            for (var t = original.GetType(); t != null && t != typeof(Object); t = t.BaseType)
+            var type = original.GetType();
+            Object copy;
+            if (type.GetConstructor(AnyInstance, null, Type.EmptyTypes, null) != null) copy = (Object)Activator.CreateInstance(type, true);
+            else
+            {
+                copy = (Object)System.Runtime.Serialization.FormatterServices.GetUninitializedObject(type);
+                copy.Track();
+            }
+            for (var t = type; t != null && t != typeof(Object); t = t.BaseType)
                 foreach (var f in t.GetFields(AnyInstance | BindingFlags.DeclaredOnly))
                     f.SetValue(copy, CopyData(f.GetValue(original)));
             copy.name = original.name + "(Clone)";
@@ -345,16 +416,39 @@ namespace UnityEngine
             return copy;
         }
 
-        static object CopyData(object v)
+        static object CopyData(object v) => v == null ? null : CopyCollection(v, CopyData) ?? v;
+
+        // A copy of an array, List, Dictionary or HashSet with each item passed through itemCopy; null for
+        // anything else.
+        static object CopyCollection(object v, Func<object, object> itemCopy)
         {
-            if (v is Array a) return a.Clone();
-            if (v is IList l && v.GetType().IsGenericType && v.GetType().GetGenericTypeDefinition() == typeof(List<>))
+            var t = v.GetType();
+            if (v is Array a)
             {
-                var nl = (IList)Activator.CreateInstance(v.GetType());
-                foreach (var x in l) nl.Add(x);
+                if (Plain(t.GetElementType())) return a.Clone();
+                var na = Array.CreateInstance(t.GetElementType(), a.Length);
+                for (int i = 0; i < a.Length; i++) na.SetValue(itemCopy(a.GetValue(i)), i);
+                return na;
+            }
+            if (!t.IsGenericType || t.Namespace != "System.Collections.Generic") return null;
+            var def = t.GetGenericTypeDefinition();
+            if (def == typeof(List<>))
+            {
+                var nl = (IList)Activator.CreateInstance(t);
+                foreach (var item in (IList)v) nl.Add(itemCopy(item));
                 return nl;
             }
-            return v;
+            if (def != typeof(Dictionary<,>) && def != typeof(HashSet<>)) return null;
+            var comparer = t.GetProperty("Comparer").GetValue(v);
+            var copy = Activator.CreateInstance(t, comparer);
+            if (copy is IDictionary nd)
+            {
+                foreach (DictionaryEntry e in (IDictionary)v) nd[itemCopy(e.Key)] = itemCopy(e.Value);
+                return nd;
+            }
+            var add = t.GetMethod("Add");
+            foreach (var item in (IEnumerable)v) add.Invoke(copy, new[] { itemCopy(item) });
+            return copy;
         }
 
         internal static void MakePrimitive(GameObject g, PrimitiveType type) => PrimitiveFactory?.Invoke(g, type);
@@ -372,6 +466,7 @@ namespace UnityEngine
             public object Waiting;
             public float WaitUntilTime;
             public bool EndOfFrame;
+            public int SteppedFrame;
         }
 
         sealed class Invocation
@@ -383,7 +478,12 @@ namespace UnityEngine
 
         internal static Coroutine StartCoroutine(MonoBehaviour owner, IEnumerator e)
         {
-            if (e == null) return null;
+            if (e == null) throw new NullReferenceException("routine is null");
+            if (!owner.owner.activeInHierarchy)
+            {
+                Debug.LogError("Coroutine couldn't be started because the the game object '" + owner.name + "' is inactive!");
+                return null;
+            }
             var r = new Routine { Owner = owner, Handle = new Coroutine() };
             r.Stack.Push(e);
             routines.Add(r);
@@ -418,7 +518,6 @@ namespace UnityEngine
             {
                 case null: return true;
                 case WaitForSeconds _: return Time.time >= r.WaitUntilTime;
-                case WaitForSecondsRealtime _: return Time.time >= r.WaitUntilTime;
                 case CustomYieldInstruction c: return !c.keepWaiting;
                 case AsyncOperation op: return op.isDone;
                 case Coroutine co: return co.done;
@@ -426,9 +525,11 @@ namespace UnityEngine
             }
         }
 
-        // Runs a routine until its next wait; returns when it waits or ends.
+        // Runs a routine until its next wait; returns when it waits or ends. A yielded IEnumerator runs as a
+        // nested routine, and the outer one goes on when it ends.
         static void Step(Routine r)
         {
+            r.SteppedFrame = Time.frameCount;
             while (true)
             {
                 if (r.Stack.Count == 0) { Finish(r); return; }
@@ -440,16 +541,16 @@ namespace UnityEngine
                 if (!more) { r.Stack.Pop(); continue; }
                 var y = top.Current;
                 r.EndOfFrame = false;
+                r.Waiting = null;
                 switch (y)
                 {
-                    case WaitForSecondsRealtime w: r.Waiting = w; r.WaitUntilTime = Time.time + w.waitTime; return;
                     case CustomYieldInstruction c: if (!c.keepWaiting) continue; r.Waiting = c; return;
                     case IEnumerator nested: r.Stack.Push(nested); continue;
                     case WaitForSeconds w: r.Waiting = w; r.WaitUntilTime = Time.time + w.seconds; return;
-                    case WaitForEndOfFrame _: r.Waiting = null; r.EndOfFrame = true; return;
+                    case WaitForEndOfFrame _: r.EndOfFrame = true; return;
                     case AsyncOperation op: if (op.isDone) continue; r.Waiting = op; return;
                     case Coroutine co: if (co.done) continue; r.Waiting = co; return;
-                    default: r.Waiting = null; return;
+                    default: return;
                 }
             }
         }
@@ -463,8 +564,8 @@ namespace UnityEngine
 
         // ---- the frame loop ----
 
-        static IEnumerable<MonoBehaviour> LiveBehaviours() =>
-            AllObjects().Where(g => g.activeInHierarchy).SelectMany(g => g.components.ToArray()).OfType<MonoBehaviour>().Where(Live).ToList();
+        static List<MonoBehaviour> LiveBehaviours() =>
+            AllObjects().Where(g => g.activeInHierarchy).SelectMany(g => g.components.ToArray()).OfType<MonoBehaviour>().Where(Live).OrderBy(Order).ToList();
 
         /// <summary>Runs <paramref name="count"/> frames of <paramref name="deltaTime"/> seconds each.</summary>
         public static void RunFrames(int count, float deltaTime = 1f / 60f)
@@ -472,19 +573,27 @@ namespace UnityEngine
             for (int i = 0; i < count; i++) Frame(deltaTime);
         }
 
+        // One frame in Unity's order: Start for scripts new since the last frame, Update, Invoke calls,
+        // coroutines waiting on null/seconds/conditions, LateUpdate, coroutines waiting for the end of the
+        // frame, then the objects whose Destroy fell due.
         static void Frame(float dt)
         {
             Time.Advance(dt);
             foreach (var mb in LiveBehaviours())
                 if (Live(mb) && awoken.Contains(mb) && started.Add(mb)) Call(mb, "Start");
             foreach (var mb in LiveBehaviours()) if (Live(mb) && started.Contains(mb)) Call(mb, "Update");
-            foreach (var inv in invocations.Where(i => i.At <= Time.time).ToList())
+            foreach (var inv in invocations.Where(i => i.At <= Time.time).OrderBy(i => i.At).ToList())
             {
+                if (!invocations.Contains(inv)) continue;
                 if (inv.Repeat > 0) inv.At += inv.Repeat; else invocations.Remove(inv);
-                if (!inv.Owner.destroyed) FindMethod(inv.Owner.GetType(), inv.Method, Type.EmptyTypes)?.Invoke(inv.Owner, null);
+                if (inv.Owner.destroyed) continue;
+                var m = Message(inv.Owner.GetType(), inv.Method);
+                if (m == null) { Debug.LogError("Trying to Invoke method: " + inv.Owner.GetType().Name + "." + inv.Method + " couldn't be called."); continue; }
+                try { m.Invoke(inv.Owner, null); }
+                catch (TargetInvocationException ex) { Debug.LogException(ex.InnerException ?? ex); }
             }
             foreach (var r in routines.ToList())
-                if (routines.Contains(r) && !r.EndOfFrame && Ready(r)) Step(r);
+                if (routines.Contains(r) && !r.EndOfFrame && r.SteppedFrame < Time.frameCount && Ready(r)) Step(r);
             foreach (var mb in LiveBehaviours()) if (Live(mb) && started.Contains(mb)) Call(mb, "LateUpdate");
             foreach (var r in routines.Where(r => r.EndOfFrame).ToList())
                 if (routines.Contains(r)) { r.EndOfFrame = false; Step(r); }

@@ -15,11 +15,20 @@ namespace UnityEngine
 
     public class Object
     {
-        static int nextId = 1;
-        readonly int instanceId = nextId++;
+        int instanceId;
         internal bool destroyed;
+        string nameField = "";
 
-        public string name { get; set; } = "";
+        public Object() { Engine.Track(this, ref instanceId); }
+        // Gives an object made without its constructor (a copy of an asset) its id and place in the registry.
+        internal void Track() => Engine.Track(this, ref instanceId);
+
+        // A component's name is its GameObject's name, as in Unity.
+        public string name
+        {
+            get => this is Component c && c.owner != null ? c.owner.name : nameField;
+            set { if (this is Component c && c.owner != null) c.owner.name = value; else nameField = value; }
+        }
         public HideFlags hideFlags { get; set; }
         public int GetInstanceID() => instanceId;
 
@@ -168,9 +177,12 @@ namespace UnityEngine
         public string tag { get; set; } = "Untagged";
         public int layer { get; set; }
         public bool isStatic { get; set; }
+        // A prefab asset (Engine.MakePrefab) stands in no scene: it is never active in the hierarchy and its
+        // scripts get no calls; its copies do.
+        internal bool isAsset;
         public bool activeSelf => activeSelf_;
-        public bool activeInHierarchy => activeSelf_ && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
-        public UnityEngine.SceneManagement.Scene scene => default;
+        public bool activeInHierarchy => activeSelf_ && !isAsset && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
+        public UnityEngine.SceneManagement.Scene scene => transform.root.gameObject.isAsset ? default : UnityEngine.SceneManagement.SceneManager.GetActiveScene();
         public bool CompareTag(string t) => tag == t;
 
         public void SetActive(bool value)
@@ -188,7 +200,6 @@ namespace UnityEngine
         {
             var c = (Component)Activator.CreateInstance(componentType, true);
             c.owner = this;
-            c.name = name;
             components.Add(c);
             if (lifecycle) Engine.Added(c);
             return c;
@@ -206,7 +217,7 @@ namespace UnityEngine
         {
             if (!includeInactive && !activeInHierarchy) yield break;
             yield return this;
-            foreach (Transform child in transform.Children)
+            foreach (Transform child in transform.Children.ToArray())
                 foreach (var g in child.gameObject.Descendants(includeInactive)) yield return g;
         }
 
@@ -220,16 +231,19 @@ namespace UnityEngine
         public Component[] GetComponentsInChildren(Type t) => GetComponentsInChildren(t, false);
         public Component[] GetComponentsInChildren(Type t, bool includeInactive) => DescendantsFromSelf(includeInactive).SelectMany(g => g.GetComponents(t)).ToArray();
 
-        // Unity searches the object itself even when it is inactive, when asked directly on it.
+        // Unity always searches the object it is asked on, active or not; includeInactive decides which
+        // children (and, for the InParent searches, which parents) are searched.
         IEnumerable<GameObject> DescendantsFromSelf(bool includeInactive)
         {
-            if (includeInactive) return Descendants(true);
-            return Descendants(false);
+            yield return this;
+            foreach (Transform child in transform.Children.ToArray())
+                foreach (var g in child.gameObject.Descendants(includeInactive)) yield return g;
         }
 
         IEnumerable<GameObject> Ancestors(bool includeInactive)
         {
-            for (var t = transform; t != null; t = t.parent)
+            yield return this;
+            for (var t = transform.parent; t != null; t = t.parent)
                 if (includeInactive || t.gameObject.activeInHierarchy) yield return t.gameObject;
         }
         public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
@@ -242,7 +256,7 @@ namespace UnityEngine
         public void SendMessage(string methodName, object value, SendMessageOptions options) => Engine.SendMessage(this, methodName, value);
         public void BroadcastMessage(string methodName, SendMessageOptions options = SendMessageOptions.RequireReceiver)
         {
-            foreach (var g in Descendants(false)) Engine.SendMessage(g, methodName, null);
+            foreach (var g in DescendantsFromSelf(false)) Engine.SendMessage(g, methodName, null);
         }
 
         public static GameObject Find(string name) => Engine.AllObjects().FirstOrDefault(g => g.activeInHierarchy && (g.name == name || Engine.PathOf(g).EndsWith("/" + name.TrimStart('/'))));

@@ -1,5 +1,5 @@
-// Stand-in for UnityEngine.SceneManagement (Unity's own engine is not available here): one scene that
-// holds every root object.
+// Stand-in for UnityEngine.SceneManagement (Unity's own engine is not available here): one loaded scene that
+// holds every root object; default(Scene), the scene of a prefab asset, is not valid.
 using System;
 using System.Linq;
 
@@ -7,22 +7,25 @@ namespace UnityEngine.SceneManagement
 {
     public struct Scene
     {
-        public string name => "SampleSceneRelay";
-        public bool isLoaded => true;
-        public bool IsValid() => true;
+        internal int handle;
+        public string name => IsValid() ? "SampleSceneRelay" : null;
+        public bool isLoaded => IsValid();
+        public bool IsValid() => handle != 0;
         public int rootCount => GetRootGameObjects().Length;
-        public GameObject[] GetRootGameObjects() => Engine.AllObjects().Where(g => g.transform.parent == null).ToArray();
+        public GameObject[] GetRootGameObjects() => IsValid()
+            ? Engine.AllObjects().Where(g => g.transform.parent == null && !g.isAsset).ToArray()
+            : new GameObject[0];
     }
 
     public enum LoadSceneMode { Single = 0, Additive = 1 }
 
     public static class SceneManager
     {
-        public static Scene GetActiveScene() => default;
+        public static Scene GetActiveScene() => new Scene { handle = 1 };
         public static int sceneCount => 1;
-        public static Scene GetSceneAt(int index) => default;
+        public static Scene GetSceneAt(int index) => GetActiveScene();
         public static event Action<Scene, LoadSceneMode> sceneLoaded;
         public static event Action<Scene> sceneUnloaded;
-        internal static void RaiseLoaded() { sceneLoaded?.Invoke(default, LoadSceneMode.Single); sceneUnloaded?.Invoke(default); }
+        internal static void RaiseLoaded() { sceneLoaded?.Invoke(GetActiveScene(), LoadSceneMode.Single); sceneUnloaded?.Invoke(GetActiveScene()); }
     }
 }
