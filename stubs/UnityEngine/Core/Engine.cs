@@ -532,7 +532,13 @@ namespace UnityEngine
             r.SteppedFrame = Time.frameCount;
             while (true)
             {
-                if (r.Stack.Count == 0) { Finish(r); return; }
+                if (r.Stack.Count == 0)
+                {
+                    // A routine that waits on this one goes on at once, in the same frame.
+                    Finish(r);
+                    foreach (var w in routines.Where(x => x.Waiting == r.Handle).ToList()) Step(w);
+                    return;
+                }
                 var top = r.Stack.Peek();
                 bool more;
                 try { more = top.MoveNext(); }
