@@ -17,7 +17,7 @@ namespace UnityEngine
 
         static readonly List<GameObject> objects = new List<GameObject>();
         static readonly List<WeakReference<Object>> everything = new List<WeakReference<Object>>();
-        static int nextId = 1, pruneAt = 1024;
+        static int nextId = 1, pruneAt = 1024, deadObjects;
         static readonly HashSet<Object> awoken = new HashSet<Object>(ReferenceEqualityComparer.Instance);
         static readonly HashSet<Object> enabledCalled = new HashSet<Object>(ReferenceEqualityComparer.Instance);
         static readonly HashSet<Object> started = new HashSet<Object>(ReferenceEqualityComparer.Instance);
@@ -199,7 +199,8 @@ namespace UnityEngine
                         m = t.GetMethods(AnyInstance | BindingFlags.DeclaredOnly).FirstOrDefault(x => x.Name == method && x.GetParameters().Length == 1);
                     args = new[] { value };
                 }
-                m?.Invoke(c, args);
+                try { m?.Invoke(c, args); }
+                catch (TargetInvocationException ex) { Debug.LogException(ex.InnerException ?? ex); }
             }
         }
 
@@ -220,7 +221,8 @@ namespace UnityEngine
                 foreach (var c in Enumerable.Reverse(g.components.ToArray())) DestroyComponent(c);
                 g.transform.parent?.Children.Remove(g.transform);
                 g.destroyed = true;
-                objects.Remove(g);
+                // Destroyed objects leave the list in batches (AllObjects skips them meanwhile).
+                if (++deadObjects > 1024 && deadObjects > objects.Count / 2) { objects.RemoveAll(x => x.destroyed); deadObjects = 0; }
                 return;
             }
             if (obj is Transform t) { DestroyNow(t.gameObject); return; }
@@ -246,8 +248,9 @@ namespace UnityEngine
 
         static void FlushDestroys(bool all)
         {
-            var due = pendingDestroy.Where(p => all || p.at <= Time.time).ToList();
-            foreach (var p in due) pendingDestroy.Remove(p);
+            float now = Time.time;
+            var due = pendingDestroy.Where(p => all || p.at <= now).ToList();
+            pendingDestroy.RemoveAll(p => all || p.at <= now);
             foreach (var p in due) DestroyNow(p.obj);
         }
 
@@ -262,7 +265,7 @@ namespace UnityEngine
             var map = new Dictionary<object, object>(ReferenceEqualityComparer.Instance);
             var copy = CopyTree(srcRoot, map);
             foreach (var pair in map.ToList())
-                if (pair.Key is Component sc && !(sc is Transform)) CopyFields(sc, (Component)pair.Value, map);
+                if (pair.Key is Component sc) CopyFields(sc, (Component)pair.Value, map);
 
             copy.name = srcRoot.name + "(Clone)";
             var t = copy.transform;
@@ -304,6 +307,7 @@ namespace UnityEngine
             var dst = new GameObject(src.name);
             // Held out of the scene while it is built, so that no script wakes before every field is copied.
             dst.isAsset = true;
+            if (src.transform.GetType() != typeof(Transform)) dst.AddComponentInternal(src.transform.GetType(), false);
             map[src] = dst;
             map[src.transform] = dst.transform;
             dst.tag = src.tag;
@@ -335,9 +339,10 @@ namespace UnityEngine
 
         // Unity copies serialized fields: for the engine's own (stand-in) types every field, for script
         // types the public and [SerializeField] ones. References into the copied tree point at the copy.
+        // A Transform's place in the tree and its pose are the copy's own (a RectTransform's fields are copied).
         static void CopyFields(object src, object dst, Dictionary<object, object> map)
         {
-            for (var t = src.GetType(); t != null && t != typeof(Component) && t != typeof(Object); t = t.BaseType)
+            for (var t = src.GetType(); t != null && t != typeof(Component) && t != typeof(Transform); t = t.BaseType)
             {
                 bool engineType = t.Assembly == stubAssembly;
                 foreach (var f in t.GetFields(AnyInstance | BindingFlags.DeclaredOnly))

@@ -198,6 +198,20 @@ namespace UnityEngine
 
         internal Component AddComponentInternal(Type componentType, bool lifecycle)
         {
+            if (lifecycle)
+                foreach (var req in componentType.GetCustomAttributes(typeof(RequireComponent), true).Cast<RequireComponent>())
+                    foreach (var t in new[] { req.m_Type0, req.m_Type1, req.m_Type2 })
+                        if (t != null && GetComponent(t) == null) AddComponent(t);
+            // A Transform of another kind (RectTransform) takes the place of the object's Transform.
+            if (components.Count > 0 && typeof(Transform).IsAssignableFrom(componentType))
+            {
+                if (componentType.IsInstanceOfType(transform)) return transform;
+                var nt = (Transform)Activator.CreateInstance(componentType, true);
+                nt.owner = this;
+                nt.TakeOver(transform);
+                components[0] = nt;
+                return nt;
+            }
             var c = (Component)Activator.CreateInstance(componentType, true);
             c.owner = this;
             components.Add(c);

@@ -46,6 +46,19 @@ namespace UnityEngine
         }
         static float Div(float a, float b) => b == 0 ? 0 : a / b;
 
+        // Takes the place of old in the tree, with its local pose.
+        internal void TakeOver(Transform old)
+        {
+            parentField = old.parentField;
+            if (parentField != null) parentField.Children[parentField.Children.IndexOf(old)] = this;
+            Children.AddRange(old.Children);
+            foreach (var c in Children) c.parentField = this;
+            old.Children.Clear();
+            old.parentField = null;
+            localPos = old.localPos; localRot = old.localRot; localScl = old.localScl;
+            old.destroyed = true;
+        }
+
         public int GetSiblingIndex() => parentField == null ? 0 : parentField.Children.IndexOf(this);
         public void SetSiblingIndex(int index)
         {
