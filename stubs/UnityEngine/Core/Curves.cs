@@ -36,8 +36,6 @@ namespace UnityEngine
             get => keyList.ToArray();
             set { keyList = new List<Keyframe>(value ?? new Keyframe[0]); keyList.Sort((a, b) => a.time.CompareTo(b.time)); }
         }
-        public int length => keyList.Count;
-        public Keyframe this[int index] => keyList[index];
 
         public static AnimationCurve Constant(float timeStart, float timeEnd, float value)
             => new AnimationCurve(new Keyframe(timeStart, value), new Keyframe(timeEnd, value));

@@ -13,7 +13,6 @@ namespace UnityEngine.InputSystem
     public class InputActionAsset : ScriptableObject
     {
         internal readonly List<InputActionMap> maps = new List<InputActionMap>();
-        public IReadOnlyList<InputActionMap> actionMaps => maps;
 
         public InputAction FindAction(string actionNameOrId, bool throwIfNotFound = false)
         {
@@ -35,7 +34,6 @@ namespace UnityEngine.InputSystem
         internal readonly List<InputAction> list = new List<InputAction>();
         public InputActionMap(string name = null) { this.name = name; }
         public string name { get; }
-        public IReadOnlyList<InputAction> actions => list;
         public InputAction FindAction(string actionNameOrId) => list.Find(a => string.Equals(a.name, actionNameOrId, StringComparison.OrdinalIgnoreCase));
     }
 

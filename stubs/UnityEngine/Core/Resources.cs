@@ -38,7 +38,7 @@ namespace UnityEngine
         public static implicit operator LayerMask(int intVal) => new LayerMask { mask = intVal };
 
         public static string LayerToName(int layer) => layer >= 0 && layer < 32 ? names[layer] ?? "" : "";
-        public static int NameToLayer(string layerName) => Array.IndexOf(names, layerName);
+        public static int NameToLayer(string layerName) => layerName == null ? -1 : Array.IndexOf(names, layerName);
         public static int GetMask(params string[] layerNames)
         {
             int m = 0;

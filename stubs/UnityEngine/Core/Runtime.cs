@@ -11,8 +11,8 @@ namespace UnityEngine
         public static float time { get; private set; }
         public static double timeAsDouble => time;
         public static float deltaTime { get; private set; } = 1f / 60f;
-        public static float unscaledTime => time;
-        public static float unscaledDeltaTime => deltaTime;
+        public static float unscaledTime { get; private set; }
+        public static float unscaledDeltaTime { get; private set; } = 1f / 60f;
         public static float smoothDeltaTime => deltaTime;
         public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float fixedTime => time;
@@ -24,6 +24,8 @@ namespace UnityEngine
 
         internal static void Advance(float dt)
         {
+            unscaledDeltaTime = dt;
+            unscaledTime += dt;
             deltaTime = dt * timeScale;
             time += deltaTime;
             frameCount++;
