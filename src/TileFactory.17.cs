@@ -32,7 +32,7 @@ namespace BackroomsLevel0
         private static void BuildAngledRampTile(TileBuildContext ctx)
         {
             TileSpec spec = ctx.Spec;
-            BiomeSet b = ctx.Biome;
+            BiomeDef b = ctx.Biome;
             float y0 = ctx.H;
             float drop = spec.Drop;
             float hd = ctx.HalfD;

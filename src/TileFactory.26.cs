@@ -7,6 +7,9 @@ namespace BackroomsLevel0;
 
 internal static partial class TileFactory
 {
+    /// <summary>The one shape-breaker HomeOdd gives a room; None when it has none.</summary>
+    private enum OddKind { None, Skew, Ceiling, Corner, Bench, Level, Split, Arches, HalfWall }
+
     private sealed class OddState { public OddKind Kind; }
 
     private sealed class PlanWall

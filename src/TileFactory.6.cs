@@ -243,6 +243,15 @@ namespace BackroomsLevel0
             return spans;
         }
 
+        /// <summary>How a fatal shaft's walls look: the texture scale across (USc) and down (VSc),
+        /// a rounded lip at the top (Soft), and the seed of its band offsets.</summary>
+        internal struct ShaftLook
+        {
+            public float USc, VSc;
+            public bool Soft;
+            public int Seed;
+        }
+
         // ---- the fatal shaft: its own object holding the wall and bottom
         //      meshes and five box colliders sized by ShaftColliders ----
         private static void BuildShaft(TileBuildContext ctx, Vector3 centre,
