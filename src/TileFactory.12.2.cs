@@ -50,11 +50,6 @@ namespace BackroomsLevel0
             public List<Vector2> prof;
         }
 
-        private struct JointSet
-        {
-            public List<(Vector3, float, float, bool, Vector3, Vector3, float, float, string)> joints;
-        }
-
         private static void AddColumnWall(Vector3 a, Vector3 c, float wallHalf, float[] doorsAlong,
                                           ref RoomOutline room, ref ColumnWallSpec spec)
         {
@@ -136,33 +131,6 @@ namespace BackroomsLevel0
         /// Rotates a horizontal direction 90 degrees in the XZ plane, so (1,0,0) gives (0,0,1).
         /// </summary>
         internal static Vector3 SideOf(Vector3 d) => new Vector3(-d.z, 0f, d.x);
-        private static Vector2 FloorUv(Vector3 p, ref CeilingContext ceil)
-            => new Vector2(p.x / ceil.fuv, p.z / ceil.fuv);
-        private static Vector2 CeilingUv(Vector3 p, ref CeilingContext ceil)
-            => new Vector2(p.x / ceil.cuv, p.z / ceil.cuv);
-
-        private static void AddCeiling(Vector3 p, Vector3 d, float y, float slopeY,
-                                       int id, bool lit, ref CeilingContext ceil)
-        {
-            var frame = new CeilingFrame { p = p, y = y, slopeY = slopeY, d = d, s = SideOf(d) };
-            // Only lit panels use the lit material and get a light anchor; dead panels get the
-            // other key and no anchor.
-            ceil.ctx.Mesh(lit ? ceil.b.PanelKey : ceil.b.DeadPanelKey).Quad(
-                CeilingCorner(-ceil.thx, -ceil.thz, ref frame), CeilingCorner(ceil.thx, -ceil.thz, ref frame),
-                CeilingCorner(ceil.thx,  ceil.thz, ref frame), CeilingCorner(-ceil.thx,  ceil.thz, ref frame),
-                Vector3.down, Vector2.zero, Vector2.right, Vector2.one, Vector2.up);
-            // Anchor names are offset by 90, so id 3 gives "LightAnchor_S93"; it hangs 5 cm under
-            // the panel.
-            if (lit) ceil.ctx.Child("LightAnchor_S" + (90 + id),
-                new Vector3(frame.p.x, frame.y - 0.05f, frame.p.z));
-        }
-
-        /// <summary>
-        /// Dropped 1 cm below y to sit under the ceiling surface; slopeY tilts the panel along d,
-        /// so v = thz raises that edge by slopeY * thz.
-        /// </summary>
-        private static Vector3 CeilingCorner(float u, float v, ref CeilingFrame f)
-            => new Vector3(f.p.x, f.y - 0.01f + f.slopeY * v, f.p.z) + f.s * u + f.d * v;
 
         /// <summary>
         /// Points at the bottom level, within 1 mm, use the fixed lower ceiling; others keep a
@@ -184,18 +152,6 @@ namespace BackroomsLevel0
             return -start.drop;
         }
 
-        private static void Merge(int k, (Vector3, float, float, bool, Vector3, Vector3, float, float, string) j,
-                                  ref JointSet set)
-        {
-            // A negative index means there is no joint to merge with, so the new joint is
-            // appended.
-            if (k < 0) { set.joints.Add(j); return; }
-            var o = set.joints[k];
-            // Merging widens the existing joint's range to cover both, min of the start and max of
-            // the end; its other fields stay as they were.
-            o.Item2 = Mathf.Min(o.Item2, j.Item2); o.Item3 = Mathf.Max(o.Item3, j.Item3);
-            set.joints[k] = o;
-        }
 
         private sealed class ChasmStyle
         {

@@ -62,7 +62,7 @@ namespace BackroomsLevel0
                 // cross-sections stay square to the tile's z edges.
                 Vector3 dirIn = i > 0 ? Flat(pts[i] - pts[i - 1]).normalized : Vector3.forward;
                 Vector3 dirOut = i < 3 ? Flat(pts[i + 1] - pts[i]).normalized : Vector3.forward;
-                Vector3 n0 = SideNormal(dirIn), n1 = SideNormal(dirOut);
+                Vector3 n0 = Perp(dirIn), n1 = Perp(dirOut);
                 Vector3 nn = (n0 + n1).normalized;
                 // Dividing by the cosine between the averaged normal and the incoming normal
                 // mitres the corner, so the walkway stays halfW wide on both segments. At a
@@ -81,8 +81,8 @@ namespace BackroomsLevel0
             var buzzMb = new MeshBuilder();
             // Fallbacks are 2 for the floor, and for the ceiling twice CeilingTile or 1.2 when
             // neither scale is set.
-            fuv = b.FloorUvScale > 0 ? b.FloorUvScale : 2f;
-            cuv = b.CeilingUvScale > 0 ? b.CeilingUvScale : (b.CeilingTile > 0 ? 2f * b.CeilingTile : 1.2f);
+            float fuv = b.FloorUvScale > 0 ? b.FloorUvScale : 2f;
+            float cuv = b.CeilingUvScale > 0 ? b.CeilingUvScale : (b.CeilingTile > 0 ? 2f * b.CeilingTile : 1.2f);
             for (int i = 0; i < 3; i++)
             {
                 Vector3 a = L[i], c = R[i], a2 = L[i + 1], c2 = R[i + 1];
@@ -173,8 +173,8 @@ namespace BackroomsLevel0
             }
 
             float cTile = b.CeilingTile > 0 ? b.CeilingTile : 0.6f;
-            thx = cTile / 2f - Inset * 0.2f;
-            thz = cTile - Inset * 0.2f;
+            float thx = cTile / 2f - Inset * 0.2f;
+            float thz = cTile - Inset * 0.2f;
             AugPanel(new Vector3(pts[0].x, 0f, (pts[0].z + pts[1].z) / 2f), Vector3.forward, y0, 0f, 0, true);
             AugPanel(new Vector3(pts[3].x, 0f, (pts[2].z + pts[3].z) / 2f), Vector3.forward, yF, 0f, 3, true);
             for (int i = 1; i <= 2; i++)
@@ -229,6 +229,33 @@ namespace BackroomsLevel0
             })
                 ctx.Child($"ScrapSpawn_{si++}_General", mid + Vector3.up * 0.2f, null, 0)
                     .AddComponent<RandomScrapSpawn>().itemSpawnRange = 1.2f;
+
+            // The ceiling and floor UVs and the ceiling panels below read fuv, cuv, thx and thz.
+            Vector2 FloorUv(Vector3 p)
+                => new Vector2(p.x / fuv, p.z / fuv);
+            Vector2 CeilingUv(Vector3 p)
+                => new Vector2(p.x / cuv, p.z / cuv);
+
+            void AugPanel(Vector3 p, Vector3 d, float y, float slopeY,
+                                       int id, bool lit)
+            {
+                Vector3 s = Perp(d);
+                // Only lit panels use the lit material and get a light anchor; dead panels get the
+                // other key and no anchor.
+                ctx.Mesh(lit ? b.PanelKey : b.DeadPanelKey).Quad(
+                    CeilingCorner(-thx, -thz), CeilingCorner(thx, -thz),
+                    CeilingCorner(thx,  thz), CeilingCorner(-thx,  thz),
+                    Vector3.down, Vector2.zero, Vector2.right, Vector2.one, Vector2.up);
+                // Anchor names are offset by 90, so id 3 gives "LightAnchor_S93"; it hangs 5 cm under
+                // the panel.
+                if (lit) ctx.Child("LightAnchor_S" + (90 + id),
+                    new Vector3(p.x, y - 0.05f, p.z));
+
+                // Dropped 1 cm below y to sit under the ceiling surface; slopeY tilts the panel along d,
+                // so v = thz raises that edge by slopeY * thz.
+                Vector3 CeilingCorner(float u, float v)
+                    => new Vector3(p.x, y - 0.01f + slopeY * v, p.z) + s * u + d * v;
+            }
         }
 
         private static void AddPartitions(TileBuildContext ctx)

@@ -199,7 +199,7 @@ internal static partial class TileFactory
                         // 0.05 back along each wall.
                         Vector3 center = end - dir * (other.Thickness / 4f) - away * (seg.Thickness / 4f);
                         float yaw = -Mathf.Atan2(dir.z, dir.x) * Mathf.Rad2Deg;
-                        aur(existing, (end, lo, hi, true, center, new Vector3(other.Thickness / 2f, 0f, seg.Thickness / 2f), yaw, 0f, seg.Key), ref set);
+                        Merge(existing, (end, lo, hi, true, center, new Vector3(other.Thickness / 2f, 0f, seg.Thickness / 2f), yaw, 0f, seg.Key), ref set);
                     }
                     else
                     {
@@ -207,7 +207,7 @@ internal static partial class TileFactory
                         // only this segment's. For walls 0.2 and 0.3 end to end the radius is
                         // 0.15.
                         float radius = (endToEnd ? Mathf.Max(seg.Thickness, other.Thickness) : seg.Thickness) / 2f;
-                        aur(existing, (end, lo, hi, false, end, Vector3.zero, 0f, radius, seg.Key), ref set);
+                        Merge(existing, (end, lo, hi, false, end, Vector3.zero, 0f, radius, seg.Key), ref set);
                     }
                 }
             }
@@ -224,6 +224,24 @@ internal static partial class TileFactory
         }
         if (closed > 0)
             Plugin.Log.LogDebug($"[Walls] {ctx.Root.name}: {closed} corner joint(s) closed.");
+    }
+
+    private struct JointSet
+    {
+        public List<(Vector3 at, float bottom, float top, bool box, Vector3 center, Vector3 size, float yaw, float radius, string key)> joints;
+    }
+
+    private static void Merge(int k, (Vector3, float, float, bool, Vector3, Vector3, float, float, string) j,
+                              ref JointSet set)
+    {
+        // A negative index means there is no joint to merge with, so the new joint is
+        // appended.
+        if (k < 0) { set.joints.Add(j); return; }
+        var o = set.joints[k];
+        // Merging widens the existing joint's range to cover both, min of the start and max of
+        // the end; its other fields stay as they were.
+        o.Item2 = Mathf.Min(o.Item2, j.Item2); o.Item3 = Mathf.Max(o.Item3, j.Item3);
+        set.joints[k] = o;
     }
 
     static Vector3 Flat(Vector3 p) => new(p.x, 0f, p.z);
@@ -300,98 +318,6 @@ internal static partial class TileFactory
     {
         if (!b.left) return a.ub - m;
         return a.ua + m;
-    }
-
-    static float aqw(float x, ref FoyerPlacement a)
-        => x >= 0.6f ? a.zw : Mathf.Lerp(HbFrontEndZ, a.zw, (x - HbBoxE) / 3.1f);
-
-    static void aqx(Vector3 a, Vector3 c, float th, float bottom, float top0, float top1, ref FoyerPlacement b)
-        => Geo.Slab(b.ctx, b.wall, a, c, th, bottom, top0, top1, true, b.ctx.WallV, -b.drop);
-
-    static void aqz(float x0, float x1, float z0, float z1, ref FoyerPlacement a)
-        => SafeTag(a.ctx.Collider(new Vector3((x0 + x1) / 2f, -0.175f, (z0 + z1) / 2f),
-            new Vector3(x1 - x0, 0.35f, z1 - z0)).gameObject, a.b.FloorTag);
-
-    internal static Vector3 arb(Vector3 p) => new(p.x, -0.55f, p.z);
-
-    static void arc(Vector3 at, ref FoyerPlacement a, ref LedgeCabling b)
-    {
-        // Pipe baluster with a flange near its foot and a plate and cap on top:
-        a.rail.SolidBox(at + Vector3.up * 0.58f, new Vector3(0.12f, 1.16f, 0.12f), b.fyaw);
-        a.rail.SolidBox(at + Vector3.up * HbFrontEndZ, new Vector3(0.145f, 0.05f, 0.145f), b.fyaw);
-        a.rail.SolidBox(at + Vector3.up * 1.18f, new Vector3(0.17f, 0.04f, 0.17f), b.fyaw);
-        a.rail.Lathe(at + Vector3.up * 1.2f, new[]
-        {
-            new Vector2(0.03f, 0f), new Vector2(0.045f, 0.03f), new Vector2(0.04f, RedTubeChance),
-            new Vector2(0.015f, 0.085f), new Vector2(0.001f, 0.09f)
-        }, 14);
-    }
-
-    static void ard(Vector3 a, Vector3 c, Vector3 face, ref FoyerPlacement b)
-    {
-        Vector3 v = c - a;
-        // The trim is offset 1.5 cm along face so its 3 cm depth sits just off the line.
-        b.trim.SolidBox((a + c) / 2f + face * 0.015f + Vector3.up * -0.39f,
-            new Vector3(v.magnitude, 0.08f, 0.03f), -Mathf.Atan2(v.z, v.x) * Mathf.Rad2Deg);
-    }
-    /// <summary>
-    /// A trim band along a wall's room-facing side, broken at each doorway gap.
-    /// </summary>
-    static void are(Vector3 a, Vector3 c, float wallHalf, float[] doorsAlong, ref FoyerPlacement b, ref BulkheadRun d)
-    {
-        BucketRun e = default;
-        e.a = a; e.wallHalf = wallHalf; e.d = c - e.a;
-        float f = e.d.magnitude; e.d /= f;
-        e.nrm = Vector3.Cross(Vector3.up, e.d);
-        if (Vector3.Dot(e.nrm, d.room - (e.a + c) / 2f) < 0) e.nrm = -e.nrm; // face into the room
-        e.yaw = -Mathf.Atan2(e.d.z, e.d.x) * Mathf.Rad2Deg;
-        var ivs = new List<Vector2>();
-        // A door at s removes s − gap .. s + gap. With length 10, gap 0.6 and a door at 3, the
-        // pieces are 0..2.4 and 3.6..10.
-        foreach (float s in doorsAlong) ivs.Add(new Vector2(s - d.gap, s + d.gap));
-        ivs.Sort((p, q) => p.x.CompareTo(q.x));
-        float cur = 0;
-        // Gaps are sorted and cur only moves forward, so overlapping door gaps merge. Min clamps a
-        // gap past the far end to the wall length.
-        foreach (var iv in ivs) { arf(cur, Mathf.Min(iv.x, f), ref b, ref d, ref e); cur = Mathf.Max(cur, iv.y); }
-        arf(cur, f, ref b, ref d, ref e);
-    }
-
-    static void arf(float s0, float s1, ref FoyerPlacement a, ref BulkheadRun b, ref BucketRun c)
-    {
-        // Pieces shorter than 2 cm are dropped, which also absorbs the empty or negative spans
-        // left by clamping.
-        if (s1 - s0 < 0.02f) return;
-        // The band sits just outside the wall face, offset by half its own thickness, with its
-        // bottom at −drop.
-        var pos = c.a + c.d * ((s0 + s1) / 2f) + c.nrm * (c.wallHalf + b.bt / 2f)
-                  + Vector3.up * (-a.drop + b.bh / 2f);
-        a.trim.SolidBox(pos, new Vector3(s1 - s0, b.bh, b.bt), c.yaw);
-    }
-
-    /// <summary>Same, without the drop and facing toward a given point.</summary>
-    static void arg(Vector3 a, Vector3 c, float wallHalf, Vector3 toward, float[] doorsAlong, ref FoyerPlacement b, ref BulkheadRun d)
-    {
-        WallSpanRun e = default;
-        e.a = a; e.wallHalf = wallHalf; e.d = c - e.a;
-        float f = e.d.magnitude; e.d /= f;
-        e.nrm = Vector3.Cross(Vector3.up, e.d);
-        if (Vector3.Dot(e.nrm, toward - (e.a + c) / 2f) < 0) e.nrm = -e.nrm;
-        e.yaw = -Mathf.Atan2(e.d.z, e.d.x) * Mathf.Rad2Deg;
-        var ivs = new List<Vector2>();
-        foreach (float s in doorsAlong) ivs.Add(new Vector2(s - d.gap, s + d.gap));
-        ivs.Sort((p, q) => p.x.CompareTo(q.x));
-        float cur = 0;
-        foreach (var iv in ivs) { arh(cur, Mathf.Min(iv.x, f), ref b, ref d, ref e); cur = Mathf.Max(cur, iv.y); }
-        arh(cur, f, ref b, ref d, ref e);
-    }
-
-    static void arh(float s0, float s1, ref FoyerPlacement a, ref BulkheadRun b, ref WallSpanRun c)
-    {
-        if (s1 - s0 < 0.02f) return;
-        // The band's bottom sits at height 0 rather than −drop.
-        a.trim.SolidBox(c.a + c.d * ((s0 + s1) / 2f) + c.nrm * (c.wallHalf + b.bt / 2f) + Vector3.up * (b.bh / 2f),
-            new Vector3(s1 - s0, b.bh, b.bt), c.yaw);
     }
 
     static float arj(ref WallLetSpec a) => (float)a.rng.NextDouble();

@@ -89,6 +89,17 @@ static partial class TileFactory {
                 Vector3 a = ma - l / len * l1, b = mb + l / len * l2, o = perp * WoodDoorChance;
                 wall.Quad(Underside(a + o), Underside(b + o), Underside(b), Underside(a), Vector3.down, Vector2.zero, new(len / 2f, 0f), new(len / 2f, 0.08f), new(0f, 0.08f));
                 float fyaw = -Mathf.Atan2(l.z, l.x) * Mathf.Rad2Deg;
+                // Pipe baluster with a flange near its foot and a plate and cap on top:
+                void Post(Vector3 at) {
+                    rail.SolidBox(at + Vector3.up * 0.58f, new Vector3(0.12f, 1.16f, 0.12f), fyaw);
+                    rail.SolidBox(at + Vector3.up * HbFrontEndZ, new Vector3(0.145f, 0.05f, 0.145f), fyaw);
+                    rail.SolidBox(at + Vector3.up * 1.18f, new Vector3(0.17f, 0.04f, 0.17f), fyaw);
+                    rail.Lathe(at + Vector3.up * 1.2f, new[]
+                    {
+                        new Vector2(0.03f, 0f), new Vector2(0.045f, 0.03f), new Vector2(0.04f, RedTubeChance),
+                        new Vector2(0.015f, 0.085f), new Vector2(0.001f, 0.09f)
+                    }, 14);
+                }
                 Vector3 ba = ma + perp * 0.08f, bb = mb + perp * 0.08f, d = l / len;
                 Geo.Bar(rail, ba - d * Miter(i - 1, Inset) + Vector3.up * 1f, bb + d * Miter(i, Inset) + Vector3.up * 1f, Inset, ShaftLip);
                 Geo.Bar(rail, ba - d * Miter(i - 1, 0.13f) + Vector3.up * 1.045f, bb + d * Miter(i, 0.13f) + Vector3.up * 1.045f, 0.13f, 0.025f);
@@ -266,6 +277,80 @@ static partial class TileFactory {
         AiNode(ctx, new((stairW + stairE) / 2f, 0.3f, (stairN + 4.8f) / 2f));
         AiNode(ctx, new((stairW + stairE) / 2f, -drop / 2f + 0.3f, (stairS + stairN) / 2f));
         int pc = 0; foreach (Vector3 ap in new[] { new Vector3(-1f, -drop, -6f), new Vector3(5f, -drop, -2f), new Vector3(1f, -drop, 8f), new Vector3(1f, 0f, 7f) }) ctx.Child($"ScrapSpawn_{pc++}_General", ap + Vector3.up * HbFrontEndZ, null, 0).AddComponent<RandomScrapSpawn>().itemSpawnRange = 1.2f;
+
+        // ---- the slab's edge, walls and baseboards, shared by the passes above ----
+        // The slab edge: zw east of x = 0.6, tapering to HbFrontEndZ at HbBoxE.
+        float VaultBottom(float x)
+            => x >= 0.6f ? zw : Mathf.Lerp(HbFrontEndZ, zw, (x - HbBoxE) / 3.1f);
+
+        void SolidWall(Vector3 a, Vector3 c, float th, float bottom, float top0, float top1)
+            => Geo.Slab(ctx, wall, a, c, th, bottom, top0, top1, true, ctx.WallV, -drop);
+
+        // The slab's floor collider over x0..x1, z0..z1, 0.35 thick.
+        void Sweep(float x0, float x1, float z0, float z1)
+            => SafeTag(ctx.Collider(new Vector3((x0 + x1) / 2f, -0.175f, (z0 + z1) / 2f),
+                new Vector3(x1 - x0, 0.35f, z1 - z0)).gameObject, biome.FloorTag);
+
+        Vector3 Underside(Vector3 p) => new(p.x, -0.55f, p.z);
+
+        void Skirt(Vector3 a, Vector3 c, Vector3 face) {
+            Vector3 v = c - a;
+            // The trim is offset 1.5 cm along face so its 3 cm depth sits just off the line.
+            trim.SolidBox((a + c) / 2f + face * 0.015f + Vector3.up * -0.39f,
+                new Vector3(v.magnitude, 0.08f, 0.03f), -Mathf.Atan2(v.z, v.x) * Mathf.Rad2Deg);
+        }
+
+        // A trim band along a wall's room-facing side, broken at each doorway gap.
+        void Baseboard(Vector3 a, Vector3 c, float wallHalf, params float[] doorsAlong) {
+            Vector3 d = c - a;
+            float f = d.magnitude; d /= f;
+            Vector3 nrm = Vector3.Cross(Vector3.up, d);
+            if (Vector3.Dot(nrm, room - (a + c) / 2f) < 0) nrm = -nrm; // face into the room
+            float yaw = -Mathf.Atan2(d.z, d.x) * Mathf.Rad2Deg;
+            var ivs = new List<Vector2>();
+            // A door at s removes s − gap .. s + gap. With length 10, gap 0.6 and a door at 3, the
+            // pieces are 0..2.4 and 3.6..10.
+            foreach (float s in doorsAlong) ivs.Add(new Vector2(s - gap, s + gap));
+            ivs.Sort((p, q) => p.x.CompareTo(q.x));
+            float cur = 0;
+            // Gaps are sorted and cur only moves forward, so overlapping door gaps merge. Min clamps a
+            // gap past the far end to the wall length.
+            foreach (var iv in ivs) { Piece(cur, Mathf.Min(iv.x, f)); cur = Mathf.Max(cur, iv.y); }
+            Piece(cur, f);
+
+            void Piece(float s0, float s1) {
+                // Pieces shorter than 2 cm are dropped, which also absorbs the empty or negative spans
+                // left by clamping.
+                if (s1 - s0 < 0.02f) return;
+                // The band sits just outside the wall face, offset by half its own thickness, with its
+                // bottom at −drop.
+                var pos = a + d * ((s0 + s1) / 2f) + nrm * (wallHalf + bt / 2f)
+                          + Vector3.up * (-drop + bh / 2f);
+                trim.SolidBox(pos, new Vector3(s1 - s0, bh, bt), yaw);
+            }
+        }
+
+        // Same, without the drop and facing toward a given point.
+        void BaseboardAround(Vector3 a, Vector3 c, float wallHalf, Vector3 toward, params float[] doorsAlong) {
+            Vector3 d = c - a;
+            float f = d.magnitude; d /= f;
+            Vector3 nrm = Vector3.Cross(Vector3.up, d);
+            if (Vector3.Dot(nrm, toward - (a + c) / 2f) < 0) nrm = -nrm;
+            float yaw = -Mathf.Atan2(d.z, d.x) * Mathf.Rad2Deg;
+            var ivs = new List<Vector2>();
+            foreach (float s in doorsAlong) ivs.Add(new Vector2(s - gap, s + gap));
+            ivs.Sort((p, q) => p.x.CompareTo(q.x));
+            float cur = 0;
+            foreach (var iv in ivs) { Piece(cur, Mathf.Min(iv.x, f)); cur = Mathf.Max(cur, iv.y); }
+            Piece(cur, f);
+
+            void Piece(float s0, float s1) {
+                if (s1 - s0 < 0.02f) return;
+                // The band's bottom sits at height 0 rather than −drop.
+                trim.SolidBox(a + d * ((s0 + s1) / 2f) + nrm * (wallHalf + bt / 2f) + Vector3.up * (bh / 2f),
+                    new Vector3(s1 - s0, bh, bt), yaw);
+            }
+        }
     }
 
     /// <summary>
