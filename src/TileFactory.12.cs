@@ -341,6 +341,97 @@ namespace BackroomsLevel0
             // raised 0.2 m off the lower floor.
             foreach (var p in pLobbyD)
                 ctx.Child("ScrapSpawn_" + li++ + "_General", p + Vector3.up * 0.2f, null, 0).AddComponent<RandomScrapSpawn>().itemSpawnRange = 1.2f;
+
+            // ---- stair packs ----
+            float TreadSurface(float z)
+            {
+                // Above the top and below the bottom, the height is flat.
+                if (z <= zs) return 0f;
+                if (z >= ze) return -drop;
+                // Smooth slope between the clamps, reaching -drop at zs + run.
+                return -drop * (z - zs) / run;
+            }
+
+            // Floor under the pack, stepped by tread.
+            float RailSurface(float z)
+            {
+                if (z <= zs) return 0f;
+                if (z >= ze) return -drop;
+                // Stepped floor: any z past zs is already one full rise down. With tread 0.3 and rise 0.2,
+                // z - zs = 0.45 gives floor(1.5) + 1 = 2 steps, so -0.4.
+                return -(Mathf.Floor((z - zs) / tread) + 1f) * rise;
+            }
+
+            // Riser wall at the start of the stairs, facing -z.
+            void SouthPanel(float xa, float xb, float ya, float yb)
+            {
+                // Walls that are empty, or given with xa below xb, are skipped.
+                if (xa - xb < 1e-3f || yb - ya < 1e-3f) return;
+                wallM.Quad(new Vector3(xa, ya, zs), new Vector3(xa, yb, zs),
+                            new Vector3(xb, yb, zs), new Vector3(xb, ya, zs),
+                            Vector3.back, new Vector2((x1 - xa) / 2f, ya / ctx.WallV),
+                            new Vector2((x1 - xa) / 2f, yb / ctx.WallV),
+                            new Vector2((x1 - xb) / 2f, yb / ctx.WallV), new Vector2((x1 - xb) / 2f, ya / ctx.WallV));
+            }
+
+            Vector3 RailTop(float off) => new(sx, off, zs - 0.02f);
+            Vector3 RailBottom(float off) => new(sx, -drop + off, ze + 0.02f);
+
+            // Rail height follows the sloped slab. Past ze it stays at -drop + railH.
+            float RimSurface(float z) => TreadSurface(Mathf.Min(z, ze)) + railH;
+
+            // Lining run at the foot of the stairs from a to c, with gaps at the door positions.
+            void Drywall(bool alongX, float fixedAt, float a, float c, float inward,
+                IEnumerable<float> doors, float pa = 0f, float pc = 0f)
+            {
+                var ds = new List<float>(doors); ds.Sort();
+                float s = a;
+                foreach (float d in ds)
+                {
+                    // Door gaps are cut in sorted order. s only moves forward, so overlapping gaps merge.
+                    // pa extends only the first segment, and Min keeps each segment inside c.
+                    StairDrywall(alongX, fixedAt, s == a ? s - pa : s, Mathf.Min(d - gapHalf, c), inward);
+                    s = Mathf.Max(s, d + gapHalf);
+                }
+                StairDrywall(alongX, fixedAt, s == a ? s - pa : s, c + pc, inward);
+            }
+
+            // White lining segment between a and c; alongX: fixedAt is a z coordinate.
+            void StairDrywall(bool alongX, float fixedAt, float a, float c, float inward)
+            {
+                // Segments shorter than 0.05 are dropped, so a gap that swallows an end leaves nothing
+                // there.
+                if (c - a < 0.05f) return;
+                float m = (a + c) / 2;
+                float o = fixedAt + inward * B_h / 2;
+                // This run sits at -drop, at the foot of the stairs. UpperDrywallRun builds the same lining at 0.
+                whiteM.SolidBox(alongX ? new Vector3(m, -drop + B_w / 2, o) : new Vector3(o, -drop + B_w / 2, m),
+                                 alongX ? new Vector3(c - a, B_w, B_h) : new Vector3(B_h, B_w, c - a), 0f, 1f, true, false);
+            }
+
+            void UpperDrywall(bool alongX, float fixedAt, float a, float c, float inward,
+                IEnumerable<float> doors, float pa = 0f, float pc = 0f)
+            {
+                var ds = new List<float>(doors); ds.Sort();
+                float s = a;
+                foreach (float d in ds)
+                {
+                    // Same gap cutting as Drywall, but the segments sit at floor level.
+                    UpperDrywallRun(alongX, fixedAt, s == a ? s - pa : s, Mathf.Min(d - gapHalf, c), inward);
+                    s = Mathf.Max(s, d + gapHalf);
+                }
+                UpperDrywallRun(alongX, fixedAt, s == a ? s - pa : s, c + pc, inward);
+            }
+
+            // White lining segment at floor level between a and c.
+            void UpperDrywallRun(bool alongX, float fixedAt, float a, float c, float inward)
+            {
+                if (c - a < 0.05f) return;
+                float m = (a + c) / 2;
+                float o = fixedAt + inward * B_h / 2;
+                whiteM.SolidBox(alongX ? new Vector3(m, B_w / 2, o) : new Vector3(o, B_w / 2, m),
+                                 alongX ? new Vector3(c - a, B_w, B_h) : new Vector3(B_h, B_w, c - a), 0f, 1f, true, false);
+            }
         }
     }
 }

@@ -324,40 +324,40 @@ internal static partial class TileFactory
 
     static float ark(float lo, float hi, ref WallLetSpec a) => Mathf.Lerp(lo, hi, arj(ref a));
 
-    static float arl(ref ChasmGeo a) => (float)a.rng.NextDouble();
+    static float Roll(System.Random rng) => (float)rng.NextDouble();
 
-    static float arn(float lo, float hi, ref ChasmGeo a) => Mathf.Lerp(lo, hi, arl(ref a));
+    static float Range(float lo, float hi, System.Random rng) => Mathf.Lerp(lo, hi, Roll(rng));
 
     /// <summary>Along-edge extent of chasm k, cut short by its ledge on the side it leans toward.</summary>
-    static (float lo, float hi) aro(int k, ref ChasmGeo a)
+    static (float lo, float hi) BandSpan(TileBuildContext ctx, int k, float halfAlong, float towardOpp)
     {
         float led = HomeChasmLedgeAt(k);
         // A lean above 0.5 shortens the hi end by the ledge and one below −0.5 shortens the lo
         // end. Anything between keeps the full length.
-        if (a.towardOpp > 0.5f) return (-a.halfAlong, a.halfAlong - led);
-        if (a.towardOpp < -0.5f) return (-a.halfAlong + led, a.halfAlong);
-        return (-a.halfAlong, a.halfAlong);
+        if (towardOpp > 0.5f) return (-halfAlong, halfAlong - led);
+        if (towardOpp < -0.5f) return (-halfAlong + led, halfAlong);
+        return (-halfAlong, halfAlong);
     }
 
     /// <summary>
     /// The open ends of chasm k, each pulled in by Inset, paired with the direction pointing back along the edge.
     /// </summary>
-    static List<(float lim, Vector3 diagU)> arp(int k, ref ChasmGeo a)
+    static List<(float lim, Vector3 diagU)> BandEnds(TileBuildContext ctx, int k, Vector3 a, float halfAlong, float towardOpp)
     {
-        var (lo, hi) = aro(k, ref a);
+        var (lo, hi) = BandSpan(ctx, k, halfAlong, towardOpp);
         var ends = new List<(float lim, Vector3 diagU)>();
         // The end that a ledge cut short is not listed as open. A chasm with no lean gets both
         // ends.
-        if (a.towardOpp > -0.5f) ends.Add((lo + Inset, a.a));
-        if (a.towardOpp < 0.5f) ends.Add((hi - Inset, -a.a));
+        if (towardOpp > -0.5f) ends.Add((lo + Inset, a));
+        if (towardOpp < 0.5f) ends.Add((hi - Inset, -a));
         return ends;
     }
 
     /// <summary>
     /// Point in the chasm's frame at along-edge u, across-edge e and height y.
     /// </summary>
-    static Vector3 arq(float u, float e, float y, ref ChasmGeo a)
-        => -a.n * a.halfPerp + a.n * e + a.a * u + Vector3.up * y;
+    static Vector3 BandPoint(float u, float e, float y, Vector3 n, Vector3 a, float halfPerp)
+        => -n * halfPerp + n * e + a * u + Vector3.up * y;
 
     /// <summary>
     /// One quad with UVs spanning uA..uB and vA..vB.
@@ -367,29 +367,34 @@ internal static partial class TileFactory
         => mb.Quad(p0, p1, p2, p3, nn, new Vector2(uA, vA), new Vector2(uA, vB), new Vector2(uB, vB), new Vector2(uB, vA));
 
     /// <summary>Vertical quad at across-edge e spanning along-edge ua..ub; v is measured from yBase over R.</summary>
-    static void ars(MeshBuilder mb, float ua, float ub, float e, float y0, float y1, float yBase,
-        Vector3 f, ref ChasmGeo a)
-        => arr(mb, arq(ua, e, y0, ref a), arq(ua, e, y1, ref a), arq(ub, e, y1, ref a), arq(ub, e, y0, ref a),
-            f, ua / 2f, ub / 2f, (y0 - yBase) / a.R, (y1 - yBase) / a.R);
+    static void BandFace(MeshBuilder mb, float ua, float ub, float e, float y0, float y1, float yBase,
+        Vector3 f, Vector3 n, Vector3 a, float halfPerp)
+        => arr(mb, BandPoint(ua, e, y0, n, a, halfPerp), BandPoint(ua, e, y1, n, a, halfPerp), BandPoint(ub, e, y1, n, a, halfPerp), BandPoint(ub, e, y0, n, a, halfPerp),
+            f, ua / 2f, ub / 2f, (y0 - yBase) / HomeChasmRoomH, (y1 - yBase) / HomeChasmRoomH);
+
+    /// <summary>The same quad facing the chasm, as over a doorway in the back wall.</summary>
+    static void BandWallHeader(MeshBuilder mb, float ua, float ub, float e, float y0, float y1, float yBase,
+        Vector3 n, Vector3 a, float halfPerp)
+        => BandFace(mb, ua, ub, e, y0, y1, yBase, n, n, a, halfPerp);
 
     /// <summary>Vertical quad at along-edge u spanning across-edge ea..eb.</summary>
-    static void art(MeshBuilder mb, float u, float ea, float eb, float y0, float y1, float yBase,
-        Vector3 f, ref ChasmGeo a)
-        => arr(mb, arq(u, ea, y0, ref a), arq(u, ea, y1, ref a), arq(u, eb, y1, ref a), arq(u, eb, y0, ref a),
-            f, ea / 2f, eb / 2f, (y0 - yBase) / a.R, (y1 - yBase) / a.R);
+    static void BandEndWall(MeshBuilder mb, float u, float ea, float eb, float y0, float y1, float yBase,
+        Vector3 f, Vector3 n, Vector3 a, float halfPerp)
+        => arr(mb, BandPoint(u, ea, y0, n, a, halfPerp), BandPoint(u, ea, y1, n, a, halfPerp), BandPoint(u, eb, y1, n, a, halfPerp), BandPoint(u, eb, y0, n, a, halfPerp),
+            f, ea / 2f, eb / 2f, (y0 - yBase) / HomeChasmRoomH, (y1 - yBase) / HomeChasmRoomH);
 
     /// <summary>Horizontal quad at height y facing up or down, UVs scaled by 1/uv.</summary>
-    static void aru(MeshBuilder mb, float ua, float ub, float ea, float eb, float y, bool up, float uv,
-        ref ChasmGeo a)
-        => mb.Quad(arq(ua, ea, y, ref a), arq(ua, eb, y, ref a), arq(ub, eb, y, ref a), arq(ub, ea, y, ref a),
+    static void BandSlab(MeshBuilder mb, float ua, float ub, float ea, float eb, float y, bool up, float uv,
+        Vector3 n, Vector3 a, float halfPerp)
+        => mb.Quad(BandPoint(ua, ea, y, n, a, halfPerp), BandPoint(ua, eb, y, n, a, halfPerp), BandPoint(ub, eb, y, n, a, halfPerp), BandPoint(ub, ea, y, n, a, halfPerp),
             up ? Vector3.up : Vector3.down,
             new Vector2(ua, ea) / uv, new Vector2(ua, eb) / uv, new Vector2(ub, eb) / uv, new Vector2(ub, ea) / uv);
 
     /// <summary>
     /// Box in the chasm's frame spanning ua..ub along the edge, ea..eb across it and y0..y1 in height.
     /// </summary>
-    static void arv(MeshBuilder mb, float ua, float ub, float ea, float eb, float y0, float y1,
-        ref ChasmGeo a)
-        => mb.SolidBox(arq((ua + ub) / 2f, (ea + eb) / 2f, (y0 + y1) / 2f, ref a),
-            new Vector3(ub - ua, y1 - y0, eb - ea), WallPlan.Yaw(a.a), 1f, true, true);
+    static void BandBox(MeshBuilder mb, float ua, float ub, float ea, float eb, float y0, float y1,
+        Vector3 n, Vector3 a, float halfPerp)
+        => mb.SolidBox(BandPoint((ua + ub) / 2f, (ea + eb) / 2f, (y0 + y1) / 2f, n, a, halfPerp),
+            new Vector3(ub - ua, y1 - y0, eb - ea), WallPlan.Yaw(a), 1f, true, true);
 }

@@ -8,122 +8,124 @@ namespace BackroomsLevel0;
 internal static partial class TileFactory {
     // ---- lift-bank trunk ducts ----
 
-    private static void ArConcreteStrip(string key, float ua, float ub, float ea, float eb, float y0, float y1, ref RunContext a)
+    private static void BandPartition(TileBuildContext ctx, string key, float ua, float ub, float ea, float eb, float y0, float y1,
+        Vector3 n, Vector3 a, float halfPerp, List<Rect> solids)
     {
-        var sides = Mesh(key);
-        var trim = Mesh("home_trim");
-        RunFace(sides, ua, ub, eb, y0, y1, y0, a.n, ref a);
-        RunFace(sides, ua, ub, ea, y0, y1, y0, -a.n, ref a);
-        EndFace(sides, ua, ea, eb, y0, y1, y0, -a.a, ref a);
-        EndFace(sides, ub, ea, eb, y0, y1, y0, a.a, ref a);
+        var sides = UM(key);
+        var trim = UM("home_trim");
+        BandFace(sides, ua, ub, eb, y0, y1, y0, n, n, a, halfPerp);
+        BandFace(sides, ua, ub, ea, y0, y1, y0, -n, n, a, halfPerp);
+        BandEndWall(sides, ua, ea, eb, y0, y1, y0, -a, n, a, halfPerp);
+        BandEndWall(sides, ub, ea, eb, y0, y1, y0, a, n, a, halfPerp);
         const float rp = 0.02f;
         const float rd = 0.135f;
         // The trim box hugs the strip base. It is 0.135 tall and overhangs 0.02 on every side.
-        trim.SolidBox(RunPoint((ua + ub) / 2, (ea + eb) / 2, y0 + rd / 2, ref a),
-        new Vector3(ub - ua + 2f * rp, rd, eb - ea + 2f * rp), WallPlan.Yaw(a.a), 1f, true, false);
+        trim.SolidBox(BandPoint((ua + ub) / 2, (ea + eb) / 2, y0 + rd / 2, n, a, halfPerp),
+        new Vector3(ub - ua + 2f * rp, rd, eb - ea + 2f * rp), WallPlan.Yaw(a), 1f, true, false);
         // Abs keeps the box size positive whichever way the run axes point.
-        a.ctx.Collider(RunPoint((ua + ub) / 2, (ea + eb) / 2, (y0 + y1) / 2, ref a),
-                           Abs(a.a * (ub - ua)) + Vector3.up * (y1 - y0) + Abs(a.n * (eb - ea)));
+        ctx.Collider(BandPoint((ua + ub) / 2, (ea + eb) / 2, (y0 + y1) / 2, n, a, halfPerp),
+                           Abs(a * (ub - ua)) + Vector3.up * (y1 - y0) + Abs(n * (eb - ea)));
         // Footprint recorded in run (u, e) space.
-        a.solids.Add(Rect.MinMaxRect(ua, ea, ub, eb));
+        solids.Add(Rect.MinMaxRect(ua, ea, ub, eb));
     }
 
-    private static void ArPitDisks(MeshBuilder discs, MeshBuilder rings, float y,
-                                   float u0, float u1, float eMin, float eMax, bool platform, ref int counter, ref RunContext a)
+    private static void BandCans(TileBuildContext ctx, MeshBuilder discs, MeshBuilder rings, float y,
+                                   float u0, float u1, float eMin, float eMax, bool platform, ref int counter,
+                                   System.Random rng, Vector3 n, Vector3 a, float halfPerp, List<Rect> solids)
     {
         var sites = new List<Vector2>();
         // About 1 to 3 sites per 10 units of run, at least 1. For example, a 20-unit run with
         // factor 2 gives 4.
-        int want = Mathf.Max(1, Mathf.RoundToInt((u1 - u0) / 10f * RandRange(1f, 3f, ref a)));
+        int want = Mathf.Max(1, Mathf.RoundToInt((u1 - u0) / 10f * Range(1f, 3f, rng)));
         // At most want * 8 attempts. Crowded runs can end with fewer sites than want.
         for (int tries = 0; sites.Count < want && tries < want * 8; tries++)
         {
-            var p = new Vector2(RandRange(u0 + 1.2f, u1 - 1.2f, ref a), RandRange(eMin, eMax, ref a));
+            var p = new Vector2(Range(u0 + 1.2f, u1 - 1.2f, rng), Range(eMin, eMax, rng));
             // Sites closer than 2.4 to an earlier one are rejected.
             if (sites.Exists(q => (q - p).magnitude < 2.4f)) continue;
             sites.Add(p);
 
             // The ring is drawn 0.004 above the disc so they don't z-fight.
-            Vector3 e = RunPoint(p.x, p.y, y - 0.012f, ref a);
+            Vector3 e = BandPoint(p.x, p.y, y - 0.012f, n, a, halfPerp);
             discs.Disc(e.x, e.z, y - 0.012f, 0.16f);
             rings.Ring(e.x, e.z, y - 0.008f, 0.16f, 0.22f);
 
             // counter is passed by ref, so anchor names stay distinct across calls. Platform
             // anchors get the haze suffix with probability 0.45.
             string anchor = platform
-                ? "LightAnchor_HC" + counter + (Rand01(ref a) < 0.45f ? HomeChasmHaze : "") + HomeChasmFillLight
+                ? "LightAnchor_HC" + counter + (Roll(rng) < 0.45f ? HomeChasmHaze : "") + HomeChasmFillLight
                 : "LightAnchor_HCg" + counter;
-            a.ctx.Child(anchor, new Vector3(e.x, y - 0.006f, e.z));
+            ctx.Child(anchor, new Vector3(e.x, y - 0.006f, e.z));
             counter++;
         }
     }
 
     // Atrium: one storey at a time. Shaft-side wall above the fascia lip, a doored room-side facade, concrete
     // soffit and lobby ceiling.
-    private static void ArAtriumStorey(int k, float cy, float nf, ref RunContext a)
+    private static void BandInterstorey(TileBuildContext ctx, int k, float cy, float nf, System.Random rng,
+        Vector3 n, Vector3 a, float halfPerp, float halfAlong, float towardOpp,
+        MeshBuilder concrete, MeshBuilder wood, MeshBuilder kraft, MeshBuilder duct, MeshBuilder cable)
     {
-        var (ai, bi) = StoreySpan(k, ref a);
+        var ceil = UM("home_ceiling");
+        var (ai, bi) = BandSpan(ctx, k, halfAlong, towardOpp);
         float ua = ai, ub = bi;
         float ea, eb;
         // From storey 3 up, the facade uses the storey's own span. Lower storeys use the next
         // storey's span.
-        if (k >= 3) { var e3 = StoreySpan(k, ref a); ea = e3.Item1; eb = e3.Item2; }
-        else        { var e4 = StoreySpan(k + 1, ref a); ea = e4.Item1; eb = e4.Item2; }
+        if (k >= 3) { var e3 = BandSpan(ctx, k, halfAlong, towardOpp); ea = e3.Item1; eb = e3.Item2; }
+        else        { var e4 = BandSpan(ctx, k + 1, halfAlong, towardOpp); ea = e4.Item1; eb = e4.Item2; }
 
         float lipI = HomeChasmLedgeAt(k);
         // The top storey has no next ledge, so the outer lip equals the inner one.
         float lipO = k < 3 ? HomeChasmLedgeAt(k + 1) : lipI;
         float front = nf - HbFrontEndZ;
         float doorTop = front - 0.24f;
-        RunFace(a.concrete, ea, eb, lipO, front, nf, front, a.n, ref a);
-        RunSlab(a.concrete, ea, eb, Inset, lipO, front, false, 2f, ref a);              // room-side facade
+        BandWallHeader(concrete, ea, eb, lipO, front, nf, front, n, a, halfPerp);
+        BandSlab(concrete, ea, eb, Inset, lipO, front, false, 2f, n, a, halfPerp);              // room-side facade
         // The shaft-side wall is needed only where the inner ledge projects past the outer one.
         if (lipI > lipO)
         {
-            RunFace(a.concrete, ua, ub, lipI, front, nf, front, a.n, ref a);            // shaft-side below the lip
-            RunSlab(a.concrete, ua, ub, lipO, lipI, nf, true, 2f, ref a);               //   (inside edge)
+            BandWallHeader(concrete, ua, ub, lipI, front, nf, front, n, a, halfPerp);            // shaft-side below the lip
+            BandSlab(concrete, ua, ub, lipO, lipI, nf, true, 2f, n, a, halfPerp);               //   (inside edge)
         }
-        RunFace(a.concrete, ua, ub, Inset, cy, front, cy, a.n, ref a);                  // soffit under the room
+        BandWallHeader(concrete, ua, ub, Inset, cy, front, cy, n, a, halfPerp);                  // soffit under the room
 
-        foreach (var (cu, side) in StoreyPiers(k, ref a))
+        foreach (var (cu, side) in BandEnds(ctx, k, a, halfAlong, towardOpp))
         {
-            EndFace(a.concrete, cu, 0, lipI, cy, front, cy, side, ref a);               // piers under the soffit
-            EndFace(a.concrete, cu, 0, lipO, front, nf, cy, side, ref a);               //   and the lobby depth
+            BandEndWall(concrete, cu, 0, lipI, cy, front, cy, side, n, a, halfPerp);               // piers under the soffit
+            BandEndWall(concrete, cu, 0, lipO, front, nf, cy, side, n, a, halfPerp);               //   and the lobby depth
         }
-        RunFace(a.ceil, ua, ub, lipI, cy, cy + 0.016f, cy, a.n, ref a);                 // soffit overhang onto the lip
+        BandWallHeader(ceil, ua, ub, lipI, cy, cy + 0.016f, cy, n, a, halfPerp);                 // soffit overhang onto the lip
 
-        RunBox(a.wood, ua, ub, lipI - 0.05f, lipI, doorTop, front, ref a);              // door jambs
+        BandBox(wood, ua, ub, lipI - 0.05f, lipI, doorTop, front, n, a, halfPerp);              // door jambs
         // Mullions every 0.6, starting 0.6 in and stopping before ub - Inset.
         for (float cu = ua + 0.6f; cu < ub - Inset; cu += 0.6f)
-            RunBox(a.wood, cu - 0.025f, cu + 0.025f, Inset, lipI - 0.05f, doorTop, front, ref a);
+            BandBox(wood, cu - 0.025f, cu + 0.025f, Inset, lipI - 0.05f, doorTop, front, n, a, halfPerp);
         const float woodTop = 0.09f;
         // One strip per 0.6 bay, inset 0.03 from each mullion. The last bay is clipped to ub.
         for (float cu = ua; cu < ub - 0.05f; cu += 0.6f)                                // continuous concrete-toned strip
-            RunBox(a.kraft, cu + 0.025f + 0.005f, Mathf.Min(ub, cu + 0.6f) - 0.025f - 0.005f, 0.12f,
-                 lipI - 0.05f - 0.02f, cy + 0.016f, cy + 0.016f + woodTop, ref a);
+            BandBox(kraft, cu + 0.025f + 0.005f, Mathf.Min(ub, cu + 0.6f) - 0.025f - 0.005f, 0.12f,
+                 lipI - 0.05f - 0.02f, cy + 0.016f, cy + 0.016f + woodTop, n, a, halfPerp);
 
         float ductTop = cy + 0.016f + woodTop + ShaftLip;                               // ceiling thickness at the front
-        a.duct.Tube(RunPoint(ua + HbFrontEndZ, lipI - 1.1f, ductTop, ref a),
-                    RunPoint(ub - HbFrontEndZ, lipI - 1.1f, ductTop, ref a), 0.065f, 14);   // main duct, ceiling high
+        duct.Tube(BandPoint(ua + HbFrontEndZ, lipI - 1.1f, ductTop, n, a, halfPerp),
+                    BandPoint(ub - HbFrontEndZ, lipI - 1.1f, ductTop, n, a, halfPerp), 0.065f, 14);   // main duct, ceiling high
         foreach (float dy in new[] { 0f, 0.035f })                                      // two small conduits
-            a.cable.Tube(RunPoint(ua + HbFrontEndZ, lipI - 0.45f - dy, doorTop - 0.02f, ref a),
-                         RunPoint(ub - HbFrontEndZ, lipI - 0.45f - dy, doorTop - 0.02f, ref a), 0.008f, 6);
+            cable.Tube(BandPoint(ua + HbFrontEndZ, lipI - 0.45f - dy, doorTop - 0.02f, n, a, halfPerp),
+                         BandPoint(ub - HbFrontEndZ, lipI - 0.45f - dy, doorTop - 0.02f, n, a, halfPerp), 0.008f, 6);
     }
 
     // ---- trunk runs ----
 
-    private static bool ArTrunkSlotFree(float uc, float w, ref TrunkRun a)
-        => uc - w / 2 > a.u0 + 0.8f && uc + w / 2 < a.u1 - 0.8f
-           && !a.used.Exists(q => Mathf.Abs(q.Item1 - uc) < (q.Item2 + w) / 2 + 1.1f);
-
-    private static void ArTrunkWhiteRun(float ua, float ub, ref RunContext a, ref TrunkRun g)
+    private static void BandWallRun(TileBuildContext ctx, float ua, float ub, MeshBuilder wall, MeshBuilder trim,
+        float fy, float cy, float bt, float bh, Vector3 n, Vector3 a, float halfPerp)
     {
         // Runs narrower than 0.01 produce nothing.
         if (ub - ua < 0.01f) return;
-        RunFace(g.wall, ua, ub, Inset, g.fy, g.cy, g.fy, a.n, ref a);                   // soffit on the atrium wall
-        g.trim.SolidBox(RunPoint((ua + ub) / 2, Inset + g.bt / 2, g.fy + g.bh / 2, ref a),   // wide clamping rail
-                        new Vector3(ub - ua, g.bh, g.bt), WallPlan.Yaw(a.a), 1f, true, false);
-        a.ctx.Collider(RunPoint((ua + ub) / 2, 0.05f, (g.fy + g.cy) / 2, ref a), Abs(a.a * (ub - ua)) + Vector3.up * a.R + Abs(a.n * Inset));
+        BandWallHeader(wall, ua, ub, Inset, fy, cy, fy, n, a, halfPerp);                   // soffit on the atrium wall
+        trim.SolidBox(BandPoint((ua + ub) / 2, Inset + bt / 2, fy + bh / 2, n, a, halfPerp),   // wide clamping rail
+                        new Vector3(ub - ua, bh, bt), WallPlan.Yaw(a), 1f, true, false);
+        ctx.Collider(BandPoint((ua + ub) / 2, 0.05f, (fy + cy) / 2, n, a, halfPerp), Abs(a * (ub - ua)) + Vector3.up * HomeChasmRoomH + Abs(n * Inset));
     }
 
     // Framed glass surround for an infill opening.
@@ -278,112 +280,17 @@ internal static partial class TileFactory {
         }
     }
 
-    // ---- stair packs and rotation ----
-
-    private static float ArStairSlab(float z, ref StairContext a)
-    {
-        // Above the top and below the bottom, the height is flat.
-        if (z <= a.zs) return 0f;
-        if (z >= a.ze) return -a.drop;
-        // Smooth slope between the clamps, reaching -drop at zs + run.
-        return -a.drop * (z - a.zs) / a.run;
-    }
-
-    // Floor under the pack, stepped by tread.
-    private static float ArStairStep(float z, ref StairContext a)
-    {
-        if (z <= a.zs) return 0f;
-        if (z >= a.ze) return -a.drop;
-        // Stepped floor: any z past zs is already one full rise down. With tread 0.3 and rise 0.2,
-        // z - zs = 0.45 gives floor(1.5) + 1 = 2 steps, so -0.4.
-        return -(MathF.Floor((z - a.zs) / a.tread) + 1f) * a.rise;
-    }
-
-    // Riser wall at the start of the stairs, facing -z.
-    private static void ArStairWall(float xa, float xb, float ya, float yb, ref StairContext a)
-    {
-        // Walls that are empty, or given with xa below xb, are skipped.
-        if (xa - xb < 1e-3f || yb - ya < 1e-3f) return;
-        a.wall.Quad(new Vector3(xa, ya, a.zs), new Vector3(xa, yb, a.zs),
-                    new Vector3(xb, yb, a.zs), new Vector3(xb, ya, a.zs),
-                    Vector3.back, new Vector2((a.x1 - xa) / 2f, ya / a.ctx.WallV),
-                    new Vector2((a.x1 - xa) / 2f, yb / a.ctx.WallV),
-                    new Vector2((a.x1 - xb) / 2f, yb / a.ctx.WallV), new Vector2((a.x1 - xb) / 2f, ya / a.ctx.WallV));
-    }
-
-    private static Vector3 ArStairBottom(float off, ref StairContext a) => new(a.sx, off, a.zs - 0.02f);
-    private static Vector3 ArStairTop(float off, ref StairContext a) => new(a.sx, -a.drop + off, a.ze + 0.02f);
-
-    /// <summary>
-    /// Rail height follows the sloped slab. Past ze it stays at -drop + railH.
-    /// </summary>
-    private static float ArRailAt(float z, ref StairContext a) => ArStairSlab(Mathf.Min(z, a.ze), ref a) + a.railH;
-
-    // Rail run at the foot of the stairs from a to c, with gaps at the door positions.
-    private static void ArTopRail(bool alongX, float fixedAt, float a, float c, float inward,
-        IEnumerable<float> doors, [Optional, DefaultParameterValue(0f)] float pa,
-        [Optional, DefaultParameterValue(0f)] float pc, ref StairContext p)
-    {
-        var ds = new List<float>(doors); ds.Sort();
-        float s = a;
-        foreach (float d in ds)
-        {
-            // Door gaps are cut in sorted order. s only moves forward, so overlapping gaps merge.
-            // pa extends only the first segment, and Min keeps each segment inside c.
-            ArTopRunR(alongX, fixedAt, s == a ? s - pa : s, Mathf.Min(d - p.gapHalf, c), inward, ref p);
-            s = Mathf.Max(s, d + p.gapHalf);
-        }
-        ArTopRunR(alongX, fixedAt, s == a ? s - pa : s, c + pc, inward, ref p);
-    }
-
-
-    // White rail segment between x=a and x=c; alongX: fixedAt is a z coordinate.
-    private static void ArTopRunR(bool alongX, float fixedAt, float a, float c, float inward, ref StairContext p)
-    {
-        // Segments shorter than 0.05 are dropped, so a gap that swallows an end leaves nothing
-        // there.
-        if (c - a < 0.05f) return;
-        float m = (a + c) / 2;
-        float o = fixedAt + inward * p.bt / 2;
-        // This run sits at -drop, at the foot of the stairs. ArRailSeg builds the same rail at 0.
-        p.white.SolidBox(alongX ? new Vector3(m, -p.drop + p.bh / 2, o) : new Vector3(o, -p.drop + p.bh / 2, m),
-                         alongX ? new Vector3(c - a, p.bh, p.bt) : new Vector3(p.bt, p.bh, c - a), 0f, 1f, true, false);
-    }
-
-    private static void ArPlainRail(bool alongX, float fixedAt, float a, float c, float inward,
-        IEnumerable<float> doors, [Optional, DefaultParameterValue(0f)] float pa,
-        [Optional, DefaultParameterValue(0f)] float pc, ref StairContext p)
-    {
-        var ds = new List<float>(doors); ds.Sort();
-        float s = a;
-        foreach (float d in ds)
-        {
-            // Same gap cutting as ArTopRail, but the segments sit at floor level.
-            ArRailSeg(alongX, fixedAt, s == a ? s - pa : s, Mathf.Min(d - p.gapHalf, c), inward, ref p);
-            s = Mathf.Max(s, d + p.gapHalf);
-        }
-        ArRailSeg(alongX, fixedAt, s == a ? s - pa : s, c + pc, inward, ref p);
-    }
-
-
-    // White rail segment at floor level between x=a and x=c.
-    private static void ArRailSeg(bool alongX, float fixedAt, float a, float c, float inward, ref StairContext p)
-    {
-        if (c - a < 0.05f) return;
-        float m = (a + c) / 2;
-        float o = fixedAt + inward * p.bt / 2;
-        p.white.SolidBox(alongX ? new Vector3(m, p.bh / 2, o) : new Vector3(o, p.bh / 2, m),
-                         alongX ? new Vector3(c - a, p.bh, p.bt) : new Vector3(p.bt, p.bh, c - a), 0f, 1f, true, false);
-    }
-
     // ---- ceiling ----
 
-    // Ceiling height: rises by up to 2.4 toward the middle.
-    private static float ArAtriumY(float x, float z, ref CeilingContext a)
-        => a.H + 2.4f * Mathf.Clamp01(Mathf.Min((a.a - Mathf.Abs(x)) / a.a, (a.zb - Mathf.Abs(z)) / a.a));
+    // Ceiling height: rises by up to 2.4 toward the middle, over the walls' inner faces.
+    private static float CeilingAt(TileBuildContext ctx, float x, float z)
+    {
+        float wIn = ctx.HalfW - Inset, wZ = ctx.HalfD - Inset;
+        return ctx.H + 2.4f * Mathf.Clamp01(Mathf.Min((wIn - Mathf.Abs(x)) / wIn, (wZ - Mathf.Abs(z)) / wIn));
+    }
 
     // Downward-facing ceiling triangle or quad with planar UVs.
-    private static void ArCeilingPoly(Vector3[] p, ref CeilingContext a)
+    private static void CeilingFace(TileBuildContext ctx, MeshBuilder ceil, Vector3[] p)
     {
         var n = Vector3.Cross(p[1] - p[0], p[2] - p[0]).normalized;
         // Force the normal to point down, since the corners may arrive in either winding.
@@ -406,37 +313,34 @@ internal static partial class TileFactory {
             idx.Add(i1);
             idx.Add(i2);
         }
-        a.ceil.AddTriangles(p, normals, uv, idx);
+        ceil.AddTriangles(p, normals, uv, idx);
     }
 
     // Rail along p0 -> p1 at height y, broken at the doors on the given side.
-    private static void ArRailLine(Vector3 p0, Vector3 p1, Vector3 n, float y, Side? side,
-        [Optional, DefaultParameterValue(null)] List<(Side, float)> at0, ref CeilingContext a, ref RailSpec b)
+    private static void AddPocketCap(Vector3 p0, Vector3 p1, Vector3 n, float y, Side? side,
+        List<(Side s, float o)> at0, TileBuildContext ctx, float bh, float bt, float gap, List<(Side s, float o)> doorAt)
     {
-        var c = default(RailSpan);
-        c.p0 = p0;
-        c.n = n;
-        c.y = y;
-        c.d = p1 - c.p0;
-        float len = c.d.magnitude;
+        var wall = ctx.Mesh(ctx.WallKey);
+        var d = p1 - p0;
+        float len = d.magnitude;
         // p1 must differ from p0; the direction is divided by len.
-        c.d = c.d / len;
+        d = d / len;
         // Heading in degrees about y. It is negated because a positive Unity y-rotation turns +x
         // toward -z.
-        c.yaw = -Mathf.Atan2(c.d.z, c.d.x) * Mathf.Rad2Deg;
+        float yaw = -Mathf.Atan2(d.z, d.x) * Mathf.Rad2Deg;
         var gaps = new List<Vector2>();
         if (side.HasValue)
         {
-            foreach (var (s, at) in at0 ?? b.doorAt)
+            foreach (var (s, at) in at0 ?? doorAt)
             {
                 if (s != side) continue;
                 var door = side == Side.North || side == Side.South
-                    ? new Vector3(at, 0f, c.p0.z)
-                    : new Vector3(c.p0.x, 0f, at);
+                    ? new Vector3(at, 0f, p0.z)
+                    : new Vector3(p0.x, 0f, at);
                 // The door's distance along the rail, measured from p0. North/South doors give x,
                 // the others give z.
-                float k = Vector3.Dot(door - new Vector3(c.p0.x, 0f, c.p0.z), c.d);
-                gaps.Add(new Vector2(k - b.gap, k + b.gap));
+                float k = Vector3.Dot(door - new Vector3(p0.x, 0f, p0.z), d);
+                gaps.Add(new Vector2(k - gap, k + gap));
             }
         }
         // Gaps are sorted by start, so from only advances and overlapping gaps merge.
@@ -444,31 +348,31 @@ internal static partial class TileFactory {
         float from = 0f;
         foreach (var g in gaps)
         {
-            ArRailPiece(from, Mathf.Min(g.x, len), ref a, ref b, ref c);
+            Piece(from, Mathf.Min(g.x, len));
             from = Mathf.Max(from, g.y);
         }
-        ArRailPiece(from, len, ref a, ref b, ref c);
-    }
+        Piece(from, len);
 
-    private static void ArRailPiece(float s0, float s1, ref CeilingContext a, ref RailSpec b, ref RailSpan c)
-    {
-        // Pieces shorter than 0.02 are skipped.
-        if (s1 - s0 < 0.02f) return;
-        a.wall.SolidBox(c.p0 + c.d * ((s0 + s1) / 2) + c.n * (b.bt / 2) + Vector3.up * (c.y + b.bh / 2),
-                        new Vector3(s1 - s0, b.bh, b.bt), c.yaw, 2f, true, false);
+        void Piece(float s0, float s1)
+        {
+            // Pieces shorter than 0.02 are skipped.
+            if (s1 - s0 < 0.02f) return;
+            wall.SolidBox(p0 + d * ((s0 + s1) / 2) + n * (bt / 2) + Vector3.up * (y + bh / 2),
+                            new Vector3(s1 - s0, bh, bt), yaw, 2f, true, false);
+        }
     }
 
     // ---- light-anchor decals ----
 
     // Round ceiling decal with a trim ring and a light anchor, tilted to the ceiling surface.
-    private static void ArAtriumDecal(float x, float z, ref CeilingContext a)
+    private static void PlaceDecor(TileBuildContext ctx, float x, float z)
     {
         const float PatchHalf = 0.05f;
-        float d = ArAtriumY(x, z, ref a);
+        float d = CeilingAt(ctx, x, z);
         // Central differences over ±0.05 give the ceiling slope. n below is the normal of that
         // height field.
-        float gu = (ArAtriumY(x + PatchHalf, z, ref a) - ArAtriumY(x - PatchHalf, z, ref a)) / (2 * PatchHalf);
-        float gv = (ArAtriumY(x, z + PatchHalf, ref a) - ArAtriumY(x, z - PatchHalf, ref a)) / (2 * PatchHalf);
+        float gu = (CeilingAt(ctx, x + PatchHalf, z) - CeilingAt(ctx, x - PatchHalf, z)) / (2 * PatchHalf);
+        float gv = (CeilingAt(ctx, x, z + PatchHalf) - CeilingAt(ctx, x, z - PatchHalf)) / (2 * PatchHalf);
         var n = new Vector3(-gu, 1, -gv).normalized;   // surface normal
         var back = -n;
         // n always has y = 1 before normalising, so it is never parallel to forward and this cross
@@ -477,8 +381,8 @@ internal static partial class TileFactory {
         var right = Vector3.Cross(up, n).normalized;
         var cc = new Vector3(x, d, z);
 
-        var mb = a.ctx.Mesh(a.b.PanelKey);
-        var tm = a.ctx.Mesh(a.b.TrimKey);
+        var mb = ctx.Mesh(ctx.Biome.PanelKey);
+        var tm = ctx.Mesh(ctx.Biome.TrimKey);
         const int SegN = 20;
         for (int s = 0; s < SegN; s++)
         {
@@ -496,14 +400,14 @@ internal static partial class TileFactory {
             tm.Quad(r + p * 0.21f, r + q * 0.21f, r + q * 0.28f, r + p * 0.28f, back, Vector2.zero, Vector2.right, Vector2.one, Vector2.up);
         }
         // The name depends only on z rounded to 0.1. Decals whose z rounds alike share a name.
-        a.ctx.Child("LightAnchor_T" + Mathf.RoundToInt(z * 10), cc + back * 0.03f);
+        ctx.Child("LightAnchor_T" + Mathf.RoundToInt(z * 10), cc + back * 0.03f);
     }
 
 
     /// <summary>
     /// Uniform value between a and b from the context's RNG.
     /// </summary>
-    private static float ArRand(float a, float b, ref CeilingContext c) => Mathf.Lerp(a, b, (float)c.ctx.Rng.NextDouble());
+    private static float Rand(TileBuildContext ctx, float a, float b) => Mathf.Lerp(a, b, (float)ctx.Rng.NextDouble());
 
     // Depth of the lift-bank fascia at x, piecewise linear through its three corners.
     internal static float ArAtriumSteep(float x) => x <= LbProw.x

@@ -184,6 +184,11 @@ namespace BackroomsLevel0
             var cable = UM("furn_metal_black");
             // storey 0, the ground under the band
             var (lo, hi) = BandSpan(ctx, 0, halfAlong, towardOpp);
+            // A slot of width w centred at uc fits 0.8 inside the band and 1.1 clear of every
+            // (centre, width) entry already used.
+            bool SlotFree(float uc, float w, List<(float, float)> used)
+                => uc - w / 2 > lo + 0.8f && uc + w / 2 < hi - 0.8f
+                   && !used.Exists(q => Mathf.Abs(q.Item1 - uc) < (q.Item2 + w) / 2 + 1.1f);
             BandSlab(ctx.Mesh("home_ceiling"), lo, hi, Inset, TileFactory.HomeChasmLedgeAt(0), R, false, 1.2f, n, a, halfPerp);
             BandCans(ctx, ctx.Mesh("home_can"), ctx.Mesh("home_trim"), R, lo, hi,
                 ClosetDoorW, TileFactory.HomeChasmLedgeAt(0) - 1f, false, ref groundCans,
