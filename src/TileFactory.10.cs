@@ -270,6 +270,79 @@ namespace BackroomsLevel0
             root.AddComponent<HomeDoor>();
             ConnectorTemplates.Add(root);
             return root;
+
+            // Framed glass surround for an infill opening.
+            void Casing(float a, float b, float c, float d)
+            {
+                // Edges flush with the opening's outer bounds (±half, top) grow outward by 0.010. Edges
+                // matching x1, x0 or y1 grow outward by 0.003. Both use a 0.001 tolerance.
+                if (a <= -half + 0.001f) a -= 0.010f;
+                else if (MathF.Abs(a - x1) < 0.001f) a -= 0.003f;
+                if (b >= half - 0.001f) b += 0.010f;
+                else if (MathF.Abs(b - x0) < 0.001f) b += 0.003f;
+                if (MathF.Abs(c - y1) < 0.001f) c -= 0.003f;
+                if (d >= top - 0.001f) d += 0.010f;
+
+                const float FrameT = 0.035f;
+                float ft = 2f * t * 0.7f;                                 // frame depth: 70% of the wall thickness
+                frame.SolidBox(new Vector3(a + FrameT / 2, (c + d) / 2, 0), new Vector3(FrameT, d - c, ft));    // left/right jambs
+                frame.SolidBox(new Vector3(b - FrameT / 2, (c + d) / 2, 0), new Vector3(FrameT, d - c, ft));
+                frame.SolidBox(new Vector3((a + b) / 2, c + FrameT / 2, 0), new Vector3(b - a, FrameT, ft));    // sill
+                frame.SolidBox(new Vector3((a + b) / 2, d - FrameT / 2, 0), new Vector3(b - a, FrameT, ft));
+                // Only openings taller than 2.0 get a transom at 1.05 with a solid panel below it.
+                bool hole = d - c > 2.0f;
+                if (hole)
+                {
+                    frame.SolidBox(new Vector3((a + b) / 2, 1.05f, 0), new Vector3(b - a, FrameT, ft));   // transom
+                    frame.SolidBox(new Vector3((a + b) / 2, (c + 1.05f) / 2, 0), new Vector3(b - a - ShaftLip, 1.05f - c, 0.02f)); // lower panel
+                }
+
+                // With a transom, the glass starts at its top edge: 1.05 + 0.035 / 2 = 1.0675.
+                float gt = hole ? 1.0675f : c + FrameT;                     // bottom edge of the glass
+                // Two quads with opposite winding and normals, so the pane shows from both sides.
+                glass.Quad(new Vector3(a + FrameT, gt, 0), new Vector3(a + FrameT, d - FrameT, 0),
+                             new Vector3(b - FrameT, d - FrameT, 0), new Vector3(b - FrameT, gt, 0),
+                             Vector3.back, Vector2.zero, Vector2.up, Vector2.one, Vector2.right);
+                glass.Quad(new Vector3(b - FrameT, gt, 0), new Vector3(b - FrameT, d - FrameT, 0),
+                             new Vector3(a + FrameT, d - FrameT, 0), new Vector3(a + FrameT, gt, 0),
+                             Vector3.forward, Vector2.zero, Vector2.up, Vector2.one, Vector2.right);
+            }
+
+            void SolidAlong(float a, float b, float c, float d)
+            {
+                var pc = new Vector3((a + b) / 2, (c + d) / 2, 0);
+                var ps = new Vector3(b - a, d - c, 2f * t);
+                if (glassSurround) Casing(a, b, c, d);
+                else if (casing)
+                {
+                    // Two faces, each 0.004 inside a wall face. u is negated on the +z face so the texture
+                    // reads the same way from both sides.
+                    wall.Quad(new Vector3(b, c, t - 0.004f), new Vector3(b, d, t - 0.004f),
+                                new Vector3(a, d, t - 0.004f), new Vector3(a, c, t - 0.004f),
+                                Vector3.forward, InfillUv(-b, c), InfillUv(-b, d), InfillUv(-a, d), InfillUv(-a, c));
+                    wall.Quad(new Vector3(a, c, 0.004f - t), new Vector3(a, d, 0.004f - t),
+                                new Vector3(b, d, 0.004f - t), new Vector3(b, c, 0.004f - t),
+                                Vector3.back, InfillUv(a, c), InfillUv(a, d), InfillUv(b, d), InfillUv(b, c));
+                }
+                else
+                {
+                    // Exact float equality. Edges meeting x1, x0 or y1 are pulled in by 0.003. The top
+                    // edge is never adjusted.
+                    float ia = a == x1 ? a + 0.003f : a, ib = b == x0 ? b - 0.003f : b;
+                    float ic = c == y1 ? c + 0.003f : c;
+                    wall.SolidBox(new Vector3((ia + ib) / 2, (ic + d) / 2, 0), new Vector3(ib - ia, d - ic, 2f * t),
+                         0f, infillUv, false, false);
+                }
+
+                // The collider always spans the full 2t thickness, whichever surface branch ran.
+                var n = new GameObject("Infill") { layer = roomLayer };
+                n.transform.SetParent(root.transform, false);
+                n.transform.localPosition = pc;
+                n.AddComponent<BoxCollider>().size = ps;
+            }
+
+            Vector2 InfillUv(float x, float y) => new(x / infillUv, y / infillUv);
+            Vector2 p(float x, float y) => new(x / sw, (y - 0.006f) / sh);
         }
         // Bifold door: Leaf1 hangs on the hinge at the jamb, Leaf2 on a
         // pivot at Leaf1's far edge.
@@ -289,6 +362,83 @@ namespace BackroomsLevel0
             pivot2.transform.SetParent(leaf1.transform, false);
             pivot2.transform.localPosition = new Vector3(lw + gap, 0f, 0f);
             MakeLeaf("Leaf2", pivot2.transform, Vector3.zero, false);
+
+            GameObject MakeLeaf(string name, Transform parent, Vector3 at, bool knob)
+            {
+                float sa, sb;
+                var root = new GameObject(name) { layer = 0 };
+                root.transform.SetParent(parent, false);
+                root.transform.localPosition = at;
+                var mb = new MeshBuilder();
+                mb.SolidBox(new Vector3(0.0275f, 0.006f + sh / 2, 0), new Vector3(0.055f, sh, 0.032f));
+                mb.SolidBox(new Vector3(lw - 0.0275f, 0.006f + sh / 2, 0), new Vector3(0.055f, sh, 0.032f));
+
+                float yB = 0.146f;
+                float y4 = 0.006f + sh - 0.11f;
+                // The middle rail sits PlanTh above the midpoint of the bottom and top rails.
+                float yT = (yB + y4) / 2 + PlanTh;                  // middle rail
+
+                mb.SolidBox(new Vector3(lw / 2, 0.076f, 0), new Vector3(lw - 2 * 0.055f, 2 * 0.07f, 0.032f));
+                mb.SolidBox(new Vector3(lw / 2, y4 + 0.055f, 0), new Vector3(lw - 2 * 0.055f, 2 * 0.055f, 0.032f));
+                mb.SolidBox(new Vector3(lw / 2, yT, 0), new Vector3(lw - 2 * 0.055f, 2 * 0.04f, 0.032f));
+
+                sa = 0.051f;
+                sb = lw - 0.055f + 0.004f;
+                // Two louvre panels, each held SoftEdgeR clear of the middle rail.
+                Louvres(yB, yT - SoftEdgeR);
+                Louvres(yT + SoftEdgeR, y4);
+                AddConnectorMesh(root, key, mb);
+
+                if (knob)                                           // handle pair on the passage edge
+                {
+                    var hw = new MeshBuilder();
+                    foreach (float s in new[] { 1f, -1f })
+                    {
+                        var c = new Vector3(lw - 0.0275f, 0.006f + sh * 0.42f, s * 0.032f / 2f);
+                        var dir = new Vector3(0, 0, s);
+                        hw.Tube(c - dir * 0.002f, c + dir * 0.010f, 0.030f, ChasmStoreys);
+                        hw.Tube(c + dir * 0.010f, c + dir * 0.035f, 0.010f, 8, false);
+                        hw.Tube(c + dir * 0.035f, c + dir * RedTubeChance, 0.027f, ChasmStoreys);
+                    }
+                    AddConnectorMesh(root, hardwareKey, hw);
+                }
+
+                // The collider matches the leaf, which starts 0.006 above the pivot.
+                var col = root.AddComponent<BoxCollider>(); col.center = new Vector3(lw / 2, 0.006f + sh / 2, 0);
+                col.size = new Vector3(lw, sh, 0.032f);
+                // A negative interactLayer falls back to layer 9.
+                var it = new GameObject("DoorInteract") { layer = interactLayer >= 0 ? interactLayer : 9 };
+                it.transform.SetParent(root.transform, false); it.transform.localPosition = col.center;
+                SafeTag(it, "InteractTrigger");
+                var ic = it.AddComponent<BoxCollider>(); ic.isTrigger = true;
+                // The trigger is 0.332 deep against a 0.032 leaf, reaching 0.15 out on each side.
+                ic.size = new Vector3(lw, sh, 0.332f);
+                return root;
+
+                // Angled louvre slats stacked between y0 and y1.
+                void Louvres(float y0, float y1)
+                {
+                    // Slats are tilted 40 degrees. nv runs across the slat and up is its face normal.
+                    var nv = new Vector3(0, Mathf.Sin(0.6981317f), Mathf.Cos(0.6981317f));
+                    var up = new Vector3(0, Mathf.Cos(0.6981317f), -Mathf.Sin(0.6981317f));
+                    // Slat pitch 0.062, first centre 0.031 above y0. Each slat is 0.052 deep and 0.016 thick,
+                    // with the two signs giving its upper and lower faces.
+                    for (float y = y0 + 0.031f; y < y1 - 0.02f; y += 0.062f)
+                    {
+                        var c = new Vector3(0, y, 0);
+                        foreach (float sign in new[] { 1f, -1f })
+                        {
+                            var b = up * (sign * 0.016f / 2f);
+                            var p0 = c - nv * 0.026f + b;
+                            var p1 = c + nv * 0.026f + b;
+                            mb.Quad(new Vector3(sa, p0.y, p0.z), new Vector3(sa, p1.y, p1.z),
+                                      new Vector3(sb, p1.y, p1.z), new Vector3(sb, p0.y, p0.z),
+                                      up * sign, Vector2.zero, new Vector2(0, 0.05f),
+                                      new Vector2(1, 0.05f), new Vector2(1, 0));
+                        }
+                    }
+                }
+            }
         }
         static void GateLeaf(MeshBuilder mb, float sw, float sh, float sill, float st)
         {
@@ -438,7 +588,7 @@ namespace BackroomsLevel0
         }
         // skirting board: a low bar against the room-side face,
         // split around door sockets so trim never overlaps a door frame.
-        static void LvBase(TileBuildContext ctx, Vector3 p0, Vector3 p1, Vector3 n, float y, Side? side)
+        static void LvBase(TileBuildContext ctx, Vector3 p0, Vector3 p1, Vector3 n, float y, Side? side = null)
         {
             const float BaseH = 0.135f, BaseT = 0.020f;
             var v = (p1 - p0);
