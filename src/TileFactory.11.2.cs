@@ -375,18 +375,6 @@ namespace BackroomsLevel0
         /// outside that span holds the end values.
         /// </summary>
         internal static float LbFrontZ(float x) { return x <= LbProw.x ? Mathf.Lerp(LbFrontW.y, LbProw.y, (x - LbFrontW.x) / (LbProw.x - LbFrontW.x)) : Mathf.Lerp(LbProw.y, LbFrontE.y, (x - LbProw.x) / (LbFrontE.x - LbProw.x)); }
-        private static void LbSlab(Vector3 a, Vector3 c, float th, float bottom, float top0, float top1, ref TileFactory.dl b) { Geo.Slab(b.ctx, b.wall, a, c, th, bottom, top0, top1, true, b.ctx.WallV, -b.drop); }
-        private static void LbFloorCollider(float x0, float x1, float z0, float z1, ref TileFactory.dl a) { TileFactory.SafeTag(a.ctx.Collider(new Vector3((x0 + x1) / 2f, -.175f, (z0 + z1) / 2f), new Vector3(x1 - x0, .35f, z1 - z0), 0f, null).gameObject, a.b.FloorTag); }
-        private static float ArchY(float e, ref TileFactory.dl a)
-        {
-            if (e < .45f) return 0f;
-            // The arch curve starts at e = .45 on a circle of radius .9 centred at e = 1.35. From
-            // 1.35 on, it is flat at H - 1.
-            float b = 1.3499999f - e;
-            if (b <= 0f) return a.H - 1f;
-            return a.H - 1f - .9f + Mathf.Sqrt(Mathf.Max(0f, .9f * .9f - b * b));
-        }
-        private static Vector2 LbUv(float u, float y, ref TileFactory.dl a, ref TileFactory.dp b) { return new Vector2(u, (y + a.drop) / b.rep); }
         private static readonly Vector2 LbFrontW = new Vector2(-4.6f, 2.6f), LbProw = new Vector2(1f, 1.6f), LbFrontE = new Vector2(6.6f, 4.5f);
         /// <summary>
         /// A zero height marks a full-height partition, which is the case PanelBlocked treats as

@@ -393,6 +393,107 @@ namespace BackroomsLevel0
                 ctx.Child("ScrapSpawn_" + idx.ToString() + "_General", pos + Vector3.up * HbFrontEndZ, null, 0)
                     .AddComponent<RandomScrapSpawn>().itemSpawnRange = 1.2f;
             }
+
+            // ---- the balcony's own walls, floor and trim, shared by the passes above ----
+            void BlockWall(Vector3 a, Vector3 c, float th, float bottom, float top0, float top1) { Geo.Slab(ctx, wall, a, c, th, bottom, top0, top1, true, ctx.WallV, -drop); }
+            void WallRun(float x0, float x1, float z0, float z1) { SafeTag(ctx.Collider(new Vector3((x0 + x1) / 2f, -.175f, (z0 + z1) / 2f), new Vector3(x1 - x0, .35f, z1 - z0), 0f, null).gameObject, b.FloorTag); }
+            Vector2 WallUv(float u, float y, float rep) { return new Vector2(u, (y + drop) / rep); }
+            float StepRise(float e)
+            {
+                if (e < .45f) return 0f;
+                // The arch curve starts at e = .45 on a circle of radius .9 centred at e = 1.35. From
+                // 1.35 on, it is flat at H - 1.
+                float b = 1.3499999f - e;
+                if (b <= 0f) return H - 1f;
+                return H - 1f - .9f + Mathf.Sqrt(Mathf.Max(0f, .9f * .9f - b * b));
+            }
+            // The outward normal of the run a -> c, turned away from the interior point.
+            Vector3 OutNormal(Vector3 a, Vector3 c)
+            {
+                Vector3 o = Vector3.Cross(Vector3.up, (c - a).normalized);
+                return Vector3.Dot(o, inside - (a + c) / 2f) > 0f ? -o : o;
+            }
+            // One face of the pier from a to c, y0 to y1; u0 carries the texture on from the
+            // face before it.
+            void PierFace(Vector3 a, Vector3 c, Vector3 n, float u0, float y0, float y1)
+            {
+                float u1 = u0 + Vector3.Distance(a, c);
+                wall.Quad(a + Vector3.up * y0, a + Vector3.up * y1, c + Vector3.up * y1, c + Vector3.up * y0, n,
+                    WallUv(u0 / 2f, y0, ctx.WallV), WallUv(u0 / 2f, y1, ctx.WallV), WallUv(u1 / 2f, y1, ctx.WallV), WallUv(u1 / 2f, y0, ctx.WallV));
+            }
+            GameObject NewVariant(GameObject set) => ctx.Child("Variant", Vector3.zero, set);
+            void TrimRun(Vector3 a, Vector3 c, float wallHalf, float[] doorsAlong, float bh, float bt, float gap, Vector3 room)
+            {
+                // Assumes a and c differ; a zero-length run divides by zero and leaves dir full of
+                // NaN.
+                Vector3 dir = (c - a); float total = dir.magnitude; dir /= total;
+                Vector3 nrm = Vector3.Cross(Vector3.up, dir);
+                // The side normal is flipped toward the room point so every wall box sits on the
+                // room's side of the line.
+                if (Vector3.Dot(nrm, room - (a + c) * 0.5f) < 0f) nrm = -nrm;  // face the room
+                // Yaw is negated because Unity's Y rotation runs clockwise seen from above, while
+                // Atan2 measures counter-clockwise.
+                float yaw = -Mathf.Atan2(dir.z, dir.x) * Mathf.Rad2Deg;
+
+                // Each door at distance d along the run cuts a gap from d - gap to d + gap; sorting
+                // lets one forward sweep fill the spans between them.
+                var bays = new List<Vector2>();
+                foreach (float d in doorsAlong) bays.Add(new Vector2(d - gap, d + gap));
+                bays.Sort((p, q) => p.x.CompareTo(q.x));
+                float cur = 0f;
+                foreach (Vector2 bay in bays)
+                {
+                    // The piece ends at the next gap's start, clamped to the run length; gaps that
+                    // overlap or run past the end give empty pieces, which are skipped.
+                    Piece(cur, Mathf.Min(bay.x, total));
+                    // Max keeps cur from moving backwards when a gap lies inside an earlier one.
+                    cur = Mathf.Max(cur, bay.y);
+                }
+                Piece(cur, total);
+
+                void Piece(float s0, float s1)
+                {
+                    // Spans shorter than 2 cm are dropped, so no sliver boxes appear between gaps that
+                    // nearly touch.
+                    if (s1 - s0 < 0.02f) return;
+                    // The box stands off the wall by half its thickness past wallHalf and rests its base
+                    // on the lowered floor at -drop.
+                    Vector3 center = a + dir * ((s0 + s1) / 2f)
+                                     + nrm * (wallHalf + bt / 2f)
+                                     + Vector3.up * (-drop + bh / 2f);
+                    trim.SolidBox(center, new Vector3(s1 - s0, bh, bt), yaw, 1f, true, false);
+                }
+            }
+
+            bool OnFloor(float x, float z)
+            {
+                // Each test rejects one region; a point counts only if it passes every test in turn.
+                if (x < -4.1f && z > -3.9f) return false;
+                // Sum of the normalised distances from the -hw/-hd corner toward x = -5.5 and z =
+                // LbSwZ; below 1.15 the point lies in the cut-off corner wedge.
+                float t = (x - -hw) / (-5.5f - -hw)
+                        + (z - -hd) / (LbSwZ - -hd);
+                if (t < 1.15f) return false;
+                Vector2 corner = new Vector2(hw, LbTurnZ);
+                Vector2 f = LbFrontE;
+                // Cross-product sign against the line from the turn corner to LbFrontE; points past
+                // that line, less 0.6 m, and beyond LbTurnZ are outside.
+                if ((f.x - corner.x) * (z - corner.y) - (f.y - corner.y) * (x - corner.x)
+                    > -0.6f * (f - corner).magnitude && z > LbTurnZ)
+                    return false;
+                foreach (InteriorWall iw in spots)
+                {
+                    Vector2 p = new Vector2(x, z);
+                    Vector2 d = iw.B - iw.A;
+                    // Projection clamped to the segment gives the nearest point on each interior wall;
+                    // anything within 0.8 m of it is rejected.
+                    float tt = Mathf.Clamp01(Vector2.Dot(p - iw.A, d) / d.sqrMagnitude);
+                    if (Vector2.Distance(p, iw.A + d * tt) < 0.8f) return false;  // too close to an interior wall
+                }
+                // The front edge is sampled with x clamped to its ends, and a 0.5 m margin is kept
+                // behind it.
+                return z < WallH(Mathf.Clamp(x, LbFrontW.x, LbFrontE.x)) - 0.5f;
+            }
         }
     }
 }

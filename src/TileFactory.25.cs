@@ -258,7 +258,7 @@ internal static partial class TileFactory {
     private static float Rand(TileBuildContext ctx, float a, float b) => Mathf.Lerp(a, b, (float)ctx.Rng.NextDouble());
 
     // Depth of the lift-bank fascia at x, piecewise linear through its three corners.
-    internal static float ArAtriumSteep(float x) => x <= LbProw.x
+    internal static float WallH(float x) => x <= LbProw.x
         ? Mathf.Lerp(LbFrontW.y, LbProw.y, (x - LbFrontW.x) / (LbProw.x - LbFrontW.x))
         : Mathf.Lerp(LbProw.y, LbFrontE.y, (x - LbProw.x) / (LbFrontE.x - LbProw.x));
 }
