@@ -169,7 +169,7 @@ namespace BackroomsLevel0
             for (int i = 0; i <= 4; i++)
             {
                 Vector3 p = Vector3.Lerp(rA, rB, i / 4f);
-                metalMb.Tube(p, p - railDir * 0.08f + Vector3.down * 0.03f, 0.01f, 6, closed: true);
+                metalMb.Tube(p, p - railDir * 0.08f + Vector3.down * 0.03f, 0.01f, 6, true);
             }
 
             float cTile = b.CeilingTile > 0 ? b.CeilingTile : 0.6f;
@@ -452,7 +452,7 @@ namespace BackroomsLevel0
             {
                 new Vector3(-xMax, y0 - 0.02f, zL),
                 new Vector3( xMax, y0 - 0.02f, zL),
-            }, 0.055f, 10, closed: false, closeEnds: false);
+            }, 0.055f, 10, false, false);
 
             // The water surface sits at y0, level with the dry floor.
             FeatureFactory.PoolWaterAt(ctx, Rect.MinMaxRect(-xMax, zL, xMax, zMax), y0, 1f);

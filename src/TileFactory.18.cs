@@ -198,7 +198,7 @@ namespace BackroomsLevel0
             FeatureFactory.ApplyPoolroomsTwoLevel(ctx, faces);
             // Furniture: lounger near the west wall, plant in the north-east corner half the time.
             FurnitureFactory.PlaceFixed(ctx, PoolroomsPieces.Lounger(ctx), new Vector2(-halfW + DbLedgeD, -halfD + 3f), 90f + ctx.Range(-10f, 10f));
-            if (ctx.Chance(0.5f)) FurnitureFactory.PlaceFixed(ctx, PoolroomsPieces.Plant(ctx), new Vector2(halfW - 1.2f, halfD - 1.2f));
+            if (ctx.Chance(0.5f)) FurnitureFactory.PlaceFixed(ctx, PoolroomsPieces.Plant(ctx), new Vector2(halfW - 1.2f, halfD - 1.2f), 0f);
 
             ctx.Child("BR_NavProbe_Low", new Vector3(-5f, lower + 0.3f, -halfD + DbLedgeD), null, 0);
             ctx.Child("BR_NavProbe_High", new Vector3(-halfW + 1.5f, 0.3f, halfD - 1.5f), null, 0);

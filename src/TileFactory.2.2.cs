@@ -126,36 +126,6 @@ namespace BackroomsLevel0
                 return -n * halfPerp + n * e + a * u + Vector3.up * y;
             }
 
-            float NextDouble()
-            {
-                return (float)rng.NextDouble();
-            }
-
-            float Range(float min, float max)
-            {
-                return Mathf.Lerp(min, max, NextDouble());
-            }
-
-            // Takes the min and max of the two corners, because flipping n or a can reverse the
-            // corner order.
-            void Flat(MeshBuilder mb, float u0, float u1, float e0, float e1,
-                float y, bool up, float uv)
-            {
-                Vector3 p0 = Pt(u0, e0, y);
-                Vector3 p1 = Pt(u1, e1, y);
-                mb.FlatRect(Mathf.Min(p0.x, p1.x), Mathf.Min(p0.z, p1.z),
-                    Mathf.Max(p0.x, p1.x), Mathf.Max(p0.z, p1.z), y, up, uv);
-            }
-
-            void Box(MeshBuilder mb, float u0, float u1, float e0, float e1,
-                float y0, float y1, float vBase, float vScale, bool caps, bool ends)
-            {
-                // Zero or negative extents draw nothing. This is what makes an empty bay edge, or
-                // a reversed span, harmless.
-                if (u1 - u0 < 0.001f || e1 - e0 < 0.001f || y1 - y0 < 0.001f) return;
-                mb.SolidBox(Pt((u0 + u1) / 2f, (e0 + e1) / 2f, (y0 + y1) / 2f),
-                    new Vector3(u1 - u0, y1 - y0, e1 - e0), yaw, 1f, caps, ends);
-            }
 
             // The lip of the tile's own floor slab above the first storey.
             Box(wood, lo, hi, 0f, doorFree, -0.3f, -0.004f, 0f, 0f, false, true);

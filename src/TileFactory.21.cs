@@ -322,7 +322,7 @@ namespace BackroomsLevel0
                 bool s = false, l = false;
                 var b = ctx.Biome;
                 var t = ctx.Spec;
-                if ((b.Id == "L0" || b.Id == "L0D") && b.CeilingTile > 0 && b.Panels == FixturePanel.Off &&
+                if ((b.Id == "L0" || b.Id == "L0D") && b.CeilingTile > 0 && b.Panels == default &&
                     !FeatureFactory.IsVault(ctx) && !t.Tags.Contains("async") && (t.Role & TileRole.Start) == 0)
                 {
                     // Each draw runs in its own numbered stream. Single fixtures win 30% of the

@@ -299,6 +299,8 @@ internal static partial class TileFactory
     static readonly FieldInfo SocketSizeField = typeof(DoorwaySocket)
         .GetField("size", BindingFlags.Instance | BindingFlags.NonPublic);
 
+    private struct WindowPlan { public Dictionary<string, MeshBuilder> parts; }
+
     static MeshBuilder app(string key, ref WindowPlan a)
     {
         // A builder is created and stored on first request for a key.
@@ -307,18 +309,13 @@ internal static partial class TileFactory
         return b;
     }
 
+    private struct PanelContext { public float vBase, vScale; }
+
     static Vector2 aqe(float h, float y, ref PanelContext a) => new(h / 2f, (y - a.vBase) / a.vScale);
 
     internal static readonly List<string> deeperBounds = new();
 
-    /// <summary>
-    /// Position m along a wall run, measured from its left end for a left run and from its right end otherwise.
-    /// </summary>
-    static float aqf(float m, ref WallRun a, ref SegmentSeq b)
-    {
-        if (!b.left) return a.ub - m;
-        return a.ua + m;
-    }
+    private struct WallLetSpec { public System.Random rng; }
 
     static float arj(ref WallLetSpec a) => (float)a.rng.NextDouble();
 

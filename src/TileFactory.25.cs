@@ -47,8 +47,8 @@ internal static partial class TileFactory {
 
             // The ring is drawn 0.004 above the disc so they don't z-fight.
             Vector3 e = BandPoint(p.x, p.y, y - 0.012f, n, a, halfPerp);
-            discs.Disc(e.x, e.z, y - 0.012f, 0.16f);
-            rings.Ring(e.x, e.z, y - 0.008f, 0.16f, 0.22f);
+            discs.Disc(e.x, e.z, y - 0.012f, 0.16f, 20, true);
+            rings.Ring(e.x, e.z, y - 0.008f, 0.16f, 0.22f, 20, true);
 
             // counter is passed by ref, so anchor names stay distinct across calls. Platform
             // anchors get the haze suffix with probability 0.45.

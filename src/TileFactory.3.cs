@@ -122,6 +122,10 @@ namespace BackroomsLevel0
             }
         }
 
+        // A block counts as a pillar when its longer side is under 1.3 and its shorter side over
+        // 0.3, the same test RareSwitch uses.
+        static bool IsPillar(Vector4 b) => Mathf.Max(b.z, b.w) < 1.3f && Mathf.Min(b.z, b.w) > 0.3f;
+
         // A pillar on an aisle is one a player can hide behind: move it off the line, or out.
         // The blocks a walkway crosses, taken as a run and moved together.
         internal static void PillarsOffWalkways(TileBuildContext ctx)

@@ -17,7 +17,7 @@ namespace BackroomsLevel0
             // West and South walls run the full half-extent. The other two are shortened by one
             // ledge at each end so their ledges do not overlap at the corners.
             float halfPerp = evenX ? ctx.HalfD : ctx.HalfW, edge = evenX ? ctx.HalfW : ctx.HalfD, e0 = evenX ? -edge : -(edge - ledge), e1 = -e0;
-            System.Func<float, float, float, Vector3> Pt = (u, t, y) => Outward(side) * u + a * t + Vector3.up * y;
+            System.Func<float, float, float, Vector3> Pt = (u, t, y) => -n * halfPerp + n * t + a * u + Vector3.up * y;
             float yaw = WallPlan.Yaw(a), tbYaw = Mathf.Atan2(n.x, n.z) * Mathf.Rad2Deg;
             MeshBuilder sill = BM("con_wall");
             MeshBuilder wood = BM("furn_wood");
@@ -25,6 +25,37 @@ namespace BackroomsLevel0
             MeshBuilder duct = BM(ChasmDuct);
             MeshBuilder metalBlack = BM("furn_metal_black");
             MeshBuilder pipe = BM(ChasmPipe), kraft = BM(ChasmKraft), rebar = BM(ChasmRebar), railSteel = BM(ChasmSteel);
+            float R(System.Random r)
+            {
+                return (float)r.NextDouble();
+            }
+
+            float Range(System.Random r, float min, float max)
+            {
+                return Mathf.Lerp(min, max, R(r));
+            }
+
+            // Takes the min and max of the two corners, because flipping n or a can reverse the
+            // corner order.
+            void Slab(MeshBuilder mb, float u0, float u1, float e0, float e1,
+                float y, bool up, float uv)
+            {
+                Vector3 p0 = Pt(u0, e0, y);
+                Vector3 p1 = Pt(u1, e1, y);
+                mb.FlatRect(Mathf.Min(p0.x, p1.x), Mathf.Min(p0.z, p1.z),
+                    Mathf.Max(p0.x, p1.x), Mathf.Max(p0.z, p1.z), y, up, uv);
+            }
+
+            void Piece(MeshBuilder mb, float u0, float u1, float e0, float e1,
+                float y0, float y1, float vBase, float vScale, bool caps, bool ends)
+            {
+                // Zero or negative extents draw nothing. This is what makes an empty bay edge, or
+                // a reversed span, harmless.
+                if (u1 - u0 < 0.001f || e1 - e0 < 0.001f || y1 - y0 < 0.001f) return;
+                mb.SolidBox(Pt((u0 + u1) / 2f, (e0 + e1) / 2f, (y0 + y1) / 2f),
+                    new Vector3(u1 - u0, y1 - y0, e1 - e0), yaw, 1f, caps, ends);
+            }
+
             // This stops just below y = 0, as the per-storey sills stop just below fy, so their
             // faces are not coplanar with the floor at that height.
             Piece(sill, e0, e1, 0f, ledge, -0.3f, -0.004f, 0f, 0f, false, true);
@@ -112,8 +143,8 @@ namespace BackroomsLevel0
                             g2 = Mathf.Min(g2, ub - 0.05f);
                             foreach ((float gs, float ge) in new[] { (ua, g1), (g2, ub) })
                             {
-                                Piece(ceil, gs, ge, r, re, top, false, st);
-                                Piece(ceil, gs, ge, r, re, top + 0.035f, true, st);
+                                Slab(ceil, gs, ge, r, re, top, false, st.CeilUv);
+                                Slab(ceil, gs, ge, r, re, top + 0.035f, true, st.CeilUv);
                             }
                             if (R(rng) < 0.55f)
                             {
@@ -125,8 +156,8 @@ namespace BackroomsLevel0
                         }
                         else
                         {
-                            Piece(ceil, ua, ub, r, re, top, false, st);
-                            Piece(ceil, ua, ub, r, re, top + 0.035f, true, st);
+                            Slab(ceil, ua, ub, r, re, top, false, st.CeilUv);
+                            Slab(ceil, ua, ub, r, re, top + 0.035f, true, st.CeilUv);
                         }
                     }
                     // The front lip always uses the wall's own trim, so it stays continuous across
@@ -261,6 +292,20 @@ namespace BackroomsLevel0
                     {
                         bool left = R(rng) < 0.5f;
                         float pl = ub - ua;
+                        // Position m along the parcel, measured from its left end for a left hall and from
+                        // its right end otherwise.
+                        float HbSlot(float m, float ua, bool left)
+                        {
+                            if (!left) return ub - m;
+                            return ua + m;
+                        }
+                        // One block of the hall's walls, m0..m1 along the parcel from the hall's end and
+                        // e0..e1 out from the wall.
+                        void HbBulk(float m0, float m1, float e0, float e1, float y0, float y1)
+                        {
+                            float u0 = HbSlot(m0, ua, left), u1 = HbSlot(m1, ua, left);
+                            Piece(wall, Mathf.Min(u0, u1), Mathf.Max(u0, u1), e0, e1, y0, y1, y0, st.WallV, true, true);
+                        }
                         HbBulk(0.08f, 0.22f, Inset, ledge - 0.02f, fy, top);
                         HbBulk(1.82f, 1.96f, 1.74f, ledge - 0.02f, fy, top);
                         HbBulk(1.82f, pl - Inset, 1.6f, 1.74f, fy, top);
