@@ -81,7 +81,7 @@ namespace BackroomsLevel0
                 // Zoned walls carve extra wall pieces of width baseReach on both sides of the
                 // opening, and the plain segment stops short by that much.
                 float baseReach = zoned ? ZoneReach(ctx, offsets, i, halfLen, face, right, inward) : 0f;
-                ctx.Segment(cursor, left - baseReach);
+                Segment(cursor, left - baseReach);
 
                 MeshBuilder full = walls;
                 GameObject zoneNode = null;
@@ -219,7 +219,21 @@ namespace BackroomsLevel0
                 });
                 cursor = right2 + baseReach;
             }
-            ctx.Segment(cursor, halfLen);
+            Segment(cursor, halfLen);
+
+            // A plain stretch of wall from s0 to s1. Over each cutout it stays open up to cutTop.
+            void Segment(float s0, float s1)
+            {
+                cuts.Sort((p, q) => p.a.CompareTo(q.a));
+                foreach ((float a, float b) in cuts)
+                {
+                    if (b <= s0 || a >= s1) continue;
+                    WallSegment(ctx, walls, surface, face, inward, right, s0, a, 0f, H, uBase);
+                    WallSegment(ctx, walls, surface, face, inward, right, Mathf.Max(s0, a), Mathf.Min(b, s1), cutTop, H, uBase);
+                    s0 = Mathf.Min(b, s1);
+                }
+                WallSegment(ctx, walls, surface, face, inward, right, s0, s1, 0f, H, uBase);
+            }
         }
 
         static void WallSegment(TileBuildContext ctx, MeshBuilder walls,

@@ -359,14 +359,17 @@ namespace BackroomsLevel0
             // vault panels come in pairs: spots without a partner and duplicates go, and a pair shares one state
             if (vault)
             {
+                // A spot's partner is the one mirrored across the ridge, at -x on the same z; -1
+                // when there is none.
+                int VaultLightPartner(int k) => spots.FindIndex(q => Mathf.Abs(q.x + spots[k].x) < 0.01f && Mathf.Abs(q.z - spots[k].z) < 0.01f);
                 // Walking backwards keeps RemoveAt from shifting spots still to visit. FindIndex
                 // keeps only the first spot at each position.
                 for (int k = spots.Count - 1; k >= 0; k--)
-                    if (ctx.VaultLightPartner(k) < 0 || spots.FindIndex(q => q.x == spots[k].x && q.z == spots[k].z) != k)
+                    if (VaultLightPartner(k) < 0 || spots.FindIndex(q => q.x == spots[k].x && q.z == spots[k].z) != k)
                         spots.RemoveAt(k);
                 for (int i = 0; i < spots.Count; i++)
                 {
-                    int j = ctx.VaultLightPartner(i);
+                    int j = VaultLightPartner(i);
                     // j <= i skips spots without a partner and visits each pair once. A pair stays
                     // live if either panel is.
                     if (j <= i) continue;
