@@ -1,0 +1,322 @@
+// Stand-in for UnityEngine.Physics and RaycastHit (Unity's physics engine is not available here): raycasts,
+// linecasts and overlaps test the enabled colliders of active objects as they stand, honouring the layer mask
+// and QueryTriggerInteraction; there is no simulation, so SyncTransforms has nothing to do.
+using System;
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    public enum QueryTriggerInteraction { UseGlobal = 0, Ignore = 1, Collide = 2 }
+
+    public struct RaycastHit
+    {
+        internal Collider m_Collider;
+
+        public Vector3 point { get; set; }
+        public Vector3 normal { get; set; }
+        public float distance { get; set; }
+        public Collider collider => m_Collider;
+        public Transform transform => m_Collider == null ? null : m_Collider.transform;
+    }
+
+    public static class Physics
+    {
+        public const int AllLayers = -1;
+
+        static readonly HashSet<(Collider, Collider)> ignored = new HashSet<(Collider, Collider)>();
+
+        public static void SyncTransforms() { }
+
+        // Kept; without a simulation no contact is made, so it changes no query.
+        public static void IgnoreCollision(Collider collider1, Collider collider2, bool ignore)
+        {
+            if (ignore) ignored.Add((collider1, collider2)); else ignored.Remove((collider1, collider2));
+        }
+
+        static List<Collider> Candidates(int layerMask, QueryTriggerInteraction q)
+        {
+            var list = new List<Collider>();
+            Collider.All.RemoveAll(c => c.destroyed);
+            foreach (var c in Collider.All)
+            {
+                if (!c.Live || (layerMask & (1 << c.gameObject.layer)) == 0) continue;
+                if (c.isTrigger && q == QueryTriggerInteraction.Ignore) continue;
+                list.Add(c);
+            }
+            return list;
+        }
+
+        // Every collider the ray enters within maxDistance, each once at its nearest entry.
+        static List<RaycastHit> Cast(Vector3 origin, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction q)
+        {
+            var hits = new List<RaycastHit>();
+            var dir = direction.normalized;
+            if (dir == Vector3.zero || maxDistance < 0f) return hits;
+            var reach = new Ray(origin, dir);
+            foreach (var c in Candidates(layerMask, q))
+            {
+                var b = c.WorldBounds();
+                b.Expand(1e-3f);
+                if (!b.Contains(origin) && (!b.IntersectRay(reach, out float toBox) || toBox > maxDistance)) continue;
+                if (c.Ray(origin, dir, maxDistance, out float d, out Vector3 n))
+                    hits.Add(new RaycastHit { m_Collider = c, point = origin + dir * d, normal = n, distance = d });
+            }
+            return hits;
+        }
+
+        static bool Nearest(List<RaycastHit> hits, out RaycastHit hitInfo)
+        {
+            hitInfo = default;
+            if (hits.Count == 0) return false;
+            hitInfo = hits[0];
+            foreach (var h in hits) if (h.distance < hitInfo.distance) hitInfo = h;
+            return true;
+        }
+
+        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
+            => Cast(origin, direction, maxDistance, layerMask, queryTriggerInteraction).Count > 0;
+
+        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
+            => Nearest(Cast(origin, direction, maxDistance, layerMask, queryTriggerInteraction), out hitInfo);
+
+        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
+            => Cast(origin, direction, maxDistance, layerMask, queryTriggerInteraction).ToArray();
+
+        public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
+        {
+            var hits = Cast(origin, direction, maxDistance, layerMask, queryTriggerInteraction);
+            int n = Math.Min(hits.Count, results.Length);
+            hits.CopyTo(0, results, 0, n);
+            return n;
+        }
+
+        public static bool Linecast(Vector3 start, Vector3 end, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
+            => Raycast(start, end - start, (end - start).magnitude, layerMask, queryTriggerInteraction);
+
+        public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
+            => Raycast(start, end - start, out hitInfo, (end - start).magnitude, layerMask, queryTriggerInteraction);
+
+        static Collider[] Overlap(Shape q, int layerMask, QueryTriggerInteraction qti)
+        {
+            var found = new List<Collider>();
+            var qb = q.Bounds;
+            foreach (var c in Candidates(layerMask, qti))
+                if (c.WorldBounds().Intersects(qb) && c.Overlaps(q)) found.Add(c);
+            return found.ToArray();
+        }
+
+        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
+            => Overlap(Shape.Capsule(position, position, radius), layerMask, queryTriggerInteraction);
+
+        public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
+            => Overlap(Shape.Box(center, orientation, halfExtents), layerMask, queryTriggerInteraction);
+
+        public static bool CheckSphere(Vector3 position, float radius, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
+            => OverlapSphere(position, radius, layerMask, queryTriggerInteraction).Length > 0;
+
+        public static bool CheckBox(Vector3 center, Vector3 halfExtents, Quaternion orientation, int layermask, QueryTriggerInteraction queryTriggerInteraction)
+            => OverlapBox(center, halfExtents, orientation, layermask, queryTriggerInteraction).Length > 0;
+
+        public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
+            => Overlap(Shape.Capsule(start, end, radius), layerMask, queryTriggerInteraction).Length > 0;
+    }
+
+    // A solid in world space: a capsule (segment A-B grown by R; a sphere when A == B) or an oriented box (centre
+    // C, unit axes U, half extents H). Used both for colliders and for the shapes that overlap queries test.
+    internal sealed class Shape
+    {
+        bool box;
+        Vector3 A, B;
+        float R;
+        Vector3 C, H;
+        Vector3[] U;
+
+        internal static Shape Capsule(Vector3 a, Vector3 b, float r) => new Shape { A = a, B = b, R = r };
+
+        internal static Shape Box(Vector3 center, Quaternion rotation, Vector3 half) => new Shape
+        {
+            box = true,
+            C = center,
+            H = new Vector3(Mathf.Abs(half.x), Mathf.Abs(half.y), Mathf.Abs(half.z)),
+            U = new[] { rotation * Vector3.right, rotation * Vector3.up, rotation * Vector3.forward },
+        };
+
+        internal Bounds Bounds
+        {
+            get
+            {
+                var b = new Bounds();
+                if (box)
+                {
+                    var e = Vector3.zero;
+                    for (int i = 0; i < 3; i++)
+                        e += new Vector3(Mathf.Abs(U[i].x), Mathf.Abs(U[i].y), Mathf.Abs(U[i].z)) * H[i];
+                    b.center = C;
+                    b.extents = e;
+                }
+                else
+                {
+                    b.SetMinMax(Vector3.Min(A, B) - Vector3.one * R, Vector3.Max(A, B) + Vector3.one * R);
+                }
+                return b;
+            }
+        }
+
+        // The point of the solid nearest p (p itself when inside).
+        internal Vector3 Closest(Vector3 p)
+        {
+            if (box)
+            {
+                var q = C;
+                for (int i = 0; i < 3; i++) q += U[i] * Mathf.Clamp(Vector3.Dot(p - C, U[i]), -H[i], H[i]);
+                return q;
+            }
+            var s = OnSegment(A, B, p);
+            var d = p - s;
+            return d.magnitude <= R ? p : s + d.normalized * R;
+        }
+
+        internal static Vector3 OnSegment(Vector3 a, Vector3 b, Vector3 p)
+        {
+            var ab = b - a;
+            float l = Vector3.Dot(ab, ab);
+            return l < 1e-12f ? a : a + ab * Mathf.Clamp01(Vector3.Dot(p - a, ab) / l);
+        }
+
+        // The least distance from segment a-b to a convex set given by its nearest-point function. That distance
+        // is convex along the segment, so a golden-section search finds it.
+        internal static float SegmentDistance(Vector3 a, Vector3 b, Func<Vector3, Vector3> closest)
+        {
+            float At(float t) { var p = Vector3.LerpUnclamped(a, b, t); return (p - closest(p)).magnitude; }
+            if ((b - a).sqrMagnitude < 1e-12f) return At(0f);
+            const float g = 0.618034f;
+            float lo = 0f, hi = 1f, x1 = hi - g * (hi - lo), x2 = lo + g * (hi - lo), f1 = At(x1), f2 = At(x2);
+            for (int i = 0; i < 40; i++)
+            {
+                if (f1 < f2) { hi = x2; x2 = x1; f2 = f1; x1 = hi - g * (hi - lo); f1 = At(x1); }
+                else { lo = x1; x1 = x2; f1 = f2; x2 = lo + g * (hi - lo); f2 = At(x2); }
+            }
+            return Mathf.Min(Mathf.Min(f1, f2), Mathf.Min(At(0f), At(1f)));
+        }
+
+        internal bool Hits(Shape o)
+        {
+            if (!box && !o.box) return SegmentDistance(A, B, p => OnSegment(o.A, o.B, p)) <= R + o.R;
+            if (!box) return SegmentDistance(A, B, o.Closest) <= R;
+            if (!o.box) return SegmentDistance(o.A, o.B, Closest) <= o.R;
+            // two boxes: separating axis test over both boxes' axes and their cross products
+            var axes = new List<Vector3>(U);
+            axes.AddRange(o.U);
+            foreach (var u in U) foreach (var v in o.U) axes.Add(Vector3.Cross(u, v));
+            foreach (var l in axes)
+            {
+                if (l.sqrMagnitude < 1e-10f) continue;
+                if (Mathf.Abs(Vector3.Dot(o.C - C, l)) > Radius(l) + o.Radius(l) + 1e-6f) return false;
+            }
+            return true;
+        }
+
+        float Radius(Vector3 l) => H.x * Mathf.Abs(Vector3.Dot(U[0], l)) + H.y * Mathf.Abs(Vector3.Dot(U[1], l)) + H.z * Mathf.Abs(Vector3.Dot(U[2], l));
+
+        internal bool HitsTriangle(Vector3 a, Vector3 b, Vector3 c)
+        {
+            if (!box) return SegmentDistance(A, B, p => OnTriangle(a, b, c, p)) <= R;
+            var e = new[] { b - a, c - b, a - c };
+            var axes = new List<Vector3>(U) { Vector3.Cross(e[0], e[1]) };
+            foreach (var u in U) foreach (var v in e) axes.Add(Vector3.Cross(u, v));
+            foreach (var l in axes)
+            {
+                if (l.sqrMagnitude < 1e-10f) continue;
+                float pa = Vector3.Dot(a - C, l), pb = Vector3.Dot(b - C, l), pc = Vector3.Dot(c - C, l);
+                float r = Radius(l) + 1e-6f;
+                if (Mathf.Min(pa, Mathf.Min(pb, pc)) > r || Mathf.Max(pa, Mathf.Max(pb, pc)) < -r) return false;
+            }
+            return true;
+        }
+
+        // The point of triangle a-b-c nearest p, by the region p projects into.
+        internal static Vector3 OnTriangle(Vector3 a, Vector3 b, Vector3 c, Vector3 p)
+        {
+            Vector3 ab = b - a, ac = c - a, ap = p - a;
+            float d1 = Vector3.Dot(ab, ap), d2 = Vector3.Dot(ac, ap);
+            if (d1 <= 0f && d2 <= 0f) return a;
+            var bp = p - b;
+            float d3 = Vector3.Dot(ab, bp), d4 = Vector3.Dot(ac, bp);
+            if (d3 >= 0f && d4 <= d3) return b;
+            float vc = d1 * d4 - d3 * d2;
+            if (vc <= 0f && d1 >= 0f && d3 <= 0f) return a + ab * (d1 / (d1 - d3));
+            var cp = p - c;
+            float d5 = Vector3.Dot(ab, cp), d6 = Vector3.Dot(ac, cp);
+            if (d6 >= 0f && d5 <= d6) return c;
+            float vb = d5 * d2 - d1 * d6;
+            if (vb <= 0f && d2 >= 0f && d6 <= 0f) return a + ac * (d2 / (d2 - d6));
+            float va = d3 * d6 - d5 * d4;
+            if (va <= 0f && d4 - d3 >= 0f && d5 - d6 >= 0f) return b + (c - b) * ((d4 - d3) / (d4 - d3 + (d5 - d6)));
+            float den = 1f / (va + vb + vc);
+            return a + ab * (vb * den) + ac * (vc * den);
+        }
+
+        // The ray's entry into the solid, from outside it; a ray that starts inside hits nothing.
+        internal bool Ray(Vector3 o, Vector3 d, float max, out float distance, out Vector3 normal)
+        {
+            distance = 0f; normal = Vector3.zero;
+            if (box)
+            {
+                float enter = float.NegativeInfinity, exit = float.PositiveInfinity;
+                int axis = -1;
+                float side = 0f;
+                for (int i = 0; i < 3; i++)
+                {
+                    float oi = Vector3.Dot(o - C, U[i]), di = Vector3.Dot(d, U[i]);
+                    if (Mathf.Abs(di) < 1e-9f)
+                    {
+                        if (oi < -H[i] || oi > H[i]) return false;
+                        continue;
+                    }
+                    float t1 = (-H[i] - oi) / di, t2 = (H[i] - oi) / di;
+                    if (t1 > t2) { float s = t1; t1 = t2; t2 = s; }
+                    if (t1 > enter) { enter = t1; axis = i; side = di > 0f ? -1f : 1f; }
+                    if (t2 < exit) exit = t2;
+                }
+                if (axis < 0 || enter > exit || enter < 0f || enter > max) return false;
+                distance = enter;
+                normal = U[axis] * side;
+                return true;
+            }
+            if ((o - OnSegment(A, B, o)).magnitude < R) return false;
+            float t = float.PositiveInfinity;
+            Sphere(A, o, d, ref t);
+            Sphere(B, o, d, ref t);
+            // the side of the cylinder between the two ends
+            var ab = B - A;
+            float l = ab.magnitude;
+            if (l > 1e-6f)
+            {
+                var axisDir = ab / l;
+                Vector3 oa = o - A - axisDir * Vector3.Dot(o - A, axisDir), dd = d - axisDir * Vector3.Dot(d, axisDir);
+                float qa = Vector3.Dot(dd, dd), qb = Vector3.Dot(oa, dd), qc = Vector3.Dot(oa, oa) - R * R, h = qb * qb - qa * qc;
+                if (qa > 1e-12f && h >= 0f)
+                {
+                    float tc = (-qb - Mathf.Sqrt(h)) / qa;
+                    float y = Vector3.Dot(o + d * tc - A, axisDir);
+                    if (tc >= 0f && y >= 0f && y <= l && tc < t) t = tc;
+                }
+            }
+            if (t > max) return false;
+            distance = t;
+            var hit = o + d * t;
+            normal = (hit - OnSegment(A, B, hit)).normalized;
+            return true;
+        }
+
+        // The ray's entry into the ball of radius R round c, if nearer than t.
+        void Sphere(Vector3 c, Vector3 o, Vector3 d, ref float t)
+        {
+            var oc = o - c;
+            float b = Vector3.Dot(oc, d), h = b * b - (Vector3.Dot(oc, oc) - R * R);
+            if (h < 0f) return;
+            float ts = -b - Mathf.Sqrt(h);
+            if (ts >= 0f && ts < t) t = ts;
+        }
+    }
+}
