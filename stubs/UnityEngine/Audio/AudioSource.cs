@@ -39,6 +39,10 @@ namespace UnityEngine
         public AudioRolloffMode rolloffMode { get; set; } = AudioRolloffMode.Logarithmic;
         public Audio.AudioMixerGroup outputAudioMixerGroup { get; set; }
 
+        AnimationCurve customRolloff = new AnimationCurve(new Keyframe(0f, 1f), new Keyframe(1f, 0f));
+        public void SetCustomCurve(AudioSourceCurveType type, AnimationCurve curve) => customRolloff = curve;
+        public AnimationCurve GetCustomCurve(AudioSourceCurveType type) => customRolloff;
+
         // Seconds of the clip played so far, on the frame clock.
         float Elapsed => (float)(Time.timeAsDouble - startedAt) * Mathf.Abs(pitch);
 

@@ -14,6 +14,10 @@ namespace UnityEngine
 
         public bool enabled { get; set; } = true;
         public bool isTrigger { get; set; }
+        public PhysicMaterial sharedMaterial { get; set; }
+        // Layers this collider makes contacts with beyond / despite the layer matrix; queries do not use them.
+        public LayerMask includeLayers { get; set; }
+        public LayerMask excludeLayers { get; set; }
 
         public Bounds bounds => Live ? WorldBounds() : new Bounds();
 
@@ -30,6 +34,8 @@ namespace UnityEngine
 
         internal virtual bool Overlaps(Shape q) => false;
     }
+
+    public class PhysicMaterial : Object { }
 
     public class BoxCollider : Collider
     {
