@@ -19,7 +19,7 @@ namespace UnityEngine
 
     public sealed class AudioSource : Behaviour
     {
-        bool playing;
+        bool playing, paused, woken;
         double startedAt;       // frame-clock time at which the clip's first sample plays
         float startOffset;      // where in the clip it started
         double oneShotsUntil;
@@ -46,14 +46,35 @@ namespace UnityEngine
         // Seconds of the clip played so far, on the frame clock.
         float Elapsed => (float)(Time.timeAsDouble - startedAt) * Mathf.Abs(pitch);
 
+        // A clip that has played to its end stops, as Unity's does, and its time goes back to 0. A source
+        // set to play on awake starts when it is first looked at live (the stand-in engine calls no
+        // Awake on engine components), unless it was played or stopped before.
+        void Settle()
+        {
+            if (!woken && isActiveAndEnabled)
+            {
+                woken = true;
+                if (playOnAwake && clip != null && !playing && !paused)
+                {
+                    playing = true;
+                    startOffset = 0f;
+                    startedAt = Time.timeAsDouble;
+                }
+            }
+            if (playing && !loop && (clip == null || startOffset + Elapsed >= clip.length))
+            {
+                playing = false;
+                startOffset = 0f;
+            }
+        }
+
         public bool isPlaying
         {
             get
             {
+                Settle();
                 if (!isActiveAndEnabled) return false;
-                if (Time.timeAsDouble < oneShotsUntil) return true;
-                if (!playing || clip == null) return false;
-                return loop || startOffset + Elapsed < clip.length;
+                return playing || Time.timeAsDouble < oneShotsUntil;
             }
         }
 
@@ -61,6 +82,7 @@ namespace UnityEngine
         {
             get
             {
+                Settle();
                 if (clip == null || clip.length <= 0f) return 0f;
                 if (!playing) return startOffset;
                 float t = startOffset + Mathf.Max(0f, Elapsed);
@@ -68,6 +90,7 @@ namespace UnityEngine
             }
             set
             {
+                Settle();
                 startOffset = value;
                 startedAt = Time.timeAsDouble;
             }
@@ -84,8 +107,10 @@ namespace UnityEngine
         public void PlayScheduled(double time)
         {
             // A stopped or paused source starts where its time was set; a playing one starts over.
+            Settle();
             if (playing) startOffset = 0f;
-            playing = true;
+            playing = woken = true;
+            paused = false;
             startedAt = time;
         }
 
@@ -100,21 +125,26 @@ namespace UnityEngine
 
         public void Stop()
         {
-            playing = false;
+            playing = paused = false;
+            woken = true;
             startOffset = 0f;
             oneShotsUntil = 0;
         }
 
         public void Pause()
         {
+            Settle();
             if (!playing) return;
             startOffset = time;
             playing = false;
+            paused = true;
         }
 
         public void UnPause()
         {
-            if (playing || clip == null) return;
+            Settle();
+            if (!paused) return;
+            paused = false;
             playing = true;
             startedAt = Time.timeAsDouble;
         }
