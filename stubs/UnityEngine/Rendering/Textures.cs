@@ -1,0 +1,346 @@
+// Stand-in for UnityEngine.Texture, Texture2D, RenderTexture, Sprite, Graphics and their enums (Unity's own engine
+// is not available here): a texture keeps its pixels (level 0, rows from the bottom as in Unity), GetPixel(s),
+// SetPixel(s), raw data and Apply work on them; Graphics.Blit and ReadPixels copy pixels through a render texture.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace UnityEngine
+{
+    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, DXT1 = 10, DXT5 = 12, BC7 = 25 }
+    public enum TextureWrapMode { Repeat = 0, Clamp = 1, Mirror = 2, MirrorOnce = 3 }
+    public enum FilterMode { Point = 0, Bilinear = 1, Trilinear = 2 }
+    public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, ARGBHalf = 2, Default = 7 }
+    public enum RenderTextureReadWrite { Default = 0, Linear = 1, sRGB = 2 }
+
+    public class Texture : Object
+    {
+        internal int w, h;
+        internal Color[] pixels = new Color[0];
+
+        public virtual int width { get => w; set => w = value; }
+        public virtual int height { get => h; set => h = value; }
+        public TextureWrapMode wrapModeU { get; set; }
+        public TextureWrapMode wrapModeV { get; set; }
+        public TextureWrapMode wrapModeW { get; set; }
+        public TextureWrapMode wrapMode
+        {
+            get => wrapModeU;
+            set { wrapModeU = value; wrapModeV = value; wrapModeW = value; }
+        }
+        public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
+        public int anisoLevel { get; set; } = 1;
+        public float mipMapBias { get; set; }
+        public bool isDataSRGB { get; internal set; } = true;
+        public virtual bool isReadable => true;
+        public virtual int mipmapCount => 1;
+        public Vector2 texelSize => new Vector2(1f / Math.Max(1, w), 1f / Math.Max(1, h));
+
+        internal Color Pixel(int x, int y) => pixels.Length == 0 ? Color.clear : pixels[y * w + x];
+    }
+
+    public class Texture2D : Texture
+    {
+        TextureFormat fmt;
+        bool mipChain;
+        bool readable = true;
+
+        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true, false) { }
+        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height, textureFormat, mipChain, false) { }
+        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear)
+        {
+            name = "";
+            fmt = textureFormat;
+            this.mipChain = mipChain;
+            isDataSRGB = !linear;
+            Alloc(width, height);
+        }
+        Texture2D() { }
+
+        // A new texture's pixels are cleared to zero.
+        void Alloc(int width, int height)
+        {
+            w = width;
+            h = height;
+            pixels = new Color[Math.Max(0, width) * Math.Max(0, height)];
+        }
+
+        public TextureFormat format => fmt;
+        public override bool isReadable => readable;
+        public override int mipmapCount => mipChain ? 1 + (int)Math.Floor(Math.Log(Math.Max(1, Math.Max(w, h)), 2)) : 1;
+        public override int width { get => w; set => throw new NotSupportedException("Texture2D.width cannot be set; use Reinitialize."); }
+        public override int height { get => h; set => throw new NotSupportedException("Texture2D.height cannot be set; use Reinitialize."); }
+
+        static Texture2D Solid(string n, Color c)
+        {
+            var t = new Texture2D(4, 4, TextureFormat.RGBA32, false) { name = n };
+            for (int i = 0; i < t.pixels.Length; i++) t.pixels[i] = c;
+            return t;
+        }
+        static Texture2D white, black, gray, normal;
+        public static Texture2D whiteTexture => white ?? (white = Solid("UnityWhite", Color.white));
+        public static Texture2D blackTexture => black ?? (black = Solid("UnityBlack", new Color(0, 0, 0, 1)));
+        public static Texture2D grayTexture => gray ?? (gray = Solid("UnityGrey", new Color(0.5f, 0.5f, 0.5f, 0.5f)));
+        public static Texture2D normalTexture => normal ?? (normal = Solid("UnityNormalMap", new Color(0.5f, 0.5f, 1f, 0.5f)));
+
+        // ---- pixels ----
+
+        // Pixels are stored as the format holds them: 8-bit formats are quantised, formats without alpha read 1.
+        Color Store(Color c)
+        {
+            switch (fmt)
+            {
+                case TextureFormat.RGB24:
+                case TextureFormat.DXT1:
+                    c.a = 1f;
+                    return (Color)(Color32)c;
+                case TextureFormat.Alpha8:
+                    return new Color(0, 0, 0, ((Color)(Color32)c).a);
+                default:
+                    return (Color)(Color32)c;
+            }
+        }
+
+        public Color GetPixel(int x, int y)
+        {
+            if (w == 0 || h == 0) return Color.clear;
+            x = Wrap(x, w, wrapModeU);
+            y = Wrap(y, h, wrapModeV);
+            return pixels[y * w + x];
+        }
+
+        static int Wrap(int v, int size, TextureWrapMode mode)
+        {
+            if (mode == TextureWrapMode.Clamp) return Mathf.Clamp(v, 0, size - 1);
+            if (mode == TextureWrapMode.Mirror)
+            {
+                int p = ((v % (2 * size)) + 2 * size) % (2 * size);
+                return p < size ? p : 2 * size - 1 - p;
+            }
+            if (mode == TextureWrapMode.MirrorOnce) { v = Math.Abs(v); return Math.Min(v, size - 1); }
+            return ((v % size) + size) % size;
+        }
+
+        // Bilinear sample at normalised coordinates (pixel centres at (i + 0.5) / size), honouring the wrap mode.
+        public Color GetPixelBilinear(float u, float v)
+        {
+            if (w == 0 || h == 0) return Color.clear;
+            float x = u * w - 0.5f, y = v * h - 0.5f;
+            int x0 = (int)Math.Floor(x), y0 = (int)Math.Floor(y);
+            float fx = x - x0, fy = y - y0;
+            var a = Color.LerpUnclamped(GetPixel(x0, y0), GetPixel(x0 + 1, y0), fx);
+            var b = Color.LerpUnclamped(GetPixel(x0, y0 + 1), GetPixel(x0 + 1, y0 + 1), fx);
+            return Color.LerpUnclamped(a, b, fy);
+        }
+
+        public Color[] GetPixels() => (Color[])pixels.Clone();
+        public Color[] GetPixels(int miplevel) => GetPixels();
+        public Color[] GetPixels(int x, int y, int blockWidth, int blockHeight)
+        {
+            var r = new Color[blockWidth * blockHeight];
+            for (int j = 0; j < blockHeight; j++)
+                for (int i = 0; i < blockWidth; i++) r[j * blockWidth + i] = pixels[(y + j) * w + x + i];
+            return r;
+        }
+        public Color32[] GetPixels32() => pixels.Select(c => (Color32)c).ToArray();
+        public Color32[] GetPixels32(int miplevel) => GetPixels32();
+
+        public void SetPixel(int x, int y, Color color)
+        {
+            if (x < 0 || y < 0 || x >= w || y >= h) return;
+            pixels[y * w + x] = Store(color);
+        }
+
+        public void SetPixels(Color[] colors) => SetPixels(colors, 0);
+        public void SetPixels(Color[] colors, int miplevel)
+        {
+            if (colors == null || colors.Length != pixels.Length) throw new ArgumentException("Texture2D.SetPixels: size of data to be filled was larger than the size of data available in the source array.");
+            if (miplevel != 0) return;
+            for (int i = 0; i < pixels.Length; i++) pixels[i] = Store(colors[i]);
+        }
+        public void SetPixels(int x, int y, int blockWidth, int blockHeight, Color[] colors)
+        {
+            if (colors == null || colors.Length < blockWidth * blockHeight) throw new ArgumentException("Texture2D.SetPixels: size of data to be filled was larger than the size of data available in the source array.");
+            for (int j = 0; j < blockHeight; j++)
+                for (int i = 0; i < blockWidth; i++) SetPixel(x + i, y + j, colors[j * blockWidth + i]);
+        }
+        public void SetPixels32(Color32[] colors) => SetPixels32(colors, 0);
+        public void SetPixels32(Color32[] colors, int miplevel)
+        {
+            if (colors == null || colors.Length != pixels.Length) throw new ArgumentException("Texture2D.SetPixels32: size of data to be filled was larger than the size of data available in the source array.");
+            if (miplevel != 0) return;
+            for (int i = 0; i < pixels.Length; i++) pixels[i] = Store(colors[i]);
+        }
+
+        int BytesPerPixel => fmt == TextureFormat.RGB24 ? 3 : fmt == TextureFormat.Alpha8 ? 1 : 4;
+
+        // Level 0 as the format lays it out (compressed formats are kept as RGBA32 here).
+        public byte[] GetRawTextureData()
+        {
+            int bpp = BytesPerPixel;
+            var data = new byte[pixels.Length * bpp];
+            for (int i = 0; i < pixels.Length; i++)
+            {
+                Color32 c = pixels[i];
+                int o = i * bpp;
+                if (bpp == 1) data[o] = c.a;
+                else if (bpp == 3) { data[o] = c.r; data[o + 1] = c.g; data[o + 2] = c.b; }
+                else if (fmt == TextureFormat.ARGB32) { data[o] = c.a; data[o + 1] = c.r; data[o + 2] = c.g; data[o + 3] = c.b; }
+                else { data[o] = c.r; data[o + 1] = c.g; data[o + 2] = c.b; data[o + 3] = c.a; }
+            }
+            return data;
+        }
+
+        public void LoadRawTextureData(byte[] data) => SetPixelData(data, 0);
+        public void SetPixelData(byte[] data, int mipLevel, int sourceDataStartIndex = 0)
+        {
+            if (mipLevel != 0) return;
+            int bpp = BytesPerPixel;
+            if (data == null || data.Length - sourceDataStartIndex < pixels.Length * bpp) throw new ArgumentException("Texture2D.SetPixelData: not enough data provided (will result in overread).");
+            for (int i = 0; i < pixels.Length; i++)
+            {
+                int o = sourceDataStartIndex + i * bpp;
+                Color32 c;
+                if (bpp == 1) c = new Color32(0, 0, 0, data[o]);
+                else if (bpp == 3) c = new Color32(data[o], data[o + 1], data[o + 2], 255);
+                else if (fmt == TextureFormat.ARGB32) c = new Color32(data[o + 1], data[o + 2], data[o + 3], data[o]);
+                else c = new Color32(data[o], data[o + 1], data[o + 2], data[o + 3]);
+                pixels[i] = c;
+            }
+        }
+
+        // Uploading is the GPU's part; the pixels stay as set. makeNoLongerReadable is remembered in isReadable.
+        public void Apply() => Apply(true, false);
+        public void Apply(bool updateMipmaps) => Apply(updateMipmaps, false);
+        public void Apply(bool updateMipmaps, bool makeNoLongerReadable)
+        {
+            if (makeNoLongerReadable) readable = false;
+        }
+
+        // Block compression to DXT1 (no alpha) or DXT5 (alpha); the pixels are kept as they were.
+        public void Compress(bool highQuality)
+        {
+            if (fmt == TextureFormat.DXT1 || fmt == TextureFormat.DXT5 || fmt == TextureFormat.BC7) return;
+            if (w % 4 != 0 || h % 4 != 0) return;
+            fmt = fmt == TextureFormat.RGB24 ? TextureFormat.DXT1 : TextureFormat.DXT5;
+        }
+
+        public bool Reinitialize(int width, int height) => Reinitialize(width, height, fmt, mipChain);
+        public bool Reinitialize(int width, int height, TextureFormat format, bool hasMipMap)
+        {
+            fmt = format;
+            mipChain = hasMipMap;
+            Alloc(width, height);
+            return true;
+        }
+        public bool Resize(int width, int height) => Reinitialize(width, height);
+        public bool Resize(int width, int height, TextureFormat format, bool hasMipMap) => Reinitialize(width, height, format, hasMipMap);
+
+        // Reads from RenderTexture.active into this texture at (destX, destY).
+        public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps = true)
+        {
+            var rt = RenderTexture.active;
+            if (rt == null) return;
+            for (int y = 0; y < (int)source.height; y++)
+                for (int x = 0; x < (int)source.width; x++)
+                {
+                    int sx = (int)source.x + x, sy = (int)source.y + y;
+                    if (sx < 0 || sy < 0 || sx >= rt.width || sy >= rt.height) continue;
+                    SetPixel(destX + x, destY + y, rt.Pixel(sx, sy));
+                }
+        }
+
+        internal void LoadDecoded(int width, int height, Color32[] rowsFromBottom, bool alpha)
+        {
+            fmt = alpha ? TextureFormat.ARGB32 : TextureFormat.RGB24;
+            Alloc(width, height);
+            for (int i = 0; i < pixels.Length; i++) pixels[i] = rowsFromBottom[i];
+        }
+    }
+
+    public class RenderTexture : Texture
+    {
+        static readonly List<RenderTexture> pool = new List<RenderTexture>();
+        bool created;
+
+        public RenderTexture(int width, int height, int depth) : this(width, height, depth, RenderTextureFormat.Default) { }
+        public RenderTexture(int width, int height, int depth, RenderTextureFormat format)
+        {
+            name = "";
+            w = width;
+            h = height;
+            this.depth = depth;
+            this.format = format;
+        }
+        RenderTexture() { }
+
+        public static RenderTexture active { get; set; }
+        public int depth { get; set; }
+        public RenderTextureFormat format { get; set; }
+        public bool enableRandomWrite { get; set; }
+        public bool useMipMap { get; set; }
+        public bool autoGenerateMips { get; set; } = true;
+        public int antiAliasing { get; set; } = 1;
+
+        public bool Create()
+        {
+            if (!created) pixels = new Color[w * h];
+            created = true;
+            return true;
+        }
+        public bool IsCreated() => created;
+        public void Release()
+        {
+            created = false;
+            pixels = new Color[0];
+        }
+
+        public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format, RenderTextureReadWrite readWrite)
+        {
+            var rt = pool.FirstOrDefault(r => r.w == width && r.h == height && r.depth == depthBuffer && r.format == format && r.isDataSRGB == (readWrite != RenderTextureReadWrite.Linear));
+            if (rt != null) pool.Remove(rt);
+            else rt = new RenderTexture(width, height, depthBuffer, format) { name = "TempBuffer", isDataSRGB = readWrite != RenderTextureReadWrite.Linear };
+            rt.Create();
+            return rt;
+        }
+        public static void ReleaseTemporary(RenderTexture temp)
+        {
+            if (temp != null && !pool.Contains(temp)) pool.Add(temp);
+        }
+
+        internal void Fill(Func<float, float, Color> sample)
+        {
+            Create();
+            for (int y = 0; y < h; y++)
+                for (int x = 0; x < w; x++) pixels[y * w + x] = sample((x + 0.5f) / w, (y + 0.5f) / h);
+        }
+    }
+
+    public static class Graphics
+    {
+        // Copies source into dest, resampled to dest's size (bilinear for filtered textures).
+        public static void Blit(Texture source, RenderTexture dest)
+        {
+            if (source == null || dest == null) return;
+            if (source is Texture2D t2)
+                dest.Fill((u, v) => t2.filterMode == FilterMode.Point ? t2.GetPixel((int)(u * t2.width), (int)(v * t2.height)) : t2.GetPixelBilinear(u, v));
+            else
+                dest.Fill((u, v) => source.w == 0 || source.h == 0 ? Color.clear : source.Pixel(Math.Min(source.w - 1, (int)(u * source.w)), Math.Min(source.h - 1, (int)(v * source.h))));
+        }
+    }
+
+    public sealed class Sprite : Object
+    {
+        Sprite() { }
+        public Texture2D texture { get; private set; }
+        public Rect rect { get; private set; }
+        public Vector2 pivot { get; private set; }
+        public float pixelsPerUnit { get; private set; } = 100f;
+        public Bounds bounds => new Bounds(new Vector3((rect.width / 2f - pivot.x) / pixelsPerUnit, (rect.height / 2f - pivot.y) / pixelsPerUnit, 0), new Vector3(rect.width / pixelsPerUnit, rect.height / pixelsPerUnit, 0));
+
+        // pivot is given relative to the rect (0..1) and kept in pixels, as Sprite.pivot reports it.
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => Create(texture, rect, pivot, 100f);
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit)
+            => new Sprite { texture = texture, rect = rect, pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height), pixelsPerUnit = pixelsPerUnit, name = texture != null ? texture.name : "" };
+    }
+}
