@@ -96,6 +96,83 @@ namespace UnityEngine
 
     public class MeshCollider : Collider
     {
+        Mesh mesh;
+        // The mesh is read when first needed after it is assigned, as Unity bakes it on assignment: later edits
+        // to the mesh count only once it is assigned again. World positions are kept while the pose holds.
+        [System.NonSerialized] Vector3[] local, world;
+        [System.NonSerialized] int[] tris;
+        [System.NonSerialized] Matrix4x4 worldPose;
+        [System.NonSerialized] Bounds worldBounds;
+
+        public Mesh sharedMesh
+        {
+            get => mesh;
+            set { mesh = value; local = null; }
+        }
+
         public bool convex { get; set; }
+
+        bool Baked()
+        {
+            if (mesh == null) return false;
+            if (local == null)
+            {
+                local = mesh.vertices;
+                tris = mesh.triangles;
+                world = null;
+            }
+            var m = transform.localToWorldMatrix;
+            if (world == null || m != worldPose)
+            {
+                worldPose = m;
+                world = new Vector3[local.Length];
+                for (int i = 0; i < local.Length; i++) world[i] = m.MultiplyPoint3x4(local[i]);
+                worldBounds = new Bounds(world.Length > 0 ? world[0] : transform.position, Vector3.zero);
+                foreach (var v in world) worldBounds.Encapsulate(v);
+            }
+            return true;
+        }
+
+        internal override Bounds WorldBounds() => Baked() ? worldBounds : base.WorldBounds();
+
+        // The nearest front face the ray meets (back faces let it through, as Unity's do).
+        internal override bool Ray(Vector3 origin, Vector3 dir, float max, out float distance, out Vector3 normal)
+        {
+            distance = float.PositiveInfinity; normal = Vector3.zero;
+            if (!Baked()) return false;
+            for (int i = 0; i + 2 < tris.Length; i += 3)
+            {
+                Vector3 a = world[tris[i]], e1 = world[tris[i + 1]] - a, e2 = world[tris[i + 2]] - a;
+                var pv = Vector3.Cross(dir, e2);
+                float det = Vector3.Dot(e1, pv);
+                if (det < 1e-12f) continue;
+                var tv = origin - a;
+                float u = Vector3.Dot(tv, pv) / det;
+                if (u < 0f || u > 1f) continue;
+                var qv = Vector3.Cross(tv, e1);
+                float v = Vector3.Dot(dir, qv) / det;
+                if (v < 0f || u + v > 1f) continue;
+                float t = Vector3.Dot(e2, qv) / det;
+                if (t < 0f || t > max || t >= distance) continue;
+                distance = t;
+                normal = Vector3.Cross(e1, e2).normalized;
+            }
+            return normal != Vector3.zero;
+        }
+
+        internal override bool Overlaps(Shape q)
+        {
+            if (!Baked()) return false;
+            var qb = q.Bounds;
+            for (int i = 0; i + 2 < tris.Length; i += 3)
+            {
+                Vector3 a = world[tris[i]], b = world[tris[i + 1]], c = world[tris[i + 2]];
+                var tb = new Bounds(a, Vector3.zero);
+                tb.Encapsulate(b);
+                tb.Encapsulate(c);
+                if (tb.Intersects(qb) && q.HitsTriangle(a, b, c)) return true;
+            }
+            return false;
+        }
     }
 }
