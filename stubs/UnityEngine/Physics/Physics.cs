@@ -25,7 +25,9 @@ namespace UnityEngine
 
         static readonly HashSet<(Collider, Collider)> ignored = new HashSet<(Collider, Collider)>();
 
-        public static void SyncTransforms() { }
+        // Colliders take their poses from the transforms each frame and at each SyncTransforms.
+        internal static int Syncs;
+        public static void SyncTransforms() => Syncs++;
 
         // Kept; without a simulation no contact is made, so it changes no query.
         public static void IgnoreCollision(Collider collider1, Collider collider2, bool ignore)
@@ -33,16 +35,20 @@ namespace UnityEngine
             if (ignore) ignored.Add((collider1, collider2)); else ignored.Remove((collider1, collider2));
         }
 
-        static List<Collider> Candidates(int layerMask, QueryTriggerInteraction q)
+        // The colliders a query with this mask may meet whose shapes' bounds pass the test; destroyed ones are
+        // dropped from the list as they are met.
+        static List<Collider> Candidates(int layerMask, QueryTriggerInteraction q, Func<Bounds, bool> near)
         {
             var list = new List<Collider>();
-            Collider.All.RemoveAll(c => c.destroyed);
+            int gone = 0;
             foreach (var c in Collider.All)
             {
-                if (!c.Live || (layerMask & (1 << c.gameObject.layer)) == 0) continue;
+                if (c.destroyed) { gone++; continue; }
+                if (!c.enabled || c.owner == null || (layerMask & (1 << c.owner.layer)) == 0) continue;
                 if (c.isTrigger && q == QueryTriggerInteraction.Ignore) continue;
-                list.Add(c);
+                if (near(c.World.Bounds) && c.owner.activeInHierarchy) list.Add(c);
             }
+            if (gone > 0) Collider.All.RemoveAll(c => c.destroyed);
             return list;
         }
 
@@ -53,14 +59,14 @@ namespace UnityEngine
             var dir = direction.normalized;
             if (dir == Vector3.zero || maxDistance < 0f) return hits;
             var reach = new Ray(origin, dir);
-            foreach (var c in Candidates(layerMask, q))
+            bool Near(Bounds b)
             {
-                var b = c.WorldBounds();
                 b.Expand(1e-3f);
-                if (!b.Contains(origin) && (!b.IntersectRay(reach, out float toBox) || toBox > maxDistance)) continue;
-                if (c.Ray(origin, dir, maxDistance, out float d, out Vector3 n))
-                    hits.Add(new RaycastHit { m_Collider = c, point = origin + dir * d, normal = n, distance = d });
+                return b.Contains(origin) || b.IntersectRay(reach, out float toBox) && toBox <= maxDistance;
             }
+            foreach (var c in Candidates(layerMask, q, Near))
+                if (c.World.Ray(origin, dir, maxDistance, out float d, out Vector3 n))
+                    hits.Add(new RaycastHit { m_Collider = c, point = origin + dir * d, normal = n, distance = d });
             return hits;
         }
 
@@ -98,11 +104,8 @@ namespace UnityEngine
 
         static Collider[] Overlap(Shape q, int layerMask, QueryTriggerInteraction qti)
         {
-            var found = new List<Collider>();
             var qb = q.Bounds;
-            foreach (var c in Candidates(layerMask, qti))
-                if (c.WorldBounds().Intersects(qb) && c.Overlaps(q)) found.Add(c);
-            return found.ToArray();
+            return Candidates(layerMask, qti, qb.Intersects).FindAll(c => q.Hits(c.World)).ToArray();
         }
 
         public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
@@ -121,45 +124,52 @@ namespace UnityEngine
             => Overlap(Shape.Capsule(start, end, radius), layerMask, queryTriggerInteraction).Length > 0;
     }
 
-    // A solid in world space: a capsule (segment A-B grown by R; a sphere when A == B) or an oriented box (centre
-    // C, unit axes U, half extents H). Used both for colliders and for the shapes that overlap queries test.
+    // A shape in world space: a capsule (segment A-B grown by R; a sphere when A == B), an oriented box (centre
+    // C, unit axes U, half extents H) or a mesh's triangles (vertices V, indices T). Colliders have one, and
+    // overlap queries test theirs (a capsule or a box) against it.
     internal sealed class Shape
     {
         bool box;
         Vector3 A, B;
         float R;
         Vector3 C, H;
-        Vector3[] U;
+        Vector3[] U, V;
+        int[] T;
+        internal Bounds Bounds;
 
-        internal static Shape Capsule(Vector3 a, Vector3 b, float r) => new Shape { A = a, B = b, R = r };
-
-        internal static Shape Box(Vector3 center, Quaternion rotation, Vector3 half) => new Shape
+        internal static Shape Mesh(Vector3[] vertices, int[] triangles)
         {
-            box = true,
-            C = center,
-            H = new Vector3(Mathf.Abs(half.x), Mathf.Abs(half.y), Mathf.Abs(half.z)),
-            U = new[] { rotation * Vector3.right, rotation * Vector3.up, rotation * Vector3.forward },
-        };
+            var s = new Shape { V = vertices, T = triangles };
+            if (vertices.Length > 0) s.Bounds = new Bounds(vertices[0], Vector3.zero);
+            foreach (var v in vertices) s.Bounds.Encapsulate(v);
+            return s;
+        }
 
-        internal Bounds Bounds
+        internal static Shape Capsule(Vector3 a, Vector3 b, float r)
         {
-            get
+            var s = new Shape { A = a, B = b, R = r };
+            s.Bounds.SetMinMax(Vector3.Min(a, b) - Vector3.one * r, Vector3.Max(a, b) + Vector3.one * r);
+            return s;
+        }
+
+        internal static Shape Box(Vector3 center, Quaternion rotation, Vector3 half)
+            => Box(center, rotation * Vector3.right, rotation * Vector3.up, rotation * Vector3.forward, half);
+
+        // A box along three axes, each half as long as its vector's length times half's part.
+        internal static Shape Box(Vector3 center, Vector3 x, Vector3 y, Vector3 z, Vector3 half)
+        {
+            var s = new Shape
             {
-                var b = new Bounds();
-                if (box)
-                {
-                    var e = Vector3.zero;
-                    for (int i = 0; i < 3; i++)
-                        e += new Vector3(Mathf.Abs(U[i].x), Mathf.Abs(U[i].y), Mathf.Abs(U[i].z)) * H[i];
-                    b.center = C;
-                    b.extents = e;
-                }
-                else
-                {
-                    b.SetMinMax(Vector3.Min(A, B) - Vector3.one * R, Vector3.Max(A, B) + Vector3.one * R);
-                }
-                return b;
-            }
+                box = true,
+                C = center,
+                H = new Vector3(Mathf.Abs(half.x) * x.magnitude, Mathf.Abs(half.y) * y.magnitude, Mathf.Abs(half.z) * z.magnitude),
+                U = new[] { x.normalized, y.normalized, z.normalized },
+            };
+            var e = Vector3.zero;
+            for (int i = 0; i < 3; i++)
+                e += new Vector3(Mathf.Abs(s.U[i].x), Mathf.Abs(s.U[i].y), Mathf.Abs(s.U[i].z)) * s.H[i];
+            s.Bounds = new Bounds(center, e * 2f);
+            return s;
         }
 
         // The point of the solid nearest p (p itself when inside).
@@ -201,6 +211,19 @@ namespace UnityEngine
 
         internal bool Hits(Shape o)
         {
+            if (o.V != null)
+            {
+                var qb = Bounds;
+                for (int i = 0; i + 2 < o.T.Length; i += 3)
+                {
+                    Vector3 a = o.V[o.T[i]], b = o.V[o.T[i + 1]], c = o.V[o.T[i + 2]];
+                    var tb = new Bounds(a, Vector3.zero);
+                    tb.Encapsulate(b);
+                    tb.Encapsulate(c);
+                    if (tb.Intersects(qb) && HitsTriangle(a, b, c)) return true;
+                }
+                return false;
+            }
             if (!box && !o.box) return SegmentDistance(A, B, p => OnSegment(o.A, o.B, p)) <= R + o.R;
             if (!box) return SegmentDistance(A, B, o.Closest) <= R;
             if (!o.box) return SegmentDistance(o.A, o.B, Closest) <= o.R;
@@ -256,10 +279,33 @@ namespace UnityEngine
             return a + ab * (vb * den) + ac * (vc * den);
         }
 
-        // The ray's entry into the solid, from outside it; a ray that starts inside hits nothing.
+        // The ray's entry into the solid, from outside it; a ray that starts inside hits nothing. On a mesh, the
+        // nearest front face the ray meets (back faces let it through, as Unity's do).
         internal bool Ray(Vector3 o, Vector3 d, float max, out float distance, out Vector3 normal)
         {
             distance = 0f; normal = Vector3.zero;
+            if (V != null)
+            {
+                distance = float.PositiveInfinity;
+                for (int i = 0; i + 2 < T.Length; i += 3)
+                {
+                    Vector3 a = V[T[i]], e1 = V[T[i + 1]] - a, e2 = V[T[i + 2]] - a;
+                    var pv = Vector3.Cross(d, e2);
+                    float det = Vector3.Dot(e1, pv);
+                    if (det < 1e-12f) continue;
+                    var tv = o - a;
+                    float u = Vector3.Dot(tv, pv) / det;
+                    if (u < 0f || u > 1f) continue;
+                    var qv = Vector3.Cross(tv, e1);
+                    float v = Vector3.Dot(d, qv) / det;
+                    if (v < 0f || u + v > 1f) continue;
+                    float at = Vector3.Dot(e2, qv) / det;
+                    if (at < 0f || at > max || at >= distance) continue;
+                    distance = at;
+                    normal = Vector3.Cross(e1, e2).normalized;
+                }
+                return normal != Vector3.zero;
+            }
             if (box)
             {
                 float enter = float.NegativeInfinity, exit = float.PositiveInfinity;
