@@ -1,6 +1,6 @@
 // Stand-in for UnityEngine.Physics and RaycastHit (Unity's physics engine is not available here): raycasts,
-// linecasts and overlaps test the enabled colliders of active objects as they stand, honouring the layer mask
-// and QueryTriggerInteraction; there is no simulation, so SyncTransforms has nothing to do.
+// linecasts and overlaps test the enabled colliders of active objects, honouring the layer mask and
+// QueryTriggerInteraction. Colliders follow their transforms each frame and at SyncTransforms; nothing is simulated.
 using System;
 using System.Collections.Generic;
 
