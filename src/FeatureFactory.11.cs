@@ -42,6 +42,189 @@ namespace BackroomsLevel0
             }));
         }
 
+        // Console under a mirror on the back wall, coat stand in the back corner, a potted plant by the front wall,
+        // a shoe bench and umbrella stand by the front wall and a shoe rack against the back wall
+        private static void FoyerFurniture(TileBuildContext ctx, float z0, float zb, float fw)
+        {
+            float backWall = zb - PanelLift;
+            var console = EntryPieces.ConsoleTable(ctx);
+            FurnitureFactory.PlaceFixed(ctx, console, new Vector2(-3.4f, backWall - console.HalfZ), facingDeg: 180f);
+            FurnitureFactory.PlaceFixed(ctx, EntryPieces.WallMirror(ctx), new Vector2(-3.4f, backWall - 0.03f), facingDeg: 180f, surfaceY: 1.35f);
+            FurnitureFactory.PlaceFixed(ctx, EntryPieces.CoatStand(ctx), new Vector2(-fw + 0.45f, backWall - 0.45f), facingDeg: 140f);
+            FurnitureFactory.PlaceFixed(ctx, EntryPieces.PottedPlant(ctx), new Vector2(-fw + 0.45f, z0 + 0.45f), facingDeg: 30f);
+
+            var bench = EntryPieces.ShoeBench(ctx);
+            FurnitureFactory.PlaceFixed(ctx, bench, new Vector2(FrontDoorTop, z0 + bench.HalfZ + 0.12f));
+            FurnitureFactory.PlaceFixed(ctx, EntryPieces.UmbrellaStand(ctx), new Vector2(1.75f, z0 + OutpostWall));
+            var cabinet = EntryPieces.ShoeRack(ctx);
+            FurnitureFactory.PlaceFixed(ctx, cabinet, new Vector2(FrontDoorTop, backWall - cabinet.HalfZ), facingDeg: 180f);
+        }
+
+        // Three wall lanterns on the front face: one above the door and one at each end
+        private static void PorchLights(TileBuildContext ctx, float zf)
+        {
+            var drops = new[] {
+                new Vector3(0f, 3.98f, zf),
+                new Vector3(-5.25f, 2.65f, zf),
+                new Vector3(5.25f, 2.65f, zf),
+            };
+            var trim = ctx.Mesh(GapKey);
+            var jewel = ctx.Mesh("ent_porchbulb");
+            for (int i = 0; i < drops.Length; i++)
+            {
+                var d = drops[i];
+                // Every lantern is pushed out along −z from the front wall, so all parts sit in
+                // front of zf.
+                var away = Vector3.back; // street, lawn
+
+                // Back plate, arm, four corner posts, roof and cap, bottom plate and the glass
+                trim.SolidBox(d + away * 0.015f, new Vector3(CurbT, RiseH, 0.03f), 0f, 1f);
+                trim.SolidBox(d + away * 0.08f + Vector3.up * PanelLift, new Vector3(0.03f, 0.03f, 0.1f), 0f, 1f);
+                var housing = d + away * 0.17f;
+                foreach (float hx in new[] { -0.075f, 0.075f })
+                    foreach (float hz in new[] { -0.075f, 0.075f })
+                        trim.SolidBox(housing + new Vector3(hx, 0f, hz), new Vector3(0.018f, RiseH, 0.018f), 0f, 1f);
+                trim.SolidBox(housing + Vector3.up * 0.135f, new Vector3(0.2f, 0.035f, 0.2f), 0f, 1f);
+                trim.SolidBox(housing + Vector3.up * 0.165f, new Vector3(0.1f, 0.03f, 0.1f), 0f, 1f);
+                trim.SolidBox(housing - Vector3.up * 0.125f, new Vector3(0.17f, PanelLift, 0.17f), 0f, 1f, true, true);
+                jewel.SolidBox(housing, new Vector3(0.12f, 0.2f, 0.12f), 0f, 1f, true, true);
+                // The anchor is offset outward from the housing centre by SlabD.
+                ctx.Child("LightAnchor_S_porch" + i, housing + away * SlabD);
+            }
+        }
+
+        // The porch deck in front of the house, from zd out to the front wall at zf
+        private static void Porch(TileBuildContext ctx, float zf, float zd)
+        {
+            var deck = ctx.Mesh("ent_deck");
+            var trim = ctx.Mesh(PlateKey);
+
+            // Railing between two posts: top rail, bottom rail, balusters and a sound-clear collider
+            void Rail(Vector3 a, Vector3 b)
+            {
+                var d = b - a;
+                float len = d.magnitude;
+
+                // The angle is negated because SolidBox turns about y the opposite way to Atan2's
+                // x-to-z angle.
+                float deg = -Mathf.Atan2(d.z, d.x) * Mathf.Rad2Deg;
+                trim.SolidBox((a + b) / 2f + Vector3.up * 1.12f, new Vector3(len, 0.07f, 0.09f), deg, 1f);
+
+                trim.SolidBox((a + b) / 2f + Vector3.up * RiseH, new Vector3(len, SlabD, 0.06f), deg, 1f);
+
+                // Baluster count follows the rail length, at least one, and the loop starts at 1
+                // so no baluster lands on the end posts.
+                int posts = Mathf.Max(1, Mathf.RoundToInt(len / HalfWallT));
+                for (int i = 1; i < posts; i++)
+                    trim.SolidBox(a + d * (i / (float)posts) + Vector3.up * 0.68f, new Vector3(0.045f, 0.88f, 0.045f), deg, 1f);
+
+                // SoundClear is set only around this collider and cleared straight after, so no
+                // other collider made later picks it up.
+                ctx.SoundClear = true;
+                ctx.Collider((a + b) / 2f + Vector3.up * 0.62f, new Vector3(len, 1f, 0.12f), deg);
+                ctx.SoundClear = false;
+            }
+
+            // Deck slab with plank seams across it
+            var dc = new Vector3(0f, 0.06f, (zf + zd) / 2f);
+            var ds = new Vector3(12.2f, 0.12f, zf - zd);
+            deck.SolidBox(dc, ds, 0f, 1f, true);
+            SafeFloorCollider(ctx, dc, ds);
+            // Seams start one spacing in from zd and stop before zf, so no seam lies on the deck
+            // edges.
+            for (float rz = zd + CurbH; rz < zf; rz += CurbH)
+                ctx.Mesh("old_wood_dark").FlatRect(-6.1f, rz - 0.006f, 6.1f, rz + 0.006f, 0.122f, true, 1f);
+
+            // Door mat in front of the door
+            ctx.Mesh("ent_mat").FlatRect(-ColumnW, zf - 0.8f, ColumnW, zf - 0.1f, 0.126f, true, 1f);
+
+            // Railings along each side and across the front edge, leaving the steps open in the middle
+            foreach (float rs in new[] { -1f, 1f })
+            {
+                // The front rails start at ±1.3 m, leaving a 2.6 m gap in the middle for the
+                // steps.
+                var o = new Vector3(rs * 6f, 0f, zd + 0.06f);
+                var f = new Vector3(rs * 6f, 0f, zf - SlabD);
+                var i = new Vector3(rs * 1.3f, 0f, zd + 0.06f);
+
+                Rail(o, f);   // side run back to the house
+                Rail(i, o);   // front run out to the corner
+                foreach (var post in new[] { o, i })
+                {
+                    trim.SolidBox(post + Vector3.up * 0.72f, new Vector3(CurbT, BrickUv, CurbT), 0f, 1f, true);
+                    trim.SolidBox(post + Vector3.up * 1.36f, new Vector3(0.18f, 0.06f, 0.18f), 0f, 1f, true); // post cap
+                }
+            }
+
+            // Two weathered chairs facing the house
+            foreach (float cx in new[] { 3.4f, 4.6f })
+                FurnitureFactory.PlaceFixed(ctx, LawnChair(), new Vector2(cx, (zf + zd) / 2f + CurbH), 180f + ctx.Range(-12f, 12f), 0.12f);
+        }
+
+        // Yard: a concrete path out from the porch, side fences, the power pole, a street lamp,
+        // hedges along the back and some junk left lying on the lawn
+        private static void Yard(TileBuildContext ctx, float zf, float zd, float hw, float hd)
+        {
+            // Concrete path with expansion joints
+            ctx.Mesh("ent_concrete").FlatRect(
+                -BrickUv, -hd + 0.1f, BrickUv, zd, 0.006f, true, 2f);
+
+            // Joints run from one spacing below zd toward the far end and stop 1 m short of it, so
+            // none falls on the path's end.
+            for (float sz = zd - DeckD; sz > -hd + 1f; sz -= DeckD)
+                ctx.Mesh("old_wood_dark").FlatRect(
+                    -BrickUv, sz - 0.015f, BrickUv, sz + 0.015f, 0.008f, true, 1f);
+
+            foreach (float sx in new[] { -1f, 1f })
+                FurnitureFactory.PlaceFixed(ctx, LatticeFence(3f),
+                    new Vector2(sx * 8.6f, hd - 0.1f - 0.12f), facingDeg: 180f);
+
+            PowerPole(ctx, -hw + 2.2f, hd - PlatX, hw, hd);
+            ParkLamp(ctx, -7.6f, zd - BrickUv);
+
+            Hedges(ctx, hd);
+
+            // A mower left on the lawn, then shoes, a cap and a pile of clothes
+            float nx = ctx.Range(5f, FireRoomOpeningW) * (ctx.Chance(0.5f) ? 1f : -1f);
+            float nz = ctx.Range(-7f, 4f);
+            FurnitureFactory.PlaceFixed(ctx, Mower(nx, nz),
+                new Vector2(ctx.Range(3.5f, 6.5f), ctx.Range(zd - 6f, zd - 3f)),
+                ctx.Range(0f, 360f), -ctx.Range(0.07f, 0.12f));
+            for (int i = 0; i < 2; i++)
+                FurnitureFactory.PlaceFixed(ctx, Shoe(), new Vector2(ctx.Range(5f, hw - 2f), ctx.Range(-hd + 3f, zd - 4f)), ctx.Range(0f, 360f));
+            FurnitureFactory.PlaceFixed(ctx, Cap(), new Vector2(ctx.Range(2f, 5f), ctx.Range(-hd + 4f, zd - 3f)), ctx.Range(0f, 360f));
+            FurnitureFactory.PlaceFixed(ctx, DirtyPieces.ClothesPile(ctx), new Vector2(ctx.Range(-4f, -2f), ctx.Range(-hd + 5f, zd - 4f)), ctx.Range(0f, 360f));
+        }
+
+        // Wooden power pole with a crossarm, a transformer and wires sagging off toward the edges of the yard
+        private static void PowerPole(
+            TileBuildContext ctx, float x, float z, float hw, float hd)
+        {
+            float poleH = ctx.H - 0.1f;
+            var wood = ctx.Mesh("old_wood_dark");
+            var ironwork = ctx.Mesh(MetalKey);
+            var iron = ctx.Mesh(GapKey);
+
+            wood.Cylinder(new Vector3(x, 0f, z), 0.17f, poleH, 12, true, false);
+            ctx.Collider(new Vector3(x, poleH / 2f, z), new Vector3(0.34f, poleH, 0.34f), 0f);
+            // Marking the cells around the pole blocked keeps other placed objects out of its
+            // footprint.
+            ctx.Grid.Mark(OccupancyGrid.RectFromCenter(x, z, 0.8f, 0.8f), Cell.Blocked);
+
+            // Crossarm
+            float lineY = poleH - 0.6f;
+            wood.SolidBox(new Vector3(x, lineY, z), new Vector3(0.12f, CurbT, 2.2f), 0f, 1f, true);
+
+            // Transformer drum with its feed and bracket
+            ironwork.Cylinder(new Vector3(x + HalfWallT + 0.1f, lineY - 1.4f, z), HalfWallT, 0.6f, 12, true, true);
+            ironwork.Tube(new Vector3(x, lineY - 1.9f, z), new Vector3(x + BrickUv, lineY - 1.5f, z), 0.035f, 6, true);
+            ironwork.SolidBox(new Vector3(x + 1.3f, lineY - 1.55f, z), new Vector3(0.45f, 0.1f, HalfWallT), 0f, 1f);
+            float hw2 = hw - 0.1f;
+            foreach (float lz in new[] { -0.9f, 0f, 0.9f })
+                Catenary(iron, new Vector3(x, lineY + 0.08f, z + lz), new Vector3(hw2, lineY - 0.2f, z + lz - 6f), 1.1f);
+            Catenary(iron, new Vector3(x, lineY + 0.08f, z + 0.9f), new Vector3(-6f, 4.1f, hd - 3f + 0.8f), 0.6f);
+        }
+
         /// <summary>A strung line from a to b with parabolic sag, as a round tube.</summary>
         private static void Catenary(MeshBuilder mb, Vector3 a, Vector3 b, float sag)
         {

@@ -561,5 +561,56 @@ namespace BackroomsLevel0
 		{
 			mb.Tube(c - dir * 0.05f, c + dir * 0.05f, r + 0.018f, 14, pipCol: true);
 		}
+
+		private static void ValveWheel(MeshBuilder mb, Vector3 hub, Vector3 axis, float wr)
+		{
+			// Up is used as the reference vector unless the axis is nearly vertical. In that case
+			// forward is used, so the cross product never degenerates.
+			Vector3 u = Vector3.Cross(axis, Mathf.Abs(axis.y) < 0.9f ? Vector3.up : Vector3.forward).normalized;
+			Vector3 v = Vector3.Cross(axis, u);
+			// Rim(18) equals Rim(0), so the last segment closes the ring.
+			Vector3 Rim(int i) { float th = i * Mathf.PI * 2 / 18; return hub + (u * Mathf.Cos(th) + v * Mathf.Sin(th)) * wr; }
+			for (int i = 0; i < 18; i++)
+				mb.Tube(Rim(i), Rim(i + 1), 0.016f, 6);
+			for (int s = 0; s < 4; s++)
+				mb.Tube(hub, Rim(s * 18 / 4), 0.011f, 5, true);
+			mb.Tube(hub - axis * 0.02f, hub + axis * 0.02f, 0.03f, 10, true);
+		}
+
+		private static void Basin(TileBuildContext ctx, Rect r, float d)
+		{
+			MeshBuilder kerbm = ctx.Mesh("pr_kerb");
+			void Kerb(float x0, float z0, float x1, float z1)
+			{
+				var at = new Vector3((x0 + x1) / 2, 0.275f, (z0 + z1) / 2);
+				var size = new Vector3(x1 - x0, 0.55f, z1 - z0);
+				kerbm.SolidBox(at, size, 0, 2f, true, false);
+				ctx.Collider(at, size);
+				// The 0.1 m margin keeps placed items from touching the kerb.
+				ctx.Grid.Mark(Rect.MinMaxRect(x0 - 0.1f, z0 - 0.1f, x1 + 0.1f, z1 + 0.1f), Cell.Blocked);
+			}
+			// Kerbs enclose the basin on three sides. The yMin side is left with a 2.4 m gap centred
+			// on the hole, which lines up with the steps that PoolSteps builds at yMin.
+			Kerb(r.xMin - 0.45f, r.yMax, r.xMax + 0.45f, r.yMax + 0.45f);
+			Kerb(r.xMin - 0.45f, r.yMin - 0.45f, r.xMin, r.yMax);
+			Kerb(r.xMax, r.yMin - 0.45f, r.xMax + 0.45f, r.yMax);
+			Kerb(r.xMin, r.yMin - 0.45f, r.center.x - 1.2f, r.yMin);
+			Kerb(r.center.x + 1.2f, r.yMin - 0.45f, r.xMax, r.yMin);
+			PoolSteps(ctx, r, d);
+
+			MeshBuilder m = ctx.Mesh(PlateKey), mg = ctx.Mesh(MetalKey);
+			float wx = r.center.x;
+			float zOut = r.yMax + 0.225f, zBack = r.yMax - 2.1f, top = 0.87f;
+			// The shelf overhangs the back kerb. Its collider below uses the same box.
+			m.SolidBox(new Vector3(wx, top, (zOut + zBack) / 2), new Vector3(0.5f, 0.06f, zOut - zBack), 0, 1f, true, true);
+			ctx.Mesh("pr_column").SolidBox(new Vector3(wx, (ColumnW + top) / 2, zOut - 0.3f), new Vector3(0.3f, top - ColumnW, 0.3f), 0, 1f, true, false);
+			foreach (float sx in new[] { -0.36f, 0.36f })
+			{
+				Vector3 a = new Vector3(wx + sx, ColumnW, zOut + 0.1f), b = new Vector3(wx + sx, 1.5999999f, zOut - 0.1f);
+				Vector3 c = new Vector3(wx + sx, 1.55f, zOut - 0.75f), e = new Vector3(wx + sx, top + 0.03f, zOut - 1.05f);
+				mg.Tube(a, b, 0.025f, 8, true); mg.Tube(b, c, 0.025f, 8, true); mg.Tube(c, e, 0.025f, 8, true);
+			}
+			ctx.Collider(new Vector3(wx, top, (zOut + zBack) / 2), new Vector3(0.5f, 0.06f, zOut - zBack));
+		}
 	}
 }

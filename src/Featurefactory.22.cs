@@ -7,6 +7,233 @@ namespace BackroomsLevel0;
 
 internal static partial class FeatureFactory
 {
+    //=== Kit dressing ==================================================================
+
+    /// <summary>
+    /// The kit alcove atop a platform: a raised shelf block against the far wall,
+    /// furnishings on top, two light anchors, a ceiling panel strip and trailing vines.
+    /// </summary>
+    private static void AlcoveShelf(TileBuildContext ctx, WallPlan plan)
+    {
+        float hx = ctx.HalfW, hz = ctx.HalfD, ty = ctx.H;
+        const float nicheD = 0.1f;                                //inset from the side and back walls
+        float recessZ = hz - ClosetW - 0.4f;                      //alcove opening plane (behind the closet strip)
+        const float alcoveH = 1.35f;                              //shelf height
+
+        // The front plane sits half the combined niche inset and slab depth in front of
+        // recessZ, so the shelf front is offset from the closet strip.
+        float zNear = recessZ + (nicheD + SlabD) / 2f;            //shelf front plane
+        float zFar = hz - nicheD;                                 //shelf back plane
+        float zMid = (zNear + zFar) / 2f;
+        var slab = new Vector3(0f, alcoveH / 2f, zMid);
+        var slabSize = new Vector3((hx - nicheD) * 2f, alcoveH, zFar - zNear);
+        ctx.Mesh(ctx.WallKey).SolidBox(slab, slabSize, 0f, 2f, true, false);
+        TileFactory.SafeTag(ctx.Collider(slab, slabSize, 0f, null).gameObject, ctx.Biome.FloorTag);
+        //keep bodies off the alcove in the growth map
+        ctx.Grid.Mark(Rect.MinMaxRect(-hx, recessZ - CurbH, hx, hz), Cell.Blocked);
+        //no ceiling panels over the alcove; claim the walls behind and beside it
+        ctx.NoPanelZones.Add(Rect.MinMaxRect(-hx, recessZ - 0.1f, hx, hz));
+        foreach (var face in plan.Faces)
+        {
+            var a0 = face.Point(0f, 0f, 0f);
+            var a1 = face.Point(face.Len, 0f, 0f);
+            // A face whose lowest z is in front of the opening plane by less than 0.01 is the
+            // back wall. A face that only crosses the plane is a side wall beside the shelf.
+            if (Mathf.Min(a0.z, a1.z) > recessZ - 0.01f)
+                plan.ClaimWall(face, 0f, face.Len, 0f, ty);       //back wall: no canvas behind the shelf
+            else if (Mathf.Max(a0.z, a1.z) > recessZ)             //side wall: claim the span beside the shelf
+            {
+                // Both ends are projected with a0.x, so this assumes side walls run along z
+                // with a fixed x. uA and uB are sorted because the face direction decides
+                // which one is smaller.
+                float uA = face.Lateral(new Vector3(a0.x, 0f, recessZ - 0.2f));
+                float uB = face.Lateral(new Vector3(a0.x, 0f, hz));
+                plan.ClaimWall(face, Mathf.Min(uA, uB), Mathf.Max(uA, uB), 0f, ty);
+            }
+        }
+
+        //span of the opening in the interior wall along the alcove front, if any
+        float spanL = -2f, spanR = 2f;
+        foreach (var w in ctx.Spec.InteriorWalls)
+        {
+            // Only interior walls that lie on the alcove opening plane (within 0.01) and have
+            // an opening are used. If several match, the last one sets the span. With no
+            // match, the default span stays at -2 to 2.
+            if (Mathf.Abs(w.A.y - recessZ) >= 0.01f || w.Openings.Count <= 0)
+                continue;
+            var o = w.Openings[0];
+            spanL = w.A.x + o.Center - o.Width / 2f;
+            spanR = w.A.x + o.Center + o.Width / 2f;
+        }
+
+        //panel strip under the ceiling across the opening span
+        ctx.Mesh(ctx.Biome.PanelKey).FlatRectUnit(spanL + 0.3f, zMid - WallBand, spanR - 0.3f, zMid + WallBand, ty - 0.01f, false);
+
+        //two light anchors under the ceiling
+        for (int i = 0; i < 2; i++)
+            ctx.Child("LightAnchor_Alc" + i, new Vector3(Mathf.Lerp(spanL, spanR, WallBand + 0.5f * i), ty - 0.1f, zMid), null, null);
+
+        //a few seats, a mailbox and plants spread along the shelf, facing out
+        int count = ctx.RangeInt(2, 5);
+        // Stool appears twice, so it is twice as likely as each other piece.
+        var furns = new Func<TileBuildContext, FurniturePiece>[] { PoolroomsPieces.Stool, PoolroomsPieces.Stool, PoolroomsPieces.WoodChair, PoolroomsPieces.Mailbox, PoolroomsPieces.Plant };
+
+        for (int n = 0; n < count; n++)
+        {
+            // Pieces sit at the centres of count equal slots inside the span, which is inset
+            // by 0.6 on each side. For count 4 these are the fractions 0.125, 0.375, 0.625 and
+            // 0.875, each with up to 0.2 of jitter.
+            float x = Mathf.Lerp(spanL + 0.6f, spanR - 0.6f, (n + 0.5f) / count) + ctx.Range(-0.2f, 0.2f);
+            // The yaw of 180 turns the pieces toward -z, out of the alcove, and they are
+            // lifted to the shelf top.
+            FurnitureFactory.PlaceFixed(ctx, ctx.Pick(furns)(ctx), new Vector2(x, zMid + ctx.Range(-0.1f, CurbH)), 180f + ctx.Range(-25f, 25f), alcoveH);
+        }
+        float sideX = ctx.Chance(0.5f) ? spanL + 0.6f : spanR - 0.6f;
+        Vines(ctx, new Vector3(sideX, 0f, recessZ + 0.12f), Vector3.right, -Vector3.forward, ctx.Range(0.8f, ClosetW), 2.8f, ctx.Range(0.6f, 1.1f));
+    }
+
+    /// <summary>
+    /// The kit ceiling run: an offset overhang from the -X wall plus a row of
+    /// small discs under it.
+    /// </summary>
+    private static void Soffit(TileBuildContext ctx)
+    {
+        float hx = ctx.HalfW, hz = ctx.HalfD, ty = ctx.H;
+        // The depth is capped at 60% of the half width, so the overhang stays inside the room
+        // on narrow tiles.
+        float depth = Mathf.Min(DeckD, ctx.HalfW * 0.6f);          //overhang depth along the -X end wall
+        const float thick = 0.45f;
+        float x0 = -hx + 0.1f, x1 = x0 + depth;
+        ctx.Mesh(ctx.CeilingKey).SolidBox(new Vector3((x0 + x1) / 2f, ty - thick / 2f, 0f), new Vector3(depth, thick, 2f * hz), 0f, 2f, false, true);
+        //no ceiling panels over or beside the overhang
+        ctx.NoPanelZones.Add(Rect.MinMaxRect(-hx, -hz, x1 + 0.3f, hz));
+
+        //small discs along the underside of the overhang
+        for (float y = -hz + 2f; y < hz - 1.5f; y += BeamY0)
+            ctx.Mesh(ctx.Biome.PanelKey).Disc((x0 + x1) / 2f, y, ty - thick - DecalLift, 0.11f, 12, true);
+    }
+
+    //=== Lighting ======================================================================
+
+    /// <summary>
+    /// Wall sconces on the longest walls first, evenly spaced, capped by room size.
+    /// </summary>
+    private static void WallLights(TileBuildContext ctx, WallPlan plan)
+    {
+        BiomeDef biome = ctx.Biome;
+        float spacing = Mathf.Max(3f, biome.WallLightSpacing);
+        float y = Mathf.Min(3.3f, ctx.H - 0.9f);
+        // One sconce per 25 units of floor area, kept between 2 and 5. A 10 by 10 room gets 4.
+        int max = Mathf.Clamp(Mathf.RoundToInt(ctx.Spec.W * ctx.Spec.D / 25f), 2, 5);
+        int placed = 0;
+
+        var faces = new List<WallFace>(plan.Faces);
+        faces.Sort((p, q) => q.Len.CompareTo(p.Len));
+        foreach (var face in faces)
+        {
+            // Walls are taken longest first, so the sconce budget goes to long walls. Faces
+            // shorter than ClosetW get no sconce.
+            if (face.Len < ClosetW || placed >= max)
+                continue;
+            // Sconces sit at slot centres. A face of length 7 with spacing 3 gets 2 slots, at
+            // 1.75 and 5.25.
+            int slots = Mathf.Max(1, Mathf.FloorToInt(face.Len / spacing));
+            for (int i = 0; i < slots && placed < max; i++)
+            {
+                float u = (i + 0.5f) * face.Len / slots;
+                if (!plan.WallFree(face, u - OutpostWall, u + OutpostWall, y - 0.45f, y + Tread, 0.2f, 0.12f))
+                    continue;
+                plan.ClaimWall(face, u - OutpostWall, u + OutpostWall, y - 0.45f, y + Tread);
+                PoolSconce(ctx, face.Point(u, 0f, y), face.N, placed.ToString());
+                placed++;
+            }
+        }
+    }
+
+    /// <summary>
+    /// A half-round glass shade against the wall with a bronze frame of two struts,
+    /// a bottom bar and three rings. With a fixture, the shade gets its own mesh object.
+    /// </summary>
+    private static void Sconce(TileBuildContext ctx, Vector3 p, Vector3 n, string glassKey, GameObject fixture = null)
+    {
+        Vector3 right = Vector3.Cross(Vector3.up, -n).normalized;
+        Vector3 Around(float yy, float a, float r) => p + Vector3.up * yy + (n * Mathf.Cos(a) + right * Mathf.Sin(a)) * r;
+        // Shade radius above the neck: 0.075 at y = -0.26, opening out to about 0.2 under the
+        // top so the rings (0.008 outside it) meet the struts that spread from 0.11 to 0.215.
+        float nw(float yy) => 0.075f + 0.13f * Mathf.Sqrt(Mathf.Max(0f, yy + 0.26f) / 0.48f);
+
+        // With a fixture, the glass goes into a separate mesh under it so it can be handled on
+        // its own. Without one, it merges into the shared glass mesh.
+        MeshBuilder glass = fixture != null ? new MeshBuilder() : ctx.Mesh(glassKey);
+        HalfCone(glass, p, n, right, -0.32999998f, HalfWallT,
+            y => y < -0.26f ? Mathf.Lerp(0.060000002f, 0.075f, (y + 0.26f + 0.07f) / 0.07f) : nw(y));
+        if (fixture != null)
+        {
+            GameObject shade = ctx.Child("Mesh_" + glassKey, Vector3.zero, fixture, null);
+            shade.AddComponent<MeshFilter>().sharedMesh = Plugin.Keep(glass.ToMesh(ctx.Root.name + "_" + fixture.name));
+            shade.AddComponent<MeshRenderer>();
+        }
+
+        MeshBuilder frame = ctx.Mesh("pr_bronze");
+        foreach (float side in new[] { -1f, 1f })
+            frame.Tube(p + Vector3.up * -0.29f + right * side * 0.11f + n * 0.012f,
+                       p + Vector3.up * 0.21f + right * side * 0.215f + n * 0.012f, 0.013f, 4, true);
+        frame.Tube(p + Vector3.up * -0.29f - right * 0.11f + n * 0.012f,
+                   p + Vector3.up * -0.29f + right * 0.11f + n * 0.012f, 0.012f, 4, true);
+        foreach (float ringY in new[] { -0.24f, -0.019999996f, 0.17f })
+        {
+            var ring = new List<Vector3>();
+            // Thirteen points from -90 to +90 degrees make a half ring flush with the wall,
+            // 0.008 outside the shade.
+            for (int k = 0; k <= 12; k++)
+                ring.Add(Around(ringY, -Mathf.PI / 2f + k * Mathf.PI / 12f, nw(ringY) + 0.008f));
+            frame.SweepTube(ring, 0.008f, 6, true, true);
+        }
+    }
+
+    /// <summary>
+    /// Half a surface of revolution in front of the wall (both faces), radius by height,
+    /// with a downward cap at the bottom.
+    /// </summary>
+    private static void HalfCone(MeshBuilder mb, Vector3 p, Vector3 n, Vector3 right, float y0, float y1, Func<float, float> radius)
+    {
+        // The surface is emitted twice with flipped normals so the shade shows from both
+        // sides. Winding order is not changed.
+        for (int side = 0; side < 2; side++)
+        {
+            for (int row = 0; row < 8; row++)
+            {
+                for (int seg = 0; seg < 12; seg++)
+                {
+                    float ya = Mathf.Lerp(y0, y1, row / 8f);
+                    float yb = Mathf.Lerp(y0, y1, (row + 1) / 8f);
+                    float a0 = -Mathf.PI / 2f + seg * Mathf.PI / 12f;
+                    float a1 = a0 + Mathf.PI / 12f;
+                    Vector3 d0 = n * Mathf.Cos(a0) + right * Mathf.Sin(a0);
+                    Vector3 d1 = n * Mathf.Cos(a1) + right * Mathf.Sin(a1);
+                    Vector3 v0 = p + Vector3.up * ya + d0 * radius(ya);
+                    Vector3 v1 = p + Vector3.up * yb + d0 * radius(yb);
+                    Vector3 v2 = p + Vector3.up * yb + d1 * radius(yb);
+                    Vector3 v3 = p + Vector3.up * ya + d1 * radius(ya);
+                    Vector3 normal = ((d0 + d1) * 0.5f).normalized * (side == 0 ? 1f : -1f);
+                    mb.Quad(v0, v1, v2, v3, normal, new Vector2(0f, 0f), new Vector2(0f, 1f), new Vector2(1f, 1f), new Vector2(1f, 0f));
+                }
+            }
+        }
+
+        float rBase = radius(y0);
+        for (int seg = 0; seg < 12; seg++)
+        {
+            float a0 = -Mathf.PI / 2f + seg * Mathf.PI / 12f;
+            float a1 = a0 + Mathf.PI / 12f;
+            Vector3 c = p + Vector3.up * y0;
+            // Each bottom cap quad repeats the centre vertex, which makes it a triangle fan
+            // facing down.
+            mb.Quad(c, c + (n * Mathf.Cos(a0) + right * Mathf.Sin(a0)) * rBase, c + (n * Mathf.Cos(a1) + right * Mathf.Sin(a1)) * rBase, c,
+                Vector3.down, new Vector2(0.5f, 0.5f), Vector2.zero, Vector2.right, new Vector2(0.5f, 0.5f));
+        }
+    }
+
     private static void ApplyPoolrooms(TileBuildContext ctx, WallPlan plan, TileSize size)
     {
         var hall = ctx.Spec.Tags.Contains("hall");
