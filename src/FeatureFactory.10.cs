@@ -63,8 +63,8 @@ internal static partial class FeatureFactory
             bool burst = ctx.Chance(0.25f);
             // The disc and ring sit a few millimetres below h and at different depths, so they do
             // not share a plane with each other or the ceiling.
-            ctx.Mesh(burst ? "home_can_dead" : "home_can").Disc(sx, sz, h - 0.012f, 0.2f, 20);
-            edge.Ring(sx, sz, h - 0.008f, 0.2f, 0.27f, 20);
+            ctx.Mesh(burst ? "home_can_dead" : "home_can").Disc(sx, sz, h - 0.012f, 0.2f, 20, true);
+            edge.Ring(sx, sz, h - 0.008f, 0.2f, 0.27f, 20, true);
             // Short-circuiting means pick only advances on live cans. The first live can and every
             // second one after it get an anchor.
             if (burst || pick++ % 2 != 0)
@@ -295,8 +295,8 @@ internal static partial class FeatureFactory
         float zMid = (zGap + zb) / 2;
         foreach (float x in new[] { 0f })
         {
-            ctx.Mesh("home_can").Disc(x, zMid, 3.988f, 0.16f, 16);
-            trim.Ring(x, zMid, 3.992f, 0.16f, 0.22f, 16);
+            ctx.Mesh("home_can").Disc(x, zMid, 3.988f, 0.16f, 16, true);
+            trim.Ring(x, zMid, 3.992f, 0.16f, 0.22f, 16, true);
             // For the single lamp at x = 0, the name suffix is round(FireRoomOpeningW²).
             ctx.Child("LightAnchor_S_foyer" + Mathf.RoundToInt((x + FireRoomOpeningW) * FireRoomOpeningW), new Vector3(x, 3.97f, zMid));
         }

@@ -42,22 +42,42 @@ namespace BackroomsLevel0
             }));
         }
 
+        // Weathered pole timber: grey-brown wood with fine grain running up the pole and a few
+        // dark checks split along it.
+        private static Texture2D PoleWoodTex()
+        {
+            // Baked once and cached like the transformer texture.
+            return poleWood ?? (poleWood = TexBake.Bake("BR_ent_pole_wood", 256, 512, (x, y, u, v) =>
+            {
+                Color wood = new Color(0.36f, 0.31f, 0.26f);
+                // Noise stretched along v gives grain lines that run up the pole.
+                float grain = TextureFactory.Fbm(u, v, 48, 3, 3, 951);
+                Color c = wood * (0.8f + 0.35f * grain);
+                float check = TextureFactory.Noise(u, v, 40, 2, 955);
+                if (check > 0.8f)
+                {
+                    c = Color.Lerp(c, wood * 0.35f, Mathf.SmoothStep(0.8f, 0.9f, check));
+                }
+                return c;
+            }));
+        }
+
         // Console under a mirror on the back wall, coat stand in the back corner, a potted plant by the front wall,
         // a shoe bench and umbrella stand by the front wall and a shoe rack against the back wall
         private static void FoyerFurniture(TileBuildContext ctx, float z0, float zb, float fw)
         {
             float backWall = zb - PanelLift;
             var console = EntryPieces.ConsoleTable(ctx);
-            FurnitureFactory.PlaceFixed(ctx, console, new Vector2(-3.4f, backWall - console.HalfZ), facingDeg: 180f);
-            FurnitureFactory.PlaceFixed(ctx, EntryPieces.WallMirror(ctx), new Vector2(-3.4f, backWall - 0.03f), facingDeg: 180f, surfaceY: 1.35f);
-            FurnitureFactory.PlaceFixed(ctx, EntryPieces.CoatStand(ctx), new Vector2(-fw + 0.45f, backWall - 0.45f), facingDeg: 140f);
-            FurnitureFactory.PlaceFixed(ctx, EntryPieces.PottedPlant(ctx), new Vector2(-fw + 0.45f, z0 + 0.45f), facingDeg: 30f);
+            FurnitureFactory.PlaceFixed(ctx, console, new Vector2(-3.4f, backWall - console.HalfZ), 180f);
+            FurnitureFactory.PlaceFixed(ctx, EntryPieces.WallMirror(ctx), new Vector2(-3.4f, backWall - 0.03f), 180f, 1.35f);
+            FurnitureFactory.PlaceFixed(ctx, EntryPieces.CoatStand(ctx), new Vector2(-fw + 0.45f, backWall - 0.45f), 140f);
+            FurnitureFactory.PlaceFixed(ctx, EntryPieces.PottedPlant(ctx), new Vector2(-fw + 0.45f, z0 + 0.45f), 30f);
 
             var bench = EntryPieces.ShoeBench(ctx);
-            FurnitureFactory.PlaceFixed(ctx, bench, new Vector2(FrontDoorTop, z0 + bench.HalfZ + 0.12f));
-            FurnitureFactory.PlaceFixed(ctx, EntryPieces.UmbrellaStand(ctx), new Vector2(1.75f, z0 + OutpostWall));
+            FurnitureFactory.PlaceFixed(ctx, bench, new Vector2(FrontDoorTop, z0 + bench.HalfZ + 0.12f), 0f);
+            FurnitureFactory.PlaceFixed(ctx, EntryPieces.UmbrellaStand(ctx), new Vector2(1.75f, z0 + OutpostWall), 0f);
             var cabinet = EntryPieces.ShoeRack(ctx);
-            FurnitureFactory.PlaceFixed(ctx, cabinet, new Vector2(FrontDoorTop, backWall - cabinet.HalfZ), facingDeg: 180f);
+            FurnitureFactory.PlaceFixed(ctx, cabinet, new Vector2(FrontDoorTop, backWall - cabinet.HalfZ), 180f);
         }
 
         // Three wall lanterns on the front face: one above the door and one at each end
@@ -177,7 +197,7 @@ namespace BackroomsLevel0
 
             foreach (float sx in new[] { -1f, 1f })
                 FurnitureFactory.PlaceFixed(ctx, LatticeFence(3f),
-                    new Vector2(sx * 8.6f, hd - 0.1f - 0.12f), facingDeg: 180f);
+                    new Vector2(sx * 8.6f, hd - 0.1f - 0.12f), 180f);
 
             PowerPole(ctx, -hw + 2.2f, hd - PlatX, hw, hd);
             ParkLamp(ctx, -7.6f, zd - BrickUv);

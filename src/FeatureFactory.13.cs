@@ -40,7 +40,7 @@ internal static partial class FeatureFactory
         // The disc sits 0.012 under the soffit and the ring 0.008 under it, so neither coincides
         // with the ceiling surface.
         ctx.Mesh("home_can").Disc(0, lampZ, soffitY - 0.012f, 0.21f, 20, true);
-        nookTrim.Ring(0, lampZ, soffitY - 0.008f, 0.21f, 0.28f, 20);
+        nookTrim.Ring(0, lampZ, soffitY - 0.008f, 0.21f, 0.28f, 20, true);
         ctx.Child("LightAnchor_S_nook_lamp", new Vector3(0, soffitY - 0.03f, lampZ));
         NookBand(soffitHeight, 0.12f, 0.025f);
         NookBand(soffitY - 0.05f, 0.05f, 0.05f);

@@ -36,7 +36,7 @@ private static void RecessedSoffit(TileBuildContext ctx, WallPlan plan)
         WallFace wall = null;
         foreach (var f in plan.Faces)
             if (f.Perimeter && (walkX ? Mathf.Abs(f.N.z + inward) < 0.1f : Mathf.Abs(f.N.x + inward) < 0.1f)) { wall = f; break; }
-        if (wall == null || !plan.WallFree(wall, 0.05f, wall.Len - 0.05f, yLo: soffitTop - 0.2f, yHi: H)) continue;
+        if (wall == null || !plan.WallFree(wall, 0.05f, wall.Len - 0.05f, soffitTop - 0.2f, H, 0f)) continue;
         bool openingInBand = false;
         foreach (var o in wall.Openings)
             if (o.Top > soffitTop - WallBand) openingInBand = true;
@@ -45,7 +45,7 @@ private static void RecessedSoffit(TileBuildContext ctx, WallPlan plan)
         MeshBuilder shell = ctx.Mesh(ctx.WallKey ?? ctx.Biome.WallKey);
         MeshBuilder finish = ctx.Mesh(ctx.CeilingKey);
         MeshBuilder trim = ctx.Mesh(ctx.Biome.TrimKey);
-        SoffitShell(shell, finish, band, soffitTop, H, borderH: 1.2f);
+        SoffitShell(shell, finish, band, soffitTop, H, 1.2f);
 
         // Trim strip along the soffit's open face.
         Vector3 faceCentre = walkX
@@ -54,7 +54,7 @@ private static void RecessedSoffit(TileBuildContext ctx, WallPlan plan)
         trim.SolidBox(
             new Vector3(faceCentre.x, soffitTop + PanelLift, faceCentre.z),
             walkX ? new Vector3(2f * xMax, SunPaintingChance, ThermoD) : new Vector3(ThermoD, SunPaintingChance, 2f * zMax),
-            0f, 1f, hasCollider: true, grateAware: true);
+            0f, 1f, true, true);
 
         // The collider fills the lowered band from soffitTop up to H, which is the 0.55 m drop.
         ctx.Collider(new Vector3(band.center.x, (soffitTop + H) / 2f, band.center.y), new Vector3(band.width, 0.55f, band.height), 0f);
@@ -69,16 +69,16 @@ private static void RecessedSoffit(TileBuildContext ctx, WallPlan plan)
             float t = -run / 2f + run * (i + 0.5f) / nCans;
             float cx = walkX ? t : band.center.x, cz = walkX ? band.center.y : t;
             // The disc sits 0.012 m and the ring 0.008 m below soffitTop, so neither shares the
-            // underside's plane. flipUpNormal makes both face down.
-            ctx.Mesh("home_can").Disc(cx, cz, soffitTop - 0.012f, 0.16f, 18, flipUpNormal: true);
-            trim.Ring(cx, cz, soffitTop - 0.008f, 0.16f, 0.21f, 18, flipUpNormal: true);
+            // underside's plane. Both are built facing down.
+            ctx.Mesh("home_can").Disc(cx, cz, soffitTop - 0.012f, 0.16f, 18, true);
+            trim.Ring(cx, cz, soffitTop - 0.008f, 0.16f, 0.21f, 18, true);
         }
         ctx.Child("LightAnchor_S_soffit_lamp", new Vector3(band.center.x, soffitTop - 0.05f, band.center.y));
 
         // The band goes into NoPanelZones grown by 0.3 m, and BandBlocked tests those zones. A
         // later soffit cannot overlap this one.
         ctx.NoPanelZones.Add(Grow(band, 0.3f));
-        plan.ClaimWall(wall, 0f, wall.Len, yLo: soffitTop - 0.3f, yHi: H);
+        plan.ClaimWall(wall, 0f, wall.Len, soffitTop - 0.3f, H);
         // Claim the stretch of the adjoining perimeter walls the soffit runs into.
         foreach (var f in plan.Faces)
             if (f.Perimeter && f != wall)
@@ -136,7 +136,7 @@ private static void HangingExit(TileBuildContext ctx, System.Func<OpeningRecord,
 {
     var pick = new List<OpeningRecord>();
     foreach (OpeningRecord o in ctx.Openings)
-        if (o.Perimeter && o.Kind == OpeningKind.Exit && (allow == null || allow(o))) pick.Add(o);
+        if (o.Perimeter && o.Kind == OpeningKind.Door && (allow == null || allow(o))) pick.Add(o);
     if (pick.Count == 0) return;
 
     OpeningRecord d = pick[ctx.RangeInt(0, pick.Count)];
@@ -157,17 +157,17 @@ private static void HangingExit(TileBuildContext ctx, System.Func<OpeningRecord,
     o2.y = hangY;
 
     float yaw = WallPlan.Yaw(rt);
-    ctx.Mesh("feat_exitsign_body").SolidBox(o2, new Vector3(0.78f, TbSlab, 0.09f), yaw, 1f, hasCollider: true, grateAware: true);
+    ctx.Mesh("feat_exitsign_body").SolidBox(o2, new Vector3(0.78f, TbSlab, 0.09f), yaw, 1f, true, true);
     MeshBuilder metal = ctx.Mesh(MetalKey);
     foreach (float sx in new[] { -1f, +1f })
     {
         Vector3 cap = o2 + rt * (sx * 0.31f) + Vector3.up * CurbH;
-        metal.Tube(cap, new Vector3(cap.x, H, cap.z), r: 0.008f, radialSteps: 6, hasCollider: true);
-        metal.Disc(cap.x, cap.z, H - 0.004f, 0.03f, 10, flipUpNormal: true);
+        metal.Tube(cap, new Vector3(cap.x, H, cap.z), 0.008f, 6, true);
+        metal.Disc(cap.x, cap.z, H - 0.004f, 0.03f, 10, true);
     }
 
     foreach (float sn in new[] { +1f, -1f })
-        ExitLetters(ctx.Mesh("feat_exitsign"), o2 + n * (sn * (0.04f + 0.007f)), sn > 0 ? -rt : +rt, n * sn);
+        ExitLetters(ctx.Mesh("feat_exitsign"), o2 + n * (sn * (0.04f + 0.007f)), sn > 0 ? -rt : rt, n * sn);
 
     ctx.NoPanelZones.Add(spot);
 }
@@ -201,6 +201,16 @@ private static void OfficeStructure(TileBuildContext ctx, WallPlan plan)
 {
     if (ctx.Spec.Tags.Contains(CheckInTag) && !CheckIn(ctx, plan))
         Plugin.Log.LogWarning($"[Office] {ctx.Root.name}: no free corner for the check-in desk.");
+}
+
+/// <summary>Distance along the given side from the point at offset <paramref name="at"/> to the
+/// nearest slot on that side; float.MaxValue when the side has none.</summary>
+private static float DistTo(this List<Slot> slots, Side side, float at)
+{
+    float best = float.MaxValue;
+    foreach (Slot s in slots)
+        if (s.Side == side) best = Mathf.Min(best, Mathf.Abs(s.Offset - at));
+    return best;
 }
 
 /// <summary>Tries the four corners in random order and builds the check-in desk and its extras in
@@ -263,7 +273,7 @@ private static void CheckInExtras(TileBuildContext ctx, WallPlan plan, System.Fu
 {
     // Filing cabinet beside the desk.
     Vector3 desk = P(0.6f, 1.18f, 0f);
-    FurnitureFactory.PlaceFixed(ctx, OfficePieces.FilingCabinet(ctx), new Vector2(desk.x, desk.z), Mathf.Atan2(ua.x, ua.z) * Mathf.Rad2Deg, 0f, illuminate: true);
+    FurnitureFactory.PlaceFixed(ctx, OfficePieces.FilingCabinet(ctx), new Vector2(desk.x, desk.z), Mathf.Atan2(ua.x, ua.z) * Mathf.Rad2Deg, 0f, true);
 
     // Slatted panel along the back wall: dark backing board, wooden slats and a cap rail.
     float panelH = H - 0.75f;
@@ -294,7 +304,7 @@ private static void CheckInExtras(TileBuildContext ctx, WallPlan plan, System.Fu
         MeshBuilder grey = ctx.Mesh("off_cabinet_grey");
         white.SolidBox(P(0.07f, az, 1.25f), new Vector3(BeamT, 0.82f, CurbT), yaw2, 1f, true, true);
         board.SolidBox(P(0.144f, az, 1.25f), new Vector3(0.34f, 0.74f, 0.008f), yaw2, 1f, false, false);
-        red.Cylinder(P(0.16f, az, 0.97f), 0.075f, LockerD, 12, flipCaps: true);
+        red.Cylinder(P(0.16f, az, 0.97f), 0.075f, LockerD, 12, true);
         grey.SolidBox(P(0.05f, az, 3f), new Vector3(SyncColumn, SyncColumn, 0.1f), yaw2, 1f, true, true);
         grey.Tube(P(0.04f, az, 3.18f), P(0.04f, az, H), 0.022f, 8, true);
         plan.ClaimWall(w, Mathf.Max(0f, at - DivingRimH), Mathf.Min(w.Len, at + DivingRimH), 0f, H);

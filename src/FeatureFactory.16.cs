@@ -533,5 +533,25 @@ namespace BackroomsLevel0
             }
             return false;
         }
+
+        // One block of the niche's surround, standing out of the face to the niche depth; top and
+        // bottom say which of its caps are built.
+        private static void Jamb(MeshBuilder wall, WallFace face, float yaw, float depth, float s0, float s1,
+            float yb, float yt, bool top, bool bottom)
+        {
+            wall.SolidBox(face.Point((s0 + s1) / 2f, depth / 2f, (yb + yt) / 2f), new Vector3(s1 - s0, yt - yb, depth),
+                yaw, 1f, top, bottom);
+        }
+
+        // A raised back panel inside the niche, 2 cm proud of the wall and 0.1 in from the
+        // opening, outlined in trim; flat, so whatever stands in the niche still fits.
+        private static bool NicheDetail(TileBuildContext ctx, WallFace face, MeshBuilder wall, float yaw, float j0, float j1,
+            float sill, float header, float depth)
+        {
+            float s0 = j0 + 0.1f, s1 = j1 - 0.1f, y0 = sill + 0.1f, y1 = header - 0.1f;
+            wall.SolidBox(face.Point((s0 + s1) / 2f, 0.01f, (y0 + y1) / 2f), new Vector3(s1 - s0, y1 - y0, 0.02f), yaw, 1f, true, true);
+            FaceOutline(ctx.Mesh(ctx.Biome.TrimKey), face, s0, s1, y0, y1, 0.03f, 0.025f);
+            return true;
+        }
     }
 }

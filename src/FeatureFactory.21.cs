@@ -6,6 +6,24 @@ namespace BackroomsLevel0
 {
 	internal static partial class FeatureFactory
 	{
+		// The locals of PlatformRoom that its local functions Box, Seg and WaterRise read.
+		private struct fj
+		{
+			public TileBuildContext ctx;
+
+			public MeshBuilder floor;
+
+			public MeshBuilder wall;
+
+			public MeshBuilder cap;
+
+			public float H;
+
+			public float fz0;
+
+			public float fz1;
+		}
+
 		private static void PlatformRoom(TileBuildContext ctx, WallPlan plan)
 		{
 			float halfW = ctx.HalfW;
@@ -17,6 +35,12 @@ namespace BackroomsLevel0
 			MeshBuilder wall = ctx.Mesh(ctx.WallKey);
 			MeshBuilder wood = ctx.Mesh(WoodKey);
 			MeshBuilder trim = ctx.Mesh(ctx.Biome.TrimKey);
+			// Box, Seg and WaterRise are this method's local functions. Their bodies are
+			// RaisedFloor, HalfWall and FrontWallBox, which read the captured locals through fj.
+			fj c = new fj { ctx = ctx, floor = floor, wall = wall, cap = wood, H = h };
+			void Box(float x0, float z0, float x1, float z1, float top) => RaisedFloor(x0, z0, x1, z1, top, ref c);
+			void Seg(Vector3 a, Vector3 b, float t0, float t1, bool hole, float capA = 0f, float capB = 0f) => HalfWall(a, b, t0, t1, hole, capA, capB, ref c);
+			void WaterRise(float x0, float x1, float y0, float y1) => FrontWallBox(x0, x1, y0, y1, ref c);
 			Box(-4.5f, 1.5f, 4.5f, backZ, 0.44f);
 			Box(-1.6f, 1.05f, 1.6f, 1.5f, 0.22f);
 			Box(4.5f, 3.9f, 4.95f, 6.1f, 0.22f);
@@ -40,7 +64,7 @@ namespace BackroomsLevel0
 			{
 				Vector3 postCenter = new Vector3(postX, (0.44f + h) / 2f, 4.6f);
 				Vector3 postSize = new Vector3(0.18f, h - 0.44f, 0.18f);
-				trim.SolidBox(postCenter, postSize, 0f, 1f, pipCol: false, outline: false);
+				trim.SolidBox(postCenter, postSize, 0f, 1f, false, false);
 				// SoundClear is set only around this collider and reset right after, so other
 				// colliders built from ctx are unaffected.
 				ctx.SoundClear = true;
@@ -50,7 +74,7 @@ namespace BackroomsLevel0
 			Geo.HomeFan(ctx, 0f, 5.4f, h, ctx.RangeInt(0, 3), FanRod(ctx, 0f));
 			float dropX = -5.6f;
 			dropY = h - 0.7f;
-			ctx.Mesh(ctx.CeilingKey).FlatRect(-halfW, -halfD, dropX, halfD, dropY);
+			ctx.Mesh(ctx.CeilingKey).FlatRect(-halfW, -halfD, dropX, halfD, dropY, false, BrickUv);
 			Geo.Panel(wall, new Vector3(dropX, 0f, -halfD), new Vector3(dropX, 0f, halfD), dropY, h, dropY, h, Vector3.right, ctx.WallV);
 			// The box spans from the wall at -halfW to dropX. With halfW = 8 it is centred at x =
 			// -6.8 and is 2.4 wide.
@@ -64,6 +88,8 @@ namespace BackroomsLevel0
 			}
 			fz0 = -halfD + 0.1f;
 			float fz1 = fz0 + 0.15f;
+			c.fz0 = fz0;
+			c.fz1 = fz1;
 			float runMin = 2.2f;
 			float runMax = 8.6f;
 			float sillY = 0.9f;
@@ -82,7 +108,7 @@ namespace BackroomsLevel0
 				cursor = mullion + 0.45f;
 			}
 			WaterRise(cursor, runMax, sillY, headY);
-			trim.SolidBox(new Vector3((runMin + runMax) / 2f, 0.0675f, fz1 + 0.01f), new Vector3(runMax - runMin, 0.135f, 0.02f), 0f, 1f, pipCol: true, outline: false);
+			trim.SolidBox(new Vector3((runMin + runMax) / 2f, 0.0675f, fz1 + 0.01f), new Vector3(runMax - runMin, 0.135f, 0.02f), 0f, 1f, true, false);
 			ctx.Grid.Mark(Rect.MinMaxRect(runMin - 0.1f, -halfD, runMax + 0.1f, fz1 + 0.15f), Cell.Blocked);
 			// May be null when no perimeter wall faces +z. The wall claim is then skipped.
 			WallFace wallFace = plan.Faces.Find((WallFace f) => f.Perimeter && f.N.z > 0.9f);
@@ -108,12 +134,12 @@ namespace BackroomsLevel0
 			MeshBuilder trimMesh = ctx.Mesh("home_trim");
 			MeshBuilder lens = ctx.Mesh("pr_lens_green");
 			MeshBuilder metal = ctx.Mesh("furn_metal");
-			trimMesh.SolidBox(new Vector3(0f, barY, backZ - 0.05f), new Vector3(1.7f, 0.13f, 0.1f), 0f, 1f, pipCol: true, outline: true);
+			trimMesh.SolidBox(new Vector3(0f, barY, backZ - 0.05f), new Vector3(1.7f, 0.13f, 0.1f), 0f, 1f, true, true);
 			foreach (float side in new float[2] { -1f, 1f })
 			{
-				metal.SolidBox(new Vector3(side * 0.83f, barY - 0.02f, backZ - 0.11f), new Vector3(0.05f, 0.12f, 0.12f), 0f, 1f, pipCol: true, outline: true);
+				metal.SolidBox(new Vector3(side * 0.83f, barY - 0.02f, backZ - 0.11f), new Vector3(0.05f, 0.12f, 0.12f), 0f, 1f, true, true);
 			}
-			lens.Tube(new Vector3(-0.8f, barY - 0.03f, backZ - 0.13f), new Vector3(0.8f, barY - 0.03f, backZ - 0.13f), 0.035f, 12, pipCol: true);
+			lens.Tube(new Vector3(-0.8f, barY - 0.03f, backZ - 0.13f), new Vector3(0.8f, barY - 0.03f, backZ - 0.13f), 0.035f, 12, true);
 			ctx.Child("LightAnchor_S_bar_lamp", new Vector3(0f, barY - 0.25f, backZ - 0.45f));
 			ctx.Child("LightAnchor_S_box_fill", new Vector3(0f, h - 0.3f, (0f - halfD) * 0.3f));
 			FurnitureFactory.PlaceFixed(ctx, PoolroomsPieces.Plant(ctx), new Vector2((0f - halfW) + 0.55f, halfD - 0.7f), ctx.Range(0f, 360f), 0f);
@@ -126,7 +152,7 @@ namespace BackroomsLevel0
 			{
 				Vines(ctx, new Vector3(vineSide * (halfW - 0.6f), 0f, backZ), Vector3.right, Vector3.back, 0.9f, h - 0.02f, ctx.Range(1.2f, 2f));
 			}
-			ctx.Mesh("furn_metal_black").SolidBox(new Vector3(1.3f, 1.75f, backZ - 0.01f), new Vector3(0.15f, 0.15f, 0.02f), 0f, 1f, pipCol: true, outline: true);
+			ctx.Mesh("furn_metal_black").SolidBox(new Vector3(1.3f, 1.75f, backZ - 0.01f), new Vector3(0.15f, 0.15f, 0.02f), 0f, 1f, true, true);
 			// Every wall facing -z is claimed over its full length and height.
 			foreach (WallFace face in plan.Faces)
 			{
@@ -376,11 +402,11 @@ namespace BackroomsLevel0
 				float depthZ = run * (float)(steps - i);
 				Vector3 center = new Vector3(centerX, ((0f - d) + top) / 2f, r.yMin + depthZ / 2f);
 				Vector3 size = new Vector3(width, top + d, depthZ);
-				floorMesh.SolidBox(center, size, 0f, PoolUv, pipCol: true, outline: false);
+				floorMesh.SolidBox(center, size, 0f, PoolUv, true, false);
 				TileFactory.SafeTag(((Component)ctx.Collider(center, size)).gameObject, ctx.Biome.FloorTag);
 			}
 			FloorStain(ctx, new Vector3(r.center.x + ctx.Range(-1f, 1f), 0f - d, r.center.y + ctx.Range(-1f, 1f)), ctx.Range(0.6f, 1.2f), -1);
-			ctx.Mesh("feat_void").Disc(r.center.x, r.center.y + r.height * 0.25f, 0f - d + 0.004f, 0.09f, 12, inward: false);
+			ctx.Mesh("feat_void").Disc(r.center.x, r.center.y + r.height * 0.25f, 0f - d + 0.004f, 0.09f, 12, false);
 		}
 
 		private static void Coping(TileBuildContext ctx, Rect r)
@@ -396,7 +422,7 @@ namespace BackroomsLevel0
 			};
 			for (int i = 0; i < 4; i++)
 			{
-				mb.Tube(corners[i], corners[(i + 1) % 4], 0.055f, 10, pipCol: true);
+				mb.Tube(corners[i], corners[(i + 1) % 4], 0.055f, 10, true);
 			}
 		}
 
@@ -424,15 +450,15 @@ namespace BackroomsLevel0
 				path.Add(new Vector3(poolX + 0.17f, 0.95f, railZ));
 				path.AddRange(MeshBuilder.Bend(new Vector3(poolX + 0.17f, 0.95f, railZ), Vector3.left, Vector3.down, 0.17f));
 				path.Add(new Vector3(poolX, bottom, railZ));
-				metal.SweepTube(path, 0.026f, 12, capA: false, capB: true);
-				metal.Cylinder(new Vector3(deckX, 0f, railZ), 0.055f, 0.018f, 12, top: true, pipCol: false);
-				metal.Cylinder(new Vector3(deckX, 0.018f, railZ), 0.036f, 0.03f, 12, top: true, pipCol: false);
-				rubber.Tube(new Vector3(poolX, bottom + 0.12f, railZ), new Vector3(xMax - 0.004f, bottom + 0.12f, railZ), 0.022f, 10, pipCol: true);
+				metal.SweepTube(path, 0.026f, 12, false, true);
+				metal.Cylinder(new Vector3(deckX, 0f, railZ), 0.055f, 0.018f, 12, true, false);
+				metal.Cylinder(new Vector3(deckX, 0.018f, railZ), 0.036f, 0.03f, 12, true, false);
+				rubber.Tube(new Vector3(poolX, bottom + 0.12f, railZ), new Vector3(xMax - 0.004f, bottom + 0.12f, railZ), 0.022f, 10, true);
 			}
 			// Rungs every 0.3 from -0.3, stopping at least 0.15 above the rail ends.
 			for (float rungY = -0.3f; rungY > bottom + 0.15f; rungY -= 0.3f)
 			{
-				metal.SolidBox(new Vector3(poolX - 0.04f, rungY, z), new Vector3(0.16f, 0.03f, 0.57f), 0f, 1f, pipCol: true, outline: true);
+				metal.SolidBox(new Vector3(poolX - 0.04f, rungY, z), new Vector3(0.16f, 0.03f, 0.57f), 0f, 1f, true, true);
 			}
 			// Keeps the deck strip beside the ladder, 0.6 deep and 1 wide, out of the walkable
 			// grid.
@@ -469,12 +495,12 @@ namespace BackroomsLevel0
 				// 0.25 below that.
 				mouth = new Vector3(baseX + reach + 0.4f, topY - 0.4f - 0.25f, z);
 				path.Add(mouth);
-				pipe.SweepTube(path, radius, 18, capA: false, capB: true);
+				pipe.SweepTube(path, radius, 18, false, true);
 				FloorFlange(pipe, metal, new Vector3(baseX, 0f, z), radius);
 				Coupling(pipe, new Vector3(baseX, 0.35f, z), Vector3.up, radius);
 				Vector3 valveAt = new Vector3(baseX, 0.95f, z);
-				pipe.Tube(valveAt - Vector3.up * 0.12f, valveAt + Vector3.up * 0.12f, radius + 0.045f, 16, pipCol: true);
-				metal.Tube(valveAt, valveAt + Vector3.back * 0.3f, 0.018f, 6, pipCol: true);
+				pipe.Tube(valveAt - Vector3.up * 0.12f, valveAt + Vector3.up * 0.12f, radius + 0.045f, 16, true);
+				metal.Tube(valveAt, valveAt + Vector3.back * 0.3f, 0.018f, 6, true);
 				ValveWheel(valve, valveAt + Vector3.back * 0.3f, Vector3.back, 0.17f);
 				Coupling(pipe, crown - Vector3.right * reach * 0.5f, Vector3.right, radius);
 				ctx.Collider(new Vector3(baseX, topY / 2f, z), new Vector3(2f * radius + 0.1f, topY, 2f * radius + 0.1f));
@@ -500,8 +526,8 @@ namespace BackroomsLevel0
 				path2.AddRange(MeshBuilder.Bend(elbow, Vector3.right, Vector3.down, 0.3f));
 				mouth = new Vector3(mouthX, mouthY + 0.06f, z);
 				path2.Add(mouth);
-				pipe.SweepTube(path2, radius, 16, capA: false, capB: true);
-				pipe.Tube(new Vector3(dropX, h, z), new Vector3(dropX, h - 0.04f, z), 0.17f, 16, pipCol: true);
+				pipe.SweepTube(path2, radius, 16, false, true);
+				pipe.Tube(new Vector3(dropX, h, z), new Vector3(dropX, h - 0.04f, z), 0.17f, 16, true);
 				Vector3 valveAt2;
 				Vector3 hangerAt;
 				for (int i = 0; i < 6; i++)
@@ -509,23 +535,23 @@ namespace BackroomsLevel0
 					// Six bolts, 60° apart on a 0.13 ring, inside the 0.17 flange.
 					float angle = (float)i * 3.1415927f / 3f;
 					Vector3 bolt = new Vector3(dropX + Mathf.Cos(angle) * 0.13f, h - 0.04f, z + Mathf.Sin(angle) * 0.13f);
-					metal.Tube(bolt, bolt + Vector3.down * 0.025f, 0.012f, 6, pipCol: true);
+					metal.Tube(bolt, bolt + Vector3.down * 0.025f, 0.012f, 6, true);
 				}
 				Vector3 ceilingAt = new Vector3(dropX, h, z);
 				Vector3 bendAt = new Vector3(dropX, runY + 0.3f, z);
 				Coupling(pipe, Vector3.Lerp(ceilingAt, bendAt, 0.3f), Vector3.down, radius);
 				valveAt2 = Vector3.Lerp(ceilingAt, bendAt, 0.65f);
-				pipe.Tube(valveAt2 - Vector3.up * 0.09f, valveAt2 + Vector3.up * 0.09f, radius + 0.035f, 14, pipCol: true);
-				metal.Tube(valveAt2, valveAt2 + Vector3.right * 0.24f, 0.014f, 6, pipCol: true);
+				pipe.Tube(valveAt2 - Vector3.up * 0.09f, valveAt2 + Vector3.up * 0.09f, radius + 0.035f, 14, true);
+				metal.Tube(valveAt2, valveAt2 + Vector3.right * 0.24f, 0.014f, 6, true);
 				ValveWheel(valve, valveAt2 + Vector3.right * 0.24f, Vector3.right, 0.13f);
 				Vector3 runStart = new Vector3(dropX + 0.3f, runY, z);
 				Coupling(pipe, Vector3.Lerp(runStart, elbow, 0.5f), Vector3.right, radius);
 				hangerAt = Vector3.Lerp(runStart, elbow, 0.25f);
-				metal.Tube(new Vector3(hangerAt.x, h, hangerAt.z), hangerAt + Vector3.up * (radius + 0.02f), 0.01f, 6, pipCol: true);
-				metal.Tube(hangerAt - Vector3.right * 0.03f, hangerAt + Vector3.right * 0.03f, radius + 0.018f, 14, pipCol: true);
+				metal.Tube(new Vector3(hangerAt.x, h, hangerAt.z), hangerAt + Vector3.up * (radius + 0.02f), 0.01f, 6, true);
+				metal.Tube(hangerAt - Vector3.right * 0.03f, hangerAt + Vector3.right * 0.03f, radius + 0.018f, 14, true);
 			}
-			metal.Tube(mouth, mouth - Vector3.up * 0.06f, radius * 0.65f, 14, pipCol: true);
-			metal.Tube(mouth - Vector3.up * 0.05f, mouth - Vector3.up * 0.075f, radius * 0.8f, 14, pipCol: true);
+			metal.Tube(mouth, mouth - Vector3.up * 0.06f, radius * 0.65f, 14, true);
+			metal.Tube(mouth - Vector3.up * 0.05f, mouth - Vector3.up * 0.075f, radius * 0.8f, 14, true);
 			GameObject spoutObj = ctx.Child("PrSpout", mouth - Vector3.up * 0.08f, null, 0);
 			// Fall is the height from the emitter down to the water surface.
 			spoutObj.AddComponent<PoolSpout>().Fall = mouth.y - 0.08f - PoolSurface;
@@ -547,19 +573,19 @@ namespace BackroomsLevel0
 
 		private static void FloorFlange(MeshBuilder pipe, MeshBuilder metal, Vector3 at, float r)
 		{
-			pipe.Tube(at, at + Vector3.up * 0.05f, r + 0.09f, 18, pipCol: true);
+			pipe.Tube(at, at + Vector3.up * 0.05f, r + 0.09f, 18, true);
 			for (int i = 0; i < 8; i++)
 			{
 				// Eight bolts, 45° apart, just inside the flange rim.
 				float angle = (float)i * 3.1415927f / 4f;
 				Vector3 bolt = at + new Vector3(Mathf.Cos(angle), 0f, Mathf.Sin(angle)) * (r + 0.06f) + Vector3.up * 0.05f;
-				metal.Tube(bolt, bolt + Vector3.up * 0.03f, 0.014f, 6, pipCol: true);
+				metal.Tube(bolt, bolt + Vector3.up * 0.03f, 0.014f, 6, true);
 			}
 		}
 
 		private static void Coupling(MeshBuilder mb, Vector3 c, Vector3 dir, float r)
 		{
-			mb.Tube(c - dir * 0.05f, c + dir * 0.05f, r + 0.018f, 14, pipCol: true);
+			mb.Tube(c - dir * 0.05f, c + dir * 0.05f, r + 0.018f, 14, true);
 		}
 
 		private static void ValveWheel(MeshBuilder mb, Vector3 hub, Vector3 axis, float wr)

@@ -205,6 +205,32 @@ namespace BackroomsLevel0
             EnsureShiftGroups(ctx);
         }
 
+        // A working light switch beside one of the room's doors: a marker on the wall at switch
+        // height, facing out of it, that RoomLightSwitch turns into the ship's switch model once
+        // the room is built. False when no door has a free spot beside it.
+        static bool RoomSwitch(TileBuildContext ctx, WallPlan plan)
+        {
+            float w = RoomLightSwitch.PlateW, h = RoomLightSwitch.PlateH, y = RoomLightSwitch.CentreY;
+            foreach (WallFace f in plan.Faces)
+                foreach (OpeningRecord o in f.Openings)
+                {
+                    if (o.Kind != OpeningKind.Door) continue;
+                    float c = f.Lateral(o.Center);
+                    // The plate sits 0.15 m clear of the door's edge, on whichever side is free.
+                    foreach (float side in new[] { 1f, -1f })
+                    {
+                        float s = c + side * (o.Width / 2f + 0.15f + w / 2f);
+                        if (!plan.WallFree(f, s - w / 2f, s + w / 2f, y - h / 2f, y + h / 2f, 0.05f)) continue;
+                        plan.ClaimWall(f, s - w / 2f, s + w / 2f, y - h / 2f, y + h / 2f);
+                        GameObject marker = ctx.Child(RoomLightSwitch.MarkerName, f.Point(s, 0f, y));
+                        marker.transform.localRotation = Quaternion.LookRotation(f.N);
+                        marker.AddComponent<RoomLightSwitch>();
+                        return true;
+                    }
+                }
+            return false;
+        }
+
         internal static void ApplyL0BalconyRoom(TileBuildContext ctx, WallPlan plan)
         {
             WallSpeaker(ctx, plan);
@@ -244,7 +270,7 @@ namespace BackroomsLevel0
                 ctx.Mesh("home_trim").Cylinder(new Vector3(dsp.x, H - .045f, dsp.y), .075f, .045f, 18, false, true);
                 ctx.Mesh("home_trim").Cylinder(new Vector3(dsp.x, H - .012f, dsp.y), .085f, .012f, 18, false, true);
                 var ledMesh = new MeshBuilder();
-                ledMesh.Disc(dsp.x + ThermoD, dsp.y, H - .0465f, .006f);
+                ledMesh.Disc(dsp.x + ThermoD, dsp.y, H - .0465f, .006f, 8, true);
                 // The LED gets its own child and renderer so LedBlink acts on it alone, apart from
                 // the shared room meshes.
                 var led = ctx.Child(SmokeLedName, Vector3.zero);

@@ -43,10 +43,10 @@ internal static partial class FeatureFactory {
         bool small = Has("small") || t.W * t.D < 40f;
         bool room = Has("lounge") || Has("large");
         List<(string Tag, Func<bool> Make, bool Applies)> sheltered = new() {
-            ("builtin", () => BuiltinBanquette(ctx), room || Has("builtin")),
-            ("bays", () => FloorBays(ctx, plan), !small && !Has("hall")),
-            ("niches", () => Niche(ctx, plan), true),
-            ("recessframes", () => TileFactory.FeatureFrame(ctx, plan), !small)
+            ("builtin", () => BuiltIn(ctx, plan), room || Has("builtin")),
+            ("bays", () => Bays(ctx, plan, null, 0f, 0f, ctx.Chance(OutpostWall)), !small && !Has("hall")),
+            ("niches", () => Niches(ctx, plan), true),
+            ("recessframes", () => RecessFrames(ctx, plan), !small)
         };
         // The sheltered loop stops one short of the target, so one detail is left for a ceiling.
         // With a target of 1 or less, maxSheltered is 0 or below and nothing sheltered is placed.
@@ -221,9 +221,9 @@ internal static partial class FeatureFactory {
         plan.Spread = GreatRoomFurred;
         List<(string Tag, Func<bool> Make, bool Applies)> wall = new() {
             ("bifold", () => BifoldCloset(ctx, plan), !small),
-            ("frames", () => TileFactory.FeatureFrame(ctx, plan), !small),
+            ("frames", () => FrameRow(ctx, plan, Has("frames") ? 2 : (ctx.Chance(0.5f) ? 1 : 0)), !small),
             ("shutter", () => ShutterWindow(ctx, plan), !small && !narrow),
-            ("heater", () => MotorisedHeater(ctx, plan), true),
+            ("heater", () => BaseboardHeater(ctx, plan), true),
             ("longvent", () => LongVent(ctx, plan), true)
         };
         foreach ((string tag, Func<bool> make, bool on) in Ordered(ctx, wall)) {
@@ -452,7 +452,7 @@ internal static partial class FeatureFactory {
                 Vector3 q = g.Point(s2, 0.05f, 0f);
                 float lat = f.Lateral(q);
                 float pr = Vector3.Dot(q - f.O, f.N);
-                if (lat > a - 0.1f && lat < b + 0.1f && pr is > -0.15f and < D + CurbH) {
+                if (lat > a - 0.1f && lat < b + 0.1f && pr > -0.15f && pr < D + CurbH) {
                     u0 = Mathf.Min(u0, s2);
                     u1 = Mathf.Max(u1, s2);
                 }

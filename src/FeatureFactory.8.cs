@@ -19,8 +19,8 @@ namespace BackroomsLevel0
         /// <summary>A built-in under an arch: the wall furs out round an arched opening over a
         /// cabinet, with a shelved niche and a cabinet to each side, a can light in the arch
         /// and mouldings beside the niches.</summary>
-        private static bool BuiltIn(TileBuildContext ctx, WallPlan plan, WallFace face,
-            float a, float b)
+        private static bool BuiltIn(TileBuildContext ctx, WallPlan plan, WallFace face = null,
+            float a = 0f, float b = 0f)
         {
             // When a face is passed in, a and b are used as given and no span is picked.
             if (face == null && !PickSpan(ctx, plan, 0.55f, Ridge, 12f, out face, out a, out b))
@@ -50,10 +50,10 @@ namespace BackroomsLevel0
             ctx.Collider(cb, cs, yaw);
             // Top spans 0.95..0.99, resting on the body and overhanging it slightly.
             mb.SolidBox(face.Point(mid, 0.305f, 0.97f),
-                new Vector3(pw - 0.01f, 0.04f, 0.61f), yaw, 1f, sun: true, panel: true);
+                new Vector3(pw - 0.01f, 0.04f, 0.61f), yaw, 1f, true, true);
             CabinetFront(ctx, Shifted(face, 0.58f), px0 + 0.01f, px1 - 0.01f, 0.1f,
                 0.95f, pw >= 2.9f ? 4 : 3);
-            ctx.AddScrapPoint(face.Point(mid, 0.275f, 1f), ScrapKind.Tabletop);
+            ctx.AddScrapPoint(face.Point(mid, 0.275f, 1f), ScrapKind.Tabletop, true);
             // A can light under the top of the arch, with its light anchor just below.
             var can = face.Point(mid, 0.275f, opW - 0.01f);
             ctx.Mesh("home_can").Disc(can.x, can.z, opW - 0.012f, 0.06f, 16, true);
@@ -64,15 +64,15 @@ namespace BackroomsLevel0
                 // One scrap point 0.03 above each of the three shelf surfaces.
                 for (int sIx = 0; sIx < 3; sIx++)
                     ctx.AddScrapPoint(face.Point((x0 + x1) / 2f,
-                        0.34f, py0 + sIx * sl + 0.03f), ScrapKind.Small);
+                        0.34f, py0 + sIx * sl + 0.03f), ScrapKind.Small, true);
                 // shelves across the side niche
                 for (int slat = 1; slat < 3; slat++)
                     mb.SolidBox(face.Point((x0 + x1) / 2f, 0.35f,
                         py0 + slat * sl), new Vector3(x1 - x0 - 0.006f, 0.03f, Tread), yaw, 1f,
-                        sun: true, panel: true);
+                        true, true);
                 mb.SolidBox(face.Point((x0 + x1) / 2f, 0.34f,
                     py0 - 0.006f), new Vector3(x1 - x0 + 0.04f, 0.03f, 0.46f), yaw, 1f,
-                    sun: true, panel: true); // the bottom shelf
+                    true, true); // the bottom shelf
                 // a cabinet below each niche
                 WallPlan.Piece(mb, outer, x0, x1, 0.135f, py0 - 0.03f,
                     -0.004f, 0.01f);
@@ -155,7 +155,7 @@ namespace BackroomsLevel0
                 // a sill under each mouth
                 WallPlan.Piece(mb, face, c.S0 - 0.03f, c.S1 + 0.03f, bot - 0.03f, bot + 0.006f,
                     DivingRimH - Tread, 0.5f);
-                ctx.AddScrapPoint(face.Point((c.S0 + c.S1) / 2f, 0.25f, bot + 0.03f), ScrapKind.Small);
+                ctx.AddScrapPoint(face.Point((c.S0 + c.S1) / 2f, 0.25f, bot + 0.03f), ScrapKind.Small, true);
             }
             Plugin.Log.LogInfo($"[HomeDetail] {ctx.Root.name}: {niches} wall niche(s).");
             return true;
@@ -265,7 +265,7 @@ namespace BackroomsLevel0
                         ctx.Mesh(ctx.Biome.TrimKey).SolidBox(
                             new Vector3(c, 0.0675f, s),
                             new Vector3(0.54f, 0.135f, 0.54f),
-                            0f, 1f, sun: true, panel: false); // its base
+                            0f, 1f, true, false); // its base
                         placed = true;
                     }
                     // Only reached in the single case, where this is the sole line, so nothing has
@@ -323,15 +323,15 @@ namespace BackroomsLevel0
                 new Vector2(2f * z2, dy), new Vector2(2f * z2, 0f));
             // A capping line along the top of each drop wall.
             trim.SolidBox(new Vector3(0f, sc - 0.03f, -z2 + 0.03f), new Vector3(2 * x2, 0.06f, 0.06f),
-                0f, 1f, sun: false, panel: true);
+                0f, 1f, false, true);
             trim.SolidBox(new Vector3(0f, sc - 0.03f, z2 - 0.03f), new Vector3(2 * x2, 0.06f, 0.06f),
-                0f, 1f, sun: false, panel: true);
+                0f, 1f, false, true);
             // The x-side caps are 0.12 shorter so they stop where the 0.06-thick z-side caps
             // begin.
             trim.SolidBox(new Vector3(-x2 + 0.03f, sc - 0.03f, 0f), new Vector3(0.06f, 0.06f, 2 * z2 - 0.12f),
-                0f, 1f, sun: false, panel: true);
+                0f, 1f, false, true);
             trim.SolidBox(new Vector3(x2 - 0.03f, sc - 0.03f, 0f), new Vector3(0.06f, 0.06f, 2 * z2 - 0.12f),
-                0f, 1f, sun: false, panel: true);
+                0f, 1f, false, true);
             // Can lights in the lowered band, which is kept clear of panels; spots next to a
             // pillar are skipped, and every other live can gets a light anchor.
             var washZ = new[] { Rect.MinMaxRect(-hw, -hd, hw, -z2 + OutpostWall),
@@ -441,7 +441,7 @@ namespace BackroomsLevel0
         }
         /// <summary>A full-height bifold closet: four louvred leaves with a rail, a dark gap
         /// behind them, a casing and two knobs.</summary>
-        private static bool BifoldCloset(TileBuildContext ctx, WallPlan plan, WallFace only,
+        private static bool BifoldCloset(TileBuildContext ctx, WallPlan plan, WallFace only = null,
                 float at = -1f)
         {
             // Drawn once, so every try uses the same width.

@@ -59,6 +59,9 @@ namespace BackroomsLevel0
         public const float ShipFootL = 8.5f;
 
         internal const string L0RailKey = "l0_rail";
+        // Wooden rails are the tinted maple in both Level 0 biomes and plain furniture wood elsewhere.
+        internal static string RailKey(string biomeId) => biomeId == "L0" || biomeId == "L0D" ? L0RailKey : WoodKey;
+        internal static string RailKey(TileBuildContext ctx) => RailKey(ctx.Biome.Id);
         private const float DoubleRailChance = 0.05f;
         private const float RareBaseboardChance = 0.025f;
         private const string PlateKey = "home_trim";

@@ -158,15 +158,12 @@ internal static partial class FeatureFactory
     {
         Vector3 right = Vector3.Cross(Vector3.up, -n).normalized;
         Vector3 Around(float yy, float a, float r) => p + Vector3.up * yy + (n * Mathf.Cos(a) + right * Mathf.Sin(a)) * r;
-        // Shade radius above the neck: 0.075 at y = -0.26, opening out to about 0.2 under the
-        // top so the rings (0.008 outside it) meet the struts that spread from 0.11 to 0.215.
-        float nw(float yy) => 0.075f + 0.13f * Mathf.Sqrt(Mathf.Max(0f, yy + 0.26f) / 0.48f);
 
         // With a fixture, the glass goes into a separate mesh under it so it can be handled on
         // its own. Without one, it merges into the shared glass mesh.
         MeshBuilder glass = fixture != null ? new MeshBuilder() : ctx.Mesh(glassKey);
         HalfCone(glass, p, n, right, -0.32999998f, HalfWallT,
-            y => y < -0.26f ? Mathf.Lerp(0.060000002f, 0.075f, (y + 0.26f + 0.07f) / 0.07f) : nw(y));
+            y => y < -0.26f ? Mathf.Lerp(0.060000002f, 0.075f, (y + 0.26f + 0.07f) / 0.07f) : SlopeDepth(y));
         if (fixture != null)
         {
             GameObject shade = ctx.Child("Mesh_" + glassKey, Vector3.zero, fixture, null);
@@ -186,7 +183,7 @@ internal static partial class FeatureFactory
             // Thirteen points from -90 to +90 degrees make a half ring flush with the wall,
             // 0.008 outside the shade.
             for (int k = 0; k <= 12; k++)
-                ring.Add(Around(ringY, -Mathf.PI / 2f + k * Mathf.PI / 12f, nw(ringY) + 0.008f));
+                ring.Add(Around(ringY, -Mathf.PI / 2f + k * Mathf.PI / 12f, SlopeDepth(ringY) + 0.008f));
             frame.SweepTube(ring, 0.008f, 6, true, true);
         }
     }
@@ -363,13 +360,13 @@ internal static partial class FeatureFactory
         var width = 2f * Mathf.Max(p.HalfX, TbSlab) * 1.35f + 0.2f;
         for (var attempt = 0; attempt < 10; attempt++)
         {
-            var face = PickFace(ctx, plan, width + 0.5f, upper: false);
+            var face = PickFace(ctx, plan, width + 0.5f, false);
             if (face == null) return false;
             if (!FindSpan(ctx, plan, face, width, 0f, 1.6f, 0.1f, out var start)) continue;
             var s = start + width / 2f;
             // The piece's centre stands out from the wall by half its scaled depth plus 0.05.
             // Depth 0.5 gives 0.3875.
-            var c = face.Point(s, depth * 1.35f / 2f + 0.05f);
+            var c = face.Point(s, depth * 1.35f / 2f + 0.05f, 0f);
             // The floor in front must be free to the scaled depth plus 0.2, which is 0.875 for
             // depth 0.5.
             if (!FrontFree(ctx, face, start, start + width, 0f, depth * 1.35f + 0.2f)) continue;
@@ -409,7 +406,7 @@ internal static partial class FeatureFactory
     {
         // FixedParent is static. The finally clears it even if placement throws, so later fixed
         // pieces are not parented under this group.
-        FurnitureFactory.FixedParent = ctx.Child(TableGroupName);
+        FurnitureFactory.FixedParent = ctx.Child(TableGroupName, Vector3.zero);
         try { TableGroupPieces(ctx, c, baseY); }
         finally { FurnitureFactory.FixedParent = null; }
     }
@@ -493,7 +490,7 @@ internal static partial class FeatureFactory
     {
         for (var attempt = 0; attempt < 8; attempt++)
         {
-            var face = PickFace(ctx, plan, 2f, upper: false);
+            var face = PickFace(ctx, plan, 2f, false);
             if (face == null) break;
             var width = ctx.Range(0.9f, 2.2f);
             var maxDrop = ctx.Range(0.9f, 2.4f);
@@ -501,7 +498,7 @@ internal static partial class FeatureFactory
             // curtain is claimed.
             if (!FindSpan(ctx, plan, face, width, ctx.H - maxDrop, ctx.H, 0.2f, out var start)) continue;
             plan.ClaimWall(face, start, start + width, ctx.H - maxDrop, ctx.H);
-            Vines(ctx, face.Point(start + width / 2f, 0f), face.A, face.N, width, ctx.H - 0.02f, maxDrop);
+            Vines(ctx, face.Point(start + width / 2f, 0f, 0f), face.A, face.N, width, ctx.H - 0.02f, maxDrop);
             return;
         }
     }
@@ -547,7 +544,7 @@ internal static partial class FeatureFactory
     {
         for (var attempt = 0; attempt < 8; attempt++)
         {
-            var face = PickFace(ctx, plan, 1.5f, upper: false);
+            var face = PickFace(ctx, plan, 1.5f, false);
             if (face == null) break;
             var r = ctx.Range(0.28f, 0.42f);
             var y = ctx.Range(TbDepth, 2.9f);
@@ -585,7 +582,7 @@ internal static partial class FeatureFactory
     {
         for (var attempt = 0; attempt < 8; attempt++)
         {
-            var face = PickFace(ctx, plan, 3.8f, upper: false);
+            var face = PickFace(ctx, plan, 3.8f, false);
             if (face == null) break;
             var w = 3.4f;
             if (!FindSpan(ctx, plan, face, w, 0.6f, Mathf.Min(4.4f, ctx.H - 0.15f), TbSlab, out var start)) continue;
@@ -637,12 +634,12 @@ internal static partial class FeatureFactory
         const float w = 1.5f, h = 3.1f, frame = 0.09f, trimT = 0.03f;
         for (var attempt = 0; attempt < 8; attempt++)
         {
-            var face = PickFace(ctx, plan, 2.5f, upper: false);
+            var face = PickFace(ctx, plan, 2.5f, false);
             if (face == null) break;
             // The claimed slot is the door plus both frame posts plus 0.1: 1.5 + 0.18 + 0.1 = 1.78
             // wide and 3.29 tall.
             if (!FindSpan(ctx, plan, face, w + 2f * frame + 0.1f, 0f, h + frame + 0.1f, 0.4f, out var start)) continue;
-            var center = face.Point(start + 0.05f + frame + w / 2f, 0.6f);
+            var center = face.Point(start + 0.05f + frame + w / 2f, 0.6f, 0f);
             if (!ctx.Grid.IsWalkable(OccupancyGrid.RectFromCenter(center.x, center.z, w, 1f))) continue; // front lane keeps the approach open
             plan.ClaimWall(face, start, start + w + 2f * frame + 0.1f, 0f, h + frame + 0.1f);
             var c = start + 0.05f + frame + w / 2f;
@@ -700,7 +697,7 @@ internal static partial class FeatureFactory
     {
         for (var attempt = 0; attempt < 8; attempt++)
         {
-            var face = PickFace(ctx, plan, 2f, upper: false);
+            var face = PickFace(ctx, plan, 2f, false);
             if (face == null) break;
             // l is how far the pipe reaches out from the wall before turning down, 1.0 to 1.6 plus
             // the radius.
@@ -708,9 +705,9 @@ internal static partial class FeatureFactory
             // A valved pipe needs 0.7 of headroom above it for the wheel, otherwise 0.1.
             if (!FindSpan(ctx, plan, face, 2f * r + 0.6f, 0f, y + r + (valve ? 0.7f : 0.1f), TbSlab, out var start)) continue;
             var s = start + r + TbSlab;
-            var tip = face.Point(s, l); // the T hub
+            var tip = face.Point(s, l, 0f); // the T hub
             if (!FrontFree(ctx, face, start, start + 2f * r + 0.6f, 0f, l + r + 0.2f)) continue;
-            var bottom = face.Point(s, 0f);
+            var bottom = face.Point(s, 0f, 0f);
             var fp = Rect.MinMaxRect(Mathf.Min(bottom.x, tip.x) - r - 0.2f, Mathf.Min(bottom.z, tip.z) - r - 0.2f,
                 Mathf.Max(bottom.x, tip.x) + r + 0.2f, Mathf.Max(bottom.z, tip.z) + r + 0.2f);
             plan.ClaimWall(face, start, start + 2f * r + 0.6f, 0f, y + r + 0.7f);
