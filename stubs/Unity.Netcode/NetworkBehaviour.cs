@@ -1,5 +1,7 @@
 // Stand-in for Unity Netcode for GameObjects (the package is not available here): this machine is the host
-// and the only client.
+// and the only client. NetworkBehaviour, NetworkObject (spawned through the spawn manager) and the RPC
+// attributes; RPC methods are plain calls.
+using System;
 using UnityEngine;
 
 namespace Unity.Netcode
@@ -11,7 +13,7 @@ namespace Unity.Netcode
         public bool IsServer => NetworkManager.Singleton != null && NetworkManager.Singleton.IsServer;
         public bool IsHost => NetworkManager.Singleton != null && NetworkManager.Singleton.IsHost;
         public bool IsClient => NetworkManager.Singleton != null && NetworkManager.Singleton.IsClient;
-        public bool IsOwner => true;
+        public bool IsOwner => NetworkObject == null || NetworkObject.OwnerClientId == (NetworkManager.Singleton != null ? NetworkManager.Singleton.LocalClientId : 0);
         public bool IsSpawned => NetworkObject != null && NetworkObject.IsSpawned;
         public ulong OwnerClientId => NetworkObject != null ? NetworkObject.OwnerClientId : 0;
         public ulong NetworkObjectId => NetworkObject != null ? NetworkObject.NetworkObjectId : 0;
@@ -22,19 +24,80 @@ namespace Unity.Netcode
 
     public class NetworkObject : MonoBehaviour
     {
-        public bool IsSpawned { get; internal set; }
+        [SerializeField] internal uint GlobalObjectIdHash = 0;
+        static ulong nextId = 1;
+
+        // Spawned means listed by the running spawn manager, so a copy made by Instantiate starts unspawned.
+        public bool IsSpawned => NetworkManager.Singleton != null && NetworkManager.Singleton.SpawnManager != null
+            && NetworkManager.Singleton.SpawnManager.SpawnedObjectsList.Contains(this);
         public ulong OwnerClientId { get; internal set; }
         public ulong NetworkObjectId { get; internal set; }
+
+        public void Spawn(bool destroyWithScene = false)
+        {
+            var nm = NetworkManager.Singleton;
+            if (nm == null || !nm.IsListening) throw new InvalidOperationException("NetworkManager is not listening, start a server or host before spawning objects");
+            if (IsSpawned) throw new InvalidOperationException("Object is already spawned");
+            NetworkObjectId = nextId++;
+            OwnerClientId = NetworkManager.ServerClientId;
+            nm.SpawnManager.SpawnedObjects[NetworkObjectId] = this;
+            nm.SpawnManager.SpawnedObjectsList.Add(this);
+            foreach (var b in GetComponentsInChildren<NetworkBehaviour>(true)) b.OnNetworkSpawn();
+        }
+
+        public void Despawn(bool destroy = true)
+        {
+            if (!IsSpawned) return;
+            Unlist();
+            foreach (var b in GetComponentsInChildren<NetworkBehaviour>(true)) b.OnNetworkDespawn();
+            if (destroy) Destroy(gameObject);
+        }
+
+        public void ChangeOwnership(ulong newOwnerClientId) => OwnerClientId = newOwnerClientId;
+
+        void Unlist()
+        {
+            var sm = NetworkManager.Singleton.SpawnManager;
+            sm.SpawnedObjects.Remove(NetworkObjectId);
+            sm.SpawnedObjectsList.Remove(this);
+        }
+
+        void OnDestroy()
+        {
+            if (IsSpawned)
+            {
+                Unlist();
+                foreach (var b in GetComponentsInChildren<NetworkBehaviour>(true)) b.OnNetworkDespawn();
+            }
+        }
     }
 
-    public class NetworkManager : MonoBehaviour
+    [AttributeUsage(AttributeTargets.Method)]
+    public class ServerRpcAttribute : Attribute
     {
-        public static NetworkManager Singleton { get; internal set; }
-        public bool IsServer { get; internal set; }
-        public bool IsHost { get; internal set; }
-        public bool IsClient { get; internal set; }
-        public bool IsListening { get; internal set; }
-        public ulong LocalClientId { get; internal set; }
-        public const ulong ServerClientId = 0;
+        public bool RequireOwnership = true;
+    }
+
+    [AttributeUsage(AttributeTargets.Method)]
+    public class ClientRpcAttribute : Attribute { }
+
+    public struct ServerRpcReceiveParams
+    {
+        public ulong SenderClientId;
+    }
+
+    public struct ServerRpcParams
+    {
+        public ServerRpcReceiveParams Receive;
+    }
+
+    public struct ClientRpcSendParams
+    {
+        public System.Collections.Generic.IReadOnlyList<ulong> TargetClientIds;
+    }
+
+    public struct ClientRpcParams
+    {
+        public ClientRpcSendParams Send;
     }
 }
