@@ -15,6 +15,7 @@ namespace Unity.AI.Navigation
         public CollectObjects collectObjects { get; set; } = CollectObjects.All;
         public Vector3 size { get; set; } = new Vector3(10f, 10f, 10f);
         public Vector3 center { get; set; } = new Vector3(0f, 2f, 0f);
+        public LayerMask layerMask { get; set; } = ~0;
         public NavMeshCollectGeometry useGeometry { get; set; } = NavMeshCollectGeometry.RenderMeshes;
         public int defaultArea { get; set; }
         public bool ignoreNavMeshAgent { get; set; } = true;
@@ -50,10 +51,10 @@ namespace Unity.AI.Navigation
             var markups = new List<NavMeshBuildMarkup>();
             var modifiers = collectObjects == CollectObjects.Children ? GetComponentsInChildren<NavMeshModifier>() : FindObjectsOfType<NavMeshModifier>();
             foreach (var m in modifiers)
-                if (m.isActiveAndEnabled)
+                if (m.isActiveAndEnabled && (layerMask & (1 << m.gameObject.layer)) != 0)
                     markups.Add(new NavMeshBuildMarkup { root = m.transform, overrideArea = m.overrideArea, area = m.area, ignoreFromBuild = m.ignoreFromBuild });
             var sources = new List<NavMeshBuildSource>();
-            int mask = ~0;
+            int mask = layerMask;
             if (collectObjects == CollectObjects.All)
                 NavMeshBuilder.CollectSources(null, mask, useGeometry, defaultArea, markups, sources);
             else if (collectObjects == CollectObjects.Children)
