@@ -66,14 +66,16 @@ namespace Unity.Netcode
     public class NetworkConfig
     {
         public NetworkPrefabs Prefabs = new NetworkPrefabs();
-    }
 
-    public class NetworkPrefabs
-    {
-        readonly List<NetworkPrefab> prefabs = new List<NetworkPrefab>();
-        public List<NetworkPrefabsList> NetworkPrefabsLists = new List<NetworkPrefabsList>();
-        public IReadOnlyList<NetworkPrefab> Prefabs => prefabs;
-        public void Add(NetworkPrefab networkPrefab) => prefabs.Add(networkPrefab);
+        // Nested here, so that its name does not clash with LethalLib.Modules.NetworkPrefabs in files that
+        // use both namespaces.
+        public class NetworkPrefabs
+        {
+            readonly List<NetworkPrefab> prefabs = new List<NetworkPrefab>();
+            public List<NetworkPrefabsList> NetworkPrefabsLists = new List<NetworkPrefabsList>();
+            public IReadOnlyList<NetworkPrefab> Prefabs => prefabs;
+            public void Add(NetworkPrefab networkPrefab) => prefabs.Add(networkPrefab);
+        }
     }
 
     public class NetworkPrefab
