@@ -12,12 +12,44 @@ public class Item : ScriptableObject
     public int minValue, maxValue;
     public float weight = 1f;
     public bool isScrap;
+    public bool twoHanded;
+    public bool canBeGrabbedBeforeGameStart;
+    public bool itemSpawnsOnGround = true;
+    public bool holdButtonUse;
+    public bool canBeInspected;
+    public bool requiresBattery;
+    public bool automaticallySetUsingPower = true;
+    public bool syncUseFunction;
+    public bool saveItemVariable;
+    public int highestSalePercentage = 80;
+    public float verticalOffset;
+    public Vector3 restingRotation;
+    public Vector3 positionOffset;
+    public Vector3 rotationOffset;
+    public string grabAnim;
+    public string[] toolTips;
+    public Sprite itemIcon;
+    public AudioClip grabSFX;
+    public AudioClip dropSFX;
+    public AudioClip pocketSFX;
+    public List<ItemGroup> spawnPositionTypes = new List<ItemGroup>();
 }
 
 public class EnemyType : ScriptableObject
 {
     public string enemyName;
     public GameObject enemyPrefab;
+    public float PowerLevel = 1f;
+    public int MaxCount = 1;
+    public int numberSpawned;
+    public bool hasSpawnedAtLeastOne;
+    public bool isOutsideEnemy;
+    public bool isDaytimeEnemy;
+    public bool canDie = true;
+    public bool canBeStunned = true;
+    public float stunTimeMultiplier = 1f;
+    public float doorSpeedMultiplier = 1f;
+    public bool disableAnimatorWhenFar;
 }
 
 public class SelectableLevel : ScriptableObject
@@ -25,8 +57,20 @@ public class SelectableLevel : ScriptableObject
     public string PlanetName;
     public int levelID;
     public string sceneName;
+    public string riskLevel;
+    public bool spawnEnemiesAndScrap = true;
+    public float factorySizeMultiplier = 1f;
+    public int minScrap = 8, maxScrap = 12;
+    public IntWithRarity[] dungeonFlowTypes = new IntWithRarity[0];
     public List<SpawnableEnemyWithRarity> Enemies = new List<SpawnableEnemyWithRarity>();
     public List<SpawnableItemWithRarity> spawnableScrap = new List<SpawnableItemWithRarity>();
+}
+
+[System.Serializable]
+public class IntWithRarity
+{
+    public int id;
+    public int rarity;
 }
 
 [System.Serializable]
@@ -34,6 +78,16 @@ public class SpawnableEnemyWithRarity
 {
     public EnemyType enemyType;
     public int rarity;
+
+    public SpawnableEnemyWithRarity()
+    {
+    }
+
+    public SpawnableEnemyWithRarity(EnemyType newEnemyType, int newIntRarity)
+    {
+        enemyType = newEnemyType;
+        rarity = newIntRarity;
+    }
 }
 
 [System.Serializable]
@@ -46,6 +100,8 @@ public class SpawnableItemWithRarity
 [System.Serializable]
 public class IndoorMapType
 {
+    public DunGen.Graph.DungeonFlow dungeonFlow;
+    public float MapTileSize = 1f;
 }
 
 public class AllItemsList : ScriptableObject
@@ -60,10 +116,20 @@ public class ItemGroup : ScriptableObject
 
 public class TerminalNode : ScriptableObject
 {
+    public string displayText;
+    public bool clearPreviousText;
+    public int maxCharactersToType = 25;
+    public string creatureName;
+    public int creatureFileID = -1;
 }
 
 public class TerminalKeyword : ScriptableObject
 {
+    public string word;
+    public bool isVerb;
+    public CompatibleNoun[] compatibleNouns = new CompatibleNoun[0];
+    public TerminalNode specialKeywordResult;
+    public TerminalKeyword defaultVerb;
 }
 
 [System.Serializable]
@@ -71,10 +137,43 @@ public class CompatibleNoun
 {
     public TerminalKeyword noun;
     public TerminalNode result;
+
+    public CompatibleNoun()
+    {
+    }
+
+    public CompatibleNoun(TerminalKeyword noun, TerminalNode result)
+    {
+        this.noun = noun;
+        this.result = result;
+    }
+}
+
+public class TerminalNodesList : ScriptableObject
+{
+    public TerminalKeyword[] allKeywords = new TerminalKeyword[0];
 }
 
 public class ReverbPreset : ScriptableObject
 {
+    public bool hasEcho;
+    public bool changeRoom;
+    public float room;
+    public bool changeHighFreq;
+    public float highFreq;
+    public bool changeLowFreq;
+    public float lowFreq;
+    public bool changeDecayTime;
+    public float decayTime;
+    public bool changeDryLevel;
+    public float dryLevel;
+}
+
+[System.Serializable]
+public class switchToAudio
+{
+    public AudioSource audio;
+    public bool enable;
 }
 
 [System.Serializable]
@@ -87,6 +186,7 @@ public class EnemyBehaviourState
 public class UnlockableItem
 {
     public string unlockableName;
+    public Material suitMaterial;
 }
 
 public class UnlockablesList : ScriptableObject
