@@ -160,6 +160,7 @@ namespace UnityEngine
         public Transform[] bones { get; set; } = new Transform[0];
         public Transform rootBone { get; set; }
         public bool updateWhenOffscreen { get; set; }
+        public SkinQuality quality { get; set; } = SkinQuality.Auto;
         internal override Mesh DrawnMesh => sharedMesh;
 
         // Without skinning, the baked mesh is the shared mesh as it stands.
@@ -172,6 +173,7 @@ namespace UnityEngine
         }
     }
 
+    public enum SkinQuality { Auto = 0, Bone1 = 1, Bone2 = 2, Bone4 = 4 }
     public enum MotionVectorGenerationMode { Camera = 0, Object = 1, ForceNoMotion = 2 }
 }
 
