@@ -70,13 +70,14 @@ namespace UnityEngine
                 using (var z = new DeflateStream(idat, CompressionMode.Decompress)) z.CopyTo(raw);
                 var bytes = raw.ToArray();
 
+                int wd = width;
                 var top = new Color32[width * height];
                 int bitsPerPixel = channels * bitDepth;
                 int bpp = Math.Max(1, bitsPerPixel / 8);
                 int offset = 0;
                 if (interlace == 0)
                 {
-                    offset = Pass(bytes, offset, width, height, bitsPerPixel, bpp, (x, y, px) => top[y * width + x] = px, colorType, bitDepth, palette, trns);
+                    offset = Pass(bytes, offset, width, height, bitsPerPixel, bpp, (x, y, px) => top[y * wd + x] = px, colorType, bitDepth, palette, trns);
                 }
                 else
                 {
@@ -87,7 +88,7 @@ namespace UnityEngine
                         if (pw <= 0 || ph <= 0) continue;
                         int pp = p;
                         offset = Pass(bytes, offset, pw, ph, bitsPerPixel, bpp,
-                            (x, y, px) => top[(sy[pp] + y * dy[pp]) * width + sx[pp] + x * dx[pp]] = px, colorType, bitDepth, palette, trns);
+                            (x, y, px) => top[(sy[pp] + y * dy[pp]) * wd + sx[pp] + x * dx[pp]] = px, colorType, bitDepth, palette, trns);
                     }
                 }
 
