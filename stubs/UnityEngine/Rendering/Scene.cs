@@ -74,7 +74,7 @@ namespace UnityEngine
         public AnimationClip() { name = ""; }
 
         public float frameRate { get; set; } = 60f;
-        public float length => curves.Count == 0 ? 0f : curves.Max(c => c.curve.length == 0 ? 0f : c.curve[c.curve.length - 1].time);
+        public float length => curves.Count == 0 ? 0f : curves.Max(c => c.curve.keys.Length == 0 ? 0f : c.curve.keys[c.curve.keys.Length - 1].time);
 
         // Transform curves: localPosition.x/y/z, localScale.x/y/z, localEulerAngles(Raw).x/y/z (m_ names too).
         public void SetCurve(string relativePath, Type type, string propertyName, AnimationCurve curve)
