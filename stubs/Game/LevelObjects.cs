@@ -53,14 +53,12 @@ public class EnemyVent : NetworkBehaviour
     public AudioSource ventAudio;
     public AudioLowPassFilter lowPassFilter;
     public AudioClip ventCrawlSFX;
-    public Animator ventAnimator;
     private bool ventIsOpen;
 
     public void OpenVentClientRpc()
     {
         if (ventIsOpen) return;
         ventIsOpen = true;
-        if (ventAnimator != null) ventAnimator.SetTrigger("openVent");
         if (lowPassFilter != null) lowPassFilter.enabled = false;
         if (ventAudio != null && ventCrawlSFX != null) ventAudio.PlayOneShot(ventCrawlSFX);
     }
