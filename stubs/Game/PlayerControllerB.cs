@@ -10,6 +10,7 @@ namespace GameNetcodeStuff
     public class PlayerControllerB : NetworkBehaviour
     {
         public ulong playerClientId;
+        public ulong actualClientId;
         public string playerUsername = "Player";
         public bool isPlayerControlled;
         public bool isPlayerDead;
