@@ -10,11 +10,9 @@ public class GrabbableObject : NetworkBehaviour
 {
     public Item itemProperties;
     public bool grabbable = true;
-    public bool grabbableToEnemies = true;
     public bool isHeld;
     public bool isPocketed;
     public bool isInShipRoom;
-    public bool isInFactory = true;
     public PlayerControllerB playerHeldBy;
     public MeshRenderer mainObjectRenderer;
     public int scrapValue;

@@ -147,7 +147,6 @@ public class InteractTrigger : NetworkBehaviour
 public class AnimatedObjectTrigger : NetworkBehaviour
 {
     public Animator triggerAnimator;
-    public bool isBool = true;
     public bool boolValue;
     public string animationString = "open";
     public AudioSource thisAudioSource;
@@ -202,36 +201,21 @@ public class ScanNodeProperties : MonoBehaviour
 {
     public string headerText;
     public string subText;
-    public int nodeType;
     public int scrapValue;
     public int creatureScanID = -1;
-    public int minRange = 5;
-    public int maxRange = 7;
 }
 
-/// <summary>Plays one of its clips when an animation event asks for it.</summary>
+/// <summary>The clips an animation event plays.</summary>
 public class PlayAudioAnimationEvent : MonoBehaviour
 {
-    public AudioSource audioToPlay;
     public AudioClip[] randomClips = new AudioClip[0];
     public AudioClip[] randomClips2 = new AudioClip[0];
-
-    public void PlayRandomAudio()
-    {
-        if (audioToPlay != null && randomClips.Length > 0) audioToPlay.PlayOneShot(randomClips[Random.Range(0, randomClips.Length)]);
-    }
-
-    public void PlayRandomAudio2()
-    {
-        if (audioToPlay != null && randomClips2.Length > 0) audioToPlay.PlayOneShot(randomClips2[Random.Range(0, randomClips2.Length)]);
-    }
 }
 
 public class OccludeAudio : MonoBehaviour
 {
     public bool useReverb;
     public bool overridingLowPass;
-    public float lowPassOverride = 20000f;
 }
 
 /// <summary>A zone that changes the listener's reverb, audio and fog while the player is in it.</summary>
@@ -258,7 +242,6 @@ public class QuicksandTrigger : MonoBehaviour
 /// <summary>The ship's teleporter; the inverse one sends players to a random spot inside.</summary>
 public class ShipTeleporter : NetworkBehaviour
 {
-    public bool isInverseTeleporter;
     public System.Random shipTeleporterSeed = new System.Random();
 
     [MethodImpl(MethodImplOptions.NoInlining)]

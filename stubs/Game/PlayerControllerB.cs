@@ -11,12 +11,10 @@ namespace GameNetcodeStuff
     {
         public ulong playerClientId;
         public ulong actualClientId;
-        public string playerUsername = "Player";
         public bool isPlayerControlled;
         public bool isPlayerDead;
         public bool isInsideFactory;
         public bool isInHangarShipRoom;
-        public bool isInElevator;
         public int health = 100;
         public CauseOfDeath causeOfDeath;
         public DeadBodyInfo deadBody;

@@ -6,7 +6,6 @@ using UnityEngine;
 public class Item : ScriptableObject
 {
     public string itemName;
-    public int itemId;
     public GameObject spawnPrefab;
     public int creditsWorth;
     public int minValue, maxValue;
@@ -55,8 +54,6 @@ public class EnemyType : ScriptableObject
 public class SelectableLevel : ScriptableObject
 {
     public string PlanetName;
-    public int levelID;
-    public string sceneName;
     public string riskLevel;
     public bool spawnEnemiesAndScrap = true;
     public float factorySizeMultiplier = 1f;
@@ -111,7 +108,6 @@ public class AllItemsList : ScriptableObject
 
 public class ItemGroup : ScriptableObject
 {
-    public int itemSpawnTypeID;
 }
 
 public class TerminalNode : ScriptableObject
@@ -128,7 +124,6 @@ public class TerminalKeyword : ScriptableObject
     public string word;
     public bool isVerb;
     public CompatibleNoun[] compatibleNouns = new CompatibleNoun[0];
-    public TerminalNode specialKeywordResult;
     public TerminalKeyword defaultVerb;
 }
 
@@ -185,7 +180,6 @@ public class EnemyBehaviourState
 [System.Serializable]
 public class UnlockableItem
 {
-    public string unlockableName;
     public Material suitMaterial;
 }
 
