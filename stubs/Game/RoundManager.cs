@@ -36,7 +36,6 @@ public class RoundManager : NetworkBehaviour
     public float timeScript;
     public Transform tempTransform;
     public System.Random LevelRandom;
-    public System.Random AnomalyRandom;
     public System.Random EnemySpawnRandom;
 
     // The layers the dungeon's nav mesh is baked from: Room and Default.
@@ -60,7 +59,6 @@ public class RoundManager : NetworkBehaviour
         spawnedSyncedObjects.Clear();
         spawnedScrap.Clear();
         LevelRandom = new System.Random(randomSeed);
-        AnomalyRandom = new System.Random(randomSeed + 5);
         EnemySpawnRandom = new System.Random(randomSeed + 40);
         GenerateNewFloor();
     }

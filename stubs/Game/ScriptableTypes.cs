@@ -98,7 +98,6 @@ public class SpawnableItemWithRarity
 public class IndoorMapType
 {
     public DunGen.Graph.DungeonFlow dungeonFlow;
-    public float MapTileSize = 1f;
 }
 
 public class AllItemsList : ScriptableObject
