@@ -14,7 +14,6 @@ namespace UnityEngine.AI
         const float LineTolerance = 0.03f;
         const float MinOverlap = 0.05f;
         const float MapRadius = 1f;       // how far a path's ends and a link's ends may lie from the surface
-        const float LinkCostScale = 1f;
 
         struct Adj
         {
@@ -122,11 +121,13 @@ namespace UnityEngine.AI
         {
             var buckets = new Dictionary<long, List<int>>();
             int edges = triArea.Length * 3;
+            var first = new (int x, int z)[edges];
             for (int e = 0; e < edges; e++)
             {
-                Vector3 a = verts[e], b = verts[e / 3 * 3 + (e % 3 + 1) % 3];
+                Vector3 a = EdgeStart(e), b = EdgeEnd(e);
                 int x0 = Mathf.FloorToInt(Math.Min(a.x, b.x) / EdgeCell), x1 = Mathf.FloorToInt(Math.Max(a.x, b.x) / EdgeCell);
                 int z0 = Mathf.FloorToInt(Math.Min(a.z, b.z) / EdgeCell), z1 = Mathf.FloorToInt(Math.Max(a.z, b.z) / EdgeCell);
+                first[e] = (x0, z0);
                 for (int x = x0; x <= x1; x++)
                     for (int z = z0; z <= z1; z++)
                     {
@@ -135,22 +136,24 @@ namespace UnityEngine.AI
                         list.Add(e);
                     }
             }
-            var done = new HashSet<long>();
-            foreach (var list in buckets.Values)
+            foreach (var cell in buckets)
+            {
+                var list = cell.Value;
                 for (int i = 0; i < list.Count; i++)
                     for (int j = i + 1; j < list.Count; j++)
                     {
                         int e = list[i], f = list[j];
                         int te = e / 3, tf = f / 3;
                         if (te == tf || owner[te] != owner[tf]) continue;
-                        long pair = e < f ? ((long)e << 32) | (uint)f : ((long)f << 32) | (uint)e;
-                        if (!done.Add(pair)) continue;
+                        // a pair is met in every cell both edges cross: it is taken in the first of them
+                        if (Key(Math.Max(first[e].x, first[f].x), Math.Max(first[e].z, first[f].z)) != cell.Key) continue;
                         if (Overlap(e, f, ClimbOf(triAgent[te]), out var pa, out var pb))
                         {
                             adj[te].Add(Portal(tf, e, pa, pb));
                             adj[tf].Add(Portal(te, f, pa, pb));
                         }
                     }
+            }
         }
 
         // Walkable triangles run clockwise seen from above, so leaving through an edge its start is on the
@@ -311,6 +314,12 @@ namespace UnityEngine.AI
 
         // ---- paths ----
 
+        static int searches;
+        static int[] searchStamp = new int[0], closedStamp = new int[0], cameFrom = new int[0];
+        static float[] g = new float[0];
+        static Vector3[] entry = new Vector3[0];
+        static Adj[] cameVia = new Adj[0];
+
         sealed class Heap
         {
             readonly List<(float f, int t)> items = new List<(float, int)>();
@@ -351,51 +360,52 @@ namespace UnityEngine.AI
             if (!Nearest(source, MapRadius, agent, areaMask, out int start, out var from)) return false;
             if (!Nearest(target, MapRadius, agent, areaMask, out int goal, out var to)) return false;
 
-            var g = new Dictionary<int, float> { [start] = 0f };
-            var entry = new Dictionary<int, Vector3> { [start] = from };
-            var came = new Dictionary<int, (int from, Adj via)>();
-            var closed = new HashSet<int>();
+            if (searchStamp.Length != triArea.Length)
+            {
+                searchStamp = new int[triArea.Length]; closedStamp = new int[triArea.Length];
+                g = new float[triArea.Length]; entry = new Vector3[triArea.Length];
+                cameFrom = new int[triArea.Length]; cameVia = new Adj[triArea.Length];
+            }
+            int stamp = ++searches;
             var open = new Heap();
             var offMesh = OffMeshLinks(agent);
+            searchStamp[start] = stamp; g[start] = 0f; entry[start] = from;
             open.Push(Vector3.Distance(from, to), start);
             int best = start;
             float bestDist = Vector3.Distance(from, to);
+            void Reach(int t, Adj a)
+            {
+                if (closedStamp[a.To] == stamp || !Passes(a.To, agent, areaMask)) return;
+                Vector3 at = a.Edge < 0 ? a.B : (a.A + a.B) * 0.5f;
+                float cost = g[t] + (a.Edge < 0 ? Vector3.Distance(entry[t], a.A) + Vector3.Distance(a.A, a.B) : Vector3.Distance(entry[t], at));
+                if (searchStamp[a.To] == stamp && g[a.To] <= cost) return;
+                searchStamp[a.To] = stamp; g[a.To] = cost; entry[a.To] = at;
+                cameFrom[a.To] = t; cameVia[a.To] = a;
+                // the distance left counts 1.2 times: the search stays narrow on large meshes, and the
+                // route found is at most a fifth longer than the best one before it is straightened
+                open.Push(cost + 1.2f * Vector3.Distance(at, to), a.To);
+            }
             while (open.Count > 0)
             {
                 int t = open.Pop();
-                if (!closed.Add(t)) continue;
-                if (t == goal) { best = t; bestDist = 0f; break; }
+                if (closedStamp[t] == stamp) continue;
+                closedStamp[t] = stamp;
+                if (t == goal) { best = t; break; }
                 float near = Vector3.Distance(ClosestOnTriangle(to, verts[3 * t], verts[3 * t + 1], verts[3 * t + 2]), to);
                 if (near < bestDist) { bestDist = near; best = t; }
-                foreach (var a in Neighbours(t, agent, offMesh))
-                {
-                    if (closed.Contains(a.To) || !Passes(a.To, agent, areaMask)) continue;
-                    Vector3 at = a.Edge < 0 ? a.B : (a.A + a.B) * 0.5f;
-                    float cost = g[t] + (a.Edge < 0 ? Vector3.Distance(entry[t], a.A) + Vector3.Distance(a.A, a.B) * LinkCostScale : Vector3.Distance(entry[t], at));
-                    if (a.To == goal) cost += Vector3.Distance(at, to);
-                    if (g.TryGetValue(a.To, out var old) && old <= cost) continue;
-                    g[a.To] = cost;
-                    entry[a.To] = at;
-                    came[a.To] = (t, a);
-                    open.Push(cost + Vector3.Distance(at, to), a.To);
-                }
+                foreach (var a in adj[t]) Reach(t, a);
+                if (linkAdj[t] != null) foreach (var a in linkAdj[t]) if (agent == -1 || triAgent[a.To] == agent) Reach(t, a);
+                if (offMesh.TryGetValue(t, out var more)) foreach (var a in more) Reach(t, a);
             }
 
             bool complete = best == goal;
             Vector3 end = complete ? to : ClosestOnTriangle(to, verts[3 * best], verts[3 * best + 1], verts[3 * best + 2]);
             var steps = new List<Adj>();
-            for (int t = best; t != start; t = came[t].from) steps.Add(came[t].via);
+            for (int t = best; t != start; t = cameFrom[t]) steps.Add(cameVia[t]);
             steps.Reverse();
-            path.cornerList = Pull(from, end, steps).ToArray();
+            path.cornerList = Straighten(Pull(from, end, steps), agent, areaMask).ToArray();
             path.status = complete ? NavMeshPathStatus.PathComplete : NavMeshPathStatus.PathPartial;
             return true;
-        }
-
-        static IEnumerable<Adj> Neighbours(int t, int agent, Dictionary<int, List<Adj>> offMesh)
-        {
-            foreach (var a in adj[t]) yield return a;
-            if (linkAdj[t] != null) foreach (var a in linkAdj[t]) if (agent == -1 || triAgent[a.To] == agent) yield return a;
-            if (offMesh.TryGetValue(t, out var more)) foreach (var a in more) yield return a;
         }
 
         // Corners of the shortest way through the portals (the funnel), seen from above; a link is taken
@@ -425,6 +435,25 @@ namespace UnityEngine.AI
             if (corners.Count == 1) corners.Add(end);
             return corners;
         }
+
+        // The funnel keeps to the triangles the search went through; where the surface lets the line run on
+        // from a corner past the next ones, those are dropped.
+        static List<Vector3> Straighten(List<Vector3> corners, int agent, int areaMask)
+        {
+            var result = new List<Vector3> { corners[0] };
+            for (int i = 0; i < corners.Count - 1;)
+            {
+                int j = i + 1;
+                while (j + 1 < corners.Count && Clear(corners[i], corners[j + 1], agent, areaMask)) j++;
+                result.Add(corners[j]);
+                i = j;
+            }
+            return result;
+        }
+
+        // The line on the surface reaches the point itself, not a floor above or below it.
+        static bool Clear(Vector3 from, Vector3 to, int agent, int areaMask)
+            => !Raycast(from, to, out var hit, agent, areaMask) && Math.Abs(hit.position.y - to.y) < 0.5f;
 
         // Seen from above with x to the right and z up: positive when v lies to the left of u.
         static float Cross(Vector3 u, Vector3 v) => u.x * v.z - u.z * v.x;
