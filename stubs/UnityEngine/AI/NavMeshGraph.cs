@@ -1,7 +1,7 @@
 // Stand-in for the query side of Unity's navigation (Unity's engine is not available here): the walkable
 // triangles of every added NavMeshData, joined where their edges meet (shared edges, edges that overlap on
-// one line, and steps no higher than the agent can climb), plus NavMeshLinks and OffMeshLinks. Searches are
-// A* over triangles with the path pulled tight through the portals.
+// one line, and steps no higher than the agent can climb), plus NavMeshLinks and OffMeshLinks. A path is an
+// A* search over the triangles, pulled tight through the portals it crosses.
 using System;
 using System.Collections.Generic;
 
@@ -40,7 +40,6 @@ namespace UnityEngine.AI
         static List<Adj>[] adj = new List<Adj>[0];
         static List<Adj>[] linkAdj = new List<Adj>[0];
         static readonly Dictionary<long, List<int>> grid = new Dictionary<long, List<int>>();
-        static float gridMinY, gridMaxY;
 
         // ---- registry ----
 
@@ -94,14 +93,11 @@ namespace UnityEngine.AI
             triNormal = new Vector3[n];
             adj = new List<Adj>[n];
             grid.Clear();
-            gridMinY = float.MaxValue; gridMaxY = float.MinValue;
             for (int t = 0; t < n; t++)
             {
                 adj[t] = new List<Adj>();
                 Vector3 a = verts[3 * t], b = verts[3 * t + 1], c = verts[3 * t + 2];
                 triNormal[t] = Vector3.Cross(b - a, c - a).normalized;
-                gridMinY = Math.Min(gridMinY, Math.Min(a.y, Math.Min(b.y, c.y)));
-                gridMaxY = Math.Max(gridMaxY, Math.Max(a.y, Math.Max(b.y, c.y)));
                 int x0 = Mathf.FloorToInt(Math.Min(a.x, Math.Min(b.x, c.x)) / Cell), x1 = Mathf.FloorToInt(Math.Max(a.x, Math.Max(b.x, c.x)) / Cell);
                 int z0 = Mathf.FloorToInt(Math.Min(a.z, Math.Min(b.z, c.z)) / Cell), z1 = Mathf.FloorToInt(Math.Max(a.z, Math.Max(b.z, c.z)) / Cell);
                 for (int x = x0; x <= x1; x++)
