@@ -617,13 +617,19 @@ namespace DunGen
             return result;
         }
 
-        /// <summary>A tile's own box: everything under it, in its space.</summary>
+        /// <summary>A tile's own box: the union of what its renderers draw, in its space.</summary>
         public static Bounds CalculateLocalBounds(GameObject root)
         {
             Matrix4x4 toLocal = root.transform.worldToLocalMatrix;
             var result = new Bounds(Vector3.zero, Vector3.zero);
-            foreach (var t in root.GetComponentsInChildren<Transform>(true))
-                result.Encapsulate(toLocal.MultiplyPoint3x4(t.position));
+            bool any = false;
+            foreach (var renderer in root.GetComponentsInChildren<Renderer>(true))
+            {
+                Bounds b = TransformBounds(toLocal, renderer.bounds);
+                if (any) result.Encapsulate(b);
+                else result = b;
+                any = true;
+            }
             return result;
         }
     }

@@ -55,7 +55,7 @@ namespace DunGen
     {
         public GameObjectChanceTable TileWeights = new GameObjectChanceTable();
 
-        public void AddTile(GameObject tilePrefab, float mainPathWeight, float branchPathWeight)
+        public void AddTile(GameObject tilePrefab, float mainPathWeight = 1f, float branchPathWeight = 1f)
         {
             TileWeights.Weights.Add(new GameObjectChance(tilePrefab, mainPathWeight, branchPathWeight, this));
         }
