@@ -185,4 +185,32 @@ namespace LethalLevelLoader
             return result;
         }
     }
+
+    /// <summary>What the loader does when a level's dungeon is about to be generated.</summary>
+    public static class DungeonLoader
+    {
+        /// <summary>Picks the level's interior among the valid flows by rarity (seeded), puts its flow on the
+        /// round's dungeon generator and fires its onBeforeDungeonGenerate with the round manager. Returns the
+        /// flow picked, or null when no flow is valid for the level (the generator is then left as it is).</summary>
+        public static ExtendedDungeonFlow PrepareDungeon(RoundManager roundManager, ExtendedLevel extendedLevel, int seed)
+        {
+            List<ExtendedDungeonFlowWithRarity> valid = DungeonManager.GetValidExtendedDungeonFlows(extendedLevel, false);
+            int total = valid.Sum(v => Mathf.Max(0, v.rarity));
+            if (total <= 0) return null;
+            int roll = new System.Random(seed).Next(total);
+            ExtendedDungeonFlow picked = null;
+            foreach (var entry in valid)
+            {
+                roll -= Mathf.Max(0, entry.rarity);
+                if (roll < 0)
+                {
+                    picked = entry.extendedDungeonFlow;
+                    break;
+                }
+            }
+            roundManager.dungeonGenerator.Generator.DungeonFlow = picked.DungeonFlow;
+            picked.DungeonEvents.onBeforeDungeonGenerate.Invoke(roundManager);
+            return picked;
+        }
+    }
 }

@@ -38,4 +38,24 @@ namespace LethalLib.Modules
             shopItems.Add(new ShopItem { item = shopItem, buyNode1 = buyNode1, buyNode2 = buyNode2, itemInfo = itemInfo, price = price });
         }
     }
+
+    /// <summary>The host's call when the game starts, where LethalLib hands what was registered on to the game.</summary>
+    public static class GameStart
+    {
+        public static void Apply(NetworkManager networkManager, StartOfRound startOfRound, Terminal terminal)
+        {
+            if (networkManager != null)
+                foreach (var prefab in NetworkPrefabs.prefabs) networkManager.AddNetworkPrefab(prefab);
+            foreach (var shopItem in Items.shopItems)
+            {
+                if (startOfRound != null && startOfRound.allItemsList != null && !startOfRound.allItemsList.itemsList.Contains(shopItem.item))
+                    startOfRound.allItemsList.itemsList.Add(shopItem.item);
+                if (terminal != null && System.Array.IndexOf(terminal.buyableItemsList, shopItem.item) < 0)
+                {
+                    var list = new List<Item>(terminal.buyableItemsList) { shopItem.item };
+                    terminal.buyableItemsList = list.ToArray();
+                }
+            }
+        }
+    }
 }
