@@ -11,8 +11,6 @@ namespace DunGen
     {
         [SerializeField] private Vector2 size = new Vector2(1f, 2f);
 
-        public Vector2 Size => size;
-
         /// <summary>Two doorways can join when they carry the same socket (no socket joins no socket).</summary>
         public static bool CanSocketsConnect(DoorwaySocket a, DoorwaySocket b) => a == b;
     }

@@ -34,7 +34,7 @@ namespace DunGen
         [SerializeField] private bool boundsKnown;
 
         /// <summary>The tile's bounds in its own space.</summary>
-        public Bounds LocalBounds
+        internal Bounds LocalBounds
         {
             get
             {

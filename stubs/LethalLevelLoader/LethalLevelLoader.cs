@@ -6,12 +6,21 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
+using BepInEx;
 using DunGen;
 using DunGen.Graph;
 using UnityEngine;
 
 namespace LethalLevelLoader
 {
+    /// <summary>The loader's own plug-in, which the host lists in Chainloader.PluginInfos; its Config is the
+    /// loader's .cfg file (with its per-content sections).</summary>
+    [BepInPlugin(ModGUID, "LethalLevelLoader", "1.0.0")]
+    public class Plugin : BaseUnityPlugin
+    {
+        public const string ModGUID = "imabatby.lethallevelloader";
+    }
+
     public class ExtendedContent : ScriptableObject
     {
         public ExtendedMod ExtendedMod { get; internal set; }
