@@ -372,6 +372,12 @@ namespace DunGen
                 if (proxy.Entrances.Count > 0) toDoors = toDoors.Where(d => proxy.Entrances.Contains(d)).ToList();
                 Shuffle(fromDoors);
                 Shuffle(toDoors);
+                // Straightening: by the archetype's chance the main path goes on through the doorway facing
+                // away from the one it came in by.
+                PathStraighteningSettings straighten = from.Placement.Archetype?.StraighteningSettings;
+                DoorwayProxy cameIn = from.Doorways.FirstOrDefault(d => d.Used);
+                if (onMainPath && cameIn != null && straighten != null && straighten.OverrideStraightenChance && random.NextDouble() < straighten.StraightenChance)
+                    fromDoors = fromDoors.OrderBy(d => Vector3.Dot(d.Forward, cameIn.Forward)).ToList();
 
                 foreach (var a in fromDoors)
                 {
