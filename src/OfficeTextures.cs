@@ -24,7 +24,7 @@ internal static class OfficeTextures
         OfficeUnfinishedPieces.RegisterMaterials();
         OfficeReferencePieces.RegisterMaterials();
         OfficePhotoTextures.Register();
-        MaterialLibrary.Register("off_window_dusk", () => dusk ??= DuskWindow("BR_off_window_dusk"), 0.9f, 0, true, emission: new Color(1f, .55f, .28f), emissionMul: .55f);
+        MaterialLibrary.Register("off_window_dusk", () => dusk ??= DuskWindow("BR_off_window_dusk"), 0.9f, 0, true, emissionTint: new Color(1f, .55f, .28f), emissionScale: .55f);
         MaterialLibrary.Register("off_plenum", () => plenum ??= Plenum("BR_off_plenum"), .2f, 0, false);
         MaterialLibrary.Register("off_studwood", () => FurnitureTextureGen.Wood, .35f, 0, false, new Color(.62f, .36f, .20f));
         MaterialLibrary.Register("off_drywall_taped", () => tapedDrywall ??= TapedDrywall("BR_off_drywall_taped2"), .06f, 0, false);
@@ -45,9 +45,9 @@ internal static class OfficeTextures
         MaterialLibrary.Register("off_door_white", () => FurnitureTextureGen.Plastic, .4f, 0, false, new Color(.88f, .88f, .86f));
         MaterialLibrary.Register("off_alu", null, .62f, .55f, false, new Color(.68f, .70f, .72f));
         foreach ((string name, Color color) in FeatureFactory.OfficePaints)
-            MaterialLibrary.Register(name, () => walls[0] ??= Wall("BR_off_wall", new Color(.8f, .78f, .745f) * tone[0], 610), .16f, color: color);
+            MaterialLibrary.Register(name, () => walls[0] ??= Wall("BR_off_wall", new Color(.8f, .78f, .745f) * tone[0], 610), .16f, tint: color);
         foreach ((string name, Color color) in FeatureFactory.OfficeFabrics)
-            MaterialLibrary.Register(name, () => FurnitureTextureGen.Fabric, .05f, color: color);
+            MaterialLibrary.Register(name, () => FurnitureTextureGen.Fabric, .05f, tint: color);
         MaterialLibrary.Register("off_wall_veneer", () => FurnitureTextureGen.Walnut, .45f, 0, false, new Color(1.1f, 1f, .9f));
         MaterialLibrary.Register("off_ceiling_wood", () => FurnitureTextureGen.Wood, .4f, 0, false, new Color(1f, .74f, .50f));
         MaterialLibrary.Register("off_carpettile", () => carpet ??= Carpet("BR_off_carpet", new Color(.22f, .23f, .21f), 620), .04f);
@@ -68,15 +68,15 @@ internal static class OfficeTextures
         MaterialLibrary.Register("off_trim", null, .68f, 0, false, new Color(.085f, .085f, .09f));
         MaterialLibrary.Register(WarmPanel, () => BiomeTextureGen.OffPanel, .5f, 0, true, null, .75f, new Color(1f, .8f, .55f));
         MaterialLibrary.Register(Mesh, () => mesh ??= MeshWeave("BR_off_mesh"), .2f);
-        MaterialLibrary.Register(Board, null, .8f, color: new Color(.13f, .14f, .155f));
+        MaterialLibrary.Register(Board, null, .8f, tint: new Color(.13f, .14f, .155f));
         MaterialLibrary.Register(Return, () => ret ??= ReturnGrille("BR_off_return"), .3f);
         MaterialLibrary.Register(DeskTop, GameWood.Maple, GameWood.Smooth(.45f), 0, false, GameWood.Tint(new Color(.95f, .85f, .72f)));
         MaterialLibrary.Register(Oxblood, GameWood.MapleDark, GameWood.Smooth(.6f), 0, false, GameWood.Tint(new Color(.42f, .13f, .11f)));
         MaterialLibrary.Register(Sprinkler, null, .55f, .6f, false, new Color(.13f, .12f, .11f));
-        MaterialLibrary.Register(Seat, () => FurnitureTextureGen.Fabric, .06f, color: new Color(.10f, .10f, .105f));
-        MaterialLibrary.Register("feat_glass", null, .95f, color: new Color(.30f, .36f, .38f));
-        MaterialLibrary.Register(CubicleWhite, () => FurnitureTextureGen.Fabric, .05f, color: new Color(.84f, .85f, .86f));
-        MaterialLibrary.Register(DeskWhite, () => FurnitureTextureGen.Plastic, .35f, color: new Color(.9f, .9f, .88f));
+        MaterialLibrary.Register(Seat, () => FurnitureTextureGen.Fabric, .06f, tint: new Color(.10f, .10f, .105f));
+        MaterialLibrary.Register("feat_glass", null, .95f, tint: new Color(.30f, .36f, .38f));
+        MaterialLibrary.Register(CubicleWhite, () => FurnitureTextureGen.Fabric, .05f, tint: new Color(.84f, .85f, .86f));
+        MaterialLibrary.Register(DeskWhite, () => FurnitureTextureGen.Plastic, .35f, tint: new Color(.9f, .9f, .88f));
         MaterialLibrary.Register(Cabinet, () => FurnitureTextureGen.Metal, .4f, .05f, false, new Color(.52f, .55f, .48f));
         MaterialLibrary.Register(Upholstery, () => FurnitureTextureGen.Fabric, .06f, 0, false, new Color(.42f, .46f, .55f));
         MaterialLibrary.Register(ChairWood, GameWood.MapleDark, GameWood.Smooth(.45f), 0, false, GameWood.Tint(new Color(.45f, .24f, .14f)));

@@ -21,18 +21,18 @@ namespace BackroomsLevel0
             Variants("pool_floor", 0.70f, (k, v) => Tiles(k, 512, 512, 16, 16, new Color(0.88f, 0.91f, 0.91f), 620 + v * 7, false));
             Variants("pool_ceiling", 0.50f, (k, v) => Tiles(k, 512, 512, 8, 8, new Color(0.90f, 0.92f, 0.92f), 640 + v * 7, false));
             // a solid-coloured trim
-            MaterialLibrary.Register("pool_trim", color: new Color(0.62f, 0.74f, 0.80f), smooth: 0.75f);
+            MaterialLibrary.Register("pool_trim", null, tint: new Color(0.62f, 0.74f, 0.80f), smoothness: 0.75f);
 
             // Generated on first request and kept in the static field, so later lookups reuse the
             // same texture.
             MaterialLibrary.Register("pool_water", () => water ??= Water("BR_pool_water", new Color(0.42f, 0.78f, 0.83f), 660),
-                smooth: 0.96f);
+                smoothness: 0.96f);
             MaterialLibrary.Register("pool_deep", () => deep ??= Water("BR_pool_deep", new Color(0.05f, 0.20f, 0.30f), 670),
-                smooth: 0.97f);
+                smoothness: 0.97f);
             // emissive ceiling panel
-            MaterialLibrary.Register("pool_panel", () => TextureFactory.Panel, smooth: 0.5f, emissive: true,
-                emissionTint: 0.9f);
-            MaterialLibrary.Register("pool_panel_dead", color: new Color(0.55f, 0.58f, 0.60f), smooth: 0.4f);
+            MaterialLibrary.Register("pool_panel", () => TextureFactory.Panel, smoothness: 0.5f, emissive: true,
+                emissionScale: 0.9f);
+            MaterialLibrary.Register("pool_panel_dead", null, tint: new Color(0.55f, 0.58f, 0.60f), smoothness: 0.4f);
         }
 
         // registers three lazily generated variants of one tile set: the key itself,
@@ -47,7 +47,7 @@ namespace BackroomsLevel0
                 // A for loop shares one v across all closures; without this copy every variant
                 // would be generated with v = 3.
                 int vv = v;
-                MaterialLibrary.Register(k, () => cached ??= gen("BR_" + k, vv), smooth: smooth);
+                MaterialLibrary.Register(k, () => cached ??= gen("BR_" + k, vv), smoothness: smooth);
             }
         }
 

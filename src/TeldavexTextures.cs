@@ -162,7 +162,7 @@ internal static class TeldavexTextures
 		// All three variant keys share the single l0Carpet field, so they return the same texture
 		// and v is ignored. L0Carpet.Make returning null falls back to the generated carpet, named
 		// after whichever key is built first.
-		Variants("l0_carpet", 0.06f, (string k, int v) => l0Carpet ?? (l0Carpet = L0Carpet.Make("BR_l0_carpet_photo", L0CarpetColour, 1f, 6, gritOnly: true) ?? Carpet(k, L0CarpetColour, 410, 0f)));
+		Variants("l0_carpet", 0.06f, (string k, int v) => l0Carpet ?? (l0Carpet = L0Carpet.Make("BR_l0_carpet_photo", L0CarpetColour, 1f, 6, patches: true) ?? Carpet(k, L0CarpetColour, 410, 0f)));
 		Texture2D pale = null;
 		Texture2D paleFloral = null;
 		Texture2D greyCarpet = null;
@@ -172,10 +172,10 @@ internal static class TeldavexTextures
 		MaterialLibrary.Register("l0_floral_pale", () => paleFloral ?? (paleFloral = Chevron("BR_l0_floral_pale", paleBg * 0.97f, 650, 0.08f, 0f, 4.2f, 2048, soft: true, two: true, FloralPrint(4.2f))), 0.12f);
 		MaterialLibrary.Spec("l0_floral_pale").Tiling = tiling;
 		Color greyCol = Color.Lerp(L0CarpetColour, new Color(0.52f, 0.51f, 0.49f), 0.65f);
-		MaterialLibrary.Register("l0_carpet_grey", () => greyCarpet ?? (greyCarpet = L0Carpet.Make("BR_l0_carpet_grey", greyCol, 1f, 6, gritOnly: true) ?? Carpet("l0_carpet_grey", greyCol, 660, 0f)), 0.06f);
+		MaterialLibrary.Register("l0_carpet_grey", () => greyCarpet ?? (greyCarpet = L0Carpet.Make("BR_l0_carpet_grey", greyCol, 1f, 6, patches: true) ?? Carpet("l0_carpet_grey", greyCol, 660, 0f)), 0.06f);
 		Variants("dark_wallpaper", 0.1f, (string k, int v) => Chevron(k, new Color(0.614f, 0.56f, 0.416f) * Tone(v), 420 + v * 13, 0.35f, 0.5f, 4.2f, 2048, soft: false, two: true), tiling);
 		// As with the light carpet, all three dark variants share one texture.
-		Variants("dark_carpet", 0.12f, (string k, int v) => darkCarpet ?? (darkCarpet = L0Carpet.Make("BR_dark_carpet_photo", new Color(0.443f, 0.41f, 0.319f), 1.35f, 3, gritOnly: true) ?? Carpet(k, new Color(0.443f, 0.41f, 0.319f), 430, 0f)));
+		Variants("dark_carpet", 0.12f, (string k, int v) => darkCarpet ?? (darkCarpet = L0Carpet.Make("BR_dark_carpet_photo", new Color(0.443f, 0.41f, 0.319f), 1.35f, 3, patches: true) ?? Carpet(k, new Color(0.443f, 0.41f, 0.319f), 430, 0f)));
 		Variants("off_wall", 0.2f, (string k, int v) => Drywall(k, new Color(0.75f, 0.74f, 0.7f) * Tone(v), 440 + v * 13));
 		Variants("off_carpettile", 0.06f, (string k, int v) => CarpetTiles(k, new Color(0.4f, 0.44f, 0.49f) * Tone(v), 450 + v * 13));
 		// Door reads Veneer.At. Loading here means it is done before any door texture is built on
@@ -186,12 +186,12 @@ internal static class TeldavexTextures
 		MaterialLibrary.Register("door_honey", () => honeyDoor ?? (honeyDoor = Door("BR_door_honey", light: true, twoPanel: true, new Color(0.67f, 0.49f, 0.3f))), 0.4f);
 		MaterialLibrary.Register("door_honey_dark", () => honeyDoorDark ?? (honeyDoorDark = Door("BR_door_honey_dark", light: true, twoPanel: true, new Color(0.46f, 0.33f, 0.2f))), 0.3f);
 		MaterialLibrary.Register("door_panel_white", () => homeHoney ?? (homeHoney = Door("BR_door_panel_white", light: true, twoPanel: true, new Color(0.9f, 0.89f, 0.85f), 0.55f)), 0.55f);
-		MaterialLibrary.Register("door_frame_brown", GameWood.MapleDark, 0.3f, 0f, alpha: false, GameWood.Tint(new Color(0.5f, 0.44f, 0.4f)));
-		MaterialLibrary.Register("door_honey_handle", () => FurnitureTextureGen.Metal, 0.55f, 0.2f, alpha: false, new Color(0.95f, 0.96f, 0.88f));
-		MaterialLibrary.Register("door_greengrey", () => FurnitureTextureGen.Metal, 0.45f, 0.15f, alpha: false, new Color(0.55f, 0.62f, 0.5f));
+		MaterialLibrary.Register("door_frame_brown", GameWood.MapleDark, 0.3f, 0f, emissive: false, GameWood.Tint(new Color(0.5f, 0.44f, 0.4f)));
+		MaterialLibrary.Register("door_honey_handle", () => FurnitureTextureGen.Metal, 0.55f, 0.2f, emissive: false, new Color(0.95f, 0.96f, 0.88f));
+		MaterialLibrary.Register("door_greengrey", () => FurnitureTextureGen.Metal, 0.45f, 0.15f, emissive: false, new Color(0.55f, 0.62f, 0.5f));
 		MaterialLibrary.Register("office_door", () => officeDoor ?? (officeDoor = OfficeDoor("BR_office_door")), 0.45f);
 		// Has no texture generator; only the colour and surface values apply.
-		MaterialLibrary.Register("office_fake_glass", null, 0.93f, 0.15f, alpha: false, new Color(0.11f, 0.13f, 0.14f));
+		MaterialLibrary.Register("office_fake_glass", null, 0.93f, 0.15f, emissive: false, new Color(0.11f, 0.13f, 0.14f));
 		MaterialLibrary.Register("feat_stop", () => stop ?? (stop = StopFace("BR_feat_stop")), 0.4f);
 	}
 
