@@ -63,6 +63,10 @@ namespace BackroomsLevel0
             return (normal, mask);
         }
 
+        // The office ceiling's sheet (OfficeTextures.Ceiling): 1024 px, 2x2 panels, 3 px bars,
+        // tiles as smooth as its material (.10).
+        internal static (Texture2D normal, Texture2D mask) GridShine(string name) => GridShine(name, 1024, 3, .10f);
+
         internal static Texture2D NewTex(int w, int h, string name, bool linear = false)
         {
             // Mipmaps are always on. linear is false for colour textures, which are sampled as
