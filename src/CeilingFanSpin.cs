@@ -7,12 +7,12 @@ namespace BackroomsLevel0;
 /// panel's level drops.</summary>
 sealed class CeilingFanSpin : MonoBehaviour
 {
-    const float Speed = 95f;
+    public float Speed = 95f;
     const float Accel = 30f;
     /// <summary>
     /// Five blades look the same every 72°, so angles only need to match modulo 72.
     /// </summary>
-    const float Symmetry = 360f / 5f;
+    public float Symmetry = 360f / 5f;
 
     PanelSync power;
     Quaternion baseRotation;
@@ -39,11 +39,12 @@ sealed class CeilingFanSpin : MonoBehaviour
         speed = Mathf.MoveTowards(speed, target, Accel * Time.deltaTime);
         if (speed <= .01f) return;
         angle += speed * Time.deltaTime;
-        // Only at full speed is the angle pulled toward the shared clock; the ×5 turns the 72°
-        // period into a full turn for DeltaAngle. The pull is half the gap per second, capped at
-        // the whole gap.
+        // Only at full speed is the angle pulled toward the shared clock; ×(360 / Symmetry), ×5 for
+        // 72°, turns the blade period into a full turn for DeltaAngle. The pull is half the gap per
+        // second, capped at the whole gap.
+        float turns = 360f / Symmetry;
         if (Mathf.Approximately(speed, Speed))
-            angle += Mathf.DeltaAngle(angle * 5f, SharedAngle() * 5f) / 5f * Mathf.Min(1f, Time.deltaTime * .5f);
+            angle += Mathf.DeltaAngle(angle * turns, SharedAngle() * turns) / turns * Mathf.Min(1f, Time.deltaTime * .5f);
         angle = Mathf.Repeat(angle, Symmetry);
         transform.localRotation = baseRotation * Quaternion.Euler(0f, angle, 0f);
     }
