@@ -25,16 +25,16 @@ internal static class PoolroomsLight
         MaterialLibrary.Register(HazeKey, () => HazeTexture);
 
         MaterialLibrary.Register(DaylightKey, null,
-            albedoMul: 0.2f, emissionMul: 0f, doubleSided: false,
-            baseColor: new Color(0.95f, 0.96f, 0.97f));
+            smoothness: 0.2f, metallic: 0f, emissive: false,
+            tint: new Color(0.95f, 0.96f, 0.97f));
 
         // The row of lamps hanging over the water
         MaterialLibrary.Register(PoolLampKey, null, 0.8f, 0f, true, null, 0.99f,
             new Color(0.6f, 0.92f, 1f));
 
         MaterialLibrary.Register("pr_gutter_water", null,   // gutter channel water
-            albedoMul: 0.96f, emissionMul: 0f, doubleSided: false,
-            baseColor: new Color(0.16f, 0.24f, 0.25f));
+            smoothness: 0.96f, metallic: 0f, emissive: false,
+            tint: new Color(0.16f, 0.24f, 0.25f));
 
         MaterialLibrary.Register(UplightKey, null, 0.6f, 0f, true, null, 2.2f,
             new Color(1f, 0.86f, 0.62f));
