@@ -9,9 +9,6 @@ namespace BackroomsLevel0;
 /// </summary>
 internal enum PillarStyle { None, Scaled, Pole }
 
-/// <summary>How a biome's ceiling fittings look.</summary>
-internal enum PanelShape { Rect, Round }
-
 /// <summary>
 /// One Backrooms look, as data.
 /// </summary>

@@ -60,7 +60,7 @@ namespace BackroomsLevel0
 
 		public static void Post(MeshBuilder mb, Vector3 p, float r, float bottom, float top)
 		{
-			mb.Cylinder(new Vector3(p.x, bottom, p.z), r, top - bottom, 16, caps: true, faceted: false, matScale: 2f);
+			mb.Cylinder(new Vector3(p.x, bottom, p.z), r, top - bottom, 16, topCap: true, bottomCap: false, uvScale: 2f);
 		}
 
 		// Extruded wall segment with faceted physics boxes.
@@ -137,13 +137,13 @@ namespace BackroomsLevel0
 			MeshBuilder mc = ctx.Mesh(plastic);
 			MeshBuilder mw = ctx.Mesh("home_trim");
 			Vector3 at = new Vector3(x, ceilY, z);
-			mc.Cylinder(at + Vector3.down * 0.09f * s, 0.11f * s, 0.09f * s, 14, caps: false, faceted: true, matScale: 1f);
+			mc.Cylinder(at + Vector3.down * 0.09f * s, 0.11f * s, 0.09f * s, 14, topCap: false, bottomCap: true, uvScale: 1f);
 			mc.Tube(at + Vector3.down * 0.08f * s, at + Vector3.down * 0.5f * s, 0.022f * s, 8);
-			mc.Cylinder(at + Vector3.down * 0.68f * s, 0.21f * s, 0.18f * s, 18, caps: true, faceted: true, matScale: 1f);
+			mc.Cylinder(at + Vector3.down * 0.68f * s, 0.21f * s, 0.18f * s, 18, topCap: true, bottomCap: true, uvScale: 1f);
 			if (!greyMetal)
-				mw.Cylinder(at + Vector3.down * 0.76f * s, 0.15f * s, 0.08f * s, 16, caps: false, faceted: true, matScale: 1f);
+				mw.Cylinder(at + Vector3.down * 0.76f * s, 0.15f * s, 0.08f * s, 16, topCap: false, bottomCap: true, uvScale: 1f);
 			else
-				mc.Cylinder(at + Vector3.down * 0.74f * s, 0.12f * s, 0.06f * s, 16, caps: false, faceted: true, matScale: 1f);
+				mc.Cylinder(at + Vector3.down * 0.74f * s, 0.12f * s, 0.06f * s, 16, topCap: false, bottomCap: true, uvScale: 1f);
 			// The rotor meshes are built around this child's origin, and CeilingFanSpin turns that
 			// child.
 			GameObject rotor = ctx.Child("FanRotor", at + Vector3.down * 0.6f * s);
@@ -351,7 +351,7 @@ namespace BackroomsLevel0
 					t => Mathf.Lerp(0.019f, 0.012f, t), 8, true, true);
 				mHub.SolidBox(LRot(new Vector3(0.475f, -0.093f, 0f)), new Vector3(0.15f, 0.01f, 0.085f), yaw, 1f);
 				foreach (float u in new[] { 0.43f, 0.52f })
-					mHub.Cylinder(LRot(new Vector3(u, -0.072f, 0f)), 0.009f, 0.006f, 8, caps: true, faceted: false, matScale: 1f);
+					mHub.Cylinder(LRot(new Vector3(u, -0.072f, 0f)), 0.009f, 0.006f, 8, topCap: true, bottomCap: false, uvScale: 1f);
 				Paddle(mBl, q, new Vector3(0.42f, -0.08f, 0f), 0.8f, 0.13f, 0.175f, 0.013f, 12f);
 			}
 			foreach (var (matName, mb) in new[] { (housingMat, mHub), (bladeMat, mBl) })

@@ -535,6 +535,20 @@ namespace BackroomsLevel0
             atrium.Tag(new[] { PlannedTag });
             bool arch = false;
             arch = true;
+            // One inner wall of the atrium from (ax, az) to (bx, bz), with a doorway for each
+            // (offset from the wall's start, width, top); the doorways are arched while arch is set.
+            InteriorWall bay(float ax, float az, float bx, float bz, (float, float, float)[] doors)
+            {
+                var wall = new InteriorWall(ax, az, bx, bz);
+                foreach (var (at, width, top) in doors)
+                {
+                    WallOpening door = WallOpening.Door(at, width, top);
+                    door.Arch = arch;
+                    wall.With(door);
+                }
+                atrium.InteriorWalls.Add(wall);
+                return wall;
+            }
             bay(-1.8f, -10f, -1.8f, -5.6f, new[] { (2f, 2.2f, 3f) });
             bay(-1.8f, -2.4f, -1.8f, 1.5f, Array.Empty<(float, float, float)>());
             bay(1.8f, -10f, 1.8f, 1.5f, new[] { (2.5f, 1.6f, 3.1f) });

@@ -174,6 +174,36 @@ namespace BackroomsLevel0
             List<TileSpec> rs = new List<TileSpec>();
 
             string tallKey = TeldavexTextures.TallPaperFor(biome.Id);
+
+            // the tall wallpaper, where the biome has one
+            static void ApplyTallPaper(BiomeDef b, string key) => b.WallKey = key ?? b.WallKey;
+            // the tall wallpaper on plain walls, as the other tall rooms: no pilasters or arches
+            static void ApplyTallLook(BiomeDef b, string key)
+            {
+                ApplyTallPaper(b, key);
+                b.Pilasters = false;
+                b.Arches = false;
+            }
+            // a ceiling one metre higher, as the powerline room
+            static void Raise(BiomeDef b) => b.CeilingHeight += 1f;
+            // a tall variation room with its height and look
+            static TileSpec TallVariation(string name, float w, float d, float height, BiomeDef look)
+            {
+                TileSpec s = Var(name, w, d, RareTallWeight, "lounge", "tall", "sparse", "l0tallpaper", LitOnlyTag);
+                s.Height = height;
+                s.Look = look;
+                return s;
+            }
+            // the biome with this room's wall, floor and trim; a null floor tag keeps the biome's
+            BiomeDef R(string wall, string floor, string trim, float floorUv, string floorTag) => biome.With(b =>
+            {
+                b.WallKey = wall; b.FloorKey = floor; b.TrimKey = trim;
+                b.FloorUvScale = floorUv;
+                if (floorTag != null) b.FloorTag = floorTag;
+            });
+            // a house room: the wood floor takes the wood step sound and plank scale of ChairRoom
+            BiomeDef HL(string wall, string floor, string trim) => floor == HomeWoodFloor
+                ? R(wall, floor, trim, 1.725f, "Wood") : R(wall, floor, trim, biome.FloorUvScale, null);
             // the biome's tall wallpaper for the pillar and fin halls
             BiomeDef hallLook = biome.With(b => ApplyTallPaper(b, tallKey));
 

@@ -184,9 +184,9 @@ namespace BackroomsLevel0
             return rooms;
         }
 
-        private static TileSpec BelnotorRoom()
+        private static TileSpec RohnerRoom()
         {
-            TileSpec room = Room("BelnotorRoom", 12f, 10f, TileRole.Main, 1.8f, 2, true, TileRepeatMode.Allow);
+            TileSpec room = Room("RohnerRoom", 12f, 10f, TileRole.Main, 1.8f, 2, true, TileRepeatMode.Allow);
             room.Doors.AddRange(new[] { S(-3f), N(-3.5f), E(-2f), W(2.5f) });
             room.InteriorWalls.Add(VW(-1.5f, -5f, 1.5f, Dr(-1.8f, 1.5f)));
             room.InteriorWalls.Add(HW(1.5f, -1.5f, 1.2f));
@@ -333,9 +333,9 @@ namespace BackroomsLevel0
             return room;
         }
 
-        private static TileSpec BelnotorArchRoom(BiomeDef biome)
+        private static TileSpec RohnerArchRoom(BiomeDef biome)
         {
-            TileSpec room = Room("BelnotorArchRoom", 16f, 40f, TileRole.Main, 1.4f, 4, true, TileRepeatMode.Disallow).Tag("rohnerarch", "authored", "large");
+            TileSpec room = Room("RohnerArchRoom", 16f, 40f, TileRole.Main, 1.4f, 4, true, TileRepeatMode.Disallow).Tag("rohnerarch", "authored", "large");
             room.Doors.AddRange(new[] { S(-3f), N(4f), W(-12f), W(11f), E(10f) });
             room.Vents.Add(E(-12f));
             return room;

@@ -37,16 +37,13 @@ namespace BackroomsLevel0
         public string Key;
     }
 
-    // A panel's outline.
-    internal enum PanelShape { Rect, Square, Round }
+    // A panel's outline. Strips is the older name of Rect: 1.2 by 0.6 strip panels.
+    internal enum PanelShape { Rect, Square, Round, Strips = Rect }
 
     // Where loose items may spawn.
     internal enum ScrapKind { General, Tabletop, Small }
 
     internal enum Side { North, South, East, West }
-
-    // What a vertical pillar looks like: a box or a metal pole.
-    internal enum PillarStyle { Box, Pole }
 
     /// <summary>
     /// Anchor for one loose item spawn.
