@@ -98,8 +98,8 @@ namespace BackroomsLevel0
             foreach (WallOpening o in ordered)
             {
                 // a doorway that is not exact gets at least 2.4 m of width and 3.3 m of height
-                float width = (int)o.Kind == (int)OpeningKind.Doorway && !o.Exact ? Mathf.Max(o.Width, 2.4f) : o.Width;
-                float top = (int)o.Kind == (int)OpeningKind.Doorway && !o.Exact ? Mathf.Max(o.Top, 3.3f) : o.Top;
+                float width = (int)o.Kind == (int)OpeningKind.Door && !o.Exact ? Mathf.Max(o.Width, 2.4f) : o.Width;
+                float top = (int)o.Kind == (int)OpeningKind.Door && !o.Exact ? Mathf.Max(o.Top, 3.3f) : o.Top;
                 // center is the opening's start edge. It is never before the previous opening's
                 // end, sits at least 0.3 m from the wall start, and the opening ends at least 0.3
                 // m short of the wall end.
@@ -113,7 +113,7 @@ namespace BackroomsLevel0
                 // Arch test: the springing line is the opening top minus half its width. E.g.
                 // width 2.4 and top 3.3 give 2.1, above 1.6. ctx.Chance is evaluated last, so it
                 // is only called for openings that pass every other test.
-                bool arch = o.Arch ? dy - (clampedEnd - center) / 2f > by + 0.3f : (!o.Flat && ctx.Biome.Arches && (int)o.Kind == (int)OpeningKind.Doorway
+                bool arch = o.Arch ? dy - (clampedEnd - center) / 2f > by + 0.3f : (!o.Flat && ctx.Biome.Arches && (int)o.Kind == (int)OpeningKind.Door
                     && dy - (clampedEnd - center) / 2f > 1.6f && ctx.Chance(ctx.Biome.ArchChance));
                 float bottomEffective = arch ? dy - (clampedEnd - center) / 2f : dy; // full height through the springing line
                 if (center > prev) parts.Add(new Vector4(prev, center, 0f, h));
@@ -133,7 +133,7 @@ namespace BackroomsLevel0
                 Vector3 oMid = A + d * ((center + clampedEnd) / 2f);
                 // Abs keeps the rect's size positive whatever the wall's direction. The extra 2 m
                 // across the thickness reserves about 1 m of floor on each side.
-                if ((int)o.Kind == (int)OpeningKind.Doorway) ctx.Grid.Mark(FlatRect(oMid,
+                if ((int)o.Kind == (int)OpeningKind.Door) ctx.Grid.Mark(FlatRect(oMid,
                     Abs(d * (clampedEnd - center + HbFrontEndZ)) + Abs(n * (t + 2f))), Cell.Reserved);
                 ctx.Openings.Add(new OpeningRecord { Kind = o.Kind, Perimeter = false, Center = oMid, Normal = n,
                     Width = clampedEnd - center, Bottom = by, Top = dy, WallThickness = t, Arch = arch, Wall = w });
@@ -359,14 +359,17 @@ namespace BackroomsLevel0
             // vault panels come in pairs: spots without a partner and duplicates go, and a pair shares one state
             if (vault)
             {
+                // A spot's partner is the one mirrored across the ridge, at -x on the same z; -1
+                // when there is none.
+                int VaultLightPartner(int k) => spots.FindIndex(q => Mathf.Abs(q.x + spots[k].x) < 0.01f && Mathf.Abs(q.z - spots[k].z) < 0.01f);
                 // Walking backwards keeps RemoveAt from shifting spots still to visit. FindIndex
                 // keeps only the first spot at each position.
                 for (int k = spots.Count - 1; k >= 0; k--)
-                    if (ctx.VaultLightPartner(k) < 0 || spots.FindIndex(q => q.x == spots[k].x && q.z == spots[k].z) != k)
+                    if (VaultLightPartner(k) < 0 || spots.FindIndex(q => q.x == spots[k].x && q.z == spots[k].z) != k)
                         spots.RemoveAt(k);
                 for (int i = 0; i < spots.Count; i++)
                 {
-                    int j = ctx.VaultLightPartner(i);
+                    int j = VaultLightPartner(i);
                     // j <= i skips spots without a partner and visits each pair once. A pair stays
                     // live if either panel is.
                     if (j <= i) continue;
