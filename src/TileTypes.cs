@@ -2,16 +2,18 @@ using UnityEngine;
 
 namespace BackroomsLevel0
 {
-    internal enum TileSize { Small, Normal, Large }
+    // Tiny and Corridor are other names of Small.
+    internal enum TileSize { Small, Normal, Large, Tiny = Small, Corridor = Small }
 
     // A tile has at least one role, and may have more.
     [System.Flags]
     internal enum TileRole { None = 0, Start = 1, Main = 2, Cap = 4, Goal = 8 }
 
     // A per-cell marker.
-    internal enum Cell : byte { Free = 0, Reserved = 1, Blocked = 2 }
+    internal enum Cell : byte { Free = 0, Reserved = 1, Blocked = 2, Open = Free }
 
-    internal enum OpeningKind { Door, Window }
+    // Dead: a perimeter opening with no doorway behind it.
+    internal enum OpeningKind { Door, Window, Dead }
 
     /// <summary>
     /// One door or window opening, with the wall panel it sits in.
