@@ -12,8 +12,8 @@ namespace BackroomsLevel0
     // A per-cell marker.
     internal enum Cell : byte { Free = 0, Reserved = 1, Blocked = 2, Open = Free }
 
-    // Dead: a perimeter opening with no doorway behind it.
-    internal enum OpeningKind { Door, Window, Dead }
+    // Dead is another name of Door: every perimeter opening is recorded as a Door.
+    internal enum OpeningKind { Door, Window, Dead = Door }
 
     /// <summary>
     /// One door or window opening, with the wall panel it sits in.
