@@ -83,6 +83,10 @@ namespace BackroomsLevel0
                   tris.Add(i + 3); tris.Add(i + 2); }
         }
 
+        /// <summary>Quad with UV 0..1 across it: a at (0,0), b at (0,1), c at (1,1), d at (1,0).</summary>
+        public void Quad(Vector3 a, Vector3 b, Vector3 c, Vector3 d, Vector3 n) =>
+            Quad(a, b, c, d, n, Vector2.zero, Vector2.up, Vector2.one, Vector2.right);
+
         /// <summary>
         /// Vertical rectangle spanning (s0,y0)-(s1,y1) in the plane through
         /// <paramref name="origin"/> facing <paramref name="normal"/>.
@@ -105,10 +109,10 @@ namespace BackroomsLevel0
         }
 
         /// <summary>Axis-aligned flat rectangle in XZ at height y.</summary>
-        public void FlatRect(float x0, float z0, float x1, float z1, float y, bool facingUp,
-                             float uvScale)
+        public void FlatRect(float x0, float z0, float x1, float z1, float y, bool faceUp = true,
+                             float uvScale = 1f)
         {
-            Vector3 n = facingUp ? Vector3.up : Vector3.down;
+            Vector3 n = faceUp ? Vector3.up : Vector3.down;
             Quad(new Vector3(x0, y, z0), new Vector3(x0, y, z1), new Vector3(x1, y, z1), new Vector3(x1, y, z0),
                  n, new Vector2(x0 / uvScale, z0 / uvScale), new Vector2(x0 / uvScale, z1 / uvScale),
                  new Vector2(x1 / uvScale, z1 / uvScale), new Vector2(x1 / uvScale, z0 / uvScale));
@@ -117,7 +121,7 @@ namespace BackroomsLevel0
 
         /// <summary>FlatRect with UV 0..1 across the rect, for a per-rect texture
         /// (a waffle dome) that must NOT tile across a wide ceiling.</summary>
-        public void FlatRectUnit(float x0, float z0, float x1, float z1, float y, bool facingUp)
+        public void FlatRectUnit(float x0, float z0, float x1, float z1, float y, bool facingUp = false)
         {
             Vector3 n = facingUp ? Vector3.up : Vector3.down;
             Quad(new Vector3(x0, y, z0), new Vector3(x0, y, z1), new Vector3(x1, y, z1), new Vector3(x1, y, z0), n,
@@ -360,10 +364,10 @@ namespace BackroomsLevel0
 
 
         /// <summary>Horizontal disc made of one wedge per segment, facing down or up.</summary>
-        public void Disc(float cx, float cz, float y, float radius, int segments, bool facingDown)
+        public void Disc(float cx, float cz, float y, float radius, int segments, bool faceDown)
         {
             Vector3 centre = new(cx, y, cz);
-            Vector3 n = facingDown ? Vector3.down : Vector3.up;
+            Vector3 n = faceDown ? Vector3.down : Vector3.up;
             for (int i = 0; i < segments; i++)
             {
                 float a0 = i * Mathf.PI * 2f / segments;
@@ -379,9 +383,9 @@ namespace BackroomsLevel0
         }
 
         /// <summary>Flat horizontal ANNULUS at <paramref name="y"/>, outer radius r1, inner r0.</summary>
-        public void Ring(float cx, float cz, float y, float r0, float r1, int segments, bool facingDown)
+        public void Ring(float cx, float cz, float y, float r0, float r1, int segments, bool faceDown)
         {
-            Vector3 centre = new(cx, y, cz), n = facingDown ? Vector3.down : Vector3.up;
+            Vector3 centre = new(cx, y, cz), n = faceDown ? Vector3.down : Vector3.up;
             for (int i = 0; i < segments; i++)
             {
                 float a0 = i * Mathf.PI * 2f / segments, a1 = (i + 1) * Mathf.PI * 2f / segments;
@@ -865,8 +869,8 @@ namespace BackroomsLevel0
         /// <summary>A TUBE SWEPT along <paramref name="path"/> (each ring perpendicular to the local
         /// tangent, frames carried continuously — no twist at the joints), constant radius.
         /// Smooth radial normals; caps are fans toward the end tangents.</summary>
-        public void SweepTube(IList<Vector3> path, float radius, int segments = 14, bool capStart = true, bool capEnd = true)
-            => SweepTube(path, radius, radius, segments, capStart, capEnd);
+        public void SweepTube(IList<Vector3> path, float radius, int segments = 14, bool capStart = true, bool cap = true)
+            => SweepTube(path, radius, radius, segments, capStart, cap);
 
         public void SweepTube(IList<Vector3> path, float r0, float r1, int segments, bool capStart, bool capEnd)
             => SweepTube(path, u => Mathf.Lerp(r0, r1, u), segments, capStart, capEnd);
