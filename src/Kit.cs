@@ -10,7 +10,7 @@ namespace BackroomsLevel0
         /// Cylinder handle set proud of a drawer/cupboard surface, joined to the door by two thin
         /// standoff posts. <paramref name="vertical"/> makes a drop handle.
         /// </summary>
-        public static void BarHandle(FurniturePiece p, string key, Vector3 surface, float length, bool vertical = false,
+        public static void BarHandle(FurniturePiece p, string key, Vector3 surface, float length = 0.12f, bool vertical = false,
             float standoff = 0.028f, float radius = 0.008f)
         {
             Vector3 along = vertical ? Vector3.up : Vector3.right;

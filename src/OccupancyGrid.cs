@@ -105,7 +105,7 @@ internal sealed class OccupancyGrid
         return true;
     }
 
-    public void Mark(Rect r, Cell state)
+    public void Mark(Rect r, Cell state = Cell.Blocked)
     {
         // Mark only ever raises a cell's state. Lowering it takes Restore or Intersect.
         Range(r, out int i0, out int i1, out int j0, out int j1);

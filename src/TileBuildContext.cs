@@ -140,7 +140,7 @@ namespace BackroomsLevel0
             return mb;
         }
 
-        public GameObject Child(string name, Vector3 localPos, GameObject parent = null, int? layer = null)
+        public GameObject Child(string name, Vector3 localPos = default, GameObject parent = null, int? layer = null)
         {
             Touches++;
             var go = new GameObject(name);
@@ -213,5 +213,13 @@ namespace BackroomsLevel0
         /// An empty list throws.
         /// </summary>
         public T Pick<T>(IList<T> list) { return list[Rng.Next(list.Count)]; }
+        // One of two or more loose values, with one draw like the list form.
+        public T Pick<T>(T a, T b, params T[] more)
+        {
+            int i = Rng.Next(more.Length + 2);
+            return i == 0 ? a : i == 1 ? b : more[i - 2];
+        }
+        // The tile's seed: every variant set of the tile rolls from it, so they agree.
+        public int Variant { get { return seed; } }
     }
 }

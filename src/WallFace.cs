@@ -16,7 +16,10 @@ namespace BackroomsLevel0
 		public readonly List<OpeningRecord> Openings = new List<OpeningRecord>();
 
 		// A point on the face: s along the wall, d off the plane, y up.
-		public Vector3 Point(float s, float d, float y) => O + A * s + N * d + Vector3.up * y;
+		public Vector3 Point(float s, float d = 0f, float y = 0f) => O + A * s + N * d + Vector3.up * y;
+
+		// The face's normal in plan (x, z).
+		public Vector2 OutV => new Vector2(N.x, N.z);
 
 		/// <summary>
 		/// Projects p onto A from O. Offsets off the plane and in height drop out.

@@ -257,7 +257,7 @@ namespace BackroomsLevel0
         /// margins and height, clear of its openings, of prior claims and,
         /// outside the window pass, of the wall behind platforms.
         /// </summary>
-        public bool WallFree(WallFace f, float s0, float s1, float y0, float y1, float pad,
+        public bool WallFree(WallFace f, float s0, float s1, float y0, float y1, float pad = 0f,
             float margin = 0.12f)
         {
             // A stretch within margin of either end, below the floor or above H is never free.
@@ -352,6 +352,16 @@ namespace BackroomsLevel0
             return PlanRect(f.Point(s0, d0, 0), f.Point(s1, d0, 0), f.Point(s0, d1, 0), f.Point(s1, d1, 0));
         }
 
+        /// <summary>
+        /// Whether p lies within tol of the segment from a to b, in plan.
+        /// </summary>
+        public static bool NearLine(Vector3 p, Vector3 a, Vector3 b, float tol)
+        {
+            Vector2 q = new Vector2(p.x - a.x, p.z - a.z), ab = new Vector2(b.x - a.x, b.z - a.z);
+            float t = ab.sqrMagnitude > 0f ? Mathf.Clamp01(Vector2.Dot(q, ab) / ab.sqrMagnitude) : 0f;
+            return (q - ab * t).magnitude <= tol;
+        }
+
         public static bool Overlap(Rect a, Rect b)
         {
             // The comparisons are strict, so rectangles that only touch do not overlap.
@@ -376,7 +386,7 @@ namespace BackroomsLevel0
                             c - along * ah + nrm * nh, c - along * ah - nrm * nh);
         }
 
-        public static void Piece(MeshBuilder mb, WallFace f, float s0, float s1, float y0, float y1, float d0, float d1)
+        public static void Piece(MeshBuilder mb, WallFace f, float s0, float s1, float y0, float y1, float d0, float d1 = 0f)
         {
             // If any side is under 1 mm, no box is made.
             if (s1 - s0 < 0.001f || y1 - y0 < 0.001f || d1 - d0 < 0.001f) return;
