@@ -15,7 +15,7 @@ namespace BackroomsLevel0
 
         internal static readonly List<(Transform go, Vector3[] pts, Vector3 o, Vector3 n)> Built = new();
 
-        internal static readonly List<(Vector3[] pts, Tile a, Tile b)> Spans = new();
+        internal static readonly List<(Vector3[] path, Tile a, Tile b)> Spans = new();
 
         static readonly List<GameObject> Nodes = new();
 

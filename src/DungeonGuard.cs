@@ -35,6 +35,7 @@ internal sealed class DungeonGuard : MonoBehaviour
         if (g == null) g = d.gameObject.AddComponent<DungeonGuard>();
         g.dungeon = d;
         g.fallLine = ComputeFallLine(d);
+        g.StartCoroutine(g.ReportLater(reportDelay));
         g.StartCoroutine(g.CullScrapAudio());
         g.StartCoroutine(ShadowBudget.Run(d));
         g.StartCoroutine(PerfLog.Run(d));

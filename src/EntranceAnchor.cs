@@ -93,6 +93,7 @@ internal sealed class EntranceAnchor : MonoBehaviour
 
         Vector3 slot = transform.position; // on the floor, on the wall plane
         Vector3 inward = transform.forward;
+        Transform root, point;
 
         if (name.StartsWith("Slot_Vent_"))
         {
@@ -103,8 +104,8 @@ internal sealed class EntranceAnchor : MonoBehaviour
             // this vent.
             claimed.Add(vent);
 
-            Transform root = RootOf(vent);
-            Transform point = EnsurePoint(vent, ref vent.floorNode, vent.transform);
+            root = RootOf(vent);
+            point = EnsurePoint(vent, ref vent.floorNode, vent.transform);
 
             // Mount height from the floor node's offset under the root, when
             // it gives a plausible one.
@@ -142,8 +143,8 @@ internal sealed class EntranceAnchor : MonoBehaviour
 
         claimed.Add(teleport);
 
-        Transform root = RootOf(teleport);
-        Transform point = EnsurePoint(teleport, ref teleport.entrancePoint, teleport.transform);
+        root = RootOf(teleport);
+        point = EnsurePoint(teleport, ref teleport.entrancePoint, teleport.transform);
 
         // Must run before the arrival point moves. The flip test reads the point's old position,
         // and afterwards the point always lies inward.

@@ -392,14 +392,14 @@ namespace BackroomsLevel0
                     if (!walk[h]) continue;
                     int i = h / nz;
                     int j = h % nz;
-                    bool open = grid[i, j] == Cell.Open;
+                    bool open = grid[i, j] == Cell.Free;
                     if (pass == 0 && !open) continue;
 
                     Vector2 c = grid.CellCenter(i, j);
                     if (TooClose(c, candidates, ScrapSpacing)) continue;
 
                     candidates.Add(c);
-                    var kind = ctx.Chance(ScrapSmallChance) ? ScrapKind.Small : ScrapKind.Common;
+                    var kind = ctx.Chance(ScrapSmallChance) ? ScrapKind.Small : ScrapKind.General;
                     // Range-scattered piles: the cell centre as origin, each
                     // pile scattered within what its surroundings allow — up to 2 m clear,
                     // never off the walkable footprint or within the wall clearance.

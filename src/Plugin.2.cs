@@ -48,6 +48,7 @@ namespace BackroomsLevel0
         internal static ConfigEntry<float> CfgLoopChance, CfgNeighbourOpenings, CfgApparatusChance;
         internal static ConfigEntry<float> CfgHumVolume;
         internal static ConfigEntry<bool> CfgPerfLog;
+        internal static ConfigEntry<bool> RandL0DFurnitureDebug;
         internal static ConfigEntry<bool> CfgTexParallelExtra, CfgTexCacheMaps;
         internal static ConfigEntry<int> CfgShadowResolution;
         internal static ConfigEntry<float> CfgPanelBrightness, CfgLightBrightness;
@@ -176,6 +177,8 @@ namespace BackroomsLevel0
                 "Shadow map size (pixels) for the lights that cast shadows (the nearest 8). The ceiling lights spread very wide, so the game's default made their shadows too soft to see. 0 = the game's own setting.");
             CfgPerfLog = Config.Bind("Diagnostics", "PerfLog", true,
                 "Inside the interior: every 10 s log fps, frame times (median, 1% low, worst) and active shadows, also to BepInEx/TheComplex_perf.csv.");
+            RandL0DFurnitureDebug = Config.Bind("Diagnostics", "RandL0DFurniture", false,
+                "Debug: each Level 0D furniture set picks its variant as it spawns, from its own seed, instead of from the map seed once the interior is done.");
             CfgTexParallelExtra = Config.Bind("Textures", "ParallelExtra", true,
                 "Generate the textures that used to be made on one thread on all cores (identical output).");
             CfgTexCacheMaps = Config.Bind("Textures", "CacheNormalMaps", true,

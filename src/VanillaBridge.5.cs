@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using GameNetcodeStuff;
 using UnityEngine;
@@ -203,5 +204,126 @@ internal static partial class VanillaBridge
             flame.enabled = true;
             flame.gameObject.SetActive(true);
         }
+    }
+
+    // The mansion water is murky; the pools keep its look but let the floor show through.
+    private static void ClearerWater(Material m)
+    {
+        if (!m.HasProperty("_BaseColor")) return;
+        Color c = m.GetColor("_BaseColor");
+        c.a = Mathf.Min(c.a, WaterOpacity);
+        m.SetColor("_BaseColor", c);
+    }
+
+    // A copy keeps only what shows: its colliders and network objects go, so it blocks and spawns nothing.
+    private static void Strip(GameObject copy)
+    {
+        foreach (Collider c in copy.GetComponentsInChildren<Collider>(true)) Object.DestroyImmediate(c);
+        foreach (Unity.Netcode.NetworkObject no in copy.GetComponentsInChildren<Unity.Netcode.NetworkObject>(true)) Object.DestroyImmediate(no);
+    }
+
+    /// <summary>
+    /// A "VanillaClone|source|mode" hook gets a copy of the mansion object of that name. Its scale
+    /// is the box to fill: "wall" fills all three sides round the hook, "floorlong" and "floorwide"
+    /// stand the copy on the floor with its longer side along z or x and fit it to the footprint.
+    /// </summary>
+    private static void AttachClone(Transform hook, Dictionary<string, GameObject> clones)
+    {
+        string[] p = hook.name.Split('|');
+        if (p.Length < 3 || !clones.TryGetValue(p[1], out GameObject source) || source == null) return;
+        Vector3 box = hook.localScale;
+        hook.localScale = Vector3.one;
+        GameObject copy = Object.Instantiate(source, hook, false);
+        copy.name = source.name;
+        copy.SetActive(true);
+        Strip(copy);
+        bool floor = p[2].StartsWith("floor");
+        if (!Fit(copy, hook, floor ? new Vector3(box.x, 0f, box.z) : box, floor, p[2] == "floorlong"))
+            Plugin.Log.LogWarning($"[Clone] '{source.name}' has no mesh to fit in {hook.name}.");
+    }
+
+    /// <summary>A mansion painting on a "VanillaPainting" hook, as tall as the hook's y scale.</summary>
+    private static void AttachPainting(Transform hook, MeshFilter painting)
+    {
+        if (painting == null) return;
+        float h = hook.localScale.y;
+        hook.localScale = Vector3.one;
+        Fit(MeshCopy(painting, hook), hook, new Vector3(0f, h, 0f), false, false);
+    }
+
+    /// <summary>The mansion television at its own size, standing on a "VanillaTv" hook.</summary>
+    private static void AttachTv(Transform hook, MeshFilter television)
+    {
+        if (television == null)
+        {
+            if (!loggedTvMissing) { loggedTvMissing = true; Plugin.Log.LogWarning("[CRT] no mansion television found: TV cabinets stay bare."); }
+            return;
+        }
+        Fit(MeshCopy(television, hook), hook, Vector3.zero, true, false);
+    }
+
+    private static GameObject MeshCopy(MeshFilter source, Transform hook)
+    {
+        var copy = new GameObject(source.name) { layer = hook.gameObject.layer };
+        copy.transform.SetParent(hook, false);
+        copy.transform.localScale = source.transform.lossyScale;
+        copy.AddComponent<MeshFilter>().sharedMesh = source.sharedMesh;
+        var r = copy.AddComponent<MeshRenderer>();
+        MeshRenderer from = source.GetComponent<MeshRenderer>();
+        if (from != null) r.sharedMaterials = from.sharedMaterials;
+        return copy;
+    }
+
+    /// <summary>
+    /// Turns and scales a copy under its hook so its meshes fill size in the hook's frame. On a
+    /// wall the copy's thinnest side is turned onto z and it is centred on the hook; on the floor
+    /// its longer side goes along z (alongZ) or x and it stands on y = 0. Axes of size above 0 are
+    /// matched; the others take the smallest of those scales, or 1 when none is given.
+    /// </summary>
+    internal static bool Fit(GameObject copy, Transform hook, Vector3 size, bool floor, bool alongZ)
+    {
+        copy.transform.localPosition = Vector3.zero;
+        copy.transform.localRotation = Quaternion.identity;
+        if (!MeshBounds(copy, hook, out Bounds b)) { Object.DestroyImmediate(copy); return false; }
+        Vector3 s = b.size;
+        if (floor) { if (s.x > s.z == alongZ) copy.transform.localRotation = Quaternion.Euler(0f, 90f, 0f); }
+        else if (s.x < s.y && s.x < s.z) copy.transform.localRotation = Quaternion.Euler(0f, 90f, 0f);
+        else if (s.y < s.z) copy.transform.localRotation = Quaternion.Euler(90f, 0f, 0f);
+        MeshBounds(copy, hook, out b);
+        // The scale goes on a holder between hook and copy, so it works along the hook's axes.
+        var holder = new GameObject("Fit") { layer = hook.gameObject.layer };
+        holder.transform.SetParent(hook, false);
+        copy.transform.SetParent(holder.transform, false);
+        Vector3 k = Vector3.zero;
+        float least = float.MaxValue;
+        for (int i = 0; i < 3; i++)
+            if (size[i] > 0f && b.size[i] > 0.0001f) { k[i] = size[i] / b.size[i]; least = Mathf.Min(least, k[i]); }
+        if (least == float.MaxValue) least = 1f;
+        for (int i = 0; i < 3; i++) if (k[i] == 0f) k[i] = least;
+        holder.transform.localScale = k;
+        Vector3 c = Vector3.Scale(b.center, k);
+        holder.transform.localPosition = floor ? new Vector3(-c.x, -b.min.y * k.y, -c.z) : -c;
+        return true;
+    }
+
+    // The box round every mesh under go, in space's frame; false when there is none.
+    private static bool MeshBounds(GameObject go, Transform space, out Bounds b)
+    {
+        b = default;
+        bool any = false;
+        Matrix4x4 toSpace = space.worldToLocalMatrix;
+        foreach (MeshFilter mf in go.GetComponentsInChildren<MeshFilter>(true))
+        {
+            if (mf.sharedMesh == null) continue;
+            Matrix4x4 m = toSpace * mf.transform.localToWorldMatrix;
+            Bounds mb = mf.sharedMesh.bounds;
+            for (int i = 0; i < 8; i++)
+            {
+                Vector3 p = m.MultiplyPoint3x4(mb.center + Vector3.Scale(mb.extents, new Vector3((i & 1) == 0 ? -1 : 1, (i & 2) == 0 ? -1 : 1, (i & 4) == 0 ? -1 : 1)));
+                if (!any) { b = new Bounds(p, Vector3.zero); any = true; }
+                else b.Encapsulate(p);
+            }
+        }
+        return any;
     }
 }

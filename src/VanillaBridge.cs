@@ -46,6 +46,23 @@ namespace BackroomsLevel0
         internal const string MansionBookcase = "MansionBookcase";
         private static bool loggedTvMissing;
 
+        /// <summary>Time since DunGen began this round's layout; restarted before each generation.</summary>
+        internal static readonly Stopwatch GenTimer = new Stopwatch();
+        /// <summary>The Level 0 ceiling light colour, the warm white of the panels.</summary>
+        internal static readonly Color L0Light = new Color(1f, 0.96f, 0.84f);
+        private static readonly Color RedWindowTint = new Color(0.82f, 0.30f, 0.26f);
+        private static readonly Color PorchTint = new Color(1f, 0.84f, 0.62f);
+        // Level 0 lights leave specular highlights alone when this is off.
+        private const bool L0Shine = false;
+        private static float entranceScale = 1f;
+        // Mansion sounds seen while looking for the fireplace, for the warning when none is found.
+        private static readonly List<string> Level2Sounds = new List<string>();
+        // Keywords of painted, decal or cut-out materials; each one counts against a lit source.
+        private static readonly string[] BadKeywords =
+            { "_ALPHATEST_ON", "_SURFACE_TYPE_TRANSPARENT", "_DOUBLESIDED_ON", "_EMISSIVE_COLOR_MAP", "_DETAIL_MAP" };
+        // Mansion objects the templates ask for by name through "VanillaClone|" hooks.
+        private static readonly HashSet<string> CloneSources = new HashSet<string> { "BedroomWindow", "BedroomBedFrame (1)" };
+
         public static void OnBeforeDungeonGenerate(RoundManager roundManager)
         {
             // Decides the section biomes before generation.
