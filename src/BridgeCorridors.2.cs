@@ -355,7 +355,7 @@ internal static partial class BridgeCorridors
 	/// <summary>The material key for a surface facing d: a wall takes the doorway's DoorInfo key when
 	/// it has a material; otherwise the key itself, a key of the tile's renderers that shares its
 	/// prefix, or a variant of it that has a material - else the key as given.</summary>
-	private static string SurfaceKey(Doorway d, string key, bool wall)
+	private static string SurfaceKey(Doorway d, string key, bool wall = false)
 	{
 		const string info = "DoorInfo|";
 		if (wall)
@@ -462,6 +462,93 @@ internal static partial class BridgeCorridors
 		mc.sharedMesh = OwnedMeshes.Own(p, whole.ToMesh("BR_Bridge_Stretch_" + index));
 		Plugin.Log.LogInfo($"[Bridges]     stretched {piece.Name} along {best:0.0} m (x{span:0.0}).");
 	}
+	/// <summary>A forced room takes on its neighbour's constant sound: copies of the tile's hum
+	/// (under the ceiling) and ambient layers at the room's centre, reaching across it, and of its
+	/// reverb volume stretched over the room's box.</summary>
+	private static void RoomAmbience(GameObject go, BiomeDef look, Tile tile, Vector3 centre, float size, Vector3 box, float ceil)
+	{
+		foreach (string layer in new[] { "Hum", "Ambient" })
+		{
+			Transform src = tile.transform.Find(layer);
+			if (src == null || src.GetComponent<AudioSource>() == null || (layer == "Hum" && look != null && look.HumVolume <= 0f)) continue;
+			GameObject copy = UnityEngine.Object.Instantiate(src.gameObject, go.transform);
+			copy.name = layer;
+			copy.transform.position = layer == "Hum" ? new Vector3(centre.x, ceil - 0.1f, centre.z) : centre;
+			AudioSource a = copy.GetComponent<AudioSource>();
+			a.maxDistance = Mathf.Max(a.maxDistance, size);
+		}
+		AudioReverbTrigger reverb = tile.GetComponentInChildren<AudioReverbTrigger>(true);
+		if (reverb == null || reverb.GetComponent<BoxCollider>() == null) return;
+		GameObject zone = UnityEngine.Object.Instantiate(reverb.gameObject, go.transform);
+		zone.transform.SetPositionAndRotation(centre, Quaternion.identity);
+		zone.transform.localScale = Vector3.one;
+		BoxCollider bc = zone.GetComponent<BoxCollider>();
+		bc.center = Vector3.zero;
+		bc.size = box;
+	}
+
+	/// <summary>Up to two pieces of furniture set against the walls of box r, each where fits
+	/// allows it; returns how many stand.</summary>
+	private static int FurnitureFor(GameObject go, RBox r, BiomeDef look, TileSpec spec, float yL, System.Random rng,
+		List<R2> placed, Func<R2, RBox, List<Vector3>, List<R2>, bool> fits, List<Vector3> walk, List<R2> solids, int index)
+	{
+		if (look == null || spec == null) return 0;
+		int want = rng.Next(3), got = 0;
+		var taken = new List<R2>(solids);
+		taken.AddRange(placed);
+		for (int tries = 0; tries < 12 && got < want; tries++)
+		{
+			int e = rng.Next(4);
+			GameObject temp = new GameObject("BR_RoomFurnitureTemp");
+			FurniturePiece piece;
+			try
+			{
+				var tctx = new TileBuildContext(spec, look, temp, go.layer, rng.Next());
+				double roll = rng.NextDouble();
+				piece = roll < 0.30 ? Level0Pieces.Couch(tctx, rng.NextDouble() < 0.5)
+					: roll < 0.50 ? HomePieces.Bookshelf(tctx)
+					: roll < 0.70 ? OfficePieces.FilingCabinet(tctx)
+					: roll < 0.85 ? OfficePieces.DeskUnit(tctx)
+					: Level0Pieces.Chair(tctx);
+			}
+			finally { UnityEngine.Object.Destroy(temp); }
+			piece = piece?.Scale(1.35f);
+			if (piece == null || piece.IsEmpty) continue;
+			float w = 2f * piece.HalfX, d = 2f * piece.HalfZ, len = r.Len(e);
+			if (len < w + 0.4f) continue;
+			float s = Mathf.Lerp(0.2f + w / 2f, len - 0.2f - w / 2f, (float)rng.NextDouble());
+			R2 q = r.Strip(e, s - w / 2f, s + w / 2f, 0.05f, 0.05f + d);
+			if (!fits(q, r, walk, taken)) continue;
+			// The piece's back goes to the wall: its local z points out of the room.
+			Matrix4x4 m = Matrix4x4.TRS(q.Centre(yL), Quaternion.LookRotation(-RBox.N(e), Vector3.up), Vector3.one) * Matrix4x4.Translate(-piece.Pivot);
+			GameObject p = new GameObject("Furniture_" + piece.Name) { layer = go.layer };
+			p.transform.SetParent(go.transform, false);
+			var whole = new MeshBuilder();
+			foreach (var part in piece.Parts)
+			{
+				var mb = new MeshBuilder(); mb.Append(part.Value, m);
+				whole.Append(part.Value, m);
+				Part(p, part.Key, mb);
+			}
+			p.AddComponent<MeshCollider>().sharedMesh = OwnedMeshes.Own(p, whole.ToMesh("BR_Room_Furniture_" + index + "_" + got));
+			placed.Add(q);
+			taken.Add(q);
+			got++;
+		}
+		return got;
+	}
+
+	/// <summary>A footprint fits when it stays inside the box, clear of what is taken by 0.3 m and
+	/// 0.9 m from the walk.</summary>
+	private static bool FurnitureFits(R2 q, RBox r, List<Vector3> walk, List<R2> taken)
+	{
+		if (q.x0 < r.V[0] || q.z0 < r.V[1] || q.x1 > r.V[2] || q.z1 > r.V[3]) return false;
+		foreach (R2 t in taken) if (t.Hits(q, 0.3f)) return false;
+		foreach (Vector3 p in walk)
+			if (p.x > q.x0 - 0.9f && p.x < q.x1 + 0.9f && p.z > q.z0 - 0.9f && p.z < q.z1 + 0.9f) return false;
+		return true;
+	}
+
 	private static Vector3 Flat2(Vector3 v) => new Vector3(v.x, 0f, v.z);
 	/// <summary>A quad as two triangles, each wound to face n.</summary>
 	private static void SafeQuad(MeshBuilder mb, Vector3 a, Vector3 b, Vector3 c, Vector3 d, Vector3 n, Vector2 ua, Vector2 ub, Vector2 uc, Vector2 ud)

@@ -291,6 +291,27 @@ namespace BackroomsLevel0
 					lens = len;
 					longest = ValueTuple.Create(ra, rb, outward);
 				}
+
+				// A piece of this wall from s0 to s1 along it, y0 to y1 high, facing into the room.
+				void WallPiece(float s0, float s1, float y0, float y1)
+				{
+					if (s1 - s0 < 0.005f || y1 - y0 < 0.005f) return;
+					Vector3 p0 = ra + along * s0 + nudge, p1 = ra + along * s1 + nudge;
+					float u0 = (uBase + uSign * s0) / 2f, u1 = (uBase + uSign * s1) / 2f;
+					SafeQuad(wall, Bl(p0, y0), Bl(p0, y1), Bl(p1, y1), Bl(p1, y0), outward,
+						new Vector2(u0, (y0 - yL) / wallV), new Vector2(u0, (y1 - yL) / wallV),
+						new Vector2(u1, (y1 - yL) / wallV), new Vector2(u1, (y0 - yL) / wallV));
+				}
+
+				// The baseboard along a solid stretch of this wall; the plain looks have none.
+				void WallSolid(float s0, float s1)
+				{
+					if (noBase || s1 - s0 < 0.05f) return;
+					Vector3 a = Bl(ra + along * s0 + nudge, yL), b = Bl(ra + along * s1 + nudge, yL);
+					Vector3 o = outward * 0.02f, h = Vector3.up * 0.135f;
+					trim.Quad(a + o, a + o + h, b + o + h, b + o, outward, Vector2.zero, new Vector2(0f, 0.1f), new Vector2(1f, 0.1f), new Vector2(1f, 0f));
+					trim.Quad(a + h, a + o + h, b + o + h, b + h, Vector3.up, Vector2.zero, new Vector2(0f, 0.02f), new Vector2(1f, 0.02f), new Vector2(1f, 0f));
+				}
 			}
 			// A strip of floor into each doorway, just under the room's floor
 			foreach (RDoor dd in new[] { da, db })
@@ -420,7 +441,7 @@ namespace BackroomsLevel0
 				li.SetActive(true);
 				if (!row && look != null)
 					CorridorFixture(go, look, InRoom(o.x, ceil, o.z),
-						Vector3.right, Vector3.forward, Vector3.down, (p, y) => InRoom(p.x, y, p.z));
+						Vector3.right, Vector3.forward, Vector3.down, (p, y) => InRoom(p.x, ceil - y, p.z));
 				lightsOver.Add(li.transform.position);
 				lit++;
 				if (row) break;
@@ -750,6 +771,109 @@ namespace BackroomsLevel0
 			what = $"forced room, {shapeName}-shaped round what was in the way ({count * 0.5f * 0.5f:0} m2 in {xs[nx] - xs[0]:0.0} x {zs[nz] - zs[0]:0.0} m), ceiling {ceil - yL:0.0} m, level, {kid.Count(q => q.Value.Item3 < H - 0.3f)} doorway(s) resized; {(found.Count == 0 ? "bare" : string.Join(", ", found))}; "
 				+ $"{lit} of {tried} light(s) on, dressed as {style.Tile.name.Replace("(Clone)", "")}";
 			return true;
+
+			// The grid lines of the grown box along one axis, about 0.5 m apart.
+			List<float> Lines(int lo, int hi) => Ladder(reg.V[lo], reg.V[hi], reg.Fixed[hi]);
+
+			// The row of cells just inside the box in front of a doorway, across its width.
+			List<ValueTuple<int, int>> Mouth(RDoor d)
+			{
+				var cells = new List<ValueTuple<int, int>>();
+				bool spansX = d.Edge == 0 || d.Edge == 2;
+				for (int x = 0; x < nx; x++)
+					for (int z = 0; z < nz; z++)
+					{
+						float cx = (xs[x] + xs[x + 1]) / 2f, cz = (zs[z] + zs[z + 1]) / 2f;
+						float acrossD = spansX ? cx - d.P.x : cz - d.P.z, depth = spansX ? cz - d.P.z : cx - d.P.x;
+						if (Mathf.Abs(acrossD) < hw && Mathf.Abs(depth) < 0.6f) cells.Add(ValueTuple.Create(x, z));
+					}
+				return cells.Count > 0 ? cells : null;
+			}
+
+			// The open cells reached from the first doorway's mouth, four ways.
+			bool[,] Reach(bool[,] open)
+			{
+				var seen = new bool[nx, nz];
+				var todo = new Queue<ValueTuple<int, int>>();
+				foreach (var m in ma)
+					if (open[m.Item1, m.Item2] && !seen[m.Item1, m.Item2]) { seen[m.Item1, m.Item2] = true; todo.Enqueue(m); }
+				while (todo.Count > 0)
+				{
+					var v = todo.Dequeue();
+					foreach (var d in new[] { ValueTuple.Create(1, 0), ValueTuple.Create(-1, 0), ValueTuple.Create(0, 1), ValueTuple.Create(0, -1) })
+					{
+						int x = v.Item1 + d.Item1, z = v.Item2 + d.Item2;
+						if (x < 0 || z < 0 || x >= nx || z >= nz || !open[x, z] || seen[x, z]) continue;
+						seen[x, z] = true;
+						todo.Enqueue(ValueTuple.Create(x, z));
+					}
+				}
+				return seen;
+			}
+
+			bool Inside(int i, int j) => i >= 0 && j >= 0 && i < nx && j < nz && shape[i, j];
+			Vector3 InRoom(float x, float y, float z) => new Vector3(x, y, z);
+			Vector2 Luv(Vector3 p) => new Vector2(p.x / floorUv, p.z / floorUv);
+			Vector2 La(Vector3 p) => new Vector2(p.x / ceilUv, p.z / ceilUv);
+			Vector2 ApronUv(Vector3 p) => Luv(p);
+			Vector2 UnderUv(Vector3 p) => La(p);
+
+			// A wall on grid line i beside row z: side 0 has the room on its +x side, side 1 on its -x side.
+			bool Gap(int z, int i, int side) => side == 0 ? Inside(i, z) && !Inside(i - 1, z) : Inside(i - 1, z) && !Inside(i, z);
+			// A wall on grid line j beside column x: side 0 has the room on its +z side, side 1 on its -z side.
+			bool GapX(int x, int j, int side) => side == 0 ? Inside(x, j) && !Inside(x, j - 1) : Inside(x, j - 1) && !Inside(x, j);
+
+			// A child of the room for a collider.
+			GameObject Det(string name)
+			{
+				var child = new GameObject(name) { layer = go.layer };
+				child.transform.SetParent(go.transform, false);
+				return child;
+			}
+
+			float Roll() => (float)rng.NextDouble();
+			float Between(float a, float b) => Mathf.Lerp(a, b, Roll());
+
+			// q stands on cells of the room only, and off the doorways' mouths unless it hangs high.
+			bool FitsRoom(R2 q, bool high)
+			{
+				if (q.x0 < xs[0] || q.z0 < zs[0] || q.x1 > xs[nx] || q.z1 > zs[nz]) return false;
+				for (int x = 0; x < nx; x++)
+					for (int z = 0; z < nz; z++)
+						if (xs[x + 1] > q.x0 && xs[x] < q.x1 && zs[z + 1] > q.z0 && zs[z] < q.z1
+							&& (!Inside(x, z) || (!high && mouths.Contains(ValueTuple.Create(x, z))))) return false;
+				return true;
+			}
+
+			// The level distance from p to the walk path.
+			float DistToWalk(List<Vector3> path, Vector3 p)
+			{
+				float best = float.MaxValue;
+				for (int i = 0; i + 1 < path.Count; i++)
+				{
+					Vector3 a = Flat2(path[i]), ab = Flat2(path[i + 1]) - a;
+					float t = ab.sqrMagnitude < 1e-6f ? 0f : Mathf.Clamp01(Vector3.Dot(Flat2(p) - a, ab) / ab.sqrMagnitude);
+					best = Mathf.Min(best, Vector3.Distance(Flat2(p), a + ab * t));
+				}
+				return best;
+			}
+
+			// Whether q, grown by pad, reaches the metre in front of either doorway's opening.
+			bool NearMouth(R2 q, float pad)
+			{
+				foreach (RDoor dd in new[] { da, db })
+				{
+					Vector3 side = Vector3.Cross(Vector3.up, dd.F) * hw, a = dd.P - side, b = dd.P + side + dd.F;
+					if (new R2(a.x, a.z, b.x, b.z).Hits(q, pad)) return true;
+				}
+				return false;
+			}
+
+			// Whether a light hangs within 0.3 m of q.
+			bool Blocked(R2 q) => lightsOver.Exists(l => l.x > q.x0 - 0.3f && l.x < q.x1 + 0.3f && l.z > q.z0 - 0.3f && l.z < q.z1 + 0.3f);
+
+			int CellX(float x) { int i = 0; while (i < nx - 1 && xs[i + 1] <= x) i++; return i; }
+			int CellZ(float z) { int j = 0; while (j < nz - 1 && zs[j + 1] <= z) j++; return j; }
 		}
 	}
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 using DunGen;
 using UnityEngine;
@@ -31,6 +32,165 @@ namespace BackroomsLevel0
         };
 
         static readonly List<Tile> endsBuf = new();
+
+        // Lengths, heights and chances shared by the corridors and the forced rooms.
+        const float Tread = 0.3f;           // a step's depth, a slab's thickness, a small clearance
+        const float MinStraight = 0.15f;    // half a slab; the thinnest partition
+        const float PierChance = 0.2f;      // chance of wall piers on a level corridor; a small margin
+        const float L0RoomDim = 0.6f;       // a floor lip's reach; the least inner run of a sloped route
+        const float Clear = 0.1f;           // how far a fixture without a holder hangs
+        const float StairW = 1.2f;          // ends of a raised stretch this near a mouth run on to it
+        const float MinDrop = 1.5f;         // the pier depth draw's power; a pillar's distance from the walk
+        const float MaxDrop = 3.6f;         // a doorway's full height
+        const float RoomMinDim = 4.2f;      // a forced room's least side; the wall texture's height
+        const float RoomMaxDim = 12f;       // and its largest
+        const float RoomMargin = 0.4f;      // the thinnest pillar
+        const float DeckMaxDy = 2.2f;       // the highest rise a raised half takes
+        const float MaxRoomDy = 2.2f;       // doorways further apart in height get no room
+        const float MaxMid = 12f;           // the longest inner run of a corridor
+
+        /// <summary>
+        /// Bridges spare doorways a few metres apart: every pair of unused doorways on different
+        /// rooms that a short route joins, nearest first, gets a corridor built between them, or
+        /// now and then a forced room, and the two doorways are joined. Runs on every client from
+        /// the map seed, once the layout is final and before the navmesh bake.
+        /// </summary>
+        internal static void Apply(Dungeon dungeon)
+        {
+            Built.Clear(); Spans.Clear(); Nodes.Clear(); RoomBoxes.Clear(); RoomParts.Clear();
+            ForcedCulling.Clear();
+            if (dungeon == null || Connected == null) return;
+            var rng = new System.Random((StartOfRound.Instance != null ? StartOfRound.Instance.randomMapSeed : 0) + 5417);
+            var spares = new List<Doorway>();
+            // Every room, shrunk as BoxFits expects, for the clearance tests.
+            var rooms = new List<Bounds>();
+            foreach (Tile t in dungeon.AllTiles)
+            {
+                if (t == null) continue;
+                Bounds b = t.Bounds;
+                b.Expand(-0.24f);
+                rooms.Add(b);
+                TileSpec spec = SpecOf(t);
+                if (spec != null && Array.Exists(SkipTags, spec.Tags.Contains)) continue;
+                foreach (Doorway d in t.UnusedDoorways) if (d != null) spares.Add(d);
+            }
+            var cands = new List<Candidate>();
+            for (int i = 0; i < spares.Count; i++)
+                for (int j = i + 1; j < spares.Count; j++)
+                {
+                    Doorway a = spares[i], b = spares[j];
+                    if (a.Tile == b.Tile || Flat2(b.transform.position - a.transform.position).magnitude > MaxMid + 2f * Stubs[Stubs.Length - 1]) continue;
+                    var c = new Candidate { A = a, B = b, Routes = Routes(a, b), RoomOk = RoomCandidate(a, b), WA = 1.7f, WB = 1.7f };
+                    if (c.Routes.Count == 0 && !c.RoomOk) continue;
+                    c.Length = c.Routes.Count > 0 ? c.Routes.Min(Length) : Flat2(b.transform.position - a.transform.position).magnitude;
+                    cands.Add(c);
+                }
+            // Nearest pairs first; ties keep their doorway order.
+            cands = cands.OrderBy(c => c.Length).ToList();
+            var root = new GameObject("BR_Bridges").transform;
+            root.SetParent(dungeon.transform, false);
+            var used = new HashSet<Doorway>();
+            var built = new List<Vector3[]>();
+            int corridors = 0, forced = 0, steep = 0;
+            foreach (Candidate cand in cands)
+            {
+                Candidate c = cand;
+                if (used.Contains(c.A) || used.Contains(c.B)) continue;
+                int index = Spans.Count;
+                if (c.RoomOk && !IsEntrance(c) && RoomRoll(c) && TryRoom(root, c, index, rooms, built, rng, out string what))
+                {
+                    forced++;
+                    Plugin.Log.LogInfo($"[Bridges] {index}: {c.A.Tile.name} - {c.B.Tile.name}: {what}.");
+                }
+                else
+                {
+                    c.Path = c.Routes.OrderBy(Length).FirstOrDefault(q => Fits(q, rooms, built, c.A.Tile, c.B.Tile));
+                    if (c.Path == null) continue;
+                    c.Length = Length(c.Path);
+                    c.StraightCeiling = !Level(c.Path);
+                    if (BuildCorridor(root, c, index)) steep++;
+                    Join(c.A, c.B);
+                    Built.Add((root, c.Path, c.A.transform.position - Flat(c.A.transform.forward) * 2f,
+                        c.B.transform.position - Flat(c.B.transform.forward) * 2f));
+                    Spans.Add((c.Path, c.A.Tile, c.B.Tile));
+                    Transform go = root.Find("Bridge_" + index);
+                    if (go != null) ForcedCulling.Register(go.gameObject, c.A.Tile, c.B.Tile);
+                    corridors++;
+                    Plugin.Log.LogInfo($"[Bridges] {index}: {c.A.Tile.name} - {c.B.Tile.name}: corridor of {c.Length:0.0} m in {c.Path.Length - 1} leg(s).");
+                }
+                built.Add(Spans[Spans.Count - 1].path);
+                used.Add(c.A);
+                used.Add(c.B);
+            }
+            Plugin.Log.LogInfo($"[Bridges] {corridors} corridor(s) ({steep} climbing), {forced} forced room(s) between {spares.Count} spare doorway(s).");
+        }
+
+        /// <summary>The routes from a to b: straight across, or out of each doorway by a stub and
+        /// joined by one or two legs, any rise taken on the inner legs.</summary>
+        static List<Vector3[]> Routes(Doorway a, Doorway b)
+        {
+            var routes = new List<Vector3[]>();
+            Vector3 pa = a.transform.position, pb = b.transform.position;
+            Vector3 fa = Flat(a.transform.forward), fb = Flat(b.transform.forward);
+            float dy = pb.y - pa.y;
+            bool level = Mathf.Abs(dy) < 0.02f, twoStorey = Mathf.Abs(dy) > TileFactory.StoreyHeight / 2f;
+            float mid = (pa.y + pb.y) / 2f;
+            AddRoute(new[] { pa, pb }, twoStorey, level, dy, fa, fb, routes);
+            foreach (float s in Stubs)
+            {
+                Vector3 sa = pa + fa * s, sb = pb + fb * s;
+                AddRoute(new[] { pa, sa, sb, pb }, twoStorey, level, dy, fa, fb, routes);
+                AddRoute(new[] { pa, sa, Vt(sa.x, mid, sb.z), sb, pb }, twoStorey, level, dy, fa, fb, routes);
+                AddRoute(new[] { pa, sa, Vt(sb.x, mid, sa.z), sb, pb }, twoStorey, level, dy, fa, fb, routes);
+            }
+            return routes;
+        }
+
+        /// <summary>A route fits when the corridor round it stays out of every room but its own two
+        /// ends, and 2.2 m clear of every route already built.</summary>
+        static bool Fits(Vector3[] path, List<Bounds> rooms, List<Vector3[]> built, Tile ta, Tile tb)
+        {
+            Bounds ownA = ta.Bounds, ownB = tb.Bounds;
+            ownA.Expand(-0.24f); ownB.Expand(-0.24f);
+            float total = Length(path), start = 0f;
+            for (int i = 0; i + 1 < path.Length; start += Vector3.Distance(path[i], path[i + 1]), i++)
+            {
+                Vector3 a = path[i], b = path[i + 1];
+                float len = Vector3.Distance(a, b);
+                Vector3 side = Vector3.Cross(Vector3.up, Flat(b - a)) * 1.6f;
+                // The first and last 0.6 m stand in the doorways themselves.
+                for (float u = 0f; u <= len; u += 0.5f)
+                {
+                    if (start + u < 0.6f || start + u > total - 0.6f) continue;
+                    Vector3 p = Vector3.Lerp(a, b, len > 0f ? u / len : 0f) + Vector3.up;
+                    foreach (Vector3 q in new[] { p, p + side, p - side })
+                        foreach (Bounds room in rooms)
+                            if (room != ownA && room != ownB && room.Contains(q)) return false;
+                    foreach (Vector3[] other in built)
+                        foreach (Vector3 k in other)
+                            if (Flat2(k - p).magnitude < 2.2f && Mathf.Abs(k.y + 1f - p.y) < 3f) return false;
+                }
+            }
+            return true;
+        }
+
+        /// <summary>A forced room in place of a corridor, for a level pair of doorways whose box
+        /// solves; it takes the look of the end that is not an entrance.</summary>
+        static bool TryRoom(Transform root, Candidate c, int index, List<Bounds> rooms, List<Vector3[]> built, System.Random rng, out string what)
+        {
+            what = null;
+            RDoor da = AxisDoor(c.A), db = AxisDoor(c.B);
+            var box = new RBox();
+            if (da == null || db == null || Mathf.Abs(da.P.y - db.P.y) > 0.02f || !SolveBox(da, db, box)) return false;
+            Doorway style = (IsEntrance(c.A.Tile) && !IsEntrance(c.B.Tile)) ? c.B : c.A;
+            Doorway other = style == c.A ? c.B : c.A;
+            BiomeDef look = TileFactory.BiomeOf(style.Tile.gameObject) ?? TileFactory.BiomeOf(other.Tile.gameObject);
+            TileSpec spec = SpecOf(style.Tile);
+            if (spec?.Look != null) look = spec.Look;
+            float yL = da.P.y;
+            float ceil = yL + (look == null ? RoomMinDim : look.Id == "PR" ? MaxDrop : look.CeilingHeight);
+            return TryShaped(root, c, index, rooms, built, da, db, box, style, other, look, yL, ceil, rng, out what);
+        }
 
         static bool TryNoodle(Vector3[] p, bool twoStorey, bool level, float dy)
         {
@@ -137,6 +297,24 @@ namespace BackroomsLevel0
         }
 
         internal static Vector3 Vt(float x, float y, float z) => new Vector3(x, y, z);
+
+        /// <summary>The level direction of v, of unit length (zero for an upright v).</summary>
+        static Vector3 Flat(Vector3 v) => new Vector3(v.x, 0f, v.z).normalized;
+
+        /// <summary>A path's length along its legs, rises included.</summary>
+        static float Length(Vector3[] p)
+        {
+            float len = 0f;
+            for (int i = 0; i + 1 < p.Length; i++) len += Vector3.Distance(p[i], p[i + 1]);
+            return len;
+        }
+
+        /// <summary>One triangle, wound to face n.</summary>
+        static void Tri(MeshBuilder mb, Vector3 p, Vector3 q, Vector3 r, Vector3 n, Vector2 up, Vector2 uq, Vector2 ur)
+        {
+            if (Vector3.Dot(Vector3.Cross(q - p, r - p), n) < 0) { var t = r; r = q; q = t; var x = ur; ur = uq; uq = x; }
+            mb.AddTriangles(new[] { p, q, r }, new[] { n, n, n }, new[] { up, uq, ur }, new[] { 0, 1, 2 });
+        }
 
         struct R2
         {

@@ -326,6 +326,44 @@ internal static partial class BridgeCorridors
 		}
 	}
 
+	// The fields and helpers of wi that its methods read. The raised-half room builder whose
+	// closure it is does not stand in this source, so nothing fills them.
+	private sealed partial class wi
+	{
+		internal List<R2> doorZones;
+		internal List<(R2, float, float, Vector3, bool)> solids;
+		internal List<(Vector3, Vector3, Vector3, float)> ramps;
+		internal int cham;
+		internal R2 chamSq;
+		internal bool partition;
+		internal R2 band;
+		internal BiomeDef look;
+		internal List<(R2, float)> stubs;
+		internal List<Vector3> lightPts;
+		internal float floorUv, ceilUv, yL, ceil, wallV, uRun, pc;
+		internal MeshBuilder wall, trim;
+		internal bool noBase;
+		internal List<Vector3> walk;
+		internal List<RDoor> allDoors;
+		internal RBox r;
+		internal GameObject go;
+		internal string floorTag;
+
+		// v snapped onto the panel grid, offset by half a panel.
+		internal float aye(float v, float half, ref wj a) => Snap(v, half, a.tile);
+
+		internal Vector3 ayf(Vector3 p, float y) => Bl(p, y);
+
+		// A point of the doorway's wall: u across the doorway, y over its floor.
+		internal Vector3 ayh(float u, float y, ref wm a) =>
+			Bl(a.door.transform.TransformPoint(new Vector3(u, 0f, 0f)) + a.o, a.door.transform.position.y + y);
+
+		internal Vector3 ayi(float d, float l, float y, ref wp a) => P(d, l, y, a.dAx, a.lAx);
+
+		// The ceiling's height over p.
+		internal float dmu(Vector3 p) => ceil;
+	}
+
 	[StructLayout(LayoutKind.Auto)]
 	private struct vk
 	{

@@ -54,6 +54,69 @@ namespace BackroomsLevel0
             Link(b.Tile, a.Tile);
         }
 
+        private static TileSpec SpecOf(DunGen.Tile t)
+        {
+            string name = t.name.Replace("(Clone)", "").Trim();
+            foreach (KeyValuePair<GameObject, TileSpec> entry in TileFactory.TemplateSpec)
+                if (entry.Key && entry.Key.name == name)
+                    return entry.Value;
+            return null;
+        }
+
+        /// <summary>The ceiling over each knot: a doorway's height over its floor, or with straight
+        /// one slope from end to end that still leaves 2.4 m over every knot.</summary>
+        private static float[] CeilingProfile(Vector3[] path, bool straight)
+        {
+            int n = path.Length;
+            var up = new float[n];
+            float total = Length(path), s = 0f;
+            for (int i = 0; i < n; i++)
+            {
+                if (i > 0) s += Vector3.Distance(path[i - 1], path[i]);
+                float line = Mathf.Lerp(path[0].y, path[n - 1].y, total > 0f ? s / total : 0f) + MaxDrop;
+                up[i] = straight ? Mathf.Max(line, path[i].y + 2.4f) : path[i].y + MaxDrop;
+            }
+            return up;
+        }
+
+        /// <summary>The corridor's half width at knot i, running from WA at A to WB at B.</summary>
+        private static float WidthAt(Candidate c, Vector3[] path, int i)
+        {
+            float total = Length(path), s = 0f;
+            for (int k = 0; k < i; k++) s += Vector3.Distance(path[k], path[k + 1]);
+            return Mathf.Lerp(c.WA, c.WB, total > 0f ? s / total : 0f);
+        }
+
+        /// <summary>Closes the corridor's end round its doorway: the wall above the opening's top up
+        /// to the corridor ceiling, and beside the opening where the corridor is wider.</summary>
+        private static void MouthFill(GameObject go, Doorway d, Vector3 end, float half, float top, float ceil, string key)
+        {
+            var mb = new MeshBuilder();
+            Vector3 across = Flat(d.transform.right), into = Flat(d.transform.forward);
+            Vector3 At(float x, float y) => end + across * x + Vector3.up * y + into * 0.005f;
+            void Piece(float x0, float x1, float y0, float y1)
+            {
+                if (x1 - x0 < 0.005f || y1 - y0 < 0.005f) return;
+                SafeQuad(mb, At(x0, y0), At(x0, y1), At(x1, y1), At(x1, y0), into,
+                    new Vector2(x0 / 2f, y0 / RoomMinDim), new Vector2(x0 / 2f, y1 / RoomMinDim), new Vector2(x1 / 2f, y1 / RoomMinDim), new Vector2(x1 / 2f, y0 / RoomMinDim));
+            }
+            Piece(-half, half, top, ceil);
+            Piece(-half, -1.7f, 0f, Mathf.Min(top, ceil));
+            Piece(1.7f, half, 0f, Mathf.Min(top, ceil));
+            Part(go, key, mb);
+        }
+
+        /// <summary>The height of the plane through a quad's first three corners, under p.</summary>
+        private static float SurfaceHeight(Vector3[] cover, Vector3 p)
+        {
+            Vector3 n = Vector3.Cross(cover[1] - cover[0], cover[2] - cover[0]);
+            if (Mathf.Abs(n.y) < 1e-4f) return (cover[0].y + cover[1].y + cover[2].y + cover[3].y) / 4f;
+            return cover[0].y - (n.x * (p.x - cover[0].x) + n.z * (p.z - cover[0].z)) / n.y;
+        }
+
+        /// <summary>p brought onto the ceiling quad and r below it.</summary>
+        private static Vector3 CoverPoint(Vector3[] cover, Vector3 p, float r) => new Vector3(p.x, SurfaceHeight(cover, p) - r, p.z);
+
         private static bool IsEntrance(DunGen.Tile t) =>
             t != null && (SpecOf(t)?.Tags.Contains("syncentrance") ?? t.name.Contains("_Entrance"));
 
