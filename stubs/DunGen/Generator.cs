@@ -372,6 +372,12 @@ namespace DunGen
                 if (proxy.Entrances.Count > 0) toDoors = toDoors.Where(d => proxy.Entrances.Contains(d)).ToList();
                 Shuffle(fromDoors);
                 Shuffle(toDoors);
+                // Straightening: by the archetype's chance the main path goes on through the doorway facing
+                // away from the one it came in by.
+                PathStraighteningSettings straighten = from.Placement.Archetype?.StraighteningSettings;
+                DoorwayProxy cameIn = from.Doorways.FirstOrDefault(d => d.Used);
+                if (onMainPath && cameIn != null && straighten != null && straighten.OverrideStraightenChance && random.NextDouble() < straighten.StraightenChance)
+                    fromDoors = fromDoors.OrderBy(d => Vector3.Dot(d.Forward, cameIn.Forward)).ToList();
 
                 foreach (var a in fromDoors)
                 {
@@ -617,13 +623,19 @@ namespace DunGen
             return result;
         }
 
-        /// <summary>A tile's own box: everything under it, in its space.</summary>
+        /// <summary>A tile's own box: the union of what its renderers draw, in its space.</summary>
         public static Bounds CalculateLocalBounds(GameObject root)
         {
             Matrix4x4 toLocal = root.transform.worldToLocalMatrix;
             var result = new Bounds(Vector3.zero, Vector3.zero);
-            foreach (var t in root.GetComponentsInChildren<Transform>(true))
-                result.Encapsulate(toLocal.MultiplyPoint3x4(t.position));
+            bool any = false;
+            foreach (var renderer in root.GetComponentsInChildren<Renderer>(true))
+            {
+                Bounds b = TransformBounds(toLocal, renderer.bounds);
+                if (any) result.Encapsulate(b);
+                else result = b;
+                any = true;
+            }
             return result;
         }
     }
