@@ -188,7 +188,7 @@ namespace BackroomsLevel0
             TileSpec spec = SpecOf(style.Tile);
             if (spec?.Look != null) look = spec.Look;
             float yL = da.P.y;
-            float ceil = yL + (look == null ? RoomMinDim : look.Id == "PR" ? MaxDrop : look.CeilingHeight);
+            float ceil = yL + (look == null ? RoomMinDim : look.CeilingHeight);
             return TryShaped(root, c, index, rooms, built, da, db, box, style, other, look, yL, ceil, rng, out what);
         }
 
