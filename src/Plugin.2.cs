@@ -11,7 +11,6 @@ using BepInEx.Bootstrap;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 using DunGen;
-using DunGen.Adapters;
 using DunGen.Graph;
 using GameNetcodeStuff;
 using HarmonyLib;

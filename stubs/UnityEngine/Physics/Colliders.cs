@@ -46,6 +46,18 @@ namespace UnityEngine
 
         internal void Reshape() => shape = null;
 
+        // A ray against this collider alone.
+        public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
+        {
+            hitInfo = default;
+            if (!Live || !World.Ray(ray.origin, ray.direction, maxDistance, out float d, out Vector3 n)) return false;
+            hitInfo = new RaycastHit { m_Collider = this, point = ray.origin + ray.direction * d, normal = n, distance = d };
+            return true;
+        }
+
+        // The point of this collider nearest the position (the position itself when inside).
+        public Vector3 ClosestPoint(Vector3 position) => Live ? World.Nearest(position) : position;
+
         internal virtual Shape Build() => Shape.Mesh(new Vector3[0], new int[0]);
     }
 

@@ -172,6 +172,21 @@ namespace UnityEngine
             return s;
         }
 
+        // The point of the shape nearest p: of a mesh, the nearest point of its triangles.
+        internal Vector3 Nearest(Vector3 p)
+        {
+            if (V == null) return Closest(p);
+            Vector3 best = p;
+            float bd = float.PositiveInfinity;
+            for (int i = 0; i + 2 < T.Length; i += 3)
+            {
+                var q = OnTriangle(V[T[i]], V[T[i + 1]], V[T[i + 2]], p);
+                float d = (q - p).sqrMagnitude;
+                if (d < bd) { bd = d; best = q; }
+            }
+            return best;
+        }
+
         // The point of the solid nearest p (p itself when inside).
         internal Vector3 Closest(Vector3 p)
         {
