@@ -6,16 +6,16 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine.Rendering.HighDefinition
 {
-    public enum LightUnit { Lumen = 0, Candela = 1, Lux = 2, Nits = 3, Ev100 = 4 }
-    public enum HDLightTypeAndShape { PointLight = 0, BoxSpot = 1, PyramidSpot = 2, ConeSpot = 3, DirectionalLight = 4, RectangleArea = 5, TubeArea = 6, DiscArea = 7 }
-    public enum ShadowUpdateMode { EveryFrame = 0, OnEnable = 1, OnDemand = 2 }
+    public enum LightUnit { Lumen = 0, Ev100 = 4 }
+    public enum HDLightTypeAndShape { PointLight = 0, DirectionalLight = 4, RectangleArea = 5, TubeArea = 6, DiscArea = 7 }
+    public enum ShadowUpdateMode { EveryFrame = 0 }
     [Flags]
-    public enum LightLayerEnum { Nothing = 0, LightLayerDefault = 1, LightLayer1 = 2, LightLayer2 = 4, LightLayer3 = 8, LightLayer4 = 16, LightLayer5 = 32, LightLayer6 = 64, LightLayer7 = 128, Everything = 255 }
+    public enum LightLayerEnum { LightLayerDefault = 1 }
     public enum FrameSettingsField { Postprocess = 15, ExposureControl = 24, AtmosphericScattering = 27, Volumetrics = 28 }
-    public enum SkyType { HDRI = 1, Procedural = 2, Gradient = 3, PhysicallyBased = 4 }
-    public enum SkyAmbientMode { Static = 0, Dynamic = 1 }
+    public enum SkyType { Gradient = 3 }
+    public enum SkyAmbientMode { Dynamic = 1 }
     public enum FogColorMode { ConstantColor = 0, SkyColor = 1 }
-    public enum InfluenceShape { Box = 0, Sphere = 1 }
+    public enum InfluenceShape { Box = 0 }
 
     // A per-light setting that either follows a quality level or overrides it.
     public class IntScalableSettingValue
@@ -129,7 +129,6 @@ namespace UnityEngine.Rendering.HighDefinition
     public struct FrameSettings
     {
         public BitArray128 bitDatas;
-        public bool IsEnabled(FrameSettingsField field) => bitDatas[(uint)field];
         public void SetEnabled(FrameSettingsField field, bool value) => bitDatas[(uint)field] = value;
     }
 
@@ -141,7 +140,7 @@ namespace UnityEngine.Rendering.HighDefinition
     [RequireComponent(typeof(Camera))]
     public class HDAdditionalCameraData : MonoBehaviour
     {
-        public enum ClearColorMode { Sky = 0, Color = 1, None = 2 }
+        public enum ClearColorMode { Sky = 0, Color = 1 }
 
         public ClearColorMode clearColorMode = ClearColorMode.Sky;
         public Color backgroundColorHDR = new Color(0.025f, 0.07f, 0.19f, 0f);
@@ -191,8 +190,8 @@ namespace UnityEngine.Rendering.HighDefinition
 
     public struct ProbeSettings
     {
-        public enum Mode { Baked = 0, Custom = 1, Realtime = 2 }
-        public enum RealtimeMode { EveryFrame = 0, OnEnable = 1, OnDemand = 2 }
+        public enum Mode { Custom = 1, Realtime = 2 }
+        public enum RealtimeMode { EveryFrame = 0, OnDemand = 2 }
     }
 
     public class InfluenceVolume

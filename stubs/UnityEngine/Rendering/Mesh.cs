@@ -8,7 +8,7 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine
 {
-    public enum MeshTopology { Triangles = 0, Quads = 2, Lines = 3, LineStrip = 4, Points = 5 }
+    public enum MeshTopology { Triangles = 0 }
 
     public struct CombineInstance
     {
@@ -67,21 +67,20 @@ namespace UnityEngine
             get => (Vector3[])verts.Clone();
             set
             {
+                // A 16-bit index buffer cannot reach past 65535 vertices: Unity refuses the array with an error.
+                if (value != null && value.Length > 65535 && indexFormat == IndexFormat.UInt16)
+                {
+                    Debug.LogError("Mesh.vertices is too large. A mesh may not have more than 65535 vertices with a 16-bit index buffer.");
+                    return;
+                }
                 verts = value == null ? new Vector3[0] : (Vector3[])value.Clone();
             }
         }
         public Vector3[] normals { get => Sized(norms); set => norms = Copy(value); }
         public Vector4[] tangents { get => Sized(tans); set => tans = Copy(value); }
         public Color[] colors { get => Sized(cols); set => cols = Copy(value); }
-        public Color32[] colors32
-        {
-            get => cols.Length == verts.Length ? cols.Select(c => (Color32)c).ToArray() : new Color32[0];
-            set => cols = value == null ? new Color[0] : value.Select(c => (Color)c).ToArray();
-        }
         public Vector2[] uv { get => GetUV2(0); set => SetUV2(0, value); }
         public Vector2[] uv2 { get => GetUV2(1); set => SetUV2(1, value); }
-        public Vector2[] uv3 { get => GetUV2(2); set => SetUV2(2, value); }
-        public Vector2[] uv4 { get => GetUV2(3); set => SetUV2(3, value); }
         public BoneWeight[] boneWeights { get => Sized(boneW); set => boneW = Copy(value); }
         public Matrix4x4[] bindposes { get => (Matrix4x4[])binds.Clone(); set => binds = Copy(value); }
 
@@ -98,15 +97,8 @@ namespace UnityEngine
 
         public void SetVertices(List<Vector3> inVertices) => vertices = inVertices.ToArray();
         public void SetVertices(Vector3[] inVertices) => vertices = inVertices;
-        public void GetVertices(List<Vector3> v) { v.Clear(); v.AddRange(verts); }
         public void SetNormals(List<Vector3> inNormals) => normals = inNormals.ToArray();
         public void SetNormals(Vector3[] inNormals) => normals = inNormals;
-        public void GetNormals(List<Vector3> n) { n.Clear(); n.AddRange(normals); }
-        public void SetTangents(List<Vector4> inTangents) => tangents = inTangents.ToArray();
-        public void SetTangents(Vector4[] inTangents) => tangents = inTangents;
-        public void SetColors(List<Color> inColors) => colors = inColors.ToArray();
-        public void SetColors(Color[] inColors) => colors = inColors;
-        public void SetColors(List<Color32> inColors) => colors32 = inColors.ToArray();
         public void SetUVs(int channel, List<Vector2> u) => uvs[channel] = u == null || u.Count == 0 ? null : u.Select(v => new Vector4(v.x, v.y, 0, 0)).ToArray();
         public void SetUVs(int channel, Vector2[] u) => SetUVs(channel, u?.ToList());
         public void SetUVs(int channel, List<Vector3> u) => uvs[channel] = u == null || u.Count == 0 ? null : u.Select(v => new Vector4(v.x, v.y, v.z, 0)).ToArray();
@@ -136,29 +128,23 @@ namespace UnityEngine
         }
 
         public int[] GetTriangles(int submesh) => subTopology[submesh] == MeshTopology.Triangles ? (int[])subIndices[submesh].Clone() : new int[0];
-        public void GetTriangles(List<int> triangles, int submesh) { triangles.Clear(); triangles.AddRange(GetTriangles(submesh)); }
-        public int[] GetIndices(int submesh) => (int[])subIndices[submesh].Clone();
         public uint GetIndexCount(int submesh) => (uint)subIndices[submesh].Length;
-        public MeshTopology GetTopology(int submesh) => subTopology[submesh];
 
         public void SetTriangles(int[] triangles, int submesh) => SetTriangles(triangles, submesh, true);
         public void SetTriangles(int[] triangles, int submesh, bool calculateBounds) => SetIndices(triangles, MeshTopology.Triangles, submesh, calculateBounds);
         public void SetTriangles(List<int> triangles, int submesh) => SetTriangles(triangles.ToArray(), submesh, true);
         public void SetTriangles(List<int> triangles, int submesh, bool calculateBounds) => SetTriangles(triangles.ToArray(), submesh, calculateBounds);
-        public void SetIndices(int[] indices, MeshTopology topology, int submesh) => SetIndices(indices, topology, submesh, true);
         public void SetIndices(int[] indices, MeshTopology topology, int submesh, bool calculateBounds)
         {
-            if (submesh < 0 || submesh >= subIndices.Count) throw new IndexOutOfRangeException("Specified submesh (" + submesh + ") is out of range.");
+            // Unity logs bad input as an error and leaves the mesh as it was.
+            if (submesh < 0 || submesh >= subIndices.Count) { Debug.LogError("Failed setting triangles. Submesh index is out of bounds."); return; }
             indices = indices ?? new int[0];
             foreach (var i in indices)
-                if (i < 0 || i >= verts.Length) throw new ArgumentException("Mesh.SetIndices: some indices are referencing out of bounds vertices. IndexCount: " + indices.Length + ", VertexCount: " + verts.Length);
-            if (verts.Length > 65535 && indexFormat == IndexFormat.UInt16)
-                throw new ArgumentException("Mesh.SetIndices: a 16-bit index buffer cannot address " + verts.Length + " vertices.");
+                if (i < 0 || i >= verts.Length) { Debug.LogError("Failed setting triangles. Some indices are referencing out of bounds vertices. IndexCount: " + indices.Length + ", VertexCount: " + verts.Length); return; }
             subIndices[submesh] = (int[])indices.Clone();
             subTopology[submesh] = topology;
             if (calculateBounds) RecalculateBounds();
         }
-        public void SetIndices(List<int> indices, MeshTopology topology, int submesh) => SetIndices(indices.ToArray(), topology, submesh, true);
 
         public SubMeshDescriptor GetSubMesh(int index)
         {
@@ -262,8 +248,6 @@ namespace UnityEngine
             tans = result;
         }
 
-        public void CombineMeshes(CombineInstance[] combine) => CombineMeshes(combine, true, true);
-        public void CombineMeshes(CombineInstance[] combine, bool mergeSubMeshes) => CombineMeshes(combine, mergeSubMeshes, true);
         public void CombineMeshes(CombineInstance[] combine, bool mergeSubMeshes, bool useMatrices)
         {
             var pos = new List<Vector3>();
@@ -332,9 +316,6 @@ namespace UnityEngine
         }
 
         public void UploadMeshData(bool markNoLongerReadable) { if (markNoLongerReadable) readable = false; }
-        public void MarkDynamic() { }
-        public void Optimize() { }
-        public void OptimizeReorderVertexBuffer() { }
     }
 }
 

@@ -6,12 +6,12 @@ using System;
 namespace UnityEngine
 {
     public enum ParticleSystemStopBehavior { StopEmittingAndClear = 0, StopEmitting = 1 }
-    public enum ParticleSystemSimulationSpace { Local = 0, World = 1, Custom = 2 }
-    public enum ParticleSystemScalingMode { Hierarchy = 0, Local = 1, Shape = 2 }
-    public enum ParticleSystemShapeType { Sphere = 0, Hemisphere = 2, Cone = 4, Box = 5, Circle = 10, Edge = 12 }
-    public enum ParticleSystemRenderMode { Billboard = 0, Stretch = 1, HorizontalBillboard = 2, VerticalBillboard = 3, Mesh = 4, None = 5 }
-    public enum ParticleSystemCurveMode { Constant = 0, Curve = 1, TwoCurves = 2, TwoConstants = 3 }
-    public enum ParticleSystemGradientMode { Color = 0, Gradient = 1, TwoColors = 2, TwoGradients = 3, RandomColor = 4 }
+    public enum ParticleSystemSimulationSpace { World = 1 }
+    public enum ParticleSystemScalingMode { Hierarchy = 0, Local = 1 }
+    public enum ParticleSystemShapeType { Sphere = 0, Cone = 4 }
+    public enum ParticleSystemRenderMode { Stretch = 1 }
+    public enum ParticleSystemCurveMode { Constant = 0, Curve = 1, TwoConstants = 3 }
+    public enum ParticleSystemGradientMode { Color = 0, Gradient = 1 }
 
     [RequireComponent(typeof(ParticleSystemRenderer))]
     public sealed class ParticleSystem : Component
@@ -25,7 +25,6 @@ namespace UnityEngine
         internal ParticleSystemSimulationSpace simulationSpace;
         internal ParticleSystemScalingMode scalingMode = ParticleSystemScalingMode.Local;
         // emission
-        internal bool emissionEnabled = true;
         internal MinMaxCurve rateOverTime = 10f, rateOverDistance = 0f;
         internal Burst[] bursts = new Burst[0];
         // shape
@@ -40,7 +39,7 @@ namespace UnityEngine
         internal bool subEnabled;
         internal ParticleSystem[] subSystems = new ParticleSystem[0];
 
-        bool playing, emitting, paused;
+        bool playing;
 
         public MainModule main => new MainModule(this);
         public EmissionModule emission => new EmissionModule(this);
@@ -49,35 +48,23 @@ namespace UnityEngine
         public ColorOverLifetimeModule colorOverLifetime => new ColorOverLifetimeModule(this);
         public SubEmittersModule subEmitters => new SubEmittersModule(this);
 
-        public bool isPlaying => playing && !paused;
-        public bool isEmitting => emitting && !paused;
-        public bool isPaused => paused;
-        public bool isStopped => !playing;
-        public int particleCount => 0;
+        public bool isPlaying => playing;
         public float time { get; set; }
 
         public void Play() => Play(true);
         public void Play(bool withChildren)
         {
-            foreach (var s in Systems(withChildren)) { s.playing = true; s.emitting = true; s.paused = false; }
+            foreach (var s in Systems(withChildren)) s.playing = true;
         }
-        public void Stop() => Stop(true, ParticleSystemStopBehavior.StopEmitting);
-        public void Stop(bool withChildren) => Stop(withChildren, ParticleSystemStopBehavior.StopEmitting);
         public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior)
         {
             foreach (var s in Systems(withChildren))
             {
-                s.emitting = false;
-                s.paused = false;
                 // Without simulated particles nothing is left alive once emitting stops.
                 s.playing = false;
                 if (stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear) s.time = 0f;
             }
         }
-        public void Pause() => Pause(true);
-        public void Pause(bool withChildren) { foreach (var s in Systems(withChildren)) if (s.playing) s.paused = true; }
-        public void Clear() => Clear(true);
-        public void Clear(bool withChildren) { }
 
         ParticleSystem[] Systems(bool withChildren) => withChildren ? GetComponentsInChildren<ParticleSystem>(true) : new[] { this };
 
@@ -109,15 +96,6 @@ namespace UnityEngine
                 mode = ParticleSystemCurveMode.Curve;
                 curveMultiplier = multiplier;
                 this.curve = curve;
-            }
-            public float Evaluate(float time, float lerpFactor = 1f)
-            {
-                switch (mode)
-                {
-                    case ParticleSystemCurveMode.Constant: return constant;
-                    case ParticleSystemCurveMode.TwoConstants: return Mathf.Lerp(constantMin, constantMax, lerpFactor);
-                    default: return curve == null ? 0f : curve.Evaluate(time) * curveMultiplier;
-                }
             }
             public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve(constant);
         }
@@ -179,12 +157,9 @@ namespace UnityEngine
         {
             readonly ParticleSystem s;
             internal EmissionModule(ParticleSystem s) { this.s = s; }
-            public bool enabled { get => s.emissionEnabled; set => s.emissionEnabled = value; }
             public MinMaxCurve rateOverTime { get => s.rateOverTime; set => s.rateOverTime = value; }
             public MinMaxCurve rateOverDistance { get => s.rateOverDistance; set => s.rateOverDistance = value; }
-            public int burstCount => s.bursts.Length;
             public void SetBursts(Burst[] bursts) => s.bursts = bursts == null ? new Burst[0] : (Burst[])bursts.Clone();
-            public int GetBursts(Burst[] bursts) { Array.Copy(s.bursts, bursts, Math.Min(bursts.Length, s.bursts.Length)); return s.bursts.Length; }
         }
 
         public struct ShapeModule
@@ -221,24 +196,14 @@ namespace UnityEngine
             public bool enabled { get => s.subEnabled; set => s.subEnabled = value; }
             public int subEmittersCount => s.subSystems.Length;
             public ParticleSystem GetSubEmitterSystem(int index) => s.subSystems[index];
-            public void AddSubEmitter(ParticleSystem subEmitter, ParticleSystemSubEmitterType type, ParticleSystemSubEmitterProperties properties)
-            {
-                var a = s.subSystems;
-                Array.Resize(ref a, a.Length + 1);
-                a[a.Length - 1] = subEmitter;
-                s.subSystems = a;
-            }
         }
     }
 
-    public enum ParticleSystemSubEmitterType { Birth = 0, Collision = 1, Death = 2 }
-    [Flags] public enum ParticleSystemSubEmitterProperties { InheritNothing = 0, InheritEverything = 31 }
 
     public sealed class ParticleSystemRenderer : Renderer
     {
         public ParticleSystemRenderMode renderMode { get; set; }
         public float velocityScale { get; set; }
         public float lengthScale { get; set; } = 2f;
-        public Mesh mesh { get; set; }
     }
 }

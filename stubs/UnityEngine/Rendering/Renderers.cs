@@ -12,19 +12,14 @@ namespace UnityEngine
         Material[] shared = new Material[0];
         bool[] instanced = new bool[0];
         MaterialPropertyBlock block;
+        MaterialPropertyBlock[] perMaterial = new MaterialPropertyBlock[0];
 
         public bool enabled { get; set; } = true;
         public bool isVisible => enabled && gameObject != null && gameObject.activeInHierarchy;
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;
-        public bool staticShadowCaster { get; set; }
         public bool forceRenderingOff { get; set; }
-        public bool allowOcclusionWhenDynamic { get; set; } = true;
         public uint renderingLayerMask { get; set; } = 1;
-        public int sortingOrder { get; set; }
-        public LightProbeUsage lightProbeUsage { get; set; } = LightProbeUsage.BlendProbes;
-        public ReflectionProbeUsage reflectionProbeUsage { get; set; } = ReflectionProbeUsage.BlendProbes;
-        public MotionVectorGenerationMode motionVectorGenerationMode { get; set; } = MotionVectorGenerationMode.Object;
 
         public Material sharedMaterial
         {
@@ -76,16 +71,23 @@ namespace UnityEngine
             return shared[i];
         }
 
-        public void GetSharedMaterials(List<Material> m) { m.Clear(); m.AddRange(shared); }
-        public void GetMaterials(List<Material> m) { m.Clear(); m.AddRange(materials); }
 
-        public bool HasPropertyBlock() => block != null && !block.isEmpty;
+        // One block for the whole renderer and one per material index, as Unity keeps them (copies, never shared).
         public void SetPropertyBlock(MaterialPropertyBlock properties) => block = properties?.Copy();
-        public void SetPropertyBlock(MaterialPropertyBlock properties, int materialIndex) => block = properties?.Copy();
+        public void SetPropertyBlock(MaterialPropertyBlock properties, int materialIndex)
+        {
+            if (materialIndex >= perMaterial.Length) System.Array.Resize(ref perMaterial, materialIndex + 1);
+            perMaterial[materialIndex] = properties?.Copy();
+        }
         public void GetPropertyBlock(MaterialPropertyBlock dest)
         {
             dest.Clear();
             block?.CopyTo(dest);
+        }
+        public void GetPropertyBlock(MaterialPropertyBlock dest, int materialIndex)
+        {
+            dest.Clear();
+            if (materialIndex < perMaterial.Length) perMaterial[materialIndex]?.CopyTo(dest);
         }
 
         /// <summary>The mesh this renderer draws, in its own space (null when it draws none).</summary>
@@ -127,31 +129,12 @@ namespace UnityEngine
 
     public class MeshRenderer : Renderer
     {
-        public Mesh additionalVertexStreams { get; set; }
         internal override Mesh DrawnMesh => GetComponent<MeshFilter>()?.sharedMesh;
     }
 
     public sealed class MeshFilter : Component
     {
         public Mesh sharedMesh { get; set; }
-
-        // Like Unity, reading mesh gives this filter its own copy of a shared mesh.
-        bool ownMesh;
-        public Mesh mesh
-        {
-            get
-            {
-                if (sharedMesh != null && !ownMesh)
-                {
-                    var copy = Object.Instantiate(sharedMesh);
-                    copy.name = sharedMesh.name + " Instance";
-                    sharedMesh = copy;
-                    ownMesh = true;
-                }
-                return sharedMesh;
-            }
-            set { sharedMesh = value; ownMesh = true; }
-        }
     }
 
     public class SkinnedMeshRenderer : Renderer
@@ -173,13 +156,10 @@ namespace UnityEngine
         }
     }
 
-    public enum SkinQuality { Auto = 0, Bone1 = 1, Bone2 = 2, Bone4 = 4 }
-    public enum MotionVectorGenerationMode { Camera = 0, Object = 1, ForceNoMotion = 2 }
+    public enum SkinQuality { Auto = 0, Bone4 = 4 }
 }
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off = 0, On = 1, TwoSided = 2, ShadowsOnly = 3 }
-    public enum LightProbeUsage { Off = 0, BlendProbes = 1, UseProxyVolume = 2, CustomProvided = 4 }
-    public enum ReflectionProbeUsage { Off = 0, BlendProbes = 1, BlendProbesAndSkybox = 2, Simple = 3 }
+    public enum ShadowCastingMode { Off = 0, On = 1, ShadowsOnly = 3 }
 }

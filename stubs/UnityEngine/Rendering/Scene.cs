@@ -7,11 +7,11 @@ using System.Linq;
 
 namespace UnityEngine
 {
-    public enum CameraClearFlags { Skybox = 1, Color = 2, SolidColor = 2, Depth = 3, Nothing = 4 }
-    public enum LightType { Spot = 0, Directional = 1, Point = 2, Area = 3, Rectangle = 3, Disc = 4 }
-    public enum LightShadows { None = 0, Hard = 1, Soft = 2 }
-    public enum AnimatorCullingMode { AlwaysAnimate = 0, CullUpdateTransforms = 1, CullCompletely = 2 }
-    public enum RenderMode { ScreenSpaceOverlay = 0, ScreenSpaceCamera = 1, WorldSpace = 2 }
+    public enum CameraClearFlags { Skybox = 1, SolidColor = 2 }
+    public enum LightType { Spot = 0, Directional = 1, Point = 2, Rectangle = 3, Disc = 4 }
+    public enum LightShadows { None = 0, Soft = 2 }
+    public enum AnimatorCullingMode { AlwaysAnimate = 0 }
+    public enum RenderMode { WorldSpace = 2 }
 
     public sealed class Camera : Behaviour
     {
@@ -73,15 +73,9 @@ namespace UnityEngine
 
         public AnimationClip() { name = ""; }
 
-        public float frameRate { get; set; } = 60f;
         public float length => curves.Count == 0 ? 0f : curves.Max(c => c.curve.keys.Length == 0 ? 0f : c.curve.keys[c.curve.keys.Length - 1].time);
 
         // Transform curves: localPosition.x/y/z, localScale.x/y/z, localEulerAngles(Raw).x/y/z (m_ names too).
-        public void SetCurve(string relativePath, Type type, string propertyName, AnimationCurve curve)
-        {
-            curves.RemoveAll(c => c.path == relativePath && c.property == propertyName);
-            if (curve != null) curves.Add((relativePath ?? "", propertyName, curve));
-        }
 
         public void SampleAnimation(GameObject go, float time)
         {
@@ -197,11 +191,10 @@ namespace UnityEngine.UI
 {
     public abstract class Graphic : MonoBehaviour
     {
-        public Color color { get; set; } = Color.white;
     }
 }
 
 namespace UnityEngine.Experimental.Rendering
 {
-    public enum GraphicsFormat { None = 0, R8G8B8A8_SRGB = 8, R8G8B8A8_UNorm = 4 }
+    public enum GraphicsFormat { None = 0 }
 }

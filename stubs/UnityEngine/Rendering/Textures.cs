@@ -10,16 +10,16 @@ namespace UnityEngine
     public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, DXT1 = 10, DXT5 = 12, BC7 = 25 }
     public enum TextureWrapMode { Repeat = 0, Clamp = 1, Mirror = 2, MirrorOnce = 3 }
     public enum FilterMode { Point = 0, Bilinear = 1, Trilinear = 2 }
-    public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, ARGBHalf = 2, Default = 7 }
-    public enum RenderTextureReadWrite { Default = 0, Linear = 1, sRGB = 2 }
+    public enum RenderTextureFormat { ARGB32 = 0, Default = 7 }
+    public enum RenderTextureReadWrite { Linear = 1, sRGB = 2 }
 
     public class Texture : Object
     {
         internal int w, h;
         internal Color[] pixels = new Color[0];
 
-        public virtual int width { get => w; set => w = value; }
-        public virtual int height { get => h; set => h = value; }
+        public int width => w;
+        public int height => h;
         public TextureWrapMode wrapModeU { get; set; }
         public TextureWrapMode wrapModeV { get; set; }
         public TextureWrapMode wrapModeW { get; set; }
@@ -30,11 +30,7 @@ namespace UnityEngine
         }
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
         public int anisoLevel { get; set; } = 1;
-        public float mipMapBias { get; set; }
         public bool isDataSRGB { get; internal set; } = true;
-        public virtual bool isReadable => true;
-        public virtual int mipmapCount => 1;
-        public Vector2 texelSize => new Vector2(1f / Math.Max(1, w), 1f / Math.Max(1, h));
 
         internal Color Pixel(int x, int y) => pixels.Length == 0 ? Color.clear : pixels[y * w + x];
     }
@@ -66,10 +62,8 @@ namespace UnityEngine
         }
 
         public TextureFormat format => fmt;
-        public override bool isReadable => readable;
-        public override int mipmapCount => mipChain ? 1 + (int)Math.Floor(Math.Log(Math.Max(1, Math.Max(w, h)), 2)) : 1;
-        public override int width { get => w; set => throw new NotSupportedException("Texture2D.width cannot be set; use Reinitialize."); }
-        public override int height { get => h; set => throw new NotSupportedException("Texture2D.height cannot be set; use Reinitialize."); }
+        public bool isReadable => readable;
+        public int mipmapCount => mipChain ? 1 + (int)Math.Floor(Math.Log(Math.Max(1, Math.Max(w, h)), 2)) : 1;
 
         static Texture2D Solid(string n, Color c)
         {
@@ -77,9 +71,8 @@ namespace UnityEngine
             for (int i = 0; i < t.pixels.Length; i++) t.pixels[i] = c;
             return t;
         }
-        static Texture2D white, black, gray, normal;
+        static Texture2D white, gray, normal;
         public static Texture2D whiteTexture => white ?? (white = Solid("UnityWhite", Color.white));
-        public static Texture2D blackTexture => black ?? (black = Solid("UnityBlack", new Color(0, 0, 0, 1)));
         public static Texture2D grayTexture => gray ?? (gray = Solid("UnityGrey", new Color(0.5f, 0.5f, 0.5f, 0.5f)));
         public static Texture2D normalTexture => normal ?? (normal = Solid("UnityNormalMap", new Color(0.5f, 0.5f, 1f, 0.5f)));
 
@@ -134,16 +127,7 @@ namespace UnityEngine
         }
 
         public Color[] GetPixels() => (Color[])pixels.Clone();
-        public Color[] GetPixels(int miplevel) => GetPixels();
-        public Color[] GetPixels(int x, int y, int blockWidth, int blockHeight)
-        {
-            var r = new Color[blockWidth * blockHeight];
-            for (int j = 0; j < blockHeight; j++)
-                for (int i = 0; i < blockWidth; i++) r[j * blockWidth + i] = pixels[(y + j) * w + x + i];
-            return r;
-        }
         public Color32[] GetPixels32() => pixels.Select(c => (Color32)c).ToArray();
-        public Color32[] GetPixels32(int miplevel) => GetPixels32();
 
         public void SetPixel(int x, int y, Color color)
         {
@@ -151,18 +135,10 @@ namespace UnityEngine
             pixels[y * w + x] = Store(color);
         }
 
-        public void SetPixels(Color[] colors) => SetPixels(colors, 0);
-        public void SetPixels(Color[] colors, int miplevel)
+        public void SetPixels(Color[] colors)
         {
             if (colors == null || colors.Length != pixels.Length) throw new ArgumentException("Texture2D.SetPixels: size of data to be filled was larger than the size of data available in the source array.");
-            if (miplevel != 0) return;
             for (int i = 0; i < pixels.Length; i++) pixels[i] = Store(colors[i]);
-        }
-        public void SetPixels(int x, int y, int blockWidth, int blockHeight, Color[] colors)
-        {
-            if (colors == null || colors.Length < blockWidth * blockHeight) throw new ArgumentException("Texture2D.SetPixels: size of data to be filled was larger than the size of data available in the source array.");
-            for (int j = 0; j < blockHeight; j++)
-                for (int i = 0; i < blockWidth; i++) SetPixel(x + i, y + j, colors[j * blockWidth + i]);
         }
         public void SetPixels32(Color32[] colors) => SetPixels32(colors, 0);
         public void SetPixels32(Color32[] colors, int miplevel)
@@ -191,7 +167,6 @@ namespace UnityEngine
             return data;
         }
 
-        public void LoadRawTextureData(byte[] data) => SetPixelData(data, 0);
         public void SetPixelData(byte[] data, int mipLevel, int sourceDataStartIndex = 0)
         {
             if (mipLevel != 0) return;
@@ -225,16 +200,6 @@ namespace UnityEngine
             fmt = fmt == TextureFormat.RGB24 ? TextureFormat.DXT1 : TextureFormat.DXT5;
         }
 
-        public bool Reinitialize(int width, int height) => Reinitialize(width, height, fmt, mipChain);
-        public bool Reinitialize(int width, int height, TextureFormat format, bool hasMipMap)
-        {
-            fmt = format;
-            mipChain = hasMipMap;
-            Alloc(width, height);
-            return true;
-        }
-        public bool Resize(int width, int height) => Reinitialize(width, height);
-        public bool Resize(int width, int height, TextureFormat format, bool hasMipMap) => Reinitialize(width, height, format, hasMipMap);
 
         // Reads from RenderTexture.active into this texture at (destX, destY).
         public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps = true)
@@ -277,10 +242,6 @@ namespace UnityEngine
         public static RenderTexture active { get; set; }
         public int depth { get; set; }
         public RenderTextureFormat format { get; set; }
-        public bool enableRandomWrite { get; set; }
-        public bool useMipMap { get; set; }
-        public bool autoGenerateMips { get; set; } = true;
-        public int antiAliasing { get; set; } = 1;
 
         public bool Create()
         {
@@ -288,7 +249,6 @@ namespace UnityEngine
             created = true;
             return true;
         }
-        public bool IsCreated() => created;
         public void Release()
         {
             created = false;
@@ -336,7 +296,6 @@ namespace UnityEngine
         public Rect rect { get; private set; }
         public Vector2 pivot { get; private set; }
         public float pixelsPerUnit { get; private set; } = 100f;
-        public Bounds bounds => new Bounds(new Vector3((rect.width / 2f - pivot.x) / pixelsPerUnit, (rect.height / 2f - pivot.y) / pixelsPerUnit, 0), new Vector3(rect.width / pixelsPerUnit, rect.height / pixelsPerUnit, 0));
 
         // pivot is given relative to the rect (0..1) and kept in pixels, as Sprite.pivot reports it.
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => Create(texture, rect, pivot, 100f);

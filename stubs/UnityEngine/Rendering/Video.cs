@@ -6,10 +6,10 @@ using System.IO;
 
 namespace UnityEngine.Video
 {
-    public enum VideoSource { VideoClip = 0, Url = 1 }
-    public enum VideoRenderMode { CameraFarPlane = 0, CameraNearPlane = 1, RenderTexture = 2, MaterialOverride = 3, APIOnly = 4 }
-    public enum VideoAudioOutputMode { None = 0, AudioSource = 1, Direct = 2, APIOnly = 3 }
-    public enum VideoAspectRatio { NoScaling = 0, FitVertically = 1, FitHorizontally = 2, FitInside = 3, FitOutside = 4, Stretch = 5 }
+    public enum VideoSource { Url = 1 }
+    public enum VideoRenderMode { RenderTexture = 2 }
+    public enum VideoAudioOutputMode { None = 0, AudioSource = 1, Direct = 2 }
+    public enum VideoAspectRatio { FitHorizontally = 2, FitInside = 3 }
 
     public sealed class VideoPlayer : Behaviour
     {

@@ -29,16 +29,10 @@ namespace UnityEngine.Rendering
             return c;
         }
 
-        public bool TryGet<T>(out T component) where T : VolumeComponent
-        {
-            component = components.OfType<T>().FirstOrDefault(c => c.GetType() == typeof(T));
-            return component != null;
-        }
     }
 
     public class VolumeComponent : ScriptableObject
     {
-        public bool active = true;
 
         // The component's parameters are its VolumeParameter fields.
         public void SetAllOverridesTo(bool state)
