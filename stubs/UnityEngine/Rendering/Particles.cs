@@ -1,12 +1,12 @@
 // Stand-in for UnityEngine.ParticleSystem, its modules and ParticleSystemRenderer (Unity's own engine is not
 // available here): the settings are kept on the system (the module structs read and write them there) and
-// Play/Stop/Pause keep the play state; no particles are simulated or drawn.
+// Play/Stop keep the play state; no particles are simulated or drawn.
 using System;
 
 namespace UnityEngine
 {
     public enum ParticleSystemStopBehavior { StopEmittingAndClear = 0, StopEmitting = 1 }
-    public enum ParticleSystemSimulationSpace { World = 1 }
+    public enum ParticleSystemSimulationSpace { Local = 0, World = 1 }
     public enum ParticleSystemScalingMode { Hierarchy = 0, Local = 1 }
     public enum ParticleSystemShapeType { Sphere = 0, Cone = 4 }
     public enum ParticleSystemRenderMode { Stretch = 1 }
@@ -22,7 +22,7 @@ namespace UnityEngine
         internal MinMaxCurve startLifetime = 5f, startSpeed = 5f, startSize = 1f;
         internal MinMaxGradient startColor = Color.white;
         internal int maxParticles = 1000;
-        internal ParticleSystemSimulationSpace simulationSpace;
+        internal ParticleSystemSimulationSpace simulationSpace = ParticleSystemSimulationSpace.Local;
         internal ParticleSystemScalingMode scalingMode = ParticleSystemScalingMode.Local;
         // emission
         internal MinMaxCurve rateOverTime = 10f, rateOverDistance = 0f;
@@ -198,7 +198,6 @@ namespace UnityEngine
             public ParticleSystem GetSubEmitterSystem(int index) => s.subSystems[index];
         }
     }
-
 
     public sealed class ParticleSystemRenderer : Renderer
     {

@@ -71,7 +71,6 @@ namespace UnityEngine
             return shared[i];
         }
 
-
         // One block for the whole renderer and one per material index, as Unity keeps them (copies, never shared).
         public void SetPropertyBlock(MaterialPropertyBlock properties) => block = properties?.Copy();
         public void SetPropertyBlock(MaterialPropertyBlock properties, int materialIndex)

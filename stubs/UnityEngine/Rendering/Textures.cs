@@ -200,7 +200,6 @@ namespace UnityEngine
             fmt = fmt == TextureFormat.RGB24 ? TextureFormat.DXT1 : TextureFormat.DXT5;
         }
 
-
         // Reads from RenderTexture.active into this texture at (destX, destY).
         public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps = true)
         {
