@@ -1,4 +1,3 @@
-using BackroomsLevel0.World;
 using BepInEx.Configuration;
 using DunGen;
 using GameNetcodeStuff;

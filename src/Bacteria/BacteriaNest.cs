@@ -1,4 +1,3 @@
-using BackroomsLevel0.Tiles;
 using DunGen;
 using HarmonyLib;
 using System;
