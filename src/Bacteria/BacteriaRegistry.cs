@@ -232,7 +232,7 @@ namespace BackroomsLevel0.Bacteria
         }
 
         // Registered network prefabs plus enemy assets that are not part of any scene.
-        private static List<GameObject> AllPrefabs(NetworkManager nm)
+        internal static List<GameObject> AllPrefabs(NetworkManager nm)
         {
             var list = new List<GameObject>();
             if (nm != null)
@@ -250,7 +250,7 @@ namespace BackroomsLevel0.Bacteria
             return list;
         }
 
-        private static uint Fnv(string s)
+        internal static uint Fnv(string s)
         {
             // FNV-1a, 32-bit, over UTF-16 chars. The multiply wraps modulo 2^32.
             uint h = 2166136261u;
