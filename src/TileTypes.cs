@@ -2,16 +2,18 @@ using UnityEngine;
 
 namespace BackroomsLevel0
 {
-    internal enum TileSize { Small, Normal, Large }
+    // Tiny and Corridor are other names of Small.
+    internal enum TileSize { Small, Normal, Large, Tiny = Small, Corridor = Small }
 
     // A tile has at least one role, and may have more.
     [System.Flags]
     internal enum TileRole { None = 0, Start = 1, Main = 2, Cap = 4, Goal = 8 }
 
     // A per-cell marker.
-    internal enum Cell : byte { Free = 0, Reserved = 1, Blocked = 2 }
+    internal enum Cell : byte { Free = 0, Reserved = 1, Blocked = 2, Open = Free }
 
-    internal enum OpeningKind { Door, Window }
+    // Dead is another name of Door: every perimeter opening is recorded as a Door.
+    internal enum OpeningKind { Door, Window, Dead = Door }
 
     /// <summary>
     /// One door or window opening, with the wall panel it sits in.
@@ -37,16 +39,13 @@ namespace BackroomsLevel0
         public string Key;
     }
 
-    // A panel's outline.
-    internal enum PanelShape { Rect, Square, Round }
+    // A panel's outline. Strips is the older name of Rect: 1.2 by 0.6 strip panels.
+    internal enum PanelShape { Rect, Square, Round, Strips = Rect }
 
     // Where loose items may spawn.
     internal enum ScrapKind { General, Tabletop, Small }
 
     internal enum Side { North, South, East, West }
-
-    // What a vertical pillar looks like: a box or a metal pole.
-    internal enum PillarStyle { Box, Pole }
 
     /// <summary>
     /// Anchor for one loose item spawn.
