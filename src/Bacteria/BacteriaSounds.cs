@@ -28,9 +28,10 @@ namespace BackroomsLevel0.Bacteria
 
         /// <summary>
         /// Returns a fresh copy of the pack list when it has clips, otherwise the given array
-        /// itself. Pack files load asynchronously, so the result can grow between calls.
+        /// itself (null when none is given, as for a kind with no built-in clips). Pack files load
+        /// asynchronously, so the result can grow between calls.
         /// </summary>
-        internal static AudioClip[] Pick(string kind, AudioClip[] vanilla)
+        internal static AudioClip[] Pick(string kind, AudioClip[] vanilla = null)
         {
             return custom.TryGetValue(kind, out var c) && c.Count > 0 ? c.ToArray() : vanilla;
         }
