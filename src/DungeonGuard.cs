@@ -42,6 +42,7 @@ internal sealed class DungeonGuard : MonoBehaviour
         g.StartCoroutine(VolumeReport.Run());
         g.StartCoroutine(PoolCull.Run(d));
         g.StartCoroutine(StoreyAudio.Run(d));
+        g.StartCoroutine(Bacteria.BacteriaGrowth.HostWatch(d));
         CullFactoryCompat.Ensure();
         return g;
     }

@@ -158,6 +158,7 @@ namespace UnityEngine
 
         public void Clear() => colors.Clear();
         public void SetColor(int nameID, Color value) => colors[nameID] = value;
+        public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
 
         internal MaterialPropertyBlock Copy()
         {

@@ -33,6 +33,7 @@ namespace UnityEngine.Rendering
 
     public class VolumeComponent : ScriptableObject
     {
+        public bool active = true;
 
         // The component's parameters are its VolumeParameter fields.
         public void SetAllOverridesTo(bool state)
