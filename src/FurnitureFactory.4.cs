@@ -17,9 +17,9 @@ internal static partial class FurnitureFactory
     // hallway furniture kinds
     private static List<Kind> HallKinds() => new()
     {
-        K("cardboard", 2.0f, Place.Wall, ctx => StoragePieces.CardboardStack(ctx), lined: true),
-        K("paper litter", 1.0f, Place.Wall, ctx => OfficePieces.PaperLitter(ctx), lined: true),
-        K("ceiling tiles", 1.0f, Place.Wall, ctx => DebrisPieces.CeilingTiles(ctx), lined: true)
+        K("cardboard", 2.0f, Place.Wall, ctx => StoragePieces.CardboardStack(ctx), small: true),
+        K("paper litter", 1.0f, Place.Wall, ctx => OfficePieces.PaperLitter(ctx), small: true),
+        K("ceiling tiles", 1.0f, Place.Wall, ctx => DebrisPieces.CeilingTiles(ctx), small: true)
     };
 
     /// <summary>
@@ -54,7 +54,7 @@ internal static partial class FurnitureFactory
             ? (home && ctx.Chance(0.4f)
                 ? K("l0 chair", 1.0f, Place.Either, ctx => Level0Pieces.Chair(ctx))
                 : K("lone chair", 1.0f, Place.Either, ctx => OfficePieces.Chair(ctx)))
-            : K("box", 1.0f, Place.Floor, ctx => StoragePieces.CardboardStack(ctx), lined: true);
+            : K("box", 1.0f, Place.Floor, ctx => StoragePieces.CardboardStack(ctx), small: true);
         TryPlace(st, k, hall);
     }
 
@@ -264,7 +264,7 @@ internal static partial class FurnitureFactory
         if (ctx.Chance(0.18f)) TryPlace(st,
             K("old dresser", 1f, Place.Wall, c => OldPieces.Dresser(c)), false);
         if (ctx.Chance(0.35f)) TryPlace(st,
-            K("books", 1f, Place.Floor, c => OldPieces.Books(c), lined: true), false);
+            K("books", 1f, Place.Floor, c => OldPieces.Books(c), small: true), false);
         if (ctx.Chance(0.2f)) TryPlace(st,
             K("suitcase", 1f, Place.FaceWall, c => OldPieces.Suitcase(c)), false);
         if (ctx.Chance(0.3f))

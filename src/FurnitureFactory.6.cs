@@ -69,7 +69,7 @@ internal static partial class FurnitureFactory
                                dr.Side == Side.East ? new Vector2(dw0, dr.Offset) : new Vector2(-dw0, dr.Offset));
                 foreach (var iw in ctx.Spec.InteriorWalls)
                 foreach (var op in iw.Openings)
-                    if (op.Kind == WallOpeningKind.Doorway) routes.Add(iw.A + (iw.B - iw.A).normalized * op.Center);
+                    if (op.Kind == OpeningKind.Door) routes.Add(iw.A + (iw.B - iw.A).normalized * op.Center);
                 float RouteYaw()
                 {
                     if (routes.Count == 0) return ctx.Range(0, 360);
@@ -129,7 +129,7 @@ internal static partial class FurnitureFactory
     }
 
     /// <summary>Builds one piece at its chosen spot and records its footprint, if any.</summary>
-    static void Commit(State st, FurniturePiece p, Vector2 c, float yaw, float baseY, Rect? footprint)
+    static void Commit(State st, FurniturePiece p, Vector2 c, float yaw, float baseY, Rect? footprint = null)
     {
         var ctx = st.Ctx;
         var m = p.Placement(c, yaw, baseY);

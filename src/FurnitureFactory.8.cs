@@ -71,6 +71,8 @@ internal static partial class FurnitureFactory
         Either = 2,  // wall if it fits along the longest wall, else tucked into a corner
         FaceWall = 3, // against a wall, front facing OUT (into the room)
         Mount = 4,   // NOT on the floor: flush on a wall face
+        Floor = Free,  // standing loose on the floor
+        Center = Free, // free-standing out in the room (a coffee table)
     }
 
     /// <summary>

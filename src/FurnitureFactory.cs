@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using DunGen;
 using UnityEngine;
 
@@ -115,7 +116,63 @@ internal static partial class FurnitureFactory {
     }
 
     public static void Populate(TileBuildContext ctx) {
-        ctx.Spec.Tags.Contains("hall");
-        PopulateOnce(ctx);
+        PopulateOnce(ctx, ctx.Spec.Tags.Contains("hall"));
+    }
+
+    /// <summary>
+    /// One furnishing pass over a tile. A room with a hand layout gets only that, the private
+    /// offices their own set. Otherwise the footprint budget is the biome's furniture density of
+    /// the free floor, never more than MaxCoverage of it. A hall draws from the hall kinds, a
+    /// Level 0 lounge from the Level 0 palette and any other room from its theme after the
+    /// theme's anchors; kinds are drawn by weight until the budget is spent or Attempts draws have
+    /// run, each kind at most MaxSameKind times (a one-per-room kind once, one big table in all).
+    /// Lights-out rooms then get their clutter, a road sign may stand in the room or by a door,
+    /// and a tile left empty may still get a lone chair or a box.
+    /// </summary>
+    private static void PopulateOnce(TileBuildContext ctx, bool hall) {
+        float free = 0f;
+        for (int i = 0; i < ctx.Grid.Nx; i++)
+            for (int j = 0; j < ctx.Grid.Nz; j++)
+                if (ctx.Grid[i, j] == Cell.Free) free += OccupancyGrid.CellSize * OccupancyGrid.CellSize;
+        var st = new State { Ctx = ctx, Cap = free * Mathf.Min(ctx.Biome.FurnitureDensity, MaxCoverage) };
+        if (Variation(st)) return;
+        if (ctx.Spec.Tags.Contains(FeatureFactory.PrivateOfficesTag)) { PrivateOfficesFurniture(st); return; }
+        string id = ctx.Biome.Id;
+        List<Kind> kinds;
+        if (hall) kinds = id == "PR" ? PoolroomsHallKinds() : HallKinds();
+        else if (id == "L0" && ctx.Spec.Tags.Contains("lounge")) kinds = Level0Palette(ctx);
+        else {
+            string theme = (id == "OFF" ? OfficeTheme(ctx) : null)
+                ?? (ctx.Biome.FurnitureThemes.Count > 0 ? PickTheme(ctx, ctx.Biome.FurnitureThemes) : null);
+            // A conference wing gets the conference set dead centre, along the room's longer
+            // axis, as a rare group under its own light, and no meeting table.
+            bool conference = ctx.Spec.Name != null && ctx.Spec.Name.Contains("Conference");
+            if (conference) {
+                float yaw = ctx.Spec.W >= ctx.Spec.D ? 0f : 90f;
+                st.Group = ConferenceGroupName;
+                if (PlaceCentrepiece(st, OfficeMore.ConferenceSet(ctx), Vector2.zero, yaw, clearWalkways: true))
+                    ConferenceLight(ctx, Vector2.zero, yaw);
+                st.Group = null;
+            }
+            bool table = theme != null && OfficeAnchored.Contains(theme) && OfficeAnchors(st, theme, conference);
+            kinds = ThemeKinds(theme);
+            if (table || conference) kinds.RemoveAll(k => BigTables.Contains(k.Name));
+        }
+        HashSet<string> skips = id == "HOME" ? HomeSkips : id == "L0" ? Level0Skips : null;
+        if (skips != null) kinds.RemoveAll(k => skips.Contains(k.Name));
+        var count = new Dictionary<string, int>();
+        for (int a = 0; a < Attempts && kinds.Count > 0 && !st.Full; a++) {
+            var k = PickKind(ctx, kinds);
+            if (!TryPlace(st, k, hall)) continue;
+            count[k.Name] = count.TryGetValue(k.Name, out int n) ? n + 1 : 1;
+            if (BigTables.Contains(k.Name)) kinds.RemoveAll(x => BigTables.Contains(x.Name));
+            else if (count[k.Name] >= (OnePerRoom.Contains(k.Name) ? 1 : MaxSameKind)) kinds.Remove(k);
+        }
+        if (id == "L0D" && !hall) LightsOutClutter(st);
+        // Home tiles get fewer road signs and Level 0 more.
+        float share = id == "HOME" ? RoadSignHomeShare : id == "L0" ? RoadSignL0Share : 1f;
+        if (ctx.Chance(RoadSignRoomChance * share)) PlaceRoadSign(st, false);
+        if (ctx.Chance(RoadSignDoorChance * share)) PlaceRoadSign(st, true);
+        if (st.Placed == 0) PopulateEmpty(st, hall);
     }
 }

@@ -29,7 +29,7 @@ internal sealed class FurniturePiece
     // Vanilla clone marker prefix (the asset pipeline swaps in the vanilla mesh).
     internal const string ClonePrefix = "VanillaClone|";
 
-    public void AddMarker(string name, Vector3 pos, Vector2 size, float yaw = 0f)
+    public void AddMarker(string name, Vector3 pos, Vector2 size = default, float yaw = 0f)
         => Markers.Add(new Marker { Name = name, Pos = pos, Size = size, Yaw = yaw });
 
     public readonly List<Marker> Markers = new List<Marker>();
@@ -62,6 +62,9 @@ internal sealed class FurniturePiece
     public void RestOnFloor() { if (lo.y < 0f) lo.y = 0f; }
     public Vector3 BoundsCenter => (lo + hi) * 0.5f;
     public Vector3 BoundsSize => hi - lo;
+
+    /// <summary>The builder of one material part, for callers that draw into it directly.</summary>
+    public MeshBuilder Mesh(string key) => Part(key);
 
     MeshBuilder Part(string key)
     {
@@ -169,7 +172,7 @@ internal sealed class FurniturePiece
     /// the front face carrying the texture, back and sides without it.
     /// rotDeg turns the polygon so its vertices don't land on the diagonals.</summary>
     public void Plate(string faceKey, string rimKey, Vector3 centre,
-                      float radius, float depth, int sides, float rotDeg = 0f)
+                      float radius, float depth, int sides = 16, float rotDeg = 0f)
     {
         // u runs against +x, so the texture isn't mirrored when the +z face is seen from the
         // front. A disc of radius r maps onto the 0..1 square.
@@ -412,6 +415,11 @@ internal sealed class FurniturePiece
         foreach (Vector3 p in v) Include(p);
     }
 
+    /// <summary>Bent tube whose corners take a curve of four tube radii, as the tube frames
+    /// elsewhere are bent.</summary>
+    public void BentRod(string key, System.Collections.Generic.IList<Vector3> pts, float radius)
+        => BentRod(key, pts, radius, radius * 4f);
+
     /// <summary>
     /// Tube swept along an ordered list of points, each corner rounded with a curve of up to
     /// bendR.  Caps are on for open paths and off for closed loops.
@@ -583,7 +591,7 @@ internal sealed class FurniturePiece
             Include(m.MultiplyPoint3x4(new Vector3((i & 1) == 0 ? clo.x : chi.x, (i & 2) == 0 ? clo.y : chi.y, (i & 4) == 0 ? clo.z : chi.z)));
     }
 
-    public FurniturePiece Scale(float s)
+    public FurniturePiece Scale(float s = TileFactory.WorldScale)
     {
         // Scaling mutates this piece and returns it. It does not make a copy.
         if (Mathf.Approximately(s, 1f)) return this;
@@ -615,9 +623,12 @@ internal sealed class FurniturePiece
 
     /// <summary>Transform placing this piece so that Pivot lands at (centre, baseY), turned by
     /// yawDeg around Y, where centre is in level-local coords.</summary>
-    public Matrix4x4 Placement(Vector2 centre, float yawDeg, float baseY)
+    public Matrix4x4 Placement(Vector2 centre, float yawDeg, float baseY = 0f)
         => Matrix4x4.TRS(new Vector3(centre.x, baseY, centre.y), Quaternion.Euler(0f, yawDeg, 0f), Vector3.one)
            * Matrix4x4.Translate(-Pivot);
+
+    /// <summary>Straight leg: the same width at the top and the foot.</summary>
+    public void Leg(string key, Vector3 top, Vector3 bottom, float w) => Leg(key, top, bottom, w, w);
 
     /// <summary>Tapered leg: chamfered-square ring at the top point, different-width ring at the
     /// bottom, closed with flat caps.</summary>
@@ -713,7 +724,7 @@ internal sealed class FurniturePiece
     }
 
     /// <summary>Rounded box whose rounding is at least 30% of its thinnest side.</summary>
-    public void Soft(string key, Vector3 centre, Vector3 size, float round, Quaternion? rotation = null)
+    public void Soft(string key, Vector3 centre, Vector3 size, float round = 0f, Quaternion? rotation = null)
         => SoftBox(key, centre, size, Mathf.Max(round, Mathf.Min(size.x, Mathf.Min(size.y, size.z)) * 0.3f), rotation, 2);
 
     /// <summary>Torus with its hole along `axis` -- a pipe elbow, a handle, a wheel rim.

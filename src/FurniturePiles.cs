@@ -187,7 +187,7 @@ namespace BackroomsLevel0
                     h.Add(Level0Pieces.Chair(ctx), new Vector3(180, 0, 0), -1.2f, 0.75f, 340, 1);
                     h.Add(BarStool(), new Vector3(0, 0, -18), 1.15f, 0.6f, 0, 0);
                     h.Add(BarStool(), Vector3.zero, -0.6f, -1.2f, 0, 0);
-                    h.Add(Level0Pieces.Couch(ctx, disc: true), Vector3.zero, -2.2f, 0.1f, 90, 0);
+                    h.Add(Level0Pieces.Couch(ctx, red: true), Vector3.zero, -2.2f, 0.1f, 90, 0);
                     h.Add(Level0Pieces.Chair(ctx), new Vector3(180, 0, 0), 0.2f, 1.0f, 190, 1);
                     h.Add(OldPieces.Nightstand(ctx), new Vector3(90, 0, 0), 0.6f, -0.35f, 30, 2, 0.12f);
                     h.Add(HomePieces.CrtTv(ctx), new Vector3(-30, 0, 0), -0.3f, 0.2f, 150, 1);

@@ -61,7 +61,7 @@ namespace BackroomsLevel0
                 new Vector3(sinkX, 0.92f, -0.22f), new Vector3(sinkX, 1.11f, -0.22f),
                 new Vector3(sinkX, 1.17f, -0.18f), new Vector3(sinkX, 1.17f, -0.10f), new Vector3(sinkX, 1.12f, -0.06f),
                 new Vector3(sinkX, 1.08f, -0.06f),
-            }, 0.012f, 8, smooth: true);
+            }, 0.012f, 8);
             f.Rod("furn_metal", new Vector3(sinkX + 0.06f, 0.91f, -0.22f), new Vector3(sinkX + 0.12f, 0.96f, -0.20f), 0.007f, 6);
 
             // One box runs from the floor to the countertop. The faucet and backsplash top are

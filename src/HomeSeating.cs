@@ -38,9 +38,9 @@ internal static class HomeSeating
         // The texture is passed as a lambda, so the FurnitureTextureGen getter is not evaluated
         // here. Fabric and leather differ only in texture and the first number (0.05 vs 0.42).
         void Fab(string k, Color c) => MaterialLibrary.Register(
-            k, () => FurnitureTextureGen.Upholstery, 0.05f, 0f, tint: c, tile: 1f);
+            k, () => FurnitureTextureGen.Upholstery, 0.05f, 0f, tint: c);
         void Leather(string k, Color c) => MaterialLibrary.Register(
-            k, () => FurnitureTextureGen.Leather, 0.42f, 0f, tint: c, tile: 1f);
+            k, () => FurnitureTextureGen.Leather, 0.42f, 0f, tint: c);
 
         Fab("home_sofa_oat", new Color(0.84f, 0.78f, 0.67f));
         Fab("home_sofa_taupe", new Color(0.62f, 0.55f, 0.48f));
@@ -171,8 +171,7 @@ internal static class HomeSeating
         foreach (float s in new[] { -1f, 1f })
             foreach (float f in new[] { -1f, 1f })
                 p.Rod(Walnut, new Vector3(s * (w / 2f - 0.05f), 0f, f * 0.39f),
-                    new Vector3(s * (w / 2f - 0.1f), 0.15f, f * 0.34f), 0.018f, 8,
-                    vertical: true);
+                    new Vector3(s * (w / 2f - 0.1f), 0.15f, f * 0.34f), 0.018f, 8);
         // The base spans 0.15 to 0.35m, starting where the leg tops end.
         Soft(p, fab, new Vector3(0f, 0.25f, 0f),
             new Vector3(w, 0.2f, 0.88f), 0.02f);
@@ -296,7 +295,7 @@ internal static class HomeSeating
                 Quaternion.Euler(7f, 0f, 0f));
             foreach (float s in new[] { -1f, 1f })
                 p.Rod("furn_metal_black", new Vector3(s * 0.2f, 0.17f, 0.39f),
-                    new Vector3(s * 0.2f, 0.31f, 0.63f), 0.012f, 8, vertical: true);
+                    new Vector3(s * 0.2f, 0.31f, 0.63f), 0.012f, 8);
             // This collider exists only when open, covering the raised rest down to the floor.
             p.Collide(new Vector3(0f, 0.2f, 0.67f), new Vector3(0.52f, 0.4f, 0.40f));
         }
@@ -308,7 +307,7 @@ internal static class HomeSeating
 
         // walnut dowel along the arm's outer face
         p.Rod(Walnut, new Vector3(0.495f, 0.3f, 0.14f),
-            new Vector3(0.52f, 0.43f, 0.22f), 0.014f, 8, vertical: true);
+            new Vector3(0.52f, 0.43f, 0.22f), 0.014f, 8);
 
         // The dowel is on the +x side only.
         p.Collide(new Vector3(0f, 0.45f, 0f), new Vector3(0.98f, 0.9f, 0.94f));
@@ -382,12 +381,12 @@ internal static class HomeSeating
             // under the top.
             Vector3 top = new(s * 0.34f, 0.2f, 0.32f);
             Vector3 kneeV = top + new Vector3(s * 0.01f, -0.12f, 0.02f);
-            p.Rod(Walnut, top, kneeV, 0.022f, 8, vertical: true);
+            p.Rod(Walnut, top, kneeV, 0.022f, 8);
             p.Rod(Walnut, kneeV,
-                new Vector3(top.x, 0f, top.z - 0.01f), 0.016f, 8, vertical: true);
+                new Vector3(top.x, 0f, top.z - 0.01f), 0.016f, 8);
             p.Rod(Walnut,   // the raked back leg to its foot
                 new Vector3(s * 0.34f, 0.2f, -0.32f),
-                new Vector3(s * 0.35f, 0f, -0.37f), 0.018f, 8, vertical: true);
+                new Vector3(s * 0.35f, 0f, -0.37f), 0.018f, 8);
         }
 
         // base.

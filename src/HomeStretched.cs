@@ -50,7 +50,7 @@ internal static class HomeStretched
         const float Span = 0.78f;
         // Apron and legs are built to 1.38m, 4cm below the 1.42m top height.
         Kit.Top(p, Wood, new Vector3(0f, 1.42f, 0f), Span, Span, 0.04f);
-        Kit.Apron(p, Wood, Span, Span, 1.38f, drop: 0.12f, inset: 0.06f, t: 0.024f);
+        Kit.Apron(p, Wood, Span, Span, 1.38f, h: 0.12f, inset: 0.06f, t: 0.024f);
         Kit.SquareLegs(p, Wood, Span, Span, 1.38f, 0.06f, 0.05f);
 
         // X-brace near the floor, its ends reaching the legs.
@@ -105,7 +105,7 @@ internal static class HomeStretched
         p.Top(Wood, new Vector3(0f, 0.200f, -fz), new Vector3(W - Leg, 0.034f, 0.026f), 0.004f);
 
         // the apron under the seat
-        Kit.Apron(p, Wood, W, D, Seat, drop: 0.09f, inset: 0f, t: 0.03f);
+        Kit.Apron(p, Wood, W, D, Seat, h: 0.09f, inset: 0f, t: 0.03f);
         // the seat: a frame top under the cushion
         p.Top(Wood, new Vector3(0f, Seat - 0.015f, 0f), new Vector3(W - 0.02f, 0.03f, D - 0.02f), 0.006f);
         // The cushion is 8cm narrower and 7cm shallower than the seat and shifted 1cm forward.

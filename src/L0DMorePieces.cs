@@ -21,10 +21,10 @@ namespace BackroomsLevel0
         internal static void RegisterMaterials()
         {
             MaterialLibrary.Register(Ebony, GameWood.MapleDark,
-                reflect: 0.55f,
+                smoothness: 0.55f,
                 tint: GameWood.Tint(new Color(0.09f, 0.075f, 0.065f)));
             MaterialLibrary.Register(Ivory, () => FurnitureTextureGen.Plastic,
-                reflect: 0.35f,
+                smoothness: 0.35f,
                 tint: new Color(0.82f, 0.76f, 0.6f));
         }
 

@@ -75,7 +75,7 @@ namespace BackroomsLevel0
                 p.Rod(RustIron, o + Vector3.up * y0, o, 0.02f, 6, true);
             }
             // The collar top is at y0 + h + 0.28, where the flue rod starts.
-            p.Cylinder(RustIron, new Vector3(0, y0 + h + 0.1f, 0), 0.075f, 0.18f, 12, smooth: true, top: false);
+            p.Cylinder(RustIron, new Vector3(0, y0 + h + 0.1f, 0), 0.075f, 0.18f, 12, top: false);
             // dymokhod
             p.Rod(Duct, new Vector3(0, y0 + h + 0.28f, 0), new Vector3(0, (ctx.H - 0.05f) / 1.35f, 0), 0.055f, 12, true);
             // Two pipes rise 0.35 above the tank, run back to 0.2 behind it, then go up to that
@@ -113,10 +113,10 @@ namespace BackroomsLevel0
             {
                 p.Box(RustIron, new Vector3(0, 0.68f + i * 0.07f, dep / 2f + 0.012f), new Vector3(w * 0.62f, 0.018f, 0.025f));
             }
-            p.Cylinder("furn_metal", new Vector3(w * 0.2f, 0.36f, dep / 2f + 0.02f), 0.03f, 0.01f, 10, smooth: true, top: false);
+            p.Cylinder("furn_metal", new Vector3(w * 0.2f, 0.36f, dep / 2f + 0.02f), 0.03f, 0.01f, 10, top: false);
             float yTop = 0.08f + h;
             float flueX = -w * 0.18f;
-            p.Cylinder(RustIron, new Vector3(flueX, yTop, -dep * 0.15f), 0.11f, 0.08f, 14, smooth: true, top: false);
+            p.Cylinder(RustIron, new Vector3(flueX, yTop, -dep * 0.15f), 0.11f, 0.08f, 14, top: false);
             p.BentRod(Duct, new[]
             {
                 new Vector3(flueX, yTop + 0.08f, -dep * 0.15f), new Vector3(flueX, yTop + 0.45f, -dep * 0.15f),

@@ -282,7 +282,7 @@ internal static class Level0Pieces
 
     /// <summary>Half the time the large sofa model, else the two-seat couch; falls back to the
     /// lounge couch recoloured red or green.</summary>
-    public static FurniturePiece Couch(TileBuildContext ctx, bool red)
+    public static FurniturePiece Couch(TileBuildContext ctx, bool red = false)
     {
         bool sofa = ctx.Chance(0.5f);
         if (sofa)

@@ -117,7 +117,7 @@ namespace BackroomsLevel0
                 new Vector2(0.140f, 0), new Vector2(0.150f, 0.015f), new Vector2(0.162f, 0.20f),
                 new Vector2(0.168f, 0.205f), new Vector2(0.170f, 0.34f), new Vector2(0.195f, 0.35f),
                 new Vector2(0.200f, 0.40f), new Vector2(0.185f, 0.41f),
-            }, segments: 22, taper: 0.014f);
+            }, segments: 22, thickness: 0.014f);
             // The disc at y 0.37 closes to a 0.001 radius at its centre, leaving no hole in the
             // pot opening.
             p.Lathe("furn_cardboard", new Vector3(0, 0.37f, 0), new[]

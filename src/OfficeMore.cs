@@ -22,22 +22,22 @@ internal static class OfficeMore
 
     public static void RegisterMaterials()
     {
-        MaterialLibrary.Register(WaterBlue, null, 0.92f, 0f, color: new Color(0.32f, 0.58f, 0.86f));
-        MaterialLibrary.Register(TapRed, null, 0.6f, 0f, color: new Color(0.75f, 0.08f, 0.07f));
-        MaterialLibrary.Register(TapBlue, null, 0.6f, 0f, color: new Color(0.1f, 0.3f, 0.8f));
+        MaterialLibrary.Register(WaterBlue, null, 0.92f, 0f, tint: new Color(0.32f, 0.58f, 0.86f));
+        MaterialLibrary.Register(TapRed, null, 0.6f, 0f, tint: new Color(0.75f, 0.08f, 0.07f));
+        MaterialLibrary.Register(TapBlue, null, 0.6f, 0f, tint: new Color(0.1f, 0.3f, 0.8f));
         MaterialLibrary.Register(Steel, () => FurnitureTextureGen.Metal, 0.35f, 0.05f,
-            color: new Color(0.55f, 0.57f, 0.56f));
+            tint: new Color(0.55f, 0.57f, 0.56f));
         MaterialLibrary.Register(Linoleum, () => FurnitureTextureGen.Worn, 0.3f, 0f,
-            color: new Color(0.36f, 0.42f, 0.38f));
+            tint: new Color(0.36f, 0.42f, 0.38f));
         MaterialLibrary.Register(FireRed, () => FurnitureTextureGen.Worn, 0.55f, 0f,
-            color: new Color(0.72f, 0.06f, 0.05f));
+            tint: new Color(0.72f, 0.06f, 0.05f));
         MaterialLibrary.Register(Beige, () => FurnitureTextureGen.Worn, 0.3f, 0f,
-            color: new Color(0.84f, 0.8f, 0.7f));
+            tint: new Color(0.84f, 0.8f, 0.7f));
         MaterialLibrary.Register(CabinetGrey, () => FurnitureTextureGen.Metal, 0.45f, 0.05f,
-            color: new Color(0.68f, 0.68f, 0.67f));
+            tint: new Color(0.68f, 0.68f, 0.67f));
         MaterialLibrary.Register(BinGrey, () => FurnitureTextureGen.Plastic, 0.35f, 0f,
-            color: new Color(0.72f, 0.76f, 0.78f));
-        MaterialLibrary.Register(Liner, null, 0.6f, 0f, color: new Color(0.9f, 0.9f, 0.88f));
+            tint: new Color(0.72f, 0.76f, 0.78f));
+        MaterialLibrary.Register(Liner, null, 0.6f, 0f, tint: new Color(0.9f, 0.9f, 0.88f));
     }
 
     /// <summary>Office water cooler: white column, blue jug, red/blue tap handles.</summary>
@@ -128,7 +128,7 @@ internal static class OfficeMore
             var dir = new Vector3(Mathf.Cos(a) * s.x, 0f, Mathf.Sin(a) * s.z);
             p.Soft(Liner, dir * 0.152f + Vector3.up * (0.36f - liner * 0.55f),
                 new Vector3(0.012f, liner * 0.9f, 0.03f),
-                rot: Quaternion.LookRotation(dir.normalized) * Quaternion.Euler(0, 90, ctx.Range(-8f, 8f)));
+                rotation: Quaternion.LookRotation(dir.normalized) * Quaternion.Euler(0, 90, ctx.Range(-8f, 8f)));
         }
         // hand-crumpled clump
         p.Blob(Liner, new Vector3(ctx.Range(-0.06f, 0.06f), 0.33f, 0.1f),
@@ -169,7 +169,7 @@ internal static class OfficeMore
             // The fronts sit at 0.13, 0.33 and 0.53, and each is 0.19 tall, which leaves 0.01 gaps
             // between drawers.
             p.Top("off_cabinet", new Vector3(-0.55f, 0.13f + i * 0.20f, 0.337f), new Vector3(0.40f, 0.19f, 0.016f), 0.004f);
-            Kit.BarHandle(p, "furn_metal", new Vector3(-0.55f, 0.18f + i * 0.20f, 0.345f));
+            Kit.BarHandle(p, "furn_metal", new Vector3(-0.55f, 0.18f + i * 0.20f, 0.345f), 0.12f);
         }
 
         // monitor + stand + keyboard on the main top
@@ -249,7 +249,7 @@ internal static class OfficeMore
             // Repeating b makes each quad a triangle fanned from the centre. The UVs are the plan
             // position over 1.5, so the texture repeats every 1.5 m.
             top_mesh.Quad(tu, a + tu, b + tu, b + tu, Vector3.up,
-                new(0, 0), new(a.x, a.z) / 1.5f, new(b.x, b.z) / 1.5f, new(b.x, b.z) / 1.5f);
+                new(0, 0), new Vector2(a.x, a.z) / 1.5f, new Vector2(b.x, b.z) / 1.5f, new Vector2(b.x, b.z) / 1.5f);
             // b comes before a here, which reverses the winding so the underside faces down.
             top_mesh.Quad(bu, b + bu, a + bu, a + bu, Vector3.down,
                 Vector2.zero, Vector2.one, Vector2.one, Vector2.one);
@@ -340,7 +340,7 @@ internal static class OfficeMore
             // The modulo wraps the last point back to the first, which closes the outline.
             Vector3 a = profile[i], b = profile[(i + 1) % profile.Count];
             top_mesh.Quad(tu, a + tu, b + tu, b + tu, Vector3.up,
-                new(0, 0), new(a.x, a.z) / 1.5f, new(b.x, b.z) / 1.5f, new(b.x, b.z) / 1.5f);
+                new(0, 0), new Vector2(a.x, a.z) / 1.5f, new Vector2(b.x, b.z) / 1.5f, new Vector2(b.x, b.z) / 1.5f);
             top_mesh.Quad(bu, b + bu, a + bu, a + bu, Vector3.down,
                 Vector2.zero, Vector2.one, Vector2.one, Vector2.one);
         }

@@ -13,8 +13,8 @@ namespace BackroomsLevel0
 
         public static void RegisterMaterials()
         {
-            MaterialLibrary.Register(Alu,      () => FurnitureTextureGen.Metal,   specular: 0.55f, gloss: 0.5f, albedo: new Color(0.78f, 0.79f, 0.8f));
-            MaterialLibrary.Register(StepGrey, () => FurnitureTextureGen.Plastic, specular: 0.3f,  gloss: 0f,   albedo: new Color(0.5f, 0.5f, 0.5f));
+            MaterialLibrary.Register(Alu,      () => FurnitureTextureGen.Metal,   smoothness: 0.55f, metallic: 0.5f, tint: new Color(0.78f, 0.79f, 0.8f));
+            MaterialLibrary.Register(StepGrey, () => FurnitureTextureGen.Plastic, smoothness: 0.3f,  metallic: 0f,   tint: new Color(0.5f, 0.5f, 0.5f));
         }
 
         /// <summary>A ladder opened for maintenance work: wide rear rails (x±0.23)

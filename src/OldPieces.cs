@@ -23,18 +23,18 @@ namespace BackroomsLevel0
         public static void RegisterMaterials()
         {
             // wood
-            MaterialLibrary.Register(Wood, GameWood.Maple, GameWood.Smooth(0.25f), col: GameWood.Tint(new Color(0.66f, 0.54f, 0.43f)));
-            MaterialLibrary.Register(WoodDark, GameWood.MapleDark, GameWood.Smooth(0.3f), col: GameWood.Tint(new Color(0.42f, 0.3f, 0.22f)));
-            MaterialLibrary.Register(Stain, () => FurnitureTextureGen.Fabric, 0.05f, col: new Color(0.24f, 0.21f, 0.16f));
-            MaterialLibrary.Register(Foam, () => FurnitureTextureGen.Fabric, 0.05f, col: new Color(0.82f, 0.74f, 0.52f));
-            MaterialLibrary.Register(Leather, () => FurnitureTextureGen.Fabric, 0.3f, col: new Color(0.40f, 0.24f, 0.15f));
-            MaterialLibrary.Register(Strap, () => FurnitureTextureGen.Fabric, 0.3f, col: new Color(0.22f, 0.14f, 0.09f));
+            MaterialLibrary.Register(Wood, GameWood.Maple, GameWood.Smooth(0.25f), tint: GameWood.Tint(new Color(0.66f, 0.54f, 0.43f)));
+            MaterialLibrary.Register(WoodDark, GameWood.MapleDark, GameWood.Smooth(0.3f), tint: GameWood.Tint(new Color(0.42f, 0.3f, 0.22f)));
+            MaterialLibrary.Register(Stain, () => FurnitureTextureGen.Fabric, 0.05f, tint: new Color(0.24f, 0.21f, 0.16f));
+            MaterialLibrary.Register(Foam, () => FurnitureTextureGen.Fabric, 0.05f, tint: new Color(0.82f, 0.74f, 0.52f));
+            MaterialLibrary.Register(Leather, () => FurnitureTextureGen.Fabric, 0.3f, tint: new Color(0.40f, 0.24f, 0.15f));
+            MaterialLibrary.Register(Strap, () => FurnitureTextureGen.Fabric, 0.3f, tint: new Color(0.22f, 0.14f, 0.09f));
             MaterialLibrary.Register(
                 Rust,
                 () => FurnitureTextureGen.PaintedPipe,
                 0.25f,
                 0.3f,
-                col: new Color(0.40f, 0.34f, 0.26f));
+                tint: new Color(0.40f, 0.34f, 0.26f));
             MaterialLibrary.Register(Paint, () => FurnitureTextureGen.Plastic, 0.1f, 0f, false, new Color(0.70f, 0.66f, 0.52f));
 
             Color[] fabricTint =
@@ -48,14 +48,14 @@ namespace BackroomsLevel0
             // as many entries as its name array (4 and 5 now). Otherwise registration throws
             // IndexOutOfRangeException.
             for (int i = 0; i < Fabrics.Length; i++)
-                MaterialLibrary.Register(Fabrics[i], () => FurnitureTextureGen.Fabric, 0.05f, col: fabricTint[i]);
+                MaterialLibrary.Register(Fabrics[i], () => FurnitureTextureGen.Fabric, 0.05f, tint: fabricTint[i]);
             Color[] coverTint =
             {
                 new Color(0.45f, 0.16f, 0.14f), new Color(0.2f, 0.27f, 0.38f), new Color(0.22f, 0.32f, 0.22f),
                 new Color(0.6f, 0.48f, 0.3f), new Color(0.32f, 0.2f, 0.13f)
             };
             for (int i = 0; i < Covers.Length; i++)
-                MaterialLibrary.Register(Covers[i], () => FurnitureTextureGen.Fabric, 0.2f, col: coverTint[i]);
+                MaterialLibrary.Register(Covers[i], () => FurnitureTextureGen.Fabric, 0.2f, tint: coverTint[i]);
         }
 
         // Imported model, scaled to the drawn size.

@@ -34,19 +34,19 @@ namespace BackroomsLevel0 {
                 p.Top(Rubber, new Vector3(sx, top + 0.002f, 0f), new Vector3(0.12f, 0.004f, 0.05f), 0.008f);
             }
             // pole socket at the top
-            p.Cylinder(Metal, new Vector3(0f, top, 0.02f), 0.028f, 0.012f, 12, capBottom: true, capTop: false);
+            p.Cylinder(Metal, new Vector3(0f, top, 0.02f), 0.028f, 0.012f, 12, bottom: true, top: false);
             // jack panel on the side
             p.Top(Rubber, new Vector3(w / 2f + 0.003f, 0.20f, -d * 0.25f), new Vector3(0.006f, 0.12f, 0.08f), 0.008f);
             // The jacks stick 0.03 out from the side face and are 0.06 apart vertically.
-            p.Rod("speaker_jack_red", new Vector3(w / 2f, 0.23f, -d * 0.25f), new Vector3(w / 2f + 0.03f, 0.23f, -d * 0.25f), 0.009f, segments: 8, roundCaps: true);
-            p.Rod("speaker_jack_yellow", new Vector3(w / 2f, 0.17f, -d * 0.25f), new Vector3(w / 2f + 0.03f, 0.17f, -d * 0.25f), 0.009f, segments: 8, roundCaps: true);
+            p.Rod("speaker_jack_red", new Vector3(w / 2f, 0.23f, -d * 0.25f), new Vector3(w / 2f + 0.03f, 0.23f, -d * 0.25f), 0.009f, segments: 8, caps: true);
+            p.Rod("speaker_jack_yellow", new Vector3(w / 2f, 0.17f, -d * 0.25f), new Vector3(w / 2f + 0.03f, 0.17f, -d * 0.25f), 0.009f, segments: 8, caps: true);
             // One box runs from the floor to the cabinet top, feet included.
             p.Collide(new Vector3(0f, top / 2f, 0f), new Vector3(w, top, d), 0f);
             if (withTop) {
                 // pole with a turned second cabinet on top
                 var riserH = ctx.Range(0.55f, 0.75f);
                 // The pole stands in the socket at z 0.02, the same z the upper cabinet uses.
-                p.Rod(Metal, new Vector3(0f, top, 0.02f), new Vector3(0f, top + riserH, 0.02f), 0.018f, segments: 10, roundCaps: true);
+                p.Rod(Metal, new Vector3(0f, top, 0.02f), new Vector3(0f, top + riserH, 0.02f), 0.018f, segments: 10, caps: true);
                 var tilt = Quaternion.Euler(0f, ctx.Range(-18f, 18f), 0f);
                 Box(p, new Vector3(0f, top + riserH, 0.02f), 0.42f, 0.48f, 0.36f, tilt);
                 // audio anchor out in front of the grille

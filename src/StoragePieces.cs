@@ -172,7 +172,7 @@ namespace BackroomsLevel0 {
                 };
                 // Profile points are (radius, height) from the bottom up. The last one, at radius
                 // 0.001 and height 0.865, closes the lid 0.02 below the chime top at 0.885.
-                p.Lathe(rust, new Vector3(x, 0f, 0f), rings, rimSegments: 20);
+                p.Lathe(rust, new Vector3(x, 0f, 0f), rings, segments: 20);
                 // bungs in the lid
                 p.Lathe(rust, new Vector3(x + 0.15f, 0.865f, 0.06f),
                     new[] { new Vector2(0.035f, 0f), new Vector2(0.035f, 0.012f), new Vector2(0.001f, 0.014f) }, 8);

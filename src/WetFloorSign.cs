@@ -47,7 +47,7 @@ namespace BackroomsLevel0
             p.BevelBox("pr_safety_yellow", new Vector3(0f, 0.745f, 0f), new Vector3(0.19f, 0.03f, 0.045f), 0.010f);
 
             //hinge pins at both ends of the apex
-            foreach (var s in new[] { -1f, 1f }) p.Cylinder("furn_metal_black", new Vector3(s * 0.14f, H + 0.012f, 0f), 0.008f, 0.012f, 8, cap: true, bevel: false);
+            foreach (var s in new[] { -1f, 1f }) p.Cylinder("furn_metal_black", new Vector3(s * 0.14f, H + 0.012f, 0f), 0.008f, 0.012f, 8, top: true);
 
             //One collider covering the whole A-frame including the handle.
             float footZ = L * Mathf.Sin(Splay * Mathf.Deg2Rad) + 0.03f;
