@@ -10,12 +10,11 @@ namespace GameNetcodeStuff
     public class PlayerControllerB : NetworkBehaviour
     {
         public ulong playerClientId;
-        public string playerUsername = "Player";
+        public ulong actualClientId;
         public bool isPlayerControlled;
         public bool isPlayerDead;
         public bool isInsideFactory;
         public bool isInHangarShipRoom;
-        public bool isInElevator;
         public int health = 100;
         public CauseOfDeath causeOfDeath;
         public DeadBodyInfo deadBody;

@@ -6,7 +6,6 @@ using UnityEngine;
 public class Item : ScriptableObject
 {
     public string itemName;
-    public int itemId;
     public GameObject spawnPrefab;
     public int creditsWorth;
     public int minValue, maxValue;
@@ -55,8 +54,6 @@ public class EnemyType : ScriptableObject
 public class SelectableLevel : ScriptableObject
 {
     public string PlanetName;
-    public int levelID;
-    public string sceneName;
     public string riskLevel;
     public bool spawnEnemiesAndScrap = true;
     public float factorySizeMultiplier = 1f;
@@ -101,7 +98,6 @@ public class SpawnableItemWithRarity
 public class IndoorMapType
 {
     public DunGen.Graph.DungeonFlow dungeonFlow;
-    public float MapTileSize = 1f;
 }
 
 public class AllItemsList : ScriptableObject
@@ -111,7 +107,6 @@ public class AllItemsList : ScriptableObject
 
 public class ItemGroup : ScriptableObject
 {
-    public int itemSpawnTypeID;
 }
 
 public class TerminalNode : ScriptableObject
@@ -128,7 +123,6 @@ public class TerminalKeyword : ScriptableObject
     public string word;
     public bool isVerb;
     public CompatibleNoun[] compatibleNouns = new CompatibleNoun[0];
-    public TerminalNode specialKeywordResult;
     public TerminalKeyword defaultVerb;
 }
 
@@ -185,7 +179,6 @@ public class EnemyBehaviourState
 [System.Serializable]
 public class UnlockableItem
 {
-    public string unlockableName;
     public Material suitMaterial;
 }
 
