@@ -453,7 +453,7 @@ internal static class FloorShafts
                 if (isLo)
                     return w.y > lo.Floor + 0.03f && (w.y > lo.Ceil - 0.5f || InTall(tall, w) >= 0);
                 return w.y < hi.Ceil - 0.03f;
-            }, capOut: false, 0f, returnNull: true);
+            });
             // A null result leaves the shared mesh as it was.
             if (mesh != null) p.Mf.sharedMesh = OwnedMeshes.Own(p.Mf.gameObject, mesh);
         }

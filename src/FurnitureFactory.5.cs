@@ -266,7 +266,7 @@ internal static partial class FurnitureFactory
         var rug = new MeshBuilder();
         // The rug is 0.012 thick and centred 0.006 up, so its bottom sits on the floor.
         rug.SolidBox(ruggy, new Vector3(1.6f, 0.012f, 2.3f),
-            frame.rotation.eulerAngles.y + ctx.Range(-15f, 15f), 1f, tile: true);
+            frame.rotation.eulerAngles.y + ctx.Range(-15f, 15f), 1f);
         var rgo = ctx.Child("Mesh_furn_fabric_warm", parent: group);
         rgo.AddComponent<MeshFilter>().sharedMesh = Plugin.Keep(rug.ToMesh(ctx.Root.name + "_LampNookRug"));
         rgo.AddComponent<MeshRenderer>();

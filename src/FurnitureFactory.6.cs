@@ -249,7 +249,7 @@ internal static partial class FurnitureFactory
     static bool PoolroomsSparse(TileBuildContext ctx) => ctx.Biome != null && ctx.Biome.Id == "PR";
 
     /// <summary>Places a piece at a fixed spot and blocks its footprint; returns its placement.</summary>
-    internal static Matrix4x4 PlaceFixed(TileBuildContext ctx, FurniturePiece p, Vector2 centre, float yaw, float baseY = 0f, bool rescale = true)
+    internal static Matrix4x4 PlaceFixed(TileBuildContext ctx, FurniturePiece p, Vector2 centre, float yaw = 0f, float baseY = 0f, bool rescale = true)
     {
         if (rescale) p.Scale(1.35f);
         var m = p.Placement(centre, yaw, baseY);

@@ -29,10 +29,10 @@ namespace BackroomsLevel0 {
                 }
             }
             // cross braces
-            p.Rod("furn_metal", new Vector3(-half, 0.35f, -halfD - 0.01f), new Vector3(half, 1.75f, -halfD - 0.01f), 0.006f, segments: 8, roundCaps: true);
+            p.Rod("furn_metal", new Vector3(-half, 0.35f, -halfD - 0.01f), new Vector3(half, 1.75f, -halfD - 0.01f), 0.006f, segments: 8, caps: true);
             // This brace sits 0.004 further back than the first so the crossing rods do not share
             // a plane.
-            p.Rod("furn_metal", new Vector3(half, 0.35f, -halfD - 0.014f), new Vector3(-half, 1.75f, -halfD - 0.014f), 0.006f, segments: 8, roundCaps: true);
+            p.Rod("furn_metal", new Vector3(half, 0.35f, -halfD - 0.014f), new Vector3(-half, 1.75f, -halfD - 0.014f), 0.006f, segments: 8, caps: true);
             // shelves, sometimes loaded with boxes
             var loadedShelf = -1;
             for (var i = 0; i < 4; i++) {
