@@ -142,11 +142,10 @@ internal static partial class FurnitureFactory {
         if (hall) kinds = id == "PR" ? PoolroomsHallKinds() : HallKinds();
         else if (id == "L0" && ctx.Spec.Tags.Contains("lounge")) kinds = Level0Palette(ctx);
         else {
-            string theme = (id == "OFF" ? OfficeTheme(ctx) : null)
-                ?? (ctx.Biome.FurnitureThemes.Count > 0 ? PickTheme(ctx, ctx.Biome.FurnitureThemes) : null);
+            string theme = (id == "OFF" ? OfficeTheme(ctx) : null) ?? PickTheme(ctx, ctx.Biome.FurnitureThemes);
             // A conference wing gets the conference set dead centre, along the room's longer
             // axis, as a rare group under its own light, and no meeting table.
-            bool conference = ctx.Spec.Name != null && ctx.Spec.Name.Contains("Conference");
+            bool conference = (ctx.Spec.Name ?? "").Contains("Conference");
             if (conference) {
                 float yaw = ctx.Spec.W >= ctx.Spec.D ? 0f : 90f;
                 st.Group = ConferenceGroupName;
@@ -154,7 +153,7 @@ internal static partial class FurnitureFactory {
                     ConferenceLight(ctx, Vector2.zero, yaw);
                 st.Group = null;
             }
-            bool table = theme != null && OfficeAnchored.Contains(theme) && OfficeAnchors(st, theme, conference);
+            bool table = OfficeAnchored.Contains(theme) && OfficeAnchors(st, theme, conference);
             kinds = ThemeKinds(theme);
             if (table || conference) kinds.RemoveAll(k => BigTables.Contains(k.Name));
         }
