@@ -258,7 +258,7 @@ internal static partial class FeatureFactory
 
         // Scrap inside each opening ("cupboard spot") — two items per shelf bay.
         var root = ctx.Root.transform;
-        // Two spots per shelf bay, left Small and right Medium. A steel cabinet's three levels
+        // Two spots per shelf bay, left Small and right General. A steel cabinet's three levels
         // give six spots.
         var sp = 0;
         foreach (var shelfY in shelfYs)
@@ -267,7 +267,7 @@ internal static partial class FeatureFactory
             // Converted cabinet-local → world → tile-root-local, because scrap points are stored
             // relative to the tile root.
             var pos = box.transform.TransformPoint(new Vector3(sx, shelfY + 0.03f, depth / 2));
-            ctx.AddScrapPoint(root.InverseTransformPoint(pos), sp++ % 2 == 0 ? ScrapKind.Small : ScrapKind.Medium, true, 1.5f);
+            ctx.AddScrapPoint(root.InverseTransformPoint(pos), sp++ % 2 == 0 ? ScrapKind.Small : ScrapKind.General, true, 1.5f);
             ctx.CupboardSpots++;
         }
     }

@@ -320,10 +320,10 @@ namespace BackroomsLevel0
                 foreach (float ry in tiers)
                 {
                     Vector3 p = box.transform.TransformPoint(new Vector3(cx, ry + 0.03f, depth / 2));
-                    // Points move from the lockers' frame into the root's. Small and OftenSmall
+                    // Points move from the lockers' frame into the root's. Small and General
                     // alternate over all points in order. For n = 4 there are four floor points
                     // and two shelf points, so CupboardSpots grows by 6.
-                    ctx.AddScrapPoint(home.InverseTransformPoint(p), k2++ % 2 == 0 ? ScrapKind.Small : ScrapKind.OftenSmall, true, 1.5F);
+                    ctx.AddScrapPoint(home.InverseTransformPoint(p), k2++ % 2 == 0 ? ScrapKind.Small : ScrapKind.General, true, 1.5F);
                     ctx.CupboardSpots++;
                 }
             }

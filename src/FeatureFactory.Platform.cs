@@ -362,11 +362,11 @@ namespace BackroomsLevel0
             Transform parent = ctx.Root.transform;
             int si = 0;
             // There are two spots on the carcass floor and two on the middle shelf, and si
-            // alternates Plush and Can, so each level gets one of each. Points go from box space
+            // alternates Small and General, so each level gets one of each. Points go from box space
             // to world space and then into the root's local space, because the box is rotated.
             foreach (float top in new float[] { 3f / 25f, railZ })
                 foreach (float x in new float[] { -3f / 8f, 3f / 8f })
-                { Vector3 w = box.transform.TransformPoint(new Vector3(x, top + 3f / 100f, SyncColumn)); ctx.AddScrapPoint(parent.InverseTransformPoint(w), si++ % 2 == 0 ? ScrapKind.Plush : ScrapKind.Can, true, 3f / 2f); ctx.CupboardSpots++; }
+                { Vector3 w = box.transform.TransformPoint(new Vector3(x, top + 3f / 100f, SyncColumn)); ctx.AddScrapPoint(parent.InverseTransformPoint(w), si++ % 2 == 0 ? ScrapKind.Small : ScrapKind.General, true, 3f / 2f); ctx.CupboardSpots++; }
         }
 
         private static FurniturePiece Whiteboard()
