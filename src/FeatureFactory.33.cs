@@ -429,8 +429,8 @@ namespace BackroomsLevel0
             Quaternion rot = Quaternion.LookRotation(i.inward, Vector3.up);
             Quaternion lean = rot * Quaternion.Euler(-9F, 0F, 0F);                // backrest tilted back
             float dropped = -0.23F;
-            c.couch.SoftBox("home_sofa_charcoal", CouchPoint(len / 2, 0.34F, c.floor + SunPaintingChance, ref i), new Vector3(len - 0.06F, 0.08F, 0.5F), 0.02F, rot, CoverageLayer.Main);
-            c.couch.SoftBox("home_sofa_charcoal", CouchPoint(len / 2, 0.31f, (c.floor + 0.08f + dropped) / 2, ref i), new Vector3(len, dropped - c.floor - 0.08f + 0.02f, 0.62f), 0.05f, rot, CoverageLayer.Main);
+            c.couch.SoftBox("home_sofa_charcoal", CouchPoint(len / 2, 0.34F, c.floor + SunPaintingChance, ref i), new Vector3(len - 0.06F, 0.08F, 0.5F), 0.02F, rot, 2);
+            c.couch.SoftBox("home_sofa_charcoal", CouchPoint(len / 2, 0.31f, (c.floor + 0.08f + dropped) / 2, ref i), new Vector3(len, dropped - c.floor - 0.08f + 0.02f, 0.62f), 0.05f, rot, 2);
             c.ctx.Collider(CouchPoint(len / 2, 0.31f, (c.floor + -0.08f) / 2, ref i), new Vector3(len, -0.08f - c.floor, 0.62f), yaw);
             // A 2.5 m couch gets round(2.27) = 2 cushions of 1.25 m. Max keeps at least one on a
             // short couch.
@@ -439,19 +439,19 @@ namespace BackroomsLevel0
             for (int s = 0; s < n; s++)
             {
                 float d = w * (s + 0.5f);
-                c.couch.SoftBox("home_sofa_rust", CouchPoint(d, 0.34f, dropped + 0.075f, ref i), new Vector3(w - PanelLift, CurbH, 0.56f), 0.06f, rot, CoverageLayer.Main);
-                c.couch.SoftBox("home_sofa_rust", CouchPoint(d, 0.13f, 0.13f, ref i), new Vector3(w - PanelLift, PlatH, 0.19f), 0.08f, lean, CoverageLayer.Main);
+                c.couch.SoftBox("home_sofa_rust", CouchPoint(d, 0.34f, dropped + 0.075f, ref i), new Vector3(w - PanelLift, CurbH, 0.56f), 0.06f, rot, 2);
+                c.couch.SoftBox("home_sofa_rust", CouchPoint(d, 0.13f, 0.13f, ref i), new Vector3(w - PanelLift, PlatH, 0.19f), 0.08f, lean, 2);
             }
             // backA extends the backrest behind a (negative along), and backB extends it past b.
-            if (backA > 0) c.couch.SoftBox("home_sofa_rust", CouchPoint(-backA / 2, 0.13f, 0.13f, ref i), new Vector3(backA, PlatH, 0.19f), 0.08f, lean, CoverageLayer.Main);
-            if (backB > 0) c.couch.SoftBox("home_sofa_rust", CouchPoint(len + backB / 2, 0.13f, 0.13f, ref i), new Vector3(backB, PlatH, 0.19f), 0.08f, lean, CoverageLayer.Main);
+            if (backA > 0) c.couch.SoftBox("home_sofa_rust", CouchPoint(-backA / 2, 0.13f, 0.13f, ref i), new Vector3(backA, PlatH, 0.19f), 0.08f, lean, 2);
+            if (backB > 0) c.couch.SoftBox("home_sofa_rust", CouchPoint(len + backB / 2, 0.13f, 0.13f, ref i), new Vector3(backB, PlatH, 0.19f), 0.08f, lean, 2);
             // The rail runs from -backA to len + backB, so it stays under any backrest that runs
             // past an end.
-            c.couch.SoftBox("home_sofa_charcoal", CouchPoint((len + backB - backA) / 2, 0.03f, 0.08f, ref i), new Vector3(len + backA + backB, BeamT, 0.06f), RareBaseboardChance, rot, CoverageLayer.Main);
+            c.couch.SoftBox("home_sofa_charcoal", CouchPoint((len + backB - backA) / 2, 0.03f, 0.08f, ref i), new Vector3(len + backA + backB, BeamT, 0.06f), RareBaseboardChance, rot, 2);
             // The arms are 0.18 wide and centred 0.09 in, so their outer faces sit on the couch
             // ends.
             foreach ((bool arm, float s) in new[] { (armAtA, 0.09F), (armAtB, len - 0.09F) })
-                if (arm) c.couch.SoftBox("home_sofa_rust", CouchPoint(s, 0.31f, (c.floor + 0.08f + -0.08f + 0.19f) / 2, ref i), new Vector3(0.18F, 0.11f - c.floor - 0.08f, 0.64f), 0.08f, rot, CoverageLayer.Main);
+                if (arm) c.couch.SoftBox("home_sofa_rust", CouchPoint(s, 0.31f, (c.floor + 0.08f + -0.08f + 0.19f) / 2, ref i), new Vector3(0.18F, 0.11f - c.floor - 0.08f, 0.64f), 0.08f, rot, 2);
         }
 
         private static Vector3 CouchPoint(float s, float d, float y, ref CouchFrame frame) { return frame.a + frame.along * s + frame.inward * d + Vector3.up * y; }
