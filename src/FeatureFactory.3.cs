@@ -260,7 +260,7 @@ namespace BackroomsLevel0
 
         static bool DoorPlate(TileBuildContext ctx, WallPlan plan, TileSize size)
         {
-            return DoorSwitch(ctx, plan, true, 2);
+            return ClosetDoor(ctx, plan, true, 2);
         }
 
         #endregion
