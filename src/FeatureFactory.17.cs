@@ -23,7 +23,7 @@ internal static void OfficeDoorLook(TileBuildContext ctx, System.Func<string, Me
         case 0:
             WallPlan.Piece(M(ctx.Biome.TrimKey), f, a, b, 0f, h, 0f, d);
             FaceQuad(M("office_door"), f, a, b, 0f, h, d + 0.002f, unitUv: true);
-            TrimBuilder.Frame(M(ctx.Biome.TrimKey), f, sc, w, 0f, h, fake: false, 0.006f);
+            TrimBuilder.Frame(M(ctx.Biome.TrimKey), f, sc, w, 0f, h, window: false, 0.006f);
             FakeDoorHandle(ctx, metal, f, b - 0.15f, 1.27f, d);
             // Variant 1 is chosen when Chance(0.6f) fails.
             bool furred = !ctx.Chance(0.6f);
@@ -44,7 +44,7 @@ internal static void OfficeDoorLook(TileBuildContext ctx, System.Func<string, Me
             FakeDoorHandle(ctx, metal, f, b - 0.15f, 1.27f, d);
             foreach (float hz in new float[3] { 0.35f, h * 0.5f, h - 0.35f })
             {
-                metal.Tube(f.Point(a + 0.01f, d, hz - 0.08f), f.Point(a + 0.01f, d, hz + 0.08f), 0.012f, 8, capped: true);
+                metal.Tube(f.Point(a + 0.01f, d, hz - 0.08f), f.Point(a + 0.01f, d, hz + 0.08f), 0.012f, 8, caps: true);
             }
             break;
         case 2:
@@ -52,7 +52,7 @@ internal static void OfficeDoorLook(TileBuildContext ctx, System.Func<string, Me
             WallPlan.Piece(M("off_door_oak"), f, sc + 0.008f, b, 0f, h, 0f, d);
             // Dark strip fills the 16 mm gap between the two leaves, set 15 mm back.
             WallPlan.Piece(M("off_door_steel_dark"), f, sc - 0.008f, sc + 0.008f, 0f, h, 0f, d - 0.015f);
-            TrimBuilder.Frame(M(ctx.Biome.TrimKey), f, sc, w, 0f, h, fake: false, 0.006f);
+            TrimBuilder.Frame(M(ctx.Biome.TrimKey), f, sc, w, 0f, h, window: false, 0.006f);
             DoorPullBar(metal, f, sc - 0.1f, 0.9f, 1.75f, 0.06f, 0.017f, d);
             DoorPullBar(metal, f, sc + 0.1f, 0.9f, 1.75f, 0.06f, 0.017f, d);
             WallPlan.Piece(M("off_alu"), f, a + 0.04f, sc - 0.04f, 0.03f, 0.28f, d, d + 0.004f);
@@ -145,8 +145,8 @@ internal static void OfficeDoorLook(TileBuildContext ctx, System.Func<string, Me
             }
             for (float z2 = (0f - hd) + 6f; z2 < hd - 3f; z2 += 9f)
             {
-                ctx.Mesh("home_trim").Cylinder(new Vector3(0.9f, H - 0.045f, z2), 0.075f, 0.045f, 18, capEnds: false, capBottom: true, 1f);
-                ctx.Mesh("off_fire_red").Cylinder(new Vector3(0.94f, H - 0.05f, z2), 0.007f, 0.006f, 6, capEnds: false, capBottom: true, 1f);
+                ctx.Mesh("home_trim").Cylinder(new Vector3(0.9f, H - 0.045f, z2), 0.075f, 0.045f, 18, topCap: false, bottomCap: true, 1f);
+                ctx.Mesh("off_fire_red").Cylinder(new Vector3(0.94f, H - 0.05f, z2), 0.007f, 0.006f, 6, topCap: false, bottomCap: true, 1f);
             }
             foreach (WallFace face2 in plan.Faces)
             {
@@ -187,10 +187,10 @@ internal static void OfficeDoorLook(TileBuildContext ctx, System.Func<string, Me
             float back = hd - 2.7f;
             ctx.Mesh("off_ceramic").FlatRect(-hw, back, depth, hd, 0.006f, faceUp: true, uvScale: 1.8f);
             MeshBuilder seam = ctx.Mesh("off_alu");
-            seam.SolidBox(new Vector3(depth + 0.025f, 0.006f, (back + hd) / 2f), new Vector3(0.05f, 0.012f, hd - back), 0f, 1f, capped: true, wide: false);
+            seam.SolidBox(new Vector3(depth + 0.025f, 0.006f, (back + hd) / 2f), new Vector3(0.05f, 0.012f, hd - back), 0f, 1f, top: true, bottom: false);
             // Seam along the inner z edge, centred at (-hw+depth)/2. With hw=6 it runs from
             // x=-6.025 to 2.425, meeting the strip above at the corner.
-            seam.SolidBox(new Vector3((0f - hw + depth) / 2f, 0.006f, back - 0.025f), new Vector3(depth + hw + 0.05f, 0.012f, 0.05f), 0f, 1f, capped: true, wide: false);
+            seam.SolidBox(new Vector3((0f - hw + depth) / 2f, 0.006f, back - 0.025f), new Vector3(depth + hw + 0.05f, 0.012f, 0.05f), 0f, 1f, top: true, bottom: false);
             WallFace south = FaceFacing(plan, Vector3.back);
             if (south != null)
             {
@@ -392,19 +392,19 @@ internal static void OfficeDoorLook(TileBuildContext ctx, System.Func<string, Me
             MeshBuilder dark = ctx.Mesh("furn_metal_black");
             // Box size is (along wall, height, depth). Centre 0.4 up and 0.16 out gives 0.06–0.74
             // high and 0–0.32 out from the wall.
-            body.SolidBox(wall.Point(sc, 0.16f, 0.4f), new Vector3(len, 0.68f, 0.32f), yaw, 1f, capped: true, wide: false);
-            dark.SolidBox(wall.Point(sc, 0.14f, 0.03f), new Vector3(len - 0.04f, 0.06f, 0.28f), yaw, 1f, capped: false, wide: false);
-            dark.SolidBox(wall.Point(sc, 0.176f, 0.741f), new Vector3(len - 0.16f, 0.002f, 0.192f), yaw, 1f, capped: true, wide: false);
+            body.SolidBox(wall.Point(sc, 0.16f, 0.4f), new Vector3(len, 0.68f, 0.32f), yaw, 1f, top: true, bottom: false);
+            dark.SolidBox(wall.Point(sc, 0.14f, 0.03f), new Vector3(len - 0.04f, 0.06f, 0.28f), yaw, 1f, top: false, bottom: false);
+            dark.SolidBox(wall.Point(sc, 0.176f, 0.741f), new Vector3(len - 0.16f, 0.002f, 0.192f), yaw, 1f, top: true, bottom: false);
             // Grille slats every 0.045 inside ±(len/2−0.12). For len 1.5 that is roughly 29 slats.
             for (float gx = (0f - len) / 2f + 0.12f; gx <= len / 2f - 0.12f; gx += 0.045f)
             {
-                body.SolidBox(wall.Point(sc + gx, 0.176f, 0.744f), new Vector3(0.018f, 0.006f, 0.192f), yaw, 1f, capped: true, wide: false);
+                body.SolidBox(wall.Point(sc + gx, 0.176f, 0.744f), new Vector3(0.018f, 0.006f, 0.192f), yaw, 1f, top: true, bottom: false);
             }
             float rfx = sc - len / 2f + 0.22f;
-            body.SolidBox(wall.Point(rfx, 0.323f, 0.37f), new Vector3(0.3f, 0.36f, 0.006f), yaw, 1f, capped: false, wide: false);
+            body.SolidBox(wall.Point(rfx, 0.323f, 0.37f), new Vector3(0.3f, 0.36f, 0.006f), yaw, 1f, top: false, bottom: false);
             foreach (float hy in new float[2] { 0.22f, 0.52f })
             {
-                dark.SolidBox(wall.Point(rfx, 0.324f, hy), new Vector3(0.012f, 0.012f, 0.003f), yaw, 1f, capped: false, wide: false);
+                dark.SolidBox(wall.Point(rfx, 0.324f, hy), new Vector3(0.012f, 0.012f, 0.003f), yaw, 1f, top: false, bottom: false);
             }
             // Collider reaches the floor (0.37 ± 0.37), so it covers the dark plinth too.
             ctx.Collider(wall.Point(sc, 0.16f, 0.37f), new Vector3(len, 0.74f, 0.32f), yaw);
@@ -419,8 +419,8 @@ internal static void OfficeDoorLook(TileBuildContext ctx, System.Func<string, Me
             MeshBuilder red = ctx.Mesh("off_fire_red");
             MeshBuilder metal = ctx.Mesh("furn_metal_black");
             MeshBuilder label = ctx.Mesh("home_trim");
-            metal.SolidBox(wall.Point(sc, 0.012f, 1.52f), new Vector3(0.05f, 0.12f, 0.024f), yaw, 1f, capped: true, wide: true);
-            metal.SolidBox(wall.Point(sc, 0.05f, 1.48f), new Vector3(0.03f, 0.02f, 0.07f), yaw, 1f, capped: true, wide: true);
+            metal.SolidBox(wall.Point(sc, 0.012f, 1.52f), new Vector3(0.05f, 0.12f, 0.024f), yaw, 1f, top: true, bottom: true);
+            metal.SolidBox(wall.Point(sc, 0.05f, 1.48f), new Vector3(0.03f, 0.02f, 0.07f), yaw, 1f, top: true, bottom: true);
             Vector3 o = wall.Point(sc, 0.085f, 0.9f);
             // Profile is 0.074 at its widest and 0.57 tall. With o 0.085 off the wall, the body
             // clears the wall by about 0.011.
@@ -434,21 +434,21 @@ internal static void OfficeDoorLook(TileBuildContext ctx, System.Func<string, Me
                     new Vector2(0.026f, 0.56f),
                     new Vector2(0.001f, 0.57f)
             }, 16, 0f);
-            metal.Cylinder(o + Vector3.up * 0.56f, 0.02f, 0.05f, 8, capEnds: true, capBottom: false, 1f);
-            metal.SolidBox(o + Vector3.up * 0.63f, new Vector3(0.12f, 0.02f, 0.028f), yaw, 1f, capped: true, wide: true);
+            metal.Cylinder(o + Vector3.up * 0.56f, 0.02f, 0.05f, 8, topCap: true, bottomCap: false, 1f);
+            metal.SolidBox(o + Vector3.up * 0.63f, new Vector3(0.12f, 0.02f, 0.028f), yaw, 1f, top: true, bottom: true);
             metal.SweepTube(new List<Vector3>
             {
                     o + Vector3.up * 0.6f + wall.A * 0.03f,
                     o + Vector3.up * 0.58f + wall.A * 0.1f,
                     o + Vector3.up * 0.32f + wall.A * 0.1f,
                     o + Vector3.up * 0.26f + wall.A * 0.07f
-            }, 0.011f, 6, capped: false, end: true);
-            label.SolidBox(o + Vector3.up * 0.27f + wall.N * 0.072f, new Vector3(0.09f, 0.12f, 0.004f), yaw, 1f, capped: false, wide: false);
+            }, 0.011f, 6, capStart: false, cap: true);
+            label.SolidBox(o + Vector3.up * 0.27f + wall.N * 0.072f, new Vector3(0.09f, 0.12f, 0.004f), yaw, 1f, top: false, bottom: false);
             const float rule = 2.15f;
-            red.SolidBox(wall.Point(sc, 0.004f, rule), new Vector3(0.2f, 0.28f, 0.008f), yaw, 1f, capped: true, wide: true);
-            label.SolidBox(wall.Point(sc, 0.0085f, rule + 0.06f), new Vector3(0.05f, 0.09f, 0.002f), yaw, 1f, capped: false, wide: false);
-            label.SolidBox(wall.Point(sc, 0.0085f, rule - 0.05f), new Vector3(0.02f, 0.07f, 0.002f), yaw, 1f, capped: false, wide: false);
-            label.SolidBox(wall.Point(sc, 0.0085f, rule - 0.095f), new Vector3(0.07f, 0.02f, 0.002f), yaw, 1f, capped: false, wide: false);
+            red.SolidBox(wall.Point(sc, 0.004f, rule), new Vector3(0.2f, 0.28f, 0.008f), yaw, 1f, top: true, bottom: true);
+            label.SolidBox(wall.Point(sc, 0.0085f, rule + 0.06f), new Vector3(0.05f, 0.09f, 0.002f), yaw, 1f, top: false, bottom: false);
+            label.SolidBox(wall.Point(sc, 0.0085f, rule - 0.05f), new Vector3(0.02f, 0.07f, 0.002f), yaw, 1f, top: false, bottom: false);
+            label.SolidBox(wall.Point(sc, 0.0085f, rule - 0.095f), new Vector3(0.07f, 0.02f, 0.002f), yaw, 1f, top: false, bottom: false);
             // SoundClear is raised only around this one collider and reset straight after, so
             // other colliders keep the default.
             ctx.SoundClear = true;
@@ -468,20 +468,20 @@ internal static void OfficeDoorLook(TileBuildContext ctx, System.Func<string, Me
             float H = ctx.H;
             MeshBuilder trim = ctx.Mesh("home_trim");
             MeshBuilder dark = ctx.Mesh("furn_metal_black");
-            trim.Cylinder(new Vector3(x, PanelLift, z), 0.075f, H - 0.04f, 16, capEnds: false, capBottom: false, 1f);
-            trim.SolidBox(new Vector3(x, 0.01f, z), new Vector3(0.28f, 0.02f, 0.28f), 0f, 1f, capped: true, wide: false);
-            trim.SolidBox(new Vector3(x, H - 0.012f, z), new Vector3(0.24f, 0.024f, 0.24f), 0f, 1f, capped: false, wide: true);
+            trim.Cylinder(new Vector3(x, PanelLift, z), 0.075f, H - 0.04f, 16, topCap: false, bottomCap: false, 1f);
+            trim.SolidBox(new Vector3(x, 0.01f, z), new Vector3(0.28f, 0.02f, 0.28f), 0f, 1f, top: true, bottom: false);
+            trim.SolidBox(new Vector3(x, H - 0.012f, z), new Vector3(0.24f, 0.024f, 0.24f), 0f, 1f, top: false, bottom: true);
             foreach (float cx2 in new float[2] { -0.1f, 0.1f })
             {
                 foreach (float cz in new float[2] { -0.1f, 0.1f })
                 {
-                    dark.Cylinder(new Vector3(x + cx2, PanelLift, z + cz), 0.012f, 0.018f, 6, capEnds: true, capBottom: false, 1f);
+                    dark.Cylinder(new Vector3(x + cx2, PanelLift, z + cz), 0.012f, 0.018f, 6, topCap: true, bottomCap: false, 1f);
                 }
             }
-            trim.SolidBox(new Vector3(x, 0.42f, z - 0.075f - 0.03f), new Vector3(0.09f, 0.14f, 0.06f), 0f, 1f, capped: true, wide: true);
-            dark.SolidBox(new Vector3(x, 0.44f, z - 0.075f - 0.061f), new Vector3(0.03f, 0.04f, 0.003f), 0f, 1f, capped: false, wide: false);
-            dark.SolidBox(new Vector3(x, 0.39f, z - 0.075f - 0.061f), new Vector3(0.03f, 0.04f, 0.003f), 0f, 1f, capped: false, wide: false);
-            trim.Tube(new Vector3(x, 0.49f, z - 0.105f), new Vector3(x, H - 0.02f, z - 0.105f), 0.01f, 6, capped: true);
+            trim.SolidBox(new Vector3(x, 0.42f, z - 0.075f - 0.03f), new Vector3(0.09f, 0.14f, 0.06f), 0f, 1f, top: true, bottom: true);
+            dark.SolidBox(new Vector3(x, 0.44f, z - 0.075f - 0.061f), new Vector3(0.03f, 0.04f, 0.003f), 0f, 1f, top: false, bottom: false);
+            dark.SolidBox(new Vector3(x, 0.39f, z - 0.075f - 0.061f), new Vector3(0.03f, 0.04f, 0.003f), 0f, 1f, top: false, bottom: false);
+            trim.Tube(new Vector3(x, 0.49f, z - 0.105f), new Vector3(x, H - 0.02f, z - 0.105f), 0.01f, 6, caps: true);
             // Collider is 0.18 square, narrower than the 0.6 grid mark.
             ctx.Collider(new Vector3(x, H / 2f, z), new Vector3(0.18f, H, 0.18f));
             ctx.Grid.Mark(rect);
@@ -508,31 +508,31 @@ internal static void OfficeDoorLook(TileBuildContext ctx, System.Func<string, Me
                     MeshBuilder body = ctx.Mesh("off_cabinet_grey");
                     MeshBuilder dark = ctx.Mesh("furn_metal_black");
                     MeshBuilder label = ctx.Mesh("home_trim");
-                    body.SolidBox(w.Point(cu, 0.065f, 1.88f), new Vector3(0.744f, 1.26f, 0.13f), yaw, 1f, capped: true, wide: true);
-                    dark.SolidBox(w.Point(cu, 0.131f, 1.88f), new Vector3(0.744f - 0.08f, 0.004f, 0.002f) + Vector3.up * 0f, yaw, 1f, capped: false, wide: false);
-                    dark.SolidBox(w.Point(cu - 0.372f + 0.04f, 0.132f, 1.88f), new Vector3(0.004f, 1.18f, 0.002f), yaw, 1f, capped: false, wide: false);
-                    dark.SolidBox(w.Point(cu + 0.372f - 0.08f, 0.14199999f, 1.88f + 0.063f), new Vector3(0.03f, 0.09f, 0.02f), yaw, 1f, capped: true, wide: true);
-                    label.SolidBox(w.Point(cu, 0.132f, 1.88f + 0.51f), new Vector3(0.16f, 0.06f, 0.002f), yaw, 1f, capped: false, wide: false);
+                    body.SolidBox(w.Point(cu, 0.065f, 1.88f), new Vector3(0.744f, 1.26f, 0.13f), yaw, 1f, top: true, bottom: true);
+                    dark.SolidBox(w.Point(cu, 0.131f, 1.88f), new Vector3(0.744f - 0.08f, 0.004f, 0.002f) + Vector3.up * 0f, yaw, 1f, top: false, bottom: false);
+                    dark.SolidBox(w.Point(cu - 0.372f + 0.04f, 0.132f, 1.88f), new Vector3(0.004f, 1.18f, 0.002f), yaw, 1f, top: false, bottom: false);
+                    dark.SolidBox(w.Point(cu + 0.372f - 0.08f, 0.14199999f, 1.88f + 0.063f), new Vector3(0.03f, 0.09f, 0.02f), yaw, 1f, top: true, bottom: true);
+                    label.SolidBox(w.Point(cu, 0.132f, 1.88f + 0.51f), new Vector3(0.16f, 0.06f, 0.002f), yaw, 1f, top: false, bottom: false);
                     const float riserTop = 2.51f;
                     foreach (float rz in new float[3] { -0.16f, 0f, 0.16f })
                     {
                         Vector3 p = w.Point(cu + rz * 1.2f, 0.05f, riserTop);
                         Vector3 q = w.Point(cu + rz * 1.2f, 0.05f, H);
-                        body.Tube(p, q, 0.019f, 10, capped: false);
+                        body.Tube(p, q, 0.019f, 10, caps: false);
                         // Couplings every 1.1 m from 3.41 up, stopping 0.2 below the ceiling. H=4
                         // gives one, and H=3.5 or less gives none.
                         for (float vz = riserTop + 0.9f; vz < H - 0.2f; vz += 1.1f)
                         {
-                            body.Cylinder(w.Point(cu + rz * 1.2f, 0.05f, vz), 0.024f, 0.06f, 10, capEnds: true, capBottom: true, 1f);
+                            body.Cylinder(w.Point(cu + rz * 1.2f, 0.05f, vz), 0.024f, 0.06f, 10, topCap: true, bottomCap: true, 1f);
                         }
-                        body.Cylinder(w.Point(cu + rz * 1.2f, 0.05f, riserTop), 0.028f, 0.03f, 10, capEnds: true, capBottom: false, 1f);
+                        body.Cylinder(w.Point(cu + rz * 1.2f, 0.05f, riserTop), 0.028f, 0.03f, 10, topCap: true, bottomCap: false, 1f);
                     }
                     float bx = u + barX - 0.18f;
-                    body.SolidBox(w.Point(bx, 0.05f, 2.4f), new Vector3(0.16f, 0.16f, 0.1f), yaw, 1f, capped: true, wide: true);
-                    body.Tube(w.Point(bx, 0.045f, 2.48f), w.Point(bx, 0.045f, H), 0.014f, 8, capped: false);
-                    body.Tube(w.Point(bx, 0.045f, 2.32f), w.Point(bx, 0.045f, 1.4f), 0.014f, 8, capped: false);
-                    body.SolidBox(w.Point(bx, 0.05f, 1.33f), new Vector3(0.09f, 0.14f, 0.06f), yaw, 1f, capped: true, wide: true);
-                    label.SolidBox(w.Point(bx, 0.082f, 1.33f), new Vector3(0.07f, 0.11f, 0.004f), yaw, 1f, capped: false, wide: false);
+                    body.SolidBox(w.Point(bx, 0.05f, 2.4f), new Vector3(0.16f, 0.16f, 0.1f), yaw, 1f, top: true, bottom: true);
+                    body.Tube(w.Point(bx, 0.045f, 2.48f), w.Point(bx, 0.045f, H), 0.014f, 8, caps: false);
+                    body.Tube(w.Point(bx, 0.045f, 2.32f), w.Point(bx, 0.045f, 1.4f), 0.014f, 8, caps: false);
+                    body.SolidBox(w.Point(bx, 0.05f, 1.33f), new Vector3(0.09f, 0.14f, 0.06f), yaw, 1f, top: true, bottom: true);
+                    label.SolidBox(w.Point(bx, 0.082f, 1.33f), new Vector3(0.07f, 0.11f, 0.004f), yaw, 1f, top: false, bottom: false);
                     ctx.Collider(w.Point(cu, 0.065f, 1.88f), new Vector3(0.744f, 1.26f, 0.13f), yaw);
                     // Claims full height so nothing is stacked above the risers.
                     plan.ClaimWall(w, u, u + barX, 0f, H);

@@ -38,7 +38,7 @@ namespace BackroomsLevel0
                 path.Add(spawn + new Vector3(Mathf.Cos(a0 + a) * rr, 0.012f + (i % 16 == 0 ? 0.006f : 0f),
                     Mathf.Sin(a0 + a) * rr));
             }
-            ctx.Mesh("furn_rubber").SweepTube(path, 0.011f, 6, loop: false, defer: false);
+            ctx.Mesh("furn_rubber").SweepTube(path, 0.011f, 6, capStart: false, cap: false);
             return true;
         }
 

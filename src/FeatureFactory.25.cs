@@ -60,12 +60,12 @@ namespace BackroomsLevel0
             {
                 SunWindows(ctx, plan);
                 // navigation probes: one on the platform, one outside each door
-                ctx.Child("BR_NavProbe_In", new Vector3(PlatX, TbSlab, 0f), null, radius: 0);
+                ctx.Child("BR_NavProbe_In", new Vector3(PlatX, TbSlab, 0f), null, layer: 0);
                 // The counter keeps probe names unique when two doors share a side.
                 int sd = 0;
                 foreach (var d in ctx.Spec.Doors)
                     ctx.Child($"BR_NavProbe_Door{sd++}_{d.Side}",
-                        TileFactory.SlotPoint(ctx.Spec, d) + TileFactory.Outward(d.Side) * 1.6f + Vector3.up * TbSlab, null, radius: 0);
+                        TileFactory.SlotPoint(ctx.Spec, d) + TileFactory.Outward(d.Side) * 1.6f + Vector3.up * TbSlab, null, layer: 0);
             }
             // Gutters are dressed in every tile, tagged or not.
             foreach (var h in ctx.Spec.Holes)
@@ -124,7 +124,7 @@ namespace BackroomsLevel0
         private static void WallDecal(TileBuildContext ctx, Vector3 at, Vector3 n,
             float w, float h, int v, float fade, float turn = 0f)
         {
-            var go = ctx.Child(GrimePrefix + v, at + n * 0.05f, null, radius: 0);
+            var go = ctx.Child(GrimePrefix + v, at + n * 0.05f, null, layer: 0);
             go.transform.localRotation = Quaternion.LookRotation(-n, Vector3.up) * Quaternion.Euler(0f, 0f, turn);
             // The z scale carries fade.
             go.transform.localScale = new Vector3(w * (ctx.Chance(0.5f) ? 1f : -1f), h, fade);
@@ -132,7 +132,7 @@ namespace BackroomsLevel0
         // FloorDecal: lying flat on the floor, spun to a random angle in the plane
         private static void FloorDecal(TileBuildContext ctx, Vector3 at, float w, float h, int v, float fade)
         {
-            var go = ctx.Child(GrimePrefix + v, at + Vector3.up * 0.05f, null, radius: 0);
+            var go = ctx.Child(GrimePrefix + v, at + Vector3.up * 0.05f, null, layer: 0);
             // Forward points down into the floor and the random horizontal up vector sets the
             // spin. That vector is always perpendicular to down, so the rotation is well defined.
             go.transform.localRotation = Quaternion.LookRotation(Vector3.down,

@@ -48,16 +48,16 @@ namespace BackroomsLevel0
             ceil.Quad(new Vector3(hx, step, -hz), new Vector3(hx, off, -hz), new Vector3(hx, off, hz), new Vector3(hx, step, hz),
                       Vector3.right, Vector2.zero, new Vector2(0f, u), new Vector2(2f * hz / uv, u), new Vector2(2f * hz / uv, 0f));
             //  7 cm strips along the top of the drop, then 6 cm strips along its lower edge.
-            trim.SolidBox(new Vector3(0f, off - ThermoD, -rz + ThermoD), new Vector3(2f * rx, 0.07f, 0.07f), 0f, 1f, isTrim: false);
-            trim.SolidBox(new Vector3(0f, off - ThermoD, rz - ThermoD), new Vector3(2f * rx, 0.07f, 0.07f), 0f, 1f, isTrim: false);
-            trim.SolidBox(new Vector3(-rx + ThermoD, off - ThermoD, 0f), new Vector3(0.07f, 0.07f, 2f * rz - CurbT), 0f, 1f, isTrim: false);
-            trim.SolidBox(new Vector3(rx - ThermoD, off - ThermoD, 0f), new Vector3(0.07f, 0.07f, 2f * rz - CurbT), 0f, 1f, isTrim: false);
+            trim.SolidBox(new Vector3(0f, off - ThermoD, -rz + ThermoD), new Vector3(2f * rx, 0.07f, 0.07f), 0f, 1f, top: false);
+            trim.SolidBox(new Vector3(0f, off - ThermoD, rz - ThermoD), new Vector3(2f * rx, 0.07f, 0.07f), 0f, 1f, top: false);
+            trim.SolidBox(new Vector3(-rx + ThermoD, off - ThermoD, 0f), new Vector3(0.07f, 0.07f, 2f * rz - CurbT), 0f, 1f, top: false);
+            trim.SolidBox(new Vector3(rx - ThermoD, off - ThermoD, 0f), new Vector3(0.07f, 0.07f, 2f * rz - CurbT), 0f, 1f, top: false);
             // The front and back lower strips run 3 cm past each end, out to the side strips'
             // centre lines.
-            trim.SolidBox(new Vector3(0f, step - 0.03f, -rz - 0.03f), new Vector3(2f * rx + 0.06f, 0.06f, 0.06f), 0f, 1f, isTrim: false);
-            trim.SolidBox(new Vector3(0f, step - 0.03f, rz + 0.03f), new Vector3(2f * rx + 0.06f, 0.06f, 0.06f), 0f, 1f, isTrim: false);
-            trim.SolidBox(new Vector3(-rx - 0.03f, step - 0.03f, 0f), new Vector3(0.06f, 0.06f, 2f * rz), 0f, 1f, isTrim: false);
-            trim.SolidBox(new Vector3(rx + 0.03f, step - 0.03f, 0f), new Vector3(0.06f, 0.06f, 2f * rz), 0f, 1f, isTrim: false);
+            trim.SolidBox(new Vector3(0f, step - 0.03f, -rz - 0.03f), new Vector3(2f * rx + 0.06f, 0.06f, 0.06f), 0f, 1f, top: false);
+            trim.SolidBox(new Vector3(0f, step - 0.03f, rz + 0.03f), new Vector3(2f * rx + 0.06f, 0.06f, 0.06f), 0f, 1f, top: false);
+            trim.SolidBox(new Vector3(-rx - 0.03f, step - 0.03f, 0f), new Vector3(0.06f, 0.06f, 2f * rz), 0f, 1f, top: false);
+            trim.SolidBox(new Vector3(rx + 0.03f, step - 0.03f, 0f), new Vector3(0.06f, 0.06f, 2f * rz), 0f, 1f, top: false);
         }
 
         /// <summary>Sunlit windows in the longest perimeter wall facing −X: the wall is
@@ -480,7 +480,7 @@ namespace BackroomsLevel0
         {
             // The filled top sits flush with the room floor (y = 0) and uses the room's floor
             // print rather than the pool's.
-            ctx.Mesh(ctx.FloorKey).FlatRect(q.xMin, q.yMin, q.xMax, q.yMax, 0f, first: true, uv: 2f);
+            ctx.Mesh(ctx.FloorKey).FlatRect(q.xMin, q.yMin, q.xMax, q.yMax, 0f, faceUp: true, uvScale: 2f);
             Vector3 c = new Vector3(q.center.x, -depth / 2f, q.center.y), sz = new Vector3(q.width, depth, q.height);
             ctx.Mesh(PoolWallKey(ctx)).BoxSides(c, sz, PoolTiled ? PoolUv : ctx.WallV, PoolTiled ? PoolUv : 2.0f);
             TileFactory.SafeTag(ctx.Collider(c + Vector3.up * 0f, sz, 0, null).gameObject, ctx.Biome.FloorTag);

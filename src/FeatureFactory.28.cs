@@ -24,7 +24,7 @@ internal static partial class FeatureFactory
             float z = ArcZ0 + cOlna * 4f;
             var center = new Vector3(2f, h * 0.5f, z);
             var size2 = new Vector3(0.55f, h, 0.55f);
-            trim.SolidBox(center, size2, 0f, 1f, sides: false, top: false);
+            trim.SolidBox(center, size2, 0f, 1f, top: false, bottom: false);
             ctx.Collider(center, size2, 0f);
             // Each column keeps a 1.15 square free of ceiling panels, 0.3 wider than the column.
             ctx.NoPanelZones.Add(OccupancyGrid.RectFromCenter(2f, z, 0.575f * 2f, 0.575f * 2f));
@@ -46,7 +46,7 @@ internal static partial class FeatureFactory
                 Mathf.Abs(zb - zc) >= 0.75f
                     ? BeamY0
                     : BeamY0 + 0.12f + Mathf.Sqrt(0.25f * 2.25f - (zb - zc) * (zb - zc));
-            Geo.Slab(ctx, plaster, new Vector3(2f, 0, zq), new Vector3(2f, 0, zy), 0.22f, 0f, 0.725f * 2f, 0.725f * 2f, sunPanels: true, panelTiles: 4f);
+            Geo.Slab(ctx, plaster, new Vector3(2f, 0, zq), new Vector3(2f, 0, zy), 0.22f, 0f, 0.725f * 2f, 0.725f * 2f, collide: true, vScale: 4f);
             // Cut points are zq, the arch start, 19 steps of 1.5 / 20 = 0.075, the arch end and
             // zy. These 23 points give 22 strips: strips 2 to 21 follow the arch and strips 1 and
             // 22 are flat. This needs the 1.5 arch to fit inside the 3.45 between column faces.
@@ -124,13 +124,13 @@ internal static partial class FeatureFactory
         }
         float hw = ctx.HalfW, hd = ctx.HalfD;
         FurnitureFactory.PlaceFixed(ctx, TrashBin(ctx), new Vector2(-hw + 1.1f, ctx.Range(-hd + 6f, hd - 6f)),
-            ctx.Range(0f, 360f), autoClose: 0f, bound: true);
+            ctx.Range(0f, 360f), baseY: 0f, rescale: true);
         FurnitureFactory.PlaceFixed(ctx, WoodChair(ctx), new Vector2(-hw + 1.0f, ctx.Range(-hd + 3f, -4f)),
-            90f + ctx.Range(-15f, 15f), autoClose: 0f, bound: true);
+            90f + ctx.Range(-15f, 15f), baseY: 0f, rescale: true);
         if (ctx.Chance(GreatRoomFurred))
         {
             FurnitureFactory.PlaceFixed(ctx, WoodChair(ctx), new Vector2(4.2f, ctx.Range(-8f, 8f)),
-                ctx.Range(0f, 360f), autoClose: 0f, bound: true);
+                ctx.Range(0f, 360f), baseY: 0f, rescale: true);
         }
     }
 
@@ -181,7 +181,7 @@ internal static partial class FeatureFactory
         fp.Lathe("furn_rubber", new Vector3(0f, 0.64f, 0f),
             new[] { new Vector2(FeatureFactory.WallBand, 0f), new Vector2(0.255f, 0.06f), new Vector2(0.245f, 0.10f) }, 18, 0.004f);
         fp.Blob("furn_rubber", new Vector3(0f, 0.72f, 0f), new Vector3(0.22f, 0.06f, 0.22f),
-            seed: 61 + ctx.RangeInt(0, 50), wobble: 0.12f);
+            seed: 61 + ctx.RangeInt(0, 50), lumps: 0.12f);
         fp.Collide(new Vector3(0f, 0.38f, 0f), new Vector3(0.5f, 0.76f, 0.5f), 0f);
         return fp;
     }
@@ -193,14 +193,14 @@ internal static partial class FeatureFactory
         {
             foreach (float sz in new[] { -0.18f, 0.18f })
             {
-                fp.Rod(WoodKey, new Vector3(sx, 0, sz), new Vector3(sx, FeatureFactory.PlatH, sz), 0.016f, sides: 8, nodes: true);
+                fp.Rod(WoodKey, new Vector3(sx, 0, sz), new Vector3(sx, FeatureFactory.PlatH, sz), 0.016f, segments: 8, caps: true);
             }
         }
         fp.Top(WoodKey, new Vector3(0f, FeatureFactory.PlatH + 0.01f, 0f), new Vector3(0.42f, 0.03f, 0.42f), 0.006f);
         fp.Top("rohner_teal", new Vector3(0f, FeatureFactory.PlatH + 0.045f, 0.01f), new Vector3(0.38f, 0.04f, 0.36f), 0.012f);
         foreach (float sx in new[] { -0.18f, 0.18f })
         {
-            fp.Rod(WoodKey, new Vector3(sx, 0.46f, -0.18f), new Vector3(sx, 0.98f, -0.22f), 0.016f, sides: 8, nodes: true);
+            fp.Rod(WoodKey, new Vector3(sx, 0.46f, -0.18f), new Vector3(sx, 0.98f, -0.22f), 0.016f, segments: 8, caps: true);
         }
         foreach (float lift in new[] { 0.66f, 0.80f, 0.94f })
         {
@@ -326,7 +326,7 @@ internal static partial class FeatureFactory
                 float topY = Mathf.Min((count - i) * FeatureFactory.RiseH, rise);
                 float depth = FeatureFactory.CurbH + (i + 0.5f) * FeatureFactory.Tread;
                 ctx.Solid(ctx.WallKey, f.Point(center, depth, topY * 0.5f),
-                    new Vector3(w, topY, FeatureFactory.Tread), yaw, solid: true);
+                    new Vector3(w, topY, FeatureFactory.Tread), yaw, collider: true);
             }
             // The void box sits above the roof, 0.55 out from the wall over the tallest step.
             ctx.Mesh(FeatureFactory.VoidKey).SolidBox(
@@ -376,15 +376,15 @@ internal static partial class FeatureFactory
                 return true;
             }
             (string glass, string colorKey, string trimKey, Vector3 vault, float specular) = FakeDoorStyle(ctx);
-            ctx.Mesh(colorKey).SolidBox(leafPos, leafSize, yaw, 1f, sides: true, top: false);
+            ctx.Mesh(colorKey).SolidBox(leafPos, leafSize, yaw, 1f, top: true, bottom: false);
             // The glass sits at 0.052, just in front of the leaf face at 0.05.
             FaceQuad(ctx.Mesh(glass), f, center - 0.75f, center + 0.75f, 0f, 3.2f, 0.052f,
                 unitUv: true);
             ctx.Collider(leafPos, leafSize, yaw);
             if (!NoTrim(ctx))
             {
-                TrimBuilder.Frame(ctx.Mesh(ctx.Biome.TrimKey), f, center, 1.5f, 0f, 3.2f, trimEach: false,
-                    trimU: 0.006f);
+                TrimBuilder.Frame(ctx.Mesh(ctx.Biome.TrimKey), f, center, 1.5f, 0f, 3.2f, window: false,
+                    lip: 0.006f);
             }
             if (ctx.Biome.Id == "OFF")
             {

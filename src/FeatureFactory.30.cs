@@ -47,7 +47,7 @@ namespace BackroomsLevel0
             SyncBreaker(ctx, new Vector3(SyncWall, 0, -3.4f), Vector3.left);
             foreach (float x in new[] { 5.9f, 7.55f }) SyncProp(ctx, "Container", new Vector2(x, -5f), new Vector2(0, 1), 1.5f, 0.95f, 1.5f);
             RackRow(ctx, new Vector2(-ceil, 5f), new Vector2(0, -1));
-            foreach (var x in new[] { -5.6f, -6.25f }) FurnitureFactory.PlaceFixed(ctx, SyncPieces.Pedestal(ctx), new Vector2(x, -4.58f));
+            foreach (var x in new[] { -5.6f, -6.25f }) FurnitureFactory.PlaceFixed(ctx, SyncPieces.Pedestal(ctx), new Vector2(x, -4.58f), 0f);
             FurnitureFactory.PlaceFixed(ctx, StoragePieces.CardboardStack(ctx, 3), new Vector2(-7.6f, -4.5f), ctx.Range(-8, 8));
             FurnitureFactory.PlaceFixed(ctx, StoragePieces.CardboardStack(ctx, 1), new Vector2(-8.3f, -4.45f), ctx.Range(FireRoomOpeningW, 30f));
             PingLever(ctx, new Vector3(-8.844999f, 0, -2.9f), Vector3.right);
@@ -105,10 +105,10 @@ namespace BackroomsLevel0
                 // The box size is swapped on x-facing walls so its 1.76 m length runs along the
                 // wall.
                 var cabinet = ctx.Mesh("async_cabinet_dark"); cabinet.SolidBox(p - nn * 0.015f, Mathf.Abs(along.x) > .5f ? new Vector3(1.76f, 0.38f, .03f) : new Vector3(.03f, .38f, 1.76f), 0, 1, true, true);
-                var off = ctx.Child("Sign" + index++, context: signs);
+                var off = ctx.Child("Sign" + index++, parent: signs);
                 foreach (var k in new[] { 'A', 'B', 'C' })
                 {
-                    var st = ctx.Child(k.ToString(), context: off);
+                    var st = ctx.Child(k.ToString(), parent: off);
                     // The quad sits 2 mm in front of the cabinet, whose front face lies exactly at
                     // p, so the two do not z-fight. up runs horizontally along the wall.
                     var prism = new MeshBuilder(); Vector3 center = p + nn * .002f, up = Vector3.Cross(Vector3.up, -nn);
@@ -117,7 +117,7 @@ namespace BackroomsLevel0
                     prism.Quad(center - up * L0SoffitDrop - Vector3.up * 0.16f, center - up * L0SoffitDrop + Vector3.up * 0.16f,
                                center + up * L0SoffitDrop + Vector3.up * 0.16f, center + up * L0SoffitDrop - Vector3.up * 0.16f,
                                nn, Vector2.zero, Vector2.up, Vector2.one, Vector2.right);
-                    var mesh = ctx.Child("Mesh_" + AsyncTextures.BranchSignKey(k), context: st);
+                    var mesh = ctx.Child("Mesh_" + AsyncTextures.BranchSignKey(k), parent: st);
                     mesh.AddComponent<MeshFilter>().sharedMesh = Plugin.Keep(prism.ToMesh("BR_BranchSign_" + k)); mesh.AddComponent<MeshRenderer>();
                 }
             }
@@ -213,7 +213,7 @@ namespace BackroomsLevel0
             // a very high selection weight in its prop group, independent of depth.
             prop.PropGroupID = BreakerPropId; prop.MainPathWeight = prop.BranchPathWeight = 100000;
             prop.DepthWeightScale = AnimationCurve.Constant(0, 1, 1);
-            ctx.Child("Spawner", context: h).AddComponent<SpawnSyncedObject>();
+            ctx.Child("Spawner", parent: h).AddComponent<SpawnSyncedObject>();
             var o = wall + n * 0.8f;
             // A 2 × 2 m area centred 0.8 m in front of the breaker is marked blocked.
             ctx.Grid.Mark(new Rect(o.x - 1, o.z - 1, 2, 2), Cell.Blocked);

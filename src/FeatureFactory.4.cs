@@ -376,7 +376,7 @@ namespace BackroomsLevel0
             Vector3 p = new((x0 + x1) * 0.5f, 0, (z0 + z1) * 0.5f);
             bool alongX = sx >= sz;
             float len = alongX ? sx : sz;
-            ctx.Mesh(ctx.Biome.TrimKey).SolidBox(p + Vector3.up * 0.075f, new Vector3(sx, CurbH, sz), 0, solid: true);
+            ctx.Mesh(ctx.Biome.TrimKey).SolidBox(p + Vector3.up * 0.075f, new Vector3(sx, CurbH, sz), 0, top: true);
             // The collider is 0.95 tall over the whole run, matching the post height.
             ctx.Collider(p + Vector3.up * 0.475f, new Vector3(sx, 0.95f, sz));
             MeshBuilder m = ctx.Mesh(MetalKey);
@@ -387,10 +387,10 @@ namespace BackroomsLevel0
             {
                 float o = Mathf.Lerp(-len * 0.5f + 0.04f, len * 0.5f - 0.04f, i / (posts - 1f));
                 Vector3 at = alongX ? p + new Vector3(o, 0, 0) : p + new Vector3(0, 0, o);
-                m.SolidBox(new Vector3(at.x, 0.475f, at.z), new Vector3(0.05f, 0.95f, 0.05f), 0, solid: true);
+                m.SolidBox(new Vector3(at.x, 0.475f, at.z), new Vector3(0.05f, 0.95f, 0.05f), 0, top: true);
             }
             foreach (float y in new[] { 0.92f, 0.5f })
-                m.SolidBox(new Vector3(p.x, y, p.z), alongX ? new Vector3(len, 0.05f, 0.05f) : new Vector3(0.05f, 0.05f, len), 0, solid: true);
+                m.SolidBox(new Vector3(p.x, y, p.z), alongX ? new Vector3(len, 0.05f, 0.05f) : new Vector3(0.05f, 0.05f, len), 0, top: true);
         }
 
         internal static void FlatOutline(MeshBuilder mb, Rect r, float t, float y)
