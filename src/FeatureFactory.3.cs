@@ -191,22 +191,51 @@ namespace BackroomsLevel0
                 if (FindSpan(ctx, plan, f, plateT + 0.1f				, pitch - plateH / 2f - 0.05f				, pitch + plateH / 2f + 0.05f				, 0.2f, out float pitchU))
                 {
                     plan.ClaimWall(f, pitchU, pitchU + plateT + 0.1f, pitch - plateH / 2f - 0.05f, pitch + plateH / 2f + 0.05f);
-                    var lateral	= pitchU + 0.05f + plateT / 2f;
-                    var yaw	= WallPlan.Yaw(f.A);
-                    ctx.Mesh(PlateKey).SolidBox(f.Point(lateral, 0.006f, pitch), new Vector3(plateT, plateH, 0.012f), yaw, 1f, true, false);
-                    MeshBuilder hole = ctx.Mesh(VoidKey);
-                    // There are two outlets, one above and one below the plate centre. Each gets
-                    // two slots and a lower ground hole.
-                    foreach (float hzn in new[] { -0.045f * sc, 0.045f * sc })
-                    {
-                        ctx.Mesh(PlateKey).SolidBox(f.Point(lateral, 0.014f, pitch + hzn), new Vector3(0.05f *		sc, 0.045f * sc, 0.006f), yaw, 1f, true, false);
-                        foreach (float side in new[] { -0.012f * sc, 0.012f * sc }) hole.SolidBox(f.Point(lateral + side, 0.0175f, pitch + hzn + 0.004f * sc), new Vector3(0.004f * sc, 0.014f * sc, 0.002f), yaw, 1f, true, false);
-                        hole.SolidBox(f.Point(lateral, 0.0175f, pitch + hzn - 0.013f * sc), new Vector3(0.006f * sc, 0.006f * sc, 0.002f), yaw, 1f, true, false);
-                    }
+                    OutletAt(ctx, f, pitchU + 0.05f + plateT / 2f);
                     return true;
                 }
             }
             return false;
+        }
+
+        // one duplex plate centred at lateral on face f, at the outlet height; M gives the mesh
+        // for a key, so a plate can also go into a group of its own
+        static void OutletAt (TileBuildContext ctx, WallFace f, float lateral) => OutletAt(k => ctx.Mesh(k), f, lateral);
+        static void OutletAt (System.Func<string, MeshBuilder> M, WallFace f, float lateral)
+        {
+            float sc	= 1.35f;
+            float pitch	= BeamT * sc, plateT = 0.12f * sc, plateH = 0.19f * sc;
+            var yaw	= WallPlan.Yaw(f.A);
+            M(PlateKey).SolidBox(f.Point(lateral, 0.006f, pitch), new Vector3(plateT, plateH, 0.012f), yaw, 1f, true, false);
+            MeshBuilder hole = M(VoidKey);
+            // There are two outlets, one above and one below the plate centre. Each gets
+            // two slots and a lower ground hole.
+            foreach (float hzn in new[] { -0.045f * sc, 0.045f * sc })
+            {
+                M(PlateKey).SolidBox(f.Point(lateral, 0.014f, pitch + hzn), new Vector3(0.05f *		sc, 0.045f * sc, 0.006f), yaw, 1f, true, false);
+                foreach (float side in new[] { -0.012f * sc, 0.012f * sc }) hole.SolidBox(f.Point(lateral + side, 0.0175f, pitch + hzn + 0.004f * sc), new Vector3(0.004f * sc, 0.014f * sc, 0.002f), yaw, 1f, true, false);
+                hole.SolidBox(f.Point(lateral, 0.0175f, pitch + hzn - 0.013f * sc), new Vector3(0.006f * sc, 0.006f * sc, 0.002f), yaw, 1f, true, false);
+            }
+        }
+
+        // an outlet low on one side of about half the partition walls. A partition stays
+        // inactive until PartitionSwitch turns it on, so its outlet goes into the partition's
+        // own group and comes and goes with the wall.
+        static void PartitionOutlets (TileBuildContext ctx)
+        {
+            for (int i = 0; i < ctx.Partitions.Count; i++)
+            {
+                InteriorWall w = ctx.Partitions[i];
+                Transform group = ctx.Root.transform.Find(TileFactory.PartitionSpotName + i);
+                if (group == null || w.Length < 1f || !ctx.Chance(0.5f)) continue;
+                Vector3 a = new Vector3(w.A.x, 0f, w.A.y), b = new Vector3(w.B.x, 0f, w.B.y);
+                // A face on the picked side, its normal out of that side and its run along the wall.
+                Vector3 n = Vector3.Cross(Vector3.up, b - a).normalized * (ctx.Chance(0.5f) ? 1f : -1f), along = Vector3.Cross(Vector3.up, n);
+                WallFace f = new WallFace { O = (a + b) / 2f + n * (w.Thickness / 2f) - along * (w.Length / 2f), A = along, N = n, Len = w.Length };
+                var parts = new Dictionary<string, MeshBuilder>();
+                OutletAt(k => parts.TryGetValue(k, out MeshBuilder mb) ? mb : parts[k] = new MeshBuilder(), f, ctx.Range(0.4f, w.Length - 0.4f));
+                foreach (var part in parts) TileFactory.SpotMesh(ctx, group.gameObject, part.Key, part.Value);
+            }
         }
 
         // light switch: a small plate with a dark slot and the toggle
