@@ -183,6 +183,15 @@ namespace BackroomsLevel0
             PlaceShiftDecor(ctx, plan, size);
         }
 
+        // The delivery ship stands in the middle of the room: DeliveryShipSwitch copies the
+        // ship onto this childless marker before the nav mesh bakes, fitted to the ShipFootL by
+        // ShipFootW bay (long side along z), which is kept clear of furniture.
+        private static void DeliveryShipRoom(TileBuildContext ctx)
+        {
+            ctx.Child(DeliveryShipMarker, Vector3.zero);
+            ctx.Grid.Mark(OccupancyGrid.RectFromCenter(0f, 0f, ShipFootW, ShipFootL), Cell.Blocked);
+        }
+
         private static TileSize Classify(TileBuildContext ctx)
         {
             // The "small" tag wins over "large" and over area. For example, 6×6 = 36 is Small, and
