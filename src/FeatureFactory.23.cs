@@ -559,5 +559,15 @@ namespace BackroomsLevel0
             ctx.Collider(new Vector3(cx, boardHeight - 0.03f, (boardEnd + poolEnd) / 2f), new Vector3(0.5f, 0.06f, boardEnd - poolEnd));
             SpaBasinDressing(ctx, r, d, 0.8f, DivingRimH);
         }
+
+        // The springboard: a board 0.5 wide and 6 cm thick, its top at height, running from back
+        // (over the platform) out to tip over the water, on two stands that rise from the
+        // platform top at baseY under its back half.
+        private static void DivingBoard(TileBuildContext ctx, float x, float back, float tip, float baseY, float height)
+        {
+            ctx.Mesh(FrameWhiteKey).SolidBox(new Vector3(x, height - 0.03f, (back + tip) / 2f), new Vector3(0.5f, 0.06f, back - tip), 0f, 1f, true, true);
+            foreach (float z in new[] { back - 0.15f, back - 0.85f })
+                ctx.Mesh(MetalKey).SolidBox(new Vector3(x, (baseY + height - 0.06f) / 2f, z), new Vector3(0.4f, height - 0.06f - baseY, 0.1f), 0f, 1f, false, false);
+        }
     }
 }
