@@ -202,6 +202,13 @@ namespace BackroomsLevel0
             foreach (var kv in p.Parts)
                 ctx.Mesh(kv.Key).Append(kv.Value, pose);
         }
+        // The point at t on the Bezier curve that starts at a and runs through the control
+        // points b, c and d to e; t = 0 gives a, and a rail sampled from t = 1/n on starts at a.
+        static Vector3 Bezier(Vector3 b, Vector3 c, Vector3 d, Vector3 e, float t, Vector3 a)
+        {
+            float u = 1f - t;
+            return u * u * u * u * a + 4f * u * u * u * t * b + 6f * u * u * t * t * c + 4f * u * t * t * t * d + t * t * t * t * e;
+        }
         // Spa-room walls: curtained windows, a planter row and, often, a
         // wicker vase.
         static void SpaWallDressing(TileBuildContext ctx, WallPlan plan)
