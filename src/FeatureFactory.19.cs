@@ -422,7 +422,7 @@ namespace BackroomsLevel0
                 // a row of small can lights along the middle of the band; a few of them get a light anchor
                 float bh = dep / 2f;
                 var path = new List<Vector2>();
-                void Ani(Vector2 a, Vector2 b) => Backrooms.Relief.AddLine(path, a, b, 0.3f);
+                void Ani(Vector2 a, Vector2 b) => AddLine(path, a, b, 0.3f);
                 Ani(new Vector2(-hw + bh, hd - bh), new Vector2(hw - bh, hd - bh));
                 Ani(new Vector2(-hw + bh, -hd + bh), new Vector2(hw - bh, -hd + bh));
                 // The side lines stop at the front and back bands, so the corner lamps are not
@@ -447,6 +447,14 @@ namespace BackroomsLevel0
             // the lambda draws.
             foreach (Rect band in bands) ctx.NoPanelZones.Add(Grow(band, 0.3f));
             Plugin.Log.LogInfo($"[Office] {((Object)ctx.Root).name}: border soffit {dep:0.0} m deep, {drop:0.00} m drop.");
+        }
+
+        // Points from a to b, both ends included, evenly spaced at about perMetre to the metre:
+        // 0.3 puts a can about every 3.3 m, as the other can rows space theirs.
+        private static void AddLine(List<Vector2> path, Vector2 a, Vector2 b, float perMetre)
+        {
+            int n = Mathf.Max(1, Mathf.RoundToInt(Vector2.Distance(a, b) * perMetre));
+            for (int i = 0; i <= n; i++) path.Add(Vector2.Lerp(a, b, i / (float)n));
         }
     }
 }
