@@ -47,7 +47,7 @@ namespace BackroomsLevel0
             SyncBreaker(ctx, new Vector3(SyncWall, 0, -3.4f), Vector3.left);
             foreach (float x in new[] { 5.9f, 7.55f }) SyncProp(ctx, "Container", new Vector2(x, -5f), new Vector2(0, 1), 1.5f, 0.95f, 1.5f);
             RackRow(ctx, new Vector2(-ceil, 5f), new Vector2(0, -1));
-            foreach (var x in new[] { -5.6f, -6.25f }) FurnitureFactory.PlaceFixed(ctx, SyncPieces.Pedestal(ctx), new Vector2(x, -4.58f), 0f);
+            foreach (var x in new[] { -5.6f, -6.25f }) FurnitureFactory.PlaceFixed(ctx, SyncPieces.Pedestal(ctx), new Vector2(x, -4.58f));
             FurnitureFactory.PlaceFixed(ctx, StoragePieces.CardboardStack(ctx, 3), new Vector2(-7.6f, -4.5f), ctx.Range(-8, 8));
             FurnitureFactory.PlaceFixed(ctx, StoragePieces.CardboardStack(ctx, 1), new Vector2(-8.3f, -4.45f), ctx.Range(FireRoomOpeningW, 30f));
             PingLever(ctx, new Vector3(-8.844999f, 0, -2.9f), Vector3.right);
