@@ -245,7 +245,6 @@ namespace BackroomsLevel0
         private static void ApplyOffice(TileBuildContext ctx, WallPlan plan, TileSize size)
         {
             bool hall = ctx.Spec.Tags.Contains("hall");
-            OfficeArchitecture(ctx, plan, hall);
             // Niches go only in non-hall rooms with a floor area of at least 70, for example 10 ×
             // 7.
             if (!hall && ctx.Spec.W * ctx.Spec.D >= 70f && ctx.Chance(0.2f))
