@@ -74,6 +74,9 @@ namespace Unity.Netcode
 
         internal CustomMessagingManager(NetworkManager manager) { this.manager = manager; }
 
+        /// <summary>Every named message sent (false) and handled (true), for a host program that counts them.</summary>
+        public static event Action<string, bool> MessageSeen;
+
         public void RegisterNamedMessageHandler(string name, HandleNamedMessageDelegate callback) => handlers[name] = callback;
         public void UnregisterNamedMessageHandler(string name) => handlers.Remove(name);
 
@@ -82,11 +85,13 @@ namespace Unity.Netcode
 
         public void SendNamedMessage(string messageName, ulong clientId, FastBufferWriter messageStream, NetworkDelivery networkDelivery = NetworkDelivery.ReliableSequenced)
         {
+            MessageSeen?.Invoke(messageName, false);
             if (clientId == manager.LocalClientId) Deliver(messageName, messageStream);
         }
 
         public void SendNamedMessage(string messageName, IReadOnlyList<ulong> clientIds, FastBufferWriter messageStream, NetworkDelivery networkDelivery = NetworkDelivery.ReliableSequenced)
         {
+            MessageSeen?.Invoke(messageName, false);
             foreach (var id in clientIds)
                 if (id == manager.LocalClientId) { Deliver(messageName, messageStream); return; }
         }
@@ -94,8 +99,9 @@ namespace Unity.Netcode
         // The only other end is this machine: its handler reads the bytes as a receiver would.
         void Deliver(string name, FastBufferWriter stream)
         {
-            if (handlers.TryGetValue(name, out var handler))
-                handler(manager.LocalClientId, new FastBufferReader(stream.ToArray()));
+            if (!handlers.TryGetValue(name, out var handler)) return;
+            MessageSeen?.Invoke(name, true);
+            handler(manager.LocalClientId, new FastBufferReader(stream.ToArray()));
         }
     }
 }
