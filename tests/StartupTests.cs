@@ -1,0 +1,215 @@
+// Jobs 1-11 (survey/jobs.md): what Plugin.Awake and the game's start-up leave behind, and the rules they rest on.
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using BepInEx.Configuration;
+using DunGen;
+using Example;
+using HarmonyLib;
+using LethalLevelLoader;
+using UnityEngine;
+using Xunit;
+
+namespace BackroomsLevel0.Tests
+{
+    [Collection("Round")]
+    public class StartupTests
+    {
+        static string ConfigText(string guid) => File.ReadAllText(Path.Combine(Round.Config, guid + ".cfg"));
+
+        // 1. Plug-in bootstrap
+        [Fact]
+        public void AwakeWritesTheConfigLogsToItsFileAndPatchesTheGame()
+        {
+            string cfg = ConfigText(Plugin.Guid);
+            foreach (var section in new[] { "Spawning", "Generation", "Atmosphere", "Shadows", "Diagnostics", "Textures", "Music", "TV", "Still Life", "Bacteria" })
+                Assert.Contains("[" + section, cfg);
+            Assert.NotEmpty(Round.Log("The Complex 3.0.0 registered"));
+            Assert.Contains(Plugin.Guid, Harmony.GetPatchInfo(AccessTools.Method(typeof(RoundManager), nameof(RoundManager.FinishGeneratingLevel))).Owners);
+        }
+
+        [Fact]
+        public void SharedEntryChangedInTheFileIsResetToItsDefaultWithAWarning()
+        {
+            Assert.Contains("LoopConnectionChance = 0.4", ConfigText(Plugin.Guid));
+            Assert.Single(Round.Log("[Config] Generation/LoopConnectionChance = 0.9 reset to 0.4"));
+        }
+
+        [Fact]
+        public void OldPathLengthsAreMovedToTheNewDefaultsWithoutAWarning()
+        {
+            string cfg = ConfigText(Plugin.Guid);
+            Assert.Contains("MainPathLengthMin = 11", cfg);
+            Assert.Contains("MainPathLengthMax = 14", cfg);
+            Assert.Empty(Round.Log("[Config] Generation/MainPathLength"));
+        }
+
+        [Theory]
+        [InlineData("Vanilla:100, Custom:60", "Vanilla=100 Custom=60")]
+        [InlineData("Vanilla:abc", "Vanilla=0")]
+        [InlineData(" , Custom:60,", "Custom=60")]
+        [InlineData("Experimentation", "Experimentation=100")]
+        public void LevelTagsAreParsedIntoWeights(string text, string expected)
+        {
+            var pairs = (System.Collections.Generic.List<StringWithRarity>)typeof(Plugin)
+                .GetMethod("ParsePairs", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { text });
+            Assert.Equal(expected, string.Join(" ", pairs.Select(p => p.Name + "=" + p.Rarity)));
+        }
+
+        [Fact]
+        public void LethalLevelLoadersOldSectionIsRemoved()
+        {
+            string cfg = ConfigText(LethalLevelLoader.Plugin.ModGUID);
+            Assert.DoesNotContain("Backrooms Level 0", cfg);
+            Assert.Contains("[General]", cfg);
+            Assert.Single(Round.Log("Removed the old 'Backrooms Level 0' section"));
+        }
+
+        // 2. External media
+        [Fact]
+        public void SongInTheMusicFolderIsFoundAndLoadedWithItsSamples()
+        {
+            AudioClip song = MusicLibrary.Clips.Single();
+            Assert.Equal(("Still Life_lofi", 33075, 22050), (song.name, song.samples, song.frequency));
+            var samples = new float[song.samples];
+            Assert.True(song.GetData(samples, 0));
+            Assert.True(samples.Max() > 0.3f);
+            Assert.NotNull(MusicLibrary.Slowed);
+        }
+
+        [Fact]
+        public void MissingMediaFolderIsLoggedAndTheStartGoesOn()
+        {
+            Assert.Single(Round.Log("[Media] Sounds (Speaker Room): not found"));
+            Assert.Same(Plugin.ExtendedFlow, Host.Picked);
+        }
+
+        // 3. Tile templates
+        [Fact]
+        public void TemplatesStandPerBiomeWithMeshesCollidersDoorwaysAndATile()
+        {
+            Assert.Equal(BiomeLibrary.All.Select(b => b.Id).OrderBy(id => id), TileFactory.TemplateBiome.Values.Select(b => b.Id).Distinct().OrderBy(id => id));
+            foreach (GameObject t in TileFactory.Templates.Values)
+            {
+                Assert.False(t.activeInHierarchy);
+                Assert.Equal("BackroomsLevel0_Templates", t.transform.root.name);
+                Assert.NotNull(t.GetComponent<Tile>());
+                Assert.NotEmpty(t.GetComponentsInChildren<Doorway>(true));
+                Assert.Contains(t.GetComponentsInChildren<MeshFilter>(true), m => m.name.StartsWith("Mesh_") && m.sharedMesh.vertexCount > 0);
+                Assert.NotEmpty(t.GetComponentsInChildren<Collider>(true));
+            }
+        }
+
+        // 4. Room features and furniture
+        [Fact]
+        public void RoomsAreDressedWithFeaturesAndFurniture()
+        {
+            var parts = TileFactory.Templates.Values.SelectMany(t => t.GetComponentsInChildren<Transform>(true)).Select(t => t.name).ToList();
+            Assert.Contains(parts, n => n.StartsWith("Mesh_furn_"));
+            Assert.Contains(parts, n => n.StartsWith("LightAnchor_"));
+            Assert.Contains(parts, n => n.StartsWith("PartitionSpot"));
+            Assert.Contains(parts, n => n.StartsWith("SpeakerUnitDormant"));
+            foreach (var kind in new[] { typeof(HomeDoor), typeof(MusicSpeaker), typeof(TvScreen), typeof(RareWallFaces) })
+                Assert.Contains(TileFactory.Templates.Values, t => t.GetComponentInChildren(kind, true) != null);
+        }
+
+        // 5. Gameplay spawn points and slots
+        [Fact]
+        public void SpawnPointsAreLaidAndTheEntranceIsPinnedToItsSlot()
+        {
+            Assert.True(TileFactory.Templates.Values.Count(t => t.GetComponentsInChildren<Transform>(true).Any(n => n.CompareTag("AINode"))) > TileFactory.Templates.Count / 2);
+            Assert.Contains(TileFactory.Templates.Values, t => t.GetComponentInChildren<RandomScrapSpawn>(true) != null);
+            Assert.Contains(TileFactory.Templates.Values, t => t.GetComponentInChildren<RandomMapObject>(true) != null);
+            Transform slot = Round.Named("Slot_MainEntrance").Single();
+            var entrance = UnityEngine.Object.FindObjectsOfType<EntranceTeleport>().Single(e => e.entranceId == 0 && !e.isEntranceToBuilding);
+            Assert.True(Vector3.Distance(slot.position, entrance.transform.position) < 0.5f);
+        }
+
+        // 6. Per-tile audio beds
+        [Fact]
+        public void EachRoomHasItsHumAndFlickerAndNoAmbienceByDefault()
+        {
+            foreach (GameObject t in TileFactory.Templates.Values)
+            {
+                var hum = t.transform.Find("Hum").GetComponent<AudioSource>();
+                Assert.True(hum.loop && hum.clip.samples > 0);
+                Assert.Equal(Plugin.CfgHumVolume.Value * (TileFactory.TemplateSpec[t].Look ?? TileFactory.TemplateBiome[t]).HumVolume, hum.volume, 4);
+                Assert.Null(t.transform.Find("Ambient"));
+            }
+            Assert.All(Round.Tiles.Where(t => !t.name.StartsWith("PR_")), t => Assert.NotNull(t.GetComponent<LightFlicker>()));
+            Assert.All(Round.Tiles.Where(t => t.name.StartsWith("PR_")), t => Assert.NotNull(t.GetComponent<BulbFlicker>()));
+        }
+
+        // 7. Procedural textures and the cache
+        [Fact]
+        public void TexturesAreGeneratedWithVariedPixels()
+        {
+            Texture2D paper = MaterialLibrary.Spec("l0_wallpaper").Texture();
+            Assert.Same(paper, MaterialLibrary.Get("l0_wallpaper").GetTexture("_BaseColorMap"));
+            Assert.True(paper.GetPixels32().Select(c => (c.r, c.g, c.b)).Distinct().Count() > 50);
+            Assert.Single(Round.Log("Generated textures for"));
+        }
+
+        [Fact]
+        public void TextureCacheReturnsWhatWasStored()
+        {
+            Texture2D paper = MaterialLibrary.Spec("l0_wallpaper").Texture();
+            Texture2D back = TexCache.LoadAll(new[] { "l0_wallpaper" })["l0_wallpaper"];
+            Assert.Equal((paper.width, paper.height), (back.width, back.height));
+            Assert.Equal(paper.GetPixels32(), back.GetPixels32());
+        }
+
+        // 8. The flow and its registration
+        [Fact]
+        public void FlowIsBuiltAndRegisteredWithTheConfiguredWeights()
+        {
+            var flow = Plugin.ExtendedFlow;
+            Assert.Contains(flow, PatchedContent.ExtendedDungeonFlows);
+            Assert.Equal("BackroomsLevel0Flow", flow.DungeonFlow.name);
+            Assert.Equal(5, flow.DungeonFlow.Lines.Count);
+            Assert.Equal("Start Transition Transition Transition Transition Goal", string.Join(" ", flow.DungeonFlow.Nodes.OrderBy(n => n.Position).Select(n => n.Label)));
+            Assert.Equal("Vanilla=100 Custom=60", string.Join(" ", flow.LevelMatchingProperties.levelTags.Select(p => p.Name + "=" + p.Rarity)));
+            Assert.Equal(new Vector2(0.8f, 2.1f), flow.DynamicDungeonSizeMinMax);
+            Assert.Same(flow, Host.Picked);
+        }
+
+        // 9. ForceAllMoons
+        [Fact]
+        public void ForceAllMoonsPutsTheFlowFirstOnAnyMoon()
+        {
+            var moon = ExtendedLevel.Create(Host.Moon.SelectableLevel, "Nothing");
+            Assert.Empty(DungeonManager.GetValidExtendedDungeonFlows(moon, false));
+            Plugin.CfgForceAllMoons.Value = true;
+            try
+            {
+                var only = Assert.Single(DungeonManager.GetValidExtendedDungeonFlows(moon, false));
+                Assert.Equal((Plugin.ExtendedFlow, 9999), (only.extendedDungeonFlow, only.rarity));
+            }
+            finally { Plugin.CfgForceAllMoons.Value = false; }
+        }
+
+        // 10. The tape store item (its use is in RuntimeTests)
+        [Fact]
+        public void TapeIsSoldInTheStoreAtItsPrice()
+        {
+            Item tape = Host.Terminal.buyableItemsList.Single(i => i.itemName == "Tape");
+            Assert.Equal(40, tape.creditsWorth);
+            Assert.Contains(Host.Network.NetworkConfig.Prefabs.Prefabs, p => p.Prefab == tape.spawnPrefab);
+            Assert.NotNull(tape.spawnPrefab.GetComponent<TapeRollItem>());
+        }
+
+        // 11. Mirrored road-sign scrap
+        [Fact]
+        public void MirroredSignsStandInForTheVanillaSignsHere()
+        {
+            Item pots = Host.StartOfRound.allItemsList.itemsList.Single(i => i.itemName == "POTS sign");
+            Assert.Equal((60, 135), (pots.minValue, pots.maxValue));
+            Assert.True(pots.spawnPrefab.GetComponentInChildren<MeshRenderer>(true).sharedMaterial.GetTextureScale("_BaseColorMap").x < 0f);
+            Assert.Contains(Host.Network.NetworkConfig.Prefabs.Prefabs, p => p.Prefab == pots.spawnPrefab);
+            Assert.Contains(Host.SpawnedScrap, s => s == "POTS sign" || s == "DLEIY sign");
+            Assert.DoesNotContain(Host.SpawnedScrap, s => s == "Stop sign" || s == "Yield sign");
+            Assert.Contains(Host.RoundManager.currentLevel.spawnableScrap, s => s.spawnableItem.itemName == "Stop sign");
+        }
+    }
+}
