@@ -1,0 +1,82 @@
+// Jobs 41-44 (survey/jobs.md): the two enemies, in the live round and once the ship has left.
+using System.Linq;
+using BackroomsLevel0.Bacteria;
+using BackroomsLevel0.StillLife;
+using Example;
+using GameNetcodeStuff;
+using UnityEngine;
+using Xunit;
+using Object = UnityEngine.Object;
+
+namespace BackroomsLevel0.Tests
+{
+    [Collection("Round")]
+    public class EnemyTests
+    {
+        // 41. Still Life
+        [Fact]
+        public void StillLifeTakesTheMaskedsPlaceHereAtABoostedWeight()
+        {
+            var enemies = Host.RoundManager.currentLevel.Enemies;
+            Assert.DoesNotContain(enemies, e => e.enemyType.enemyName == "Masked");
+            Assert.Equal(42, Assert.Single(enemies, e => e.enemyType == StillLifeRegistry.Type).rarity);
+            Assert.Contains(Host.Network.NetworkConfig.Prefabs.Prefabs, p => p.Prefab == StillLifeRegistry.Type.enemyPrefab);
+            Assert.NotNull(StillLifeRegistry.Type.enemyPrefab.GetComponentInChildren<StillLifeBehaviour>(true));
+        }
+
+        // 42. Bacteria registration, bestiary and nest
+        [Fact]
+        public void BacteriaIsRegisteredWithItsBestiaryEntry()
+        {
+            Assert.True(BacteriaRegistry.Type != null, "no Bacteria: " + string.Join(" ", Round.Log("[Bacteria]")));
+            Assert.NotNull(BacteriaRegistry.Type.enemyPrefab.GetComponent<BacteriaAI>());
+            Assert.Contains(Host.Network.NetworkConfig.Prefabs.Prefabs, p => p.Prefab == BacteriaRegistry.Type.enemyPrefab);
+            Assert.Contains(Host.Terminal.enemyFiles, f => f.creatureName == "Bacteria");
+            Assert.Single(Round.Log("[Bacteria]").Where(l => l.Contains("nest this landing") || l.Contains("nest in")));
+        }
+
+        // 43. Bacteria AI
+        [Fact]
+        public void SpawnedBacteriaGetsItsRigAndCarry()
+        {
+            Assert.True(BacteriaRegistry.Type != null, "no Bacteria: " + string.Join(" ", Round.Log("[Bacteria]")));
+            Host.RoundManager.SpawnEnemyGameObject(Round.Player.transform.position + Round.Player.transform.forward * 8f, 0f, -1, BacteriaRegistry.Type);
+            var ai = (BacteriaAI)Host.RoundManager.SpawnedEnemies.Last();
+            try
+            {
+                Engine.RunFrames(2);
+                Assert.NotNull(ai.GetComponent<BacteriaRig>());
+                Assert.NotNull(ai.GetComponent<BacteriaCarry>());
+            }
+            finally { Object.Destroy(ai.gameObject); }
+        }
+
+        // 44. Infection of the dead
+        [Fact]
+        public void DeadMonstersInsideAreInfected()
+        {
+            Assert.True(BacteriaRegistry.Type != null, "no Bacteria: " + string.Join(" ", Round.Log("[Bacteria]")));
+            var type = Host.RoundManager.currentLevel.Enemies.Select(e => e.enemyType).First(t => t.enemyName == "Crawler");
+            for (int i = 0; i < 12; i++)
+                Host.RoundManager.SpawnEnemyGameObject(Round.Player.transform.position + Vector3.right * i, 0f, -1, type);
+            var dead = Host.RoundManager.SpawnedEnemies.Skip(Host.RoundManager.SpawnedEnemies.Count - 12).ToList();
+            dead.ForEach(e => e.isEnemyDead = true);
+            Engine.RunFrames(5, 1f);
+            Assert.Contains(dead, e => e.GetComponent<BacteriaGrowth>() != null);
+        }
+    }
+
+    [Collection("Ship left")]
+    public class ShipLeftTests
+    {
+        // 41 and 42. The enemy lists come back as they were
+        [Fact]
+        public void EnemyListsAreRestoredWhenTheShipLeaves()
+        {
+            var enemies = Host.Moon.SelectableLevel.Enemies;
+            Assert.Equal(30, Assert.Single(enemies, e => e.enemyType.enemyName == "Masked").rarity);
+            Assert.DoesNotContain(enemies, e => e.enemyType == StillLifeRegistry.Type);
+            Assert.DoesNotContain(enemies, e => e.enemyType.enemyName == "Bacteria");
+        }
+    }
+}
