@@ -97,7 +97,12 @@ namespace Example
             StartOfRound.allItemsList.itemsList.AddRange(items.Values);
             StartOfRound.randomMapSeed = 1234567;
             StartOfRound.unlockablesList = ScriptableObject.CreateInstance<UnlockablesList>();
-            StartOfRound.elevatorTransform = new GameObject("HangarShip").transform;
+            StartOfRound.unlockablesList.unlockables.Add(new UnlockableItem { suitMaterial = Lit("ScavengerSuitOrange") });
+            StartOfRound.elevatorTransform = Part(new GameObject("Environment"), "HangarShip", Vector3.zero).transform;
+            var lightSwitch = Part(Part(StartOfRound.elevatorTransform.gameObject, "LightSwitchContainer", new Vector3(1f, 1.4f, 3f)), "LightSwitch", Vector3.zero, typeof(AudioSource), typeof(AnimatedObjectTrigger), typeof(InteractTrigger));
+            Box(lightSwitch, "Rocker", Vector3.zero, new Vector3(0.08f, 0.12f, 0.03f), Lit("LightSwitchMat"));
+            lightSwitch.GetComponent<AnimatedObjectTrigger>().boolTrueAudios = new[] { Clip("LightSwitchOn") };
+            lightSwitch.GetComponent<AnimatedObjectTrigger>().boolFalseAudios = new[] { Clip("LightSwitchOff") };
             StartOfRound.mapScreen = new GameObject("MapScreen").AddComponent<ManualCameraRenderer>();
             StartOfRound.mapScreen.mapCamera = StartOfRound.mapScreen.gameObject.AddComponent<Camera>();
             RoundManager = systems.AddComponent<RoundManager>();
@@ -107,7 +112,10 @@ namespace Example
             var hud = systems.AddComponent<HUDManager>();
             hud.UIAudio = systems.AddComponent<AudioSource>();
             systems.AddComponent<SoundManager>().ambienceAudio = systems.AddComponent<AudioSource>();
-            systems.AddComponent<TimeOfDay>();
+            var time = systems.AddComponent<TimeOfDay>();
+            time.lengthOfHours = 8f; // a short day, so that the vents open within the run
+            time.waterSplashParticle = Part(systems, "WaterSplash", Vector3.zero, typeof(ParticleSystem), typeof(ParticleSystemRenderer)).GetComponent<ParticleSystem>();
+            time.waterSplashParticle.GetComponent<ParticleSystemRenderer>().sharedMaterial = Lit("WaterSplashMat");
             systems.AddComponent<IngamePlayerSettings>().playerInput = systems.AddComponent<UnityEngine.InputSystem.PlayerInput>();
 
             var player = new GameObject("Player");
@@ -116,6 +124,10 @@ namespace Example
             controller.gameplayCamera = new GameObject("PlayerCamera").AddComponent<Camera>();
             controller.gameplayCamera.transform.SetParent(player.transform, false);
             controller.gameplayCamera.transform.localPosition = new Vector3(0f, 1.6f, 0f);
+            var model = Part(player, "ScavengerModel", Vector3.zero, typeof(SkinnedMeshRenderer), typeof(Animator));
+            controller.thisPlayerModel = model.GetComponent<SkinnedMeshRenderer>();
+            controller.thisPlayerModel.sharedMesh = GameObject.CreatePrimitive(PrimitiveType.Capsule).GetComponent<MeshFilter>().sharedMesh;
+            controller.playerBodyAnimator = model.GetComponent<Animator>();
             StartOfRound.audioListener = controller.gameplayCamera.gameObject.AddComponent<AudioListener>();
             StartOfRound.activeCamera = controller.gameplayCamera;
             StartOfRound.allPlayerScripts = new[] { controller };
@@ -154,7 +166,12 @@ namespace Example
             var entrance = UnityEngine.Object.FindObjectsOfType<EntranceTeleport>().FirstOrDefault(e => e.entranceId == 0 && !e.isEntranceToBuilding);
             if (entrance != null) StartOfRound.localPlayerController.TeleportPlayer(entrance.entrancePoint.position);
             StartOfRound.localPlayerController.isInsideFactory = entrance != null;
-            Engine.RunFrames(Mathf.RoundToInt(seconds * 60f));
+            Engine.RunFrames(Mathf.RoundToInt(seconds * 30f));
+            // The player presses E on the nearest thing of each kind it can use (a hold, as on a taped exit, is not pressed).
+            var at = StartOfRound.localPlayerController.transform;
+            foreach (var kind in UnityEngine.Object.FindObjectsOfType<InteractTrigger>().Where(t => t.interactable && !t.holdInteraction).GroupBy(t => t.hoverTip))
+                kind.OrderBy(t => Vector3.Distance(t.transform.position, at.position)).First().Interact(at);
+            Engine.RunFrames(Mathf.RoundToInt(seconds * 30f));
 
             // What came out, counted before the ship leaves and the round's objects go.
             foreach (var tile in Dungeon != null ? Dungeon.AllTiles : Enumerable.Empty<Tile>())
@@ -196,9 +213,13 @@ namespace Example
             var inside = entrance.AddComponent<EntranceTeleport>();
             inside.entrancePoint = Part(entrance, "EntrancePoint", new Vector3(0f, 0f, 1.5f)).transform;
             var fireExit = Prefab("EntranceTeleportB", typeof(NetworkObject));
-            fireExit.AddComponent<EntranceTeleport>().entranceId = 1;
-            var vent = Prefab("VentEntrance", typeof(NetworkObject), typeof(EnemyVent));
+            var exit = fireExit.AddComponent<EntranceTeleport>();
+            exit.entranceId = 1;
+            exit.entrancePoint = Part(fireExit, "EntrancePoint", new Vector3(0f, 0f, 1.5f)).transform;
+            var vent = Prefab("VentEntrance", typeof(NetworkObject), typeof(EnemyVent), typeof(AudioSource));
             vent.GetComponent<EnemyVent>().floorNode = Part(vent, "floorNode", new Vector3(0f, 0f, 1f)).transform;
+            vent.GetComponent<EnemyVent>().ventAudio = vent.GetComponent<AudioSource>();
+            vent.GetComponent<EnemyVent>().ventCrawlSFX = Clip("VentCrawl");
             var apparatus = Prefab("LungApparatus", typeof(NetworkObject), typeof(LungProp));
             var breaker = Prefab("BreakerBox", typeof(NetworkObject), typeof(BreakerBox));
             var mine = Prefab("Landmine", typeof(NetworkObject));
@@ -220,7 +241,12 @@ namespace Example
             hum.outputAudioMixerGroup = mixer;
             hum.clip = Clip("MachineryHum");
             Spawner(facility, "EntranceSpawner", new Vector3(0f, 0f, -9f), entrance);
-            Part(Part(facility, "EntranceDoors", new Vector3(0f, 0f, -9.5f)), "FactoryEntranceTeleVisualDoors", Vector3.zero);
+            var doors = Part(Part(facility, "EntranceDoors", new Vector3(0f, 0f, -9.5f)), "FactoryEntranceTeleVisualDoors", Vector3.zero, typeof(Animator));
+            Box(doors, "DoorLeft", new Vector3(-0.75f, 1.5f, 0f), new Vector3(1.5f, 3f, 0.1f), lit);
+            Box(doors, "DoorRight", new Vector3(0.75f, 1.5f, 0f), new Vector3(1.5f, 3f, 0.1f), lit);
+            Doorway(facility, Door("SteelDoorMapSpawn", "SteelDoorOpen", "SteelDoorClose"));
+            Box(facility, "Crate", new Vector3(6f, 0.5f, -6f), Vector3.one, Lit("CardboardBox"));
+            Box(facility, "PlainCrate", new Vector3(7f, 0.5f, -6f), Vector3.one, Lit("CardboardBoxNoText"));
             var exitProp = Part(facility, "FireExitProp", new Vector3(9f, 0f, 0f), typeof(GlobalProp));
             exitProp.GetComponent<GlobalProp>().PropGroupID = 1231;
             Spawner(exitProp, "FireExitSpawner", Vector3.zero, fireExit);
@@ -249,6 +275,8 @@ namespace Example
             var fire = Part(bedroom, "Fireplace", new Vector3(4f, 0f, 0f), typeof(AudioSource)).GetComponent<AudioSource>();
             fire.clip = Clip("FireCrackle");
             fire.outputAudioMixerGroup = mixer;
+            Box(bedroom, "Bath", new Vector3(-4f, 0.3f, -4f), new Vector3(1.5f, 0.6f, 0.8f), Lit("PoolTiles"));
+            Doorway(bedroom, Door("FancyDoorMapSpawn", "WoodenDoorOpen", "WoodenDoorClose"));
             var library = Prefab("LibraryTile");
             Box(library, "Bookshelf", new Vector3(0f, 1.5f, 4f), new Vector3(3f, 3f, 0.5f), Lit("BookShelfTex"));
             flows.Add(Flow("Level2Flow", bedroom, library));
@@ -311,6 +339,22 @@ namespace Example
 
         static void Spawner(GameObject parent, string name, Vector3 position, GameObject prefab) =>
             Part(parent, name, position, typeof(SpawnSyncedObject)).GetComponent<SpawnSyncedObject>().spawnPrefab = prefab;
+
+        // A door the game spawns in a doorway between two tiles: its connector holds the door's spawner.
+        static GameObject Door(string name, string open, string close)
+        {
+            var door = Prefab(name, typeof(NetworkObject), typeof(AudioSource), typeof(AnimatedObjectTrigger), typeof(DoorLock));
+            var trigger = door.GetComponent<AnimatedObjectTrigger>();
+            trigger.thisAudioSource = door.GetComponent<AudioSource>();
+            trigger.boolTrueAudios = new[] { Clip(open) };
+            trigger.boolFalseAudios = new[] { Clip(close) };
+            var connector = Prefab(name.Replace("MapSpawn", "Connector"));
+            Spawner(connector, "DoorSpawner", Vector3.zero, door);
+            return connector;
+        }
+
+        static void Doorway(GameObject tile, GameObject connector) =>
+            Part(tile, "Doorway", new Vector3(0f, 0f, 10f), typeof(Doorway)).GetComponent<Doorway>().ConnectorPrefabWeights.Add(new GameObjectWeight(connector, 1f));
 
         static DungeonFlow Flow(string name, params GameObject[] tiles)
         {

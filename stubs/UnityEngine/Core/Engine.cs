@@ -590,9 +590,11 @@ namespace UnityEngine
         static void Frame(float dt)
         {
             Time.Advance(dt);
-            foreach (var mb in LiveBehaviours())
+            // One list a frame: a script made during the frame has no Start yet, so it gets no Update or LateUpdate.
+            var live = LiveBehaviours();
+            foreach (var mb in live)
                 if (Live(mb) && awoken.Contains(mb) && started.Add(mb)) Call(mb, "Start");
-            foreach (var mb in LiveBehaviours()) if (Live(mb) && started.Contains(mb)) Call(mb, "Update");
+            foreach (var mb in live) if (Live(mb) && started.Contains(mb)) Call(mb, "Update");
             foreach (var inv in invocations.Where(i => i.At <= Time.time).OrderBy(i => i.At).ToList())
             {
                 if (!invocations.Contains(inv)) continue;
@@ -605,7 +607,7 @@ namespace UnityEngine
             }
             foreach (var r in routines.ToList())
                 if (routines.Contains(r) && !r.EndOfFrame && r.SteppedFrame < Time.frameCount && Ready(r)) Step(r);
-            foreach (var mb in LiveBehaviours()) if (Live(mb) && started.Contains(mb)) Call(mb, "LateUpdate");
+            foreach (var mb in live) if (Live(mb) && started.Contains(mb)) Call(mb, "LateUpdate");
             foreach (var r in routines.Where(r => r.EndOfFrame).ToList())
                 if (routines.Contains(r)) { r.EndOfFrame = false; Step(r); }
             FlushDestroys(false);
