@@ -197,7 +197,9 @@ namespace Example
             var tabletop = Asset<ItemGroup>("TabletopItems");
             var small = Asset<ItemGroup>("SmallItems");
             foreach (var (name, scrap) in new[] { ("Spray paint", false), ("Flashlight", false), ("Stop sign", true), ("Yield sign", true), ("Large axle", true) })
-                items[name] = Item(name, scrap, general);
+                items[name] = Item<GrabbableObject>(name, scrap, general);
+            items["Walkie-talkie"] = Item<WalkieTalkie>("Walkie-talkie", false, general);
+            items["Walkie-talkie"].spawnPrefab.GetComponent<WalkieTalkie>().stopTransmissionSFX = new[] { Clip("WalkieStop1"), Clip("WalkieStop2") };
             enemies.Add(Enemy<FlowermanAI>("Flowerman", "Flowerman"));
             enemies.Add(Enemy<MaskedPlayerEnemy>("MaskedPlayerEnemy", "Masked"));
             enemies.Add(Enemy<CrawlerAI>("Crawler", "Crawler"));
@@ -365,7 +367,7 @@ namespace Example
             return flow;
         }
 
-        static Item Item(string name, bool scrap, ItemGroup group)
+        static Item Item<T>(string name, bool scrap, ItemGroup group) where T : GrabbableObject
         {
             var item = Asset<Item>(name);
             item.itemName = name;
@@ -377,7 +379,7 @@ namespace Example
             item.pocketSFX = Clip(name + "Pocket");
             item.spawnPositionTypes.Add(group);
             item.spawnPrefab = Prefab(name.Replace(" ", ""), typeof(NetworkObject), typeof(ScanNodeProperties));
-            var grabbable = item.spawnPrefab.AddComponent<GrabbableObject>();
+            var grabbable = item.spawnPrefab.AddComponent<T>();
             grabbable.itemProperties = item;
             grabbable.mainObjectRenderer = Box(item.spawnPrefab, "Model", Vector3.zero, new Vector3(0.5f, 0.8f, 0.05f), Lit(name + "Mat")).GetComponent<MeshRenderer>();
             grabbable.mainObjectRenderer.sharedMaterial.SetTexture("_BaseColorMap", new Texture2D(8, 8));
