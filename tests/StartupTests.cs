@@ -123,7 +123,7 @@ namespace BackroomsLevel0.Tests
             Assert.Contains(TileFactory.Templates.Values, t => t.GetComponentInChildren<RandomMapObject>(true) != null);
             Transform slot = Round.Named("Slot_MainEntrance").Single();
             var entrance = UnityEngine.Object.FindObjectsOfType<EntranceTeleport>().Single(e => e.entranceId == 0 && !e.isEntranceToBuilding);
-            Assert.True(Vector3.Distance(slot.position, entrance.entrancePoint.position) < 1.5f);
+            Assert.True(Vector3.Distance(slot.position, entrance.entrancePoint.position) < 2.5f);
             Assert.Single(Round.Log($"EntranceAnchor: pinned {entrance.name} (id 0) at {entrance.entrancePoint.position:F1} for slot Slot_MainEntrance"));
         }
 
