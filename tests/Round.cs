@@ -25,7 +25,8 @@ namespace BackroomsLevel0.Tests
 {
     public sealed class Round
     {
-        public static readonly string Game = Path.Combine(Path.GetTempPath(), "BackroomsLevel0Tests");
+        // The game folder, beside the tests' build (each checkout has its own; the texture cache is kept from run to run).
+        public static readonly string Game = Path.Combine(AppContext.BaseDirectory, "Game");
         public static string Config => Path.Combine(Game, "BepInEx", "config");
         public static string Plugins => Path.Combine(Game, "BepInEx", "plugins", "BackroomsLevel0");
 
@@ -75,12 +76,13 @@ namespace BackroomsLevel0.Tests
 
         static void Hold()
         {
+            if (Thread.CurrentThread != game) return;
             live.Set();
             leave.Wait();
         }
 
         // The files the host would find: the plug-in's config with old and changed values, LethalLevelLoader's
-        // config with this interior's old section, and a song in the plug-in's Music folder.
+        // config with this interior's old section, and media in the plug-in's folder (a song, a groan, a video).
         static void Prepare()
         {
             foreach (var dir in new[] { Config, Path.Combine(Game, "BepInEx", "plugins") })
