@@ -163,9 +163,11 @@ namespace Example
             RoundManager.GeneratedFloorPostProcessing();
             StartOfRound.OnShipLandedMiscEvents();
 
-            var entrance = UnityEngine.Object.FindObjectsOfType<EntranceTeleport>().FirstOrDefault(e => e.entranceId == 0 && !e.isEntranceToBuilding);
-            if (entrance != null) StartOfRound.localPlayerController.TeleportPlayer(entrance.entrancePoint.position);
-            StartOfRound.localPlayerController.isInsideFactory = entrance != null;
+            // The player walks in through the moon's main entrance.
+            var outside = new GameObject("EntranceTeleportA").AddComponent<EntranceTeleport>();
+            outside.isEntranceToBuilding = true;
+            outside.entrancePoint = outside.transform;
+            outside.TeleportPlayer();
             Engine.RunFrames(Mathf.RoundToInt(seconds * 30f));
             // The player presses E on the nearest thing of each kind it can use (a hold, as on a taped exit, is not pressed).
             var at = StartOfRound.localPlayerController.transform;

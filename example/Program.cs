@@ -13,7 +13,7 @@ Host.StartGame();
 Host.PlayRound(20f);
 
 Console.WriteLine();
-Console.WriteLine($"== The plug-in's log: {Host.PluginLog.Count} lines (shown above)");
+Console.WriteLine($"== The plug-in's log: {Host.PluginLog.Count} lines (shown above; all of it in {Path.Combine(BepInEx.Paths.BepInExRootPath, "TheComplex.log")})");
 Console.WriteLine($"== Interior picked: {Host.Picked?.DungeonName ?? "none"} on {Host.Moon.SelectableLevel.PlanetName}");
 Console.WriteLine($"== Tiles placed: {Host.TilesByBiome.Values.Sum()}");
 foreach (var kv in Host.TilesByBiome.OrderBy(kv => kv.Key)) Console.WriteLine($"   {kv.Key,-8} {kv.Value}");
