@@ -285,7 +285,7 @@ namespace Example
             Box(library, "Bookshelf", new Vector3(0f, 1.5f, 4f), new Vector3(3f, 3f, 0.5f), Lit("BookShelfTex"));
             flows.Add(Flow("Level2Flow", bedroom, library));
 
-            foreach (var clip in new[] { "Stinger_Enter1", "Stinger_Enter2", "ClockChime", "LightSwitch" }) Clip(clip);
+            foreach (var clip in new[] { "Stinger_EnterDefaultMaze", "Stinger_EnterManor", "Stinger_EnterMineshaft", "Clock1", "Clock2", "LightFlicker", "NeonLightFlicker", "LeverPull" }) Clip(clip);
             return enemies.Concat(items.Values.Select(i => i.spawnPrefab)).Concat(new[] { entrance, fireExit, vent, apparatus, breaker, mine, turret });
         }
 
