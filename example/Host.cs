@@ -163,9 +163,11 @@ namespace Example
             RoundManager.GeneratedFloorPostProcessing();
             StartOfRound.OnShipLandedMiscEvents();
 
-            var entrance = UnityEngine.Object.FindObjectsOfType<EntranceTeleport>().FirstOrDefault(e => e.entranceId == 0 && !e.isEntranceToBuilding);
-            if (entrance != null) StartOfRound.localPlayerController.TeleportPlayer(entrance.entrancePoint.position);
-            StartOfRound.localPlayerController.isInsideFactory = entrance != null;
+            // The player walks in through the moon's main entrance.
+            var outside = new GameObject("EntranceTeleportA").AddComponent<EntranceTeleport>();
+            outside.isEntranceToBuilding = true;
+            outside.entrancePoint = outside.transform;
+            outside.TeleportPlayer();
             Engine.RunFrames(Mathf.RoundToInt(seconds * 30f));
             // The player presses E on the nearest thing of each kind it can use (a hold, as on a taped exit, is not pressed).
             var at = StartOfRound.localPlayerController.transform;
@@ -283,7 +285,7 @@ namespace Example
             Box(library, "Bookshelf", new Vector3(0f, 1.5f, 4f), new Vector3(3f, 3f, 0.5f), Lit("BookShelfTex"));
             flows.Add(Flow("Level2Flow", bedroom, library));
 
-            foreach (var clip in new[] { "Stinger_Enter1", "Stinger_Enter2", "ClockChime", "LightSwitch" }) Clip(clip);
+            foreach (var clip in new[] { "Stinger_EnterDefaultMaze", "Stinger_EnterManor", "Stinger_EnterMineshaft", "Clock1", "Clock2", "LightFlicker", "NeonLightFlicker", "LeverPull" }) Clip(clip);
             return enemies.Concat(items.Values.Select(i => i.spawnPrefab)).Concat(new[] { entrance, fireExit, vent, apparatus, breaker, mine, turret });
         }
 
