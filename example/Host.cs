@@ -142,7 +142,7 @@ namespace Example
 
         // ---- the game: one round ----
 
-        /// <summary>The moon chosen and landed on, the interior generated and played for some seconds, the ship leaving.</summary>
+        /// <summary>The moon chosen and landed on, the interior generated and played for some seconds.</summary>
         public static void PlayRound(float seconds)
         {
             var level = ScriptableObject.CreateInstance<SelectableLevel>();
@@ -183,6 +183,11 @@ namespace Example
             }
             SpawnedEnemies.AddRange(RoundManager.SpawnedEnemies.Where(e => e != null).Select(e => e.enemyType.enemyName));
             SpawnedScrap.AddRange(RoundManager.spawnedScrap.Where(s => s != null).Select(s => s.itemProperties.itemName));
+        }
+
+        /// <summary>The ship leaves: the round's scrap, enemies and interior go.</summary>
+        public static void ShipLeaves()
+        {
             StartOfRound.ShipHasLeft();
             Engine.RunFrames(1);
         }

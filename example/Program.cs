@@ -11,6 +11,7 @@ Console.WriteLine("Game folder: " + gameFolder);
 Host.LoadPlugin(gameFolder);
 Host.StartGame();
 Host.PlayRound(20f);
+Host.ShipLeaves();
 
 Console.WriteLine();
 Console.WriteLine($"== The plug-in's log: {Host.PluginLog.Count} lines (shown above; all of it in {Path.Combine(BepInEx.Paths.BepInExRootPath, "TheComplex.log")})");

@@ -1,17 +1,14 @@
 // The round the tests look at: the plug-in loaded and one round played through the example's Host, once
-// for the assembly (Unity's stand-in state is static). The game runs on its own thread and is held just
-// before the ship leaves, so that the tests of the "Round" collection see the live round; the "Ship left"
-// collection, run last, lets the ship leave.
+// for the assembly (Unity's stand-in state is static). The tests of the "Round" collection see the live round;
+// the "Ship left" collection, run last, lets the ship leave.
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
-using System.Threading;
 using DunGen;
 using Example;
 using GameNetcodeStuff;
-using HarmonyLib;
 using Xunit;
 using Xunit.Abstractions;
 using Xunit.Sdk;
@@ -30,55 +27,18 @@ namespace BackroomsLevel0.Tests
         public static string Config => Path.Combine(Game, "BepInEx", "config");
         public static string Plugins => Path.Combine(Game, "BepInEx", "plugins", "BackroomsLevel0");
 
-        static readonly ManualResetEventSlim live = new ManualResetEventSlim(), leave = new ManualResetEventSlim();
-        static Thread game;
-        static Exception failed;
+        static bool played;
 
-        public Round() => Start();
+        public Round() => Play();
 
-        internal static void Start()
+        internal static void Play()
         {
-            lock (live)
-            {
-                if (game == null)
-                {
-                    Prepare();
-                    // Until Host has the ship leaving as its own step, the game is held at its start.
-                    new Harmony("tests").Patch(AccessTools.Method(typeof(StartOfRound), nameof(StartOfRound.ShipHasLeft)),
-                        prefix: new HarmonyMethod(typeof(Round), nameof(Hold)) { priority = Priority.First });
-                    game = new Thread(Play, 256 << 20) { IsBackground = true };
-                    game.Start();
-                }
-            }
-            live.Wait();
-            if (failed != null) throw new InvalidOperationException("The round did not get to the ship leaving.", failed);
-        }
-
-        internal static void Leave()
-        {
-            Start();
-            leave.Set();
-            game.Join();
-            if (failed != null) throw new InvalidOperationException("The ship leaving failed.", failed);
-        }
-
-        static void Play()
-        {
-            try
-            {
-                Host.LoadPlugin(Game);
-                Host.StartGame();
-                Host.PlayRound(10f);
-            }
-            catch (Exception e) { failed = e; }
-            finally { live.Set(); }
-        }
-
-        static void Hold()
-        {
-            if (Thread.CurrentThread != game) return;
-            live.Set();
-            leave.Wait();
+            if (played) return;
+            played = true;
+            Prepare();
+            Host.LoadPlugin(Game);
+            Host.StartGame();
+            Host.PlayRound(10f);
         }
 
         // The files the host would find: the plug-in's config with old and changed values, LethalLevelLoader's
@@ -157,7 +117,11 @@ namespace BackroomsLevel0.Tests
 
     public sealed class ShipLeft
     {
-        public ShipLeft() => Round.Leave();
+        public ShipLeft()
+        {
+            Round.Play();
+            Host.ShipLeaves();
+        }
     }
 
     [CollectionDefinition("Ship left")]
