@@ -13,6 +13,7 @@ using DunGen.Graph;
 using GameNetcodeStuff;
 using LethalLevelLoader;
 using Plugin = BackroomsLevel0.Plugin;
+using Unity.AI.Navigation;
 using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.AI;
@@ -33,6 +34,7 @@ namespace Example
         public static Terminal Terminal;
         public static ExtendedLevel Moon;
         public static ExtendedDungeonFlow Picked;
+        public static EntranceTeleport MainEntrance;
         public static Dungeon Dungeon;
         public static readonly Dictionary<string, int> TilesByBiome = new Dictionary<string, int>();
         public static readonly Dictionary<string, int> ComponentsByKind = new Dictionary<string, int>();
@@ -108,6 +110,7 @@ namespace Example
             RoundManager = systems.AddComponent<RoundManager>();
             RoundManager.dungeonFlowTypes = flows.Select(f => new IndoorMapType { dungeonFlow = f }).ToArray();
             RoundManager.dungeonGenerator = new GameObject("DungeonGenerator").AddComponent<RuntimeDungeon>();
+            RoundManager.dungeonGenerator.transform.position = new Vector3(0f, -200f, 0f); // the interior lies well below the moon's ground
             Terminal = systems.AddComponent<Terminal>();
             var hud = systems.AddComponent<HUDManager>();
             hud.UIAudio = systems.AddComponent<AudioSource>();
@@ -154,6 +157,17 @@ namespace Example
             StartOfRound.ChangeLevel(0);
             Moon = ExtendedLevel.Create(level, "Vanilla", "Wasteland");
 
+            // The moon's scene: its ground with its baked nav mesh, the outside of the main entrance and the outside AI nodes.
+            var scene = new GameObject("Moon");
+            Box(scene, "Ground", new Vector3(0f, -0.5f, 0f), new Vector3(200f, 1f, 200f), Lit("GroundMat")).layer = 8;
+            MainEntrance = Part(scene, "EntranceTeleportA", new Vector3(0f, 0f, 40f)).AddComponent<EntranceTeleport>();
+            MainEntrance.isEntranceToBuilding = true;
+            MainEntrance.entrancePoint = Part(MainEntrance.gameObject, "EntrancePoint", new Vector3(0f, 0f, -1.5f)).transform;
+            for (int i = 0; i < 8; i++) Part(scene, "OutsideAINode", Quaternion.Euler(0f, i * 45f, 0f) * new Vector3(0f, 0f, 30f)).tag = "OutsideAINode";
+            var ground = scene.AddComponent<NavMeshSurface>();
+            ground.collectObjects = CollectObjects.Children;
+            ground.BuildNavMesh();
+
             // LethalLevelLoader picks the interior as the lever is pulled, before the game generates it.
             Picked = DungeonLoader.PrepareDungeon(RoundManager, Moon, StartOfRound.randomMapSeed);
             StartOfRound.StartGame();
@@ -164,10 +178,7 @@ namespace Example
             StartOfRound.OnShipLandedMiscEvents();
 
             // The player walks in through the moon's main entrance.
-            var outside = new GameObject("EntranceTeleportA").AddComponent<EntranceTeleport>();
-            outside.isEntranceToBuilding = true;
-            outside.entrancePoint = outside.transform;
-            outside.TeleportPlayer();
+            MainEntrance.TeleportPlayer();
             Engine.RunFrames(Mathf.RoundToInt(seconds * 30f));
             // The player presses E on the nearest thing of each kind it can use (a hold, as on a taped exit, is not pressed).
             var at = StartOfRound.localPlayerController.transform;

@@ -89,19 +89,6 @@ namespace BackroomsLevel0.Tests
             Player.isInsideFactory = true;
         }
 
-        /// <summary>The outside side of the main entrance (the example's moon has none).</summary>
-        internal static EntranceTeleport OutsideDoor()
-        {
-            var door = Object.FindObjectsOfType<EntranceTeleport>().FirstOrDefault(e => e.isEntranceToBuilding);
-            if (door != null) return door;
-            var go = new GameObject("EntranceTeleportOutside");
-            go.transform.position = new Vector3(0f, 0f, -60f);
-            door = go.AddComponent<EntranceTeleport>();
-            door.isEntranceToBuilding = true;
-            door.entrancePoint = go.transform;
-            return door;
-        }
-
         /// <summary>The plug-in's detailed log (BepInEx/TheComplex.log), the lines holding <paramref name="text"/>.</summary>
         internal static List<string> Log(string text)
         {

@@ -103,7 +103,7 @@ namespace BackroomsLevel0.Tests
             var bridges = Round.Named("Bridge_").ToList();
             Assert.Equal(corridors, bridges.Count);
             Assert.All(bridges, b => Assert.NotEmpty(b.GetComponentsInChildren<MeshFilter>()));
-            Assert.Single(Round.Log($"[Bridges] navmesh: {corridors} of {corridors} corridor(s) walkable"));
+            Assert.Single(Round.Log($"[Bridges] navmesh: {BridgeCorridors.Built.Count} of {BridgeCorridors.Built.Count} corridor(s) walkable"));
         }
 
         // 20. Culling through bridges and openings
@@ -193,14 +193,14 @@ namespace BackroomsLevel0.Tests
         }
 
         [Fact]
-        public void SteppingThroughANullZoneLeavesTheBuilding()
+        public void SteppingThroughANullZoneLeadsToASafeOutdoorSpot()
         {
-            EntranceTeleport outside = Round.OutsideDoor();
             try
             {
                 Host.Dungeon.GetComponentInChildren<NullZone>().GetComponentInChildren<InteractTrigger>().onInteract.Invoke(Round.Player);
                 Assert.False(Round.Player.isInsideFactory);
-                Assert.Equal(outside.entrancePoint.position, Round.Player.transform.position);
+                Assert.Contains(Host.RoundManager.outsideAINodes, n => Vector3.Distance(n.transform.position, Round.Player.transform.position) < 0.1f);
+                Assert.Single(Round.Log("[NullZone] stepped through to"));
             }
             finally { Round.PlayerInside(); }
         }
@@ -288,18 +288,17 @@ namespace BackroomsLevel0.Tests
         }
 
         // 34. Entrance stinger
-        [Fact(Skip = "waits on example/Host.cs: the entrance stinger placeholders named as the game's (Stinger_EnterDefaultMaze, Stinger_EnterManor, Stinger_EnterMineshaft), which the plug-in looks for")]
+        [Fact]
         public void EnteringPlaysAStingerOnceASeedAboutAThirdOfTheTime()
         {
-            EntranceTeleport outside = Round.OutsideDoor();
             int seed = Host.StartOfRound.randomMapSeed, before = Round.Log("[Stinger]").Count;
             try
             {
                 for (int s = 1; s <= 60; s++)
                 {
                     Host.StartOfRound.randomMapSeed = s;
-                    outside.TeleportPlayer();
-                    outside.TeleportPlayer();
+                    Host.MainEntrance.TeleportPlayer();
+                    Host.MainEntrance.TeleportPlayer();
                 }
             }
             finally { Host.StartOfRound.randomMapSeed = seed; Round.PlayerInside(); }
