@@ -241,18 +241,20 @@ namespace BackroomsLevel0.Tests
         }
 
         // 31. Bracken line of sight
-        [Fact(Skip = "waits on stubs/Game: FlowermanAI.Update asks, as the game's does, whether the local player sees it (HasLineOfSightToPosition of its body)")]
-        public void BrackenSeenOverALowObstacleIsSeenFromItsEye()
+        [Fact]
+        public void BrackenWhoseBodyIsHiddenIsSeenFromItsEye()
         {
+            Round.PlayerInside();
             var type = Host.RoundManager.currentLevel.Enemies.Select(e => e.enemyType).First(t => t.enemyName == "Flowerman");
-            Vector3 at = Round.Player.transform.position + Round.Player.transform.forward * 6f;
-            Host.RoundManager.SpawnEnemyGameObject(at, 0f, -1, type);
+            Host.RoundManager.SpawnEnemyGameObject(Round.Player.transform.position + Round.Player.transform.forward * 6f, 0f, -1, type);
             var bracken = (FlowermanAI)Host.RoundManager.SpawnedEnemies.Last();
+            // A 1.3 m crate just before it hides the body (1 m up) from the player's eyes, not its eye (1.8 m up).
             var crate = GameObject.CreatePrimitive(PrimitiveType.Cube);
-            crate.transform.position = Vector3.Lerp(Round.Player.transform.position, at, 0.5f) + Vector3.up * 0.5f;
+            crate.transform.localScale = Vector3.one * 1.3f;
+            crate.transform.position = Vector3.Lerp(Round.Player.transform.position, bracken.transform.position, 5f / 6f) + Vector3.up * 0.65f;
             try
             {
-                Assert.False(Round.Player.HasLineOfSightToPosition(at + Vector3.up * 0.5f, 30f));
+                Assert.False(Round.Player.HasLineOfSightToPosition(bracken.transform.position + Vector3.up, 30f));
                 bracken.Update();
                 Assert.Equal(1, bracken.currentBehaviourStateIndex);
             }

@@ -484,7 +484,7 @@ public class MaskedPlayerEnemy : EnemyAI
     }
 }
 
-/// <summary>The Bracken: its rig, eye and sounds, which the plug-in borrows.</summary>
+/// <summary>The Bracken: its rig, eye and sounds, which the plug-in borrows; seen by the local player while it hunts, it evades.</summary>
 public class FlowermanAI : EnemyAI
 {
     public Transform animationContainer;
@@ -494,6 +494,10 @@ public class FlowermanAI : EnemyAI
     public override void Update()
     {
         base.Update();
+        if (isEnemyDead || currentBehaviourStateIndex != 0) return;
+        var local = GameNetworkManager.Instance.localPlayerController;
+        if (local != null && local.HasLineOfSightToPosition(transform.position + Vector3.up * 1f, 30f))
+            SwitchToBehaviourState(1);
     }
 }
 
