@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using BepInEx.Configuration;
 using DunGen;
+using DunGen.Adapters;
 using DunGen.Graph;
 using LethalLevelLoader;
 using UnityEngine;

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.InteropServices;
 using DunGen;
+using DunGen.Adapters;
 using LethalLevelLoader;
 using Unity.AI.Navigation;
 using UnityEngine;

@@ -11,6 +11,7 @@ using BepInEx.Bootstrap;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 using DunGen;
+using DunGen.Adapters;
 using DunGen.Graph;
 using GameNetcodeStuff;
 using HarmonyLib;

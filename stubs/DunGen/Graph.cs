@@ -157,3 +157,11 @@ namespace DunGen.Graph
         }
     }
 }
+
+namespace DunGen.Adapters
+{
+    // src/ names this namespace in its usings; DunGen keeps its generator adapters here.
+    public abstract class BaseAdapter : UnityEngine.MonoBehaviour
+    {
+    }
+}

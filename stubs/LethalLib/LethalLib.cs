@@ -59,3 +59,11 @@ namespace LethalLib.Modules
         }
     }
 }
+
+namespace LethalLib.Extras
+{
+    // src/ names this namespace in its usings; LethalLib keeps its map-object definitions here.
+    public class SpawnableMapObjectDef : UnityEngine.ScriptableObject
+    {
+    }
+}
