@@ -1,6 +1,7 @@
 // Stand-in for UnityEngine.Texture, Texture2D, RenderTexture, Sprite, Graphics and their enums (Unity's own engine
-// is not available here): a texture keeps its pixels (level 0, rows from the bottom as in Unity), GetPixel(s),
-// SetPixel(s), raw data and Apply work on them; Graphics.Blit and ReadPixels copy pixels through a render texture.
+// is not available here): a texture keeps its pixels (level 0, rows from the bottom as in Unity) as 8-bit Color32, as
+// Unity keeps every format here; GetPixel(s), SetPixel(s), raw data and Apply work on them; Graphics.Blit and
+// ReadPixels copy pixels through a render texture.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -16,7 +17,7 @@ namespace UnityEngine
     public class Texture : Object
     {
         internal int w, h;
-        internal Color[] pixels = new Color[0];
+        internal Color32[] pixels = new Color32[0];
 
         public int width => w;
         public int height => h;
@@ -32,7 +33,7 @@ namespace UnityEngine
         public int anisoLevel { get; set; } = 1;
         public bool isDataSRGB { get; internal set; } = true;
 
-        internal Color Pixel(int x, int y) => pixels.Length == 0 ? Color.clear : pixels[y * w + x];
+        internal Color Pixel(int x, int y) => pixels.Length == 0 ? Color.clear : (Color)pixels[y * w + x];
     }
 
     public class Texture2D : Texture
@@ -58,7 +59,7 @@ namespace UnityEngine
         {
             w = width;
             h = height;
-            pixels = new Color[Math.Max(0, width) * Math.Max(0, height)];
+            pixels = new Color32[Math.Max(0, width) * Math.Max(0, height)];
         }
 
         public TextureFormat format => fmt;
@@ -78,19 +79,19 @@ namespace UnityEngine
 
         // ---- pixels ----
 
-        // Pixels are stored as the format holds them: 8-bit formats are quantised, formats without alpha read 1.
-        Color Store(Color c)
+        // Pixels are stored as the format holds them: 8-bit, formats without alpha read 1, Alpha8 only alpha.
+        Color32 Store(Color32 c)
         {
             switch (fmt)
             {
                 case TextureFormat.RGB24:
                 case TextureFormat.DXT1:
-                    c.a = 1f;
-                    return (Color)(Color32)c;
+                    c.a = 255;
+                    return c;
                 case TextureFormat.Alpha8:
-                    return new Color(0, 0, 0, ((Color)(Color32)c).a);
+                    return new Color32(0, 0, 0, c.a);
                 default:
-                    return (Color)(Color32)c;
+                    return c;
             }
         }
 
@@ -126,8 +127,13 @@ namespace UnityEngine
             return Color.LerpUnclamped(a, b, fy);
         }
 
-        public Color[] GetPixels() => (Color[])pixels.Clone();
-        public Color32[] GetPixels32() => pixels.Select(c => (Color32)c).ToArray();
+        public Color[] GetPixels()
+        {
+            var colors = new Color[pixels.Length];
+            for (int i = 0; i < colors.Length; i++) colors[i] = pixels[i];
+            return colors;
+        }
+        public Color32[] GetPixels32() => (Color32[])pixels.Clone();
 
         public void SetPixel(int x, int y, Color color)
         {
@@ -157,7 +163,7 @@ namespace UnityEngine
             var data = new byte[pixels.Length * bpp];
             for (int i = 0; i < pixels.Length; i++)
             {
-                Color32 c = pixels[i];
+                var c = pixels[i];
                 int o = i * bpp;
                 if (bpp == 1) data[o] = c.a;
                 else if (bpp == 3) { data[o] = c.r; data[o + 1] = c.g; data[o + 2] = c.b; }
@@ -218,7 +224,7 @@ namespace UnityEngine
         {
             fmt = alpha ? TextureFormat.ARGB32 : TextureFormat.RGB24;
             Alloc(width, height);
-            for (int i = 0; i < pixels.Length; i++) pixels[i] = rowsFromBottom[i];
+            Array.Copy(rowsFromBottom, pixels, pixels.Length);
         }
     }
 
@@ -244,14 +250,14 @@ namespace UnityEngine
 
         public bool Create()
         {
-            if (!created) pixels = new Color[w * h];
+            if (!created) pixels = new Color32[w * h];
             created = true;
             return true;
         }
         public void Release()
         {
             created = false;
-            pixels = new Color[0];
+            pixels = new Color32[0];
         }
 
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format, RenderTextureReadWrite readWrite)
