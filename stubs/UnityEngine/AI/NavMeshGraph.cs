@@ -1,24 +1,28 @@
 // Stand-in for the query side of Unity's navigation (Unity's engine is not available here): the walkable
-// triangles of every added NavMeshData, joined where their edges meet (shared edges, edges that overlap on
-// one line, and steps no higher than the agent can climb), plus NavMeshLinks and OffMeshLinks. A path is an
-// A* search over the triangles, pulled tight through the portals it crosses.
+// triangles of every added NavMeshData, joined into one surface where Unity's voxelized one is (shared edges,
+// edges that meet or lie across a small gap, a raised floor's edge over a lower floor, ramps meeting floors: any
+// step the agent can climb), plus NavMeshLinks and OffMeshLinks. A path is an A* search over the triangles,
+// pulled tight through the portals it crosses; the triangulation shares a corner across every join.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace UnityEngine.AI
 {
     internal static class NavMeshGraph
     {
         const float Cell = 2f;            // grid of triangles for point queries
-        const float EdgeCell = 1f;        // grid of edges for joining
+        const float JoinCell = 1f;        // grid of triangles for joining
         const float LineTolerance = 0.03f;
         const float MinOverlap = 0.05f;
+        const float Reach = 0.05f;        // gap across which edges still join (Unity's voxels close it)
+        const int Within = 3;             // a join whose seam crosses the triangle's inside, not one of its edges
         const float MapRadius = 1f;       // how far a path's ends and a link's ends may lie from the surface
 
         struct Adj
         {
             public int To;
-            public int Edge;              // edge of this triangle (0..2), -1 for a link
+            public int Edge;              // edge of this triangle (0..2), Within, -1 for a link
             public Vector3 A, B;          // portal on that edge, or the link's start and end
         }
 
@@ -111,45 +115,165 @@ namespace UnityEngine.AI
             JoinEdges(owner);
         }
 
-        // Two edges of triangles of one NavMeshData join where, seen from above, they lie on one line and
-        // overlap, and their heights there differ by no more than the agent can climb.
+        // An edge of a triangle joins each triangle of the same NavMeshData that lies, seen from above, just past it
+        // (within Reach) along at least MinOverlap of its length, where that triangle's surface is no more than the
+        // agent can climb above or below the edge: shared edges, edges that meet on one line or across a small gap,
+        // a raised floor's edge over a lower floor, the foot and head of a ramp. Unity's voxelized surface is one
+        // there too. Where the edge crosses the other triangle's inside, the way back is joined at the same seam.
         static void JoinEdges(List<int> owner)
         {
-            var buckets = new Dictionary<long, List<int>>();
-            int edges = triArea.Length * 3;
-            var first = new (int x, int z)[edges];
-            for (int e = 0; e < edges; e++)
+            int n = triArea.Length;
+            var cells = new Dictionary<long, List<int>>();
+            var lo = new Vector2[n];
+            var hi = new Vector2[n];
+            for (int t = 0; t < n; t++)
             {
-                Vector3 a = EdgeStart(e), b = EdgeEnd(e);
-                int x0 = Mathf.FloorToInt(Math.Min(a.x, b.x) / EdgeCell), x1 = Mathf.FloorToInt(Math.Max(a.x, b.x) / EdgeCell);
-                int z0 = Mathf.FloorToInt(Math.Min(a.z, b.z) / EdgeCell), z1 = Mathf.FloorToInt(Math.Max(a.z, b.z) / EdgeCell);
-                first[e] = (x0, z0);
-                for (int x = x0; x <= x1; x++)
-                    for (int z = z0; z <= z1; z++)
+                Vector3 a = verts[3 * t], b = verts[3 * t + 1], c = verts[3 * t + 2];
+                lo[t] = new Vector2(Math.Min(a.x, Math.Min(b.x, c.x)), Math.Min(a.z, Math.Min(b.z, c.z)));
+                hi[t] = new Vector2(Math.Max(a.x, Math.Max(b.x, c.x)), Math.Max(a.z, Math.Max(b.z, c.z)));
+                // a triangle smaller than MinOverlap every way cannot hold a seam
+                if (hi[t].x - lo[t].x < MinOverlap && hi[t].y - lo[t].y < MinOverlap) continue;
+                for (int x = Mathf.FloorToInt(lo[t].x / JoinCell); x <= Mathf.FloorToInt(hi[t].x / JoinCell); x++)
+                    for (int z = Mathf.FloorToInt(lo[t].y / JoinCell); z <= Mathf.FloorToInt(hi[t].y / JoinCell); z++)
                     {
                         long k = Key(x, z);
-                        if (!buckets.TryGetValue(k, out var list)) buckets[k] = list = new List<int>();
-                        list.Add(e);
+                        if (!cells.TryGetValue(k, out var list)) cells[k] = list = new List<int>();
+                        list.Add(t);
                     }
             }
-            foreach (var cell in buckets)
+            var seen = new int[n];
+            int mark = 0;
+            var joins = new List<(int t, int e, int u, Vector3 pa, Vector3 pb, Vector3 mid)>();
+            var joined = new HashSet<long>();
+            // an edge that two triangles share corner to corner joins them whole, however short
+            var shared = new Dictionary<(Vector3, Vector3), int>();
+            var twinned = new bool[3 * n];
+            for (int e = 0; e < 3 * n; e++)
             {
-                var list = cell.Value;
-                for (int i = 0; i < list.Count; i++)
-                    for (int j = i + 1; j < list.Count; j++)
+                Vector3 a = EdgeStart(e), b = EdgeEnd(e);
+                bool less = a.x < b.x || (a.x == b.x && (a.y < b.y || (a.y == b.y && a.z < b.z)));
+                if (!shared.TryGetValue(less ? (a, b) : (b, a), out int f)) { shared[less ? (a, b) : (b, a)] = e; continue; }
+                int t = e / 3, u = f / 3;
+                if (t == u || owner[t] != owner[u]) continue;
+                // run the other way, the other triangle lies across the edge and nothing else needs seeking there
+                if (EdgeStart(f) == b) twinned[e] = twinned[f] = true;
+                joins.Add((t, e, u, a, b, (a + b) * 0.5f));
+                joins.Add((u, f, t, b, a, (a + b) * 0.5f));
+                joined.Add((long)t * n + u);
+                joined.Add((long)u * n + t);
+            }
+            for (int e = 0; e < 3 * n; e++)
+            {
+                int t = e / 3;
+                Vector3 a = EdgeStart(e), b = EdgeEnd(e);
+                float dx = b.x - a.x, dz = b.z - a.z, len = Mathf.Sqrt(dx * dx + dz * dz);
+                if (len < MinOverlap || twinned[e]) continue;
+                // outward, away from the triangle's third corner
+                Vector3 c = verts[3 * t + (e % 3 + 2) % 3];
+                float nx = dz / len, nz = -dx / len;
+                if ((c.x - a.x) * nx + (c.z - a.z) * nz > 0f) { nx = -nx; nz = -nz; }
+                float x0 = Math.Min(a.x, b.x) - Reach, x1 = Math.Max(a.x, b.x) + Reach;
+                float z0 = Math.Min(a.z, b.z) - Reach, z1 = Math.Max(a.z, b.z) + Reach;
+                float climb = ClimbOf(triAgent[t]);
+                mark++;
+                for (int x = Mathf.FloorToInt(x0 / JoinCell); x <= Mathf.FloorToInt(x1 / JoinCell); x++)
+                    for (int z = Mathf.FloorToInt(z0 / JoinCell); z <= Mathf.FloorToInt(z1 / JoinCell); z++)
                     {
-                        int e = list[i], f = list[j];
-                        int te = e / 3, tf = f / 3;
-                        if (te == tf || owner[te] != owner[tf]) continue;
-                        // a pair is met in every cell both edges cross: it is taken in the first of them
-                        if (Key(Math.Max(first[e].x, first[f].x), Math.Max(first[e].z, first[f].z)) != cell.Key) continue;
-                        if (Overlap(e, f, ClimbOf(triAgent[te]), out var pa, out var pb))
+                        if (!cells.TryGetValue(Key(x, z), out var list)) continue;
+                        foreach (int u in list)
                         {
-                            adj[te].Add(Portal(tf, e, pa, pb));
-                            adj[tf].Add(Portal(te, f, pa, pb));
+                            if (seen[u] == mark) continue;
+                            seen[u] = mark;
+                            if (u == t || owner[u] != owner[t]) continue;
+                            if (hi[u].x < x0 || lo[u].x > x1 || hi[u].y < z0 || lo[u].y > z1) continue;
+                            if (!Seam(a, b, len, nx, nz, u, climb, out float s0, out float s1)) continue;
+                            Vector3 pa = Vector3.LerpUnclamped(a, b, s0), pb = Vector3.LerpUnclamped(a, b, s1), mid = (pa + pb) * 0.5f;
+                            // the portal lies on the higher of the edge and the surface past it
+                            pa.y = Math.Max(pa.y, OnPlane(u, pa.x + nx * Reach, pa.z + nz * Reach).y);
+                            pb.y = Math.Max(pb.y, OnPlane(u, pb.x + nx * Reach, pb.z + nz * Reach).y);
+                            joins.Add((t, e, u, pa, pb, mid));
+                            joined.Add((long)t * n + u);
                         }
                     }
             }
+            // pieces of triangles held together by shared corners
+            var piece = new int[n];
+            for (int t = 0; t < n; t++) piece[t] = t;
+            int Find(int t) { while (piece[t] != t) { piece[t] = piece[piece[t]]; t = piece[t]; } return t; }
+            var corners = new Dictionary<Vector3, int>();
+            for (int i = 0; i < verts.Length; i++)
+            {
+                if (!corners.TryGetValue(verts[i], out int other)) corners[verts[i]] = i / 3;
+                else piece[Find(i / 3)] = Find(other);
+            }
+            foreach (var j in joins)
+            {
+                var portal = Portal(j.u, j.e, j.pa, j.pb);
+                adj[j.t].Add(portal);
+                if (!joined.Contains((long)j.u * n + j.t)) adj[j.u].Add(new Adj { To = j.t, Edge = Within, A = portal.B, B = portal.A });
+            }
+            // flat seams first, so that few steps bend the triangulation
+            seams.Clear();
+            foreach (var j in joins.OrderBy(j => Math.Abs(OnPlane(j.u, j.mid.x, j.mid.z).y - j.mid.y)))
+            {
+                int pt = Find(j.t), pu = Find(j.u);
+                if (pt == pu) continue;
+                piece[pt] = pu;
+                var at = j.mid;
+                if (Area(j.u) > Area(j.t)) at.y = OnPlane(j.u, at.x, at.z).y;
+                seams.Add((j.t, j.u, at));
+            }
+        }
+
+        static float Area(int t) => Vector3.Cross(verts[3 * t + 1] - verts[3 * t], verts[3 * t + 2] - verts[3 * t]).magnitude;
+
+        // Joins between pieces that no shared corner holds together: a point on the seam, made a corner of both
+        // triangles in the triangulation (at the height of the larger), as Unity's surface shares its vertices
+        // wherever it is one.
+        static readonly List<(int t, int u, Vector3 at)> seams = new List<(int, int, Vector3)>();
+
+        // The part [s0, s1] of edge a-b, moved outwards by a small step and by Reach, that lies over triangle u
+        // with u's surface there within climb of the edge; false when it is shorter than MinOverlap.
+        static bool Seam(Vector3 a, Vector3 b, float len, float nx, float nz, int u, float climb, out float s0, out float s1)
+        {
+            s0 = s1 = 0f;
+            bool any = false;
+            foreach (float off in Offsets)
+            {
+                float lo = 0f, hi = 1f;
+                float px = a.x + nx * off, pz = a.z + nz * off, qx = b.x - a.x, qz = b.z - a.z;
+                Vector3 A = verts[3 * u], B = verts[3 * u + 1], C = verts[3 * u + 2];
+                float turn = (B.x - A.x) * (C.z - A.z) - (B.z - A.z) * (C.x - A.x);
+                if (Math.Abs(turn) < 1e-9f) return false;
+                float sign = turn > 0f ? 1f : -1f;
+                // inside each of u's edges: f0 + f1 * s >= 0 along the moved edge
+                for (int k = 0; k < 3 && lo <= hi; k++)
+                {
+                    Vector3 P = verts[3 * u + k], Q = verts[3 * u + (k + 1) % 3];
+                    float ex = Q.x - P.x, ez = Q.z - P.z;
+                    float f0 = sign * (ex * (pz - P.z) - ez * (px - P.x)), f1 = sign * (ex * qz - ez * qx);
+                    Clip(f0 + 1e-6f, f1, ref lo, ref hi);
+                }
+                // within climb: the height of u's surface over the moved edge less the edge's height is linear in s
+                if (lo <= hi)
+                {
+                    float d0 = OnPlane(u, px, pz).y - a.y, d1 = OnPlane(u, px + qx, pz + qz).y - b.y - d0;
+                    Clip(climb - d0, -d1, ref lo, ref hi);
+                    Clip(climb + d0, d1, ref lo, ref hi);
+                }
+                if (lo <= hi && (hi - lo) * len >= MinOverlap && (!any || hi - lo > s1 - s0)) { s0 = lo; s1 = hi; any = true; }
+            }
+            return any;
+        }
+
+        static readonly float[] Offsets = { 0.01f, Reach };
+
+        // Narrows [lo, hi] to where f0 + f1 * s >= 0.
+        static void Clip(float f0, float f1, ref float lo, ref float hi)
+        {
+            if (Math.Abs(f1) < 1e-12f) { if (f0 < 0f) hi = lo - 1f; return; }
+            float s = -f0 / f1;
+            if (f1 > 0f) lo = Math.Max(lo, s); else hi = Math.Min(hi, s);
         }
 
         // Walkable triangles run clockwise seen from above, so leaving through an edge its start is on the
@@ -171,30 +295,6 @@ namespace UnityEngine.AI
 
         static Vector3 EdgeStart(int e) => verts[e];
         static Vector3 EdgeEnd(int e) => verts[e / 3 * 3 + (e % 3 + 1) % 3];
-
-        static bool Overlap(int e, int f, float climb, out Vector3 pa, out Vector3 pb)
-        {
-            pa = pb = default;
-            Vector3 a = EdgeStart(e), b = EdgeEnd(e), c = EdgeStart(f), d = EdgeEnd(f);
-            float dx = b.x - a.x, dz = b.z - a.z, len = Mathf.Sqrt(dx * dx + dz * dz);
-            if (len < MinOverlap) return false;
-            dx /= len; dz /= len;
-            // distance of the other edge's ends from this edge's line, seen from above
-            float oc = (c.x - a.x) * dz - (c.z - a.z) * dx, od = (d.x - a.x) * dz - (d.z - a.z) * dx;
-            if (Math.Abs(oc) > LineTolerance || Math.Abs(od) > LineTolerance) return false;
-            float tc = (c.x - a.x) * dx + (c.z - a.z) * dz, td = (d.x - a.x) * dx + (d.z - a.z) * dz;
-            float lo = Math.Max(0f, Math.Min(tc, td)), hi = Math.Min(len, Math.Max(tc, td));
-            if (hi - lo < MinOverlap) return false;
-            if (Math.Abs(td - tc) < 1e-6f) return false;
-            Vector3 OnE(float t) => Vector3.LerpUnclamped(a, b, t / len);
-            Vector3 OnF(float t) => Vector3.LerpUnclamped(c, d, (t - tc) / (td - tc));
-            if (Math.Abs(OnE(lo).y - OnF(lo).y) > climb || Math.Abs(OnE(hi).y - OnF(hi).y) > climb) return false;
-            // the portal lies on the higher of the two edges
-            Vector3 l0 = OnE(lo), l1 = OnF(lo), h0 = OnE(hi), h1 = OnF(hi);
-            pa = l0.y >= l1.y ? l0 : l1;
-            pb = h0.y >= h1.y ? h0 : h1;
-            return true;
-        }
 
         static void BuildLinks()
         {
@@ -303,9 +403,47 @@ namespace UnityEngine.AI
         internal static NavMeshTriangulation Triangulation()
         {
             Ensure();
-            var indices = new int[verts.Length];
+            var pieces = new Dictionary<int, List<Vector3>>();
+            foreach (var s in seams) { Split(pieces, s.t, s.at); Split(pieces, s.u, s.at); }
+            var v = new List<Vector3>(verts.Length);
+            var areas = new List<int>(triArea.Length);
+            for (int t = 0; t < triArea.Length; t++)
+            {
+                if (pieces.TryGetValue(t, out var p)) v.AddRange(p);
+                else { v.Add(verts[3 * t]); v.Add(verts[3 * t + 1]); v.Add(verts[3 * t + 2]); }
+                for (int k = p != null ? p.Count / 3 : 1; k > 0; k--) areas.Add(triArea[t]);
+            }
+            var indices = new int[v.Count];
             for (int i = 0; i < indices.Length; i++) indices[i] = i;
-            return new NavMeshTriangulation { vertices = (Vector3[])verts.Clone(), indices = indices, areas = (int[])triArea.Clone() };
+            return new NavMeshTriangulation { vertices = v.ToArray(), indices = indices, areas = areas.ToArray() };
+        }
+
+        // Makes q a corner of triangle t: the piece of t that holds q (or lies nearest to it, seen from above) is
+        // split in three at q, or in two where q lies on or just past one of its edges; the winding is kept.
+        static void Split(Dictionary<int, List<Vector3>> pieces, int t, Vector3 q)
+        {
+            if (!pieces.TryGetValue(t, out var p)) pieces[t] = p = new List<Vector3> { verts[3 * t], verts[3 * t + 1], verts[3 * t + 2] };
+            int best = -1;
+            float bestMin = float.MinValue, w0 = 0f, w1 = 0f, w2 = 0f;
+            for (int i = 0; i < p.Count; i += 3)
+            {
+                Vector3 a = p[i], b = p[i + 1], c = p[i + 2];
+                float den = (b.z - c.z) * (a.x - c.x) + (c.x - b.x) * (a.z - c.z);
+                if (Math.Abs(den) < 1e-12f) continue;
+                float u0 = ((b.z - c.z) * (q.x - c.x) + (c.x - b.x) * (q.z - c.z)) / den;
+                float u1 = ((c.z - a.z) * (q.x - c.x) + (a.x - c.x) * (q.z - c.z)) / den;
+                float m = Math.Min(u0, Math.Min(u1, 1f - u0 - u1));
+                if (m > bestMin) { bestMin = m; best = i; w0 = u0; w1 = u1; w2 = 1f - u0 - u1; }
+            }
+            if (best < 0) return;
+            Vector3 A = p[best], B = p[best + 1], C = p[best + 2];
+            if (Sq(q - A) < 1e-6f || Sq(q - B) < 1e-6f || Sq(q - C) < 1e-6f) return;
+            const float e = 1e-4f;
+            p.RemoveRange(best, 3);
+            if (w0 <= e) p.AddRange(new[] { A, B, q, A, q, C });
+            else if (w1 <= e) p.AddRange(new[] { B, C, q, B, q, A });
+            else if (w2 <= e) p.AddRange(new[] { C, A, q, C, q, B });
+            else p.AddRange(new[] { q, B, C, A, q, C, A, B, q });
         }
 
         // ---- paths ----
@@ -318,12 +456,13 @@ namespace UnityEngine.AI
 
         sealed class Heap
         {
-            readonly List<(float f, int t)> items = new List<(float, int)>();
-            public int Count => items.Count;
+            (float f, int t)[] items = new (float, int)[64];
+            public int Count { get; private set; }
             public void Push(float f, int t)
             {
-                items.Add((f, t));
-                for (int i = items.Count - 1; i > 0;)
+                if (Count == items.Length) Array.Resize(ref items, Count * 2);
+                items[Count++] = (f, t);
+                for (int i = Count - 1; i > 0;)
                 {
                     int p = (i - 1) / 2;
                     if (items[p].f <= items[i].f) break;
@@ -334,13 +473,12 @@ namespace UnityEngine.AI
             public int Pop()
             {
                 int top = items[0].t;
-                items[0] = items[items.Count - 1];
-                items.RemoveAt(items.Count - 1);
+                items[0] = items[--Count];
                 for (int i = 0; ;)
                 {
                     int l = 2 * i + 1, r = l + 1, m = i;
-                    if (l < items.Count && items[l].f < items[m].f) m = l;
-                    if (r < items.Count && items[r].f < items[m].f) m = r;
+                    if (l < Count && items[l].f < items[m].f) m = l;
+                    if (r < Count && items[r].f < items[m].f) m = r;
                     if (m == i) break;
                     (items[m], items[i]) = (items[i], items[m]);
                     i = m;
