@@ -98,8 +98,8 @@ namespace UnityEngine
         public Color GetPixel(int x, int y)
         {
             if (w == 0 || h == 0) return Color.clear;
-            x = Wrap(x, w, wrapModeU);
-            y = Wrap(y, h, wrapModeV);
+            if ((uint)x >= (uint)w) x = Wrap(x, w, wrapModeU);
+            if ((uint)y >= (uint)h) y = Wrap(y, h, wrapModeV);
             return pixels[y * w + x];
         }
 
@@ -211,12 +211,14 @@ namespace UnityEngine
         {
             var rt = RenderTexture.active;
             if (rt == null) return;
+            bool filled = rt.pixels.Length > 0;
             for (int y = 0; y < (int)source.height; y++)
                 for (int x = 0; x < (int)source.width; x++)
                 {
-                    int sx = (int)source.x + x, sy = (int)source.y + y;
+                    int sx = (int)source.x + x, sy = (int)source.y + y, dx = destX + x, dy = destY + y;
                     if (sx < 0 || sy < 0 || sx >= rt.width || sy >= rt.height) continue;
-                    SetPixel(destX + x, destY + y, rt.Pixel(sx, sy));
+                    if (dx < 0 || dy < 0 || dx >= w || dy >= h) continue;
+                    pixels[dy * w + dx] = Store(filled ? rt.pixels[sy * rt.w + sx] : default);
                 }
         }
 
@@ -287,7 +289,13 @@ namespace UnityEngine
         public static void Blit(Texture source, RenderTexture dest)
         {
             if (source == null || dest == null) return;
-            if (source is Texture2D t2)
+            // at the same size every pixel centre samples its own pixel
+            if (source is Texture2D same && same.w == dest.w && same.h == dest.h && same.pixels.Length == dest.w * dest.h)
+            {
+                dest.Create();
+                Array.Copy(same.pixels, dest.pixels, same.pixels.Length);
+            }
+            else if (source is Texture2D t2)
                 dest.Fill((u, v) => t2.filterMode == FilterMode.Point ? t2.GetPixel((int)(u * t2.width), (int)(v * t2.height)) : t2.GetPixelBilinear(u, v));
             else
                 dest.Fill((u, v) => source.w == 0 || source.h == 0 ? Color.clear : source.Pixel(Math.Min(source.w - 1, (int)(u * source.w)), Math.Min(source.h - 1, (int)(v * source.h))));
