@@ -13,6 +13,11 @@ namespace UnityEngine
         Quaternion localRot = Quaternion.identity;
 
         public bool hasChanged { get; set; }
+
+        // localToWorldMatrix is kept until any transform anywhere changes its pose or place in the tree.
+        static int poses;
+        Matrix4x4 toWorld;
+        int toWorldAt = -1;
         public int childCount => Children.Count;
         public Transform GetChild(int index) => Children[index];
         public IEnumerator GetEnumerator() => new List<Transform>(Children).GetEnumerator();
@@ -33,6 +38,7 @@ namespace UnityEngine
             bool wasActive = gameObject.activeInHierarchy;
             parentField?.Children.Remove(this);
             parentField = p;
+            poses++;
             p?.Children.Add(this);
             if (worldPositionStays)
             {
@@ -40,6 +46,7 @@ namespace UnityEngine
                 rotation = wr;
                 Vector3 ps = p == null ? Vector3.one : p.lossyScale;
                 localScl = new Vector3(Div(ws.x, ps.x), Div(ws.y, ps.y), Div(ws.z, ps.z));
+                poses++;
             }
             hasChanged = true;
             Engine.ActiveChanged(gameObject, wasActive);
@@ -56,6 +63,7 @@ namespace UnityEngine
             old.Children.Clear();
             old.parentField = null;
             localPos = old.localPos; localRot = old.localRot; localScl = old.localScl;
+            poses++;
             old.destroyed = true;
         }
 
@@ -86,9 +94,9 @@ namespace UnityEngine
         }
         public Transform FindChild(string n) => Find(n);
 
-        public Vector3 localPosition { get => localPos; set { localPos = value; hasChanged = true; } }
-        public Quaternion localRotation { get => localRot; set { localRot = value.normalized; hasChanged = true; } }
-        public Vector3 localScale { get => localScl; set { localScl = value; hasChanged = true; } }
+        public Vector3 localPosition { get => localPos; set { localPos = value; hasChanged = true; poses++; } }
+        public Quaternion localRotation { get => localRot; set { localRot = value.normalized; hasChanged = true; poses++; } }
+        public Vector3 localScale { get => localScl; set { localScl = value; hasChanged = true; poses++; } }
         public Vector3 localEulerAngles { get => localRot.eulerAngles; set => localRotation = Quaternion.Euler(value); }
 
         public Vector3 position
@@ -108,9 +116,20 @@ namespace UnityEngine
         public Vector3 up { get => rotation * Vector3.up; set => rotation = Quaternion.FromToRotation(Vector3.up, value); }
         public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
 
-        public Matrix4x4 localToWorldMatrix => parentField == null
-            ? Matrix4x4.TRS(localPos, localRot, localScl)
-            : parentField.localToWorldMatrix * Matrix4x4.TRS(localPos, localRot, localScl);
+        public Matrix4x4 localToWorldMatrix
+        {
+            get
+            {
+                int at = poses;
+                if (System.Threading.Volatile.Read(ref toWorldAt) == at) return toWorld;
+                var m = parentField == null
+                    ? Matrix4x4.TRS(localPos, localRot, localScl)
+                    : parentField.localToWorldMatrix * Matrix4x4.TRS(localPos, localRot, localScl);
+                toWorld = m;
+                System.Threading.Volatile.Write(ref toWorldAt, at);
+                return m;
+            }
+        }
         public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
 
         public Vector3 TransformPoint(Vector3 p) => localToWorldMatrix.MultiplyPoint3x4(p);
