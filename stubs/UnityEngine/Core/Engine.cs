@@ -575,8 +575,17 @@ namespace UnityEngine
 
         // ---- the frame loop ----
 
-        static List<MonoBehaviour> LiveBehaviours() =>
-            AllObjects().Where(g => g.activeInHierarchy).SelectMany(g => g.components.ToArray()).OfType<MonoBehaviour>().Where(Live).OrderBy(Order).ToList();
+        static int livePass;
+        static List<MonoBehaviour> LiveBehaviours()
+        {
+            int pass = ++livePass;
+            var found = new List<MonoBehaviour>();
+            foreach (var g in objects)
+                if (!g.destroyed && g.ActiveInPass(pass))
+                    foreach (var c in g.components)
+                        if (c is MonoBehaviour mb && !mb.destroyed && mb.owner != null && mb.owner.ActiveInPass(pass) && mb.enabled) found.Add(mb);
+            return found.OrderBy(Order).ToList();
+        }
 
         /// <summary>Runs <paramref name="count"/> frames of <paramref name="deltaTime"/> seconds each.</summary>
         public static void RunFrames(int count, float deltaTime = 1f / 60f)

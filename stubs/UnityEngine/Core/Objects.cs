@@ -182,6 +182,17 @@ namespace UnityEngine
         internal bool isAsset;
         public bool activeSelf => activeSelf_;
         public bool activeInHierarchy => activeSelf_ && !isAsset && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
+
+        // activeInHierarchy worked out once in a pass over every object, where nothing changes (Engine's frame).
+        int activePass;
+        bool activeThen;
+        internal bool ActiveInPass(int pass)
+        {
+            if (activePass == pass) return activeThen;
+            activeThen = activeSelf_ && !isAsset && (transform.parent == null || transform.parent.gameObject.ActiveInPass(pass));
+            activePass = pass;
+            return activeThen;
+        }
         public UnityEngine.SceneManagement.Scene scene => transform.root.gameObject.isAsset ? default : UnityEngine.SceneManagement.SceneManager.GetActiveScene();
         public bool CompareTag(string t) => tag == t;
 
