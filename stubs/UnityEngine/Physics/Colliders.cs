@@ -27,8 +27,10 @@ namespace UnityEngine
         // The world shape as physics holds it: taken from the transforms once per frame and again after
         // Physics.SyncTransforms (Unity moves colliders with their transforms at those points), or when the
         // collider's own settings change.
+        // A shape whose transform has not moved is the same shape again.
         [NonSerialized] Shape shape;
         [NonSerialized] int shapeFrame, shapeSync;
+        [NonSerialized] Matrix4x4 shapeMatrix;
 
         internal Shape World
         {
@@ -36,7 +38,9 @@ namespace UnityEngine
             {
                 if (shape == null || shapeFrame != Time.frameCount || shapeSync != Physics.Syncs)
                 {
-                    shape = Build();
+                    var m = transform.localToWorldMatrix;
+                    if (shape == null || m != shapeMatrix) shape = Build();
+                    shapeMatrix = m;
                     shapeFrame = Time.frameCount;
                     shapeSync = Physics.Syncs;
                 }
