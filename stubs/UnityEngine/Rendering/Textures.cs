@@ -80,6 +80,7 @@ namespace UnityEngine
         // ---- pixels ----
 
         // Pixels are stored as the format holds them: 8-bit, formats without alpha read 1, Alpha8 only alpha.
+        bool StoredAsGiven => fmt != TextureFormat.RGB24 && fmt != TextureFormat.DXT1 && fmt != TextureFormat.Alpha8;
         Color32 Store(Color32 c)
         {
             switch (fmt)
@@ -151,7 +152,8 @@ namespace UnityEngine
         {
             if (colors == null || colors.Length != pixels.Length) throw new ArgumentException("Texture2D.SetPixels32: size of data to be filled was larger than the size of data available in the source array.");
             if (miplevel != 0) return;
-            for (int i = 0; i < pixels.Length; i++) pixels[i] = Store(colors[i]);
+            if (StoredAsGiven) Array.Copy(colors, pixels, pixels.Length);
+            else for (int i = 0; i < pixels.Length; i++) pixels[i] = Store(colors[i]);
         }
 
         int BytesPerPixel => fmt == TextureFormat.RGB24 ? 3 : fmt == TextureFormat.Alpha8 ? 1 : 4;
@@ -160,6 +162,7 @@ namespace UnityEngine
         public byte[] GetRawTextureData()
         {
             int bpp = BytesPerPixel;
+            if (bpp == 4 && fmt != TextureFormat.ARGB32) return System.Runtime.InteropServices.MemoryMarshal.AsBytes(pixels.AsSpan()).ToArray();
             var data = new byte[pixels.Length * bpp];
             for (int i = 0; i < pixels.Length; i++)
             {
@@ -211,15 +214,17 @@ namespace UnityEngine
         {
             var rt = RenderTexture.active;
             if (rt == null) return;
-            bool filled = rt.pixels.Length > 0;
-            for (int y = 0; y < (int)source.height; y++)
-                for (int x = 0; x < (int)source.width; x++)
-                {
-                    int sx = (int)source.x + x, sy = (int)source.y + y, dx = destX + x, dy = destY + y;
-                    if (sx < 0 || sy < 0 || sx >= rt.width || sy >= rt.height) continue;
-                    if (dx < 0 || dy < 0 || dx >= w || dy >= h) continue;
-                    pixels[dy * w + dx] = Store(filled ? rt.pixels[sy * rt.w + sx] : default);
-                }
+            bool filled = rt.pixels.Length > 0, asGiven = filled && StoredAsGiven;
+            int x0 = (int)source.x, y0 = (int)source.y;
+            // the part of the source rectangle that lies in both textures
+            int from = Math.Max(0, Math.Max(-x0, -destX)), to = Math.Min((int)source.width, Math.Min(rt.w - x0, w - destX));
+            for (int y = 0; y < (int)source.height && from < to; y++)
+            {
+                int sy = y0 + y, dy = destY + y;
+                if (sy < 0 || sy >= rt.h || dy < 0 || dy >= h) continue;
+                if (asGiven) { Array.Copy(rt.pixels, sy * rt.w + x0 + from, pixels, dy * w + destX + from, to - from); continue; }
+                for (int x = from; x < to; x++) pixels[dy * w + destX + x] = Store(filled ? rt.pixels[sy * rt.w + x0 + x] : default);
+            }
         }
 
         internal void LoadDecoded(int width, int height, Color32[] rowsFromBottom, bool alpha)
