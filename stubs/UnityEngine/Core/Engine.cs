@@ -28,7 +28,11 @@ namespace UnityEngine
         /// <summary>Frames run so far by <see cref="RunFrames"/>.</summary>
         public static int Frames => Time.frameCount;
 
-        internal static void Register(GameObject g) => objects.Add(g);
+        internal static void Register(GameObject g) { objects.Add(g); Structure++; }
+
+        // Counts every change to which scripts are live (objects made, destroyed, activated, moved in the tree,
+        // components added or enabled), so that a frame's list is made again only after one.
+        internal static int Structure;
         internal static IEnumerable<GameObject> AllObjects() => objects.Where(g => !g.destroyed).ToList();
 
         // Every object made (assets, prefabs and scene objects) for Resources.FindObjectsOfTypeAll. Unity keeps
@@ -164,6 +168,7 @@ namespace UnityEngine
 
         internal static void ActiveChanged(GameObject g, bool wasActive)
         {
+            Structure++;
             bool now = g.activeInHierarchy;
             if (now == wasActive) return;
             var list = TreeComponents(g).OfType<MonoBehaviour>().ToList();
@@ -215,6 +220,7 @@ namespace UnityEngine
         internal static void DestroyNow(Object obj)
         {
             if (obj is null || obj.destroyed) return;
+            Structure++;
             if (obj is GameObject g)
             {
                 foreach (Transform child in g.transform.Children.ToArray()) DestroyNow(child.gameObject);
@@ -234,6 +240,7 @@ namespace UnityEngine
 
         static void DestroyComponent(Component c)
         {
+            Structure++;
             if (c.destroyed) return;
             if (c is MonoBehaviour mb)
             {
@@ -296,6 +303,7 @@ namespace UnityEngine
             }
             // The copy goes live only now, whole and in place: Awake and OnEnable as Unity calls them.
             copy.isAsset = false;
+            Structure++;
             if (copy.activeInHierarchy)
                 foreach (var c in TreeComponents(copy).OfType<MonoBehaviour>().OrderBy(Order).ToList())
                     if (c.owner.activeInHierarchy) Wake(c);
@@ -321,6 +329,7 @@ namespace UnityEngine
                 var nc = (Component)Activator.CreateInstance(c.GetType(), true);
                 nc.owner = dst;
                 dst.components.Add(nc);
+                Structure++;
                 map[c] = nc;
             }
             foreach (var child in src.transform.Children)
@@ -328,6 +337,7 @@ namespace UnityEngine
                 var cd = CopyTree(child.gameObject, map);
                 cd.transform.SetParent(dst.transform, false);
                 cd.isAsset = false;
+                Structure++;
                 cd.transform.localPosition = child.localPosition;
                 cd.transform.localRotation = child.localRotation;
                 cd.transform.localScale = child.localScale;
@@ -575,16 +585,19 @@ namespace UnityEngine
 
         // ---- the frame loop ----
 
-        static int livePass;
+        static int livePass, liveAt = -1;
+        static List<MonoBehaviour> liveList;
         static List<MonoBehaviour> LiveBehaviours()
         {
+            if (liveAt == Structure) return liveList;
+            liveAt = Structure;
             int pass = ++livePass;
             var found = new List<MonoBehaviour>();
             foreach (var g in objects)
                 if (!g.destroyed && g.ActiveInPass(pass))
                     foreach (var c in g.components)
                         if (c is MonoBehaviour mb && !mb.destroyed && mb.owner != null && mb.owner.ActiveInPass(pass) && mb.enabled) found.Add(mb);
-            return found.OrderBy(Order).ToList();
+            return liveList = found.OrderBy(Order).ToList();
         }
 
         /// <summary>Runs <paramref name="count"/> frames of <paramref name="deltaTime"/> seconds each.</summary>

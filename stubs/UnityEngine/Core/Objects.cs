@@ -117,11 +117,12 @@ namespace UnityEngine
             {
                 if (enabledField == value) return;
                 enabledField = value;
+                Engine.Structure++;
                 Engine.EnabledChanged(this);
             }
         }
         public bool isActiveAndEnabled => enabledField && owner != null && owner.activeInHierarchy;
-        internal void SetEnabledSilently(bool value) => enabledField = value;
+        internal void SetEnabledSilently(bool value) { enabledField = value; Engine.Structure++; }
     }
 
     public class MonoBehaviour : Behaviour
@@ -172,7 +173,9 @@ namespace UnityEngine
             if (components != null) foreach (var t in components) AddComponent(t);
         }
 
-        public Transform transform => (Transform)components[0];
+        // The first component, kept at hand.
+        Transform transformField;
+        public Transform transform => transformField;
         public GameObject gameObject => this;
         public string tag { get; set; } = "Untagged";
         public int layer { get; set; }
@@ -209,6 +212,7 @@ namespace UnityEngine
 
         internal Component AddComponentInternal(Type componentType, bool lifecycle)
         {
+            Engine.Structure++;
             if (lifecycle)
                 foreach (var req in componentType.GetCustomAttributes(typeof(RequireComponent), true).Cast<RequireComponent>())
                     foreach (var t in new[] { req.m_Type0, req.m_Type1, req.m_Type2 })
@@ -220,12 +224,13 @@ namespace UnityEngine
                 var nt = (Transform)Activator.CreateInstance(componentType, true);
                 nt.owner = this;
                 nt.TakeOver(transform);
-                components[0] = nt;
+                components[0] = transformField = nt;
                 return nt;
             }
             var c = (Component)Activator.CreateInstance(componentType, true);
             c.owner = this;
             components.Add(c);
+            if (components.Count == 1) transformField = (Transform)c;
             if (lifecycle) Engine.Added(c);
             return c;
         }
