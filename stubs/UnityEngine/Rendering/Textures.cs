@@ -1,6 +1,7 @@
 // Stand-in for UnityEngine.Texture, Texture2D, RenderTexture, Sprite, Graphics and their enums (Unity's own engine
-// is not available here): a texture keeps its pixels (level 0, rows from the bottom as in Unity), GetPixel(s),
-// SetPixel(s), raw data and Apply work on them; Graphics.Blit and ReadPixels copy pixels through a render texture.
+// is not available here): a texture keeps its pixels (level 0, rows from the bottom as in Unity) as 8-bit Color32, as
+// Unity keeps every format here; GetPixel(s), SetPixel(s), raw data and Apply work on them; Graphics.Blit and
+// ReadPixels copy pixels through a render texture.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -16,7 +17,7 @@ namespace UnityEngine
     public class Texture : Object
     {
         internal int w, h;
-        internal Color[] pixels = new Color[0];
+        internal Color32[] pixels = new Color32[0];
 
         public int width => w;
         public int height => h;
@@ -32,7 +33,7 @@ namespace UnityEngine
         public int anisoLevel { get; set; } = 1;
         public bool isDataSRGB { get; internal set; } = true;
 
-        internal Color Pixel(int x, int y) => pixels.Length == 0 ? Color.clear : pixels[y * w + x];
+        internal Color Pixel(int x, int y) => pixels.Length == 0 ? Color.clear : (Color)pixels[y * w + x];
     }
 
     public class Texture2D : Texture
@@ -58,7 +59,7 @@ namespace UnityEngine
         {
             w = width;
             h = height;
-            pixels = new Color[Math.Max(0, width) * Math.Max(0, height)];
+            pixels = new Color32[Math.Max(0, width) * Math.Max(0, height)];
         }
 
         public TextureFormat format => fmt;
@@ -78,27 +79,28 @@ namespace UnityEngine
 
         // ---- pixels ----
 
-        // Pixels are stored as the format holds them: 8-bit formats are quantised, formats without alpha read 1.
-        Color Store(Color c)
+        // Pixels are stored as the format holds them: 8-bit, formats without alpha read 1, Alpha8 only alpha.
+        bool StoredAsGiven => fmt != TextureFormat.RGB24 && fmt != TextureFormat.DXT1 && fmt != TextureFormat.Alpha8;
+        Color32 Store(Color32 c)
         {
             switch (fmt)
             {
                 case TextureFormat.RGB24:
                 case TextureFormat.DXT1:
-                    c.a = 1f;
-                    return (Color)(Color32)c;
+                    c.a = 255;
+                    return c;
                 case TextureFormat.Alpha8:
-                    return new Color(0, 0, 0, ((Color)(Color32)c).a);
+                    return new Color32(0, 0, 0, c.a);
                 default:
-                    return (Color)(Color32)c;
+                    return c;
             }
         }
 
         public Color GetPixel(int x, int y)
         {
             if (w == 0 || h == 0) return Color.clear;
-            x = Wrap(x, w, wrapModeU);
-            y = Wrap(y, h, wrapModeV);
+            if ((uint)x >= (uint)w) x = Wrap(x, w, wrapModeU);
+            if ((uint)y >= (uint)h) y = Wrap(y, h, wrapModeV);
             return pixels[y * w + x];
         }
 
@@ -126,8 +128,13 @@ namespace UnityEngine
             return Color.LerpUnclamped(a, b, fy);
         }
 
-        public Color[] GetPixels() => (Color[])pixels.Clone();
-        public Color32[] GetPixels32() => pixels.Select(c => (Color32)c).ToArray();
+        public Color[] GetPixels()
+        {
+            var colors = new Color[pixels.Length];
+            for (int i = 0; i < colors.Length; i++) colors[i] = pixels[i];
+            return colors;
+        }
+        public Color32[] GetPixels32() => (Color32[])pixels.Clone();
 
         public void SetPixel(int x, int y, Color color)
         {
@@ -145,7 +152,8 @@ namespace UnityEngine
         {
             if (colors == null || colors.Length != pixels.Length) throw new ArgumentException("Texture2D.SetPixels32: size of data to be filled was larger than the size of data available in the source array.");
             if (miplevel != 0) return;
-            for (int i = 0; i < pixels.Length; i++) pixels[i] = Store(colors[i]);
+            if (StoredAsGiven) Array.Copy(colors, pixels, pixels.Length);
+            else for (int i = 0; i < pixels.Length; i++) pixels[i] = Store(colors[i]);
         }
 
         int BytesPerPixel => fmt == TextureFormat.RGB24 ? 3 : fmt == TextureFormat.Alpha8 ? 1 : 4;
@@ -154,10 +162,11 @@ namespace UnityEngine
         public byte[] GetRawTextureData()
         {
             int bpp = BytesPerPixel;
+            if (bpp == 4 && fmt != TextureFormat.ARGB32) return System.Runtime.InteropServices.MemoryMarshal.AsBytes(pixels.AsSpan()).ToArray();
             var data = new byte[pixels.Length * bpp];
             for (int i = 0; i < pixels.Length; i++)
             {
-                Color32 c = pixels[i];
+                var c = pixels[i];
                 int o = i * bpp;
                 if (bpp == 1) data[o] = c.a;
                 else if (bpp == 3) { data[o] = c.r; data[o + 1] = c.g; data[o + 2] = c.b; }
@@ -205,20 +214,24 @@ namespace UnityEngine
         {
             var rt = RenderTexture.active;
             if (rt == null) return;
-            for (int y = 0; y < (int)source.height; y++)
-                for (int x = 0; x < (int)source.width; x++)
-                {
-                    int sx = (int)source.x + x, sy = (int)source.y + y;
-                    if (sx < 0 || sy < 0 || sx >= rt.width || sy >= rt.height) continue;
-                    SetPixel(destX + x, destY + y, rt.Pixel(sx, sy));
-                }
+            bool filled = rt.pixels.Length > 0, asGiven = filled && StoredAsGiven;
+            int x0 = (int)source.x, y0 = (int)source.y;
+            // the part of the source rectangle that lies in both textures
+            int from = Math.Max(0, Math.Max(-x0, -destX)), to = Math.Min((int)source.width, Math.Min(rt.w - x0, w - destX));
+            for (int y = 0; y < (int)source.height && from < to; y++)
+            {
+                int sy = y0 + y, dy = destY + y;
+                if (sy < 0 || sy >= rt.h || dy < 0 || dy >= h) continue;
+                if (asGiven) { Array.Copy(rt.pixels, sy * rt.w + x0 + from, pixels, dy * w + destX + from, to - from); continue; }
+                for (int x = from; x < to; x++) pixels[dy * w + destX + x] = Store(filled ? rt.pixels[sy * rt.w + x0 + x] : default);
+            }
         }
 
         internal void LoadDecoded(int width, int height, Color32[] rowsFromBottom, bool alpha)
         {
             fmt = alpha ? TextureFormat.ARGB32 : TextureFormat.RGB24;
             Alloc(width, height);
-            for (int i = 0; i < pixels.Length; i++) pixels[i] = rowsFromBottom[i];
+            Array.Copy(rowsFromBottom, pixels, pixels.Length);
         }
     }
 
@@ -244,14 +257,14 @@ namespace UnityEngine
 
         public bool Create()
         {
-            if (!created) pixels = new Color[w * h];
+            if (!created) pixels = new Color32[w * h];
             created = true;
             return true;
         }
         public void Release()
         {
             created = false;
-            pixels = new Color[0];
+            pixels = new Color32[0];
         }
 
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format, RenderTextureReadWrite readWrite)
@@ -281,7 +294,13 @@ namespace UnityEngine
         public static void Blit(Texture source, RenderTexture dest)
         {
             if (source == null || dest == null) return;
-            if (source is Texture2D t2)
+            // at the same size every pixel centre samples its own pixel
+            if (source is Texture2D same && same.w == dest.w && same.h == dest.h && same.pixels.Length == dest.w * dest.h)
+            {
+                dest.Create();
+                Array.Copy(same.pixels, dest.pixels, same.pixels.Length);
+            }
+            else if (source is Texture2D t2)
                 dest.Fill((u, v) => t2.filterMode == FilterMode.Point ? t2.GetPixel((int)(u * t2.width), (int)(v * t2.height)) : t2.GetPixelBilinear(u, v));
             else
                 dest.Fill((u, v) => source.w == 0 || source.h == 0 ? Color.clear : source.Pixel(Math.Min(source.w - 1, (int)(u * source.w)), Math.Min(source.h - 1, (int)(v * source.h))));
