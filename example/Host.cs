@@ -145,8 +145,8 @@ namespace Example
 
         // ---- the game: one round ----
 
-        /// <summary>The moon chosen and landed on, the interior generated and played for some seconds.</summary>
-        public static void PlayRound(float seconds)
+        /// <summary>The moon (with these content tags) chosen and landed on, the interior generated and played for some seconds.</summary>
+        public static void PlayRound(float seconds, params string[] tags)
         {
             var level = ScriptableObject.CreateInstance<SelectableLevel>();
             level.name = level.PlanetName = "41 Experimentation";
@@ -155,7 +155,7 @@ namespace Example
             level.spawnableScrap.AddRange(items.Values.Where(i => i.isScrap).Select(i => new SpawnableItemWithRarity { spawnableItem = i, rarity = 40 }));
             StartOfRound.levels = new[] { level };
             StartOfRound.ChangeLevel(0);
-            Moon = ExtendedLevel.Create(level, "Vanilla", "Wasteland");
+            Moon = ExtendedLevel.Create(level, tags);
 
             // The moon's scene: its ground with its baked nav mesh, the outside of the main entrance and the outside AI nodes.
             var scene = new GameObject("Moon");
@@ -170,6 +170,7 @@ namespace Example
 
             // LethalLevelLoader picks the interior as the lever is pulled, before the game generates it.
             Picked = DungeonLoader.PrepareDungeon(RoundManager, Moon, StartOfRound.randomMapSeed);
+            if (Picked == null) level.dungeonFlowTypes = new[] { new IntWithRarity { id = 0, rarity = 300 } }; // none matches: the game rolls its own
             StartOfRound.StartGame();
             Dungeon = RoundManager.dungeonGenerator.Generator.CurrentDungeon;
             RoundManager.SpawnScrapInLevel();
@@ -245,7 +246,9 @@ namespace Example
             var mine = Prefab("Landmine", typeof(NetworkObject));
             var turret = Prefab("TurretContainer", typeof(NetworkObject), typeof(Turret));
 
-            var facility = Prefab("Level1Tile");
+            var facility = Prefab("Level1Tile", typeof(Tile));
+            facility.GetComponent<Tile>().OverrideAutomaticTileBounds = true; // the room's box, so the window in its doorway wall stays inside
+            facility.GetComponent<Tile>().TileBoundsOverride = new Bounds(new Vector3(0f, 2f, 0f), new Vector3(20f, 4f, 20f));
             Box(facility, "Floor", new Vector3(0f, -0.1f, 0f), new Vector3(20f, 0.2f, 20f), lit).layer = 8;
             Box(facility, "MapMesh", Vector3.zero, new Vector3(20f, 0.1f, 20f), mapMat).layer = 14;
             Box(facility, "Window", new Vector3(0f, 2f, 10f), new Vector3(2f, 1f, 0.05f), Lit("GlassMat", "_SURFACE_TYPE_TRANSPARENT"));
@@ -281,7 +284,7 @@ namespace Example
             Part(facility, "Grime", new Vector3(0f, 2f, 9.9f), typeof(DecalProjector)).GetComponent<DecalProjector>().material = new Material(Shader.Find("HDRP/Decal")) { name = "DirtDecalMat" };
             flows.Add(Flow("Level1Flow", facility));
 
-            var bedroom = Prefab("BedroomTile");
+            var bedroom = Prefab("BedroomTile", typeof(Tile));
             Box(bedroom, "Floor", Vector3.zero, new Vector3(10f, 0.2f, 10f), Lit("MansionFloorMat"));
             Box(bedroom, "BedroomWindow", new Vector3(0f, 2f, 5f), new Vector3(1.5f, 1.5f, 0.1f), lit);
             Box(bedroom, "BedroomBedFrame (1)", new Vector3(2f, 0.4f, 2f), new Vector3(2f, 0.8f, 2.4f), lit);
@@ -297,7 +300,7 @@ namespace Example
             fire.outputAudioMixerGroup = mixer;
             Box(bedroom, "Bath", new Vector3(-4f, 0.3f, -4f), new Vector3(1.5f, 0.6f, 0.8f), Lit("PoolTiles"));
             Doorway(bedroom, Door("FancyDoorMapSpawn", "WoodenDoorOpen", "WoodenDoorClose"));
-            var library = Prefab("LibraryTile");
+            var library = Prefab("LibraryTile", typeof(Tile));
             Box(library, "Bookshelf", new Vector3(0f, 1.5f, 4f), new Vector3(3f, 3f, 0.5f), Lit("BookShelfTex"));
             flows.Add(Flow("Level2Flow", bedroom, library));
 
@@ -381,7 +384,9 @@ namespace Example
             var flow = Asset<DungeonFlow>(name);
             var set = Asset<TileSet>(name + "Tiles");
             foreach (var tile in tiles) set.AddTile(tile);
-            flow.Nodes.Add(new GraphNode(flow) { TileSets = { set }, Label = "Start" });
+            flow.Nodes.Add(new GraphNode(flow) { TileSets = { set }, Label = "Start", NodeType = NodeType.Start });
+            flow.Nodes.Add(new GraphNode(flow) { TileSets = { set }, Label = "Goal", NodeType = NodeType.Goal, Position = 1f });
+            flow.Length = new IntRange(2, 2); // the start room and the goal room joined at their doorways
             return flow;
         }
 

@@ -10,7 +10,7 @@ string gameFolder = args.Length > 0 ? Path.GetFullPath(args[0]) : Path.Combine(P
 Console.WriteLine("Game folder: " + gameFolder);
 Host.LoadPlugin(gameFolder);
 Host.StartGame();
-Host.PlayRound(20f);
+Host.PlayRound(20f, "Vanilla", "Wasteland");
 Host.ShipLeaves();
 
 Console.WriteLine();

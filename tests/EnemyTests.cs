@@ -13,9 +13,6 @@ namespace BackroomsLevel0.Tests
     [Collection("Round")]
     public class EnemyTests
     {
-        // The Bacteria's model is an embedded resource (bacteria.skin) that is not in the tree, so BacteriaRegistry disables it.
-        const string NoModel = "waits on the Bacteria's model: the embedded bacteria.skin is not in the tree, so '[Bacteria] no model: the Bacteria is disabled'";
-
         // 41. Still Life
         [Fact]
         public void StillLifeTakesTheMaskedsPlaceHereAtABoostedWeight()
@@ -28,7 +25,7 @@ namespace BackroomsLevel0.Tests
         }
 
         // 42. Bacteria registration, bestiary and nest
-        [Fact(Skip = NoModel)]
+        [Fact]
         public void BacteriaIsRegisteredWithItsBestiaryEntry()
         {
             Assert.True(BacteriaRegistry.Type != null, "no Bacteria: " + string.Join(" ", Round.Log("[Bacteria]")));
@@ -39,7 +36,7 @@ namespace BackroomsLevel0.Tests
         }
 
         // 43. Bacteria AI
-        [Fact(Skip = NoModel)]
+        [Fact]
         public void SpawnedBacteriaGetsItsRigAndCarry()
         {
             Assert.True(BacteriaRegistry.Type != null, "no Bacteria: " + string.Join(" ", Round.Log("[Bacteria]")));
@@ -55,7 +52,7 @@ namespace BackroomsLevel0.Tests
         }
 
         // 44. Infection of the dead
-        [Fact(Skip = NoModel)]
+        [Fact]
         public void DeadMonstersInsideAreInfected()
         {
             Assert.True(BacteriaRegistry.Type != null, "no Bacteria: " + string.Join(" ", Round.Log("[Bacteria]")));
@@ -72,14 +69,20 @@ namespace BackroomsLevel0.Tests
     [Collection("Ship left")]
     public class ShipLeftTests
     {
-        // 41 and 42. The enemy lists come back as they were
+        // 41 and 42. Still Life leaves our interior's list with the ship; in the game's own interior the Bacteria
+        // joins the list for the round, at the Jester's weight, and leaves it with the ship
         [Fact]
         public void EnemyListsAreRestoredWhenTheShipLeaves()
         {
             var enemies = Host.Moon.SelectableLevel.Enemies;
             Assert.Equal(30, Assert.Single(enemies, e => e.enemyType.enemyName == "Masked").rarity);
             Assert.DoesNotContain(enemies, e => e.enemyType == StillLifeRegistry.Type);
-            Assert.DoesNotContain(enemies, e => e.enemyType.enemyName == "Bacteria");
+
+            Host.PlayRound(1f);
+            Assert.Null(Host.Picked);
+            Assert.Equal(30, Assert.Single(Host.RoundManager.currentLevel.Enemies, e => e.enemyType.enemyName == "Bacteria").rarity);
+            Host.ShipLeaves();
+            Assert.DoesNotContain(Host.Moon.SelectableLevel.Enemies, e => e.enemyType.enemyName == "Bacteria");
         }
     }
 }

@@ -38,7 +38,7 @@ namespace BackroomsLevel0.Tests
             Prepare();
             Host.LoadPlugin(Game);
             Host.StartGame();
-            Host.PlayRound(10f);
+            Host.PlayRound(10f, "Vanilla", "Wasteland");
         }
 
         // The files the host would find: the plug-in's config with old and changed values, LethalLevelLoader's

@@ -243,9 +243,12 @@ namespace UnityEngine
         public void GetComponents<T>(List<T> results) { results.Clear(); results.AddRange(GetComponents<T>()); }
         public Component[] GetComponents(Type type) => components.Where(c => type.IsInstanceOfType(c) && !c.destroyed).ToArray();
 
+        // A prefab asset is in no scene, but its active children are searched as a scene's would be.
+        bool ActiveInTree => activeSelf_ && (isAsset || transform.parent == null || transform.parent.gameObject.ActiveInTree);
+
         IEnumerable<GameObject> Descendants(bool includeInactive)
         {
-            if (!includeInactive && !activeInHierarchy) yield break;
+            if (!includeInactive && !ActiveInTree) yield break;
             yield return this;
             foreach (Transform child in transform.Children.ToArray())
                 foreach (var g in child.gameObject.Descendants(includeInactive)) yield return g;
