@@ -418,20 +418,7 @@ internal static partial class BridgeCorridors
 		int run = -1; float best = 0;
 		for (int i = 0; i + 1 < path.Length; i++) { float rl = Vector3.Distance(path[i], path[i + 1]); if (rl > best) { best = rl; run = i; } }
 		if (run < 0 || best < 3f) return; // at least 3 m of it
-		GameObject temp = new GameObject("BR_StretchTemp");
-		FurniturePiece piece;
-		try
-		{
-			var tctx = new TileBuildContext(spec, look, temp, go.layer, seed);
-			double r = rng.NextDouble();
-			piece = r < 0.30 ? Level0Pieces.Couch(tctx, rng.NextDouble() < 0.5)
-				: r < 0.50 ? HomePieces.Bookshelf(tctx)
-				: r < 0.70 ? OfficePieces.FilingCabinet(tctx)
-				: r < 0.85 ? OfficePieces.DeskUnit(tctx)
-				: Level0Pieces.Chair(tctx);
-		}
-		finally { UnityEngine.Object.Destroy(temp); }
-		piece = piece?.Scale(1.35f);
+		FurniturePiece piece = BridgePiece(go, spec, look, seed, rng, "BR_StretchTemp");
 		// After scaling, pieces deeper than 1.25 m are dropped.
 		if (piece == null || piece.IsEmpty || piece.HalfZ * 2 > 1.25f) return;
 
@@ -448,7 +435,33 @@ internal static partial class BridgeCorridors
 		Vector3 n2 = Vector3.Cross(wall, along).normalized;
 		Matrix4x4 m = new Matrix4x4(new Vector4(along.x, along.y, along.z, 0), new Vector4(n2.x, n2.y, n2.z, 0), new Vector4(wall.x, wall.y, wall.z, 0), new Vector4(c.x, c.y, c.z, 1))
 			* Matrix4x4.Scale(new Vector3(span, 1f, 1f)) * Matrix4x4.Translate(-piece.Pivot);
-		GameObject p = new GameObject("Stretched_" + piece.Name) { layer = go.layer };
+		PlacePiece(go, piece, m, "Stretched_" + piece.Name, "BR_Bridge_Stretch_" + index);
+		Plugin.Log.LogInfo($"[Bridges]     stretched {piece.Name} along {best:0.0} m (x{span:0.0}).");
+	}
+
+	/// <summary>A piece of the bridges' furniture, drawn by rng and made 1.35 times its size.</summary>
+	private static FurniturePiece BridgePiece(GameObject go, TileSpec spec, BiomeDef look, int seed, System.Random rng, string tempName)
+	{
+		GameObject temp = new GameObject(tempName);
+		FurniturePiece piece;
+		try
+		{
+			var tctx = new TileBuildContext(spec, look, temp, go.layer, seed);
+			double r = rng.NextDouble();
+			piece = r < 0.30 ? Level0Pieces.Couch(tctx, rng.NextDouble() < 0.5)
+				: r < 0.50 ? HomePieces.Bookshelf(tctx)
+				: r < 0.70 ? OfficePieces.FilingCabinet(tctx)
+				: r < 0.85 ? OfficePieces.DeskUnit(tctx)
+				: Level0Pieces.Chair(tctx);
+		}
+		finally { UnityEngine.Object.Destroy(temp); }
+		return piece?.Scale(1.35f);
+	}
+
+	/// <summary>The piece set under go by m: a child per material part.</summary>
+	private static void PlacePiece(GameObject go, FurniturePiece piece, Matrix4x4 m, string name, string meshName)
+	{
+		GameObject p = new GameObject(name) { layer = go.layer };
 		p.transform.SetParent(go.transform, false);
 		var whole = new MeshBuilder();
 		foreach (var part in piece.Parts)
@@ -459,8 +472,7 @@ internal static partial class BridgeCorridors
 		}
 		// One collider covers all material parts together.
 		var mc = p.AddComponent<MeshCollider>();
-		mc.sharedMesh = OwnedMeshes.Own(p, whole.ToMesh("BR_Bridge_Stretch_" + index));
-		Plugin.Log.LogInfo($"[Bridges]     stretched {piece.Name} along {best:0.0} m (x{span:0.0}).");
+		mc.sharedMesh = OwnedMeshes.Own(p, whole.ToMesh(meshName));
 	}
 	/// <summary>A forced room takes on its neighbour's constant sound: copies of the tile's hum
 	/// (under the ceiling) and ambient layers at the room's centre, reaching across it, and of its
@@ -499,20 +511,7 @@ internal static partial class BridgeCorridors
 		for (int tries = 0; tries < 12 && got < want; tries++)
 		{
 			int e = rng.Next(4);
-			GameObject temp = new GameObject("BR_RoomFurnitureTemp");
-			FurniturePiece piece;
-			try
-			{
-				var tctx = new TileBuildContext(spec, look, temp, go.layer, rng.Next());
-				double roll = rng.NextDouble();
-				piece = roll < 0.30 ? Level0Pieces.Couch(tctx, rng.NextDouble() < 0.5)
-					: roll < 0.50 ? HomePieces.Bookshelf(tctx)
-					: roll < 0.70 ? OfficePieces.FilingCabinet(tctx)
-					: roll < 0.85 ? OfficePieces.DeskUnit(tctx)
-					: Level0Pieces.Chair(tctx);
-			}
-			finally { UnityEngine.Object.Destroy(temp); }
-			piece = piece?.Scale(1.35f);
+			FurniturePiece piece = BridgePiece(go, spec, look, rng.Next(), rng, "BR_RoomFurnitureTemp");
 			if (piece == null || piece.IsEmpty) continue;
 			float w = 2f * piece.HalfX, d = 2f * piece.HalfZ, len = r.Len(e);
 			if (len < w + 0.4f) continue;
@@ -521,16 +520,7 @@ internal static partial class BridgeCorridors
 			if (!fits(q, r, walk, taken)) continue;
 			// The piece's back goes to the wall: its local z points out of the room.
 			Matrix4x4 m = Matrix4x4.TRS(q.Centre(yL), Quaternion.LookRotation(-RBox.N(e), Vector3.up), Vector3.one) * Matrix4x4.Translate(-piece.Pivot);
-			GameObject p = new GameObject("Furniture_" + piece.Name) { layer = go.layer };
-			p.transform.SetParent(go.transform, false);
-			var whole = new MeshBuilder();
-			foreach (var part in piece.Parts)
-			{
-				var mb = new MeshBuilder(); mb.Append(part.Value, m);
-				whole.Append(part.Value, m);
-				Part(p, part.Key, mb);
-			}
-			p.AddComponent<MeshCollider>().sharedMesh = OwnedMeshes.Own(p, whole.ToMesh("BR_Room_Furniture_" + index + "_" + got));
+			PlacePiece(go, piece, m, "Furniture_" + piece.Name, "BR_Room_Furniture_" + index + "_" + got);
 			placed.Add(q);
 			taken.Add(q);
 			got++;

@@ -382,7 +382,18 @@ namespace BackroomsLevel0
 
             // Lining run at the foot of the stairs from a to c, with gaps at the door positions.
             void Drywall(bool alongX, float fixedAt, float a, float c, float inward,
-                IEnumerable<float> doors, float pa = 0f, float pc = 0f)
+                IEnumerable<float> doors, float pa = 0f, float pc = 0f) => LiningRun(-drop, alongX, fixedAt, a, c, inward, doors, pa, pc);
+
+            // The same lining at floor level.
+            void UpperDrywall(bool alongX, float fixedAt, float a, float c, float inward,
+                IEnumerable<float> doors, float pa = 0f, float pc = 0f) => LiningRun(0f, alongX, fixedAt, a, c, inward, doors, pa, pc);
+
+            // White lining segment at the foot of the stairs between a and c; alongX: fixedAt is a z coordinate.
+            void StairDrywall(bool alongX, float fixedAt, float a, float c, float inward) => Lining(-drop, alongX, fixedAt, a, c, inward);
+
+            // Lining at height y from a to c, with gaps at the door positions.
+            void LiningRun(float y, bool alongX, float fixedAt, float a, float c, float inward,
+                IEnumerable<float> doors, float pa, float pc)
             {
                 var ds = new List<float>(doors); ds.Sort();
                 float s = a;
@@ -390,46 +401,21 @@ namespace BackroomsLevel0
                 {
                     // Door gaps are cut in sorted order. s only moves forward, so overlapping gaps merge.
                     // pa extends only the first segment, and Min keeps each segment inside c.
-                    StairDrywall(alongX, fixedAt, s == a ? s - pa : s, Mathf.Min(d - gapHalf, c), inward);
+                    Lining(y, alongX, fixedAt, s == a ? s - pa : s, Mathf.Min(d - gapHalf, c), inward);
                     s = Mathf.Max(s, d + gapHalf);
                 }
-                StairDrywall(alongX, fixedAt, s == a ? s - pa : s, c + pc, inward);
+                Lining(y, alongX, fixedAt, s == a ? s - pa : s, c + pc, inward);
             }
 
-            // White lining segment between a and c; alongX: fixedAt is a z coordinate.
-            void StairDrywall(bool alongX, float fixedAt, float a, float c, float inward)
+            // White lining segment at height y between a and c.
+            void Lining(float y, bool alongX, float fixedAt, float a, float c, float inward)
             {
                 // Segments shorter than 0.05 are dropped, so a gap that swallows an end leaves nothing
                 // there.
                 if (c - a < 0.05f) return;
                 float m = (a + c) / 2;
                 float o = fixedAt + inward * B_h / 2;
-                // This run sits at -drop, at the foot of the stairs. UpperDrywallRun builds the same lining at 0.
-                whiteM.SolidBox(alongX ? new Vector3(m, -drop + B_w / 2, o) : new Vector3(o, -drop + B_w / 2, m),
-                                 alongX ? new Vector3(c - a, B_w, B_h) : new Vector3(B_h, B_w, c - a), 0f, 1f, true, false);
-            }
-
-            void UpperDrywall(bool alongX, float fixedAt, float a, float c, float inward,
-                IEnumerable<float> doors, float pa = 0f, float pc = 0f)
-            {
-                var ds = new List<float>(doors); ds.Sort();
-                float s = a;
-                foreach (float d in ds)
-                {
-                    // Same gap cutting as Drywall, but the segments sit at floor level.
-                    UpperDrywallRun(alongX, fixedAt, s == a ? s - pa : s, Mathf.Min(d - gapHalf, c), inward);
-                    s = Mathf.Max(s, d + gapHalf);
-                }
-                UpperDrywallRun(alongX, fixedAt, s == a ? s - pa : s, c + pc, inward);
-            }
-
-            // White lining segment at floor level between a and c.
-            void UpperDrywallRun(bool alongX, float fixedAt, float a, float c, float inward)
-            {
-                if (c - a < 0.05f) return;
-                float m = (a + c) / 2;
-                float o = fixedAt + inward * B_h / 2;
-                whiteM.SolidBox(alongX ? new Vector3(m, B_w / 2, o) : new Vector3(o, B_w / 2, m),
+                whiteM.SolidBox(alongX ? new Vector3(m, y + B_w / 2, o) : new Vector3(o, y + B_w / 2, m),
                                  alongX ? new Vector3(c - a, B_w, B_h) : new Vector3(B_h, B_w, c - a), 0f, 1f, true, false);
             }
         }

@@ -300,12 +300,19 @@ static partial class TileFactory {
                 new Vector3(v.magnitude, 0.08f, 0.03f), -Mathf.Atan2(v.z, v.x) * Mathf.Rad2Deg);
         }
 
-        // A trim band along a wall's room-facing side, broken at each doorway gap.
-        void Baseboard(Vector3 a, Vector3 c, float wallHalf, params float[] doorsAlong) {
+        // A trim band along a wall's room-facing side, broken at each doorway gap, its bottom at −drop.
+        void Baseboard(Vector3 a, Vector3 c, float wallHalf, params float[] doorsAlong) =>
+            BaseboardAt(a, c, wallHalf, room, -drop, doorsAlong);
+
+        // Same, with its bottom at 0 and facing toward a given point.
+        void BaseboardAround(Vector3 a, Vector3 c, float wallHalf, Vector3 toward, params float[] doorsAlong) =>
+            BaseboardAt(a, c, wallHalf, toward, 0f, doorsAlong);
+
+        void BaseboardAt(Vector3 a, Vector3 c, float wallHalf, Vector3 toward, float bottom, float[] doorsAlong) {
             Vector3 d = c - a;
             float f = d.magnitude; d /= f;
             Vector3 nrm = Vector3.Cross(Vector3.up, d);
-            if (Vector3.Dot(nrm, room - (a + c) / 2f) < 0) nrm = -nrm; // face into the room
+            if (Vector3.Dot(nrm, toward - (a + c) / 2f) < 0) nrm = -nrm; // face into the room
             float yaw = -Mathf.Atan2(d.z, d.x) * Mathf.Rad2Deg;
             var ivs = new List<Vector2>();
             // A door at s removes s − gap .. s + gap. With length 10, gap 0.6 and a door at 3, the
@@ -322,33 +329,10 @@ static partial class TileFactory {
                 // Pieces shorter than 2 cm are dropped, which also absorbs the empty or negative spans
                 // left by clamping.
                 if (s1 - s0 < 0.02f) return;
-                // The band sits just outside the wall face, offset by half its own thickness, with its
-                // bottom at −drop.
+                // The band sits just outside the wall face, offset by half its own thickness.
                 var pos = a + d * ((s0 + s1) / 2f) + nrm * (wallHalf + bt / 2f)
-                          + Vector3.up * (-drop + bh / 2f);
+                          + Vector3.up * (bottom + bh / 2f);
                 trim.SolidBox(pos, new Vector3(s1 - s0, bh, bt), yaw);
-            }
-        }
-
-        // Same, without the drop and facing toward a given point.
-        void BaseboardAround(Vector3 a, Vector3 c, float wallHalf, Vector3 toward, params float[] doorsAlong) {
-            Vector3 d = c - a;
-            float f = d.magnitude; d /= f;
-            Vector3 nrm = Vector3.Cross(Vector3.up, d);
-            if (Vector3.Dot(nrm, toward - (a + c) / 2f) < 0) nrm = -nrm;
-            float yaw = -Mathf.Atan2(d.z, d.x) * Mathf.Rad2Deg;
-            var ivs = new List<Vector2>();
-            foreach (float s in doorsAlong) ivs.Add(new Vector2(s - gap, s + gap));
-            ivs.Sort((p, q) => p.x.CompareTo(q.x));
-            float cur = 0;
-            foreach (var iv in ivs) { Piece(cur, Mathf.Min(iv.x, f)); cur = Mathf.Max(cur, iv.y); }
-            Piece(cur, f);
-
-            void Piece(float s0, float s1) {
-                if (s1 - s0 < 0.02f) return;
-                // The band's bottom sits at height 0 rather than −drop.
-                trim.SolidBox(a + d * ((s0 + s1) / 2f) + nrm * (wallHalf + bt / 2f) + Vector3.up * (bh / 2f),
-                    new Vector3(s1 - s0, bh, bt), yaw);
             }
         }
     }

@@ -43,19 +43,7 @@ namespace BackroomsLevel0.Bacteria
                            kiwiObj != null ? kiwiObj.GetComponent<GiantKiwiAI>() : null);
 
             // Hollow out a copy of the Bracken prefab, then hand the logic to BacteriaAI.
-            var holder = new GameObject("Bacteria_Templates");
-            // The holder is inactive, so the copy instantiated under it stays inactive and the
-            // Bracken scripts on it never wake. HideAndDontSave and DontDestroyOnLoad keep the
-            // template alive across scene loads.
-            holder.SetActive(false);
-            holder.hideFlags = HideFlags.HideAndDontSave;
-            UnityEngine.Object.DontDestroyOnLoad(holder);
-            var pf = UnityEngine.Object.Instantiate(bracken, holder.transform);
-            pf.name = "Bacteria";
-
-            // Give every machine the same prefab id.
-            AccessTools.Field(typeof(NetworkObject), "GlobalObjectIdHash")
-                       .SetValue(pf.GetComponent<NetworkObject>(), PrefabHash);
+            var pf = TemplateCopy(bracken, "Bacteria", PrefabHash);
 
             var fl = pf.GetComponent<FlowermanAI>();
             var rig = fl.animationContainer;
@@ -248,6 +236,24 @@ namespace BackroomsLevel0.Bacteria
             foreach (var e in Resources.FindObjectsOfTypeAll<EnemyAI>())
                 if (!e.gameObject.scene.IsValid()) list.Add(e.gameObject);
             return list;
+        }
+
+        // A copy of a vanilla prefab, named name, under its own holder. The holder is inactive, so the
+        // copy instantiated under it stays inactive and the vanilla scripts on it never wake.
+        // HideAndDontSave and DontDestroyOnLoad keep the template alive across scene loads.
+        internal static GameObject TemplateCopy(GameObject source, string name, uint hash)
+        {
+            var holder = new GameObject(name + "_Templates");
+            holder.SetActive(false);
+            holder.hideFlags = HideFlags.HideAndDontSave;
+            UnityEngine.Object.DontDestroyOnLoad(holder);
+            var pf = UnityEngine.Object.Instantiate(source, holder.transform);
+            pf.name = name;
+
+            // Give every machine the same prefab id.
+            AccessTools.Field(typeof(NetworkObject), "GlobalObjectIdHash")
+                       .SetValue(pf.GetComponent<NetworkObject>(), hash);
+            return pf;
         }
 
         internal static uint Fnv(string s)

@@ -47,16 +47,7 @@ namespace BackroomsLevel0.StillLife
             if (masked == null) { Plugin.Log.LogError("[Still Life] vanilla Masked prefab not found: the Crewmate Still Life is disabled."); return; }
 
             // Under an inactive holder, so the copy's scripts never wake; kept across scene loads.
-            var holder = new GameObject("StillLife_Templates");
-            holder.SetActive(false);
-            holder.hideFlags = HideFlags.HideAndDontSave;
-            UnityEngine.Object.DontDestroyOnLoad(holder);
-            var pf = UnityEngine.Object.Instantiate(masked, holder.transform);
-            pf.name = "StillLife";
-
-            // Give every machine the same prefab id.
-            AccessTools.Field(typeof(NetworkObject), "GlobalObjectIdHash")
-                       .SetValue(pf.GetComponent<NetworkObject>(), PrefabHash);
+            var pf = BacteriaRegistry.TemplateCopy(masked, "StillLife", PrefabHash);
 
             var ai = pf.GetComponent<MaskedPlayerEnemy>();
             // A copy, so the shared vanilla EnemyType stays untouched.

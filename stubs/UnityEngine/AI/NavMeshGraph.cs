@@ -351,7 +351,7 @@ namespace UnityEngine.AI
             foreach (int t in candidates)
             {
                 if (!Passes(t, agent, areaMask)) continue;
-                var q = ClosestOnTriangle(p, verts[3 * t], verts[3 * t + 1], verts[3 * t + 2]);
+                var q = Shape.OnTriangle(verts[3 * t], verts[3 * t + 1], verts[3 * t + 2], p);
                 float d = (q - p).sqrMagnitude;
                 if (d <= best) { best = d; tri = t; point = q; }
             }
@@ -366,27 +366,6 @@ namespace UnityEngine.AI
                 for (int z = z0; z <= z1; z++)
                     if (grid.TryGetValue(Key(x, z), out var list))
                         foreach (int t in list) yield return t;
-        }
-
-        static Vector3 ClosestOnTriangle(Vector3 p, Vector3 a, Vector3 b, Vector3 c)
-        {
-            Vector3 ab = b - a, ac = c - a, ap = p - a;
-            float d1 = Vector3.Dot(ab, ap), d2 = Vector3.Dot(ac, ap);
-            if (d1 <= 0f && d2 <= 0f) return a;
-            Vector3 bp = p - b;
-            float d3 = Vector3.Dot(ab, bp), d4 = Vector3.Dot(ac, bp);
-            if (d3 >= 0f && d4 <= d3) return b;
-            float vc = d1 * d4 - d3 * d2;
-            if (vc <= 0f && d1 >= 0f && d3 <= 0f) return a + ab * (d1 / (d1 - d3));
-            Vector3 cp = p - c;
-            float d5 = Vector3.Dot(ab, cp), d6 = Vector3.Dot(ac, cp);
-            if (d6 >= 0f && d5 <= d6) return c;
-            float vb = d5 * d2 - d1 * d6;
-            if (vb <= 0f && d2 >= 0f && d6 <= 0f) return a + ac * (d2 / (d2 - d6));
-            float va = d3 * d6 - d5 * d4;
-            if (va <= 0f && d4 - d3 >= 0f && d5 - d6 >= 0f) return b + (c - b) * ((d4 - d3) / (d4 - d3 + (d5 - d6)));
-            float denom = 1f / (va + vb + vc);
-            return a + ab * (vb * denom) + ac * (vc * denom);
         }
 
         internal static bool Sample(Vector3 source, out NavMeshHit hit, float maxDistance, int agent, int areaMask)
@@ -525,7 +504,7 @@ namespace UnityEngine.AI
                 if (closedStamp[t] == stamp) continue;
                 closedStamp[t] = stamp;
                 if (t == goal) { best = t; break; }
-                float near = Vector3.Distance(ClosestOnTriangle(to, verts[3 * t], verts[3 * t + 1], verts[3 * t + 2]), to);
+                float near = Vector3.Distance(Shape.OnTriangle(verts[3 * t], verts[3 * t + 1], verts[3 * t + 2], to), to);
                 if (near < bestDist) { bestDist = near; best = t; }
                 foreach (var a in adj[t]) Reach(t, a);
                 if (linkAdj[t] != null) foreach (var a in linkAdj[t]) if (agent == -1 || triAgent[a.To] == agent) Reach(t, a);
@@ -533,7 +512,7 @@ namespace UnityEngine.AI
             }
 
             bool complete = best == goal;
-            Vector3 end = complete ? to : ClosestOnTriangle(to, verts[3 * best], verts[3 * best + 1], verts[3 * best + 2]);
+            Vector3 end = complete ? to : Shape.OnTriangle(verts[3 * best], verts[3 * best + 1], verts[3 * best + 2], to);
             var steps = new List<Adj>();
             for (int t = best; t != start; t = cameFrom[t]) steps.Add(cameVia[t]);
             steps.Reverse();
