@@ -48,6 +48,7 @@ namespace BackroomsLevel0.Tests
             foreach (var dir in new[] { Config, Path.Combine(Game, "BepInEx", "plugins") })
                 if (Directory.Exists(dir)) Directory.Delete(dir, true);
             Directory.CreateDirectory(Config);
+            File.Delete(Path.Combine(Game, "BepInEx", "TheComplex_perf.csv"));
             File.WriteAllText(Path.Combine(Config, "backrooms.level0.interior.cfg"),
                 "[Spawning]\nLevelTags = Vanilla:100, Custom:60\n\n[Generation]\nMainPathLengthMin = 12\nMainPathLengthMax = 34\nLoopConnectionChance = 0.9\n");
             File.WriteAllText(Path.Combine(Config, "imabatby.lethallevelloader.cfg"),

@@ -26,7 +26,9 @@ namespace BackroomsLevel0.Tests
             Assert.All(Round.Tiles, t => Assert.NotNull(t.transform.Find("RadarMap")));
             var anchors = Round.Named("LightAnchor_").ToList();
             Assert.True(anchors.Count(a => a.GetComponentInChildren<Light>(true) != null) > anchors.Count / 2);
-            Assert.Equal("HDRP/Lit", MaterialLibrary.Get("l0_wallpaper").shader.name);
+            // A copy of the game's own lit material keeps its normal and mask maps' keywords; the plug-in's plain HDRP/Lit fallback has neither.
+            var wallpaper = MaterialLibrary.Get("l0_wallpaper");
+            Assert.True(wallpaper.IsKeywordEnabled("_NORMALMAP") && wallpaper.IsKeywordEnabled("_MASKMAP"));
         }
 
         // 13. Per-round biome sequence
@@ -210,10 +212,13 @@ namespace BackroomsLevel0.Tests
         public void FallBelowTheInteriorIsRescuedToTheEntrance()
         {
             Round.PlayerInside(new Vector3(0f, Round.Tiles.Min(t => t.transform.position.y) - 40f, 0f));
-            Engine.RunFrames(2);
-            Assert.True(Round.Player.transform.position.y > Round.Tiles.Min(t => t.transform.position.y) - 5f);
-            Assert.NotEmpty(Round.Log("DungeonGuard: player 0 fell to y="));
-            Round.PlayerInside();
+            try
+            {
+                Engine.RunFrames(2);
+                Assert.True(Round.Player.transform.position.y > Round.Tiles.Min(t => t.transform.position.y) - 5f);
+                Assert.NotEmpty(Round.Log("DungeonGuard: player 0 fell to y="));
+            }
+            finally { Round.PlayerInside(); }
         }
 
         // 29. Monitors on the guard
@@ -298,15 +303,18 @@ namespace BackroomsLevel0.Tests
             {
                 for (int s = 1; s <= 60; s++)
                 {
+                    // The seed's one roll is on its first entry; entering again with the same seed plays nothing.
                     Host.StartOfRound.randomMapSeed = s;
                     Host.MainEntrance.TeleportPlayer();
+                    int played = Round.Log("[Stinger]").Count;
                     Host.MainEntrance.TeleportPlayer();
+                    Assert.Equal(played, Round.Log("[Stinger]").Count);
                 }
             }
             finally { Host.StartOfRound.randomMapSeed = seed; Round.PlayerInside(); }
-            var played = Round.Log("[Stinger]").Skip(before).ToList();
-            Assert.All(played, l => Assert.Contains("on entering", l));
-            Assert.InRange(played.Count, 8, 36);
+            var stingers = Round.Log("[Stinger]").Skip(before).ToList();
+            Assert.All(stingers, l => Assert.Contains("on entering", l));
+            Assert.InRange(stingers.Count, 8, 36);
         }
 
         // 35. Distant groans

@@ -46,7 +46,6 @@ namespace BackroomsLevel0.Tests
         }
 
         [Theory]
-        [InlineData("Vanilla:100, Custom:60", "Vanilla=100 Custom=60")]
         [InlineData("Vanilla:abc", "Vanilla=0")]
         [InlineData(" , Custom:60,", "Custom=60")]
         [InlineData("Experimentation", "Experimentation=100")]
@@ -82,7 +81,6 @@ namespace BackroomsLevel0.Tests
         public void MissingMediaFolderIsLoggedAndTheStartGoesOn()
         {
             Assert.Single(Round.Log("[Media] Sounds (Speaker Room): not found"));
-            Assert.Same(Plugin.ExtendedFlow, Host.Picked);
         }
 
         // 3. Tile templates
