@@ -49,7 +49,7 @@ namespace BepInEx.Configuration
     {
         public AcceptableValueRange(T minValue, T maxValue) : base(typeof(T))
         {
-            if (maxValue.CompareTo(minValue) < 0) throw new ArgumentException("minValue has to be lower than maxValue");
+            if (maxValue.CompareTo(minValue) < 0) throw new ArgumentException("The range's maximum is below its minimum.");
             MinValue = minValue;
             MaxValue = maxValue;
         }
@@ -95,7 +95,7 @@ namespace BepInEx.Configuration
         public void SetSerializedValue(string value)
         {
             try { BoxedValue = Toml.Read(value, SettingType); }
-            catch (Exception e) { Logging.Logger.CreateLogSource("BepInEx").LogWarning($"Config value of setting \"{Definition}\" could not be parsed and will be ignored. Reason: {e.Message}; Value: {value}"); }
+            catch (Exception e) { Logging.Logger.CreateLogSource("BepInEx").LogWarning($"Ignoring the value \"{value}\" of setting \"{Definition}\": it could not be read ({e.Message})."); }
         }
 
         protected T ClampValue<T>(T value) => Description.AcceptableValues != null ? (T)Description.AcceptableValues.Clamp(value) : value;

@@ -20,9 +20,9 @@ namespace UnityEngine
 
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
         {
-            if (lengthSamples <= 0) throw new ArgumentException("Length of created clip must be larger than 0");
-            if (channels <= 0) throw new ArgumentException("Number of channels in created clip must be greater than 0");
-            if (frequency <= 0) throw new ArgumentException("Frequency in created clip must be greater than 0");
+            if (lengthSamples <= 0) throw new ArgumentException("An audio clip needs at least one sample.");
+            if (channels <= 0) throw new ArgumentException("An audio clip needs at least one channel.");
+            if (frequency <= 0) throw new ArgumentException("An audio clip needs a frequency above 0.");
             return new AudioClip
             {
                 name = name,

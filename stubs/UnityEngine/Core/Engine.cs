@@ -265,7 +265,7 @@ namespace UnityEngine
 
         internal static Object Clone(Object original, Transform parent, bool setPose, Vector3 position, Quaternion rotation, bool worldPositionStays = false)
         {
-            if (original is null) throw new ArgumentException("The Object you want to instantiate is null.");
+            if (original is null) throw new ArgumentException("Instantiate was given no object to copy.");
             GameObject srcRoot = original is GameObject g0 ? g0 : (original as Component)?.owner;
             if (srcRoot == null) return CloneAsset(original);
 
@@ -496,7 +496,7 @@ namespace UnityEngine
             if (e == null) throw new NullReferenceException("routine is null");
             if (!owner.owner.activeInHierarchy)
             {
-                Debug.LogError("Coroutine couldn't be started because the the game object '" + owner.name + "' is inactive!");
+                Debug.LogError("Cannot start a coroutine on '" + owner.name + "': its game object is not active.");
                 return null;
             }
             var r = new Routine { Owner = owner, Handle = new Coroutine() };
@@ -623,7 +623,7 @@ namespace UnityEngine
                 if (inv.Repeat > 0) inv.At += inv.Repeat; else invocations.Remove(inv);
                 if (inv.Owner.destroyed) continue;
                 var m = Message(inv.Owner.GetType(), inv.Method);
-                if (m == null) { Debug.LogError("Trying to Invoke method: " + inv.Owner.GetType().Name + "." + inv.Method + " couldn't be called."); continue; }
+                if (m == null) { Debug.LogError("Invoke found no method " + inv.Owner.GetType().Name + "." + inv.Method + " to call."); continue; }
                 try { m.Invoke(inv.Owner, null); }
                 catch (TargetInvocationException ex) { Debug.LogException(ex.InnerException ?? ex); }
             }
