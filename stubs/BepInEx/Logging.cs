@@ -30,7 +30,6 @@ namespace BepInEx.Logging
     public static class Logger
     {
         static readonly List<ManualLogSource> sources = new List<ManualLogSource>();
-        public static ICollection<ManualLogSource> Sources => sources;
 
         /// <summary>Every line any source writes, for a host program that wants to read them back.</summary>
         public static event Action<ManualLogSource, LogLevel, object> LogWritten;

@@ -67,8 +67,6 @@ namespace BepInEx
         ConfigFile config;
         ManualLogSource logger;
 
-        public PluginInfo Info { get; internal set; }
-
         BepInPlugin Meta => (BepInPlugin)Attribute.GetCustomAttribute(GetType(), typeof(BepInPlugin));
 
         public ConfigFile Config =>

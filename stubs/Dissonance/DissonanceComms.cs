@@ -11,7 +11,6 @@ namespace Dissonance
 
         public string LocalPlayerName { get; set; } = "Player";
         public bool IsMuted { get; set; }
-        public IReadOnlyList<VoicePlayerState> Players => players;
 
         /// <summary>The state of the named player; the local player's is made on first ask.</summary>
         public VoicePlayerState FindPlayer(string playerId)

@@ -17,7 +17,6 @@ namespace DunGen
         public Bounds Bounds { get; internal set; }
         public ReadOnlyCollection<Tile> AllTiles => allTiles.AsReadOnly();
         public ReadOnlyCollection<Tile> MainPathTiles => mainPathTiles.AsReadOnly();
-        public ReadOnlyCollection<Tile> BranchPathTiles => branchPathTiles.AsReadOnly();
 
         internal void AddTile(Tile tile)
         {

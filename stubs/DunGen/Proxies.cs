@@ -103,8 +103,6 @@ namespace DunGen
         public List<DoorwayProxy> Entrances { get; } = new List<DoorwayProxy>();
         public List<DoorwayProxy> Exits { get; } = new List<DoorwayProxy>();
         public IReadOnlyList<DoorwayProxy> Doorways => doorways;
-        public IEnumerable<DoorwayProxy> UsedDoorways => doorways.Where(d => d.Used);
-        public IEnumerable<DoorwayProxy> UnusedDoorways => doorways.Where(d => !d.Used);
 
         /// <summary>Puts the tile at a pose (in the dungeon root's space) and works out its bounds there.</summary>
         internal void PositionAt(Vector3 position, Quaternion rotation)

@@ -460,12 +460,6 @@ public class MaskedPlayerEnemy : EnemyAI
         if (creatureAnimator != null) creatureAnimator.SetBool("Running", running);
     }
 
-    public void SetHandsOutServerRpc(bool setOut)
-    {
-        handsOut = setOut;
-        if (creatureAnimator != null) creatureAnimator.SetBool("HandsOut", setOut);
-    }
-
     /// <summary>Dresses the body in the suit of the unlockable at suitId.</summary>
     public void SetSuit(int suitId)
     {

@@ -121,17 +121,6 @@ namespace GameNetcodeStuff
             round.fearLevelIncreasing = true;
             if (round.fearLevel <= cap) round.fearLevel = Mathf.Min(cap, round.fearLevel + Time.deltaTime * amountMultiplier);
         }
-
-        /// <summary>The next of the pooled blood decals, placed at the given point.</summary>
-        public void DropBlood(Vector3 direction = default, bool leaveBlood = true, bool leaveFootprint = false)
-        {
-            if (!leaveBlood || playerBloodPooledObjects.Count == 0) return;
-            var blood = playerBloodPooledObjects[currentBloodIndex];
-            currentBloodIndex = (currentBloodIndex + 1) % playerBloodPooledObjects.Count;
-            blood.transform.position = transform.position + Vector3.up * 0.1f;
-            blood.transform.forward = direction == default ? Vector3.down : direction;
-            blood.SetActive(true);
-        }
     }
 }
 

@@ -166,8 +166,6 @@ public class ReverbPreset : ScriptableObject
 [System.Serializable]
 public class switchToAudio
 {
-    public AudioSource audio;
-    public bool enable;
 }
 
 [System.Serializable]

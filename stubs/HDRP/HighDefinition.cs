@@ -15,7 +15,6 @@ namespace UnityEngine.Rendering.HighDefinition
     public enum SkyType { Gradient = 3 }
     public enum SkyAmbientMode { Dynamic = 1 }
     public enum FogColorMode { ConstantColor = 0, SkyColor = 1 }
-    public enum InfluenceShape { Box = 0 }
 
     // A per-light setting that either follows a quality level or overrides it.
     public class IntScalableSettingValue
@@ -188,23 +187,8 @@ namespace UnityEngine.Rendering.HighDefinition
         }
     }
 
-    public struct ProbeSettings
-    {
-        public enum Mode { Custom = 1, Realtime = 2 }
-        public enum RealtimeMode { EveryFrame = 0, OnDemand = 2 }
-    }
-
-    public class InfluenceVolume
-    {
-        public InfluenceShape shape { get; set; } = InfluenceShape.Box;
-        public Vector3 boxSize { get; set; } = Vector3.one * 10f;
-    }
-
     public class PlanarReflectionProbe : MonoBehaviour
     {
-        public ProbeSettings.Mode mode { get; set; } = ProbeSettings.Mode.Realtime;
-        public ProbeSettings.RealtimeMode realtimeMode { get; set; } = ProbeSettings.RealtimeMode.EveryFrame;
-        public InfluenceVolume influenceVolume { get; set; } = new InfluenceVolume();
         internal int renderRequests;
         public void RequestRenderNextUpdate() => renderRequests++;
     }

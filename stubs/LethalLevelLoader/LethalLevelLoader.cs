@@ -60,7 +60,6 @@ namespace LethalLevelLoader
         private readonly List<Action<T>> listeners = new List<Action<T>>();
 
         public void AddListener(Action<T> listener) => listeners.Add(listener);
-        public void RemoveListener(Action<T> listener) => listeners.Remove(listener);
 
         public void Invoke(T param)
         {

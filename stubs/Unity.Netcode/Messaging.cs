@@ -26,7 +26,6 @@ namespace Unity.Netcode
             buffer = new Buffer { Data = new byte[Math.Max(size, 0)], MaxSize = Math.Max(size, maxSize) };
         }
 
-        internal int Length => buffer.Length;
         internal byte[] ToArray() { var a = new byte[buffer.Length]; Array.Copy(buffer.Data, a, buffer.Length); return a; }
 
         public unsafe void WriteValueSafe<T>(in T value) where T : unmanaged
@@ -78,7 +77,6 @@ namespace Unity.Netcode
         public static event Action<string, bool> MessageSeen;
 
         public void RegisterNamedMessageHandler(string name, HandleNamedMessageDelegate callback) => handlers[name] = callback;
-        public void UnregisterNamedMessageHandler(string name) => handlers.Remove(name);
 
         public void SendNamedMessageToAll(string messageName, FastBufferWriter messageStream, NetworkDelivery networkDelivery = NetworkDelivery.ReliableSequenced)
             => SendNamedMessage(messageName, manager.ConnectedClientsIds, messageStream, networkDelivery);

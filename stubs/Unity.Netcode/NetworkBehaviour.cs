@@ -1,6 +1,6 @@
 // Stand-in for Unity Netcode for GameObjects (the package is not available here): this machine is the host
-// and the only client. NetworkBehaviour, NetworkObject (spawned through the spawn manager) and the RPC
-// attributes; RPC methods are plain calls.
+// and the only client. NetworkBehaviour and NetworkObject (spawned through the spawn manager); RPC methods
+// are plain calls.
 using System;
 using UnityEngine;
 
@@ -53,8 +53,6 @@ namespace Unity.Netcode
             if (destroy) Destroy(gameObject);
         }
 
-        public void ChangeOwnership(ulong newOwnerClientId) => OwnerClientId = newOwnerClientId;
-
         void Unlist()
         {
             var sm = NetworkManager.Singleton.SpawnManager;
@@ -70,34 +68,5 @@ namespace Unity.Netcode
                 foreach (var b in GetComponentsInChildren<NetworkBehaviour>(true)) b.OnNetworkDespawn();
             }
         }
-    }
-
-    [AttributeUsage(AttributeTargets.Method)]
-    public class ServerRpcAttribute : Attribute
-    {
-        public bool RequireOwnership = true;
-    }
-
-    [AttributeUsage(AttributeTargets.Method)]
-    public class ClientRpcAttribute : Attribute { }
-
-    public struct ServerRpcReceiveParams
-    {
-        public ulong SenderClientId;
-    }
-
-    public struct ServerRpcParams
-    {
-        public ServerRpcReceiveParams Receive;
-    }
-
-    public struct ClientRpcSendParams
-    {
-        public System.Collections.Generic.IReadOnlyList<ulong> TargetClientIds;
-    }
-
-    public struct ClientRpcParams
-    {
-        public ClientRpcSendParams Send;
     }
 }

@@ -100,6 +100,5 @@ namespace Unity.Netcode
     {
         public NetworkTime(double time) { Time = time; }
         public double Time { get; }
-        public float TimeAsFloat => (float)Time;
     }
 }

@@ -1,6 +1,6 @@
 // Stand-in for UnityEngine's AnimationCurve, Keyframe, Gradient and its keys (Unity's own engine is not
-// available here): the keys are kept and the curve and gradient evaluate as Unity's do (Hermite segments
-// from the keys' tangents; gradient colours blended between keys).
+// available here): the keys are kept and the curve evaluates as Unity's does (Hermite segments from the
+// keys' tangents).
 using System;
 using System.Collections.Generic;
 
@@ -132,28 +132,6 @@ namespace UnityEngine
             var a = (T[])(keys ?? new T[0]).Clone();
             Array.Sort(a, (x, y) => time(x).CompareTo(time(y)));
             return a;
-        }
-
-        public Color Evaluate(float time)
-        {
-            Color c = Color.white;
-            if (colors.Length > 0)
-            {
-                int i = 0;
-                while (i < colors.Length && colors[i].time < time) i++;
-                if (i == 0) c = colors[0].color;
-                else if (i == colors.Length) c = colors[i - 1].color;
-                else c = Color.Lerp(colors[i - 1].color, colors[i].color, Mathf.InverseLerp(colors[i - 1].time, colors[i].time, time));
-            }
-            if (alphas.Length > 0)
-            {
-                int i = 0;
-                while (i < alphas.Length && alphas[i].time < time) i++;
-                if (i == 0) c.a = alphas[0].alpha;
-                else if (i == alphas.Length) c.a = alphas[i - 1].alpha;
-                else c.a = Mathf.Lerp(alphas[i - 1].alpha, alphas[i].alpha, Mathf.InverseLerp(alphas[i - 1].time, alphas[i].time, time));
-            }
-            return c;
         }
     }
 }

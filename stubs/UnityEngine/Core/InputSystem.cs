@@ -32,33 +32,14 @@ namespace UnityEngine.InputSystem
     public sealed class InputActionMap
     {
         internal readonly List<InputAction> list = new List<InputAction>();
-        public InputActionMap(string name = null) { this.name = name; }
         public string name { get; }
         public InputAction FindAction(string actionNameOrId) => list.Find(a => string.Equals(a.name, actionNameOrId, StringComparison.OrdinalIgnoreCase));
     }
 
     public sealed class InputAction
     {
-        public InputAction(string name = null) { this.name = name; }
         public string name { get; }
         public bool WasPressedThisFrame() => false;
-    }
-
-    public static class InputActionSetupExtensions
-    {
-        public static InputActionMap AddActionMap(this InputActionAsset asset, string name)
-        {
-            var m = new InputActionMap(name);
-            asset.maps.Add(m);
-            return m;
-        }
-
-        public static InputAction AddAction(this InputActionMap map, string name)
-        {
-            var a = new InputAction(name);
-            map.list.Add(a);
-            return a;
-        }
     }
 }
 

@@ -9,15 +9,6 @@ namespace UnityEngine
     public static class Resources
     {
         public static T[] FindObjectsOfTypeAll<T>() where T : Object => Engine.AllLiveObjects().OfType<T>().ToArray();
-        public static Object[] FindObjectsOfTypeAll(Type type) => Engine.AllLiveObjects().Where(type.IsInstanceOfType).ToArray();
-
-        public static AsyncOperation UnloadUnusedAssets()
-        {
-            GC.Collect();
-            var op = new AsyncOperation();
-            op.isDone = true;
-            return op;
-        }
     }
 
     public struct LayerMask

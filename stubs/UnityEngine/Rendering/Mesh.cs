@@ -96,13 +96,8 @@ namespace UnityEngine
         void SetUV2(int ch, Vector2[] a) => uvs[ch] = a == null || a.Length == 0 ? null : a.Select(v => new Vector4(v.x, v.y, 0, 0)).ToArray();
 
         public void SetVertices(List<Vector3> inVertices) => vertices = inVertices.ToArray();
-        public void SetVertices(Vector3[] inVertices) => vertices = inVertices;
         public void SetNormals(List<Vector3> inNormals) => normals = inNormals.ToArray();
-        public void SetNormals(Vector3[] inNormals) => normals = inNormals;
         public void SetUVs(int channel, List<Vector2> u) => uvs[channel] = u == null || u.Count == 0 ? null : u.Select(v => new Vector4(v.x, v.y, 0, 0)).ToArray();
-        public void SetUVs(int channel, Vector2[] u) => SetUVs(channel, u?.ToList());
-        public void SetUVs(int channel, List<Vector3> u) => uvs[channel] = u == null || u.Count == 0 ? null : u.Select(v => new Vector4(v.x, v.y, v.z, 0)).ToArray();
-        public void SetUVs(int channel, List<Vector4> u) => uvs[channel] = u == null || u.Count == 0 ? null : u.ToArray();
         public void GetUVs(int channel, List<Vector2> u)
         {
             u.Clear();

@@ -163,13 +163,6 @@ namespace UnityEngine
             planes[5] = new Plane(-fwd, pos + fwd * f);
         }
 
-        public static Plane[] CalculateFrustumPlanes(Camera camera)
-        {
-            var planes = new Plane[6];
-            CalculateFrustumPlanes(camera, planes);
-            return planes;
-        }
-
         // True when the box is inside or crosses every plane.
         public static bool TestPlanesAABB(Plane[] planes, Bounds bounds)
         {

@@ -1,6 +1,6 @@
 // Stand-in for UnityEngine.Texture, Texture2D, RenderTexture, Sprite, Graphics and their enums (Unity's own engine
 // is not available here): a texture keeps its pixels (level 0, rows from the bottom as in Unity) as 8-bit Color32, as
-// Unity keeps every format here; GetPixel(s), SetPixel(s), raw data and Apply work on them; Graphics.Blit and
+// Unity keeps every format here; GetPixel, GetPixels32/SetPixels32, raw data and Apply work on them; Graphics.Blit and
 // ReadPixels copy pixels through a render texture.
 using System;
 using System.Collections.Generic;
@@ -128,25 +128,8 @@ namespace UnityEngine
             return Color.LerpUnclamped(a, b, fy);
         }
 
-        public Color[] GetPixels()
-        {
-            var colors = new Color[pixels.Length];
-            for (int i = 0; i < colors.Length; i++) colors[i] = pixels[i];
-            return colors;
-        }
         public Color32[] GetPixels32() => (Color32[])pixels.Clone();
 
-        public void SetPixel(int x, int y, Color color)
-        {
-            if (x < 0 || y < 0 || x >= w || y >= h) return;
-            pixels[y * w + x] = Store(color);
-        }
-
-        public void SetPixels(Color[] colors)
-        {
-            if (colors == null || colors.Length != pixels.Length) throw new ArgumentException("Texture2D.SetPixels: size of data to be filled was larger than the size of data available in the source array.");
-            for (int i = 0; i < pixels.Length; i++) pixels[i] = Store(colors[i]);
-        }
         public void SetPixels32(Color32[] colors) => SetPixels32(colors, 0);
         public void SetPixels32(Color32[] colors, int miplevel)
         {

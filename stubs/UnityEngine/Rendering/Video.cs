@@ -31,12 +31,10 @@ namespace UnityEngine.Video
         public RenderTexture targetTexture { get; set; }
         public VideoAspectRatio aspectRatio { get; set; } = VideoAspectRatio.FitHorizontally;
         public VideoAudioOutputMode audioOutputMode { get; set; } = VideoAudioOutputMode.Direct;
-        public ushort controlledAudioTrackCount { get; set; }
         public bool skipOnDrop { get; set; } = true;
 
         public bool isPrepared { get; private set; }
         public bool isPlaying { get; private set; }
-        public double length { get; private set; }
 
         double timeField;
         public double time
@@ -51,18 +49,6 @@ namespace UnityEngine.Video
 
         bool[] tracks = new bool[0];
         AudioSource[] targets = new AudioSource[0];
-
-        public void EnableAudioTrack(ushort trackIndex, bool enabled)
-        {
-            if (trackIndex >= tracks.Length) Array.Resize(ref tracks, trackIndex + 1);
-            tracks[trackIndex] = enabled;
-        }
-
-        public void SetTargetAudioSource(ushort trackIndex, AudioSource source)
-        {
-            if (trackIndex >= targets.Length) Array.Resize(ref targets, trackIndex + 1);
-            targets[trackIndex] = source;
-        }
 
         public void Prepare()
         {
