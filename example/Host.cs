@@ -151,6 +151,7 @@ namespace Example
             var level = ScriptableObject.CreateInstance<SelectableLevel>();
             level.name = level.PlanetName = "41 Experimentation";
             level.riskLevel = "B";
+            level.dungeonFlowTypes = new[] { new IntWithRarity { id = 0, rarity = 300 } }; // the moon's own interior, the facility
             level.Enemies.AddRange(enemies.Select(e => new SpawnableEnemyWithRarity(e.GetComponent<EnemyAI>().enemyType, 30)));
             level.spawnableScrap.AddRange(items.Values.Where(i => i.isScrap).Select(i => new SpawnableItemWithRarity { spawnableItem = i, rarity = 40 }));
             StartOfRound.levels = new[] { level };
@@ -170,7 +171,6 @@ namespace Example
 
             // LethalLevelLoader picks the interior as the lever is pulled, before the game generates it.
             Picked = DungeonLoader.PrepareDungeon(RoundManager, Moon, StartOfRound.randomMapSeed);
-            if (Picked == null) level.dungeonFlowTypes = new[] { new IntWithRarity { id = 0, rarity = 300 } }; // none matches: the game rolls its own
             StartOfRound.StartGame();
             Dungeon = RoundManager.dungeonGenerator.Generator.CurrentDungeon;
             RoundManager.SpawnScrapInLevel();
@@ -209,6 +209,7 @@ namespace Example
         static readonly List<DungeonFlow> flows = new List<DungeonFlow>();
         static readonly List<GameObject> enemies = new List<GameObject>();
         static readonly Dictionary<string, Item> items = new Dictionary<string, Item>();
+        static readonly List<GameObject> doorPrefabs = new List<GameObject>();
 
         static IEnumerable<GameObject> VanillaPrefabs()
         {
@@ -305,7 +306,7 @@ namespace Example
             flows.Add(Flow("Level2Flow", bedroom, library));
 
             foreach (var clip in new[] { "Stinger_EnterDefaultMaze", "Stinger_EnterManor", "Stinger_EnterMineshaft", "Clock1", "Clock2", "LightFlicker", "NeonLightFlicker", "LeverPull" }) Clip(clip);
-            return enemies.Concat(items.Values.Select(i => i.spawnPrefab)).Concat(new[] { entrance, fireExit, vent, apparatus, breaker, mine, turret });
+            return enemies.Concat(items.Values.Select(i => i.spawnPrefab)).Concat(new[] { entrance, fireExit, vent, apparatus, breaker, mine, turret }).Concat(doorPrefabs);
         }
 
         static T Asset<T>(string name) where T : UnityEngine.Object
@@ -371,6 +372,7 @@ namespace Example
             trigger.thisAudioSource = door.GetComponent<AudioSource>();
             trigger.boolTrueAudios = new[] { Clip(open) };
             trigger.boolFalseAudios = new[] { Clip(close) };
+            doorPrefabs.Add(door);
             var connector = Prefab(name.Replace("MapSpawn", "Connector"));
             Spawner(connector, "DoorSpawner", Vector3.zero, door);
             return connector;

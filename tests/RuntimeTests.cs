@@ -159,5 +159,23 @@ namespace BackroomsLevel0.Tests
             }
             finally { Object.Destroy(roll.gameObject); eye.localRotation = Quaternion.identity; }
         }
+
+        // 10-11. Network prefabs: the round's scrap (the plug-in's signs among it) is spawned, a copy of an unregistered prefab is not
+        [Fact]
+        public void RoundsScrapIsSpawnedAndAnUnregisteredObjectIsRefusedWithAnError()
+        {
+            Assert.All(Host.RoundManager.spawnedScrap.Where(s => s != null), s => Assert.True(s.GetComponent<NetworkObject>().IsSpawned));
+            var stray = new GameObject("Stray").AddComponent<NetworkObject>();
+            var errors = new List<string>();
+            Action<string, LogType> seen = (text, type) => { if (type == LogType.Error) errors.Add(text); };
+            Debug.LogWritten += seen;
+            try
+            {
+                stray.Spawn();
+                Assert.False(stray.IsSpawned);
+                Assert.Contains(errors, e => e.StartsWith("Stray was not spawned"));
+            }
+            finally { Debug.LogWritten -= seen; Object.Destroy(stray.gameObject); }
+        }
     }
 }

@@ -212,5 +212,34 @@ namespace BackroomsLevel0.Tests
             Assert.DoesNotContain(Host.SpawnedScrap, s => s == "Stop sign" || s == "Yield sign");
             Assert.Contains(Host.RoundManager.currentLevel.spawnableScrap, s => s.spawnableItem.itemName == "Stop sign");
         }
+
+        // 8-9. The configured weights against the moon's own interior, through the loader's draw
+        [Fact]
+        public void ConfiguredWeightsDecideHowOftenTheFlowIsDrawnOverTheMoonsOwnInterior()
+        {
+            var flow = Plugin.ExtendedFlow;
+            var matching = flow.LevelMatchingProperties;
+            string tags = Plugin.CfgLevelTags.Value, names = Plugin.CfgPlanetNames.Value;
+            int Ours(string levelTags, string planetNames)
+            {
+                Plugin.CfgLevelTags.Value = levelTags;
+                Plugin.CfgPlanetNames.Value = planetNames;
+                flow.LevelMatchingProperties = (LevelMatchingProperties)typeof(Plugin)
+                    .GetMethod("BuildMatching", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { flow });
+                return Enumerable.Range(0, 1000).Count(seed => DungeonLoader.RollDungeon(Host.Moon, seed) == flow);
+            }
+            try
+            {
+                Assert.Equal(300, Host.Moon.SelectableLevel.dungeonFlowTypes.Single().rarity);
+                Assert.InRange(Ours("Vanilla:1", ""), 0, 30);
+                Assert.InRange(Ours("Vanilla:1", "Experimentation:99999"), 970, 1000);
+            }
+            finally
+            {
+                Plugin.CfgLevelTags.Value = tags;
+                Plugin.CfgPlanetNames.Value = names;
+                flow.LevelMatchingProperties = matching;
+            }
+        }
     }
 }

@@ -1,7 +1,8 @@
 // Stand-in for LethalLevelLoader (the plug-in is not available here): content that mods register (extended
 // dungeon flows in extended mods), the level-matching rules that say on which levels a flow may be chosen
 // (by the level's content tags and planet name, each with a rarity), the dungeon events, and the step where
-// the loader picks the level's interior, puts it on the dungeon generator and fires onBeforeDungeonGenerate.
+// the loader draws the level's interior from the map seed among the level's own interiors and the matching
+// flows, each at its rarity, puts a drawn flow on the dungeon generator and fires its onBeforeDungeonGenerate.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -198,26 +199,43 @@ namespace LethalLevelLoader
     /// <summary>What the loader does when a level's dungeon is about to be generated.</summary>
     public static class DungeonLoader
     {
-        /// <summary>Picks the level's interior among the valid flows by rarity (seeded), puts its flow on the
-        /// round's dungeon generator and fires its onBeforeDungeonGenerate with the round manager. Returns the
-        /// flow picked, or null when no flow is valid for the level (the generator is then left as it is).</summary>
-        public static ExtendedDungeonFlow PrepareDungeon(RoundManager roundManager, ExtendedLevel extendedLevel, int seed)
+        /// <summary>One draw from the seed among the level's own interiors (its dungeonFlowTypes, at their rarities)
+        /// and the valid flows (at the rarity each flow's matching gives the level): the flow drawn, or null when
+        /// one of the level's own interiors is drawn or nothing has a rarity.</summary>
+        public static ExtendedDungeonFlow RollDungeon(ExtendedLevel extendedLevel, int seed)
         {
+            int own = extendedLevel.SelectableLevel.dungeonFlowTypes.Where(f => f != null).Sum(f => Mathf.Max(0, f.rarity));
             List<ExtendedDungeonFlowWithRarity> valid = DungeonManager.GetValidExtendedDungeonFlows(extendedLevel, false);
-            int total = valid.Sum(v => Mathf.Max(0, v.rarity));
+            int total = own + valid.Sum(v => Mathf.Max(0, v.rarity));
             if (total <= 0) return null;
-            int roll = new System.Random(seed).Next(total);
-            ExtendedDungeonFlow picked = null;
+            int roll = new System.Random(seed).Next(total) - own;
+            if (roll < 0) return null;
             foreach (var entry in valid)
             {
                 roll -= Mathf.Max(0, entry.rarity);
-                if (roll < 0)
-                {
-                    picked = entry.extendedDungeonFlow;
-                    break;
-                }
+                if (roll < 0) return entry.extendedDungeonFlow;
             }
-            roundManager.dungeonGenerator.Generator.DungeonFlow = picked.DungeonFlow;
+            return null;
+        }
+
+        /// <summary>Rolls the level's interior (RollDungeon). A registered flow drawn goes on the round's dungeon
+        /// generator, and again as its generation starts (over the game's own pick), and its
+        /// onBeforeDungeonGenerate fires with the round manager; when the level's own interiors win, the game's own
+        /// roll picks among them. Returns the flow drawn, or null.</summary>
+        public static ExtendedDungeonFlow PrepareDungeon(RoundManager roundManager, ExtendedLevel extendedLevel, int seed)
+        {
+            ExtendedDungeonFlow picked = RollDungeon(extendedLevel, seed);
+            if (picked == null) return null;
+            DungeonGenerator generator = roundManager.dungeonGenerator.Generator;
+            generator.DungeonFlow = picked.DungeonFlow;
+            GenerationStatusDelegate keep = null;
+            keep = (g, status) =>
+            {
+                if (status != GenerationStatus.PreProcessing) return;
+                g.OnGenerationStatusChanged -= keep;
+                g.DungeonFlow = picked.DungeonFlow;
+            };
+            generator.OnGenerationStatusChanged += keep;
             picked.DungeonEvents.onBeforeDungeonGenerate.Invoke(roundManager);
             return picked;
         }

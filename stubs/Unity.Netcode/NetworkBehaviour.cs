@@ -1,7 +1,10 @@
 // Stand-in for Unity Netcode for GameObjects (the package is not available here): this machine is the host
 // and the only client. NetworkBehaviour, NetworkObject (spawned through the spawn manager) and the RPC
-// attributes; RPC methods are plain calls.
+// attributes; RPC methods are plain calls. Each NetworkObject added gets its own GlobalObjectIdHash, which
+// Instantiate copies, so a copy is known by its prefab's hash; one whose prefab is not in the NetworkManager's
+// prefab list is not spawned (an error is logged).
 using System;
+using System.Linq;
 using UnityEngine;
 
 namespace Unity.Netcode
@@ -24,7 +27,8 @@ namespace Unity.Netcode
 
     public class NetworkObject : MonoBehaviour
     {
-        [SerializeField] internal uint GlobalObjectIdHash = 0;
+        [SerializeField] internal uint GlobalObjectIdHash = ++lastHash;
+        static uint lastHash;
         static ulong nextId = 1;
 
         // Spawned means listed by the running spawn manager, so a copy made by Instantiate starts unspawned.
@@ -36,8 +40,15 @@ namespace Unity.Netcode
         public void Spawn(bool destroyWithScene = false)
         {
             var nm = NetworkManager.Singleton;
-            if (nm == null || !nm.IsListening) throw new InvalidOperationException("NetworkManager is not listening, start a server or host before spawning objects");
-            if (IsSpawned) throw new InvalidOperationException("Object is already spawned");
+            if (nm == null || !nm.IsListening) throw new InvalidOperationException("Spawn needs a running host or server.");
+            if (IsSpawned) throw new InvalidOperationException(name + " is spawned already.");
+            var prefabs = nm.NetworkConfig.Prefabs;
+            if (!prefabs.Prefabs.Concat(prefabs.NetworkPrefabsLists.Where(l => l != null).SelectMany(l => l.PrefabList))
+                    .Any(p => p.Prefab != null && p.Prefab.GetComponent<NetworkObject>()?.GlobalObjectIdHash == GlobalObjectIdHash))
+            {
+                Debug.LogError(name + " was not spawned: no prefab of its hash " + GlobalObjectIdHash + " is in the NetworkManager's prefab list.");
+                return;
+            }
             NetworkObjectId = nextId++;
             OwnerClientId = NetworkManager.ServerClientId;
             nm.SpawnManager.SpawnedObjects[NetworkObjectId] = this;
