@@ -63,10 +63,12 @@ public class RoundManager : NetworkBehaviour
         GenerateNewFloor();
     }
 
-    /// <summary>Picks the level's interior by rarity and has DunGen generate it from the map seed.</summary>
+    /// <summary>Draws DunGen's seed from the map seed, picks the level's interior by rarity and has DunGen generate it.</summary>
     public void GenerateNewFloor()
     {
         var generator = dungeonGenerator.Generator;
+        generator.ShouldRandomizeSeed = false;
+        generator.Seed = LevelRandom.Next();
         int total = currentLevel.dungeonFlowTypes.Sum(f => f.rarity);
         if (total > 0)
         {
@@ -81,8 +83,6 @@ public class RoundManager : NetworkBehaviour
                 roll -= f.rarity;
             }
         }
-        generator.ShouldRandomizeSeed = false;
-        generator.Seed = LevelRandom.Next();
         generator.LengthMultiplier = currentLevel.factorySizeMultiplier * mapSizeMultiplier;
         generator.OnGenerationStatusChanged += Generator_OnGenerationStatusChanged;
         dungeonGenerator.Generate();
