@@ -123,6 +123,8 @@ namespace Example
 
             var player = new GameObject("Player");
             player.tag = "Player";
+            player.layer = 3; // the game's player layer, which the level's rays leave out
+            player.AddComponent<CharacterController>().center = new Vector3(0f, 1f, 0f);
             var controller = player.AddComponent<PlayerControllerB>();
             controller.gameplayCamera = new GameObject("PlayerCamera").AddComponent<Camera>();
             controller.gameplayCamera.transform.SetParent(player.transform, false);
@@ -424,7 +426,12 @@ namespace Example
             ai.creatureSFX = Part(go, "CreatureSFX", Vector3.zero, typeof(AudioSource)).GetComponent<AudioSource>();
             ai.creatureVoice = Part(go, "CreatureVoice", Vector3.zero, typeof(AudioSource)).GetComponent<AudioSource>();
             ai.dieSFX = Clip(enemyName + "Die");
-            Part(go, "Collision", Vector3.zero, typeof(BoxCollider), typeof(EnemyAICollisionDetect)).GetComponent<EnemyAICollisionDetect>().mainScript = ai;
+            var collision = Part(go, "Collision", Vector3.zero, typeof(BoxCollider), typeof(EnemyAICollisionDetect));
+            collision.GetComponent<EnemyAICollisionDetect>().mainScript = ai;
+            var box = collision.GetComponent<BoxCollider>();
+            box.isTrigger = true; // the touch that reaches OnCollideWithPlayer
+            box.center = new Vector3(0f, 1f, 0f);
+            box.size = new Vector3(1f, 2f, 1f);
             Part(go, "ScanNode", Vector3.zero, typeof(ScanNodeProperties)).GetComponent<ScanNodeProperties>().headerText = enemyName;
             if (ai is FlowermanAI bracken) { bracken.animationContainer = rig.transform; bracken.crackNeckSFX = Clip("CrackNeck"); }
             if (ai is MaskedPlayerEnemy masked) masked.animationContainer = rig.transform;

@@ -1,6 +1,6 @@
 // Stand-in for the game's held items (the game is not available here): GrabbableObject with its holder, its
-// scrap value, its fall to the floor and the hooks an item class overrides, and the item classes the plug-in
-// names.
+// scrap value, its fall to the floor found below it when spawned or dropped, and the hooks an item class
+// overrides, and the item classes the plug-in names.
 using System.Runtime.CompilerServices;
 using GameNetcodeStuff;
 using Unity.Netcode;
@@ -23,14 +23,24 @@ public class GrabbableObject : NetworkBehaviour
 
     public virtual void Start()
     {
-        if (itemProperties != null && itemProperties.itemSpawnsOnGround)
-        {
-            startFallingPosition = transform.localPosition;
-            targetFloorPosition = transform.localPosition;
-            fallTime = 1f;
-            hasHitGround = true;
-        }
+        if (itemProperties != null && itemProperties.itemSpawnsOnGround) FallToGround();
         if (mainObjectRenderer == null) mainObjectRenderer = GetComponent<MeshRenderer>();
+    }
+
+    // Starts the fall from where it is to the floor below: the nearest surface a ray down meets (the level's
+    // colliders, as the game's floor rays take them; its own left out), raised by the item's vertical offset.
+    // Both ends are kept in the parent's space. With no floor below, it stays where it is.
+    private void FallToGround()
+    {
+        startFallingPosition = transform.localPosition;
+        var floor = transform.position;
+        int mask = StartOfRound.Instance != null ? StartOfRound.Instance.collidersAndRoomMaskAndDefault : Physics.AllLayers;
+        float offset = itemProperties != null ? itemProperties.verticalOffset : 0f, nearest = float.MaxValue;
+        foreach (var hit in Physics.RaycastAll(transform.position + Vector3.up * 0.2f, Vector3.down, 80f, mask, QueryTriggerInteraction.Ignore))
+            if (hit.distance < nearest && !hit.transform.IsChildOf(transform)) { nearest = hit.distance; floor = hit.point + Vector3.up * offset; }
+        targetFloorPosition = transform.parent != null ? transform.parent.InverseTransformPoint(floor) : floor;
+        fallTime = 0f;
+        hasHitGround = false;
     }
 
     /// <summary>Falls from where it was dropped to its floor position while nobody holds it.</summary>
@@ -64,6 +74,7 @@ public class GrabbableObject : NetworkBehaviour
         isPocketed = false;
         playerHeldBy = null;
         if (mainObjectRenderer != null) mainObjectRenderer.enabled = true;
+        FallToGround();
     }
 
     public virtual int GetItemDataToSave()

@@ -1,8 +1,8 @@
 // Stand-in for the part of Unity's engine that drives scripts (Unity itself is not available here): the
 // object registry, MonoBehaviour's order (Awake and OnEnable when added to an active object, Start before
-// the first Update, Update/LateUpdate each frame, coroutines, Invoke, OnDisable, OnDestroy), Instantiate's
-// copy of an object tree, deferred Destroy, and Engine.RunFrames, the one entry a host program calls to run
-// frames and advance Time.
+// the first Update, FixedUpdate in fixed steps, Update/LateUpdate each frame, coroutines, Invoke, OnDisable,
+// OnDestroy), Instantiate's copy of an object tree, deferred Destroy, and Engine.RunFrames, the one entry a
+// host program calls to run frames and advance Time.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -480,7 +480,7 @@ namespace UnityEngine
             public readonly Stack<IEnumerator> Stack = new Stack<IEnumerator>();
             public object Waiting;
             public float WaitUntilTime;
-            public bool EndOfFrame;
+            public bool EndOfFrame, FixedStep;
             public int SteppedFrame;
         }
 
@@ -561,7 +561,7 @@ namespace UnityEngine
                 if (!routines.Contains(r)) return;
                 if (!more) { r.Stack.Pop(); continue; }
                 var y = top.Current;
-                r.EndOfFrame = false;
+                r.EndOfFrame = r.FixedStep = false;
                 r.Waiting = null;
                 switch (y)
                 {
@@ -569,6 +569,7 @@ namespace UnityEngine
                     case IEnumerator nested: r.Stack.Push(nested); continue;
                     case WaitForSeconds w: r.Waiting = w; r.WaitUntilTime = Time.time + w.seconds; return;
                     case WaitForEndOfFrame _: r.EndOfFrame = true; return;
+                    case WaitForFixedUpdate _: r.FixedStep = true; return;
                     case AsyncOperation op: if (op.isDone) continue; r.Waiting = op; return;
                     case Coroutine co: if (co.done) continue; r.Waiting = co; return;
                     default: return;
@@ -606,9 +607,10 @@ namespace UnityEngine
             for (int i = 0; i < count; i++) Frame(deltaTime);
         }
 
-        // One frame in Unity's order: Start for scripts new since the last frame, Update, Invoke calls,
-        // coroutines waiting on null/seconds/conditions, LateUpdate, coroutines waiting for the end of the
-        // frame, then the objects whose Destroy fell due.
+        // One frame in Unity's order: Start for scripts new since the last frame, the fixed steps that fit into
+        // the time passed (each: FixedUpdate, the physics step's trigger messages, then coroutines waiting for
+        // the fixed update), Update, Invoke calls, coroutines waiting on null/seconds/conditions, LateUpdate,
+        // coroutines waiting for the end of the frame, then the objects whose Destroy fell due.
         static void Frame(float dt)
         {
             Time.Advance(dt);
@@ -616,6 +618,15 @@ namespace UnityEngine
             var live = LiveBehaviours();
             foreach (var mb in live)
                 if (Live(mb) && awoken.Contains(mb) && started.Add(mb)) Call(mb, "Start");
+            List<MonoBehaviour> fixedUpdates = null;
+            while (Time.NextFixedStep())
+            {
+                fixedUpdates = fixedUpdates ?? live.Where(mb => Message(mb.GetType(), "FixedUpdate") != null).ToList();
+                foreach (var mb in fixedUpdates) if (Live(mb) && started.Contains(mb)) Call(mb, "FixedUpdate");
+                Physics.Step();
+                foreach (var r in routines.Where(r => r.FixedStep).ToList())
+                    if (routines.Contains(r)) { r.FixedStep = false; Step(r); }
+            }
             foreach (var mb in live) if (Live(mb) && started.Contains(mb)) Call(mb, "Update");
             foreach (var inv in invocations.Where(i => i.At <= Time.time).OrderBy(i => i.At).ToList())
             {
@@ -628,7 +639,7 @@ namespace UnityEngine
                 catch (TargetInvocationException ex) { Debug.LogException(ex.InnerException ?? ex); }
             }
             foreach (var r in routines.ToList())
-                if (routines.Contains(r) && !r.EndOfFrame && r.SteppedFrame < Time.frameCount && Ready(r)) Step(r);
+                if (routines.Contains(r) && !r.EndOfFrame && !r.FixedStep && r.SteppedFrame < Time.frameCount && Ready(r)) Step(r);
             foreach (var mb in live) if (Live(mb) && started.Contains(mb)) Call(mb, "LateUpdate");
             foreach (var r in routines.Where(r => r.EndOfFrame).ToList())
                 if (routines.Contains(r)) { r.EndOfFrame = false; Step(r); }

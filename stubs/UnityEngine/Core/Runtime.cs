@@ -10,25 +10,43 @@ namespace UnityEngine
         static readonly Stopwatch clock = Stopwatch.StartNew();
         public static float time { get; private set; }
         public static double timeAsDouble => time;
-        public static float deltaTime { get; private set; } = 1f / 60f;
+        // Within a fixed step (FixedUpdate and what follows it) deltaTime is the fixed step, as in Unity.
+        public static float deltaTime => inFixedStep ? fixedDeltaTime : frameDelta;
         public static float unscaledTime { get; private set; }
         public static float unscaledDeltaTime { get; private set; } = 1f / 60f;
         public static float smoothDeltaTime => deltaTime;
         public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float fixedTime => time;
+        public static float fixedTime { get; private set; }
         public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; private set; }
         public static float realtimeSinceStartup => (float)clock.Elapsed.TotalSeconds;
         public static double realtimeSinceStartupAsDouble => clock.Elapsed.TotalSeconds;
         public static float timeSinceLevelLoad => time;
 
+        static float frameDelta = 1f / 60f;
+        static bool inFixedStep;
+
         internal static void Advance(float dt)
         {
             unscaledDeltaTime = dt;
             unscaledTime += dt;
-            deltaTime = dt * timeScale;
-            time += deltaTime;
+            frameDelta = dt * timeScale;
+            time += frameDelta;
             frameCount++;
+        }
+
+        // Starts the frame's next fixed step if one more fits into the time passed: fixedTime advances by
+        // fixedDeltaTime. Unity clamps a long frame's time to a third of a second; here time keeps its whole
+        // advance and only the fixed steps are limited to that much, so a long frame does not run hundreds.
+        internal static bool NextFixedStep()
+        {
+            inFixedStep = false;
+            if (fixedDeltaTime <= 0f) return false;
+            if (time - fixedTime > 1f / 3f) fixedTime = time - 1f / 3f;
+            if (fixedTime + fixedDeltaTime > time + 1e-5f) return false;
+            fixedTime += fixedDeltaTime;
+            inFixedStep = true;
+            return true;
         }
     }
 

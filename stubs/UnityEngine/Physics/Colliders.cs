@@ -1,6 +1,6 @@
-// Stand-in for UnityEngine's colliders (Unity's physics engine is not available here): each collider knows its
-// shape in world space from its transform, so that Physics's raycasts and overlaps can test it. Mesh colliders
-// test their mesh's triangles (rays hit front faces only, as Unity's do).
+// Stand-in for UnityEngine's colliders and CharacterController (Unity's physics engine is not available here):
+// each collider knows its shape in world space from its transform, so that Physics's raycasts, overlaps and trigger
+// contacts can test it. Mesh colliders test their mesh's triangles (rays hit front faces only, as Unity's do).
 using System;
 using System.Collections.Generic;
 
@@ -13,8 +13,10 @@ namespace UnityEngine
 
         internal Collider() { All.Add(this); }
 
+        bool m_IsTrigger;
+
         public bool enabled { get; set; } = true;
-        public bool isTrigger { get; set; }
+        public bool isTrigger { get => m_IsTrigger; set { m_IsTrigger = value; Physics.TriggerChanges++; } }
         public PhysicMaterial sharedMaterial { get; set; }
         // Layers this collider makes contacts with beyond / despite the layer matrix; queries do not use them.
         public LayerMask includeLayers { get; set; }
@@ -108,19 +110,33 @@ namespace UnityEngine
         public float height { get => m_Height; set { m_Height = value; Reshape(); } }
         public int direction { get => m_Direction; set { m_Direction = value; Reshape(); } }
 
+        internal override Shape Build() => Build(transform.localToWorldMatrix, m_Center, m_Radius, m_Height, m_Direction);
+
         // direction is the axis (0 X, 1 Y, 2 Z) along which the capsule's height runs; its radius grows with the
         // larger scale of the other two axes.
-        internal override Shape Build()
+        internal static Shape Build(Matrix4x4 m, Vector3 center, float radius, float height, int direction)
         {
-            var m = transform.localToWorldMatrix;
             var s = m.lossyScale;
-            Vector3 axis = m.GetColumn(m_Direction);
-            float r = m_Radius * Mathf.Max(s[(m_Direction + 1) % 3], s[(m_Direction + 2) % 3]);
-            float half = Mathf.Max(m_Height * s[m_Direction] * 0.5f - r, 0f);
-            var c = m.MultiplyPoint3x4(m_Center);
+            Vector3 axis = m.GetColumn(direction);
+            float r = radius * Mathf.Max(s[(direction + 1) % 3], s[(direction + 2) % 3]);
+            float half = Mathf.Max(height * s[direction] * 0.5f - r, 0f);
+            var c = m.MultiplyPoint3x4(center);
             var a = axis.normalized * half;
             return Shape.Capsule(c - a, c + a, r);
         }
+    }
+
+    // The player's collider: an upright capsule. It is a body of its own for trigger contacts, as a Rigidbody is.
+    public class CharacterController : Collider
+    {
+        Vector3 m_Center;
+        float m_Radius = 0.5f, m_Height = 2f;
+
+        public Vector3 center { get => m_Center; set { m_Center = value; Reshape(); } }
+        public float radius { get => m_Radius; set { m_Radius = value; Reshape(); } }
+        public float height { get => m_Height; set { m_Height = value; Reshape(); } }
+
+        internal override Shape Build() => CapsuleCollider.Build(transform.localToWorldMatrix, m_Center, m_Radius, m_Height, 1);
     }
 
     public class MeshCollider : Collider

@@ -1,8 +1,10 @@
 // Stand-in for UnityEngine.Physics and RaycastHit (Unity's physics engine is not available here): raycasts,
 // linecasts and overlaps test the enabled colliders of active objects, honouring the layer mask and
-// QueryTriggerInteraction. Colliders follow their transforms each frame and at SyncTransforms; nothing is simulated.
+// QueryTriggerInteraction. Colliders follow their transforms each frame and at SyncTransforms. Nothing is
+// simulated; each fixed step only works out which colliders touch triggers and sends the trigger messages.
 using System;
 using System.Collections.Generic;
+using System.Reflection;
 
 namespace UnityEngine
 {
@@ -29,7 +31,7 @@ namespace UnityEngine
         internal static int Syncs;
         public static void SyncTransforms() => Syncs++;
 
-        // Kept; without a simulation no contact is made, so it changes no query.
+        // Kept; it changes no query, and the pair gets no trigger messages.
         public static void IgnoreCollision(Collider collider1, Collider collider2, bool ignore)
         {
             if (ignore) ignored.Add((collider1, collider2)); else ignored.Remove((collider1, collider2));
@@ -122,6 +124,88 @@ namespace UnityEngine
 
         public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
             => Overlap(Shape.Capsule(start, end, radius), layerMask, queryTriggerInteraction).Length > 0;
+
+        // ---- the fixed step's trigger contacts ----
+
+        // Pairs touching at the last step, each ordered by instance id.
+        static HashSet<(Collider, Collider)> touching = new HashSet<(Collider, Collider)>();
+        // The colliders of each body (a Rigidbody's own and its children's up to the next Rigidbody below, or a
+        // CharacterController) and the triggers, found again when the scene's structure or a collider's isTrigger
+        // changes.
+        static readonly Dictionary<Collider, Component> bodyOf = new Dictionary<Collider, Component>();
+        static readonly List<Collider> triggers = new List<Collider>();
+        static int bodiesAt = -1, triggersAt = -1;
+        internal static int TriggerChanges;
+        static readonly Dictionary<(Type, string), MethodInfo> handlers = new Dictionary<(Type, string), MethodInfo>();
+
+        // One physics step: a body's collider touching a trigger of another body or of none makes a pair, which
+        // gets OnTriggerEnter on the first step they touch, OnTriggerStay on each later one and OnTriggerExit on the
+        // first that they no longer do, sent to the scripts on both colliders' objects with the other collider. A
+        // body's trigger touching a plain collider of no body (the level's walls and floors) is left out, so that
+        // a step tests the bodies against the few triggers rather than against every collider.
+        internal static void Step()
+        {
+            SyncTransforms();
+            if (bodiesAt != Engine.Structure || triggersAt != TriggerChanges) FindBodies();
+            var now = new HashSet<(Collider, Collider)>();
+            foreach (var pair in bodyOf)
+            {
+                var c = pair.Key;
+                if (!c.Live) continue;
+                var shape = c.World;
+                foreach (var o in triggers)
+                {
+                    if (o == c || !o.Live || !shape.Bounds.Intersects(o.World.Bounds) || bodyOf.TryGetValue(o, out var ob) && ob == pair.Value) continue;
+                    if (ignored.Contains((c, o)) || ignored.Contains((o, c))) continue;
+                    var other = o.World;
+                    if (shape.IsMesh ? !other.IsMesh && other.Hits(shape) : shape.Hits(other))
+                        now.Add(c.GetInstanceID() < o.GetInstanceID() ? (c, o) : (o, c));
+                }
+            }
+            foreach (var p in now) Send(p, touching.Contains(p) ? "OnTriggerStay" : "OnTriggerEnter");
+            foreach (var p in touching)
+                if (!now.Contains(p) && p.Item1.Live && p.Item2.Live) Send(p, "OnTriggerExit");
+            touching = now;
+        }
+
+        static void FindBodies()
+        {
+            bodiesAt = Engine.Structure;
+            triggersAt = TriggerChanges;
+            bodyOf.Clear();
+            triggers.Clear();
+            Rigidbody.All.RemoveAll(b => b.destroyed);
+            foreach (var b in Rigidbody.All)
+                if (b.owner.activeInHierarchy)
+                    foreach (var c in b.GetComponentsInChildren<Collider>())
+                        if (!(c is CharacterController) && c.GetComponentInParent<Rigidbody>() == b) bodyOf[c] = b;
+            foreach (var c in Collider.All)
+            {
+                if (c.destroyed) continue;
+                if (c is CharacterController) bodyOf[c] = c;
+                if (c.isTrigger) triggers.Add(c);
+            }
+        }
+
+        static void Send((Collider a, Collider b) p, string message)
+        {
+            Send(p.a, message, p.b);
+            Send(p.b, message, p.a);
+        }
+
+        // Unity sends trigger messages to disabled scripts too.
+        static void Send(Collider to, string message, Collider other)
+        {
+            if (!to.Live) return;
+            foreach (var c in to.owner.components.ToArray())
+            {
+                if (!(c is MonoBehaviour) || c.destroyed) continue;
+                var key = (c.GetType(), message);
+                if (!handlers.TryGetValue(key, out var m)) handlers[key] = m = Engine.FindMethod(key.Item1, message, new[] { typeof(Collider) });
+                try { m?.Invoke(c, new object[] { other }); }
+                catch (TargetInvocationException ex) { Debug.LogException(ex.InnerException ?? ex); }
+            }
+        }
     }
 
     // A shape in world space: a capsule (segment A-B grown by R; a sphere when A == B), an oriented box (centre
@@ -136,6 +220,7 @@ namespace UnityEngine
         Vector3[] U, V;
         int[] T;
         internal Bounds Bounds;
+        internal bool IsMesh => V != null;
 
         internal static Shape Mesh(Vector3[] vertices, int[] triangles)
         {

@@ -1,5 +1,8 @@
 // Stand-in for UnityEngine's Rigidbody and Joint (Unity's physics engine is not available here): their settings
-// are kept and read back; nothing is simulated, so bodies move only when told to.
+// are kept and read back; nothing is simulated, so bodies move only when told to. A body's colliders get trigger
+// messages (Physics.Step).
+using System.Collections.Generic;
+
 namespace UnityEngine
 {
     public enum CollisionDetectionMode { Discrete = 0, Continuous = 1, ContinuousDynamic = 2, ContinuousSpeculative = 3 }
@@ -8,6 +11,11 @@ namespace UnityEngine
 
     public class Rigidbody : Component
     {
+        // Every rigidbody made, for the physics step; destroyed ones are dropped as met.
+        internal static readonly List<Rigidbody> All = new List<Rigidbody>();
+
+        public Rigidbody() { All.Add(this); }
+
         public Vector3 position { get => transform.position; set => transform.position = value; }
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
         public bool isKinematic { get; set; }

@@ -1,8 +1,7 @@
 // Stand-in for UnityEngine.Renderer, MeshRenderer, MeshFilter, SkinnedMeshRenderer and the renderer enums of
 // UnityEngine.Rendering (Unity's own engine is not available here): values are kept, nothing is drawn;
-// Renderer.bounds is the world bounds of the renderer's mesh.
+// Renderer.bounds is the world bounds of the renderer's mesh; SkinnedMeshRenderer.BakeMesh skins the mesh by its bones.
 using System.Collections.Generic;
-using System.Linq;
 using UnityEngine.Rendering;
 
 namespace UnityEngine
@@ -145,13 +144,48 @@ namespace UnityEngine
         public SkinQuality quality { get; set; } = SkinQuality.Auto;
         internal override Mesh DrawnMesh => sharedMesh;
 
-        // Without skinning, the baked mesh is the shared mesh as it stands.
+        // The shared mesh posed by the bones as they stand (linear blend skinning: each vertex moved by its bones'
+        // current matrices times their bind poses, by its weights), given relative to the renderer's position and
+        // rotation (not its scale), as Unity's bake is. A mesh without weights or bones stays as it is.
         public void BakeMesh(Mesh mesh)
         {
             mesh.Clear();
             if (sharedMesh == null) return;
-            mesh.CombineMeshes(Enumerable.Range(0, sharedMesh.subMeshCount)
-                .Select(i => new CombineInstance { mesh = sharedMesh, subMeshIndex = i, transform = Matrix4x4.identity }).ToArray(), false, false);
+            mesh.CombineMeshes(new[] { new CombineInstance { mesh = sharedMesh, transform = Matrix4x4.identity } }, false, false);
+            mesh.subMeshCount = sharedMesh.subMeshCount;
+            for (int s = 1; s < sharedMesh.subMeshCount; s++) mesh.SetTriangles(sharedMesh.GetTriangles(s), s, false);
+            var weights = sharedMesh.boneWeights;
+            var binds = sharedMesh.bindposes;
+            if (weights.Length == 0 || bones == null || bones.Length == 0) return;
+            var toRenderer = Matrix4x4.TRS(transform.position, transform.rotation, Vector3.one).inverse;
+            var skin = new Matrix4x4[bones.Length];
+            for (int b = 0; b < skin.Length; b++)
+                skin[b] = bones[b] != null && b < binds.Length ? toRenderer * bones[b].localToWorldMatrix * binds[b] : Matrix4x4.identity;
+            var verts = mesh.vertices;
+            var norms = mesh.normals;
+            for (int i = 0; i < verts.Length; i++)
+            {
+                var w = weights[i];
+                Vector3 p = Vector3.zero, n = Vector3.zero;
+                float total = 0f;
+                void Add(int bone, float weight)
+                {
+                    if (weight <= 0f || bone < 0 || bone >= skin.Length) return;
+                    p += skin[bone].MultiplyPoint3x4(verts[i]) * weight;
+                    if (norms.Length > 0) n += skin[bone].MultiplyVector(norms[i]) * weight;
+                    total += weight;
+                }
+                Add(w.boneIndex0, w.weight0);
+                Add(w.boneIndex1, w.weight1);
+                Add(w.boneIndex2, w.weight2);
+                Add(w.boneIndex3, w.weight3);
+                if (total <= 0f) continue;
+                verts[i] = p / total;
+                if (norms.Length > 0) norms[i] = n.normalized;
+            }
+            mesh.vertices = verts;
+            if (norms.Length > 0) mesh.normals = norms;
+            mesh.RecalculateBounds();
         }
     }
 
