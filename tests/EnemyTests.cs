@@ -5,6 +5,7 @@ using BackroomsLevel0.StillLife;
 using Example;
 using GameNetcodeStuff;
 using UnityEngine;
+using UnityEngine.AI;
 using Xunit;
 using Object = UnityEngine.Object;
 
@@ -22,6 +23,44 @@ namespace BackroomsLevel0.Tests
             Assert.Equal(42, Assert.Single(enemies, e => e.enemyType == StillLifeRegistry.Type).rarity);
             Assert.Contains(Host.Network.NetworkConfig.Prefabs.Prefabs, p => p.Prefab == StillLifeRegistry.Type.enemyPrefab);
             Assert.NotNull(StillLifeRegistry.Type.enemyPrefab.GetComponentInChildren<StillLifeBehaviour>(true));
+        }
+
+        // 41. Still Life: a noise heard draws it there, at a run until its RunSeconds are up, then winded at a walk
+        [Fact]
+        public void StillLifeWalksToANoiseRunningUntilWinded()
+        {
+            float Walk(Vector3 a, Vector3 b)
+            {
+                var path = new NavMeshPath();
+                if (!NavMesh.CalculatePath(a, b, -1, path) || path.status != NavMeshPathStatus.PathComplete) return 0f;
+                return path.corners.Zip(path.corners.Skip(1), Vector3.Distance).Sum();
+            }
+            float Flat(Vector3 v) => new Vector2(v.x, v.z).magnitude;
+            // two AI nodes out of the player's sight, some way apart on the nav mesh
+            var nodes = Host.RoundManager.insideAINodes.Select(n => n.transform.position)
+                .OrderByDescending(p => Vector3.Distance(p, Round.Player.transform.position)).Take(20).ToList();
+            var (spawn, noise) = nodes.SelectMany(s => nodes.Select(n => (s, n))).First(p => Walk(p.s, p.n) is > 15f and < 30f);
+            Host.RoundManager.SpawnEnemyGameObject(spawn, 0f, -1, StillLifeRegistry.Type);
+            var ai = (MaskedPlayerEnemy)Host.RoundManager.SpawnedEnemies.Last();
+            float runSeconds = StillLifeConfig.RunSeconds.Value;
+            StillLifeConfig.RunSeconds.Value = 1f;
+            try
+            {
+                Engine.RunFrames(60);
+                for (int i = 0; i < 10; i++) Host.RoundManager.PlayAudibleNoise(noise, 40f, 1f);
+                Engine.RunFrames(30);
+                Assert.Equal(7f, ai.agent.speed);
+                Engine.RunFrames(90);
+                Assert.True(ai.GetComponent<StillLifeBehaviour>().windedTime > 0f);
+                Assert.Equal(3.8f, ai.agent.speed);
+                for (int i = 0; i < 120 && Flat(ai.transform.position - noise) > 1.8f; i++) Engine.RunFrames(5);
+                Assert.True(Flat(ai.transform.position - noise) < 2f, $"stopped at {ai.transform.position}, {Flat(ai.transform.position - noise)} from the noise");
+            }
+            finally
+            {
+                StillLifeConfig.RunSeconds.Value = runSeconds;
+                Object.Destroy(ai.gameObject);
+            }
         }
 
         // 42. Bacteria registration, bestiary and nest

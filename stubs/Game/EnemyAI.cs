@@ -1,5 +1,6 @@
-// Stand-in for the game's enemies (the game is not available here): EnemyAI's state, its interval loop, its
-// nav-mesh movement, searches and senses, and the enemy classes the plug-in names with the fields it reads.
+// Stand-in for the game's enemies (the game is not available here): EnemyAI's state, its interval loop (which
+// hands its destination to its NavMeshAgent, which walks there each frame), searches and senses, and the enemy
+// classes the plug-in names with the fields it reads.
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
@@ -56,7 +57,7 @@ public abstract class EnemyAI : NetworkBehaviour
             RoundManager.Instance.SpawnedEnemies.Add(this);
     }
 
-    /// <summary>Counts down to the next AI interval and moves the agent toward its destination.</summary>
+    /// <summary>Counts down to the next AI interval, which sets the agent's destination (the agent walks to it each frame).</summary>
     public virtual void Update()
     {
         if (isEnemyDead) return;

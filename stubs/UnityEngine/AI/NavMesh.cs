@@ -41,9 +41,10 @@ namespace UnityEngine.AI
     public sealed class NavMeshPath
     {
         internal Vector3[] cornerList = new Vector3[0];
+        internal List<(Vector3 start, Vector3 end)> links = new List<(Vector3, Vector3)>(); // the links it crosses
         public NavMeshPathStatus status { get; internal set; } = NavMeshPathStatus.PathInvalid;
         public Vector3[] corners => (Vector3[])cornerList.Clone();
-        public void ClearCorners() { cornerList = new Vector3[0]; status = NavMeshPathStatus.PathInvalid; }
+        public void ClearCorners() { cornerList = new Vector3[0]; links.Clear(); status = NavMeshPathStatus.PathInvalid; }
     }
 
     public static class NavMesh

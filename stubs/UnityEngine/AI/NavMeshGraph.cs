@@ -516,14 +516,14 @@ namespace UnityEngine.AI
             var steps = new List<Adj>();
             for (int t = best; t != start; t = cameFrom[t]) steps.Add(cameVia[t]);
             steps.Reverse();
-            path.cornerList = Straighten(Pull(from, end, steps), agent, areaMask).ToArray();
+            path.cornerList = Straighten(Pull(from, end, steps, path.links), agent, areaMask).ToArray();
             path.status = complete ? NavMeshPathStatus.PathComplete : NavMeshPathStatus.PathPartial;
             return true;
         }
 
         // Corners of the shortest way through the portals (the funnel), seen from above; a link is taken
-        // from its start to its end.
-        static List<Vector3> Pull(Vector3 from, Vector3 end, List<Adj> steps)
+        // from its start to its end (and noted in links).
+        static List<Vector3> Pull(Vector3 from, Vector3 end, List<Adj> steps, List<(Vector3, Vector3)> links)
         {
             var corners = new List<Vector3> { from };
             var portals = new List<(Vector3 l, Vector3 r)>();
@@ -535,6 +535,7 @@ namespace UnityEngine.AI
                     Funnel(segStart, s.A, portals, corners);
                     corners.Add(s.A);
                     corners.Add(s.B);
+                    links.Add((s.A, s.B));
                     segStart = s.B;
                     portals.Clear();
                     continue;
@@ -609,7 +610,9 @@ namespace UnityEngine.AI
 
         // ---- raycast along the surface ----
 
-        internal static bool Raycast(Vector3 source, Vector3 target, out NavMeshHit hit, int agent, int areaMask)
+        // followHeight (an agent's step): where more than one surface goes on past an edge, the one nearest the
+        // target's height, as on the foot of a ramp over a floor.
+        internal static bool Raycast(Vector3 source, Vector3 target, out NavMeshHit hit, int agent, int areaMask, bool followHeight = false)
         {
             Ensure();
             if (!Nearest(source, MapRadius, agent, areaMask, out int t, out var p))
@@ -628,18 +631,18 @@ namespace UnityEngine.AI
                     hit = new NavMeshHit { position = end, normal = triNormal[t], distance = Flat(end - p), mask = 1 << triArea[t], hit = false };
                     return false;
                 }
-                // the edge through which the line leaves this triangle
+                // the edge through which the line leaves this triangle (heading out of it, from where it is on)
                 int exitEdge = -1;
                 float sExit = float.MaxValue;
                 for (int k = 0; k < 3; k++)
                 {
-                    Vector3 a = verts[3 * t + k], b = verts[3 * t + (k + 1) % 3];
+                    Vector3 a = verts[3 * t + k], b = verts[3 * t + (k + 1) % 3], c = verts[3 * t + (k + 2) % 3];
                     float ex = b.x - a.x, ez = b.z - a.z;
                     float den = dx * ez - dz * ex;
-                    if (Math.Abs(den) < 1e-12f) continue;
+                    if (Math.Abs(den) < 1e-12f || (ex * (c.z - a.z) - ez * (c.x - a.x)) * (ex * dz - ez * dx) >= 0f) continue;
                     float s = ((a.x - p.x) * ez - (a.z - p.z) * ex) / den;
                     float u = ((a.x - p.x) * dz - (a.z - p.z) * dx) / den;
-                    if (u < -1e-4f || u > 1f + 1e-4f || s <= sCur + 1e-6f) continue;
+                    if (u < -1e-4f || u > 1f + 1e-4f || s < sCur - 1e-4f) continue;
                     if (s < sExit) { sExit = s; exitEdge = k; }
                 }
                 if (exitEdge < 0)
@@ -650,10 +653,13 @@ namespace UnityEngine.AI
                 }
                 float xx = p.x + dx * sExit, xz = p.z + dz * sExit;
                 int next = -1;
+                float off = float.MaxValue;
                 foreach (var a in adj[t])
                 {
-                    if (a.Edge != exitEdge || a.To == prev || !Passes(a.To, agent, areaMask)) continue;
-                    if (OnSegment(a.A, a.B, xx, xz)) { next = a.To; break; }
+                    if (a.Edge != exitEdge || a.To == prev || !Passes(a.To, agent, areaMask) || !OnSegment(a.A, a.B, xx, xz)) continue;
+                    float d = followHeight ? Math.Abs(OnPlane(a.To, xx, xz).y - target.y) : 0f;
+                    if (d < off) { next = a.To; off = d; }
+                    if (!followHeight) break;
                 }
                 if (next < 0)
                 {

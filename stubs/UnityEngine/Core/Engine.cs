@@ -629,6 +629,7 @@ namespace UnityEngine
             }
             foreach (var r in routines.ToList())
                 if (routines.Contains(r) && !r.EndOfFrame && r.SteppedFrame < Time.frameCount && Ready(r)) Step(r);
+            AI.NavMeshAgent.StepAll(dt);
             foreach (var mb in live) if (Live(mb) && started.Contains(mb)) Call(mb, "LateUpdate");
             foreach (var r in routines.Where(r => r.EndOfFrame).ToList())
                 if (routines.Contains(r)) { r.EndOfFrame = false; Step(r); }
