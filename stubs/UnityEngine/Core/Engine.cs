@@ -1,6 +1,6 @@
 // Stand-in for the part of Unity's engine that drives scripts (Unity itself is not available here): the
 // object registry, MonoBehaviour's order (Awake and OnEnable when added to an active object, Start before
-// the first Update, FixedUpdate in fixed steps, Update/LateUpdate each frame, coroutines, Invoke, OnDisable,
+// the first Update, FixedUpdate in fixed steps, Update/LateUpdate each frame, coroutines, OnDisable,
 // OnDestroy), Instantiate's copy of an object tree, deferred Destroy, and Engine.RunFrames, the one entry a
 // host program calls to run frames and advance Time.
 using System;
@@ -23,7 +23,6 @@ namespace UnityEngine
         static readonly HashSet<Object> started = new HashSet<Object>(ReferenceEqualityComparer.Instance);
         static readonly List<(Object obj, float at)> pendingDestroy = new List<(Object, float)>();
         static readonly List<Routine> routines = new List<Routine>();
-        static readonly List<Invocation> invocations = new List<Invocation>();
 
         /// <summary>Frames run so far by <see cref="RunFrames"/>.</summary>
         public static int Frames => Time.frameCount;
@@ -191,24 +190,6 @@ namespace UnityEngine
                 foreach (var c in TreeComponents(child.gameObject)) yield return c;
         }
 
-        internal static void SendMessage(GameObject g, string method, object value)
-        {
-            foreach (var c in g.components.ToArray())
-            {
-                if (!(c is MonoBehaviour)) continue;
-                var m = value == null ? FindMethod(c.GetType(), method, Type.EmptyTypes) : null;
-                object[] args = null;
-                if (m == null)
-                {
-                    for (var t = c.GetType(); t != null && m == null; t = t.BaseType)
-                        m = t.GetMethods(AnyInstance | BindingFlags.DeclaredOnly).FirstOrDefault(x => x.Name == method && x.GetParameters().Length == 1);
-                    args = new[] { value };
-                }
-                try { m?.Invoke(c, args); }
-                catch (TargetInvocationException ex) { Debug.LogException(ex.InnerException ?? ex); }
-            }
-        }
-
         // ---- destruction ----
 
         internal static void Destroy(Object obj, float delay)
@@ -247,7 +228,6 @@ namespace UnityEngine
                 Sleep(mb);
                 if (awoken.Remove(mb)) Call(mb, "OnDestroy");
                 foreach (var r in routines.Where(r => r.Owner == mb).ToList()) Finish(r);
-                invocations.RemoveAll(i => i.Owner == mb);
                 started.Remove(mb);
             }
             c.destroyed = true;
@@ -471,7 +451,7 @@ namespace UnityEngine
         /// <summary>Set by the rendering stand-in: adds the mesh and collider of a primitive.</summary>
         public static Action<GameObject, PrimitiveType> PrimitiveFactory;
 
-        // ---- coroutines and Invoke ----
+        // ---- coroutines ----
 
         sealed class Routine
         {
@@ -482,13 +462,6 @@ namespace UnityEngine
             public float WaitUntilTime;
             public bool EndOfFrame, FixedStep;
             public int SteppedFrame;
-        }
-
-        sealed class Invocation
-        {
-            public MonoBehaviour Owner;
-            public string Method;
-            public float At, Repeat;
         }
 
         internal static Coroutine StartCoroutine(MonoBehaviour owner, IEnumerator e)
@@ -577,13 +550,6 @@ namespace UnityEngine
             }
         }
 
-        internal static void Invoke(MonoBehaviour owner, string method, float delay, float repeat)
-            => invocations.Add(new Invocation { Owner = owner, Method = method, At = Time.time + delay, Repeat = repeat });
-        internal static void CancelInvoke(MonoBehaviour owner, string method)
-            => invocations.RemoveAll(i => i.Owner == owner && (method == null || i.Method == method));
-        internal static bool IsInvoking(MonoBehaviour owner, string method)
-            => invocations.Any(i => i.Owner == owner && (method == null || i.Method == method));
-
         // ---- the frame loop ----
 
         static int livePass, liveAt = -1;
@@ -609,7 +575,7 @@ namespace UnityEngine
 
         // One frame in Unity's order: Start for scripts new since the last frame, the fixed steps that fit into
         // the time passed (each: FixedUpdate, the physics step's trigger messages, then coroutines waiting for
-        // the fixed update), Update, Invoke calls, coroutines waiting on null/seconds/conditions, LateUpdate,
+        // the fixed update), Update, coroutines waiting on null/seconds/conditions, LateUpdate,
         // coroutines waiting for the end of the frame, then the objects whose Destroy fell due.
         static void Frame(float dt)
         {
@@ -628,16 +594,6 @@ namespace UnityEngine
                     if (routines.Contains(r)) { r.FixedStep = false; Step(r); }
             }
             foreach (var mb in live) if (Live(mb) && started.Contains(mb)) Call(mb, "Update");
-            foreach (var inv in invocations.Where(i => i.At <= Time.time).OrderBy(i => i.At).ToList())
-            {
-                if (!invocations.Contains(inv)) continue;
-                if (inv.Repeat > 0) inv.At += inv.Repeat; else invocations.Remove(inv);
-                if (inv.Owner.destroyed) continue;
-                var m = Message(inv.Owner.GetType(), inv.Method);
-                if (m == null) { Debug.LogError("Invoke found no method " + inv.Owner.GetType().Name + "." + inv.Method + " to call."); continue; }
-                try { m.Invoke(inv.Owner, null); }
-                catch (TargetInvocationException ex) { Debug.LogException(ex.InnerException ?? ex); }
-            }
             foreach (var r in routines.ToList())
                 if (routines.Contains(r) && !r.EndOfFrame && !r.FixedStep && r.SteppedFrame < Time.frameCount && Ready(r)) Step(r);
             AI.NavMeshAgent.StepAll(dt);
@@ -646,9 +602,6 @@ namespace UnityEngine
                 if (routines.Contains(r)) { r.EndOfFrame = false; Step(r); }
             FlushDestroys(false);
         }
-
-        /// <summary>Destroys what is pending now, as the end of a frame would.</summary>
-        public static void FlushPendingDestroys() => FlushDestroys(false);
 
         sealed class ReferenceEqualityComparer : IEqualityComparer<object>
         {
