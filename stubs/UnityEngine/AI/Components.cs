@@ -131,7 +131,8 @@ namespace UnityEngine.AI
                     }
                     next++;
                     // walked off the way (wide round a corner): the way on is planned again from here
-                    if (!current.links.Contains((c[next - 1], c[next])) && Cast(pos, c[next], out _))
+                    var on = new Vector3(pos.x, PathHeight(pos), pos.z);
+                    if (!current.links.Contains((c[next - 1], c[next])) && Cast(on, c[next], out _))
                     {
                         var p = new NavMeshPath();
                         if (NavMesh.CalculatePath(pos, c[c.Length - 1], Filter, p)) { current = p; next = 1; }
