@@ -2,8 +2,10 @@
 using System.Linq;
 using BackroomsLevel0.Bacteria;
 using BackroomsLevel0.StillLife;
+using DunGen;
 using Example;
 using GameNetcodeStuff;
+using HarmonyLib;
 using UnityEngine;
 using UnityEngine.AI;
 using Xunit;
@@ -89,6 +91,54 @@ namespace BackroomsLevel0.Tests
             }
             finally { Object.Destroy(ai.gameObject); }
         }
+
+        // 43. Bacteria AI: footsteps in its nest wake it, it comes at the player and its touch asks for the grab
+        [Fact]
+        public void BacteriaWokenByFootstepsComesForThePlayerAndGrabs()
+        {
+            var mask = StartOfRound.Instance.collidersAndRoomMaskAndDefault;
+            Tile Room(Vector3 p) => Round.Tiles.Where(t => { var b = t.Bounds; b.Expand(0.6f); return b.Contains(p + Vector3.up * 0.5f); })
+                .OrderBy(t => t.Bounds.size.x * t.Bounds.size.y * t.Bounds.size.z).FirstOrDefault();
+            // two AI nodes in one room, 7-11 m apart in plain view: its nest and the player
+            var nodes = Host.RoundManager.insideAINodes.Select(n => n.transform.position).ToList();
+            var (spawn, spot) = nodes.SelectMany(s => nodes.Select(n => (s, n))).First(p => Vector3.Distance(p.s, p.n) is > 7f and < 11f
+                && Mathf.Abs(p.s.y - p.n.y) < 0.5f && Room(p.s) == Room(p.n) && !Physics.Linecast(p.s + Vector3.up, p.n + Vector3.up, mask, QueryTriggerInteraction.Ignore));
+            Host.RoundManager.SpawnEnemyGameObject(spawn, 0f, -1, BacteriaRegistry.Type);
+            var ai = (BacteriaAI)Host.RoundManager.SpawnedEnemies.Last();
+            var harmony = new Harmony("tests.bacteria");
+            harmony.Patch(AccessTools.Method(typeof(BacteriaAI), nameof(BacteriaAI.OnCollideWithPlayer)), new HarmonyMethod(typeof(EnemyTests), nameof(Touched)));
+            harmony.Patch(AccessTools.Method(typeof(BacteriaCarry), "FixedUpdate"), new HarmonyMethod(typeof(EnemyTests), nameof(Stepped)));
+            float wakeSeconds = BacteriaConfig.WakeSeconds.Value;
+            BacteriaConfig.WakeSeconds.Value = 1f;
+            try
+            {
+                Round.PlayerInside(spot);
+                Engine.RunFrames(2);
+                Assert.Equal(BacteriaAI.Dormant, ai.State);
+                // walking footsteps every few frames until it has hold of the player
+                for (int i = 0; i < 200 && ai.killVictim == null; i++)
+                {
+                    Host.RoundManager.PlayAudibleNoise(spot, 13f, 0.6f, 0, false, 6);
+                    Engine.RunFrames(5);
+                }
+                float near = Vector3.Distance(ai.transform.position, Round.Player.transform.position);
+                Assert.True(ai.killVictim == Round.Player && near < 2f, $"{BacteriaAI.StateNames[ai.State]} {near} m off, touched {touches}");
+                Assert.Same(ai, Round.Player.inAnimationWithEnemy);
+                Assert.True(touches > 0 && carrySteps > 0);
+            }
+            finally
+            {
+                BacteriaConfig.WakeSeconds.Value = wakeSeconds;
+                harmony.UnpatchAll("tests.bacteria");
+                ai.CancelSpecialAnimationWithPlayer();
+                Object.Destroy(ai.gameObject);
+                Round.PlayerInside();
+            }
+        }
+
+        static int touches, carrySteps;
+        static void Touched() => touches++;
+        static void Stepped() => carrySteps++;
 
         // 44. Infection of the dead
         [Fact]
