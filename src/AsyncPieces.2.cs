@@ -46,7 +46,7 @@ namespace BackroomsLevel0
             }
 
             // Control deck: a mild slope tilts toward the seated user.
-            var slope = Quaternion.Euler(-18f, 0f, 0f);
+            var slope = Quaternion.Euler(18f, 0f, 0f);
             var deck = new Vector3(0f, 0.80f, 0.12f);
             // Maps deck-local (x, z, height) through the same tilt as the deck slab, so items
             // follow the slope. The 0.025 is half the slab's 0.05 thickness, which puts items on

@@ -40,7 +40,7 @@ namespace BackroomsLevel0
 
             // Deck board sloped back 18 degrees: sixteen bulbs in two rows, six toggle levers, and a
             // plastic tray with a rubber mat.
-            var tilt = Quaternion.Euler(-18f, 0f, 0f);
+            var tilt = Quaternion.Euler(18f, 0f, 0f);
             var deck = new Vector3(0f, 0.8f, 0.12f);
             // The 0.025 is half the deck's 0.05 thickness, so up = 0 is the tilted top surface and
             // x, z run along it.
