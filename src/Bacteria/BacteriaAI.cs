@@ -681,7 +681,7 @@ namespace BackroomsLevel0.Bacteria
                     continue;
                 }
 
-                if (!Stir(0.45f * Time.deltaTime))
+                if (!Stir(MonsterFillPerSecond * AIIntervalTime))
                 {
                     continue;
                 }
