@@ -213,7 +213,7 @@ internal static class MaterialLibrary
                 // Multi-material decorations ride flattened object names
                 // ("Mesh_ofc|featI"): every part names its material.
                 if (t.name.IndexOf('|') >= 0)
-                    foreach (var part in t.name.Split('|'))
+                    foreach (var part in Array.ConvertAll(t.name.Split('|'), p => KeyFromObjectName(p) ?? p))
                         if (part.Length > 2 && specs.ContainsKey(part)) UsedKeys.Add(part);
             }
     }
