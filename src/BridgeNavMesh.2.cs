@@ -112,14 +112,9 @@ static class BridgeNavMesh
             // Only surfaces that already hold baked data are updated; a surface with none is
             // skipped.
             if (surface == null || !surface.isActiveAndEnabled || surface.navMeshData == null) continue;
-            var sources = new List<NavMeshBuildSource>();
-            var markups = new List<NavMeshBuildMarkup>();
-            // CollectSources is run again with the surface's own settings so the rebuilt data
-            // keeps everything the original bake had.
-            if (surface.collectObjects == CollectObjects.All)
-                NavMeshBuilder.CollectSources(null, surface.layerMask, surface.useGeometry, surface.defaultArea, markups, sources);
-            else
-                NavMeshBuilder.CollectSources(surface.transform, surface.layerMask, surface.useGeometry, surface.defaultArea, markups, sources);
+            // The surface's own source collection is run again so the rebuilt data keeps
+            // everything the original bake had.
+            var sources = (List<NavMeshBuildSource>)AccessTools.Method(typeof(NavMeshSurface), "CollectSources").Invoke(surface, null);
 
             int had = 0;
             foreach (var s in sources)

@@ -114,12 +114,8 @@ internal static class BridgeNavMesh
             // lies under it. Only that one mesh is tested.
             if (navSurface.collectObjects != CollectObjects.All &&
                 !quads[0].transform.IsChildOf(navSurface.transform)) continue;
-            var sources = new List<NavMeshBuildSource>();
-            var markups = new List<NavMeshBuildMarkup>();
-            if (navSurface.collectObjects == CollectObjects.All)
-                NavMeshBuilder.CollectSources(null, navSurface.layerMask, navSurface.useGeometry, navSurface.defaultArea, markups, sources);
-            else
-                NavMeshBuilder.CollectSources(navSurface.transform, navSurface.layerMask, navSurface.useGeometry, navSurface.defaultArea, markups, sources);
+            // The surface's own collection (modifiers, ignore rules, volume) as its bake had it.
+            var sources = (List<NavMeshBuildSource>)AccessTools.Method(typeof(NavMeshSurface), "CollectSources").Invoke(navSurface, null);
             int corridorSources = 0;
             foreach (var s in sources) if (s.component && corridor.Contains(s.component.gameObject)) corridorSources++;
             if (surfaces == 0)
