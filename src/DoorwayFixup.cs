@@ -297,10 +297,10 @@ namespace BackroomsLevel0
                 if (dh + off > top)
                 {
                     float z = -0.098f;
-                    mb.Quad(new Vector3(-dw / 2f, top, z), new Vector3(dw / 2f, top, z),
-                        new Vector3(dw / 2f, dh + off, z), new Vector3(-dw / 2f, dh + off, z), Vector3.forward,
-                        new Vector2(0f, top / vScale), new Vector2(dw / 2f, top / vScale),
-                        new Vector2(dw / 2f, (dh + off) / vScale), new Vector2(0f, (dh + off) / vScale));
+                    mb.Quad(new Vector3(-dw / 2f, top, z), new Vector3(-dw / 2f, dh + off, z),
+                        new Vector3(dw / 2f, dh + off, z), new Vector3(dw / 2f, top, z), Vector3.back,
+                        new Vector2(0f, top / vScale), new Vector2(0f, (dh + off) / vScale),
+                        new Vector2(dw / 2f, (dh + off) / vScale), new Vector2(dw / 2f, top / vScale));
                 }
                 StepUnder(d, dw, off);
             }
@@ -313,12 +313,13 @@ namespace BackroomsLevel0
                 float right = dw / 2f;
                 float casingZ = -0.113f;
                 float baseZ = -0.1f - (baseT + 0.004f) / 2f;
-                float casingH = dh + 0.09f + 0.004f;
-                // Casing uprights are 9.8 cm wide, centred 4.5 cm outside the opening and dh + 9.4
-                // cm tall. They sit at z −0.113, 1.3 cm proud of the surround.
+                float doorTop = raised ? dh + off : dh;
+                float casingH = doorTop + 0.09f + 0.004f;
+                // Casing uprights are 9.8 cm wide, centred 4.5 cm outside the opening and 9.4 cm
+                // taller than the door's top. They sit at z −0.113, 1.3 cm proud of the surround.
                 mb.SolidBox(new Vector3(left - 0.045f, casingH / 2f, casingZ), new Vector3(0.098f, casingH, 0.026f), 0f, 2f, true, false);
                 mb.SolidBox(new Vector3(right + 0.045f, casingH / 2f, casingZ), new Vector3(0.098f, casingH, 0.026f), 0f, 2f, true, false);
-                mb.SolidBox(new Vector3(0f, dh + 0.045f, casingZ), new Vector3(dw + 0.18f + 0.008f, 0.098f, 0.026f), 0f, 2f, true, true);
+                mb.SolidBox(new Vector3(0f, doorTop + 0.045f, casingZ), new Vector3(dw + 0.18f + 0.008f, 0.098f, 0.026f), 0f, 2f, true, true);
                 // For dw 1.5, this baseboard is centred at −1.27 with width 0.864, spanning
                 // −1.702..−0.838. It stops 9 cm short of the opening, where the casing stands.
                 mb.SolidBox(new Vector3((-half + left - 0.09f) / 2f, (baseH + 0.004f) / 2f, baseZ),
@@ -387,7 +388,7 @@ namespace BackroomsLevel0
             surround.transform.SetParent(d.transform, false);
             surround.AddComponent<MeshFilter>().sharedMesh = OwnedMeshes.Own(surround, mb.ToMesh("BR_DoorSurround"));
             surround.AddComponent<MeshRenderer>().sharedMaterial = wallMat;
-            PaintSurround(d, dw, dh, uBase, vScale);
+            PaintSurround(d, dw, raised ? dh + off : dh, uBase, vScale);
             return true;
         }
 
