@@ -33,7 +33,7 @@ namespace BackroomsLevel0
         /// </summary>
         internal static readonly Dictionary<Tile, float> Shifted = new Dictionary<Tile, float>();
 
-        internal static readonly List<(Doorway hi, Doorway lo, float h)> PendingSteps =
+        internal static readonly List<(Doorway lo, Doorway hi, float h)> PendingSteps =
             new List<(Doorway, Doorway, float)>();
 
         // Doors that come with their own casing.
