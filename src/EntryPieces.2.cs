@@ -200,7 +200,7 @@ namespace BackroomsLevel0
             foreach (float sy in new[] { 0.05f, 0.27f, 0.485f })
                 p.BevelBox(Walnut, new Vector3(0, sy, 0), new Vector3(w, 0.025f, d), 0.005f);
             for (int shelf = 0; shelf < 2; shelf++)
-                Shoes(ctx, p, -w * 0.5f + 0.14f, w * 0.5f - 0.14f, 0.065f + shelf * 0.22f, 0f);
+                Shoes(ctx, p, -w * 0.5f + 0.14f, w * 0.5f - 0.14f, 0.065f + shelf * 0.22f, 0f, false);
             p.Collide(new Vector3(0, h * 0.5f, 0), new Vector3(w, h, d));
             return p;
         }
@@ -209,6 +209,11 @@ namespace BackroomsLevel0
         /// A row of shoe pairs with gaps, some of them boots.
         /// </summary>
         private static void Shoes(TileBuildContext ctx, FurniturePiece p, float x0, float x1, float y, float z)
+        {
+            Shoes(ctx, p, x0, x1, y, z, true);
+        }
+
+        private static void Shoes(TileBuildContext ctx, FurniturePiece p, float x0, float x1, float y, float z, bool allowBoots)
         {
             // Black is included so a dark pair can match the metal trim.
             string[] leather = { "home_leather_brown", "furn_fabric_charcoal", "home_leather_oxblood", "furn_cloth_cream", Black };
@@ -222,7 +227,7 @@ namespace BackroomsLevel0
                 // pair.
                 if (ctx.Chance(0.2f)) continue;
                 string col = ctx.Pick(leather);
-                bool boot = ctx.Chance(0.25f);
+                bool boot = ctx.Chance(0.25f) && allowBoots;
                 float rot = ctx.Range(-8f, 8f);
                 foreach (float off in new[] { -0.045f, 0.045f })
                 {
