@@ -448,13 +448,12 @@ namespace BackroomsLevel0
         /// Hedge rows on both sides: a long row plus a short return at its outer end.
         private static void Hedges(TileBuildContext ctx, float zd)
         {
-            const float litW = 1.35f;
             foreach (float side in new[] { -1f, 1f })
             {
                 const float a0 = 1.6f, b0 = 6.35f, L = b0 - a0;
-                // The length argument is L / litW, so 4.75 / 1.35 gives a row about 3.52 long,
+                // The length argument is L, so the row is 4.75 long,
                 // centred at ±3.975.
-                FurnitureFactory.PlaceFixed(ctx, Hedge(ctx, L / litW), new Vector2(side * (a0 + b0) / 2f, zd - 0.42f), 0f, 0f, true);
+                FurnitureFactory.PlaceFixed(ctx, Hedge(ctx, L), new Vector2(side * (a0 + b0) / 2f, zd - 0.42f), 0f, 0f, true);
                 FurnitureFactory.PlaceFixed(ctx, Hedge(ctx, 1.5f), new Vector2(side * 6.45f, zd + 1f), 90f, 0f, true);
                 // The blocked rectangle runs from a0 out past the return hedge (b0 + 0.4 = 6.75).
                 // Min and Max keep the rectangle valid for the negative side, for example x from
