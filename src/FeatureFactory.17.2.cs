@@ -66,6 +66,7 @@ internal static partial class FeatureFactory
             // row is seen through the openings.
             Vector3 side = alongX ? Vector3.forward : Vector3.right;
             bool clear = true;
+            var rects = new List<Rect>();
             for (int i = 0; i < count && clear; i++)
             {
                 // The half-width shrinks 0.1 m per frame: 0.8, 0.7, 0.6, 0.5, 0.4 m for five
@@ -78,8 +79,10 @@ internal static partial class FeatureFactory
                     ? new Rect(p.x - 0.06f, p.z - half - 0.1f, 0.12f, 2f * (half + 0.1f))
                     : new Rect(p.x - half - 0.1f, p.z - 0.06f, 2f * (half + 0.1f), 0.12f);
                 if (!ctx.Grid.IsWalkable(r) || plan.HitsOpening(r, 0.8f)) clear = false;
+                rects.Add(r);
             }
             if (!clear) continue;
+            foreach (var fr in rects) ctx.Grid.Mark(fr, Cell.Reserved);
             var m = ctx.Mesh(ctx.Biome.TrimKey);
             float yaw = WallPlan.Yaw(side);
             for (int i = 0; i < count; i++)

@@ -679,6 +679,7 @@ internal static partial class FeatureFactory
             float across = ctx.Range(minC, maxC);
             Vector3 side = alongX ? Vector3.forward : Vector3.right;
             bool clear = true;
+            var rects = new List<Rect>();
             for (int i = 0; i < count && clear; i++)
             {
                 // Frame i has half-width 0.8 − 0.1i and top 3.2 − 0.12i. Example: i = 2 gives half
@@ -694,11 +695,13 @@ internal static partial class FeatureFactory
                 {
                     clear = false;
                 }
+                rects.Add(r);
             }
             if (!clear)
             {
                 continue;
             }
+            foreach (var fr in rects) ctx.Grid.Mark(fr, Cell.Reserved);
             var trim = ctx.Mesh(ctx.Biome.TrimKey);
             float yaw = WallPlan.Yaw(side);
             for (int i = 0; i < count; i++)
