@@ -248,7 +248,7 @@ internal static void OfficeDoorLook(TileBuildContext ctx, System.Func<string, Me
                     // wall. 57.29578 converts radians to degrees, turning the seat to face along
                     // the wall normal.
                     Vector3 cc = west2.Point(sp + 1.3f, chairs.HalfZ * 1.35f + 0.05f, 0f);
-                    if (TileFactory.DoorwaysClear(ctx.Spec, OccupancyGrid.RectFromCenter(cc.x, cc.z, 2.6f, 1.2f)))
+                    if (TileFactory.DoorwaysClear(ctx.Spec, OccupancyGrid.RectFromCenter(cc.x, cc.z, 1.2f, 2.6f)))
                     {
                         FurnitureFactory.PlaceFixed(ctx, chairs, new Vector2(cc.x, cc.z), Mathf.Atan2(west2.N.x, west2.N.z) * 57.29578f, 0f, true);
                         plan.ClaimWall(west2, sp, sp + 2.6f, 0f, 1.4f);
