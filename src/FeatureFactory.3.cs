@@ -660,8 +660,9 @@ namespace BackroomsLevel0
                             Vector3 prev = path[0];
                             for (int i = 1; i < path.Count; i++)
                             {
-                                wmb.Tube(prev + (path[i - 1] - prev) * 0.5f, prev + (path[i] - prev) * 0.5f, thk,
+                                wmb.Tube(prev, path[i], thk,
                                     5, true);
+                                prev = path[i];
                             }
                         }
                     }
