@@ -390,7 +390,7 @@ internal static class FloorShafts
                     d.TryGetValue(p.R, out int n);
                     d[p.R] = n + 1;
                 }
-                else if (!low || Mathf.Max(a.y, Mathf.Max(b2.y, c.y)) < lo.Ceil - 0.5f)
+                else if (!low || Mathf.Max(a.y, Mathf.Max(b2.y, c.y)) >= lo.Ceil - 0.5f)
                 {
                     why = "part of the room in the way (" + p.Mf.name + " at " + mid.ToString("F1") + ")";
                     return false;
