@@ -109,6 +109,8 @@ internal static class FlowFactory
         christmasRooms.Clear();
         officeRamps.Clear();
         rampJoinSets.Clear();
+        biomeArchetypes.Clear();
+        archetypeBiomes.Clear();
         // Test room sets.
         var christmasTestSet = NewTileSet("BR_ChristmasTest");
         // The chasm pieces from Level 0, used by the "chasm" injection rule.
