@@ -366,7 +366,7 @@ internal static partial class FurnitureFactory
             var holder = ctx.Child("Variant", Vector3.zero, set);
             float yaw = ctx.Range(0f, 360f);
             var m = p.Placement(pos.Value, yaw);
-            var go = GroupMeshes(ctx, RareFurniturePileName + i, p, m, clip: false, holder);
+            var go = GroupMeshes(ctx, RareFurniturePileName + i, p, Matrix4x4.Translate(-set.transform.localPosition) * m, clip: false, holder);
             foreach (var col in p.Cols)
             {
                 var bx = ctx.Collider(m.MultiplyPoint3x4(col.Center), col.Size, yaw + col.Yaw);
