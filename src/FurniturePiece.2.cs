@@ -355,6 +355,7 @@ internal sealed class FurniturePiece
         // Collision sizes stay local. Only the centre is moved, and the merge yaw is added.
         foreach (var c in child.Cols) Cols.Add(new Col { Center = m.MultiplyPoint3x4(c.Center), Size = c.Size, Yaw = c.Yaw + yawDeg });
         foreach (var s in child.Spots) Spots.Add(new Spot { Pos = m.MultiplyPoint3x4(s.Pos), Kind = s.Kind });
+        foreach (var mk in child.Markers) Markers.Add(new Marker { Name = mk.Name, Pos = m.MultiplyPoint3x4(mk.Pos), Yaw = mk.Yaw + yawDeg, Size = mk.Size });
         // Parts, collision boxes and spots are copied even when the child is empty. Only the
         // bounds step is skipped.
         if (child.IsEmpty) return;

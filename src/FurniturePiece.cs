@@ -581,6 +581,8 @@ internal sealed class FurniturePiece
             Cols.Add(new Col { Center = m.MultiplyPoint3x4(col.Center), Size = col.Size, Yaw = col.Yaw + yawDeg });
         foreach (Spot spot in child.Spots)
             Spots.Add(new Spot { Pos = m.MultiplyPoint3x4(spot.Pos), Kind = spot.Kind });
+        foreach (Marker mk in child.Markers)
+            Markers.Add(new Marker { Name = mk.Name, Pos = m.MultiplyPoint3x4(mk.Pos), Yaw = mk.Yaw + yawDeg, Size = mk.Size });
         // An empty child still brings its parts, colliders and spots, but its bounds are skipped
         // so the float.Max/Min sentinels are never pushed through the matrix.
         if (child.IsEmpty) return;
