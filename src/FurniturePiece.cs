@@ -578,7 +578,8 @@ internal sealed class FurniturePiece
         foreach (KeyValuePair<string, MeshBuilder> part in child.Parts)
             Part(part.Key).Append(part.Value, m);
         foreach (Col col in child.Cols)
-            Cols.Add(new Col { Center = m.MultiplyPoint3x4(col.Center), Size = col.Size, Yaw = col.Yaw + yawDeg });
+            Cols.Add(new Col { Center = m.MultiplyPoint3x4(col.Center), Size = col.Size, Yaw = col.Yaw + yawDeg,
+                               Rot = Quaternion.Euler(0f, yawDeg, 0f) * col.Rot, HasRot = col.HasRot });
         foreach (Spot spot in child.Spots)
             Spots.Add(new Spot { Pos = m.MultiplyPoint3x4(spot.Pos), Kind = spot.Kind });
         foreach (Marker mk in child.Markers)
