@@ -186,9 +186,9 @@ namespace BackroomsLevel0
                     }
                 }
 
-                // With one light kept, the panels go dead, and so do the lampshades
-                // unless the kept light is a lamp; a kept ceiling fixture gets a lens.
-                if (!singleSlot)
+                // The panels go dead, and so do the lampshades unless the kept light
+                // is a lamp; a kept ceiling fixture gets a lens.
+                if (noCan != null || lampDead != null || keep != null)
                 {
                     // This loop runs before KeptLens, so the new lens, named like a panel, keeps
                     // its glowing material.
