@@ -403,8 +403,8 @@ internal sealed class HomeDoor : MonoBehaviour
         float Range(float a, float f) => a + (float)rng.NextDouble() * (f - a);
         if (locker && FindLockerSounds())
         {
-            // The pools are crossed here, so opening plays lockerClose.
-            var pool = open ? lockerClose : lockerOpen;
+            // Opening plays lockerOpen and closing plays lockerClose.
+            var pool = open ? lockerOpen : lockerClose;
             src.pitch = Range(0.97f, 1.03f);
             src.volume = lockerVolume;
             src.maxDistance = 12f;

@@ -584,7 +584,7 @@ namespace BackroomsLevel0
                 src.pitch = Range(0.97f, 1.03f);
                 src.volume = lockerVolume;
                 src.maxDistance = 12f;
-                src.PlayOneShot((open ? lockerClose : lockerOpen)[rng.Next((open ? lockerClose : lockerOpen).Length)]);
+                src.PlayOneShot((open ? lockerOpen : lockerClose)[rng.Next((open ? lockerOpen : lockerClose).Length)]);
                 return;
             }
             if (drawer && drawerOpen != null)
