@@ -384,9 +384,11 @@ namespace BackroomsLevel0 {
             foreach (float side in new[] { -0.65f, 0.65f }) {
                 float z = (side > 0f) ? 0.13f : -0.13f;
                 p.BevelBox("furn_fabric_warm", new Vector3(0f, 0.28f, side), new Vector3(0.30f, 0.03f, 0.30f), 0.012f);
-                // RoundLegs takes no position, so both chair leg sets come out at the origin under
-                // the table rather than under each seat.
-                Kit.RoundLegs(p, "furn_plastic", 0.30f, 0.30f, 0.27f, 0.030f, 0.014f);
+                // RoundLegs takes no position, so each chair's leg set is built on its own piece
+                // and merged in under its seat.
+                var legs = new FurniturePiece("kids_chair_legs");
+                Kit.RoundLegs(legs, "furn_plastic", 0.30f, 0.30f, 0.27f, 0.030f, 0.014f);
+                p.Merge(legs, new Vector3(0f, 0f, side), 0f);
                 foreach (float lx in new[] { -0.12f, 0.12f })
                     p.Rod("furn_plastic", new Vector3(lx, 0.28f, side + z), new Vector3(lx, 0.52f, side + z * 1.10f), 0.012f, 8);
                 p.BevelBox("furn_fabric_warm", new Vector3(0f, 0.47f, side + z * 1.08f), new Vector3(0.30f, 0.12f, 0.025f), 0.012f);
