@@ -455,7 +455,9 @@ namespace BackroomsLevel0
             {
                 float back = z > 0 ? 0.13f : -0.13f;
                 f.Top("furn_fabric_warm", new Vector3(0, 0.28f, z), new Vector3(0.3f, 0.03f, 0.3f), 0.012f); // seat
-                Kit.RoundLegs(f, "furn_plastic", 0.3f, 0.3f, 0.27f, 0.03f, 0.014f);
+                var legs = new FurniturePiece("kids_chair_legs");
+                Kit.RoundLegs(legs, "furn_plastic", 0.3f, 0.3f, 0.27f, 0.03f, 0.014f);
+                f.Merge(legs, new Vector3(0, 0, z), 0f);
                 // The back posts lean outward by a tenth of back (0.013) over their height.
                 foreach (float x in new[] { -0.12f, 0.12f })
                     f.Rod("furn_plastic", new Vector3(x, 0.28f, z + back), new Vector3(x, 0.52f, z + back * 1.1f), 0.012f, 8);
