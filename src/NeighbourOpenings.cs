@@ -377,9 +377,9 @@ internal static class NeighbourOpenings
                     bool protectedMesh = false;
                     foreach (var pk in ProtectedKeys)
                         if (key.Contains(pk)) { protectedMesh = true; break; }
-                    // A protected surface refuses the spot only if one of its vertices actually
-                    // lies in the carve box; bounds overlap alone is not enough.
-                    if (protectedMesh && AnyVertexIn(mf, planBox)) return false;
+                    // A protected surface refuses the spot only if one of its triangles actually
+                    // reaches into the carve box; bounds overlap alone is not enough.
+                    if (protectedMesh && AnyTriangleIn(mf, planBox)) return false;
                     if (!protectedMesh) work.Meshes.Add((mf, planBox));
                 }
                 else if (renderer.bounds.Intersects(passBox) || renderer.bounds.Intersects(planBox)) return false;
@@ -445,12 +445,21 @@ internal static class NeighbourOpenings
         return Mathf.Abs(s.x) > 0.999f || Mathf.Abs(s.z) > 0.999f;
     }
 
-    private static bool AnyVertexIn(MeshFilter mf, Bounds world)
+    private static bool AnyTriangleIn(MeshFilter mf, Bounds world)
     {
-        // The world box is converted to the mesh's local space as the bounds of its eight
-        // transformed corners. Under rotation this is a looser box than the original.
+        // A triangle counts when its local bounds overlap the carve box, the same test the
+        // carve itself uses, so a large face spanning the box is caught.
         Bounds lb = ToLocal(world, mf.transform);
-        foreach (Vector3 v in mf.sharedMesh.vertices) if (lb.Contains(v)) return true;
+        Vector3[] p = mf.sharedMesh.vertices;
+        int[] tr = mf.sharedMesh.triangles;
+        Vector3 mn = lb.min, mx = lb.max;
+        for (int t = 0; t + 2 < tr.Length; t += 3)
+        {
+            Vector3 a = p[tr[t]], b = p[tr[t + 1]], c = p[tr[t + 2]];
+            Vector3 tmin = Vector3.Min(a, Vector3.Min(b, c)), tmax = Vector3.Max(a, Vector3.Max(b, c));
+            // Strict, as in CarveArrays: a face only touching the box is not cut, so it doesn't refuse.
+            if (tmax.x > mn.x && tmin.x < mx.x && tmax.y > mn.y && tmin.y < mx.y && tmax.z > mn.z && tmin.z < mx.z) return true;
+        }
         return false;
     }
 
