@@ -31,7 +31,7 @@ namespace BackroomsLevel0
                 // csv beside the game's log in the BepInEx folder
                 file = Path.Combine(Paths.BepInExRootPath, "TheComplex_perf.csv");
                 if (!File.Exists(file))
-                    File.WriteAllText(file, "time,map seed,shadows,room,fps avg,median ms,1% low fps,p99 ms,worst ms,shadow lights,frames\n");
+                    File.WriteAllText(file, "time,map seed,shadows,room,fps avg,median ms,1% low fps,p99 ms,worst ms,shadow lights,frames,round min,players,enemies,agents,managed mb,mono mb,gcs,objects\n");
             }
             catch (Exception e) { Plugin.Log.LogWarning("[PerfLog] no csv: " + e.Message); file = null; }
             var times = new List<float>(1024);
