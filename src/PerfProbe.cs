@@ -89,7 +89,8 @@ namespace BackroomsLevel0
             }
             // Only the eight largest kinds are listed, but the totals count every spawned object.
             var top = string.Join(", ", byKind.OrderByDescending(kv => kv.Value).Take(8).Select(kv => kv.Key + " " + kv.Value));
-            return $"host {nm.IsHost}, clients {nm.ConnectedClientsIds.Count}, spawned objects {total} ({behaviours} network scripts): {top}";
+            string clients = nm.IsServer ? nm.ConnectedClientsIds.Count.ToString() : "n/a";
+            return $"host {nm.IsHost}, clients {clients}, spawned objects {total} ({behaviours} network scripts): {top}";
         }
     }
 }
