@@ -503,10 +503,10 @@ internal static class PoolroomsPieces
             // Each backrest slat is placed by rotating an offset along -z about the seat's back
             // edge, so the slats stay evenly spaced 0.12 apart along the reclined line at any
             // angle from 30 to 55 degrees.
-            Vector3 center = new Vector3(0f, 0.34f, -0.33f) + Quaternion.Euler(-recline, 0f, 0f) * new Vector3(0f, 0f, -0.08f - i * 0.12f);
+            Vector3 center = new Vector3(0f, 0.34f, -0.33f) + Quaternion.Euler(recline, 0f, 0f) * new Vector3(0f, 0f, -0.08f - i * 0.12f);
             // The slat itself gets the same rotation as its offset so it lies flat in the reclined
             // plane.
-            p.BevelBox(Plastic, center, new Vector3(0.66f, 0.025f, 0.1f), 0.008f, Quaternion.Euler(-recline, 0f, 0f));
+            p.BevelBox(Plastic, center, new Vector3(0.66f, 0.025f, 0.1f), 0.008f, Quaternion.Euler(recline, 0f, 0f));
         }
         p.Collide(new Vector3(0f, 0.3f, 0f), new Vector3(0.76f, 0.6f, 1.9f));
         return p;

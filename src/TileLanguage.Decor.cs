@@ -354,7 +354,7 @@ namespace BackroomsLevel0
             }
             // Backrest slats lie along a 48 degree tilt, placed from the head end of the flat
             // slats.
-            var slope = Quaternion.Euler(-48f, 0f, 0f);
+            var slope = Quaternion.Euler(48f, 0f, 0f);
             for (int i = 0; i < 5; i++)
             {
                 p.BevelBox(White, new Vector3(0f, 0.38f, -0.48f)
