@@ -468,9 +468,9 @@ namespace BackroomsLevel0
                 }
             // Text goes on after the background, so it overwrites the pixels it covers.
             Write(px, W, H, "WARNING", 0.5f, 0.87f, 0.16f, ink);
-            Write(px, W, H, "THIS DOOR IS NOT FOR", 0.5f, 0.58f, 0.1f, ink);
-            Write(px, W, H, "PEDESTRIAN TRAFFIC", 0.5f, 0.44f, 0.1f, ink);
-            Write(px, W, H, "PLEASE USE MAIN DOOR", 0.5f, 0.27f, 0.08f, ink);
+            Write(px, W, H, "THIS DOOR IS NOT FOR", 0.5f, 0.58f, 0.065f, ink);
+            Write(px, W, H, "PEDESTRIAN TRAFFIC", 0.5f, 0.44f, 0.065f, ink);
+            Write(px, W, H, "PLEASE USE MAIN DOOR", 0.5f, 0.27f, 0.06f, ink);
             tex.SetPixels32(px);
             tex.Apply(true, true);
             return tex;

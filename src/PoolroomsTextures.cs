@@ -530,9 +530,9 @@ namespace BackroomsLevel0
                     px[y * w + x] = TextureFactory.ToC32(c);
                 }
             Write(px, w, h, "WARNING", .5f, .87f, .160f, ink);
-            Write(px, w, h, "THIS DOOR IS NOT FOR", .5f, .58f, .100f, ink);
-            Write(px, w, h, "PEDESTRIAN TRAFFIC", .5f, .44f, .100f, ink);
-            Write(px, w, h, "PLEASE USE MAIN DOOR", .5f, .27f, .080f, ink);
+            Write(px, w, h, "THIS DOOR IS NOT FOR", .5f, .58f, .065f, ink);
+            Write(px, w, h, "PEDESTRIAN TRAFFIC", .5f, .44f, .065f, ink);
+            Write(px, w, h, "PLEASE USE MAIN DOOR", .5f, .27f, .060f, ink);
             t.SetPixels32(px); t.Apply(true, true);
             return t;
         }
