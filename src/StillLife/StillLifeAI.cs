@@ -506,6 +506,7 @@ internal static class StillLifeAI
                 if (ai.isEnemyDead || ai.inSpecialAnimation || state != 1)
                 {
                     behaviour.sightStunUntil = 0f;
+                    if (!stunned && !ai.isEnemyDead) ai.creatureAnimator.SetBool("Stunned", false);
                     return;
                 }
                 if (!stunned) ai.creatureAnimator.SetBool("Stunned", true);
