@@ -32,7 +32,7 @@ namespace BackroomsLevel0
             // Stair lane: 3 m wide along the west wall.
             float upInner = -hw + Inset, upOuter = upInner + 3f;
             float x1 = hw - Inset;
-            ctx.UpperFloorMaxZ = zSouth - 1f;
+            ctx.UpperFloorMaxZ = zs;
 
             // ---- Floors ----
             var floorM = ctx.Mesh(ctx.FloorKey);
