@@ -18,7 +18,7 @@ namespace BackroomsLevel0
             // is 0.85 and y is 4.15; with h = 4.2 the drop is 0.48 and y is 3.72.
             float drop = Mathf.Min(0.85f, h - 3.6f - 0.12f);
             float y = h - drop;
-            if (y < 3.6999998f) return false;
+            if (drop <= 0f || y < 3.6999998f) return false;
             float x0 = -half, x1 = half;
             Rect band = SideBand(ctx, side, depth, x0, x1);
             // A full-length band that hits interior geometry is retried only on planned tiles. The
