@@ -118,7 +118,7 @@ namespace BackroomsLevel0
                 float bottomEffective = arch ? dy - (clampedEnd - center) / 2f : dy; // full height through the springing line
                 if (center > prev) parts.Add(new Vector4(prev, center, 0f, h));
                 if (by > 0.001f) parts.Add(new Vector4(center, clampedEnd, 0f, by)); // wall below a raised opening
-                if (arch) ArchLintel(ctx, mb, A + d * ht, d, n, t, center, clampedEnd, dy, h, 0, true, ang);
+                if (arch) ArchLintel(ctx, mb, A + n * ht, d, n, t, center, clampedEnd, dy, h, 0, true, ang);
                 else if (dy < h - 0.001f) parts.Add(new Vector4(center, clampedEnd, dy, h)); // wall above a flat opening
                 Vector3 p0 = A + d * center, p1 = A + d * clampedEnd;
                 Vector3 botY = Vector3.up * by, toppedY = Vector3.up * dy, lintelY = Vector3.up * (arch ? bottomEffective : dy);
