@@ -65,6 +65,30 @@ namespace BackroomsLevel0.Tests
             }
         }
 
+        // 41. Still Life: a stare cut short (it leaves the chase) lets go of the Stunned pose
+        [Fact]
+        public void StillLifeStareCutShortClearsItsStunnedPose()
+        {
+            var spawn = Host.RoundManager.insideAINodes.Select(n => n.transform.position)
+                .OrderByDescending(p => Vector3.Distance(p, Round.Player.transform.position)).First();
+            Host.RoundManager.SpawnEnemyGameObject(spawn, 0f, -1, StillLifeRegistry.Type);
+            var ai = (MaskedPlayerEnemy)Host.RoundManager.SpawnedEnemies.Last();
+            try
+            {
+                Engine.RunFrames(5);
+                ai.stunNormalizedTimer = -1f;    // no real stun running
+                Assert.Equal(0, ai.currentBehaviourStateIndex);
+                ai.SetMovingTowardsTargetPlayer(Round.Player);
+                ai.SwitchToBehaviourState(1);
+                Engine.RunFrames(1);
+                Assert.True(ai.creatureAnimator.GetBool("Stunned"));
+                ai.SwitchToBehaviourState(0);
+                Engine.RunFrames(1);
+                Assert.False(ai.creatureAnimator.GetBool("Stunned"));
+            }
+            finally { Object.Destroy(ai.gameObject); }
+        }
+
         // 42. Bacteria registration, bestiary and nest
         [Fact]
         public void BacteriaIsRegisteredWithItsBestiaryEntry()
@@ -133,6 +157,38 @@ namespace BackroomsLevel0.Tests
                 ai.CancelSpecialAnimationWithPlayer();
                 Object.Destroy(ai.gameObject);
                 Round.PlayerInside();
+            }
+        }
+
+        // 43. Bacteria AI: another creature walking through its nest wakes it within a few seconds
+        [Fact]
+        public void BacteriaWokenByACreatureWalkingThroughItsNest()
+        {
+            var spawn = Host.RoundManager.insideAINodes.Select(n => n.transform.position)
+                .OrderByDescending(p => Vector3.Distance(p, Round.Player.transform.position)).First();
+            Host.RoundManager.SpawnEnemyGameObject(spawn, 0f, -1, BacteriaRegistry.Type);
+            var ai = (BacteriaAI)Host.RoundManager.SpawnedEnemies.Last();
+            var crawler = Host.RoundManager.currentLevel.Enemies.Select(e => e.enemyType).First(t => t.enemyName == "Crawler");
+            Host.RoundManager.SpawnEnemyGameObject(spawn, 0f, -1, crawler);
+            var walker = Host.RoundManager.SpawnedEnemies.Last();
+            try
+            {
+                Engine.RunFrames(2);
+                Assert.Equal(BacteriaAI.Dormant, ai.State);
+                Assert.True(ai.nest.Contains(walker.transform.position));
+                // five seconds of the crawler walking at 2 m/s inside the nest
+                for (int i = 0; i < 300 && ai.State == BacteriaAI.Dormant; i++)
+                {
+                    walker.transform.position = spawn;
+                    walker.agent.velocity = Vector3.forward * 2f;
+                    Engine.RunFrames(1);
+                }
+                Assert.NotEqual(BacteriaAI.Dormant, ai.State);
+            }
+            finally
+            {
+                Object.Destroy(walker.gameObject);
+                Object.Destroy(ai.gameObject);
             }
         }
 

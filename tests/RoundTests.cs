@@ -227,6 +227,7 @@ namespace BackroomsLevel0.Tests
         {
             string[] csv = System.IO.File.ReadAllLines(System.IO.Path.Combine(Round.Game, "BepInEx", "TheComplex_perf.csv"));
             Assert.True(csv.Length > 1);
+            Assert.All(csv.Skip(1), r => Assert.Equal(csv[0].Split(',').Length, r.Split(',').Length));
             Assert.NotEmpty(Round.Log("[Shadows]"));
         }
 

@@ -114,6 +114,40 @@ namespace BackroomsLevel0.Tests
             Assert.StartsWith("Close", door.GetComponentInChildren<InteractTrigger>().hoverTip);
         }
 
+        // Openable doors: a locker plays the locker's open clips when it opens and its close clips when it closes
+        [Fact]
+        public void LockerPlaysItsOpenSoundOpeningAndCloseSoundClosing()
+        {
+            var door = Host.Dungeon.GetComponentsInChildren<HomeDoor>(true).First(d => d.name.StartsWith(HomeDoor.LockerPrefix));
+            var locker = new GameObject("StorageLocker", typeof(AudioSource), typeof(AnimatedObjectTrigger)).GetComponent<AnimatedObjectTrigger>();
+            locker.thisAudioSource = locker.GetComponent<AudioSource>();
+            locker.boolTrueAudios = new[] { AudioClip.Create("LockerOpen", 4410, 1, 44100, false) };
+            locker.boolFalseAudios = new[] { AudioClip.Create("LockerClose", 4410, 1, 44100, false) };
+            var found = new[] { "lockerSearched", "lockerOpen", "lockerClose" }.Select(f => typeof(HomeDoor).GetField(f, BindingFlags.NonPublic | BindingFlags.Static)).ToList();
+            var kept = found.Select(f => f.GetValue(null)).ToList();
+            found.ForEach(f => f.SetValue(null, null));    // search again, and find the locker above
+            var harmony = new HarmonyLib.Harmony("tests.locker");
+            harmony.Patch(typeof(AudioSource).GetMethod(nameof(AudioSource.PlayOneShot), new[] { typeof(AudioClip), typeof(float) }),
+                new HarmonyLib.HarmonyMethod(typeof(RuntimeTests), nameof(OneShot)));
+            var play = typeof(HomeDoor).GetMethod("PlaySound", BindingFlags.NonPublic | BindingFlags.Instance);
+            try
+            {
+                played.Clear();
+                play.Invoke(door, new object[] { true });
+                play.Invoke(door, new object[] { false });
+                Assert.Equal(new[] { "LockerOpen", "LockerClose" }, played);
+            }
+            finally
+            {
+                harmony.UnpatchAll("tests.locker");
+                for (int i = 0; i < found.Count; i++) found[i].SetValue(null, kept[i]);
+                Object.Destroy(locker.gameObject);
+            }
+        }
+
+        static readonly List<string> played = new();
+        static void OneShot(AudioClip clip) => played.Add(clip != null ? clip.name : "null");
+
         // 40. Audio culling
         [Fact]
         public void LoopingSoundsPauseOutOfRangeAndComeBack()

@@ -112,6 +112,16 @@ namespace BackroomsLevel0.Tests
                 Assert.Contains(TileFactory.Templates.Values, t => t.GetComponentInChildren(kind, true) != null);
         }
 
+        // Room features and furniture: a kids' table's chairs stand on their own legs
+        [Fact]
+        public void KidsTableChairsStandOnTheirLegs()
+        {
+            var ctx = new TileBuildContext(new TileSpec { Name = "kids", W = 16, D = 16, Height = 3.2f }, BiomeLibrary.Find("HOME"), new GameObject("kids"), 0, 7);
+            var feet = HomeExtras.KidsTable(ctx).Parts["furn_plastic"].Vertices.Where(v => v.y < 0.01f).ToList();
+            Assert.Contains(feet, v => v.z > 0.5f);
+            Assert.Contains(feet, v => v.z < -0.5f);
+        }
+
         // 5. Gameplay spawn points and slots
         [Fact]
         public void SpawnPointsAreLaidAndTheEntranceIsPinnedToItsSlot()
