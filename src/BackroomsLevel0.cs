@@ -34,7 +34,7 @@ internal sealed class TvProgram
     public const double SignalLostLength = 29.98;
     private const double MinClip = 2.0, MinGap = 1.0, MaxGap = 5.0;
 
-    // The nine clips of tv_scary.ogg: start, then length.
+    // The nine clips of the video tv_clips.mp4: start, then length.
     public static readonly double[] ClipStart = { 0.0000, 5.9583, 11.3333, 18.6250, 25.3750,
                                                   31.0417, 39.1250, 52.2083, 54.5833 };
     public static readonly double[] ClipLength = { 5.9583, 5.3750, 7.2917, 6.7500, 5.6667,
