@@ -196,7 +196,7 @@ internal static partial class FeatureFactory
                 else
                 {
                     // Later frames start past the ones before.
-                    float s0c = i == 0 ? cx : Mathf.Max(fr[i - 1].a1, fr.Count > 0 ? MaxS1(fr) : 0) + ctx.Range(0.1f, 0.35f);
+                    float s0c = i == 0 ? cx : Mathf.Max(fr[i - 1].a1, fr.Count > 0 ? MaxA1(fr) : 0) + ctx.Range(0.1f, 0.35f);
                     a0 = s0c;
                     a1 = s0c + lo;
                     float c = ctx.Range(1.15f, 1.85f);
@@ -234,7 +234,7 @@ internal static partial class FeatureFactory
     }
 
     // The furthest frame end along the wall so far.
-    private static float MaxS1(List<(float a0, float a1, float s0, float s1)> fs)
+    private static float MaxA1(List<(float a0, float a1, float s0, float s1)> fs)
     {
         // Returns 0 for an empty list.
         float m = 0;
