@@ -6,7 +6,7 @@ namespace BackroomsLevel0;
 
 internal static partial class FeatureFactory
 {
-    private static void BelnotorArchRoom(TileBuildContext ctx, WallPlan plan, TileSize size)
+    private static void RohnerArchRoom(TileBuildContext ctx, WallPlan plan, TileSize size)
     {
         bool dark = ctx.Biome.Id == "L0D";
         MeshBuilder plaster = ctx.Mesh(dark ? "rohner_offwhite_l0d" : "rohner_offwhite_l0");

@@ -68,7 +68,7 @@ namespace BackroomsLevel0
             }
             if (ctx.Spec.Tags.Contains("rohnerarch"))
             {
-                BelnotorArchRoom(ctx, plan, size);
+                RohnerArchRoom(ctx, plan, size);
                 WallSpeaker(ctx, plan, true, null, -1f);
                 if (ctx.Chance(SunPaintingChance)) SunPainting(ctx, plan, 1.3f);
                 return;
