@@ -116,7 +116,7 @@ namespace BackroomsLevel0
 
             ctx.Mesh(ctx.Biome.TrimKey).SolidBox(new Vector3(-4f / 5f, 8f / 5f, rimZ - (1f / 125f)), new Vector3(3f / 25f, 19f / 100f, 2f / 125f), 0f, 1f);
 
-            SpeakerRoomFF3(ctx);
+            SpeakerRoomFittings(ctx);
         }
 
         /// <summary>
@@ -167,19 +167,19 @@ namespace BackroomsLevel0
             root.AddComponent<FanSpin>();
         }
 
-        private static void SpeakerRoomFF3(TileBuildContext ctx)
+        private static void SpeakerRoomFittings(TileBuildContext ctx)
         {
-            float b = ctx.H; float c = ctx.HalfW; float d = ctx.HalfD;
-            float e = 1f / 10f; float fz = d - e; float ex = c - e; float wx = -c + e; float nz = -d + e;
+            float h = ctx.H; float halfW = ctx.HalfW; float halfD = ctx.HalfD;
+            float inset = 1f / 10f; float fz = halfD - inset; float ex = halfW - inset; float wx = -halfW + inset; float nz = -halfD + inset;
             MeshBuilder wall = ctx.Mesh(ctx.WallKey);
             MeshBuilder metal = ctx.Mesh(MetalKey);
             MeshBuilder trim = ctx.Mesh(ctx.Biome.TrimKey);
-            wall.SolidBox(new Vector3(0f, 23f / 5f, fz - 3f / 100f), new Vector3(2f * c - 2f * e, 1f / 20f, 3f / 50f), 0f, 1f);   // wall band running round the room
-            wall.SolidBox(new Vector3(0f, 23f / 5f, nz + 3f / 100f), new Vector3(2f * c - 2f * e, 1f / 20f, 3f / 50f), 0f, 1f);
+            wall.SolidBox(new Vector3(0f, 23f / 5f, fz - 3f / 100f), new Vector3(2f * halfW - 2f * inset, 1f / 20f, 3f / 50f), 0f, 1f);   // wall band running round the room
+            wall.SolidBox(new Vector3(0f, 23f / 5f, nz + 3f / 100f), new Vector3(2f * halfW - 2f * inset, 1f / 20f, 3f / 50f), 0f, 1f);
             // The east and west bands are 0.12 shorter than the room depth, so they butt between
             // the north and south bands, which are 0.06 deep.
-            wall.SolidBox(new Vector3(ex - 3f / 100f, 23f / 5f, 0f), new Vector3(3f / 50f, 1f / 20f, 2f * d - 2f * e - 3f / 25f), 0f, 1f);
-            wall.SolidBox(new Vector3(wx + 3f / 100f, 23f / 5f, 0f), new Vector3(3f / 50f, 1f / 20f, 2f * d - 2f * e - 3f / 25f), 0f, 1f);
+            wall.SolidBox(new Vector3(ex - 3f / 100f, 23f / 5f, 0f), new Vector3(3f / 50f, 1f / 20f, 2f * halfD - 2f * inset - 3f / 25f), 0f, 1f);
+            wall.SolidBox(new Vector3(wx + 3f / 100f, 23f / 5f, 0f), new Vector3(3f / 50f, 1f / 20f, 2f * halfD - 2f * inset - 3f / 25f), 0f, 1f);
             // void windows: trim frame, void pane and 12 blind slats each
             foreach (float wxp in new float[] { -3f / 5f, 34f / 10f })
             {
@@ -195,13 +195,13 @@ namespace BackroomsLevel0
                 metal.SolidBox(new Vector3(wxp, 111f / 20f, fz - SunPaintingChance), new Vector3(2f / 125f, 1f / 2f, PanelLift), 0f, 1f);
             }
             // pull switch and its cord
-            float X = fz - 3f / 100f;
+            float cordZ = fz - 3f / 100f;
             float switchX = SwitchScale;
             float switchTop = 21f / 4f;
             float cordX = 47f / 20f;
-            metal.Tube(new Vector3(switchX, b, X), new Vector3(switchX, switchTop + 3f / 50f, X), 9f / 500f, 8, true);
+            metal.Tube(new Vector3(switchX, h, cordZ), new Vector3(switchX, switchTop + 3f / 50f, cordZ), 9f / 500f, 8, true);
             trim.SolidBox(new Vector3(switchX, switchTop, fz - ThermoD), new Vector3(3f / 25f, 3f / 25f, 7f / 100f), 0f, 1f);
-            List<Vector3> cord = new List<Vector3> { new Vector3(switchX + 3f / 50f, switchTop, X) };
+            List<Vector3> cord = new List<Vector3> { new Vector3(switchX + 3f / 50f, switchTop, cordZ) };
             // This is a quarter arc of radius TbSlab. At a = 0 it is at (cordX - TbSlab,
             // switchTop), and at a = π/2 it is at (cordX, switchTop - TbSlab), turning the cord
             // from running along x to hanging down.
@@ -209,11 +209,11 @@ namespace BackroomsLevel0
             {
                 float a = i / 8f * Mathf.PI / 2f;
                 float f = TbSlab;
-                cord.Add(new Vector3(cordX - f + Mathf.Sin(a) * f, switchTop - f + Mathf.Cos(a) * f, X));
+                cord.Add(new Vector3(cordX - f + Mathf.Sin(a) * f, switchTop - f + Mathf.Cos(a) * f, cordZ));
             }
             // The cord ends at 4.1, just above the top of the box below it, which sits at 3.98 +
             // 0.11 = 4.09.
-            cord.Add(new Vector3(cordX, 41f / 10f, X));
+            cord.Add(new Vector3(cordX, 41f / 10f, cordZ));
             metal.SweepTube(cord, 9f / 500f, 8, true, false);
             trim.SolidBox(new Vector3(cordX, 199f / 50f, fz - 3f / 100f), new Vector3(7f / 100f, 11f / 50f, 3f / 50f), 0f, 1f);
             foreach (float baseX in new float[] { Ridge, 23f / 4f })
@@ -225,7 +225,7 @@ namespace BackroomsLevel0
             float boxX = -13f / 10f;
             float boxY = 33f / 10f;
             List<Vector3> jack = new List<Vector3>();
-            jack.Add(new Vector3(wcx, b, jz));
+            jack.Add(new Vector3(wcx, h, jz));
             jack.Add(new Vector3(wcx, 87f / 20f, jz));
             const float jr0 = CurbH;
             // The first arc turns the cable from running down to running toward +x. The second
