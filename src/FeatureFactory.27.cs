@@ -320,7 +320,7 @@ namespace BackroomsLevel0
                 foreach (var kv in lathe.Parts) ctx.Mesh(kv.Key).Append(kv.Value, pose);
                 for (int k = 0; k < Cards; k++)
                 {
-                    var dir = Random3(ctx);
+                    var dir = RandomDirection(ctx);
                     // Steeply downward leaves are folded up at half height; for example, y = -0.6
                     // becomes 0.3.
                     if (dir.y < -0.2f) dir.y = -dir.y * 0.5f;   // fold steep downward leaves up
@@ -328,11 +328,11 @@ namespace BackroomsLevel0
                     // room side.
                     if (Vector3.Dot(dir, f.N) < 0f) dir = Vector3.Reflect(dir, f.N);   // hemisphere off the wall
                     var m = ctx.Chance(DivingRimH) ? mbDark : mbTrunk;
-                    Leaf1(m, ctx, p + Vector3.up * 0.08f + dir * 0.34f * ctx.Range(0.6f, 1.15f), f.A, dir, ctx.Range(0.05f, 0.09f));
+                    LeafQuad(m, ctx, p + Vector3.up * 0.08f + dir * 0.34f * ctx.Range(0.6f, 1.15f), f.A, dir, ctx.Range(0.05f, 0.09f));
                 }
                 // A few leaves hanging over the pot's front rim.
                 for (int k = 0; k < Cards / 5; k++)
-                    Leaf1(ctx.Chance(0.5f) ? mbDark : mbTrunk, ctx,
+                    LeafQuad(ctx.Chance(0.5f) ? mbDark : mbTrunk, ctx,
                         p + f.N * 0.238f + f.A * ctx.Range(-0.34f, 0.34f) + Vector3.down * ctx.Range(0.05f, 0.45f),
                         f.A, f.N, ctx.Range(0.05f, 0.08f));
             }

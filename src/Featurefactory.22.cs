@@ -520,14 +520,14 @@ internal static partial class FeatureFactory
             // length.
             var drop = maxDrop * envelope * Mathf.Pow(ctx.Range(0f, 1f), 0.7f);
             var pos = new Vector3(mid.x, topY - drop, mid.z) + along * (t * width / 2f) + n * ctx.Range(0.02f, 0.11f);
-            Leaf1(ctx.Chance(0.4f) ? dark : leaf, ctx, pos, along, n, ctx.Range(0.045f, 0.085f));
+            LeafQuad(ctx.Chance(0.4f) ? dark : leaf, ctx, pos, along, n, ctx.Range(0.045f, 0.085f));
         }
     }
 
     /// <summary>
     /// Two quads with opposite winding and opposite normals make each leaf visible from both sides.
     /// </summary>
-    private static void Leaf1(MeshBuilder mb, TileBuildContext ctx, Vector3 c, Vector3 along, Vector3 n, float size)
+    private static void LeafQuad(MeshBuilder mb, TileBuildContext ctx, Vector3 c, Vector3 along, Vector3 n, float size)
     {
         var t = ctx.Range(0f, Mathf.PI * 2f);
         var across = along * Mathf.Cos(t) + Vector3.up * Mathf.Sin(t);
@@ -556,11 +556,11 @@ internal static partial class FeatureFactory
             var dark = ctx.Mesh("pr_leaf_dark");
             for (var i = 0; i < 90; i++)
             {
-                var dir = Random3(ctx);
+                var dir = RandomDirection(ctx);
                 // A direction pointing into the wall, or almost along it, is mirrored across the
                 // wall plane so the leaves sit in front of the face.
                 if (Vector3.Dot(dir, face.N) < 0.05f) dir = Vector3.Reflect(dir, face.N);
-                Leaf1(ctx.Chance(0.4f) ? dark : leaf, ctx, mid + dir * r * ctx.Range(0.55f, 1f), face.A, dir, ctx.Range(0.05f, 0.09f));
+                LeafQuad(ctx.Chance(0.4f) ? dark : leaf, ctx, mid + dir * r * ctx.Range(0.55f, 1f), face.A, dir, ctx.Range(0.05f, 0.09f));
             }
             return;
         }
@@ -569,7 +569,7 @@ internal static partial class FeatureFactory
     /// <summary>
     /// A uniform height u with a uniform angle gives directions spread evenly over the unit sphere.
     /// </summary>
-    private static Vector3 Random3(TileBuildContext ctx)
+    private static Vector3 RandomDirection(TileBuildContext ctx)
     {
         var u = ctx.Range(-1f, 1f);
         var a = ctx.Range(0f, Mathf.PI * 2f);
