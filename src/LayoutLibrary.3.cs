@@ -537,7 +537,7 @@ namespace BackroomsLevel0
             arch = true;
             // One inner wall of the atrium from (ax, az) to (bx, bz), with a doorway for each
             // (offset from the wall's start, width, top); the doorways are arched while arch is set.
-            InteriorWall bay(float ax, float az, float bx, float bz, (float, float, float)[] doors)
+            InteriorWall AtriumWall(float ax, float az, float bx, float bz, (float, float, float)[] doors)
             {
                 var wall = new InteriorWall(ax, az, bx, bz);
                 foreach (var (at, width, top) in doors)
@@ -549,16 +549,16 @@ namespace BackroomsLevel0
                 atrium.InteriorWalls.Add(wall);
                 return wall;
             }
-            bay(-1.8f, -10f, -1.8f, -5.6f, new[] { (2f, 2.2f, 3f) });
-            bay(-1.8f, -2.4f, -1.8f, 1.5f, Array.Empty<(float, float, float)>());
-            bay(1.8f, -10f, 1.8f, 1.5f, new[] { (2.5f, 1.6f, 3.1f) });
-            bay(-12f, -5.6f, -1.8f, -5.6f, new[] { (1.8f, 1.3f, 2.7f) });
+            AtriumWall(-1.8f, -10f, -1.8f, -5.6f, new[] { (2f, 2.2f, 3f) });
+            AtriumWall(-1.8f, -2.4f, -1.8f, 1.5f, Array.Empty<(float, float, float)>());
+            AtriumWall(1.8f, -10f, 1.8f, 1.5f, new[] { (2.5f, 1.6f, 3.1f) });
+            AtriumWall(-12f, -5.6f, -1.8f, -5.6f, new[] { (1.8f, 1.3f, 2.7f) });
             arch = true;
-            bay(-12f, -2.4f, -1.8f, -2.4f, new[] { (6f, 2.4f, 3.2f) });
-            bay(-8f, 1.5f, -1.8f, 1.5f, Array.Empty<(float, float, float)>());
+            AtriumWall(-12f, -2.4f, -1.8f, -2.4f, new[] { (6f, 2.4f, 3.2f) });
+            AtriumWall(-8f, 1.5f, -1.8f, 1.5f, Array.Empty<(float, float, float)>());
             arch = true;
-            bay(1.8f, 1.5f, 12f, 1.5f, new[] { (4.7f, 2.6f, 3.6f) });
-            InteriorWall frontWall = bay(-4f, 6f, 4.2f, 6f, new[] { (1.6f, 1.52f, 3.31f), (6.8f, 1.2f, 2.7f) });
+            AtriumWall(1.8f, 1.5f, 12f, 1.5f, new[] { (4.7f, 2.6f, 3.6f) });
+            InteriorWall frontWall = AtriumWall(-4f, 6f, 4.2f, 6f, new[] { (1.6f, 1.52f, 3.31f), (6.8f, 1.2f, 2.7f) });
             WallOpening opening = frontWall.Openings[0];
             opening.Exact = true;
             opening.Flat = true;
@@ -567,15 +567,15 @@ namespace BackroomsLevel0
             // The point (-2.4, 6) lies on the front wall, 1.6 from its start at x -4. That matches
             // the 1.6 in the first tuple.
             atrium.InnerDoors.Add(new Vector3(-2.4f, 6f, 0f));
-            bay(7.8f, 6f, 12f, 6f, new[] { (2f, 1.6f, 3.4f) });
-            bay(-8f, 1.5f, -8f, 10f, new[] { (6.5f, 1.4f, 2.75f) });
-            bay(-4f, 6f, -4f, 10f, Array.Empty<(float, float, float)>());
-            bay(4.2f, 6f, 4.2f, 10f, Array.Empty<(float, float, float)>());
-            bay(7.8f, 6f, 7.8f, 10f, Array.Empty<(float, float, float)>());
-            bay(-0.5f, 6f, 1.5f, 10f, Array.Empty<(float, float, float)>());
-            bay(-8.5f, -10f, -8.5f, -5.6f, Array.Empty<(float, float, float)>());
-            bay(1.8f, -4.5f, 7f, -2.5f, Array.Empty<(float, float, float)>());
-            bay(7f, -2.5f, 12f, -2.5f, new[] { (3f, 1.4f, 2.8f) });
+            AtriumWall(7.8f, 6f, 12f, 6f, new[] { (2f, 1.6f, 3.4f) });
+            AtriumWall(-8f, 1.5f, -8f, 10f, new[] { (6.5f, 1.4f, 2.75f) });
+            AtriumWall(-4f, 6f, -4f, 10f, Array.Empty<(float, float, float)>());
+            AtriumWall(4.2f, 6f, 4.2f, 10f, Array.Empty<(float, float, float)>());
+            AtriumWall(7.8f, 6f, 7.8f, 10f, Array.Empty<(float, float, float)>());
+            AtriumWall(-0.5f, 6f, 1.5f, 10f, Array.Empty<(float, float, float)>());
+            AtriumWall(-8.5f, -10f, -8.5f, -5.6f, Array.Empty<(float, float, float)>());
+            AtriumWall(1.8f, -4.5f, 7f, -2.5f, Array.Empty<(float, float, float)>());
+            AtriumWall(7f, -2.5f, 12f, -2.5f, new[] { (3f, 1.4f, 2.8f) });
             atrium.FireExits.Add(E(-6f));
             atrium.Blocks.Add(new Vector4(0.55f, 5.8333335f, 0.36f, 0.3f));
             atrium.Blocks.Add(new Vector4(4.8f, 1.6666666f, 0.36f, 0.3f));
