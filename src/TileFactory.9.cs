@@ -274,26 +274,26 @@ internal static partial class TileFactory
     {
         // The Plain variants differ only in the first flag after null. The Lever variants set the
         // flag after the height and use a metal handle.
-        HomeDoorPrefab = BuildDoorConnector("BR_HomeDoor", "home_wall", "home_trim", "home_door", "home_trim", 1.5f, 3.2f, false, "home_brass", false, false, false, 1f, 0.09f, null, true, false, false, false, false, false, false);
-        HomeDoorPlainPrefab = BuildDoorConnector("BR_HomeDoorPlain", "home_wall", "home_trim", "home_door", "home_trim", 1.5f, 3.2f, false, "home_brass", false, false, false, 1f, 0.09f, null, false, false, false, false, false, false, false);
-        HouseDoorPrefab = BuildDoorConnector("BR_HouseFrontDoor", "ent_siding", "home_trim", "home_door", "home_trim", 1.5f, 3.2f, false, "home_brass", false, false, false, 1f, 0.09f, null, false, true, false, false, false, false, false);
-        PoolDoorPrefab = BuildDoorConnector("BR_PoolEntranceDoor", "pr_tile", "home_trim", "home_door", "home_trim", 1.5f, 3.2f, false, "home_brass", false, false, false, 1f, 0.09f, null, false, false, false, false, false, false, false);
-        HomeDoorLeverPrefab = BuildDoorConnector("BR_HomeDoorLever", "home_wall", "home_trim", "home_door", "home_trim", 1.5f, 3.2f, true, "furn_metal", false, false, false, 1f, 0.09f, null, true, false, false, false, false, false, false);
-        HomeDoorPlainLeverPrefab = BuildDoorConnector("BR_HomeDoorPlainLever", "home_wall", "home_trim", "home_door", "home_trim", 1.5f, 3.2f, true, "furn_metal", false, false, false, 1f, 0.09f, null, false, false, false, false, false, false, false);
-        PoolDoorLeverPrefab = BuildDoorConnector("BR_PoolEntranceDoorLever", "pr_tile", "home_trim", "home_door", "home_trim", 1.5f, 3.2f, true, "furn_metal", false, false, false, 1f, 0.09f, null, false, false, false, false, false, false, false);
-        HomeHoneyPrefab = BuildDoorConnector("BR_HomeDoorPanel", "home_wall", "home_trim", HomeHoneyKey, "home_trim", 1.5f, 3.2f, true, "furn_metal", false, false, false, 1f, 0.09f, null, true, false, false, false, false, true, false);
-        ClosetDoorPrefab = BuildDoorConnector("BR_ClosetDoor", "home_wall", "home_trim", "home_door_louver", "home_trim", ClosetDoorW, 3.1f, false, "home_brass", false, false, false, 1f, 0.09f, null, true, false, true, false, false, false, false);
+        HomeDoorPrefab = BuildDoorConnector("BR_HomeDoor", "home_wall", "home_trim", "home_door", "home_trim", HomeDoorW, HomeDoorH, false, "home_brass", false, false, false, 1f, 0.09f, null, true, false, false, false, false, false, false);
+        HomeDoorPlainPrefab = BuildDoorConnector("BR_HomeDoorPlain", "home_wall", "home_trim", "home_door", "home_trim", HomeDoorW, HomeDoorH, false, "home_brass", false, false, false, 1f, 0.09f, null, false, false, false, false, false, false, false);
+        HouseDoorPrefab = BuildDoorConnector("BR_HouseFrontDoor", "ent_siding", "home_trim", "home_door", "home_trim", HomeDoorW, HomeDoorH, false, "home_brass", false, false, false, 1f, 0.09f, null, false, true, false, false, false, false, false);
+        PoolDoorPrefab = BuildDoorConnector("BR_PoolEntranceDoor", "pr_tile", "home_trim", "home_door", "home_trim", HomeDoorW, HomeDoorH, false, "home_brass", false, false, false, 1f, 0.09f, null, false, false, false, false, false, false, false);
+        HomeDoorLeverPrefab = BuildDoorConnector("BR_HomeDoorLever", "home_wall", "home_trim", "home_door", "home_trim", HomeDoorW, HomeDoorH, true, "furn_metal", false, false, false, 1f, 0.09f, null, true, false, false, false, false, false, false);
+        HomeDoorPlainLeverPrefab = BuildDoorConnector("BR_HomeDoorPlainLever", "home_wall", "home_trim", "home_door", "home_trim", HomeDoorW, HomeDoorH, true, "furn_metal", false, false, false, 1f, 0.09f, null, false, false, false, false, false, false, false);
+        PoolDoorLeverPrefab = BuildDoorConnector("BR_PoolEntranceDoorLever", "pr_tile", "home_trim", "home_door", "home_trim", HomeDoorW, HomeDoorH, true, "furn_metal", false, false, false, 1f, 0.09f, null, false, false, false, false, false, false, false);
+        HomeHoneyPrefab = BuildDoorConnector("BR_HomeDoorPanel", "home_wall", "home_trim", HomeHoneyKey, "home_trim", HomeDoorW, HomeDoorH, true, "furn_metal", false, false, false, 1f, 0.09f, null, true, false, false, false, false, true, false);
+        ClosetDoorPrefab = BuildDoorConnector("BR_ClosetDoor", "home_wall", "home_trim", "home_door_louver", "home_trim", ClosetDoorW, ClosetDoorH, false, "home_brass", false, false, false, 1f, 0.09f, null, true, false, true, false, false, false, false);
         // The indexer assigns, so calling this again replaces entries instead of throwing.
         foreach (var (key, wall, trim) in new[] { ("L0", "l0_wallpaper", "l0_trim"), ("L0D", "dark_wallpaper", "dark_trim") })
-            WoodDoorPrefabs[key] = BuildDoorConnector("BR_WoodDoor_" + key, wall, trim, key == "L0D" ? "feat_door_dark" : "feat_door", "furn_wood", 1.5f, 3.3f, true,
+            WoodDoorPrefabs[key] = BuildDoorConnector("BR_WoodDoor_" + key, wall, trim, key == "L0D" ? "feat_door_dark" : "feat_door", "furn_wood", WoodDoorW, WoodDoorH, true,
                 key == "L0" ? "door_satin" : "home_brass", false, false, false, 1f, 0.09f, null, false, false, false, false, key == "L0" || key == "L0D", false, false);
         foreach (var (key, wall) in new[] { ("L0", "l0_wallpaper"), ("L0D", "dark_wallpaper") })
-            HoneyDoorPrefabs[key] = BuildDoorConnector("BR_WoodDoor_Honey_" + key, wall, HoneyFrameKey, key == "L0D" ? "door_honey_dark" : HoneyDoorKey, HoneyFrameKey, 1.5f, 3.3f, true,
+            HoneyDoorPrefabs[key] = BuildDoorConnector("BR_WoodDoor_Honey_" + key, wall, HoneyFrameKey, key == "L0D" ? "door_honey_dark" : HoneyDoorKey, HoneyFrameKey, WoodDoorW, WoodDoorH, true,
                 HoneyHandleKey, false, false, false, 1f, 0.09f, null, false, false, false, false, true, true, false);
-        WoodDoorPrefabs["OFF"] = BuildDoorConnector("BR_OfficeDoor", "off_wall", "off_trim", "office_door", "off_trim", 1.7f, 3.3f, true, "furn_metal", true, false, false, 1f, 0.09f, null, false, false, false, false, false, false, false);
-        OfficeGlassDoorPrefab = BuildDoorConnector("BR_GlassOfficeDoor", "off_wall", "off_trim", "office_door", "off_trim", 1.7f, 3.3f, true, "furn_metal", true, false, false, 1f, 0.09f, null, false, false, false, true, false, false, false);
+        WoodDoorPrefabs["OFF"] = BuildDoorConnector("BR_OfficeDoor", "off_wall", "off_trim", "office_door", "off_trim", OfficeDoorW, OfficeDoorH, true, "furn_metal", true, false, false, 1f, 0.09f, null, false, false, false, false, false, false, false);
+        OfficeGlassDoorPrefab = BuildDoorConnector("BR_GlassOfficeDoor", "off_wall", "off_trim", "office_door", "off_trim", OfficeDoorW, OfficeDoorH, true, "furn_metal", true, false, false, 1f, 0.09f, null, false, false, false, true, false, false, false);
         GatePrefab = BuildDoorConnector("BR_Gate", "l0_wallpaper", "furn_metal", "door_greengrey", "door_greengrey", GateW, GateH, true, "furn_metal", false, false, false, 1f, RedTubeChance, null, false, false, false, false, false, false, true);
-        BlastDoorPrefab = BuildDoorConnector("BR_BlastDoor", "sync_cmu", "furn_metal", "sync_blastdoor", "sync_blastdoor", BlastDoorW, 3.2f, true, "furn_metal", false, true, true, 0.8f, 0.12f, "async_hazard", false, false, false, false, false, false, false);
+        BlastDoorPrefab = BuildDoorConnector("BR_BlastDoor", "sync_cmu", "furn_metal", "sync_blastdoor", "sync_blastdoor", BlastDoorW, BlastDoorH, true, "furn_metal", false, true, true, 0.8f, 0.12f, "async_hazard", false, false, false, false, false, false, false);
     }
 }
 }
