@@ -206,22 +206,22 @@ namespace BackroomsLevel0
             BlockWall(new Vector3(hw, 0f, LbTurnZ), V(LbFrontE), 0.3f, -drop, H, H);
             BlockWall(V(LbFrontE), new Vector3(8f, 0f, rimE), 0.3f, -drop, H, H);
             BlockWall(new Vector3(-hw, 0f, LbSwZ), new Vector3(-5.5f, 0f, -hd), 0.3f, -drop, H, H);
-            BlockWall(new Vector3(-9f, 0f, LbBoxS), new Vector3(-9f, 0f, 4.8f), HbFrontEndZ, -drop, H, H);
-            BlockWall(new Vector3(-9f, 0f, 4.8f), new Vector3(LbBoxE, 0f, 4.8f), HbFrontEndZ, -drop, H, H);
-            BlockWall(new Vector3(LbBoxE, 0f, -0.4f), new Vector3(LbCutX, 0f, LbBoxS), HbFrontEndZ, -drop, H, H);
+            BlockWall(new Vector3(LbBoxW, 0f, LbBoxS), new Vector3(LbBoxW, 0f, LbBoxN), HbFrontEndZ, -drop, H, H);
+            BlockWall(new Vector3(LbBoxW, 0f, LbBoxN), new Vector3(LbBoxE, 0f, LbBoxN), HbFrontEndZ, -drop, H, H);
+            BlockWall(new Vector3(LbBoxE, 0f, LbCutZ), new Vector3(LbCutX, 0f, LbBoxS), HbFrontEndZ, -drop, H, H);
             // The lintel starts 3.6 above the lower floor, which is the frameTop of the
             // stair-opening trim.
-            BlockWall(new Vector3(-9f, 0f, LbBoxS), new Vector3(LbCutX, 0f, LbBoxS), HbFrontEndZ, -drop + 3.6f, H, H);
+            BlockWall(new Vector3(LbBoxW, 0f, LbBoxS), new Vector3(LbCutX, 0f, LbBoxS), HbFrontEndZ, -drop + 3.6f, H, H);
             // The east side of the box is split. The lower storey is closed up to -0.02. The upper
             // storey leaves a doorway from z 3.15 to 4.65 that is closed only above 3.6, and that
             // doorway is framed by the trim at doorX.
-            BlockWall(new Vector3(LbBoxE, 0f, -0.4f), new Vector3(LbBoxE, 0f, 4.8f), HbFrontEndZ, -drop, -0.02f, -0.02f);
-            BlockWall(new Vector3(LbBoxE, 0f, -0.4f), new Vector3(LbBoxE, 0f, 3.15f), HbFrontEndZ, -0.02f, H, H);
-            BlockWall(new Vector3(LbBoxE, 0f, 4.65f), new Vector3(LbBoxE, 0f, 4.8f), HbFrontEndZ, 0f, H, H);
+            BlockWall(new Vector3(LbBoxE, 0f, LbCutZ), new Vector3(LbBoxE, 0f, LbBoxN), HbFrontEndZ, -drop, -0.02f, -0.02f);
+            BlockWall(new Vector3(LbBoxE, 0f, LbCutZ), new Vector3(LbBoxE, 0f, 3.15f), HbFrontEndZ, -0.02f, H, H);
+            BlockWall(new Vector3(LbBoxE, 0f, 4.65f), new Vector3(LbBoxE, 0f, LbBoxN), HbFrontEndZ, 0f, H, H);
             BlockWall(new Vector3(LbBoxE, 0f, 3.15f), new Vector3(LbBoxE, 0f, 4.65f), HbFrontEndZ, 3.6f, H, H);
-            BlockWall(new Vector3(outX, 0f, LbBoxS), new Vector3(-9f, 0f, LbBoxS), HbFrontEndZ, -drop, H, H);
-            BlockWall(new Vector3(outX, 0f, 4.8f), new Vector3(-9f, 0f, 4.8f), HbFrontEndZ, -drop, H, H);
-            BlockWall(new Vector3(LbBoxE, 0f, 4.8f), new Vector3(LbBoxE, 0f, rimE), HbFrontEndZ, -drop, -0.35f, -0.35f);
+            BlockWall(new Vector3(outX, 0f, LbBoxS), new Vector3(LbBoxW, 0f, LbBoxS), HbFrontEndZ, -drop, H, H);
+            BlockWall(new Vector3(outX, 0f, LbBoxN), new Vector3(LbBoxW, 0f, LbBoxN), HbFrontEndZ, -drop, H, H);
+            BlockWall(new Vector3(LbBoxE, 0f, LbBoxN), new Vector3(LbBoxE, 0f, rimE), HbFrontEndZ, -drop, -0.35f, -0.35f);
             BlockWall(new Vector3(narrX + Inset, 0f, LbBoxS), new Vector3(narrX + Inset, 0f, sfTop), HbFrontEndZ, -drop, H, H);
             BlockWall(new Vector3(narrX, 0f, LbBoxS), new Vector3(LbCutX, 0f, LbBoxS), HbFrontEndZ, -drop, H, H);
             BlockWall(new Vector3(narrX + HbFrontEndZ, 0f, sfTop - Inset), new Vector3(LbBoxE, 0f, sfTop - Inset), HbFrontEndZ, 0f, H, H);
@@ -272,9 +272,9 @@ namespace BackroomsLevel0
                 TrimRun(new Vector3(-hw, 0f, LbSwZ), new Vector3(-5.5f, 0f, -hd), PlanTh, Array.Empty<float>(), bh, bt, gap, room);
                 TrimRun(new Vector3(hw, 0f, LbTurnZ), V(LbFrontE), PlanTh, Array.Empty<float>(), bh, bt, gap, room);
                 TrimRun(V(LbFrontE), new Vector3(8f, 0f, rimE), PlanTh, Array.Empty<float>(), bh, bt, gap, room);
-                TrimRun(new Vector3(outX, 0f, LbBoxS), new Vector3(-9f, 0f, LbBoxS), Inset, Array.Empty<float>(), bh, bt, gap, room);
-                TrimRun(new Vector3(LbBoxE, 0f, -0.4f), new Vector3(LbCutX, 0f, LbBoxS), Inset, Array.Empty<float>(), bh, bt, gap, room);
-                TrimRun(new Vector3(LbBoxE, 0f, -0.4f), new Vector3(LbBoxE, 0f, rimE), Inset, Array.Empty<float>(), bh, bt, gap, room);
+                TrimRun(new Vector3(outX, 0f, LbBoxS), new Vector3(LbBoxW, 0f, LbBoxS), Inset, Array.Empty<float>(), bh, bt, gap, room);
+                TrimRun(new Vector3(LbBoxE, 0f, LbCutZ), new Vector3(LbCutX, 0f, LbBoxS), Inset, Array.Empty<float>(), bh, bt, gap, room);
+                TrimRun(new Vector3(LbBoxE, 0f, LbCutZ), new Vector3(LbBoxE, 0f, rimE), Inset, Array.Empty<float>(), bh, bt, gap, room);
             }
 
             { // Door frames: stair opening and landing doorway.

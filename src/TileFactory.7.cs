@@ -32,7 +32,7 @@ static partial class TileFactory {
         float run = steps * tread;
         // stairN follows the run, so a deeper drop moves the stair top, the landing and every wall
         // piece keyed to stairN northward.
-        float stairW = -6.3f, stairE = stairW + 2.3f, stairS = -2.7f, stairN = stairS + run;
+        float stairW = -6.3f, stairE = stairW + HbStairW, stairS = -2.7f, stairN = stairS + run;
         MeshBuilder floor = ctx.Mesh(ctx.FloorKey);
         MeshBuilder ceiling = ctx.Mesh(ctx.CeilingKey);
         MeshBuilder wall = ctx.Mesh(ctx.WallKey);
@@ -49,9 +49,9 @@ static partial class TileFactory {
             (floor, 0f, Vector3.up), (ceiling, -0.35f, Vector3.down)}) {
             Quad4(mb, dy, nrm, 0.6f, zw, 0.6f, halfD, 4f, halfD, 4f, zw);
             Quad4(mb, dy, nrm, HbBoxE, HbFrontEndZ, HbBoxE, halfD, 0.6f, halfD, 0.6f, zw);
-            Quad4(mb, dy, nrm, -halfW, 4.8f, -halfW, halfD, HbBoxE, halfD, HbBoxE, 4.8f);
+            Quad4(mb, dy, nrm, -halfW, HbBoxN, -halfW, halfD, HbBoxE, halfD, HbBoxE, HbBoxN);
         }
-        Sweep(0.6f, 4f, zw, halfD); Sweep(-halfW, HbBoxE, 4.8f, halfD);
+        Sweep(0.6f, 4f, zw, halfD); Sweep(-halfW, HbBoxE, HbBoxN, halfD);
         // Five strips follow an edge whose start varies with x. Each strip starts at VaultBottom
         // of its middle.
         for (int i = 0; i < 5; i++) { float a = Mathf.Lerp(HbBoxE, 0.6f, i / 5f), b = Mathf.Lerp(HbBoxE, 0.6f, (i + 1) / 5f); Sweep(a, b, VaultBottom((a + b) / 2f), halfD); }
@@ -122,23 +122,23 @@ static partial class TileFactory {
         // ---- solid wall volumes ----
         SolidWall(new(4f, 0f, zw + PlanTh), new(halfW, 0f, zw + PlanTh), 0.3f, -drop, height, height);
         SolidWall(new(4f, 0f, zw), new(3.2f, 0f, inL), 0.3f, -drop, height, height);
-        SolidWall(new(HbBoxW, 0f, HbBoxS), new(HbBoxW, 0f, 4.8f), HbFrontEndZ, -drop, height, height);
-        SolidWall(new(HbBoxW, 0f, 4.8f), new(HbBoxE, 0f, 4.8f), HbFrontEndZ, -drop, height, height);
-        SolidWall(new(HbBoxE, 0f, -0.4f), new(HbCutX, 0f, HbBoxS), HbFrontEndZ, -drop, height, height);
+        SolidWall(new(HbBoxW, 0f, HbBoxS), new(HbBoxW, 0f, HbBoxN), HbFrontEndZ, -drop, height, height);
+        SolidWall(new(HbBoxW, 0f, HbBoxN), new(HbBoxE, 0f, HbBoxN), HbFrontEndZ, -drop, height, height);
+        SolidWall(new(HbBoxE, 0f, HbCutZ), new(HbCutX, 0f, HbBoxS), HbFrontEndZ, -drop, height, height);
         // This piece starts 3.6 above the lower floor, leaving the doorway that the frame at
         // frameTop trims.
         SolidWall(new(HbBoxW, 0f, HbBoxS), new(stairE, 0f, HbBoxS), HbFrontEndZ, -drop + 3.6f, height, height);
-        SolidWall(new(HbBoxE, 0f, -0.4f), new(HbBoxE, 0f, 4.8f), HbFrontEndZ, -drop, -0.02f, -0.02f);
+        SolidWall(new(HbBoxE, 0f, HbCutZ), new(HbBoxE, 0f, HbBoxN), HbFrontEndZ, -drop, -0.02f, -0.02f);
         // Above slab level this wall is split at z 3.15 and 4.65, and the middle piece starts at
         // 3.6. That leaves a 1.5-wide, 3.6-high opening; the floor strip, collider, jambs and head
         // trim below frame the same span.
-        SolidWall(new(HbBoxE, 0f, -0.4f), new(HbBoxE, 0f, 3.15f), HbFrontEndZ, -0.02f, height, height);
-        SolidWall(new(HbBoxE, 0f, 4.65f), new(HbBoxE, 0f, 4.8f), HbFrontEndZ, -0.02f, height, height);
+        SolidWall(new(HbBoxE, 0f, HbCutZ), new(HbBoxE, 0f, 3.15f), HbFrontEndZ, -0.02f, height, height);
+        SolidWall(new(HbBoxE, 0f, 4.65f), new(HbBoxE, 0f, HbBoxN), HbFrontEndZ, -0.02f, height, height);
         SolidWall(new(HbBoxE, 0f, 3.15f), new(HbBoxE, 0f, 4.65f), HbFrontEndZ, 3.6f, height, height);
         SolidWall(new(inW, 0f, HbBoxS), new(HbBoxW, 0f, HbBoxS), HbFrontEndZ, -drop, height, height);
-        SolidWall(new(inW, 0f, 4.8f), new(HbBoxW, 0f, 4.8f), HbFrontEndZ, -drop, height, height);
+        SolidWall(new(inW, 0f, HbBoxN), new(HbBoxW, 0f, HbBoxN), HbFrontEndZ, -drop, height, height);
         // Below the slab this wall stops at -0.35, the slab's underside.
-        SolidWall(new(HbBoxE, 0f, 4.8f), new(HbBoxE, 0f, inL), HbFrontEndZ, -drop, -0.35f, -0.35f);
+        SolidWall(new(HbBoxE, 0f, HbBoxN), new(HbBoxE, 0f, inL), HbFrontEndZ, -drop, -0.35f, -0.35f);
         SolidWall(new(stairE + Inset, 0f, HbBoxS), new(stairE + Inset, 0f, stairN), HbFrontEndZ, -drop, height, height);
         SolidWall(new(stairE, 0f, HbBoxS), new(HbCutX, 0f, HbBoxS), HbFrontEndZ, -drop, height, height);
         SolidWall(new(stairE + HbFrontEndZ, 0f, stairN - Inset), new(HbBoxE, 0f, stairN - Inset), HbFrontEndZ, 0f, height, height);
@@ -187,8 +187,8 @@ static partial class TileFactory {
         Baseboard(new(-halfW + Inset, 0f, HbBoxS), new(HbBoxW, 0f, HbBoxS), Inset);
         Baseboard(new(4f, 0f, zw + PlanTh), new(halfW - Inset, 0f, zw + PlanTh), PlanTh);
         Baseboard(new(4f, 0f, zw), new(3.2f, 0f, inL), PlanTh);
-        Baseboard(new(HbBoxE, 0f, -0.4f), new(HbCutX, 0f, HbBoxS), Inset);
-        Baseboard(new(HbBoxE, 0f, -0.4f), new(HbBoxE, 0f, inL), Inset);
+        Baseboard(new(HbBoxE, 0f, HbCutZ), new(HbCutX, 0f, HbBoxS), Inset);
+        Baseboard(new(HbBoxE, 0f, HbCutZ), new(HbBoxE, 0f, inL), Inset);
         Baseboard(new(-2.4f, 0f, inL), new(3.2f, 0f, inL), 0f, 2.4f);
         Vector3 upperRoom = new(0f, 0f, 6f);
         List<float> doorGaps = new();
@@ -197,15 +197,15 @@ static partial class TileFactory {
             if (door.Side == Side.North) doorGaps.Add(door.Offset - inW);
         BaseboardAround(new(inW, 0f, inL), new(3.2f, 0f, inL), 0f, upperRoom, doorGaps.ToArray());
         BaseboardAround(new(4f, 0f, zw), new(3.2f, 0f, inL), PlanTh, upperRoom);
-        BaseboardAround(new(HbBoxW, 0f, 4.8f), new(-2.4f, 0f, 4.8f), Inset, new(-4f, 0f, 6f));
+        BaseboardAround(new(HbBoxW, 0f, HbBoxN), new(-2.4f, 0f, HbBoxN), Inset, new(-4f, 0f, 6f));
         BaseboardAround(new(inW, 0f, 4.9f), new(inW, 0f, inL), 0f, new(-4f, 0f, 6f));
-        BaseboardAround(new(inW, 0f, 4.8f), new(HbBoxW, 0f, 4.8f), Inset, new(-6f, 0f, 6f));
+        BaseboardAround(new(inW, 0f, HbBoxN), new(HbBoxW, 0f, HbBoxN), Inset, new(-6f, 0f, 6f));
         Vector3 landRoom = new(-4.5f, 0f, (stairN + 4.8f) / 2f);
-        BaseboardAround(new(HbBoxW, 0f, stairN), new(HbBoxW, 0f, 4.8f), Inset, landRoom);
-        BaseboardAround(new(HbBoxW, 0f, 4.8f), new(HbBoxE, 0f, 4.8f), Inset, landRoom);
+        BaseboardAround(new(HbBoxW, 0f, stairN), new(HbBoxW, 0f, HbBoxN), Inset, landRoom);
+        BaseboardAround(new(HbBoxW, 0f, HbBoxN), new(HbBoxE, 0f, HbBoxN), Inset, landRoom);
         BaseboardAround(new(stairE + HbFrontEndZ, 0f, stairN - Inset), new(HbBoxE, 0f, stairN - Inset), Inset, landRoom);
         BaseboardAround(new(HbBoxE, 0f, stairN), new(HbBoxE, 0f, 3.15f), Inset, landRoom);
-        BaseboardAround(new(HbBoxE, 0f, 4.65f), new(HbBoxE, 0f, 4.8f), Inset, landRoom);
+        BaseboardAround(new(HbBoxE, 0f, 4.65f), new(HbBoxE, 0f, HbBoxN), Inset, landRoom);
         floor.FlatRect(-2.6f, 3.15f, HbBoxE, 4.65f, 0f, true, 2f);
         SafeTag(ctx.Collider(new(HbBoxE, -0.1f, 3.9f), new(HomeDoorChance, HbFrontEndZ, 1.5f), 0f).gameObject, biome.FloorTag);
 
