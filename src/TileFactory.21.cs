@@ -27,9 +27,9 @@ namespace BackroomsLevel0
             if (biome.Id == "OFF" && t.Drop <= 0f && t.Tags.Contains("aisle")) PillarsOffWalkways(ctx);
             if (biome.Id == "OFF" && t.Drop <= 0f && t.Look == null) OfficeShape(ctx);
             if (biome.Id == "HOME" && t.Drop <= 0f) HomeOddSpec(ctx);
-            if (t.Tags.Contains("homeentrance")) ctx.WallV = TeldavexTextures.IsTallPaper(ctx.WallKey) ? 7.6f : ctx.Biome.CeilingHeight;
-            if (t.Tags.Contains("l0tallpaper")) ctx.WallV = TeldavexTextures.IsTallPaper(ctx.WallKey) ? 7.6f : ctx.Biome.CeilingHeight;
-            if (t.Tags.Contains("deliveryship")) ctx.WallV = TeldavexTextures.IsTallPaper(ctx.WallKey) ? 7.6f : ctx.Biome.CeilingHeight;
+            if (t.Tags.Contains("homeentrance")) ctx.WallV = TeldavexTextures.IsTallPaper(ctx.WallKey) ? TeldavexTextures.TallPaperHeight : ctx.Biome.CeilingHeight;
+            if (t.Tags.Contains("l0tallpaper")) ctx.WallV = TeldavexTextures.IsTallPaper(ctx.WallKey) ? TeldavexTextures.TallPaperHeight : ctx.Biome.CeilingHeight;
+            if (t.Tags.Contains("deliveryship")) ctx.WallV = TeldavexTextures.IsTallPaper(ctx.WallKey) ? TeldavexTextures.TallPaperHeight : ctx.Biome.CeilingHeight;
             // PR overrides any tall-paper value set above.
             if (ctx.Biome.Id == "PR") ctx.WallV = 2f;
             // Tag checks come before the generic Drop > 0 stair branch. The chasm, sunken and
