@@ -169,7 +169,7 @@ internal static partial class FeatureFactory
                 }
             }
         }
-        Wall(-1.7f, 1.7f, FrontDoorTop, Eave, zf, zf + 0.2f);
+        Wall(-FrontDoorHW, FrontDoorHW, FrontDoorTop, Eave, zf, zf + 0.2f);
         Frame(trim, -0.756f, 0.756f, 0, 3.206f, zf, 0.11f, false);
         // The door is only placed when the prefab exists. It sits at zf + 0.1, mid-depth of the
         // 0.2 m front wall.

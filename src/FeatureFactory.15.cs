@@ -13,7 +13,7 @@ private static void RecessedSoffit(TileBuildContext ctx, WallPlan plan)
     float H = ctx.H;
     float xMax = ctx.HalfW - 0.1f, zMax = ctx.HalfD - 0.1f;
     float depth = ctx.Range(1f, 1.4f);
-    float soffitTop = H - 0.55f;
+    float soffitTop = H - SoffitDrop;
 
     int start = ctx.RangeInt(0, 4);
     for (int k = 0; k < 4; k++)
@@ -57,7 +57,7 @@ private static void RecessedSoffit(TileBuildContext ctx, WallPlan plan)
             0f, 1f, true, true);
 
         // The collider fills the lowered band from soffitTop up to H, which is the 0.55 m drop.
-        ctx.Collider(new Vector3(band.center.x, (soffitTop + H) / 2f, band.center.y), new Vector3(band.width, 0.55f, band.height), 0f);
+        ctx.Collider(new Vector3(band.center.x, (soffitTop + H) / 2f, band.center.y), new Vector3(band.width, SoffitDrop, band.height), 0f);
 
         float run = walkX ? 2f * xMax : 2f * zMax;
         // There is one can per 3.2 m of run, kept between 2 and 5. A 9.8 m run rounds to 3 cans.

@@ -499,8 +499,8 @@ namespace BackroomsLevel0
             float h = ctx.H;
             const float wallGap = 0.1f;
             float back = hd - wallGap;
-            float soffitZ = back - 3.2f;
-            float soffitY = h - 0.55f;
+            float soffitZ = back - WindowBand;
+            float soffitY = h - WindowSoffit;
             // The soffit runs from 3.2 m in front of the back line to the wall itself, 0.55 m
             // below the ceiling.
             ctx.Soffits.Add((Rect.MinMaxRect(-hw, soffitZ, hw, hd), soffitY));
@@ -508,7 +508,7 @@ namespace BackroomsLevel0
             Geo.Panel(ctx.Mesh(ctx.WallKey), new Vector3(hw, 0f, soffitZ), new Vector3(-hw, 0f, soffitZ),
                 soffitY, h, soffitY, h, Vector3.back, ctx.WallV, 0f);
             ctx.Collider(new Vector3(0f, (soffitY + h) / 2f, (soffitZ + hd) / 2f),
-                new Vector3(2f * hw, 0.55f, hd - soffitZ), 0f);
+                new Vector3(2f * hw, WindowSoffit, hd - soffitZ), 0f);
             // The no-panel zone reaches 0.5 m in front of the soffit.
             ctx.NoPanelZones.Add(Rect.MinMaxRect(-hw, soffitZ - 0.5f, hw, hd));
 

@@ -267,7 +267,7 @@ namespace BackroomsLevel0
         // Table and its gear are placed as one piece; its spots become scrap points.
         private static void SyncTable(TileBuildContext ctx, Vector2 face, Vector2 n, string[] gear, bool tape = false)
         {
-            var f = SyncPieces.TableWithGear(ctx, gear, 2.4f, 0.8f, tape);
+            var f = SyncPieces.TableWithGear(ctx, gear, SyncTableLen, SyncTableDepth, tape);
             var c = FurnitureFactory.PlaceFixed(ctx, f, face + n * 0.57f, Yaw(n));
             // Spot positions are local to the table and are moved into tile space with the
             // placement matrix.
