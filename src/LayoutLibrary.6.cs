@@ -357,7 +357,7 @@ namespace BackroomsLevel0
             tile.Blocks.Add(Pil(-2.5f, 1.5f, 0.7f));
             tile.Vents.Add(E(4f));
             rs.Add(tile);
-            TileSpec kitchen = Var("HouseKitchen", 18f, 14f, 0.35f, "lounge", "l0trimmed");
+            TileSpec kitchen = Var("HouseKitchen", 18f, 14f, HouseWeight, "lounge", "l0trimmed");
             // Takes the biome's wall key, so this room and HouseCorner follow the biome while the
             // other house rooms fix their wallpaper.
             kitchen.Look = HL(biome.WallKey, "l0_carpet", "l0_house_trim_dark");
@@ -368,7 +368,7 @@ namespace BackroomsLevel0
             kitchen.Blocks.Add(Pil(2.8f, 3.6f, 0.6f));
             kitchen.Vents.Add(S(-5f));
             rs.Add(kitchen);
-            TileSpec greatRoom = Var("HouseGreatRoom", 22f, 16f, 0.35f, "lounge", "l0trimmed");
+            TileSpec greatRoom = Var("HouseGreatRoom", 22f, 16f, HouseWeight, "lounge", "l0trimmed");
             greatRoom.InteriorWalls.Add(Half(HW(-5.4f, -1.2f, 3f), 1f, 0.2f));
             greatRoom.Look = HL("l0_floral_pale", HomeWoodFloor, "home_trim");
             greatRoom.Doors.AddRange(new[] { S(-6f), S(6f), N(7f), E(0f), W(0f) });
@@ -381,12 +381,12 @@ namespace BackroomsLevel0
             greatRoom.InteriorWalls.Add(radiating);
             greatRoom.Vents.Add(N(-6f));
             rs.Add(greatRoom);
-            TileSpec den = Var("HouseDen", 14f, 11f, 0.35f, "lounge", "l0trimmed");
+            TileSpec den = Var("HouseDen", 14f, 11f, HouseWeight, "lounge", "l0trimmed");
             den.Look = HL("l0_paper_pale", HomeWoodFloor, "l0_house_trim_light");
             den.Doors.AddRange(new[] { S(-3f), E(1f), N(4f) });
             den.Vents.Add(W(2f));
             rs.Add(den);
-            TileSpec corner = Var("HouseCorner", 16f, 16f, 0.35f, "lounge", "l0trimmed");
+            TileSpec corner = Var("HouseCorner", 16f, 16f, HouseWeight, "lounge", "l0trimmed");
             corner.Look = HL(biome.WallKey, "l0_carpet", "l0_house_trim_light");
             float cut = 9f;
             // In the 16 by 16 room, cut 9 runs the wall from (1, 8) to (8, 1), closing off the
