@@ -64,7 +64,7 @@ namespace BackroomsLevel0
                 // The priority order is base 55 < marker 60 < block 65.
                 v.priority = 65f;
                 // Tiles holding a FatalHole blend over 4 m instead of 2.
-                v.blendDistance = t.GetComponentInChildren<FatalHole>(true) != null ? 4f : 2f;
+                v.blendDistance = t.GetComponentInChildren<FatalHole>(true) != null ? 4f : BlockFade;
                 v.sharedProfile = baseProfile;
             }
             int lc = 0;
@@ -153,7 +153,7 @@ namespace BackroomsLevel0
             if (sky == null) return;
             // With k = 1, u = 0.28, so the top gets 0.224, the middle 0.28 and the bottom 0.322 of
             // warm white, making the bottom the brightest.
-            float u = /*BaseRadiance*/0.28f * k;
+            float u = BaseRadiance * k;
             var sunWhite = new Color(1f, 0.975f, 0.94f); //warm white
             sky.top.Override(sunWhite * u * 0.8f);
             sky.middle.Override(sunWhite * u);

@@ -228,7 +228,7 @@ namespace BackroomsLevel0
             if (ctx.Chance(0.6f))
                 foreach (float endSign in new[] { -1f, 1f })
                     p.Merge(OfficePieces.Chair(ctx), new Vector3(endSign * (hx + 0.45f), 0f, 0f), endSign > 0f ? 270f : 90f);
-            p.AddSpot(new Vector3(0.3f, 0.74f, 0f), ScrapKind.Tabletop);
+            p.AddSpot(new Vector3(0.3f, Top, 0f), ScrapKind.Tabletop);
             return p;
         }
 

@@ -456,7 +456,7 @@ namespace BackroomsLevel0
         {
             if (rocker == null) return;
             // The rocker tilts 14° either way about its rest pose's X axis.
-            var target = rockerRest * Quaternion.Euler(up ? 14f : -14f, 0f, 0f);
+            var target = rockerRest * Quaternion.Euler(up ? RockerAngle : -RockerAngle, 0f, 0f);
             if (instant) { rocker.localRotation = target; return; }
             // Stops a flick still running so two never turn the rocker at once. Start has already
             // ended, because Apply needs ready.
@@ -469,9 +469,9 @@ namespace BackroomsLevel0
             var from = rocker.localRotation;
             // The rocker turns in 0.07 s; the last line sets the exact pose whatever the frame
             // timing.
-            for (float t = 0; t < 0.07f; t += Time.deltaTime)
+            for (float t = 0; t < FlickTime; t += Time.deltaTime)
             {
-                rocker.localRotation = Quaternion.Slerp(from, to, t / 0.07f);
+                rocker.localRotation = Quaternion.Slerp(from, to, t / FlickTime);
                 yield return null;
             }
             rocker.localRotation = to;
