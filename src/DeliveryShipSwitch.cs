@@ -334,7 +334,7 @@ namespace BackroomsLevel0
                 m.gameObject.AddComponent<SameFloorOnly>();
                 AudioOcclusion.Add(m.gameObject, false, false);
                 m.playOnAwake = true;
-                AudioCull.Add(m.gameObject, 170);
+                AudioCull.Add(m.gameObject, AudioCull.Priority.Music);
                 // Copies start out of step; Max keeps the range valid for clips under 1 s.
                 m.time = UnityEngine.Random.Range(0f, Mathf.Max(0f, m.clip.length - 1f));
             }

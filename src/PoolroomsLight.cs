@@ -289,7 +289,7 @@ internal sealed class PoolSlosh : MonoBehaviour
         // No doppler, so moving through the room does not bend the pitch.
         src.dopplerLevel = 0f;
         AudioOcclusion.Add(go);
-        AudioCull.Add(go, 210);
+        AudioCull.Add(go, AudioCull.Priority.Water);
         go.AddComponent<PoolSlosh>();
     }
 
