@@ -132,7 +132,7 @@ namespace BackroomsLevel0
                 }
             });
             ctx.NoPanelZones.Remove(noPanels);
-            Plugin.Log.LogInfo($"[Office] {((UnityEngine.Object)ctx.Root).name}: tall offices balcony at {deckY:0.0} m, {nLamp} can(s) under it, {fell} patch(es) of fallen tiles.");
+            Plugin.Log.LogInfo($"[Office] {ctx.Root.name}: tall offices balcony at {deckY:0.0} m, {nLamp} can(s) under it, {fell} patch(es) of fallen tiles.");
         }
 
         /// <summary>
@@ -168,7 +168,7 @@ namespace BackroomsLevel0
             // The blade mesh is built around the rotor's origin and parented to it at zero offset,
             // so spinning the rotor turns the blades about the drop rod's axis.
             GameObject blade = ctx.Child("Mesh_furn_metal", Vector3.zero, rotor);
-            blade.AddComponent<MeshFilter>().sharedMesh = Plugin.Keep(blades.ToMesh(((UnityEngine.Object)ctx.Root).name + "_LongFanRotor"));
+            blade.AddComponent<MeshFilter>().sharedMesh = Plugin.Keep(blades.ToMesh(ctx.Root.name + "_LongFanRotor"));
             blade.AddComponent<MeshRenderer>();
             // A symmetry of 60 degrees matches the six blades spaced 60 degrees apart.
             rotor.AddComponent<CeilingFanSpin>().Symmetry = 60f;
@@ -245,7 +245,7 @@ namespace BackroomsLevel0
                 float at = f.Lateral(new Vector3(hx, 0, lz + 0.07f));
                 plan.ClaimWall(f, Mathf.Max(0f, at - Tread), Mathf.Min(f.Len, at + Tread), 0f, H);
             }
-            Plugin.Log.LogInfo($"[Office] {((UnityEngine.Object)ctx.Root).name}: unfinished office, stud wall {wx1 - wx0:0.0} m, {open} open ceiling cell(s), {hanging} hanging tile(s).");
+            Plugin.Log.LogInfo($"[Office] {ctx.Root.name}: unfinished office, stud wall {wx1 - wx0:0.0} m, {open} open ceiling cell(s), {hanging} hanging tile(s).");
         }
 
 

@@ -35,7 +35,7 @@ sealed class CeilingFanSpin : MonoBehaviour
     void Update()
     {
         // Without a panel the fan always runs; it stops once the level is at or below 0.2.
-        float target = (Object)power == null || power.Level > .2f ? Speed : 0f;
+        float target = power == null || power.Level > .2f ? Speed : 0f;
         speed = Mathf.MoveTowards(speed, target, Accel * Time.deltaTime);
         if (speed <= .01f) return;
         angle += speed * Time.deltaTime;

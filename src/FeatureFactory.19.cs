@@ -446,7 +446,7 @@ namespace BackroomsLevel0
             // These zones are added outside the switched block, so this line runs whether or not
             // the lambda draws.
             foreach (Rect band in bands) ctx.NoPanelZones.Add(Grow(band, 0.3f));
-            Plugin.Log.LogInfo($"[Office] {((Object)ctx.Root).name}: border soffit {dep:0.0} m deep, {drop:0.00} m drop.");
+            Plugin.Log.LogInfo($"[Office] {ctx.Root.name}: border soffit {dep:0.0} m deep, {drop:0.00} m drop.");
         }
 
         // Points from a to b, both ends included, evenly spaced at about perMetre to the metre:

@@ -55,7 +55,7 @@ namespace BackroomsLevel0
                 if(kvp.Value.IsEmpty)continue;
                 GameObject m=ctx.Child("Mesh_"+kvp.Key,Vector3.zero,group);
                 m.AddComponent<MeshFilter>().sharedMesh=
-                    Plugin.Keep(kvp.Value.ToMesh(((UnityEngine.Object)ctx.Root).name+"_"+Name+((UnityEngine.Object)group).GetInstanceID()+"_"+kvp.Key));
+                    Plugin.Keep(kvp.Value.ToMesh(ctx.Root.name+"_"+Name+group.GetInstanceID()+"_"+kvp.Key));
                 m.AddComponent<MeshRenderer>();
             }
             return group;
@@ -120,7 +120,7 @@ namespace BackroomsLevel0
                     if(moved.IsEmpty)continue;
                     GameObject m=ctx.Child("Mesh_"+key,Vector3.zero,slab);
                     m.AddComponent<MeshFilter>().sharedMesh=Plugin.Keep(
-                        moved.ToMesh(((UnityEngine.Object)ctx.Root).name+"_"+Name+"Decor"+((UnityEngine.Object)slab).GetInstanceID()+"_"+key));
+                        moved.ToMesh(ctx.Root.name+"_"+Name+"Decor"+slab.GetInstanceID()+"_"+key));
                     m.AddComponent<MeshRenderer>();
                     movedMeshes++;
                 }
@@ -129,7 +129,7 @@ namespace BackroomsLevel0
                 {
                     // Skips children that an earlier slab already took, so nothing is moved twice.
                     if(t==null||t.parent!=ctx.Root.transform)continue;
-                    string tn=((UnityEngine.Object)t).name;
+                    string tn=t.name;
                     if(tn==Name||tn.StartsWith("Doorway")||tn.StartsWith("PartitionSpot")||tn.StartsWith("Col_"))continue;
                     Renderer[] rs=t.GetComponentsInChildren<Renderer>(true);
                     // Objects without renderers have no geometry to test and always stay.
@@ -150,7 +150,7 @@ namespace BackroomsLevel0
                 }
             }
             if(movedMeshes+movedObjects>0)
-                Plugin.Log.LogInfo($"[LayoutPieces] {((UnityEngine.Object)ctx.Root).name}: {movedMeshes} decor mesh(es) and {movedObjects} object(s) go with their walls.");
+                Plugin.Log.LogInfo($"[LayoutPieces] {ctx.Root.name}: {movedMeshes} decor mesh(es) and {movedObjects} object(s) go with their walls.");
         }
     }
 }

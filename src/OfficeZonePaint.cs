@@ -33,18 +33,18 @@ namespace BackroomsLevel0
             CultureInfo inv=CultureInfo.InvariantCulture;
             foreach(Doorway d in ctx.Root.GetComponentsInChildren<Doorway>(true))
             {
-                Vector3 p=ctx.Root.transform.InverseTransformPoint(((UnityEngine.Component)d).transform.position);
+                Vector3 p=ctx.Root.transform.InverseTransformPoint(d.transform.position);
                 // 0.36 is 0.6 squared, and height is ignored.
                 if(new Vector2(p.x-at.x,p.z-at.z).sqrMagnitude>0.36f)continue;
                 foreach(Transform child in d.transform)
                 {
-                    if(!((UnityEngine.Object)child).name.StartsWith("DoorZone|"))continue;
-                    string[] a=((UnityEngine.Object)child).name.Substring("DoorZone|".Length).Split('|');
+                    if(!child.name.StartsWith("DoorZone|"))continue;
+                    string[] a=child.name.Substring("DoorZone|".Length).Split('|');
                     float reach;
                     if(a.Length>=1&&float.TryParse(a[0],
                             NumberStyles.Float,inv,out reach))
                     {
-                        door=((UnityEngine.Component)d).transform;
+                        door=d.transform;
                         return reach;
                     }
                 }
@@ -127,19 +127,19 @@ namespace BackroomsLevel0
         /// </summary>
         internal static void Refit(Doorway d,float xl,float xr,float top)
         {
-            Tile tile=d!=null?((UnityEngine.Component)d)
+            Tile tile=d!=null?d
                 .GetComponentInParent<Tile>():null;
             if(tile==null)return;
             CultureInfo inv=CultureInfo.InvariantCulture;
             foreach(Transform t in tile.GetComponentsInChildren<Transform>(true))
             {
-                if(!((UnityEngine.Object)t).name.StartsWith(Prefix))continue;
+                if(!t.name.StartsWith(Prefix))continue;
                 if((t.position-
-                        ((UnityEngine.Component)d).transform.position).sqrMagnitude>0.36f)
+                        d.transform.position).sqrMagnitude>0.36f)
                     continue;
                 if(Vector3.Dot(t.forward,
-                        ((UnityEngine.Component)d).transform.forward)<.9f)continue;
-                string[] f=((UnityEngine.Object)t).name.Substring(Prefix.Length).Split('|');
+                        d.transform.forward)<.9f)continue;
+                string[] f=t.name.Substring(Prefix.Length).Split('|');
                 if(f.Length<5)continue;
                 float y0,y1,rail,e;
                 float.TryParse(f[1],NumberStyles.Float,inv,out y0);
@@ -147,8 +147,8 @@ namespace BackroomsLevel0
                 float.TryParse(f[3],NumberStyles.Float,inv,out rail);
                 float.TryParse(f[4],NumberStyles.Float,inv,out e);
                 // Falls back to "off_trim" when the tile has no biome.
-                var biome=TileFactory.BiomeOf(((UnityEngine.Component)tile).gameObject);
-                Build(((UnityEngine.Component)t).gameObject,f[0],
+                var biome=TileFactory.BiomeOf(tile.gameObject);
+                Build(t.gameObject,f[0],
                     biome!=null?biome.TrimKey:"off_trim",
                     xl,xr,top,e,y0,y1,rail);
             }

@@ -212,7 +212,7 @@ namespace BackroomsLevel0
                 "[ShadowDiag] nearest casting light '{0}/{1}' {2:0.0} m away: {3}, angle {4:0}, range {5:0.0}, enabled {6}/{7}; {8}; pipeline: {9}; casting now {10}.",
                 near.transform.parent != null ? near.transform.parent.name : null,
                 near.name, Mathf.Sqrt(best), l.type, l.spotAngle, l.range,
-                ((Behaviour)l).enabled, l.gameObject.activeInHierarchy,
+                l.enabled, l.gameObject.activeInHierarchy,
                 look, atlases, set.Count));
         }
 
@@ -468,9 +468,9 @@ namespace BackroomsLevel0
                         foreach (HDAdditionalLightData h in lights)
                         {
                             if (h == null) continue;
-                            if (((Behaviour)h).enabled) anyEnabled++;
+                            if (h.enabled) anyEnabled++;
                             if (h.gameObject.activeInHierarchy) anyActive++;
-                            if (((Behaviour)h).isActiveAndEnabled) anyCount++;
+                            if (h.isActiveAndEnabled) anyCount++;
                         }
                         Plugin.Log.LogWarning(string.Format(
                             "[ShadowDiag] camera '{0}' at {1}; lights {2}: data component on {3}, object active {4}, both {5}; chosen {6}; nearest {7} m.",
@@ -539,7 +539,7 @@ namespace BackroomsLevel0
                 if (kv.Item1 == null) continue;
                 // A destroyed, disabled or zero-intensity light counts as unlit, so its part casts
                 // shadows again.
-                ShadowCastingMode want = kv.Item2 != null && ((Behaviour)kv.Item2).isActiveAndEnabled && kv.Item2.intensity > 0f
+                ShadowCastingMode want = kv.Item2 != null && kv.Item2.isActiveAndEnabled && kv.Item2.intensity > 0f
                     ? ShadowCastingMode.Off
                     : ShadowCastingMode.On;
                 // Writes only on a change, so unchanged renderers are left untouched.

@@ -314,7 +314,7 @@ namespace BackroomsLevel0
                 GameObject m = ctx.Child("Mesh_" + key, Vector3.zero, plug);
                 // The root's name is part of the mesh name, so each tile's meshes have distinct
                 // names.
-                m.AddComponent<MeshFilter>().sharedMesh = Plugin.Keep(mb.ToMesh($"{((UnityEngine.Object)ctx.Root).name}_PoolFakeDoor_{key}"));
+                m.AddComponent<MeshFilter>().sharedMesh = Plugin.Keep(mb.ToMesh($"{ctx.Root.name}_PoolFakeDoor_{key}"));
                 m.AddComponent<MeshRenderer>();
             }
         }

@@ -149,7 +149,7 @@ namespace BackroomsLevel0
                 {
                     var ch = ctx.Child($"Mesh_{e.Key.Item2}", Vector3.zero, e.Key.Item1);
                     ch.AddComponent<MeshFilter>().sharedMesh =
-                        Plugin.Keep(e.Value.ToMesh($"{((Object)ctx.Root).name}_CasingInPiece{e.Key.Item1.GetInstanceID()}_{e.Key.Item2}"));
+                        Plugin.Keep(e.Value.ToMesh($"{ctx.Root.name}_CasingInPiece{e.Key.Item1.GetInstanceID()}_{e.Key.Item2}"));
                     ch.AddComponent<MeshRenderer>();
                 }
             }

@@ -30,7 +30,7 @@ namespace BackroomsLevel0
             ctx.PatchSides = region.Sides;
             ctx.PatchRect = region.Rect;
             ctx.PatchRectOn = region.RectOn;
-            Plugin.Log.LogInfo($"[WallPatch] {((Object)ctx.Root).name}: {(stripes ? "stripes" : "polka dots")} on {region.How}.");
+            Plugin.Log.LogInfo($"[WallPatch] {ctx.Root.name}: {(stripes ? "stripes" : "polka dots")} on {region.How}.");
         }
 
         // What one patched tile covers: a bit per perimeter side, and optionally a rect for inner faces.
