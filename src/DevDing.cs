@@ -23,7 +23,7 @@ namespace BackroomsLevel0
             var d = new float[n];
             for (int i = 0; i < n; i++)
             {
-                float t = (float)i / sr;
+                float t = i / sr;
                 // Full level after 4 ms, then decay: exp(-11 × 0.35) leaves about 2% at the end.
                 float env = Mathf.Min(1f, t / attack) * Mathf.Exp(-t * decay);
                 d[i] = env * (a1 * Mathf.Sin(f1 * t) + a2 * Mathf.Sin(f2 * t));

@@ -211,7 +211,7 @@ namespace BackroomsLevel0
             // Integer division truncates to whole thousands, so 1,234,567 shows as 1234k. Over 100
             // rooms that is 12345 a room, shown as 12.3k. With no rooms it shows 0.
             Plugin.Log.LogInfo($"[Diagnostics:{roundLabel}] [Tris] {totalTris / 1000}k triangles in {tiles.Count} rooms "
-                + $"({(tiles.Count > 0 ? (totalTris / (long)tiles.Count) / 1000f : 0f):0.0}k a room); heaviest: "
+                + $"({(tiles.Count > 0 ? (totalTris / tiles.Count) / 1000f : 0f):0.0}k a room); heaviest: "
                 + string.Join(", ", ranked.GetRange(0, Mathf.Min(6, ranked.Count))
                     .ConvertAll(kv => $"{kv.Key} {kv.Value / 1000}k")));
 

@@ -37,7 +37,7 @@ internal static void OfficeDoorLook(TileBuildContext ctx, System.Func<string, Me
             // 0.28–0.8 dark plate behind them.
             for (int k = 0; k < 5; k++)
             {
-                WallPlan.Piece(M("off_door_steel"), f, sc - Tread, sc + Tread, 0.31f + (float)k * 0.098f, 0.35f + (float)k * 0.098f, d + 0.004f, d + 0.022f);
+                WallPlan.Piece(M("off_door_steel"), f, sc - Tread, sc + Tread, 0.31f + k * 0.098f, 0.35f + k * 0.098f, d + 0.004f, d + 0.022f);
             }
             WallPlan.Piece(M("home_trim"), f, sc - RiseH, sc + RiseH, 1.85f, 2.05f, d, d + 0.006f);
             WallPlan.Piece(M("furn_cloth_red"), f, sc - 0.19f, sc + 0.19f, 1.935f, 1.965f, d + 0.006f, d + 0.008f);

@@ -175,13 +175,13 @@ namespace BackroomsLevel0
             foreach (Tile t in tiles)
             {
                 RareWallFaces r = t.GetComponent<RareWallFaces>();
-                bool stripes = rng.NextDouble() < (double)StripeChance;
+                bool stripes = rng.NextDouble() < StripeChance;
                 // Dots are drawn only when stripes miss, so a tile gets at most one wallpaper. The
                 // number of draws per tile varies, and each one shifts every later tile.
-                bool dots = !stripes && rng.NextDouble() < (double)DotChance;
-                bool dblrail = rng.NextDouble() < (double)DoubleRailChance;
+                bool dots = !stripes && rng.NextDouble() < DotChance;
+                bool dblrail = rng.NextDouble() < DoubleRailChance;
                 // Dark tiles never draw a baseboard.
-                bool baseboard = !r.Dark && rng.NextDouble() < (double)BaseboardChance;
+                bool baseboard = !r.Dark && rng.NextDouble() < BaseboardChance;
                 // All three regions are rolled for every tile, even when no feature won.
                 Region regPaper = Roll(rng, r), regRail = Roll(rng, r), regBoard = Roll(rng, r);
 

@@ -98,8 +98,8 @@ namespace BackroomsLevel0
             foreach (WallOpening o in ordered)
             {
                 // a doorway that is not exact gets at least 2.4 m of width and 3.3 m of height
-                float width = (int)o.Kind == (int)OpeningKind.Door && !o.Exact ? Mathf.Max(o.Width, 2.4f) : o.Width;
-                float top = (int)o.Kind == (int)OpeningKind.Door && !o.Exact ? Mathf.Max(o.Top, 3.3f) : o.Top;
+                float width = o.Kind == (int)OpeningKind.Door && !o.Exact ? Mathf.Max(o.Width, 2.4f) : o.Width;
+                float top = o.Kind == (int)OpeningKind.Door && !o.Exact ? Mathf.Max(o.Top, 3.3f) : o.Top;
                 // center is the opening's start edge. It is never before the previous opening's
                 // end, sits at least 0.3 m from the wall start, and the opening ends at least 0.3
                 // m short of the wall end.
@@ -113,7 +113,7 @@ namespace BackroomsLevel0
                 // Arch test: the springing line is the opening top minus half its width. E.g.
                 // width 2.4 and top 3.3 give 2.1, above 1.6. ctx.Chance is evaluated last, so it
                 // is only called for openings that pass every other test.
-                bool arch = o.Arch ? dy - (clampedEnd - center) / 2f > by + 0.3f : (!o.Flat && ctx.Biome.Arches && (int)o.Kind == (int)OpeningKind.Door
+                bool arch = o.Arch ? dy - (clampedEnd - center) / 2f > by + 0.3f : (!o.Flat && ctx.Biome.Arches && o.Kind == (int)OpeningKind.Door
                     && dy - (clampedEnd - center) / 2f > 1.6f && ctx.Chance(ctx.Biome.ArchChance));
                 float bottomEffective = arch ? dy - (clampedEnd - center) / 2f : dy; // full height through the springing line
                 if (center > prev) parts.Add(new Vector4(prev, center, 0f, h));
@@ -133,7 +133,7 @@ namespace BackroomsLevel0
                 Vector3 oMid = A + d * ((center + clampedEnd) / 2f);
                 // Abs keeps the rect's size positive whatever the wall's direction. The extra 2 m
                 // across the thickness reserves about 1 m of floor on each side.
-                if ((int)o.Kind == (int)OpeningKind.Door) ctx.Grid.Mark(FlatRect(oMid,
+                if (o.Kind == (int)OpeningKind.Door) ctx.Grid.Mark(FlatRect(oMid,
                     Abs(d * (clampedEnd - center + HbFrontEndZ)) + Abs(n * (t + 2f))), Cell.Reserved);
                 ctx.Openings.Add(new OpeningRecord { Kind = o.Kind, Perimeter = false, Center = oMid, Normal = n,
                     Width = clampedEnd - center, Bottom = by, Top = dy, WallThickness = t, Arch = arch, Wall = w });

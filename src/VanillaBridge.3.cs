@@ -84,7 +84,7 @@ namespace BackroomsLevel0
             Material radarMat = f.RadarMaterials.Keys.FirstOrDefault(m => m.name.IndexOf("White", StringComparison.OrdinalIgnoreCase) >= 0)
                 ?? RadarMap.Fallback();
             // 0 when no vanilla map mesh was sampled.
-            uint radarMask = (uint)(f.RadarSample != null ? f.RadarSample.renderingLayerMask : 0);
+            uint radarMask = f.RadarSample != null ? f.RadarSample.renderingLayerMask : 0;
 
             // the vanilla map camera, for the log below
             Camera mapCam = StartOfRound.Instance != null && StartOfRound.Instance.mapScreen != null

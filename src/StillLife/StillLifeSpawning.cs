@@ -76,7 +76,7 @@ internal static class StillLifeSpawning
 			return rarity;
 		}
 		// Rarity 10 gives max(13, 14) = 14, and rarity 5 gives max(8, 7) = 8.
-		return Math.Max(rarity + 3, (int)Math.Round((double)rarity * 1.4));
+		return Math.Max(rarity + 3, (int)Math.Round(rarity * 1.4));
 	}
 
 	private static int BigLobbyBoost(SelectableLevel level, int rarity)
@@ -94,7 +94,7 @@ internal static class StillLifeSpawning
 		}
 		// Rarity 20 gives max(22, 25) = 25. This applies only with more than four players on a
 		// level whose risk starts with A or S.
-		return Math.Max(rarity + 2, (int)Math.Round((double)rarity * 1.25));
+		return Math.Max(rarity + 2, (int)Math.Round(rarity * 1.25));
 	}
 
 	private static void Restore()
