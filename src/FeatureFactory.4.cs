@@ -210,7 +210,7 @@ namespace BackroomsLevel0
             if (ctx.Biome.Id == "OFF") fns.Remove(HangingTile);
             // The cast lets the method group compare as a delegate. RemoveAll also drops
             // duplicates, while Remove drops only the first.
-            if (ctx.Biome.Id == "L0" || ctx.Biome.Id == "L0D") fns.RemoveAll(fn => fn == (FeatureFn)HangingTile); // L0 has no ceiling tiles
+            if (ctx.Biome.Id == "L0" || ctx.Biome.Id == "L0D") fns.RemoveAll(fn => fn == HangingTile); // L0 has no ceiling tiles
             Shuffle(ctx, fns);
             int placed = 0;
             foreach (FeatureFn fn in fns)
@@ -231,7 +231,7 @@ namespace BackroomsLevel0
             // that reports success.
             foreach (SetEntry entry in candidates.OrderBy(entry => Rank(ctx, entry.Prefer))
                 .Where(entry => !ctx.Biome.NoVoids || !IsVoidFeature(entry.Fn))
-                .Where(entry => ctx.Biome.Id != "OFF" || (entry.Fn != (FeatureFn)Pit && entry.Fn != (FeatureFn)StairsDown)))
+                .Where(entry => ctx.Biome.Id != "OFF" || (entry.Fn != Pit && entry.Fn != StairsDown)))
                 if (entry.Fn(ctx, plan, size)) break;
         }
 

@@ -721,7 +721,7 @@ internal static partial class FeatureFactory
             var curve = new List<Vector3> { above };
             curve.AddRange(MeshBuilder.Bend(face.Point(s, l - g1, y), face.N, Vector3.down, g1, 10));
             curve.Add(face.Point(s, l, -0.05f));
-            mb.SweepTube((IList<Vector3>)curve, r);
+            mb.SweepTube(curve, r);
             FloorFlange(mb, ctx.Mesh("furn_metal"), tip, r);
             // A collar where the pipe leaves the wall.
             mb.Tube(face.Point(s, 0.02f, y), face.Point(s, 0.12f, y), r * 1.25f, 12);

@@ -36,9 +36,9 @@ internal static class Level0Pieces
                 Tint = c,
                 Tiling = new Vector2(6f, 6f)
             });
-        MaterialLibrary.Register(Wood, (System.Func<Texture2D>)GameWood.Maple, GameWood.Smooth(0.3f), 0f, false,
+        MaterialLibrary.Register(Wood, GameWood.Maple, GameWood.Smooth(0.3f), 0f, false,
             GameWood.Tint(new Color(0.76f, 0.63f, 0.5f)), 1f, null);
-        MaterialLibrary.Register(WoodDark, (System.Func<Texture2D>)GameWood.MapleDark, GameWood.Smooth(0.32f), 0f, false,
+        MaterialLibrary.Register(WoodDark, GameWood.MapleDark, GameWood.Smooth(0.32f), 0f, false,
             GameWood.Tint(new Color(0.53f, 0.39f, 0.29f)), 1f, null);
         MaterialLibrary.Register(Paint, () => FurnitureTextureGen.Plastic, 0.15f, 0f, false,
             new Color(0.84f, 0.81f, 0.7f), 1f, null);

@@ -191,8 +191,8 @@ namespace BackroomsLevel0
                 MaterialLibrary.Register(new MaterialSpec
                 {
                     Key = key, Smoothness = 0.12f,
-                    Texture = key == SofaRedKey ? (Func<Texture2D>)(() => sofaRed ?? (sofaRed = Image(img, "BR_l0_sofa_red", false)))
-                        : key == SofaGreenKey ? (Func<Texture2D>)(() => sofaGreen ?? (sofaGreen = Image(img, "BR_l0_sofa_green", false)))
+                    Texture = key == SofaRedKey ? (() => sofaRed ?? (sofaRed = Image(img, "BR_l0_sofa_red", false)))
+                        : key == SofaGreenKey ? (() => sofaGreen ?? (sofaGreen = Image(img, "BR_l0_sofa_green", false)))
                         : () => sofaBlue ?? (sofaBlue = Image(img, "BR_l0_sofa_blue", false)),
                     NormalMap = () => sofaNormal ?? (sofaNormal = Image("l0_sofa_normal.jpg", "BR_l0_sofa_normal", true)),
                 });

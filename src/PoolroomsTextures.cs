@@ -146,13 +146,13 @@ namespace BackroomsLevel0
                 bool hasGc = grout2.HasValue;
                 Variants(ab, 0.82f, 0.5f,
                     (n, v) => Tiles(n, wall * Tone(v), false, seed + v * 31, grout,
-                        hasGc ? gc : (Color?)null),
+                        hasGc ? gc : null),
                     (n, v) => TileMaps(n, false, seed + v * 31, grout));
                 // Floor seeds are offset by 7 from the wall's, and each variant steps by 31, so no
                 // two ceramic textures here share a seed.
                 Variants(ab + "_floor", 0.7f, 0.5f,
                     (n, v) => Tiles(n, floor * Tone(v), true, seed + 7 + v * 31, grout,
-                        hasGc ? gc * 0.85f : (Color?)null),
+                        hasGc ? gc * 0.85f : null),
                     (n, v) => TileMaps(n, true, seed + 7 + v * 31, grout));
             }
             // These two colours repeat the ones passed to Tiles above. Keep them equal, or the

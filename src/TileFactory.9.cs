@@ -258,7 +258,7 @@ internal static partial class TileFactory
                 var piece = pick < 0.35 ? HomeSeating.Armchair(ctx)
                           : pick < 0.60 ? HomePieces.Bookshelf(ctx)
                           : pick < 0.80 ? LoungePieces.FloorLamp(ctx, false)
-                          : (FurniturePiece)HomeSeating.Couch(ctx);
+                          : HomeSeating.Couch(ctx);
                 if (piece == null || piece.IsEmpty) continue;
                 float rear = piece.HalfZ * WorldScale;
                 // Starts on the wall line and moves inward past the inset and the piece's rear
