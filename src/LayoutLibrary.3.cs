@@ -533,8 +533,7 @@ namespace BackroomsLevel0
             TileSpec atrium = Room("Atrium", 24f, 20f, TileRole.Main | TileRole.Goal, 1.2f, 3, true, DunGen.TileRepeatMode.DisallowImmediate).Tag(new[] { "large" });
             atrium.Doors.AddRange(new[] { N(-6f), N(6f), S(0f), E(4f), W(-4f) });
             atrium.Tag(new[] { PlannedTag });
-            bool arch = false;
-            arch = true;
+            bool arch = true;
             // One inner wall of the atrium from (ax, az) to (bx, bz), with a doorway for each
             // (offset from the wall's start, width, top); the doorways are arched while arch is set.
             InteriorWall AtriumWall(float ax, float az, float bx, float bz, (float, float, float)[] doors)

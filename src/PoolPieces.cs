@@ -11,8 +11,7 @@ namespace BackroomsLevel0
 
         public static FurniturePiece Lounger(TileBuildContext ctx)
         {
-            var p = PoolroomsPieces.Lounger(ctx, White, true);
-            return p;
+            return PoolroomsPieces.Lounger(ctx, White, true);
         }
 
         public static FurniturePiece LifeguardChair(TileBuildContext ctx)

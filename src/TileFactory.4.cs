@@ -19,10 +19,8 @@ namespace BackroomsLevel0
         // Features of a tall wall: framed windows along the near wall and doors along the far side wall.
         private static void HighWallFeatures(TileBuildContext ctx, float zb, float[] windowXs = null, float[] doorZs = null)
         {
-            BiomeDef biome = ctx.Biome;
             float halfW = ctx.HalfW;
             float halfD = ctx.HalfD;
-            float height = ctx.H;
 
             var parts = new Dictionary<string, MeshBuilder>();
             // Box and Glass add addz to every z, so the window depths below are measured from the
