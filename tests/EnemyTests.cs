@@ -1,4 +1,4 @@
-// Jobs 41-44 (survey/jobs.md): the two enemies, in the live round and once the ship has left.
+// The two enemies, in the live round and once the ship has left.
 using System.Linq;
 using BackroomsLevel0.Bacteria;
 using BackroomsLevel0.StillLife;
@@ -16,7 +16,7 @@ namespace BackroomsLevel0.Tests
     [Collection("Round")]
     public class EnemyTests
     {
-        // 41. Still Life
+        // Still Life
         [Fact]
         public void StillLifeTakesTheMaskedsPlaceHereAtABoostedWeight()
         {
@@ -27,7 +27,7 @@ namespace BackroomsLevel0.Tests
             Assert.NotNull(StillLifeRegistry.Type.enemyPrefab.GetComponentInChildren<StillLifeBehaviour>(true));
         }
 
-        // 41. Still Life: a noise heard draws it there, at a run until its RunSeconds are up, then winded at a walk
+        // Still Life: a noise heard draws it there, at a run until its RunSeconds are up, then winded at a walk
         [Fact]
         public void StillLifeWalksToANoiseRunningUntilWinded()
         {
@@ -65,7 +65,7 @@ namespace BackroomsLevel0.Tests
             }
         }
 
-        // 41. Still Life: a stare cut short (it leaves the chase) lets go of the Stunned pose
+        // Still Life: a stare cut short (it leaves the chase) lets go of the Stunned pose
         [Fact]
         public void StillLifeStareCutShortClearsItsStunnedPose()
         {
@@ -89,7 +89,7 @@ namespace BackroomsLevel0.Tests
             finally { Object.Destroy(ai.gameObject); }
         }
 
-        // 42. Bacteria registration, bestiary and nest
+        // Bacteria registration, bestiary and nest
         [Fact]
         public void BacteriaIsRegisteredWithItsBestiaryEntry()
         {
@@ -100,7 +100,7 @@ namespace BackroomsLevel0.Tests
             Assert.Single(Round.Log("[Bacteria]").Where(l => l.Contains("nest this landing") || l.Contains("nest in")));
         }
 
-        // 43. Bacteria AI
+        // Bacteria AI
         [Fact]
         public void SpawnedBacteriaGetsItsRigAndCarry()
         {
@@ -116,7 +116,7 @@ namespace BackroomsLevel0.Tests
             finally { Object.Destroy(ai.gameObject); }
         }
 
-        // 43. Bacteria AI: footsteps in its nest wake it, it comes at the player and its touch asks for the grab
+        // Bacteria AI: footsteps in its nest wake it, it comes at the player and its touch asks for the grab
         [Fact]
         public void BacteriaWokenByFootstepsComesForThePlayerAndGrabs()
         {
@@ -160,7 +160,7 @@ namespace BackroomsLevel0.Tests
             }
         }
 
-        // 43. Bacteria AI: another creature walking through its nest wakes it within a few seconds
+        // Bacteria AI: another creature walking through its nest wakes it within a few seconds
         [Fact]
         public void BacteriaWokenByACreatureWalkingThroughItsNest()
         {
@@ -196,7 +196,7 @@ namespace BackroomsLevel0.Tests
         static void Touched() => touches++;
         static void Stepped() => carrySteps++;
 
-        // 44. Infection of the dead
+        // Infection of the dead
         [Fact]
         public void DeadMonstersInsideAreInfected()
         {

@@ -1,4 +1,4 @@
-// Jobs 12-35 (survey/jobs.md): the round's set-up, the passes before and after the nav mesh bake, and the round's rules,
+// The round's set-up, the passes before and after the nav mesh bake, and the round's rules,
 // looked at in the live round (the ship not yet gone).
 using System;
 using System.Linq;
@@ -18,7 +18,7 @@ namespace BackroomsLevel0.Tests
     [Collection("Round")]
     public class RoundTests
     {
-        // 12. Vanilla pieces borrowed into the templates
+        // Vanilla pieces borrowed into the templates
         [Fact]
         public void TemplatesArePatchedWithVanillaPieces()
         {
@@ -31,7 +31,7 @@ namespace BackroomsLevel0.Tests
             Assert.True(wallpaper.IsKeywordEnabled("_NORMALMAP") && wallpaper.IsKeywordEnabled("_MASKMAP"));
         }
 
-        // 13. Per-round biome sequence
+        // Per-round biome sequence
         [Fact]
         public void SectionsTakeTheirBiomesFromTheMapSeed()
         {
@@ -44,7 +44,7 @@ namespace BackroomsLevel0.Tests
             Assert.Equal(logged, Sequence());
         }
 
-        // 14. DunGen proxies of inactive templates
+        // DunGen proxies of inactive templates
         [Fact]
         public void TileProxyOfAnInactiveTemplateHasItsDoorways()
         {
@@ -55,7 +55,7 @@ namespace BackroomsLevel0.Tests
             Assert.False(proxy.Doorways[1].IsDisabled);
         }
 
-        // 15. Half-wall partitions
+        // Half-wall partitions
         [Fact]
         public void PartitionsAreSwitchedOnFromTheSeed()
         {
@@ -64,7 +64,7 @@ namespace BackroomsLevel0.Tests
             Assert.Equal(on, Round.Named("PartitionSpot").Count(t => t.gameObject.activeSelf));
         }
 
-        // 16. Sub-biome repaints and trims
+        // Sub-biome repaints and trims
         [Fact]
         public void FloralRoomsArePaperedAndTrimmed()
         {
@@ -77,7 +77,7 @@ namespace BackroomsLevel0.Tests
             Assert.NotEmpty(Round.Named("BR_FloralBaseboard"));
         }
 
-        // 17. Elevation patches
+        // Elevation patches
         [Fact]
         public void RaisedAndLoweredRoomsGetStepLinks()
         {
@@ -86,7 +86,7 @@ namespace BackroomsLevel0.Tests
             Assert.True(Round.Number("[StepLinks]", "step link(s) re-registered") > 0);
         }
 
-        // 18. Doorway and opening rework
+        // Doorway and opening rework
         [Fact]
         public void DoorwaysAreResizedDooredAndLinked()
         {
@@ -96,7 +96,7 @@ namespace BackroomsLevel0.Tests
             Assert.True(Round.Number("[Doorways] removed", "blockers of connected doorways") > 0);
         }
 
-        // 19. Bridge corridors
+        // Bridge corridors
         [Fact]
         public void BridgeCorridorsJoinSpareDoorways()
         {
@@ -108,7 +108,7 @@ namespace BackroomsLevel0.Tests
             Assert.Single(Round.Log($"[Bridges] navmesh: {BridgeCorridors.Built.Count} of {BridgeCorridors.Built.Count} corridor(s) walkable"));
         }
 
-        // 20. Culling through bridges and openings
+        // Culling through bridges and openings
         [Fact]
         public void CullingKeepsBothEndsOfABridgeVisible()
         {
@@ -130,7 +130,7 @@ namespace BackroomsLevel0.Tests
             }
         }
 
-        // 21. Ceiling raise and stacked-room seal
+        // Ceiling raise and stacked-room seal
         [Fact]
         public void CeilingsAreRaisedAndStackedRoomsSealed()
         {
@@ -138,7 +138,7 @@ namespace BackroomsLevel0.Tests
             Assert.Single(Round.Log("[StackSeal]"));
         }
 
-        // 22. Seeded prop and variant switches
+        // Seeded prop and variant switches
         [Fact]
         public void SeededSwitchesDistortAndShowProps()
         {
@@ -148,7 +148,7 @@ namespace BackroomsLevel0.Tests
             Assert.Single(Round.Log("[WetFloor]"));
         }
 
-        // 23. Post-generation dispatcher
+        // Post-generation dispatcher
         [Fact]
         public void PostGenerationPassesRunUnderTheGuard()
         {
@@ -157,7 +157,7 @@ namespace BackroomsLevel0.Tests
             Assert.Empty(Round.Log("[Diagnostics] post-generation pass"));
         }
 
-        // 24. Lighting moods and the ambient light floor
+        // Lighting moods and the ambient light floor
         [Fact]
         public void AmbientLightFloorStandsInEveryRoom()
         {
@@ -166,7 +166,7 @@ namespace BackroomsLevel0.Tests
             Assert.Equal(rooms, Round.Named("BR_AmbientFloor").Count(t => t.GetComponentInChildren<Volume>() != null));
         }
 
-        // 25. Wall speakers
+        // Wall speakers
         [Fact]
         public void WallSpeakersAreSwitchedOn()
         {
@@ -175,7 +175,7 @@ namespace BackroomsLevel0.Tests
             Assert.True(Host.Dungeon.GetComponentsInChildren<MusicSpeaker>().Length >= on);
         }
 
-        // 26. Rare wall features
+        // Rare wall features
         [Fact]
         public void RareWallFeaturesAreApplied()
         {
@@ -183,7 +183,7 @@ namespace BackroomsLevel0.Tests
             Assert.NotEmpty(Round.Named("BR_RareWall"));
         }
 
-        // 27. Null zones
+        // Null zones
         [Fact]
         public void NullZonesAreTapedOnWalls()
         {
@@ -207,7 +207,7 @@ namespace BackroomsLevel0.Tests
             finally { Round.PlayerInside(); }
         }
 
-        // 28. Fall rescue
+        // Fall rescue
         [Fact]
         public void FallBelowTheInteriorIsRescuedToTheEntrance()
         {
@@ -221,7 +221,7 @@ namespace BackroomsLevel0.Tests
             finally { Round.PlayerInside(); }
         }
 
-        // 29. Monitors on the guard
+        // Monitors on the guard
         [Fact]
         public void MonitorsReportPerformanceAndShadows()
         {
@@ -231,7 +231,7 @@ namespace BackroomsLevel0.Tests
             Assert.NotEmpty(Round.Log("[Shadows]"));
         }
 
-        // 30. Sealed nav mesh islands
+        // Sealed nav mesh islands
         [Fact]
         public void RandomPositionOnASealedIslandCountsAsAMiss()
         {
@@ -246,7 +246,7 @@ namespace BackroomsLevel0.Tests
             Assert.True(rm.GotNavMeshPositionResult);
         }
 
-        // 31. Bracken line of sight
+        // Bracken line of sight
         [Fact]
         public void BrackenWhoseBodyIsHiddenIsSeenFromItsEye()
         {
@@ -267,7 +267,7 @@ namespace BackroomsLevel0.Tests
             finally { Object.Destroy(crate); Object.Destroy(bracken.gameObject); }
         }
 
-        // 32. Scrap x2
+        // Scrap x2
         [Fact]
         public void ScrapIsDoubledHereAndTheMultiplierRestored()
         {
@@ -275,7 +275,7 @@ namespace BackroomsLevel0.Tests
             Assert.Equal(1f, Host.RoundManager.scrapAmountMultiplier);
         }
 
-        // 33. Captain Clark x3 for the vent roll
+        // Captain Clark x3 for the vent roll
         [Fact]
         public void ClarksVentWeightIsTripledForTheRollOnly()
         {
@@ -295,7 +295,7 @@ namespace BackroomsLevel0.Tests
             finally { level.Enemies = enemies; }
         }
 
-        // 34. Entrance stinger
+        // Entrance stinger
         [Fact]
         public void EnteringPlaysAStingerOnceASeedAboutAThirdOfTheTime()
         {
@@ -318,7 +318,7 @@ namespace BackroomsLevel0.Tests
             Assert.InRange(stingers.Count, 8, 36);
         }
 
-        // 35. Distant groans
+        // Distant groans
         [Fact]
         public void GroansPlayAtTheSeededTimeNearThePlayer()
         {

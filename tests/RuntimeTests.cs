@@ -1,4 +1,4 @@
-// Jobs 36-40 and the tape's use (survey/jobs.md): the components that run in the rooms while the round is played.
+// The components that run in the rooms while the round is played, and the tape's use.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -25,7 +25,7 @@ namespace BackroomsLevel0.Tests
             Host.Network.CustomMessagingManager.SendNamedMessage(message, NetworkManager.ServerClientId, w);
         }
 
-        // 36. Lights, panels, hum and flicker
+        // Lights, panels, hum and flicker
         [Fact]
         public void FlickerScheduleFollowsTheFixturesSpotAndTheMapSeed()
         {
@@ -51,7 +51,7 @@ namespace BackroomsLevel0.Tests
             finally { Host.StartOfRound.randomMapSeed = seed; }
         }
 
-        // 37. Seeded props and the guide ping lever
+        // Seeded props and the guide ping lever
         [Fact]
         public void GuidePingStateSentAsANamedMessageComesBackAndIsApplied()
         {
@@ -65,7 +65,7 @@ namespace BackroomsLevel0.Tests
             Assert.Equal(was ? "Turn on guide ping : [E]" : "Turn off guide ping : [E]", lever.GetComponentInChildren<InteractTrigger>().hoverTip);
         }
 
-        // 38. TVs playing video
+        // TVs playing video
         [Fact]
         public void TvPlaysTheVideoWhenItsScheduleIsOnAndThePlayerNear()
         {
@@ -97,7 +97,7 @@ namespace BackroomsLevel0.Tests
             Assert.NotEqual(Program(42), Program(43));
         }
 
-        // 39. Openable doors
+        // Openable doors
         [Fact]
         public void DoorOpenedByRequestOpens()
         {
@@ -148,7 +148,7 @@ namespace BackroomsLevel0.Tests
         static readonly List<string> played = new();
         static void OneShot(AudioClip clip) => played.Add(clip != null ? clip.name : "null");
 
-        // 40. Audio culling
+        // Audio culling
         [Fact]
         public void LoopingSoundsPauseOutOfRangeAndComeBack()
         {
@@ -167,7 +167,7 @@ namespace BackroomsLevel0.Tests
             Assert.True(near.isPlaying);
         }
 
-        // 10. The tape item in use
+        // The tape item in use
         [Fact]
         public void TapeClickedTwiceLaysAStripOnTheFloor()
         {

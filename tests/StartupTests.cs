@@ -1,4 +1,4 @@
-// Jobs 1-11 (survey/jobs.md): what Plugin.Awake and the game's start-up leave behind, and the rules they rest on.
+// What Plugin.Awake and the game's start-up leave behind, and the rules they rest on.
 using System;
 using System.IO;
 using System.Linq;
@@ -18,7 +18,7 @@ namespace BackroomsLevel0.Tests
     {
         static string ConfigText(string guid) => File.ReadAllText(Path.Combine(Round.Config, guid + ".cfg"));
 
-        // 1. Plug-in bootstrap
+        // Plug-in bootstrap
         [Fact]
         public void AwakeWritesTheConfigLogsToItsFileAndPatchesTheGame()
         {
@@ -65,7 +65,7 @@ namespace BackroomsLevel0.Tests
             Assert.Single(Round.Log("Removed the old 'Backrooms Level 0' section"));
         }
 
-        // 2. External media
+        // External media
         [Fact]
         public void SongInTheMusicFolderIsFoundAndLoadedWithItsSamples()
         {
@@ -83,7 +83,7 @@ namespace BackroomsLevel0.Tests
             Assert.Single(Round.Log("[Media] Sounds (Speaker Room): not found"));
         }
 
-        // 3. Tile templates
+        // Tile templates
         [Fact]
         public void TemplatesStandPerBiomeWithMeshesCollidersDoorwaysAndATile()
         {
@@ -99,7 +99,7 @@ namespace BackroomsLevel0.Tests
             }
         }
 
-        // 4. Room features and furniture
+        // Room features and furniture
         [Fact]
         public void RoomsAreDressedWithFeaturesAndFurniture()
         {
@@ -122,7 +122,7 @@ namespace BackroomsLevel0.Tests
             Assert.Contains(feet, v => v.z < -0.5f);
         }
 
-        // 5. Gameplay spawn points and slots
+        // Gameplay spawn points and slots
         [Fact]
         public void SpawnPointsAreLaidAndTheEntranceIsPinnedToItsSlot()
         {
@@ -135,7 +135,7 @@ namespace BackroomsLevel0.Tests
             Assert.Single(Round.Log($"EntranceAnchor: pinned {entrance.name} (id 0) at {entrance.entrancePoint.position:F1} for slot Slot_MainEntrance"));
         }
 
-        // 6. Per-tile audio beds
+        // Per-tile audio beds
         [Fact]
         public void EachRoomHasItsHumAndFlickerAndNoAmbienceByDefault()
         {
@@ -150,7 +150,7 @@ namespace BackroomsLevel0.Tests
             Assert.All(Round.Tiles.Where(t => t.name.StartsWith("PR_")), t => Assert.NotNull(t.GetComponent<BulbFlicker>()));
         }
 
-        // 7. Procedural textures and the cache
+        // Procedural textures and the cache
         [Fact]
         public void TexturesAreGeneratedWithVariedPixels()
         {
@@ -169,7 +169,7 @@ namespace BackroomsLevel0.Tests
             Assert.Equal(paper.GetPixels32(), back.GetPixels32());
         }
 
-        // 8. The flow and its registration
+        // The flow and its registration
         [Fact]
         public void FlowIsBuiltAndRegisteredWithTheConfiguredWeights()
         {
@@ -183,7 +183,7 @@ namespace BackroomsLevel0.Tests
             Assert.Same(flow, Host.Picked);
         }
 
-        // 9. ForceAllMoons
+        // ForceAllMoons
         [Fact]
         public void ForceAllMoonsPutsTheFlowFirstOnAnyMoon()
         {
@@ -198,7 +198,7 @@ namespace BackroomsLevel0.Tests
             finally { Plugin.CfgForceAllMoons.Value = false; }
         }
 
-        // 10. The tape store item (its use is in RuntimeTests)
+        // The tape store item (its use is in RuntimeTests)
         [Fact]
         public void TapeIsSoldInTheStoreAtItsPrice()
         {
@@ -208,7 +208,7 @@ namespace BackroomsLevel0.Tests
             Assert.NotNull(tape.spawnPrefab.GetComponent<TapeRollItem>());
         }
 
-        // 11. Mirrored road-sign scrap
+        // Mirrored road-sign scrap
         [Fact]
         public void MirroredSignsStandInForTheVanillaSignsHere()
         {
