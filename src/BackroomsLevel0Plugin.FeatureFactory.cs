@@ -31,10 +31,10 @@ namespace BackroomsLevel0
             ctx.Mesh(loFloorKey).FlatRect(x1, z0, x0, z1, deckY + 0.002f, true,
                 ctx.Biome.FloorUvScale > 0f ? ctx.Biome.FloorUvScale : 2f);
             ctx.Mesh(ctx.CeilingKey).FlatRect(x1, z0, x0, z1, wdY0 - 0.002f, false, 1.2f);
-            warm.SolidBox(new Vector3(x1 - 0.03f, wdY0 - SunPaintingChance, (z0 + z1) / 2f),
+            warm.SolidBox(new Vector3(x1 - 0.03f, wdY0 - 0.04f, (z0 + z1) / 2f),
                 new Vector3(0.08f, 0.08f, len), 0f, 1f, true, false);      // fascia underside
             warm.SolidBox(new Vector3(x1 + PanelLift, deckY + PanelLift, (z0 + z1) / 2f),
-                new Vector3(0.06f, SunPaintingChance, len), 0f, 1f, true, false);  // inner lip cap
+                new Vector3(0.06f, 0.04f, len), 0f, 1f, true, false);  // inner lip cap
             float wellX = x1 + 0.21f;
 
             // --- Posts under the balcony edge, with their bases ----
@@ -237,7 +237,7 @@ namespace BackroomsLevel0
             float hx = halfW - t;
             float lz = ctx.Range(-halfD + 2f, halfD - 3f);
             MeshBuilder blu = ctx.Mesh("off_cabinet_grey");
-            foreach (float lo in new[] { 0f, CurbT }) blu.Tube(new Vector3(hx - SunPaintingChance, CurbH, lz + lo), new Vector3(hx - SunPaintingChance, H, lz + lo), 0.024f, 8, true);   // conduit
+            foreach (float lo in new[] { 0f, CurbT }) blu.Tube(new Vector3(hx - 0.04f, CurbH, lz + lo), new Vector3(hx - 0.04f, H, lz + lo), 0.024f, 8, true);   // conduit
             blu.SolidBox(new Vector3(hx - 0.06f, 2.9f, lz + 0.07f), new Vector3(0.1f, 0.38f, 0.38f), 0f, 1f, true, true);
             foreach (WallFace f in plan.Faces)
             {
@@ -393,7 +393,7 @@ namespace BackroomsLevel0
                     Mathf.Abs(f.A.z) * dW + Mathf.Abs(f.N.z) * 0.32f), 0f, null);
                 FaceQuad(ctx.Mesh(HomeWindowKey), f, a, b, 1f, hz, 0.008f, true);    // glass
                 FaceOutline(m, f, a, b, 1f, hz, 0.07f, 0.03f);                        // frame
-                WallPlan.Piece(m, f, a, b, (1f + hz) / 2f - 0.03f, (1f + hz) / 2f + 0.03f, 0f, SunPaintingChance); // transom bar
+                WallPlan.Piece(m, f, a, b, (1f + hz) / 2f - 0.03f, (1f + hz) / 2f + 0.03f, 0f, 0.04f); // transom bar
                 WallPlan.Piece(m, f, a - PanelLift, b + PanelLift, 0.97f, 1f, 0f, OutpostWall); // sill cap
                 ctx.Grid.Mark(at, Cell.Blocked); plan.ClaimWall(f, s0 - TbSlab, s0 + dW + TbSlab, 0f, ctx.H); return true;
             }

@@ -30,7 +30,7 @@ internal static partial class FeatureFactory
                 // The 0.012 offset is half the 0.024 strip thickness, so each trim strip's inner
                 // face touches the beam face instead of cutting into it.
                 Vector3 off = along ? new Vector3(0f, 0f, side * (s.z / 2 + 0.012f)) : new Vector3(side * (s.x / 2 + 0.012f), 0f, 0f);
-                edge.SolidBox(new Vector3(c.x, beamBottom + PanelLift, c.z) + off, along ? new Vector3(s.x, SunPaintingChance, 0.024f) : new Vector3(0.024f, SunPaintingChance, s.z), 0f, 1f, true, true);
+                edge.SolidBox(new Vector3(c.x, beamBottom + PanelLift, c.z) + off, along ? new Vector3(s.x, 0.04f, 0.024f) : new Vector3(0.024f, 0.04f, s.z), 0f, 1f, true, true);
             }
         }
         for (int i = 0; i <= nx; i++)
@@ -162,7 +162,7 @@ internal static partial class FeatureFactory
             {
                 MeshBuilder shut = ctx.Mesh("ent_shutter");
                 float y0 = 1.25f, y1 = 3.35f, depth = 0.5f;
-                shut.SolidBox(new Vector3(cx, (y0 + y1) / 2, zf - PanelLift), new Vector3(depth, y1 - y0, SunPaintingChance), 0f, 1f, true, true);
+                shut.SolidBox(new Vector3(cx, (y0 + y1) / 2, zf - PanelLift), new Vector3(depth, y1 - y0, 0.04f), 0f, 1f, true, true);
                 foreach (float by in new[] { y0 + (y1 - y0) * 0.27f, y0 + (y1 - y0) * 0.73f })
                 {
                     shut.SolidBox(new Vector3(cx, by, zf - 0.045f), new Vector3(depth - CurbT, (y1 - y0) * 0.38f, 0.012f), 0f, 1f, true, true);
@@ -270,8 +270,8 @@ internal static partial class FeatureFactory
             VQuad(wall, new Vector3(slotXmin + 0.012f, 0, zf - 0.01f), new Vector3(slotXmin + 0.012f, 0, zGap), SwitchScale, 3.3f, Vector3.right);
             VQuad(wall, new Vector3(slotXmax - 0.012f, 0, zf - 0.01f), new Vector3(slotXmax - 0.012f, 0, zGap), SwitchScale, 3.3f, Vector3.left);
             wall.Quad(new Vector3(slotXmin, 3.288f, zf - 0.01f), new Vector3(slotXmax, 3.288f, zf - 0.01f), new Vector3(slotXmax, 3.288f, zGap), new Vector3(slotXmin, 3.288f, zGap), Vector3.down, Vector2.zero, Vector2.right, Vector2.one, Vector2.up);
-            trim.SolidBox(new Vector3((slotXmin + slotXmax) / 2, 1.288f, zGap - PanelLift), new Vector3(slotXmax - slotXmin + 0.16f, SunPaintingChance, 0.26f));
-            foreach (float px in new[] { slotXmin - SunPaintingChance, slotXmax + SunPaintingChance })
+            trim.SolidBox(new Vector3((slotXmin + slotXmax) / 2, 1.288f, zGap - PanelLift), new Vector3(slotXmax - slotXmin + 0.16f, 0.04f, 0.26f));
+            foreach (float px in new[] { slotXmin - 0.04f, slotXmax + 0.04f })
             {
                 trim.SolidBox(new Vector3(px, 2.34f, zGap + 0.012f), new Vector3(0.08f, 2.08f, PanelLift));
             }

@@ -54,13 +54,13 @@ internal static partial class FeatureFactory
         nookTrim.SolidBox(new Vector3(-beamY - bt / 2, (soffitHeight + soffitY) / 2, beamZ), new Vector3(bt, soffitY - soffitHeight, 0.024f), 0, 1, true, true);
         nookTrim.SolidBox(new Vector3(beamY + bt / 2, (soffitHeight + soffitY) / 2, beamZ), new Vector3(bt, soffitY - soffitHeight, 0.024f), 0, 1, true, true);
         // A thin strip along the front edge of the nook.
-        nookTrim.SolidBox(new Vector3(0, soffitHeight - PanelLift, NookWallZ - ledge - SunPaintingChance), new Vector3(2 * nookLookY + 0.06f, SunPaintingChance, 0.09f), 0, 1, true, true);
+        nookTrim.SolidBox(new Vector3(0, soffitHeight - PanelLift, NookWallZ - ledge - 0.04f), new Vector3(2 * nookLookY + 0.06f, 0.04f, 0.09f), 0, 1, true, true);
         // A tiny door in the back wall of the nook at a random offset.
         const float tdW = 0.837f, tdH = 1.107f;
         float tdX = ctx.Range(-1.3f, SwitchScale);
         float dwz = nz1 - 0.01f;
         float fr = 0.07f;
-        float gap = SunPaintingChance;
+        float gap = 0.04f;
         // The door face is drawn gap in front of the back limit with normal -z, so it faces into
         // the room.
         ctx.Mesh("home_door_small").Quad(
@@ -81,10 +81,10 @@ internal static partial class FeatureFactory
         float kx = tdX + tdW / 2 - 0.1f;
         float ky = soffitHeight + tdH * 0.47f;
         gapM.Lathe(new Vector3(kx, ky, dwz - gap - 0.012f), new[] { new Vector2(0.03f, 0f), new Vector2(0.03f, 0.012f) }, 12);
-        gapM.Tube(new Vector3(kx, ky, dwz - gap), new Vector3(kx, ky, dwz - gap - SunPaintingChance), 0.01f, 6);
+        gapM.Tube(new Vector3(kx, ky, dwz - gap), new Vector3(kx, ky, dwz - gap - 0.04f), 0.01f, 6);
         // The knob sits 0.1 in from the door's right edge, so the 0.12 lever along -x points
         // toward the door's middle.
-        gapM.Tube(new Vector3(kx, ky, dwz - gap - SunPaintingChance), new Vector3(kx - 0.12f, ky, dwz - gap - SunPaintingChance), 0.011f, 6);
+        gapM.Tube(new Vector3(kx, ky, dwz - gap - 0.04f), new Vector3(kx - 0.12f, ky, dwz - gap - 0.04f), 0.011f, 6);
         // Claim the back wall, the side walls along the nook and the nook's inner walls.
         foreach (WallFace f in plan.Faces)
         {

@@ -53,7 +53,7 @@ private static void RecessedSoffit(TileBuildContext ctx, WallPlan plan)
             : new Vector3(inward > 0 ? band.xMin : band.xMax, (soffitTop + H) / 2f, 0f);
         trim.SolidBox(
             new Vector3(faceCentre.x, soffitTop + PanelLift, faceCentre.z),
-            walkX ? new Vector3(2f * xMax, SunPaintingChance, ThermoD) : new Vector3(ThermoD, SunPaintingChance, 2f * zMax),
+            walkX ? new Vector3(2f * xMax, 0.04f, ThermoD) : new Vector3(ThermoD, 0.04f, 2f * zMax),
             0f, 1f, true, true);
 
         // The collider fills the lowered band from soffitTop up to H, which is the 0.55 m drop.

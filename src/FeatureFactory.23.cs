@@ -162,7 +162,7 @@ namespace BackroomsLevel0
                     // An extra mid-leg collar is added only when the vertical straight is longer
                     // than 0.9.
                     if (legH - maxRise > 0.9f) Flange(pipes, metal, face.Point(sc, topY, (legH - maxRise) * 0.5f), Vector3.down, r);
-                    Flange(pipes, metal, face.Point(sc, topY, SunPaintingChance), Vector3.down, r, 0.12f);
+                    Flange(pipes, metal, face.Point(sc, topY, 0.04f), Vector3.down, r, 0.12f);
                     Vector3 adit = (footC + face.Point(sc, topY, legH)) / 2f;
                     // One box reaches from the wall out to the leg (topY along the normal) and
                     // from the floor to legH + r, two radii wide.
@@ -314,14 +314,14 @@ namespace BackroomsLevel0
                         pipes.SweepTube(hose, 0.012f, 8, false, cap: true);
                         Vector3 v = face.Point(xs + 0.12f, 0.024f, z);
                         pipes.Tube(v, v + face.N * PanelLift, ThermoD, 14);
-                        pipes.Tube(v + face.N * PanelLift, v + face.N * SunPaintingChance, 0.012f, 8);
-                        pipes.Tube(v + face.N * SunPaintingChance, v + face.N * SunPaintingChance + Vector3.down * 0.09f, 0.006f, 6);
+                        pipes.Tube(v + face.N * PanelLift, v + face.N * 0.04f, 0.012f, 8);
+                        pipes.Tube(v + face.N * 0.04f, v + face.N * 0.04f + Vector3.down * 0.09f, 0.006f, 6);
                     }
                     ctx.Collider(bowlC, Abs3(face.A * 0.54f) + Vector3.up * GutterDepth + Abs3(face.N * 0.5f), 0f);
                 }
                 // The shelf runs across all bowls, TbSlab longer than the run, and vases are set
                 // on its top at 2.3.
-                ctx.Mesh("home_trim").SolidBox(face.Point(sc, 0.13f, 2.28f), new Vector3(span + TbSlab, SunPaintingChance, 0.26f), yaw);
+                ctx.Mesh("home_trim").SolidBox(face.Point(sc, 0.13f, 2.28f), new Vector3(span + TbSlab, 0.04f, 0.26f), yaw);
                 int plants = ctx.RangeInt(2, 4);
                 for (int k = 0; k < plants; k++)
                 {
@@ -410,9 +410,9 @@ namespace BackroomsLevel0
             {
                 mb.SolidBox(wall.Point(s, q, y), new Vector3(w, r, t), yaw);
             }
-            Box(drop, lc - 0.725f - SunPaintingChance, PanelLift, 1.565f, 0.08f, 3.13f, SunPaintingChance);
-            Box(drop, lc + 0.725f + SunPaintingChance, PanelLift, 1.565f, 0.08f, 3.13f, SunPaintingChance);
-            Box(drop, lc, PanelLift, 3.09f, 1.61f, 0.08f, SunPaintingChance);
+            Box(drop, lc - 0.725f - 0.04f, PanelLift, 1.565f, 0.08f, 3.13f, 0.04f);
+            Box(drop, lc + 0.725f + 0.04f, PanelLift, 1.565f, 0.08f, 3.13f, 0.04f);
+            Box(drop, lc, PanelLift, 3.09f, 1.61f, 0.08f, 0.04f);
             Box(drop, lc, 0.022f, 3.68f - 2.155f, 1.44f, 3.04f, 0.044f);
             Box(steel, lc, 0.0455f, 3.68f - 2.155f, 1.39f, 0.006f, 0.001f);
             // u runs across the door face, and o flips the side so hinges land at one edge and the
@@ -424,8 +424,8 @@ namespace BackroomsLevel0
                 Box(steel, lc - o * 0.705f, 0.05f, yr, RareBaseboardChance, 0.11f, PanelLift);
             Vector3 h = wall.Point(lc + o * 0.595f, 0.05f, 1.05f);
             metal.SolidBox(h, new Vector3(0.06f, 0.2f, 0.012f), yaw);
-            metal.Tube(h + Vector3.up * SunPaintingChance, h + Vector3.up * SunPaintingChance + wall.N * 0.05f, 0.012f, 8, true);
-            metal.Tube(h + Vector3.up * SunPaintingChance + wall.N * 0.05f, h + Vector3.up * SunPaintingChance + wall.N * 0.05f - u * 0.13f, 0.011f, 8, true);
+            metal.Tube(h + Vector3.up * 0.04f, h + Vector3.up * 0.04f + wall.N * 0.05f, 0.012f, 8, true);
+            metal.Tube(h + Vector3.up * 0.04f + wall.N * 0.05f, h + Vector3.up * 0.04f + wall.N * 0.05f - u * 0.13f, 0.011f, 8, true);
             metal.Tube(h - Vector3.up * 0.05f, h - Vector3.up * 0.05f + wall.N * 0.008f, 0.014f, 10, true);
             Vector3 sign = wall.Point(lc, 0.0456f, 2.1f);
             ctx.Mesh("pr_warning").Quad(sign - u * 0.27f - Vector3.up * 0.2f, sign - u * 0.27f + Vector3.up * 0.2f,

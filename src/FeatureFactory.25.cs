@@ -292,7 +292,7 @@ namespace BackroomsLevel0
         {
             float hx = ctx.HalfW - 0.1f, zA = -ctx.HalfD + 0.1f, zB = ctx.HalfD - 0.1f;
             float spring = Mathf.Clamp(ctx.H - Eave, 1f, HallHW);       // arch height above the springing line (1 - 1.9 m)
-            float crownY = ctx.H - SunPaintingChance;                 // apex clearance
+            float crownY = ctx.H - 0.04f;                 // apex clearance
             float rise = crownY - spring;
             // Worked example: hx 4.9 and spring 1.5 give arch (24.01 + 2.25) / 3 = 8.75, so the
             // vault is a shallow slice of a large circle whose edges land exactly at crownY -
@@ -343,7 +343,7 @@ namespace BackroomsLevel0
             }
             // a trim beam along each side wall, just under the vault's springing line
             foreach (float sx in new[] { -1f, 1f })
-                ctx.Mesh("home_trim").SolidBox(new Vector3(sx * (hx - 0.06f), rise - SunPaintingChance, 0f),
+                ctx.Mesh("home_trim").SolidBox(new Vector3(sx * (hx - 0.06f), rise - 0.04f, 0f),
                     new Vector3(0.12f, 0.08f, zB - zA), 0f, 1f, true, true);
         }
         // Slats: thin plastic slats across the room under the ceiling, carried by two runners

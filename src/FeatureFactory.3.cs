@@ -691,7 +691,7 @@ namespace BackroomsLevel0
                     Vector3 at = new Vector3(ux, ch + 0.007f, uz);
                     // The bar is 2.4 cm longer than a tile so bars overlap at the grid corners.
                     Make(NoTrim(ctx) ? TBarKey : ctx.CeilingKey).SolidBox(at, hx ? new Vector3(tile + 0.024f, 0.03f, 0.024f) : new Vector3(0.024f, 0.03f, tile + 0.024f), 0f, 4f, true, true);
-                    Make(NoTrim(ctx) ? TBarKey : ctx.CeilingKey).SolidBox(at + Vector3.up * SunPaintingChance, hx ? new Vector3(tile, 0.05f, 0.008f) : new Vector3(0.008f, 0.05f, tile), 0f, 1f, true, false);
+                    Make(NoTrim(ctx) ? TBarKey : ctx.CeilingKey).SolidBox(at + Vector3.up * 0.04f, hx ? new Vector3(tile, 0.05f, 0.008f) : new Vector3(0.008f, 0.05f, tile), 0f, 1f, true, false);
                 }
                 // Recorded so dead panels and later fallen clusters stay 5 cm clear.
                 ctx.NoPanelZones.Add(Grow(all, 0.05f));

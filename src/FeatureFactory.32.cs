@@ -30,7 +30,7 @@ internal static partial class FeatureFactory
         var toe = kind switch { CabinetKind.SteelCabinet => 0.05f, CabinetKind.Wardrobe => 0.08f, _ => 0.1f } * feetScale;
         // The kitchen carcass stops short of full height, leaving the top band for the counter
         // slab.
-        var bodyH = kind == CabinetKind.Kitchen ? d - SunPaintingChance * feetScale : d;
+        var bodyH = kind == CabinetKind.Kitchen ? d - 0.04f * feetScale : d;
         var bodyKey = old ? kind switch
         {
             CabinetKind.Sideboard => "old_wood", CabinetKind.Wardrobe => "old_wood_dark", _ => "old_paint",
@@ -206,7 +206,7 @@ internal static partial class FeatureFactory
                 var width = dW * ctx.Range(0.8f, 1.1f);
                 var veins = ctx.Chance(GreatRoomFurred) ? 4 + 6 * ctx.RangeInt(0, 2) : 6 * ctx.RangeInt(0, 2);
                 StainDecal(ctx, slab.transform, veins,
-                    new Vector3(dW / 2 + ctx.Range(-0.04f, SunPaintingChance), dBot + streak / 2, dir * (pLift / 2 + 0.03f)),
+                    new Vector3(dW / 2 + ctx.Range(-0.04f, 0.04f), dBot + streak / 2, dir * (pLift / 2 + 0.03f)),
                     Quaternion.LookRotation(new Vector3(0, 0, -dir), Vector3.up),
                     width * (ctx.Chance(0.5f) ? 1f : -1f), streak, ctx.Range(0.75f, 1f));
             }
@@ -386,7 +386,7 @@ internal static partial class FeatureFactory
         // the top, overhanging the sides and front
         Board(frontKey, new Vector3(0, d - bandH / 2, (depth + plinthG) / 2), new Vector3(w + 2 * plinthG, bandH, depth + plinthG));
         MeshBuilderRealism.RoundedBox(M(legKey), new Vector3(0, toe / 2, depth / 2 - PanelLift * big),
-            new Vector3(w - 2 * t, toe, depth - SunPaintingChance * big), 0.004f);
+            new Vector3(w - 2 * t, toe, depth - 0.04f * big), 0.004f);
 
         var dBot = toe + t;
         // Splits the height from the bottom board's top to the underside of the top evenly. A
@@ -429,7 +429,7 @@ internal static partial class FeatureFactory
 
             // Drawer box: two sides, a back and a floor.
             var gc = dW - 0.03f;
-            var gh = dH - SunPaintingChance;
+            var gh = dH - 0.04f;
             var gBot = bot + 0.015f;
             foreach (var s in new[] { -1f, 1f })
                 floor.SolidBox(new Vector3(s * (gc / 2 - DecalLift), gBot + gh / 2, -pLift - intDepth / 2),

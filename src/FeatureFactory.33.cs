@@ -26,7 +26,7 @@ namespace BackroomsLevel0
             float ox = size.x, oy = size.y, oz = size.z;
             // Sheet is 12 mm before scaling, 16.2 mm after.
             float th = 0.012F * k, hx = ox / 2;
-            float deskTop = SunPaintingChance * k;                    // the drawers' skirt
+            float deskTop = 0.04f * k;                    // the drawers' skirt
             int n = lateral ? 2 : 4;
 
             string steel = "off_cabinet_grey";
@@ -51,7 +51,7 @@ namespace BackroomsLevel0
             Board(new Vector3(0, oy - th / 2, oz / 2), new Vector3(ox, th, oz));                 // top
             Board(new Vector3(0, oy / 2, th / 2), new Vector3(ox - 2 * th, oy, th));        // back
             Board(new Vector3(0, deskTop + th / 2, oz / 2), new Vector3(ox - 2 * th, th, oz));   // bottom panel over the skirt
-            Body(black).RoundedBox(new Vector3(0, deskTop / 2, oz / 2 - PanelLift), new Vector3(ox - SunPaintingChance, deskTop, oz - SunPaintingChance), 0.004F);   // the dark skirt
+            Body(black).RoundedBox(new Vector3(0, deskTop / 2, oz / 2 - PanelLift), new Vector3(ox - 0.04f, deskTop, oz - 0.04f), 0.004F);   // the dark skirt
 
             // The span from the bottom panel's top to the top panel's underside, split evenly:
             // four drawers upright, two lateral.
@@ -120,7 +120,7 @@ namespace BackroomsLevel0
                 foreach (float sx in new[] { -1F, 1F })
                     pulls.Tube(new Vector3(sx * tw / 2, tx, 0.004F), new Vector3(sx * tw / 2, tx, 0.032F), 0.006F, 6, true);
                 pulls.Tube(new Vector3(-tw / 2 - 0.01F, tx, 0.032F), new Vector3(tw / 2 + 0.01F, tx, 0.032F), 0.009F, 8, true);
-                pulls.SolidBox(new Vector3(0, tx + 0.055F, 0.008F), new Vector3(0.09F, SunPaintingChance, 0.006F), 0F, 1F, true, false);
+                pulls.SolidBox(new Vector3(0, tx + 0.055F, 0.008F), new Vector3(0.09F, 0.04f, 0.006F), 0F, 1F, true, false);
                 paper.SolidBox(new Vector3(0, tx + 0.055F, 0.012F), new Vector3(0.075F, 0.028F, 0.002F), 0F, 1F, true, false);
 
                 foreach ((string key, MeshBuilder part) in new[] { (steel, slab), (steel, fittings), (MetalKey, pulls), (PaperKey, paper), ("off_beige", beige) })
@@ -242,7 +242,7 @@ namespace BackroomsLevel0
             Board(LockerBody, new Vector3(0, bodyTop - panel / 2, depth / 2), new Vector3(width, panel, depth));    // cap over the run
             Board(LockerBody, new Vector3(0, plinth + panel / 2, depth / 2), new Vector3(width, panel, depth));     // base rail of the run
             Board(LockerBody, new Vector3(0, (plinth + bodyTop) / 2, panel / 2), new Vector3(width, bodyTop - plinth, panel)); // back of the run
-            M(GapKey).SolidBox(new Vector3(0, plinth / 2, depth / 2 - 0.03F), new Vector3(width - SunPaintingChance, plinth, depth - 0.06F), 0F, 1F, true, false);  // dark plinth
+            M(GapKey).SolidBox(new Vector3(0, plinth / 2, depth / 2 - 0.03F), new Vector3(width - 0.04f, plinth, depth - 0.06F), 0F, 1F, true, false);  // dark plinth
 
             // A shelf inside each bay.
             float rootY = plinth + 1.45F * k;
@@ -430,7 +430,7 @@ namespace BackroomsLevel0
             Quaternion rot = Quaternion.LookRotation(i.inward, Vector3.up);
             Quaternion lean = rot * Quaternion.Euler(-9F, 0F, 0F);                // backrest tilted back
             float dropped = -0.23F;
-            c.couch.SoftBox("home_sofa_charcoal", CouchPoint(len / 2, 0.34F, c.floor + SunPaintingChance, ref i), new Vector3(len - 0.06F, 0.08F, 0.5F), 0.02F, rot, 2);
+            c.couch.SoftBox("home_sofa_charcoal", CouchPoint(len / 2, 0.34F, c.floor + 0.04f, ref i), new Vector3(len - 0.06F, 0.08F, 0.5F), 0.02F, rot, 2);
             c.couch.SoftBox("home_sofa_charcoal", CouchPoint(len / 2, 0.31f, (c.floor + 0.08f + dropped) / 2, ref i), new Vector3(len, dropped - c.floor - 0.08f + 0.02f, 0.62f), 0.05f, rot, 2);
             c.ctx.Collider(CouchPoint(len / 2, 0.31f, (c.floor + -0.08f) / 2, ref i), new Vector3(len, -0.08f - c.floor, 0.62f), yaw);
             // A 2.5 m couch gets round(2.27) = 2 cushions of 1.25 m. Max keeps at least one on a

@@ -76,7 +76,7 @@ namespace BackroomsLevel0
             float m1 = (sx - hx) / shakerCount;
             // Board seams on the cabinet fronts.
             for (int i = 1; i < shakerCount; i++)
-                gap.SolidBox(new Vector3(hx + i * m1, (hhh + kick) / 2, wallZ), new Vector3(.012f, hhh - kick - SunPaintingChance, .01f), 0, 1, false, false);
+                gap.SolidBox(new Vector3(hx + i * m1, (hhh + kick) / 2, wallZ), new Vector3(.012f, hhh - kick - 0.04f, .01f), 0, 1, false, false);
             gap.SolidBox(new Vector3((hx + sx) / 2, hhh - .22f, wallZ), new Vector3(sx - hx, .012f, .01f), 0, 1, false, false);
             for (int i = 0; i < shakerCount; i++) // brass pull per cabinet
                 brass.Tube(new Vector3(hx + (i + .5f) * m1 - .08f, hhh - SyncColumn, wallZ - PanelLift), new Vector3(hx + (i + .5f) * m1 + .08f, hhh - SyncColumn, wallZ - PanelLift), .01f, 6);
@@ -101,7 +101,7 @@ namespace BackroomsLevel0
                     plastic.SolidBox(new Vector3((winX0 + winX1) / 2, ftp, h - CurbH), new Vector3(winX1 - winX0 - .1f, PanelLift, .26f), 0, 1, true, true);
                     // Two metal brackets under each clear shelf.
                     foreach (float curtain in new[] { winX0 + WallBand, winX1 - WallBand })
-                        porcelain.SolidBox(new Vector3(curtain, ftp - .03f, h - .12f), new Vector3(.03f, SunPaintingChance, .2f), 0, 1, true, true);
+                        porcelain.SolidBox(new Vector3(curtain, ftp - .03f, h - .12f), new Vector3(.03f, 0.04f, .2f), 0, 1, true, true);
                     Bottles(ctx, winX0 + CurbH, winX1 - CurbH, ftp + .01f, h - CurbH);
                 }
             }

@@ -493,7 +493,7 @@ namespace BackroomsLevel0
                 var brass = ctx.Mesh(BrassKey);
                 for (int k = -1; k <= 1; k += 2)
                     ClosetKnob(brass, face, jx + 2f * cw + k * CurbT, 1.5f,
-                        SunPaintingChance, 1.35f);
+                        0.04f, 1.35f);
                 return true;
             }
             return false;

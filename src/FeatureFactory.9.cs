@@ -31,9 +31,9 @@ namespace BackroomsLevel0
                 // The 0.1 m of padding leaves 0.05 m clear at each end of the heater.
                 float a = s0 + 0.05f, b = a + len;
                 var trim = ctx.Mesh(ctx.Biome.TrimKey); var metal = ctx.Mesh(GapKey);
-                WallPlan.Piece(trim, f, a + SunPaintingChance, b - SunPaintingChance, 0.05f, 0.27f, 0, 0.095f);
-                WallPlan.Piece(trim, f, a, a + SunPaintingChance, 0.015f, 0.278f, 0, 0.105f);
-                WallPlan.Piece(trim, f, b - SunPaintingChance, b, 0.015f, 0.278f, 0, 0.105f);
+                WallPlan.Piece(trim, f, a + 0.04f, b - 0.04f, 0.05f, 0.27f, 0, 0.095f);
+                WallPlan.Piece(trim, f, a, a + 0.04f, 0.015f, 0.278f, 0, 0.105f);
+                WallPlan.Piece(trim, f, b - 0.04f, b, 0.015f, 0.278f, 0, 0.105f);
                 // Two dark slots sit on the heater's front face, 0.095 m out from the wall.
                 FaceQuad(metal, Shifted(f, 0.095f), a + 0.06f, b - 0.06f, 0.225f, 0.235f, 0.002f);
                 FaceQuad(metal, Shifted(f, 0.095f), a + 0.06f, b - 0.06f, 0.245f, 0.255f, 0.002f);
@@ -52,7 +52,7 @@ namespace BackroomsLevel0
                 if (f == null) return false;
                 if (!FindSpan(ctx, plan, f, len + 0.08f, 0, 0.54f, WallBand, out float s0)) continue;
                 plan.ClaimWall(f, s0, s0 + len + 0.08f, 0, 0.54f);
-                float a = s0 + SunPaintingChance, b = a + len;
+                float a = s0 + 0.04f, b = a + len;
                 // The grille is split into panels about GreatRoomFurred wide, at least two, that
                 // divide the length evenly.
                 int segs = Mathf.Max(2, Mathf.RoundToInt(len / GreatRoomFurred));
@@ -61,7 +61,7 @@ namespace BackroomsLevel0
                 var trim = ctx.Mesh(ctx.Biome.TrimKey);
                 for (int i = 0; i < segs; i++)
                     PartQuad(grille, f, a + i * pitch, a + (i + 1) * pitch, 0.22f, 0.5f, 0.008f, 0.08f, 0.92f, 0.12f, 0.88f);
-                FaceOutline(trim, f, a - SunPaintingChance, b + SunPaintingChance, 0.18f, 0.54f, SunPaintingChance, 0.014f);
+                FaceOutline(trim, f, a - 0.04f, b + 0.04f, 0.18f, 0.54f, 0.04f, 0.014f);
                 return true;
             }
             return false;
@@ -181,7 +181,7 @@ namespace BackroomsLevel0
             var hc = new Vector3(0, capTop + DivingRimH / 2f, 0); var hs = new Vector3(south - north, DivingRimH, Tread);
             if (nogeometry) PaperBlock(ctx, wall, hc, hs, false, true); else wall.SolidBox(hc, hs, 0f, 1f, false, true);
             ctx.Collider(hc, hs, 0);
-            if (!nogeometry) foreach (float e in new[] { -1f, 1f }) trim.SolidBox(new Vector3(0, h - RareBaseboardChance, e * 0.22f), new Vector3(south - north, 0.05f, SunPaintingChance), 0, 1, false, true);
+            if (!nogeometry) foreach (float e in new[] { -1f, 1f }) trim.SolidBox(new Vector3(0, h - RareBaseboardChance, e * 0.22f), new Vector3(south - north, 0.05f, 0.04f), 0, 1, false, true);
 
             // No wall panels go within 0.9 m of z = 0, the line of the half walls and header.
             ctx.NoPanelZones.Add(Rect.MinMaxRect(-hw, -0.9f, hw, 0.9f));
@@ -202,7 +202,7 @@ namespace BackroomsLevel0
             ctx.SoundClear = false;
             if (nogeometry) return;
             trim.SolidBox(new Vector3(x, y0 + 0.05f, 0f), new Vector3(w + 0.05f, 0.1f, w + 0.05f), 0, 1, true, false);
-            trim.SolidBox(new Vector3(x, y1 - SunPaintingChance, 0f), new Vector3(w + SunPaintingChance, 0.08f, w + SunPaintingChance), 0, 1, false, true);
+            trim.SolidBox(new Vector3(x, y1 - 0.04f, 0f), new Vector3(w + 0.04f, 0.08f, w + 0.04f), 0, 1, false, true);
         }
 
         /// <summary>A box with wall-paper UVs on its four sides, and optionally its top and bottom.</summary>
@@ -278,7 +278,7 @@ namespace BackroomsLevel0
                 foreach (float dx in new[] { -0.2f, -0.02f })
                 {
                     var p = new Vector3(px + dx, 1.07f, rx);
-                    rim.Cylinder(p, 0.05f, 0.006f, 16, true, false); glow.Cylinder(p + Vector3.up * 0.0005f, SunPaintingChance, 0.006f, 16, true, false);
+                    rim.Cylinder(p, 0.05f, 0.006f, 16, true, false); glow.Cylinder(p + Vector3.up * 0.0005f, 0.04f, 0.006f, 16, true, false);
                 }
             }
             else

@@ -20,12 +20,12 @@ namespace BackroomsLevel0
                 new Vector3(f + (3f / 250f), i, g), new Vector3(f + (3f / 250f), j, g), new Vector3(f + (3f / 250f), j, h), new Vector3(f + (3f / 250f), i, h),
                 Vector3.right, new Vector2(0f, 0f), new Vector2(0f, 1f), new Vector2(1f, 1f), new Vector2(1f, 0f));
             MeshBuilder mt = ctx.Mesh(MetalKey);
-            mt.SolidBox(new Vector3(f + (3f / 200f), j + (3f / 250f), (g + h) / 2f), new Vector3(3f / 100f, 3f / 125f, h - g + SunPaintingChance), 0f, 1f);
+            mt.SolidBox(new Vector3(f + (3f / 200f), j + (3f / 250f), (g + h) / 2f), new Vector3(3f / 100f, 3f / 125f, h - g + 0.04f), 0f, 1f);
             mt.SolidBox(new Vector3(f + (3f / 200f), (i + j) / 2f, g - (3f / 250f)), new Vector3(3f / 100f, j - i, 3f / 125f), 0f, 1f);
             mt.SolidBox(new Vector3(f + (3f / 200f), (i + j) / 2f, h + (3f / 250f)), new Vector3(3f / 100f, j - i, 3f / 125f), 0f, 1f);
             MeshBuilder tdMat = ctx.Mesh(ctx.Biome.TrimKey);
             tdMat.SolidBox(new Vector3(f + (2f / 25f), i - ThermoD, (g + h) / 2f), new Vector3(2f / 12.5f, 7f / 100f, h - g + (1f / 5f)), 0f, 1f);   // trim ledge under the mirror
-            tdMat.SolidBox(new Vector3(f + SunPaintingChance, (i - (7f / 100f)) / 2f, (g + h) / 2f), new Vector3(2f / 25f, i - (7f / 100f), h - g + (1f / 5f)), 0f, 1f);
+            tdMat.SolidBox(new Vector3(f + 0.04f, (i - (7f / 100f)) / 2f, (g + h) / 2f), new Vector3(2f / 25f, i - (7f / 100f), h - g + (1f / 5f)), 0f, 1f);
             // One collider spans the ledge and its support, from the floor up to the mirror's
             // bottom edge at i.
             ctx.Collider(new Vector3(f + (2f / 25f), i / 2f, (g + h) / 2f), new Vector3(2f / 12.5f, i, h - g + (1f / 5f)));
@@ -192,7 +192,7 @@ namespace BackroomsLevel0
                     float sy = 53f / 10f + (i + 1f / 2f) * (1f / 2f) / 12f;
                     metal.SolidBox(new Vector3(wxp, sy, fz - 8f / 250f), new Vector3(1f, 7f / 500f, 11f / 500f), 0f, 1f);
                 }
-                metal.SolidBox(new Vector3(wxp, 111f / 20f, fz - SunPaintingChance), new Vector3(2f / 125f, 1f / 2f, PanelLift), 0f, 1f);
+                metal.SolidBox(new Vector3(wxp, 111f / 20f, fz - 0.04f), new Vector3(2f / 125f, 1f / 2f, PanelLift), 0f, 1f);
             }
             // pull switch and its cord
             float X = fz - 3f / 100f;
@@ -217,8 +217,8 @@ namespace BackroomsLevel0
             metal.SweepTube(cord, 9f / 500f, 8, true, false);
             trim.SolidBox(new Vector3(cordX, 199f / 50f, fz - 3f / 100f), new Vector3(7f / 100f, 11f / 50f, 3f / 50f), 0f, 1f);
             foreach (float baseX in new float[] { Ridge, 23f / 4f })
-                metal.SolidBox(new Vector3(switchX, baseX, fz - PanelLift), new Vector3(3f / 50f, RareBaseboardChance, SunPaintingChance), 0f, 1f);
-            metal.SolidBox(new Vector3(7f / 4f, switchTop, fz - PanelLift), new Vector3(RareBaseboardChance, 3f / 50f, SunPaintingChance), 0f, 1f);
+                metal.SolidBox(new Vector3(switchX, baseX, fz - PanelLift), new Vector3(3f / 50f, RareBaseboardChance, 0.04f), 0f, 1f);
+            metal.SolidBox(new Vector3(7f / 4f, switchTop, fz - PanelLift), new Vector3(RareBaseboardChance, 3f / 50f, 0.04f), 0f, 1f);
             // red jack cable from the west wall over to a wall box
             float jz = fz - PanelLift;
             float wcx = wx + 1f / 20f;
@@ -327,7 +327,7 @@ namespace BackroomsLevel0
                 // pull handle: two mounting stubs and the grip
                 foreach (float hy in new float[] { pullY - 9f / 100f, pullY + 9f / 100f })
                     doorL.SolidBox(new Vector3(pullX, hy, pullZ + 9f / 500f), new Vector3(7f / 500f, 7f / 500f, 9f / 250f), 0f, 1f, true, true);
-                doorL.SolidBox(new Vector3(pullX, pullY, pullZ + SunPaintingChance), new Vector3(2f / 125f, 7f / 25f, 7f / 500f), 0f, 1f, true, true);
+                doorL.SolidBox(new Vector3(pullX, pullY, pullZ + 0.04f), new Vector3(2f / 125f, 7f / 25f, 7f / 500f), 0f, 1f, true, true);
                 foreach (KeyValuePair<string, MeshBuilder> kv in new[] { new KeyValuePair<string, MeshBuilder>(body, doorM), new KeyValuePair<string, MeshBuilder>(MetalKey, doorL) })
                 {
                     GameObject child = new GameObject("Mesh_" + kv.Key) { layer = 0 };
@@ -377,8 +377,8 @@ namespace BackroomsLevel0
                 piece.Top(MetalKey, new Vector3(0f, z, 0f), new Vector3(123f / 100f, 1f / 40f, ThermoD), 4f / 1000f);
             foreach (float x in new float[] { -3f / 5f, 3f / 5f })
                 piece.Top(MetalKey, new Vector3(x, 27f / 20f, 0f), new Vector3(1f / 40f, 44f / 50f, ThermoD), 4f / 1000f);
-            piece.Top(MetalKey, new Vector3(0f, 179f / 200f, SunPaintingChance), new Vector3(6f / 5f, 3f / 200f, 7f / 100f), VoidLift);
-            piece.Top("speaker_cab", new Vector3(WallBand, 91f / 100f, SunPaintingChance), new Vector3(2f / 25f, PanelLift, 3f / 100f), VoidLift);
+            piece.Top(MetalKey, new Vector3(0f, 179f / 200f, 0.04f), new Vector3(6f / 5f, 3f / 200f, 7f / 100f), VoidLift);
+            piece.Top("speaker_cab", new Vector3(WallBand, 91f / 100f, 0.04f), new Vector3(2f / 25f, PanelLift, 3f / 100f), VoidLift);
             foreach (float lx in new float[] { -16f / 25f, 16f / 25f })
             {
                 piece.Rod(MetalKey, new Vector3(lx, 2f / 25f, 0f), new Vector3(lx, 67f / 40f, 0f), 2f / 125f);
