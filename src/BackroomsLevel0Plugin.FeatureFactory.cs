@@ -297,9 +297,9 @@ namespace BackroomsLevel0
             // The loops run to i0 + cw and j0 + cd inclusive, so both outer edges get a bar: cw +
             // 1 bars one way and cd + 1 the other.
             for (int i = i0; i <= i0 + cw; i++)   // T-bar rungs
-                metal.SolidBox(new Vector3(i * tile, H - 0.012f, (j0 + cd / 2f) * tile), new Vector3(RareBaseboardChance, PanelLift, cd * tile), 0f, 1f, false, true);
+                metal.SolidBox(new Vector3(i * tile, H - 0.012f, (j0 + cd / 2f) * tile), new Vector3(0.025f, PanelLift, cd * tile), 0f, 1f, false, true);
             for (int j = j0; j <= j0 + cd; j++)
-                metal.SolidBox(new Vector3((i0 + cw / 2f) * tile, H - 0.012f, j * tile), new Vector3(cw * tile, PanelLift, RareBaseboardChance), 0f, 1f, false, true);
+                metal.SolidBox(new Vector3((i0 + cw / 2f) * tile, H - 0.012f, j * tile), new Vector3(cw * tile, PanelLift, 0.025f), 0f, 1f, false, true);
         }
 
         // ----------------------------------------------------------------------------------

@@ -47,7 +47,7 @@ namespace BackroomsLevel0
                 for (int l = 0; l < lines; l++)
                 {
                     float y = topLine - l * 0.11f;
-                    float r = ctx.Range(RareBaseboardChance, 0.045f);
+                    float r = ctx.Range(0.025f, 0.045f);
                     // With manifoldTop at zero, end equals y, so the far bracket sits on the
                     // straight line.
                     float end = l == lines - 1 ? y - manifoldTop : y;
@@ -302,8 +302,8 @@ namespace BackroomsLevel0
                     Vector3 flap = frameC - face.N * 0.205f - Vector3.up * 0.06f;
                     ctx.Mesh(MetalKey).Tube(flap, flap + face.N * 0.004f, 0.018f, 10);
                     // A waste arm from the trap down and back into the wall.
-                    pipes.Tube(face.Point(xs, 0.2f, 0.67f), face.Point(xs, 0.2f, DivingRimH), RareBaseboardChance, 8);
-                    pipes.Tube(face.Point(xs, 0.2f, DivingRimH), face.Point(xs, PanelLift, DivingRimH), RareBaseboardChance, 8);
+                    pipes.Tube(face.Point(xs, 0.2f, 0.67f), face.Point(xs, 0.2f, DivingRimH), 0.025f, 8);
+                    pipes.Tube(face.Point(xs, 0.2f, DivingRimH), face.Point(xs, PanelLift, DivingRimH), 0.025f, 8);
                     // A bent hose and a valve with its handle at each of two heights.
                     foreach (float z in new[] { 1.28f, 1.72f })
                     {
@@ -421,7 +421,7 @@ namespace BackroomsLevel0
             float o = Vector3.Dot(u, wall.A) > 0f ? 1f : -1f;
             // Hinges sit at three heights along the edge opposite the handle.
             foreach (float yr in new[] { 0.35f, 1.525f, 2.7f })
-                Box(steel, lc - o * 0.705f, 0.05f, yr, RareBaseboardChance, 0.11f, PanelLift);
+                Box(steel, lc - o * 0.705f, 0.05f, yr, 0.025f, 0.11f, PanelLift);
             Vector3 h = wall.Point(lc + o * 0.595f, 0.05f, 1.05f);
             metal.SolidBox(h, new Vector3(0.06f, 0.2f, 0.012f), yaw);
             metal.Tube(h + Vector3.up * 0.04f, h + Vector3.up * 0.04f + wall.N * 0.05f, 0.012f, 8, true);

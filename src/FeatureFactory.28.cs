@@ -115,7 +115,7 @@ internal static partial class FeatureFactory
         // columns.
         ctx.Grid.Mark(Rect.MinMaxRect(1.75f - 0.2f, ArcZ0 - 0.5f, 2.45f, zEnd + 0.5f), Cell.Blocked);
         ctx.SoundClear = false;
-        RailAround(ctx, plan, RailKey(ctx), ThermoY, 0.07f, RareBaseboardChance);
+        RailAround(ctx, plan, RailKey(ctx), ThermoY, 0.07f, 0.025f);
         WallOutlets(ctx, plan, size);
         if (dark)
         {

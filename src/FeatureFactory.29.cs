@@ -234,8 +234,8 @@ internal static partial class FeatureFactory
                 TrimBuilder.Frame(g, f, cx, TbDepth, 1.1f, 2.7f, true);
                 FaceQuad(ctx.Mesh(VoidKey), f, s0 + 0.05f, s0 + TbDepth - 0.05f, 1.1f, 2.7f, PanelLift, false);
                 var barY = 1.9f;
-                FaceQuad(g, f, s0 + 0.05f, s0 + TbDepth - 0.05f, barY - RareBaseboardChance,
-                    barY + RareBaseboardChance, RareBaseboardChance, false);
+                FaceQuad(g, f, s0 + 0.05f, s0 + TbDepth - 0.05f, barY - 0.025f,
+                    barY + 0.025f, 0.025f, false);
             }
             return true;
         }

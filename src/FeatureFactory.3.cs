@@ -280,7 +280,7 @@ namespace BackroomsLevel0
                 {
                     plan.ClaimWall(f, sp, sp + 0.81f, hh - 0.05f, hh + 1.22f + 0.05f);
                     FaceQuad(ctx.Mesh(Key(PosterKey, PaperKey)), f, sp, sp + 0.81f, hh, hh + 1.22f, 0.01f, true);
-                    FaceOutline(ctx.Mesh(ctx.Biome.TrimKey), f, sp, sp + 0.81f, hh, hh + 1.22f, RareBaseboardChance, 0.012f);
+                    FaceOutline(ctx.Mesh(ctx.Biome.TrimKey), f, sp, sp + 0.81f, hh, hh + 1.22f, 0.025f, 0.012f);
                     return true;
                 }
             }
@@ -448,14 +448,14 @@ namespace BackroomsLevel0
                     for (int k = 0; k < studs; k++)
                     {
                         float u = s + 0.08f + k * (w - 0.16f) / (studs - 1);
-                        mb.SolidBox(f.Point(u, RareBaseboardChance, sill + h * 0.5f), new Vector3(0.05f, h, 0.05f),
+                        mb.SolidBox(f.Point(u, 0.025f, sill + h * 0.5f), new Vector3(0.05f, h, 0.05f),
                             yaw, 1f, true, false);
                     }
                     // Bottom and top plates are 6 cm tall and centred 3 cm inside the opening, so
                     // they sit flush with its edges.
-                    mb.SolidBox(f.Point(s + w * 0.5f, RareBaseboardChance, sill + 0.03f), new Vector3(w, 0.06f, 0.05f),
+                    mb.SolidBox(f.Point(s + w * 0.5f, 0.025f, sill + 0.03f), new Vector3(w, 0.06f, 0.05f),
                         yaw, 1f, true, false);
-                    mb.SolidBox(f.Point(s + w * 0.5f, RareBaseboardChance, sill + h - 0.03f), new Vector3(w, 0.06f, 0.05f),
+                    mb.SolidBox(f.Point(s + w * 0.5f, 0.025f, sill + h - 0.03f), new Vector3(w, 0.06f, 0.05f),
                         yaw, 1f, true, false);
                     return true;
                 }
@@ -488,7 +488,7 @@ namespace BackroomsLevel0
                 0.014f, 8, true);
             foreach (float sgn in new[] { -1f, 1f })
             {
-                iron.Cylinder(P(sgn * (half + 0.27f), CurbT + out0, capTop), RareBaseboardChance, 0.03f, 10,
+                iron.Cylinder(P(sgn * (half + 0.27f), CurbT + out0, capTop), 0.025f, 0.03f, 10,
                     true, true, 1f);
             }
             // With sides false only the rod, finials and valance are built.

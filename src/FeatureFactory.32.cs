@@ -348,7 +348,7 @@ internal static partial class FeatureFactory
         var t = 0.018f * big;
         var halfX = w / 2;
         var toe = 0.07f * big;
-        var bandH = RareBaseboardChance * big;  // thickness of the top
+        var bandH = 0.025f * big;  // thickness of the top
         var plinthG = 0.015f * big; // the top's overhang past the sides and front
         var drawerCount = kind switch { HomeChest.Nightstand => 2, HomeChest.Dresser => 3, _ => 5 };
 

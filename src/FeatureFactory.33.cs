@@ -448,7 +448,7 @@ namespace BackroomsLevel0
             if (backB > 0) c.couch.SoftBox("home_sofa_rust", CouchPoint(len + backB / 2, 0.13f, 0.13f, ref i), new Vector3(backB, PlatH, 0.19f), 0.08f, lean, 2);
             // The rail runs from -backA to len + backB, so it stays under any backrest that runs
             // past an end.
-            c.couch.SoftBox("home_sofa_charcoal", CouchPoint((len + backB - backA) / 2, 0.03f, 0.08f, ref i), new Vector3(len + backA + backB, BeamT, 0.06f), RareBaseboardChance, rot, 2);
+            c.couch.SoftBox("home_sofa_charcoal", CouchPoint((len + backB - backA) / 2, 0.03f, 0.08f, ref i), new Vector3(len + backA + backB, BeamT, 0.06f), 0.025f, rot, 2);
             // The arms are 0.18 wide and centred 0.09 in, so their outer faces sit on the couch
             // ends.
             foreach ((bool arm, float s) in new[] { (armAtA, 0.09F), (armAtB, len - 0.09F) })

@@ -328,7 +328,7 @@ namespace BackroomsLevel0
             // The leaf is 1.4 m wide and 3.1 m high; the frame adds .09 m at the sides and top,
             // reaching 3.19.
             FaceQuad(ctx.Mesh(ctx.Chance(.5f) ? HomeDoorKey : HomeLouverKey), f, s0, s1, 0, 3.1f, ThermoD, true);
-            FaceOutline(ctx.Mesh(ctx.Biome.TrimKey), f, s0 - .09f, s1 + .09f, 0, 3.1899998f, .09f, RareBaseboardChance);
+            FaceOutline(ctx.Mesh(ctx.Biome.TrimKey), f, s0 - .09f, s1 + .09f, 0, 3.1899998f, .09f, 0.025f);
             float hs = s1 - .12f;
             if (ctx.Chance(.5f))
                 HouseHandle(ctx.Mesh(MetalKey), f, hs, 1.2337999f, ThermoD, true, -1, 1.35f);
@@ -360,7 +360,7 @@ namespace BackroomsLevel0
                         var dt = shift ? ctx.ShiftMesh(variant, ctx.Biome.TrimKey) : ctx.Mesh(ctx.Biome.TrimKey);
                         var lm = shift ? ctx.ShiftMesh(variant, BrassKey) : ctx.Mesh(BrassKey);
                         FaceQuad(dm, f, a1, b1, 0, 3.1f, ThermoD, true);
-                        FaceOutline(dt, f, a1 - .09f, b1 + .09f, 0, 3.1899998f, .09f, RareBaseboardChance);
+                        FaceOutline(dt, f, a1 - .09f, b1 + .09f, 0, 3.1899998f, .09f, 0.025f);
                         // The handle sits .12 m in from the chosen edge; HouseHandle gets -1 past
                         // the leaf's middle, 1 otherwise.
                         float hs = ctx.Chance(.5f) ? b1 - .12f : a1 + .12f;

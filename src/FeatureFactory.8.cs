@@ -489,7 +489,7 @@ namespace BackroomsLevel0
                         1.55f, 0f, 0.04f); // rail between the upper and lower louvres
                 }
                 FaceOutline(trim, face, jx - 0.09f, jw + 0.09f, 0f, 3.09f,
-                    0.09f, RareBaseboardChance); // jamb and head casing
+                    0.09f, 0.025f); // jamb and head casing
                 var brass = ctx.Mesh(BrassKey);
                 for (int k = -1; k <= 1; k += 2)
                     ClosetKnob(brass, face, jx + 2f * cw + k * CurbT, 1.5f,
@@ -530,11 +530,11 @@ namespace BackroomsLevel0
                 float bw = wo / 3f, bh = (by - top) / 3.1f;
                 for (int k = 0; k < 3; k++)
                 {
-                    PartQuad(gap, face, wi + k * bw + RareBaseboardChance, wi + (k + 1) * bw - RareBaseboardChance,
+                    PartQuad(gap, face, wi + k * bw + 0.025f, wi + (k + 1) * bw - 0.025f,
                         top + PanelLift, by - PanelLift, PanelLift, 0.1f, 0.9f, TbSlab, TbSlab + bh);
                     // Muntins go only at the two inner pane edges.
                     if (k > 0)
-                        WallPlan.Piece(trim, face, wi + k * bw - RareBaseboardChance, wi + k * bw + RareBaseboardChance,
+                        WallPlan.Piece(trim, face, wi + k * bw - 0.025f, wi + k * bw + 0.025f,
                             top, by, 0f, ThermoD); // muntins between the three panes
                 }
                 FaceOutline(trim, face, wi - 0.08f, wj + 0.08f, top - 0.08f, by + 0.08f,

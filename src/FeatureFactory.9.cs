@@ -181,7 +181,7 @@ namespace BackroomsLevel0
             var hc = new Vector3(0, capTop + DivingRimH / 2f, 0); var hs = new Vector3(south - north, DivingRimH, Tread);
             if (nogeometry) PaperBlock(ctx, wall, hc, hs, false, true); else wall.SolidBox(hc, hs, 0f, 1f, false, true);
             ctx.Collider(hc, hs, 0);
-            if (!nogeometry) foreach (float e in new[] { -1f, 1f }) trim.SolidBox(new Vector3(0, h - RareBaseboardChance, e * 0.22f), new Vector3(south - north, 0.05f, 0.04f), 0, 1, false, true);
+            if (!nogeometry) foreach (float e in new[] { -1f, 1f }) trim.SolidBox(new Vector3(0, h - 0.025f, e * 0.22f), new Vector3(south - north, 0.05f, 0.04f), 0, 1, false, true);
 
             // No wall panels go within 0.9 m of z = 0, the line of the half walls and header.
             ctx.NoPanelZones.Add(Rect.MinMaxRect(-hw, -0.9f, hw, 0.9f));
@@ -406,7 +406,7 @@ namespace BackroomsLevel0
                 // Spindles stand every 0.22 m across 2.2 m, eleven in all; the 0.01 slack keeps
                 // the last one despite float drift.
                 for (float a = mid - 1.1f; a <= mid + 1.1f + 0.01f; a += 0.22f)
-                    Geo.Spindle(wood, side.Point(a, 0.48f, 0), 3.41f, 4.25f, RareBaseboardChance);
+                    Geo.Spindle(wood, side.Point(a, 0.48f, 0), 3.41f, 4.25f, 0.025f);
                 var railB = side.Point(mid - 1.25f, 0.48f, 4.28f);
                 var railD = side.Point(mid + 1.25f, 0.48f, 4.28f);
                 // The top rail is as long as the 2.5 m arched cut above it.

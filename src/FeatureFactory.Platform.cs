@@ -217,8 +217,8 @@ namespace BackroomsLevel0
             metal.SweepTube(cord, 9f / 500f, 8, true, false);
             trim.SolidBox(new Vector3(cordX, 199f / 50f, fz - 3f / 100f), new Vector3(7f / 100f, 11f / 50f, 3f / 50f), 0f, 1f);
             foreach (float baseX in new float[] { Ridge, 23f / 4f })
-                metal.SolidBox(new Vector3(switchX, baseX, fz - PanelLift), new Vector3(3f / 50f, RareBaseboardChance, 0.04f), 0f, 1f);
-            metal.SolidBox(new Vector3(7f / 4f, switchTop, fz - PanelLift), new Vector3(RareBaseboardChance, 3f / 50f, 0.04f), 0f, 1f);
+                metal.SolidBox(new Vector3(switchX, baseX, fz - PanelLift), new Vector3(3f / 50f, 0.025f, 0.04f), 0f, 1f);
+            metal.SolidBox(new Vector3(7f / 4f, switchTop, fz - PanelLift), new Vector3(0.025f, 3f / 50f, 0.04f), 0f, 1f);
             // red jack cable from the west wall over to a wall box
             float jz = fz - PanelLift;
             float wcx = wx + 1f / 20f;
@@ -246,8 +246,8 @@ namespace BackroomsLevel0
             jack.Add(new Vector3(boxX, boxY + 13f / 100f, jz));
             ctx.Mesh("speaker_jack_red").SweepTube(jack, 3f / 250f, 6, true, true);
             foreach (float hx in new float[] { -22f / 5f, -16f / 5f, -2f })
-                metal.SolidBox(new Vector3(hx, jz1, fz - 3f / 200f), new Vector3(RareBaseboardChance, 1f / 20f, ThermoD), 0f, 1f);
-            metal.SolidBox(new Vector3(boxX, boxY + DivingRimH, fz - 3f / 200f), new Vector3(1f / 20f, RareBaseboardChance, ThermoD), 0f, 1f);
+                metal.SolidBox(new Vector3(hx, jz1, fz - 3f / 200f), new Vector3(0.025f, 1f / 20f, ThermoD), 0f, 1f);
+            metal.SolidBox(new Vector3(boxX, boxY + DivingRimH, fz - 3f / 200f), new Vector3(1f / 20f, 0.025f, ThermoD), 0f, 1f);
             trim.SolidBox(new Vector3(boxX, boxY, fz - 3f / 100f), new Vector3(CurbT, 1f / 5f, 3f / 50f), 0f, 1f);
 
             trim.SolidBox(new Vector3(boxX, boxY + 1f / 25f, fz - 13f / 200f), new Vector3(11f / 100f, 2f / 25f, 3f / 250f), 0f, 1f);
