@@ -251,9 +251,9 @@ namespace BackroomsLevel0.Bacteria
             }
             float dt = Time.deltaTime;
             Vector3 pos = Centre();
-            // A body counts as sliding above 0.3 m/s (the EnemyChance value). For example, 0.01 m
+            // A body counts as sliding above 0.3 m/s. For example, 0.01 m
             // in a 0.02 s frame is 0.5 m/s. A zero dt, as when paused, never counts as movement.
-            bool slid = dt > 0f ? (pos - lastPos).magnitude / dt > EnemyChance : false;
+            bool slid = dt > 0f ? (pos - lastPos).magnitude / dt > 0.3f : false;
             lastPos = pos;
             if (rotting && Held)
             {
@@ -565,9 +565,9 @@ namespace BackroomsLevel0.Bacteria
         {
             GameObject g = new GameObject("BR_CorpseStain");
             g.transform.SetParent(parent, false);
-            // The projector sits 0.3 m (the EnemyChance value) above the floor, facing down with
+            // The projector sits 0.3 m above the floor, facing down with
             // its depth of 0.8 m. For example, size 2 covers 0.8 × 2.4 m.
-            g.transform.SetPositionAndRotation(at + Vector3.up * BacteriaGrowth.EnemyChance, Quaternion.LookRotation(Vector3.down, dir));
+            g.transform.SetPositionAndRotation(at + Vector3.up * 0.3f, Quaternion.LookRotation(Vector3.down, dir));
             var p = g.AddComponent<UnityEngine.Rendering.HighDefinition.DecalProjector>();
             p.material = BacteriaNest.DecalMaterial(tex);
             p.size = new Vector3(size * 0.4f, size * 1.2f, 0.8f);
