@@ -426,7 +426,7 @@ internal static partial class BridgeCorridors
 		Vector3 across = Vector3.Cross(Vector3.up, Flat(c2 - a)).normalized;
 		float sign = rng.NextDouble() < 0.5 ? 1f : -1f;
 		Vector3 wall = -across * sign;
-		float span = (best - L0RoomDim) / Mathf.Max(PierChance, 2f * piece.HalfX);
+		float span = (best - L0RoomDim) / Mathf.Max(0.2f, 2f * piece.HalfX);
 		// The piece's back face ends 1.64 m from the path's centreline.
 		Vector3 c = (a + c2) / 2f + across * sign * (1.7f - piece.HalfZ - 0.06f);
 		// Along is flipped so that wall × along points up, so the piece's local y is up and its

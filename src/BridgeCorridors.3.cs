@@ -198,7 +198,7 @@ namespace BackroomsLevel0
 				new Dictionary<RDoor, ValueTuple<float, float, float>>();
 			foreach (RDoor door in new[] { da, db })
 			{
-				float dz = ceil - door.P.y - Tread, zMin = -hw - PierChance, zMax = hw + PierChance;
+				float dz = ceil - door.P.y - Tread, zMin = -hw - 0.2f, zMax = hw + 0.2f;
 				// Each entry holds the opening's two ends along the door's local x and its height.
 				kid[door] = DoorwaySizes.SizeOne(
 					door.D, rng, dz, zMin, zMax, out float zn, out float zx, out float zu, false
@@ -401,8 +401,8 @@ namespace BackroomsLevel0
 					// 3.0.
 					Vector3 snapped = InRoom(Mathf.Round((o.x - n) / cp) * cp + n, yL,
 						Mathf.Round((o.z - m) / cp) * cp + m);
-					if (snapped.x - n >= part.min.x + PierChance && snapped.x + n <= part.max.x - PierChance
-						&& snapped.z - m >= part.min.z + PierChance && snapped.z + m <= part.max.z - PierChance)
+					if (snapped.x - n >= part.min.x + 0.2f && snapped.x + n <= part.max.x - 0.2f
+						&& snapped.z - m >= part.min.z + 0.2f && snapped.z + m <= part.max.z - 0.2f)
 						o = snapped;
 				}
 				double more = look != null && look.Id == "L0D" ? 0.4 : 0.75;
@@ -625,9 +625,9 @@ namespace BackroomsLevel0
 
 			// A soffit along one wall, above anything it would cut into
 			float deep = Mathf.Max(floorTop, ceil - Between(0.35f, 1f));
-			// The soffit's underside never comes below floorTop, and it needs at least PierChance
+			// The soffit's underside never comes below floorTop, and it needs at least 0.2
 			// of height.
-			if (Roll() < 0.25f && gills.Count > 0 && ceil - deep >= PierChance)
+			if (Roll() < 0.25f && gills.Count > 0 && ceil - deep >= 0.2f)
 			{
 				var g = gills[rng.Next(gills.Count)];
 				float reach = Between(0.4f, 1.3f);
@@ -647,7 +647,7 @@ namespace BackroomsLevel0
 
 			// Ceiling beams across the largest strip, only where both ends meet a wall
 			float beamLow = Mathf.Max(floorTop, ceil - Between(Tread, 0.7f));
-			if (Roll() < 0.22f && rag.Count > 0 && ceil - beamLow >= PierChance)
+			if (Roll() < 0.22f && rag.Count > 0 && ceil - beamLow >= 0.2f)
 			{
 				var big = rag[0];
 				// Area counted in cells; the first strip wins a tie.
@@ -743,9 +743,9 @@ namespace BackroomsLevel0
 				Nodes.Add(pn);
 				pn.transform.SetParent(go.transform, false);
 				// The middle of the route, or the centre of the largest part when there is no
-				// route, raised by PierChance.
+				// route, raised by 0.2.
 				pn.transform.position = (route.Count > 0 ? route[route.Count / 2]
-					: mini.center) + Vector3.up * PierChance; } catch (UnityEngine.UnityException) { }
+					: mini.center) + Vector3.up * 0.2f; } catch (UnityEngine.UnityException) { }
 			Join(c.A, c.B);
 			Vector3[] span = walk.ToArray();
 			// Each end sits 2 m back against its doorway's flattened forward.

@@ -290,8 +290,8 @@ namespace BackroomsLevel0
         {
             var xs = new List<float>();
             // hi is always the last entry, and the gap before it is always greater than
-            // PierChance. If lo >= hi - PierChance, the list is just hi.
-            for (float x = lo; x < hi - PierChance; x += 0.5f) xs.Add(x);
+            // 0.2. If lo >= hi - 0.2, the list is just hi.
+            for (float x = lo; x < hi - 0.2f; x += 0.5f) xs.Add(x);
             xs.Add(hi);
             return xs;
         }
