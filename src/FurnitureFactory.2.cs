@@ -218,7 +218,7 @@ namespace BackroomsLevel0
             }
             // Ties go to the north wall.
             bool backNorth = north <= south;
-            float wallZ = (backNorth ? 1f : -1f) * ctx.HalfD * RoadSignDoorChance;
+            float wallZ = (backNorth ? 1f : -1f) * ctx.HalfD * 0.25f;
             float rot = backNorth ? 0f : 180f;
             // The variant is chosen once, so every position tried uses the same desk type.
             bool big = ctx.Chance(0.5f);

@@ -482,8 +482,8 @@ internal static partial class FurnitureFactory
                 // On office tiles a mount must sit on a perimeter face, at least 0.35 from any
                 // opening, on a padded free span and clear of doorways.
                 if (wallFace == null || OverOpening(wallFace, s0, s1, 0.35f) ||
-                    !ctx.Plan.WallFree(wallFace, s0 - RoadSignDoorChance, s1 + RoadSignDoorChance, baseY - RoadSignDoorChance,
-                        Mathf.Min(baseY + p.Height + RoadSignDoorChance, ctx.Plan.H))
+                    !ctx.Plan.WallFree(wallFace, s0 - 0.25f, s1 + 0.25f, baseY - 0.25f,
+                        Mathf.Min(baseY + p.Height + 0.25f, ctx.Plan.H))
                     || !TileFactory.DoorwaysClear(ctx.Spec, Expand(r, RoadSignHomeShare)))
                             continue;
             }
