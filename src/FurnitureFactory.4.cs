@@ -351,7 +351,7 @@ internal static partial class FurnitureFactory
             bool yawQuarter = Mathf.RoundToInt(yaw / 90f) % 2 != 0;
             float turn = against && k.AngleMax > 0f
                 && ctx.Chance(k.TurnChance)
-                    ? ctx.Range(Mathf.Min(15f, k.AngleMax) * (k.TurnChance < 1f ? RoadSignHomeShare : 1f), k.AngleMax)
+                    ? ctx.Range(Mathf.Min(15f, k.AngleMax) * (k.TurnChance < 1f ? 0.3f : 1f), k.AngleMax)
                     : 0f; // mostly square; angled kinds get a floor so the feature shows
             // free-standing pieces may turn up to FreeTurn, at least MinTurn to
             // either side when that is set; the footprint grows to the rotated bound
@@ -439,9 +439,9 @@ internal static partial class FurnitureFactory
         Vector2 f = new Vector2(Mathf.Sin(yaw * Mathf.Deg2Rad), Mathf.Cos(yaw * Mathf.Deg2Rad));
         Rect strip = Mathf.Abs(f.x) > Mathf.Abs(f.y)
             ? Rect.MinMaxRect(f.x > 0f ? r.xMax : r.xMin - depth,
-                r.yMin - RoadSignHomeShare, f.x > 0f ? r.xMax + depth : r.xMin, r.yMax + RoadSignHomeShare)
-            : Rect.MinMaxRect(r.xMin - RoadSignHomeShare,
-                f.y > 0f ? r.yMax : r.yMin - depth, r.xMax + RoadSignHomeShare, f.y > 0f ? r.yMax + depth : r.yMin);
+                r.yMin - 0.3f, f.x > 0f ? r.xMax + depth : r.xMin, r.yMax + 0.3f)
+            : Rect.MinMaxRect(r.xMin - 0.3f,
+                f.y > 0f ? r.yMax : r.yMin - depth, r.xMax + 0.3f, f.y > 0f ? r.yMax + depth : r.yMin);
         if (!InsideSurface(ctx, strip) || !ctx.Grid.IsWalkable(strip)) return false;
         if (ctx.Footprints.Exists(fp => Overlaps(fp, strip))) return false;
         return SolidFree(ctx, strip);
@@ -484,7 +484,7 @@ internal static partial class FurnitureFactory
                 if (wallFace == null || OverOpening(wallFace, s0, s1, 0.35f) ||
                     !ctx.Plan.WallFree(wallFace, s0 - 0.25f, s1 + 0.25f, baseY - 0.25f,
                         Mathf.Min(baseY + p.Height + 0.25f, ctx.Plan.H))
-                    || !TileFactory.DoorwaysClear(ctx.Spec, Expand(r, RoadSignHomeShare)))
+                    || !TileFactory.DoorwaysClear(ctx.Spec, Expand(r, 0.3f)))
                             continue;
             }
 
@@ -557,7 +557,7 @@ internal static partial class FurnitureFactory
             if (!ctx.Grid.TryFind(ctx.Rng, 2f * half, 2f * half, out Vector2 c)) continue;
             var r = new Rect(c.x - half, c.y - half, 2f * half, 2f * half);
             if (!OpeningsFree(ctx, r, 0f, p.Height)) continue;
-            float depth = p.Height * ctx.Range(RoadSignHomeShare, 0.6f); // buried to 30-60%
+            float depth = p.Height * ctx.Range(0.3f, 0.6f); // buried to 30-60%
             // A negative base sinks the piece into the floor.
             Commit(st, p, c, yaw, -depth, r);
             return;
