@@ -179,7 +179,7 @@ internal static partial class FurnitureFactory
         if (!ironing && !distorted && st.Group == null && p.Spots.Count > 0 && st.Scrap * 3 <= st.Placed && ctx.Chance(0.8f))
         {
             var spot = p.Spots[0];
-            ctx.AddScrapPoint(m.MultiplyPoint3x4(spot.Pos) + Vector3.up * ClaimMargin, spot.Kind, true, RoadSignL0Share);
+            ctx.AddScrapPoint(m.MultiplyPoint3x4(spot.Pos) + Vector3.up * ClaimMargin, spot.Kind, true, 1.5f);
             st.Scrap++;
         }
         st.Placed++;
