@@ -263,7 +263,7 @@ namespace BackroomsLevel0
             five.Tag("storage");
             five.Doors.AddRange(new[] { S(0f), N(0f) });
             five.InteriorWalls.Add(HW(0f, -4f, 2f));
-            five.Blocks.Add(Pil(1.5f, -2.8f, PowerlineWeight));
+            five.Blocks.Add(Pil(1.5f, -2.8f, 0.8f));
             five.FireExits.Add(W(-3f));
             five.Vents.Add(E(3f));
             specs.Add(five);
@@ -284,8 +284,8 @@ namespace BackroomsLevel0
             // Two columns of three pillars, six in all, mirrored across the room's centre.
             foreach (float row in new[] { -4f, 0f, 4f })
             {
-                seven.Blocks.Add(Pil(-5f, row, PowerlineWeight));
-                seven.Blocks.Add(Pil(5f, row, PowerlineWeight));
+                seven.Blocks.Add(Pil(-5f, row, 0.8f));
+                seven.Blocks.Add(Pil(5f, row, 0.8f));
             }
             seven.InteriorWalls.Add(HW(0f, -2.5f, 2.5f, Dr(0f, MinWallGap)));
             seven.FireExits.Add(E(-5f));
@@ -309,7 +309,7 @@ namespace BackroomsLevel0
             nine.Doors.AddRange(new[] { N(-3f), S(-3f), E(-3f), W(3f) });
             nine.InteriorWalls.Add(HW(2f, 1f, 6f, Wn(3.5f, 1.6f)));
             nine.InteriorWalls.Add(VW(1f, 2f, 6f, Dr(4f, MinWallGap)));
-            nine.Blocks.Add(Pil(-3f, 0f, PowerlineWeight));
+            nine.Blocks.Add(Pil(-3f, 0f, 0.8f));
             nine.FireExits.Add(S(3f));
             nine.Vents.Add(W(-3f));
             specs.Add(nine);
@@ -330,7 +330,7 @@ namespace BackroomsLevel0
             TileSpec twelve = Room("ValveRoom", 6f, 6f, TileRole.Cap, 1.5f, 2, false);
             twelve.Tag("small", "storage");
             twelve.Doors.Add(W(0f));
-            twelve.Blocks.Add(Pil(0f, 0f, PowerlineWeight));
+            twelve.Blocks.Add(Pil(0f, 0f, 0.8f));
             twelve.FireExits.Add(E(0f));
             specs.Add(twelve);
 

@@ -21,7 +21,7 @@ namespace BackroomsLevel0
             pass.InteriorWalls.Add(Half(VW(-6f, 1f, -2.5f), 1.1f, 0.2f));
             pass.Blocks.Add(new Vector4(-6f, -2.8f, 0.6f, 0.6f));
             pass.Blocks.Add(new Vector4(2f, 7.4f, 1.6f, MinWallGap));
-            pass.Blocks.Add(new Vector4(6.5f, 7.6f, 1f, PowerlineWeight));
+            pass.Blocks.Add(new Vector4(6.5f, 7.6f, 1f, 0.8f));
             pass.Vents.Add(S(4f));
             rs.Add(pass);
 
