@@ -65,9 +65,9 @@ namespace BackroomsLevel0
             TileSpec step = Room("StepWalls", 16f, 14f, TileRole.Main, PowerlineWeight, 2, true, DunGen.TileRepeatMode.Allow)
                 .Tag("lounge", NoEnlargeTag);
             step.Doors.AddRange(new[] { S(-4f), N(4f), E(-2f), W(-1f) });
-            step.InteriorWalls.Add(Half(VW(-5f, 7f, 2f), 2.7f, RareTallWeight));
-            step.InteriorWalls.Add(Half(VW(-2f, 7f, DoorW), 1.9f, RareTallWeight));
-            step.InteriorWalls.Add(Half(VW(1f, 7f, 4.8f), 1.05f, RareTallWeight));
+            step.InteriorWalls.Add(Half(VW(-5f, 7f, 2f), 2.7f, 0.15f));
+            step.InteriorWalls.Add(Half(VW(-2f, 7f, DoorW), 1.9f, 0.15f));
+            step.InteriorWalls.Add(Half(VW(1f, 7f, 4.8f), 1.05f, 0.15f));
             step.Vents.Add(S(4f));
             rs.Add(step);
 
@@ -83,7 +83,7 @@ namespace BackroomsLevel0
             // Spans the full width from z 5.55 to the north wall at 7, just deeper than the fins,
             // which stop at 5.8.
             fins.Soffits.Add((new Vector4(-10f, 5.55f, 10f, 7f), 0.6f));
-            fins.InteriorWalls.Add(Half(HW(-2.5f, 10f, 6.5f), 1.15f, RareTallWeight));
+            fins.InteriorWalls.Add(Half(HW(-2.5f, 10f, 6.5f), 1.15f, 0.15f));
             InteriorWall stub = VW(-3.5f, -4.5f, -0.5f);
             stub.Thickness = 0.2f;
             fins.InteriorWalls.Add(stub);
@@ -109,11 +109,11 @@ namespace BackroomsLevel0
             TileSpec bays = Room("HalfWallBays", 20f, 18f, TileRole.Main, PowerlineWeight, 2, true, DunGen.TileRepeatMode.Allow)
                 .Tag("lounge", NoEnlargeTag);
             bays.Doors.AddRange(new[] { N(0f), S(-5f), E(3f), W(-3f), W(5f) });
-            bays.InteriorWalls.Add(Half(VW(-6f, 9f, 5.4f), 1.15f, RareTallWeight));
-            bays.InteriorWalls.Add(Half(VW(6f, 9f, 5.4f), 1.15f, RareTallWeight));
-            bays.InteriorWalls.Add(Half(VW(-1f, -9f, -5.4f), 1.6f, RareTallWeight));
-            bays.InteriorWalls.Add(Half(HW(1f, -10f, -6.4f), 1.6f, RareTallWeight));
-            bays.InteriorWalls.Add(Half(VW(5.5f, -9f, -6f), 1.15f, RareTallWeight));
+            bays.InteriorWalls.Add(Half(VW(-6f, 9f, 5.4f), 1.15f, 0.15f));
+            bays.InteriorWalls.Add(Half(VW(6f, 9f, 5.4f), 1.15f, 0.15f));
+            bays.InteriorWalls.Add(Half(VW(-1f, -9f, -5.4f), 1.6f, 0.15f));
+            bays.InteriorWalls.Add(Half(HW(1f, -10f, -6.4f), 1.6f, 0.15f));
+            bays.InteriorWalls.Add(Half(VW(5.5f, -9f, -6f), 1.15f, 0.15f));
             InteriorWall cross = HW(-1.5f, 2f, 6f);
             cross.Thickness = 0.2f;
             bays.InteriorWalls.Add(cross);
@@ -446,7 +446,7 @@ namespace BackroomsLevel0
             land.Doors.AddRange(new[] { S(-4f), N(4f), E(-3f), W(-4f) });
             land.Platforms.Add(new Platform(-9f, 1.5f, -5f, 7f, TallWeight));
             land.InteriorWalls.Add(new InteriorWall(-1f, -2f, 2f, -2f) { Thickness = PerimeterThickness, Height = 1.1f });
-            land.InteriorWalls.Add(new InteriorWall(6f, -7f, 6f, -4.5f) { Thickness = RareTallWeight });
+            land.InteriorWalls.Add(new InteriorWall(6f, -7f, 6f, -4.5f) { Thickness = 0.15f });
             land.Vents.Add(E(4f));
             rs.Add(land);
 
