@@ -96,7 +96,7 @@ namespace BackroomsLevel0
             bulkhead.Soffits.Add((new Vector4(-9f, 2f, 9f, 2.9f), 0.7f));
             // A strip down the west wall up to z 2, where it meets the cross soffit above to form
             // an L.
-            bulkhead.Soffits.Add((new Vector4(-9f, -8f, -7.8f, 2f), TallWeight));
+            bulkhead.Soffits.Add((new Vector4(-9f, -8f, -7.8f, 2f), 0.45f));
             bulkhead.Blocks.Add(Pil(-2f, -1.5f, 0.9f));
             bulkhead.InteriorWalls.Add(Half(HW(4.5f, 9f, 4.9f), 1.15f, 0.2f));
             bulkhead.InteriorWalls.Add(Half(VW(5f, 4.38f, 1.8f), 1.15f, 0.2f));
@@ -289,7 +289,7 @@ namespace BackroomsLevel0
             rs.Add(tallLowWalls);
             TileSpec tallDais = TallVariation("TallDais", 18f, 18f, 8f, tallLook);
             tallDais.Doors.AddRange(new[] { S(-4f), S(4f), E(-5f), W(-5f) });
-            tallDais.Platforms.Add(new Platform(-9f, 1.5f, 9f, 9f, TallWeight));
+            tallDais.Platforms.Add(new Platform(-9f, 1.5f, 9f, 9f, 0.45f));
             tallDais.Blocks.Add(Pil(-4.5f, 1.9f, 1.3f));
             tallDais.Blocks.Add(Pil(4.5f, 1.9f, 1.3f));
             tallDais.Vents.Add(E(5f));
@@ -341,8 +341,8 @@ namespace BackroomsLevel0
                 ow.MaterialKey = "l0_brick";
                 brickEnd.InteriorWalls.Add(ow);
             }
-            brickEnd.Platforms.Add(new Platform(-7f, -2.5f, -4.85f, 6.75f, TallWeight));
-            brickEnd.Platforms.Add(new Platform(4.85f, -2.5f, 7f, 6.75f, TallWeight));
+            brickEnd.Platforms.Add(new Platform(-7f, -2.5f, -4.85f, 6.75f, 0.45f));
+            brickEnd.Platforms.Add(new Platform(4.85f, -2.5f, 7f, 6.75f, 0.45f));
             brickEnd.Vents.Add(S(4f));
             rs.Add(brickEnd);
             TileSpec chair = Var("ChairRoom", 14f, 12f, 0.35f, "sparse", "l0trimmed");
@@ -444,7 +444,7 @@ namespace BackroomsLevel0
             TileSpec land = Room("LandingRoom", 18f, 14f, TileRole.Main | TileRole.Goal, 0.6f, 3, true,
                 DunGen.TileRepeatMode.DisallowImmediate).Tag("lounge", "large");
             land.Doors.AddRange(new[] { S(-4f), N(4f), E(-3f), W(-4f) });
-            land.Platforms.Add(new Platform(-9f, 1.5f, -5f, 7f, TallWeight));
+            land.Platforms.Add(new Platform(-9f, 1.5f, -5f, 7f, 0.45f));
             land.InteriorWalls.Add(new InteriorWall(-1f, -2f, 2f, -2f) { Thickness = PerimeterThickness, Height = 1.1f });
             land.InteriorWalls.Add(new InteriorWall(6f, -7f, 6f, -4.5f) { Thickness = 0.15f });
             land.Vents.Add(E(4f));
