@@ -91,7 +91,7 @@ internal static class PoolLightMoods
                 Transform keep = anchors[rand.Next(anchors.Count)];
                 foreach (var a in anchors)
                     if (a != keep) SconceOff(tile, a, biome);
-                AmbientFloor.Dim[tile] = ColdChance;
+                AmbientFloor.Dim[tile] = 0.40f;
                 mood = "one sconce left (" + keep.name + ")"; dark++;
             }
 
