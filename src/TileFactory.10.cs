@@ -398,7 +398,7 @@ namespace BackroomsLevel0
                         var dir = new Vector3(0, 0, s);
                         hw.Tube(c - dir * 0.002f, c + dir * 0.010f, 0.030f, ChasmStoreys);
                         hw.Tube(c + dir * 0.010f, c + dir * 0.035f, 0.010f, 8, false);
-                        hw.Tube(c + dir * 0.035f, c + dir * RedTubeChance, 0.027f, ChasmStoreys);
+                        hw.Tube(c + dir * 0.035f, c + dir * 0.06f, 0.027f, ChasmStoreys);
                     }
                     AddConnectorMesh(root, hardwareKey, hw);
                 }

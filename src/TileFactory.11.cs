@@ -39,8 +39,8 @@ internal static partial class TileFactory
     private static void LvCeil(TileBuildContext ctx, float x0, float z0, float x1, float z1, float y)
     {
         ctx.Mesh(ctx.CeilingKey).FlatRect(x0, z0, x1, z1, y, false, 1.2f);
-        // The collider is 0.12 thick and centred RedTubeChance above the ceiling height y.
-        ctx.Collider(new Vector3((x0 + x1) / 2f, y + RedTubeChance, (z0 + z1) / 2f), new Vector3(x1 - x0, 0.12f, z1 - z0), 0f, null);
+        // The collider is 0.12 thick and centred 0.06 above the ceiling height y.
+        ctx.Collider(new Vector3((x0 + x1) / 2f, y + 0.06f, (z0 + z1) / 2f), new Vector3(x1 - x0, 0.12f, z1 - z0), 0f, null);
     }
 
     /// <summary>
@@ -352,7 +352,7 @@ internal static partial class TileFactory
         }
         // A single flat collider at the eave height H covers the whole W×D footprint. The gabled
         // space above it has no collider.
-        ctx.Collider(new Vector3(0f, H + RedTubeChance, 0f), new Vector3(spec.W, 0.12f, spec.D), 0f, null);
+        ctx.Collider(new Vector3(0f, H + 0.06f, 0f), new Vector3(spec.W, 0.12f, spec.D), 0f, null);
 
         // Gable window at the north end.
         LvWindow(ctx, 0f, z1, Vector3.back, 3.75f, H + 1.15f, 1.6f);

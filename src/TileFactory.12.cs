@@ -149,8 +149,8 @@ namespace BackroomsLevel0
             ceilM.Quad(new Vector3(-hw, H, zs), new Vector3(-hw, roofY, ze), new Vector3(upOuter, roofY, ze), new Vector3(upOuter, H, zs),
                 -slopeN, Vector2.zero, new Vector2(0, roofM / 1.2f), new Vector2(2.5f, roofM / 1.2f), new Vector2(2.5f, 0));
             // The box is tilted by atan(drop / run) about x, about 36° for drop 3 and run 4.08. It
-            // is offset by RedTubeChance along -slopeN, the direction the quad faces.
-            ctx.Collider(new Vector3((-hw + upOuter) / 2, (H + roofY) / 2, (zs + ze) / 2) - slopeN * RedTubeChance,
+            // is offset by 0.06 along -slopeN, the direction the quad faces.
+            ctx.Collider(new Vector3((-hw + upOuter) / 2, (H + roofY) / 2, (zs + ze) / 2) - slopeN * 0.06f,
                 new Vector3(upOuter + hw, 0.12f, roofM)).transform.localRotation = Quaternion.Euler(Mathf.Atan2(drop, run) * Mathf.Rad2Deg, 0, 0);
             // With the slope, these two bands close the ceiling over the whole lower area. The
             // north collider spans the full width and overlaps the east one.

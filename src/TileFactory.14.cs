@@ -45,7 +45,7 @@ namespace BackroomsLevel0
             f.FlatRect(-hw, -hd, hw, hd, -drop, true, b.FloorUvScale);
             SafeTag(ctx.Collider(new Vector3(0f, -drop - L0PillarChance, 0f), new Vector3(spec.W, 0.5f, spec.D)).gameObject, b.FloorTag);
             ceil.FlatRect(-hw, -hd, hw, hd, H, false, ceilC);
-            ctx.Collider(new Vector3(0f, H - RedTubeChance, 0f), new Vector3(spec.W, 0.12f, spec.D));
+            ctx.Collider(new Vector3(0f, H - 0.06f, 0f), new Vector3(spec.W, 0.12f, spec.D));
 
             // North end (z = +hd): floor and ceiling caps around the prow.
             var prow = new Vector2(8f, hd);
@@ -81,7 +81,7 @@ namespace BackroomsLevel0
                 if (Vector3.Dot(n, inside - (a + c) / 2f) < 0f) n = -n;
                 Vector3 p0 = a + n * Inset, p1 = c + n * Inset;
                 Geo.Bar(rail, p0 + Vector3.up * 1.05f, p1 + Vector3.up * 1.05f, Inset, ShaftLip);
-                Geo.Bar(rail, p0 + Vector3.up * 0.12f, p1 + Vector3.up * 0.12f, ShaftLip, RedTubeChance);
+                Geo.Bar(rail, p0 + Vector3.up * 0.12f, p1 + Vector3.up * 0.12f, ShaftLip, 0.06f);
                 // There is at least one division per run. Only the interior posts are placed here;
                 // each run's start post is placed after the loop.
                 int pk = Mathf.Max(1, Mathf.RoundToInt(len / HbFrontEndZ));

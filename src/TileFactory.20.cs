@@ -174,21 +174,21 @@ namespace BackroomsLevel0
                 if (Mathf.Abs(cey - csy) < 0.001f)
                 {
                     cm.FlatRect(-halfW, zA, halfW, zB, csy, false, 1.2f);
-                    ctx.Collider(new Vector3(0f, csy - RedTubeChance, (zA + zB) / 2f), new Vector3(t.W, 0.12f, zB - zA));
+                    ctx.Collider(new Vector3(0f, csy - 0.06f, (zA + zB) / 2f), new Vector3(t.W, 0.12f, zB - zA));
                 }
                 else // tilted slab covering a sloped band of stairs
                 {
                     float run = Mathf.Sqrt((zB - zA) * (zB - zA) + (cey - csy) * (cey - csy));
                     // For a descending ceiling qn points up and toward +z. The mesh gets -qn so it
                     // faces down into the room, and the collider is shifted along -qn by
-                    // RedTubeChance.
+                    // 0.06.
                     Vector3 qn = new Vector3(0, zB - zA, csy - cey).normalized;
                     float uB = halfW / 1.2f;
                     cm.Quad(new Vector3(-halfW, csy, zA), new Vector3(-halfW, cey, zB),
                             new Vector3(halfW, cey, zB), new Vector3(halfW, csy, zA),
                             -qn, new Vector2(-uB, zA / 1.2f), new Vector2(-uB, (zA + run) / 1.2f),
                             new Vector2(uB, (zA + run) / 1.2f), new Vector2(uB, zA / 1.2f));
-                    Collider sc = ctx.Collider(new Vector3(0f, (csy + cey) / 2f, (zA + zB) / 2f) - qn * RedTubeChance, new Vector3(t.W, 0.12f, run));
+                    Collider sc = ctx.Collider(new Vector3(0f, (csy + cey) / 2f, (zA + zB) / 2f) - qn * 0.06f, new Vector3(t.W, 0.12f, run));
                     sc.transform.localRotation = Quaternion.Euler(Mathf.Atan2(csy - cey, zB - zA) * Mathf.Rad2Deg, 0, 0);
                 }
             }

@@ -55,7 +55,7 @@ namespace BackroomsLevel0
                     // Keeps every sprinkler at least 0.6 m from the tile's edge.
                     if (Mathf.Abs(x) > ctx.HalfW - 0.6f || Mathf.Abs(z) > ctx.HalfD - 0.6f) continue;
                     if (NearFixture(x, z, tile) || PanelBlocked(ctx, x, z)) continue;
-                    sprinklers.Disc(x, z, topY - 0.004f, RedTubeChance, 12, true);
+                    sprinklers.Disc(x, z, topY - 0.004f, 0.06f, 12, true);
                     sprinklers.Cylinder(new Vector3(x, topY - 0.13f, z), 0.014f, 0.126f, 8, false, false, 1f);
                     sprinklers.Cylinder(new Vector3(x, topY - 0.145f, z), 0.042f, 0.015f, 12, true, true, 1f);
                 }

@@ -42,7 +42,7 @@ static partial class TileFactory {
         floor.FlatRect(-halfW, -halfD, halfW, halfD, -drop, true, 2f);
         SafeTag(ctx.Collider(new(0f, -drop - L0PillarChance, 0f), new(spec.W, 0.5f, spec.D), 0f).gameObject, biome.FloorTag); // the chasm floor, so footsteps sound as walked
         ceiling.FlatRect(-halfW, -halfD, halfW, halfD, height, false, 1.2f);
-        ctx.Collider(new(0f, height - RedTubeChance, 0f), new(spec.W, 0.12f, spec.D), 0f);
+        ctx.Collider(new(0f, height - 0.06f, 0f), new(spec.W, 0.12f, spec.D), 0f);
         // The same slab outline goes into the floor facing up at 0 and into the ceiling facing
         // down at -0.35, the slab's underside.
         foreach ((MeshBuilder mb, float dy, Vector3 nrm) in new[] {
@@ -96,14 +96,14 @@ static partial class TileFactory {
                     rail.SolidBox(at + Vector3.up * 1.18f, new Vector3(0.17f, 0.04f, 0.17f), fyaw);
                     rail.Lathe(at + Vector3.up * 1.2f, new[]
                     {
-                        new Vector2(0.03f, 0f), new Vector2(0.045f, 0.03f), new Vector2(0.04f, RedTubeChance),
+                        new Vector2(0.03f, 0f), new Vector2(0.045f, 0.03f), new Vector2(0.04f, 0.06f),
                         new Vector2(0.015f, 0.085f), new Vector2(0.001f, 0.09f)
                     }, 14);
                 }
                 Vector3 ba = ma + perp * 0.08f, bb = mb + perp * 0.08f, d = l / len;
                 Geo.Bar(rail, ba - d * Miter(i - 1, Inset) + Vector3.up * 1f, bb + d * Miter(i, Inset) + Vector3.up * 1f, Inset, ShaftLip);
                 Geo.Bar(rail, ba - d * Miter(i - 1, 0.13f) + Vector3.up * 1.045f, bb + d * Miter(i, 0.13f) + Vector3.up * 1.045f, 0.13f, 0.025f);
-                Geo.Bar(rail, ba - d * Miter(i - 1, ShaftLip) + Vector3.up * 0.12f, bb + d * Miter(i, ShaftLip) + Vector3.up * 0.12f, ShaftLip, RedTubeChance);
+                Geo.Bar(rail, ba - d * Miter(i - 1, ShaftLip) + Vector3.up * 0.12f, bb + d * Miter(i, ShaftLip) + Vector3.up * 0.12f, ShaftLip, 0.06f);
                 // This places about one spindle every 0.18. Because j runs from 1 to segs-1, the
                 // ends are left to the posts. A 3.4-long segment gets 19 parts and 18 spindles,
                 // and one under 0.27 gets none.

@@ -191,7 +191,7 @@ internal static partial class TileFactory
         UM(carpet).Quad(fc + rgt * (-hw), fc + rgt * hw, q + rgt * hw, q + rgt * (-hw), Vector3.up,
             new Vector2(-hw, 0) / 2, new Vector2(hw, 0) / 2, new Vector2(hw, Inset) / 2, new Vector2(-hw, Inset) / 2);
         const float doorW = DoorW, doorH = topH;
-        const float edge = RedTubeChance;
+        const float edge = 0.06f;
         var mesh = new MeshBuilder();
         mesh.WallRect(q, within, -hw, hw, 0f, doorH, 0f, 2f, R, 0f);
         var blocker = new MeshBuilder();
@@ -292,7 +292,7 @@ internal static partial class TileFactory
                 HoneyHandleKey, false, false, false, 1f, 0.09f, null, false, false, false, false, true, true, false);
         WoodDoorPrefabs["OFF"] = BuildDoorConnector("BR_OfficeDoor", "off_wall", "off_trim", "office_door", "off_trim", 1.7f, 3.3f, true, "furn_metal", true, false, false, 1f, 0.09f, null, false, false, false, false, false, false, false);
         OfficeGlassDoorPrefab = BuildDoorConnector("BR_GlassOfficeDoor", "off_wall", "off_trim", "office_door", "off_trim", 1.7f, 3.3f, true, "furn_metal", true, false, false, 1f, 0.09f, null, false, false, false, true, false, false, false);
-        GatePrefab = BuildDoorConnector("BR_Gate", "l0_wallpaper", "furn_metal", "door_greengrey", "door_greengrey", GateW, GateH, true, "furn_metal", false, false, false, 1f, RedTubeChance, null, false, false, false, false, false, false, true);
+        GatePrefab = BuildDoorConnector("BR_Gate", "l0_wallpaper", "furn_metal", "door_greengrey", "door_greengrey", GateW, GateH, true, "furn_metal", false, false, false, 1f, 0.06f, null, false, false, false, false, false, false, true);
         BlastDoorPrefab = BuildDoorConnector("BR_BlastDoor", "sync_cmu", "furn_metal", "sync_blastdoor", "sync_blastdoor", BlastDoorW, 3.2f, true, "furn_metal", false, true, true, 0.8f, 0.12f, "async_hazard", false, false, false, false, false, false, false);
     }
 }

@@ -201,7 +201,7 @@ namespace BackroomsLevel0
                             Piece(wood, x - 0.025f, x + 0.025f, cy - 0.045f, cy + 0.045f, cc, shelf - 0.26f, 0f, 0f, true, true);
                             if (R(rng) < 0.5f)
                             {
-                                Piece(wood, x - Inset, x + Inset, cy - 0.045f, cy + 0.045f, cc, cc + RedTubeChance, 0f, 0f, true, true);
+                                Piece(wood, x - Inset, x + Inset, cy - 0.045f, cy + 0.045f, cc, cc + 0.06f, 0f, 0f, true, true);
                             }
                         }
                     }
@@ -212,7 +212,7 @@ namespace BackroomsLevel0
                             metalBlack.Tube(Pt(x, hz, capY), Pt(x + Range(rng, -0.03f, 0.03f), hz, shelf - 0.26f), 0.004f, 4, false);
                         }
                     }
-                    float ductR = 0.17f, ductZ = 1.5f, dy = capY + ductR + RedTubeChance;
+                    float ductR = 0.17f, ductZ = 1.5f, dy = capY + ductR + 0.06f;
                     duct.Tube(Pt(ua + 0.05f, ductZ, dy), Pt(ub - 0.05f, ductZ, dy), ductR, ChasmStoreys, true);
                     float ownY = ledge - 0.9f, pt = shelf - 0.34f;
                     pipe.Tube(Pt(ua + 0.02f, ownY, pt), Pt(ub - 0.02f, ownY, pt), 0.035f, 8, false);
@@ -246,7 +246,7 @@ namespace BackroomsLevel0
                                 Quaternion tilt = Quaternion.Euler(0f, tbYaw + Range(rng, -40f, 40f), 0f) * Quaternion.Euler(Range(rng, 2f, 6f), 0f, Range(rng, -3f, 3f));
                                 MeshBuilder fp = new();
                                 fp.SolidBox(Vector3.zero, new Vector3(0.5f, 0.12f, dl), 0f, 1f, true, true);
-                                bat.Append(fp, Matrix4x4.TRS(Pt(x - 0.3f, ledge, capY) + tilt * new Vector3(0f, RedTubeChance, ds - dl / 2f), tilt, Vector3.one));
+                                bat.Append(fp, Matrix4x4.TRS(Pt(x - 0.3f, ledge, capY) + tilt * new Vector3(0f, 0.06f, ds - dl / 2f), tilt, Vector3.one));
                             }
                             if (R(rng) < 0.07f)
                             {

@@ -293,7 +293,7 @@ internal static partial class TileFactory
         MaterialLibrary.Register(VisionGlassKey, null, 0.9f, Inset, false,
             new Color(HbFrontEndZ, HomeDoorChance, L0PillarChance));
         MaterialLibrary.Register(ExitSignKey, null, 0.5f, 0f, true, new Color(1f, 0.12f, 0.08f),
-            0.35f, new Color(1f, 0.1f, RedTubeChance));
+            0.35f, new Color(1f, 0.1f, 0.06f));
     }
 
     /// <summary>The fire exit door, built from solid boxes and tubes under the slot: frame with an
@@ -400,7 +400,7 @@ internal static partial class TileFactory
         // Face height comes from L0PillarChance (0.25 m) and the mount cube from RedTubeChance
         // (0.06 m), so those tuning values also size the sign.
         B(SignBodyKey, new Vector3(0f, sy, 0.11f), new Vector3(0.69f, L0PillarChance, 0.02f)); // face
-        B(SignBodyKey, new Vector3(0f, sy + 0.17f, 0.03f), new Vector3(0.1f, RedTubeChance, RedTubeChance)); // mount
+        B(SignBodyKey, new Vector3(0f, sy + 0.17f, 0.03f), new Vector3(0.1f, 0.06f, 0.06f)); // mount
 
         // EXIT: four flat letters on the face, pitch 0.14.
         Rect(Lx(0) - 0.045f + 0.011f, 0f, 0.022f, 0.14f);
