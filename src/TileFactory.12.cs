@@ -50,7 +50,7 @@ namespace BackroomsLevel0
                 new Vector3(spec.W, drop, zs - zSouth)).gameObject, L.FloorTag);
             // Lower floor from the top of the flight to the north edge.
             floorM.FlatRect(-hw, zs, hw, hd, -drop, true, 2f);
-            SafeTag(ctx.Collider(new Vector3(0, -drop - L0PillarChance, (zs + hd) / 2f),
+            SafeTag(ctx.Collider(new Vector3(0, -drop - 0.25f, (zs + hd) / 2f),
                 new Vector3(spec.W, 0.5f, hd - zs)).gameObject, L.FloorTag);
 
             // ---- Window in the wall east of the stair lane ----

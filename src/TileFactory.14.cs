@@ -43,7 +43,7 @@ namespace BackroomsLevel0
             // UV repeat.
             ctx.WallV = drop + H;
             f.FlatRect(-hw, -hd, hw, hd, -drop, true, b.FloorUvScale);
-            SafeTag(ctx.Collider(new Vector3(0f, -drop - L0PillarChance, 0f), new Vector3(spec.W, 0.5f, spec.D)).gameObject, b.FloorTag);
+            SafeTag(ctx.Collider(new Vector3(0f, -drop - 0.25f, 0f), new Vector3(spec.W, 0.5f, spec.D)).gameObject, b.FloorTag);
             ceil.FlatRect(-hw, -hd, hw, hd, H, false, ceilC);
             ctx.Collider(new Vector3(0f, H - 0.06f, 0f), new Vector3(spec.W, 0.12f, spec.D));
 
@@ -163,16 +163,16 @@ namespace BackroomsLevel0
                         // under the wall is visible.
                         if (y0 > 0.01f || y1 > 0.01f)
                             f.Quad(At(a0, 0f), At(a0, 0.32999998f), At(a1, 0.32999998f), At(a1, 0f), Vector3.up,
-                                new Vector2(u0 * 2f, 0f), new Vector2(u0 * 2f, L0PillarChance), new Vector2(u1 * 2f, L0PillarChance), new Vector2(u1 * 2f, 0f));
+                                new Vector2(u0 * 2f, 0f), new Vector2(u0 * 2f, 0.25f), new Vector2(u1 * 2f, 0.25f), new Vector2(u1 * 2f, 0f));
                         if (y0 > 0.01f || y1 > 0.01f)
                             ceil.Quad(At(a0, 0.08f) + Vector3.up * y0, At(a0, 0.32999998f) + Vector3.up * y0, At(a1, 0.32999998f) + Vector3.up * y1, At(a1, 0.08f) + Vector3.up * y1, Vector3.down,
-                                new Vector2(u0 * 2f, 0f), new Vector2(u0 * 2f, L0PillarChance), new Vector2(u1 * 2f, L0PillarChance), new Vector2(u1 * 2f, 0f));
+                                new Vector2(u0 * 2f, 0f), new Vector2(u0 * 2f, 0.25f), new Vector2(u1 * 2f, 0.25f), new Vector2(u1 * 2f, 0f));
                         float low = Mathf.Min(y0, y1);
                         Vector3 mid = (At(a0, 0.205f) + At(a1, 0.205f)) / 2f;
                         // The collider runs from the lower of the two base heights up to H. It is
                         // lengthened by 0.02 so neighbouring segments overlap.
                         ctx.Collider(mid + Vector3.up * ((low + H) / 2f),
-                            new Vector3(Vector3.Distance(At(a0, 0.205f), At(a1, 0.205f)) + 0.02f, H - low, L0PillarChance), rotY);
+                            new Vector3(Vector3.Distance(At(a0, 0.205f), At(a1, 0.205f)) + 0.02f, H - low, 0.25f), rotY);
                     }
                     acc += len;
                 }

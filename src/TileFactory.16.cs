@@ -329,10 +329,10 @@ namespace BackroomsLevel0
             float center = openings[oi];
             float lo = center - 1.7f, hi = center + 1.7f;
             // The first and last openings reach to 0.6 short of the wall end. Between two openings
-            // each one takes half the free gap less L0PillarChance: openings at 0 and 6 leave a
-            // 2.6 gap, so each gets 1.3 minus L0PillarChance.
-            float before = oi == 0 ? lo + half - 0.6f : (lo - (openings[oi - 1] + 1.7f)) / 2f - L0PillarChance;
-            float after = oi == openings.Count - 1 ? half - hi - 0.6f : (openings[oi + 1] - 1.7f - hi) / 2f - L0PillarChance;
+            // each one takes half the free gap less 0.25: openings at 0 and 6 leave a
+            // 2.6 gap, so each gets 1.3 minus 0.25.
+            float before = oi == 0 ? lo + half - 0.6f : (lo - (openings[oi - 1] + 1.7f)) / 2f - 0.25f;
+            float after = oi == openings.Count - 1 ? half - hi - 0.6f : (openings[oi + 1] - 1.7f - hi) / 2f - 0.25f;
             float reach = Mathf.Min(MaxZoneReach, Mathf.Min(before, after));
             // The wall face moved Inset into the room; proximity tests measure from here.
             Vector3 surf = face + inward * Inset;

@@ -430,7 +430,7 @@ namespace BackroomsLevel0
             SafeTag(ctx.Collider(new Vector3(0, (y0 + y1 - 0.5f) / 2f, (-halfD + zL) / 2f),
                 new Vector3(ctx.Spec.W, y0 - y1 + 0.5f, zL + halfD), 0f).gameObject, ftag);
             floorMb.FlatRect(-xMax, zL, xMax, zMax, y1, true, 2f);
-            SafeTag(ctx.Collider(new Vector3(0, y1 - L0PillarChance, (zL + halfD) / 2f),
+            SafeTag(ctx.Collider(new Vector3(0, y1 - 0.25f, (zL + halfD) / 2f),
                 new Vector3(ctx.Spec.W, 0.5f, halfD - zL), 0f).gameObject, ftag);
 
             wallMb.WallRect(new Vector3(0, 0, zL), Vector3.forward, -xMax, xMax, y1, y0, 0, 2f, 2f);
@@ -461,11 +461,11 @@ namespace BackroomsLevel0
         private static void PrLedgeSteps(TileBuildContext ctx, float y0, float zL, float cx, float w)
         {
             float y1 = y0 - 1f;
-            float step = L0PillarChance;
+            float step = 0.25f;
             MeshBuilder floorMb = ctx.Mesh(ctx.FloorKey);
             for (int i = 0; i < 3; i++)
             {
-                // Step i's top is (i+1)·L0PillarChance below y0 and it reaches FloodSlab·(3−i)
+                // Step i's top is (i+1)·0.25 below y0 and it reaches FloodSlab·(3−i)
                 // from zL, rising from the pit floor. For i=0 that is a top at y0−step and a depth
                 // of 3·FloodSlab.
                 float yTop = y0 - step * (i + 1);

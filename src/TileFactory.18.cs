@@ -174,7 +174,7 @@ namespace BackroomsLevel0
                                       (new Vector3(-4f, 3f, halfD - Inset), Vector3.back),
                                       (new Vector3(4f, 3f, -halfD + Inset), Vector3.forward) })
                 FeatureFactory.PoolSconce(ctx, c.Item1, c.Item2, "up" + (ac++));
-            ctx.Child("LightAnchor_S_amb2_fill", new Vector3(0f, h - L0PillarChance, -5f));
+            ctx.Child("LightAnchor_S_amb2_fill", new Vector3(0f, h - 0.25f, -5f));
             // pool-level sconces
             foreach (var c in new[] { (new Vector3(halfW - Inset, lower + 2.9f, LbTurnZ), Vector3.left),
                                       (new Vector3(halfW - Inset, lower + 2.9f, ShaftBand), Vector3.left),

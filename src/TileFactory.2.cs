@@ -46,8 +46,8 @@ namespace BackroomsLevel0
                 bool alongX = spec.W >= spec.D;
                 float half = (alongX ? spec.W : spec.D) / 2f;
                 // The line's offset from the centre is a fraction, drawn from −0.25 to
-                // L0PillarChance, of the full length along the long axis.
-                float divide = ctx.Range(-0.25f, L0PillarChance) * half * 2f;
+                // 0.25, of the full length along the long axis.
+                float divide = ctx.Range(-0.25f, 0.25f) * half * 2f;
                 float lean = ctx.Chance(0.5f) ? 1f : -1f;   // side to dim
                 string suffix = ctx.Chance(0.5f) ? "_dz" : "_cz";   // dimmer or cooler
                 int hit = 0;
@@ -100,7 +100,7 @@ namespace BackroomsLevel0
                 float width = ctx.Range(DbLedgeD, ShaftBand);   // angle, degrees
                 // Example: a 10 m side at 3 degrees gives 10 × tan 3° ≈ 0.52 m. The result is
                 // capped at 0.7 m.
-                float far = Mathf.Clamp(baseLen * Mathf.Tan(width * Mathf.Deg2Rad), L0PillarChance, 0.7f);
+                float far = Mathf.Clamp(baseLen * Mathf.Tan(width * Mathf.Deg2Rad), 0.25f, 0.7f);
                 bool farLow = ctx.Chance(0.5f);
                 bool posture = true;
                 foreach (var lst in new List<Slot>[] { spec.Doors, spec.FireExits, spec.Vents, spec.LowerDoors })
@@ -350,7 +350,7 @@ namespace BackroomsLevel0
                     ctx.Mesh(ctx.Biome.TrimKey).SolidBox((pa + pb) / 2f + n * side * (0.08f + lipD / 2f) + 0.5f * lipH * Vector3.up,
                         new Vector3(length, lipH, lipD), -angle, 1f, true, false);
                 // Marks the area as blocked so later placement in the grid avoids the half wall.
-                ctx.Grid.Mark(Grow(rect, L0PillarChance), Cell.Blocked);
+                ctx.Grid.Mark(Grow(rect, 0.25f), Cell.Blocked);
                 Plugin.Log.LogWarning(string.Format("[HomeOdd] {0}: HalfWall ({1:0.0} m, {2:0} deg).",
                     ctx.Root.name, length, angle));
                 return true;
@@ -431,7 +431,7 @@ namespace BackroomsLevel0
                 int extra = baseLen > 9f && ctx.Chance(0.5f) ? 2 : 1;
                 for (int n = 0; n < extra; n++)
                 {
-                    float e = extra == 1 ? ctx.Range(L0PillarChance, PcDrop)
+                    float e = extra == 1 ? ctx.Range(0.25f, PcDrop)
                               : (n == 0 ? ctx.Range(PlanTh, FloodSlab) : ctx.Range(0.6f, 0.85f));
                     // Each fixture sits at fraction e along the strip, halfway between the wall
                     // and the inner edge. With two fixtures, the first is drawn near one end and

@@ -94,7 +94,7 @@ namespace BackroomsLevel0
             // Landing 2 (lower, y=-drop).
             fm.FlatRect(-halfW, lowerBackZ, halfW, halfD, -drop, true, 2f);
             // Solid slab beneath the lower floor so nothing reads as sinking into emptiness.
-            SafeTag(ctx.Collider(new Vector3(0f, -drop - L0PillarChance, (lowerBackZ + halfD) / 2f), new Vector3(t.W, 0.5f, halfD - lowerBackZ)).gameObject, ctx.Biome.FloorTag);
+            SafeTag(ctx.Collider(new Vector3(0f, -drop - 0.25f, (lowerBackZ + halfD) / 2f), new Vector3(t.W, 0.5f, halfD - lowerBackZ)).gameObject, ctx.Biome.FloorTag);
             // Descent: one slope under the walk surface, or bands of treads.
             if (ramp)
             {
@@ -111,7 +111,7 @@ namespace BackroomsLevel0
                         new Vector2(hw / 2f, pitch / 2f), new Vector2(-hw / 2f, pitch / 2f));
                 // Sloped collider under the ramp surface.
                 BoxCollider rc = ctx.Collider(
-                    new Vector3(0f, -drop / 2f, (lowerBackZ + runEndZ) / 2f) - fn * L0PillarChance,
+                    new Vector3(0f, -drop / 2f, (lowerBackZ + runEndZ) / 2f) - fn * 0.25f,
                     new Vector3(t.W, 0.5f, pitch + Inset), 0f);
                 // A positive rotation about x tips +z downward, matching the descent. For a ramp
                 // the angle is always 30 degrees.

@@ -111,7 +111,7 @@ internal static partial class TileFactory
                         r * Quaternion.Euler(Rng(-18f, 18f), 0f, Rng(-18f, 18f)), Vector3.one) *
                     Matrix4x4.Translate(-p.Pivot);
                 foreach (var kv in p.Parts)
-                    BM(kv.Key).AppendClipped(kv.Value, m, fy - 0.08f, fy - L0PillarChance);
+                    BM(kv.Key).AppendClipped(kv.Value, m, fy - 0.08f, fy - 0.25f);
                 return;
             }
 

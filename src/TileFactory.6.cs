@@ -151,8 +151,8 @@ namespace BackroomsLevel0
                 ctx.Mesh(pcPool ? "vanilla_pool_tile" : spa ? "pr_mosaic" : ctx.FloorKey).FlatRect(
                     rect.xMin, rect.yMin, rect.xMax, rect.yMax, -depth, true,
                     pcPool ? 7f : spa ? 2f : FloorUv(ctx));
-                // This box is 0.5 thick, centred L0PillarChance below the hole's bottom.
-                var hbot = ctx.Collider(new Vector3(cx, -depth - L0PillarChance, cz),
+                // This box is 0.5 thick, centred 0.25 below the hole's bottom.
+                var hbot = ctx.Collider(new Vector3(cx, -depth - 0.25f, cz),
                     new Vector3(rect.width, 0.5f, rect.height), 0f);
                 // The hole's bottom collider carries the biome's floor tag.
                 SafeTag(hbot.gameObject, ctx.Biome.FloorTag);
@@ -295,10 +295,10 @@ namespace BackroomsLevel0
                 float cross = a * 1.2f * (0.45f + 0.55f * (float)rng.NextDouble());
                 if (Mathf.Abs(cross - prev) > 2.4f)      // limit the shift between bands
                     cross = prev + Mathf.Sign(cross - prev) * 2.4f;
-                // The other axis takes a random-walk step of up to L0PillarChance, held within
+                // The other axis takes a random-walk step of up to 0.25, held within
                 // ±0.35.
                 float along = Mathf.Clamp(prev2 + ((float)rng.NextDouble() * 2f - 1f)
-                    * L0PillarChance, -0.35f, 0.35f);
+                    * 0.25f, -0.35f, 0.35f);
                 o[k] = xWander ? new Vector2(cross, along) : new Vector2(along, cross);
                 prev = cross; prev2 = along;
                 // The sign alternates, so successive bands swing to opposite sides by between 0.54
@@ -405,7 +405,7 @@ namespace BackroomsLevel0
                 new Vector3(FloodSlab, d, dz + 2f * m));
             Set("Col_ShaftW", new Vector3(-w / 2f - m - HbFrontEndZ, -d / 2f, 0f),
                 new Vector3(FloodSlab, d, dz + 2f * m));
-            Set("Col_ShaftBottom", new Vector3(0f, -d - L0PillarChance, 0f),
+            Set("Col_ShaftBottom", new Vector3(0f, -d - 0.25f, 0f),
                 new Vector3(w + 2f * m, 0.5f, dz + 2f * m));
         }
     }

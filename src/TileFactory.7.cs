@@ -40,7 +40,7 @@ static partial class TileFactory {
         MeshBuilder rail = ctx.Mesh("home_rail_wood");     // the ramp's handrails and posts
         ctx.WallV = drop + height;
         floor.FlatRect(-halfW, -halfD, halfW, halfD, -drop, true, 2f);
-        SafeTag(ctx.Collider(new(0f, -drop - L0PillarChance, 0f), new(spec.W, 0.5f, spec.D), 0f).gameObject, biome.FloorTag); // the chasm floor, so footsteps sound as walked
+        SafeTag(ctx.Collider(new(0f, -drop - 0.25f, 0f), new(spec.W, 0.5f, spec.D), 0f).gameObject, biome.FloorTag); // the chasm floor, so footsteps sound as walked
         ceiling.FlatRect(-halfW, -halfD, halfW, halfD, height, false, 1.2f);
         ctx.Collider(new(0f, height - 0.06f, 0f), new(spec.W, 0.12f, spec.D), 0f);
         // The same slab outline goes into the floor facing up at 0 and into the ceiling facing

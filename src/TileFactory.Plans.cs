@@ -92,7 +92,7 @@ namespace BackroomsLevel0
                 // 0. With one parcel there is no second anchor.
                 int lt = lightMode > 0 ? rng.Next(parcels.Count) : -1, lt2 = lightMode > 1 && parcels.Count > 1 ? (lt + Mathf.Max(1, parcels.Count / 2)) % parcels.Count : -1;
                 int kHours = lev <= 5 ? 100 : lev == 6 ? 90 : lev == 7 ? 75 : lev == 8 ? 55 : lev == 9 ? 35 : lev == 10 ? 20 : 15;
-                float lightInset = lev <= 6 ? 0.95f : lev == 7 ? PcDrop : lev == 8 ? 0.6f : lev == 9 ? FloodSlab : lev == 10 ? L0PillarChance : 0f;
+                float lightInset = lev <= 6 ? 0.95f : lev == 7 ? PcDrop : lev == 8 ? 0.6f : lev == 9 ? FloodSlab : lev == 10 ? 0.25f : 0f;
                 for (int j = 0; j < parcels.Count; j++)
                 {
                     (float ua, float ub, ChasmStyle st) = parcels[j];

@@ -291,7 +291,7 @@ internal static partial class TileFactory
         // L0PillarChance, and the sign's second colour takes its blue from RedTubeChance, so
         // changing those tuning values also recolours the fire exit.
         MaterialLibrary.Register(VisionGlassKey, null, 0.9f, Inset, false,
-            new Color(HbFrontEndZ, HomeDoorChance, L0PillarChance));
+            new Color(HbFrontEndZ, HomeDoorChance, 0.25f));
         MaterialLibrary.Register(ExitSignKey, null, 0.5f, 0f, true, new Color(1f, 0.12f, 0.08f),
             0.35f, new Color(1f, 0.1f, 0.06f));
     }
@@ -399,7 +399,7 @@ internal static partial class TileFactory
         B(SignBodyKey, new Vector3(0f, sy, 0.05f), new Vector3(0.72f, 0.28f, 0.1f));
         // Face height comes from L0PillarChance (0.25 m) and the mount cube from RedTubeChance
         // (0.06 m), so those tuning values also size the sign.
-        B(SignBodyKey, new Vector3(0f, sy, 0.11f), new Vector3(0.69f, L0PillarChance, 0.02f)); // face
+        B(SignBodyKey, new Vector3(0f, sy, 0.11f), new Vector3(0.69f, 0.25f, 0.02f)); // face
         B(SignBodyKey, new Vector3(0f, sy + 0.17f, 0.03f), new Vector3(0.1f, 0.06f, 0.06f)); // mount
 
         // EXIT: four flat letters on the face, pitch 0.14.
