@@ -336,7 +336,7 @@ namespace BackroomsLevel0
                 if (!PartitionClear(ctx, Grow(rect, 1.1f))
                     || !OffWalkways(spec, new Vector2(cx, cz), length / 2f + 0.9f)) continue;
                 var w = ctx.Mesh(ctx.WallKey);
-                Geo.Slab(ctx, w, pa, pb, WoodDoorChance, 0f, th, th, true, ctx.WallV, 0f);
+                Geo.Slab(ctx, w, pa, pb, 0.16f, 0f, th, th, true, ctx.WallV, 0f);
                 // The slab call is followed at once by dropping the last WallSegs entry, so
                 // nothing that adds to WallSegs may run between these two lines.
                 ctx.WallSegs.RemoveAt(ctx.WallSegs.Count - 1);

@@ -29,7 +29,7 @@ internal static partial class TileFactory
             foreach (var ex in new[] { c - 0.55f - SoftEdgeR, c + 0.55f + SoftEdgeR })
                 trim.SolidBox(Pt(ex, 0.115f, fy + MaxZoneReach + SoftEdgeR), new Vector3(0.08f, 2.68f, 0.03f), yaw);
             trim.SolidBox(Pt(c, 0.115f, fy + StairWidth + SoftEdgeR), new Vector3(1.26f, 0.08f, 0.03f), yaw);
-            BM(door).Cylinder(Pt(c + 0.55f - Inset, WoodDoorChance, fy + 1f), 0.035f, 0.05f, 8, true);
+            BM(door).Cylinder(Pt(c + 0.55f - Inset, 0.16f, fy + 1f), 0.035f, 0.05f, 8, true);
         }
         else if (k < 0.22)
         {

@@ -81,12 +81,12 @@ static partial class TileFactory {
                 Vector3 perp = Vector3.Cross(Vector3.up, l / len);
                 // The offset side is flipped toward cpPath, so the slab and rails sit on the same
                 // side whichever way a segment runs.
-                if (Vector3.Dot(perp, cpPath - (ma + mb) / 2f) < 0f) perp = -perp; float l1 = Miter(i - 1, WoodDoorChance), l2 = Miter(i, WoodDoorChance);
-                Geo.Slab(ctx, wall, ma + perp * 0.08f - l / len * l1, mb + perp * 0.08f + l / len * l2, WoodDoorChance, -0.55f, 0.085f, 0.085f, false, ctx.WallV, -drop);
+                if (Vector3.Dot(perp, cpPath - (ma + mb) / 2f) < 0f) perp = -perp; float l1 = Miter(i - 1, 0.16f), l2 = Miter(i, 0.16f);
+                Geo.Slab(ctx, wall, ma + perp * 0.08f - l / len * l1, mb + perp * 0.08f + l / len * l2, 0.16f, -0.55f, 0.085f, 0.085f, false, ctx.WallV, -drop);
                 // The newest WallSegs entry is dropped straight after the Slab call, so keep these
                 // two lines together.
                 ctx.WallSegs.RemoveAt(ctx.WallSegs.Count - 1);
-                Vector3 a = ma - l / len * l1, b = mb + l / len * l2, o = perp * WoodDoorChance;
+                Vector3 a = ma - l / len * l1, b = mb + l / len * l2, o = perp * 0.16f;
                 wall.Quad(Underside(a + o), Underside(b + o), Underside(b), Underside(a), Vector3.down, Vector2.zero, new(len / 2f, 0f), new(len / 2f, 0.08f), new(0f, 0.08f));
                 float fyaw = -Mathf.Atan2(l.z, l.x) * Mathf.Rad2Deg;
                 // Pipe baluster with a flange near its foot and a plate and cap on top:

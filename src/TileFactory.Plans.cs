@@ -230,7 +230,7 @@ namespace BackroomsLevel0
                             MeshBuilder bat = BM(pinkBatt ? ChasmInsulationPink : ChasmInsulation);
 
                             float by0 = Range(rng, PlanTh, 1.2f), height = shelf;
-                            float ty = R(rng) < 0.7f ? ledge - WoodDoorChance : Range(rng, by0 + 1f, ledge - HbFrontEndZ);
+                            float ty = R(rng) < 0.7f ? ledge - 0.16f : Range(rng, by0 + 1f, ledge - HbFrontEndZ);
                             foreach ((float bx0, float bx1) in new[] { (x - 0.27f, x - SoftEdgeR), (x - 0.52f, x - Inset * 3f) })
                             {
                                 float dn = Range(rng, 0f, 0.035f);
@@ -326,11 +326,11 @@ namespace BackroomsLevel0
                         if (R(rng) < 0.35f)
                         {
                             Piece(railSteel, inner - Inset, inner + Inset, ledge - 0.22f, ledge - 0.02f, fy, sillTop, 0f, 0f, true, true);
-                            Piece(railSteel, inner - WoodDoorChance, inner + WoodDoorChance, ledge - 0.28f, ledge - 0.005f, sillTop - 0.02f, sillTop, 0f, 0f, false, true);
+                            Piece(railSteel, inner - 0.16f, inner + 0.16f, ledge - 0.28f, ledge - 0.005f, sillTop - 0.02f, sillTop, 0f, 0f, false, true);
                         }
                         else
                         {
-                            Piece(woodRail, inner - 0.08f, inner + 0.08f, ledge - WoodDoorChance, ledge - 0.005f, fy, shelf - 0.3f, 0f, 0f, true, true);
+                            Piece(woodRail, inner - 0.08f, inner + 0.08f, ledge - 0.16f, ledge - 0.005f, fy, shelf - 0.3f, 0f, 0f, true, true);
                         }
                     }
 
