@@ -207,7 +207,7 @@ static partial class TileFactory {
         BaseboardAround(new(HbBoxE, 0f, stairN), new(HbBoxE, 0f, 3.15f), Inset, landRoom);
         BaseboardAround(new(HbBoxE, 0f, 4.65f), new(HbBoxE, 0f, 4.8f), Inset, landRoom);
         floor.FlatRect(-2.6f, 3.15f, HbBoxE, 4.65f, 0f, true, 2f);
-        SafeTag(ctx.Collider(new(HbBoxE, -0.1f, 3.9f), new(HomeDoorChance, HbFrontEndZ, 1.5f), 0f).gameObject, biome.FloorTag);
+        SafeTag(ctx.Collider(new(HbBoxE, -0.1f, 3.9f), new(0.24f, HbFrontEndZ, 1.5f), 0f).gameObject, biome.FloorTag);
 
         // ---- door frames ----
         float frameW = -6.3f, frameE = stairE, frameZ = HbBoxS - 0.11f, frameTop = -drop + 3.6f;
@@ -220,7 +220,7 @@ static partial class TileFactory {
         // The head is centred on 3.9, the opening's middle, and is 1.5 + 2·0.09 long so it covers
         // both jambs.
         trim.SolidBox(new(jambX, 3.645f, 3.9f), new(0.02f, 0.09f, 1.59f + 0.09f), 0f, 1f, true, false);
-        trim.SolidBox(new(GateH, -drop + HbFrontEndZ, -halfD + Inset + ShaftLip), new(1.7f, HomeDoorChance, 0.12f), 0f, 1f, true, false);
+        trim.SolidBox(new(GateH, -drop + HbFrontEndZ, -halfD + Inset + ShaftLip), new(1.7f, 0.24f, 0.12f), 0f, 1f, true, false);
         ctx.Mesh("furn_metal_black").SolidBox(new(GateH, -drop + 0.27f, -halfD + Inset + 0.132f), new(1.5f, 0.05f, 0.005f), 0f, 1f, true, false);
 
         // ---- fixtures and furniture ----

@@ -291,7 +291,7 @@ internal static partial class TileFactory
         // L0PillarChance, and the sign's second colour takes its blue from RedTubeChance, so
         // changing those tuning values also recolours the fire exit.
         MaterialLibrary.Register(VisionGlassKey, null, 0.9f, Inset, false,
-            new Color(HbFrontEndZ, HomeDoorChance, 0.25f));
+            new Color(HbFrontEndZ, 0.24f, 0.25f));
         MaterialLibrary.Register(ExitSignKey, null, 0.5f, 0f, true, new Color(1f, 0.12f, 0.08f),
             0.35f, new Color(1f, 0.1f, 0.06f));
     }
@@ -337,7 +337,7 @@ internal static partial class TileFactory
         B(metal, new Vector3(0f, 3.288f, 0.012f),
             new Vector3(1.7f, 0.024f, 0.024f));
         // threshold and the door leaf
-        B(metal, new Vector3(0f, 0.008f, 0.12f), new Vector3(1.8f, 0.016f, HomeDoorChance));
+        B(metal, new Vector3(0f, 0.008f, 0.12f), new Vector3(1.8f, 0.016f, 0.24f));
         // The leaf is 1.69 m wide and 3.288 m tall, centred at 1.65, so it spans about 6 mm to
         // 3.294 m, up to the head bead.
         B(FireDoorKey, new Vector3(0f, 1.65f, 0.025f), new Vector3(F, 3.288f, 0.05f));
