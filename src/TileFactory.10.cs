@@ -396,9 +396,9 @@ namespace BackroomsLevel0
                     {
                         var c = new Vector3(lw - 0.0275f, 0.006f + sh * 0.42f, s * 0.032f / 2f);
                         var dir = new Vector3(0, 0, s);
-                        hw.Tube(c - dir * 0.002f, c + dir * 0.010f, 0.030f, ChasmStoreys);
+                        hw.Tube(c - dir * 0.002f, c + dir * 0.010f, 0.030f, 12);
                         hw.Tube(c + dir * 0.010f, c + dir * 0.035f, 0.010f, 8, false);
-                        hw.Tube(c + dir * 0.035f, c + dir * 0.06f, 0.027f, ChasmStoreys);
+                        hw.Tube(c + dir * 0.035f, c + dir * 0.06f, 0.027f, 12);
                     }
                     AddConnectorMesh(root, hardwareKey, hw);
                 }

@@ -87,7 +87,7 @@ namespace BackroomsLevel0
             whiteM.SolidBox(new Vector3(bL - 0.03f, (bb + bt + 0.06f) / 2f, zs - 0.0075f), new Vector3(0.06f, bt - bb + 0.06f, 0.015f), 0, 1f, true, false);
             whiteM.SolidBox(new Vector3(winMid, bt + 0.03f, zs - 0.0075f), new Vector3(bw + 0.12f, 0.06f, 0.015f), 0, 1f, true, false);
             // Used as the segment count of two cylinders in the newel cap.
-            const int Storeys = ChasmStoreys;
+            const int Storeys = 12;
             // Small can light in the window head.
             ctx.Mesh("home_can_dead").Disc(winMid, zs + HbFrontEndZ, bt - 0.006f, 0.065f, 16, true);
             whiteM.Ring(winMid, zs + HbFrontEndZ, bt - 0.004f, 0.065f, 0.095f, 16, true);

@@ -85,7 +85,7 @@ namespace BackroomsLevel0
                     if (prof[i].x >= zs - 0.001f && prof[i].x <= ze + 0.001f)
                         path.Add(new Vector3(px, 1f + prof[i].y, prof[i].x));
                 path.Add(new Vector3(px, 1f - drop, ze + 0.4f));
-                T.SweepTube(path, 0.035f, ChasmStoreys, true, true);
+                T.SweepTube(path, 0.035f, 12, true, true);
                 // End returns from each rail end back to the wall.
                 foreach (var esd in new[] { path[0], path[path.Count - 1] }) T.Tube(esd, new Vector3(side * xi, esd.y, esd.z), 0.03f, 10, true);
                 for (int i = 1; i < path.Count; i++)
@@ -100,7 +100,7 @@ namespace BackroomsLevel0
                         E.Tube(new Vector3(side * xi, p.y - 0.03f, p.z), new Vector3(p.x, p.y - 0.03f, p.z), 0.009f, 6, true);
                         E.Tube(new Vector3(p.x, p.y - 0.03f, p.z), new Vector3(p.x, p.y + 0.015f, p.z), 0.009f, 6, true);
                         E.Tube(new Vector3(side * (xi - 0.004f), p.y - 0.03f, p.z), new Vector3(side * (xi - 0.012f), p.y - 0.03f, p.z),
-                            0.03f, ChasmStoreys, true);
+                            0.03f, 12, true);
                     }
                 }
             }

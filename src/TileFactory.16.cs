@@ -22,13 +22,13 @@ namespace BackroomsLevel0
             float x0 = -half, x1 = half;
             Rect band = SideBand(ctx, side, depth, x0, x1);
             // A full-length band that hits interior geometry is retried only on planned tiles. The
-            // retries use shorter segments, up to ChasmStoreys times, and also require 0.3 of
+            // retries use shorter segments, up to 12 times, and also require 0.3 of
             // clearance around the band.
             if (!InteriorClear(ctx, band))
             {
                 if (!ctx.Spec.Tags.Contains("planned")) return false;
                 bool found = false;
-                for (int tries = 0; tries < ChasmStoreys && !found; tries++)
+                for (int tries = 0; tries < 12 && !found; tries++)
                 {
                     // Segment length never exceeds the wall length.
                     float len = Mathf.Min(ctx.Range(GateH, 8f), 2f * half);

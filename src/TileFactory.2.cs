@@ -147,7 +147,7 @@ namespace BackroomsLevel0
         {
             var spec = ctx.Spec;
             float hw = spec.W / 2f, hd = spec.D / 2f;
-            for (int t = 0; t < ChasmStoreys; t++)
+            for (int t = 0; t < 12; t++)
             {
                 var side = (Side)ctx.RangeInt(0, 4);
                 float baseLen = side == Side.North || side == Side.South ? spec.W : spec.D;

@@ -269,7 +269,7 @@ namespace BackroomsLevel0
             bool chasm = spec.Tags.Contains(ChasmTag);
             // Outside the chasm there is about one light per 24 m²: a 12 × 12 tile gives 6 before
             // the clamp.
-            int max = chasm ? 28 : Mathf.Clamp(Mathf.CeilToInt(spec.W * spec.D / 24f), ChasmStoreys, 20);
+            int max = chasm ? 28 : Mathf.Clamp(Mathf.CeilToInt(spec.W * spec.D / 24f), 12, 20);
             // cover is the least distance between lights. E.g. grid 3, per 2, a 12 × 12 tile and
             // max 6 give max(4.5, 4.65) = 4.65.
             float cover = chasm ? ShaftBand : Mathf.Max(grid * per * 0.75f, Mathf.Sqrt(spec.W * spec.D / max) * 0.95f);

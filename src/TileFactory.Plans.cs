@@ -213,7 +213,7 @@ namespace BackroomsLevel0
                         }
                     }
                     float ductR = 0.17f, ductZ = 1.5f, dy = capY + ductR + 0.06f;
-                    duct.Tube(Pt(ua + 0.05f, ductZ, dy), Pt(ub - 0.05f, ductZ, dy), ductR, ChasmStoreys, true);
+                    duct.Tube(Pt(ua + 0.05f, ductZ, dy), Pt(ub - 0.05f, ductZ, dy), ductR, 12, true);
                     float ownY = ledge - 0.9f, pt = shelf - 0.34f;
                     pipe.Tube(Pt(ua + 0.02f, ownY, pt), Pt(ub - 0.02f, ownY, pt), 0.035f, 8, false);
                     for (float x = ua + 1.5f; x < ub - 0.8f; x += 3f)
