@@ -287,9 +287,8 @@ internal static partial class TileFactory
         MaterialLibrary.Register(FireDoorKey, null, 0.35f, 0.05f, false, new Color(0.34f, 0.37f, 0.35f));
         MaterialLibrary.Register(HardwareKey, null, 0.55f, 0.3f, false, new Color(0.58f, 0.59f, 0.6f));
         MaterialLibrary.Register(ExitSignBodyKey, null, 0.45f, 0f, false, new Color(0.86f, 0.85f, 0.8f));
-        // The glass tint reads (0.2, 0.24, 0.25) from HbFrontEndZ, HomeDoorChance and
-        // L0PillarChance, and the sign's second colour takes its blue from RedTubeChance, so
-        // changing those tuning values also recolours the fire exit.
+        // The glass tint reads its red (0.2) from HbFrontEndZ, so changing that tuning value
+        // also recolours the fire exit.
         MaterialLibrary.Register(VisionGlassKey, null, 0.9f, Inset, false,
             new Color(HbFrontEndZ, 0.24f, 0.25f));
         MaterialLibrary.Register(ExitSignKey, null, 0.5f, 0f, true, new Color(1f, 0.12f, 0.08f),
@@ -397,8 +396,6 @@ internal static partial class TileFactory
 
         // Sign box centered 3.72 m up: body, face and a mount on top.
         B(SignBodyKey, new Vector3(0f, sy, 0.05f), new Vector3(0.72f, 0.28f, 0.1f));
-        // Face height comes from L0PillarChance (0.25 m) and the mount cube from RedTubeChance
-        // (0.06 m), so those tuning values also size the sign.
         B(SignBodyKey, new Vector3(0f, sy, 0.11f), new Vector3(0.69f, 0.25f, 0.02f)); // face
         B(SignBodyKey, new Vector3(0f, sy + 0.17f, 0.03f), new Vector3(0.1f, 0.06f, 0.06f)); // mount
 
