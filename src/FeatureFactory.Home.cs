@@ -76,7 +76,7 @@ namespace BackroomsLevel0
             float m1 = (sx - hx) / shakerCount;
             // Board seams on the cabinet fronts.
             for (int i = 1; i < shakerCount; i++)
-                gap.SolidBox(new Vector3(hx + i * m1, (hhh + kick) / 2, wallZ), new Vector3(.012f, hhh - kick - SunPaintingChance, .01f), 0, 1, false, false);
+                gap.SolidBox(new Vector3(hx + i * m1, (hhh + kick) / 2, wallZ), new Vector3(.012f, hhh - kick - 0.04f, .01f), 0, 1, false, false);
             gap.SolidBox(new Vector3((hx + sx) / 2, hhh - .22f, wallZ), new Vector3(sx - hx, .012f, .01f), 0, 1, false, false);
             for (int i = 0; i < shakerCount; i++) // brass pull per cabinet
                 brass.Tube(new Vector3(hx + (i + .5f) * m1 - .08f, hhh - SyncColumn, wallZ - PanelLift), new Vector3(hx + (i + .5f) * m1 + .08f, hhh - SyncColumn, wallZ - PanelLift), .01f, 6);
@@ -101,7 +101,7 @@ namespace BackroomsLevel0
                     plastic.SolidBox(new Vector3((winX0 + winX1) / 2, ftp, h - CurbH), new Vector3(winX1 - winX0 - .1f, PanelLift, .26f), 0, 1, true, true);
                     // Two metal brackets under each clear shelf.
                     foreach (float curtain in new[] { winX0 + WallBand, winX1 - WallBand })
-                        porcelain.SolidBox(new Vector3(curtain, ftp - .03f, h - .12f), new Vector3(.03f, SunPaintingChance, .2f), 0, 1, true, true);
+                        porcelain.SolidBox(new Vector3(curtain, ftp - .03f, h - .12f), new Vector3(.03f, 0.04f, .2f), 0, 1, true, true);
                     Bottles(ctx, winX0 + CurbH, winX1 - CurbH, ftp + .01f, h - CurbH);
                 }
             }
@@ -328,7 +328,7 @@ namespace BackroomsLevel0
             // The leaf is 1.4 m wide and 3.1 m high; the frame adds .09 m at the sides and top,
             // reaching 3.19.
             FaceQuad(ctx.Mesh(ctx.Chance(.5f) ? HomeDoorKey : HomeLouverKey), f, s0, s1, 0, 3.1f, ThermoD, true);
-            FaceOutline(ctx.Mesh(ctx.Biome.TrimKey), f, s0 - .09f, s1 + .09f, 0, 3.1899998f, .09f, RareBaseboardChance);
+            FaceOutline(ctx.Mesh(ctx.Biome.TrimKey), f, s0 - .09f, s1 + .09f, 0, 3.1899998f, .09f, 0.025f);
             float hs = s1 - .12f;
             if (ctx.Chance(.5f))
                 HouseHandle(ctx.Mesh(MetalKey), f, hs, 1.2337999f, ThermoD, true, -1, 1.35f);
@@ -360,7 +360,7 @@ namespace BackroomsLevel0
                         var dt = shift ? ctx.ShiftMesh(variant, ctx.Biome.TrimKey) : ctx.Mesh(ctx.Biome.TrimKey);
                         var lm = shift ? ctx.ShiftMesh(variant, BrassKey) : ctx.Mesh(BrassKey);
                         FaceQuad(dm, f, a1, b1, 0, 3.1f, ThermoD, true);
-                        FaceOutline(dt, f, a1 - .09f, b1 + .09f, 0, 3.1899998f, .09f, RareBaseboardChance);
+                        FaceOutline(dt, f, a1 - .09f, b1 + .09f, 0, 3.1899998f, .09f, 0.025f);
                         // The handle sits .12 m in from the chosen edge; HouseHandle gets -1 past
                         // the leaf's middle, 1 otherwise.
                         float hs = ctx.Chance(.5f) ? b1 - .12f : a1 + .12f;

@@ -92,7 +92,7 @@ namespace BackroomsLevel0
                 // 0. With one parcel there is no second anchor.
                 int lt = lightMode > 0 ? rng.Next(parcels.Count) : -1, lt2 = lightMode > 1 && parcels.Count > 1 ? (lt + Mathf.Max(1, parcels.Count / 2)) % parcels.Count : -1;
                 int kHours = lev <= 5 ? 100 : lev == 6 ? 90 : lev == 7 ? 75 : lev == 8 ? 55 : lev == 9 ? 35 : lev == 10 ? 20 : 15;
-                float lightInset = lev <= 6 ? 0.95f : lev == 7 ? PcDrop : lev == 8 ? 0.6f : lev == 9 ? FloodSlab : lev == 10 ? L0PillarChance : 0f;
+                float lightInset = lev <= 6 ? 0.95f : lev == 7 ? PcDrop : lev == 8 ? 0.6f : lev == 9 ? FloodSlab : lev == 10 ? 0.25f : 0f;
                 for (int j = 0; j < parcels.Count; j++)
                 {
                     (float ua, float ub, ChasmStyle st) = parcels[j];
@@ -201,7 +201,7 @@ namespace BackroomsLevel0
                             Piece(wood, x - 0.025f, x + 0.025f, cy - 0.045f, cy + 0.045f, cc, shelf - 0.26f, 0f, 0f, true, true);
                             if (R(rng) < 0.5f)
                             {
-                                Piece(wood, x - Inset, x + Inset, cy - 0.045f, cy + 0.045f, cc, cc + RedTubeChance, 0f, 0f, true, true);
+                                Piece(wood, x - Inset, x + Inset, cy - 0.045f, cy + 0.045f, cc, cc + 0.06f, 0f, 0f, true, true);
                             }
                         }
                     }
@@ -212,8 +212,8 @@ namespace BackroomsLevel0
                             metalBlack.Tube(Pt(x, hz, capY), Pt(x + Range(rng, -0.03f, 0.03f), hz, shelf - 0.26f), 0.004f, 4, false);
                         }
                     }
-                    float ductR = 0.17f, ductZ = 1.5f, dy = capY + ductR + RedTubeChance;
-                    duct.Tube(Pt(ua + 0.05f, ductZ, dy), Pt(ub - 0.05f, ductZ, dy), ductR, ChasmStoreys, true);
+                    float ductR = 0.17f, ductZ = 1.5f, dy = capY + ductR + 0.06f;
+                    duct.Tube(Pt(ua + 0.05f, ductZ, dy), Pt(ub - 0.05f, ductZ, dy), ductR, 12, true);
                     float ownY = ledge - 0.9f, pt = shelf - 0.34f;
                     pipe.Tube(Pt(ua + 0.02f, ownY, pt), Pt(ub - 0.02f, ownY, pt), 0.035f, 8, false);
                     for (float x = ua + 1.5f; x < ub - 0.8f; x += 3f)
@@ -230,7 +230,7 @@ namespace BackroomsLevel0
                             MeshBuilder bat = BM(pinkBatt ? ChasmInsulationPink : ChasmInsulation);
 
                             float by0 = Range(rng, PlanTh, 1.2f), height = shelf;
-                            float ty = R(rng) < 0.7f ? ledge - WoodDoorChance : Range(rng, by0 + 1f, ledge - HbFrontEndZ);
+                            float ty = R(rng) < 0.7f ? ledge - 0.16f : Range(rng, by0 + 1f, ledge - HbFrontEndZ);
                             foreach ((float bx0, float bx1) in new[] { (x - 0.27f, x - SoftEdgeR), (x - 0.52f, x - Inset * 3f) })
                             {
                                 float dn = Range(rng, 0f, 0.035f);
@@ -246,7 +246,7 @@ namespace BackroomsLevel0
                                 Quaternion tilt = Quaternion.Euler(0f, tbYaw + Range(rng, -40f, 40f), 0f) * Quaternion.Euler(Range(rng, 2f, 6f), 0f, Range(rng, -3f, 3f));
                                 MeshBuilder fp = new();
                                 fp.SolidBox(Vector3.zero, new Vector3(0.5f, 0.12f, dl), 0f, 1f, true, true);
-                                bat.Append(fp, Matrix4x4.TRS(Pt(x - 0.3f, ledge, capY) + tilt * new Vector3(0f, RedTubeChance, ds - dl / 2f), tilt, Vector3.one));
+                                bat.Append(fp, Matrix4x4.TRS(Pt(x - 0.3f, ledge, capY) + tilt * new Vector3(0f, 0.06f, ds - dl / 2f), tilt, Vector3.one));
                             }
                             if (R(rng) < 0.07f)
                             {
@@ -326,11 +326,11 @@ namespace BackroomsLevel0
                         if (R(rng) < 0.35f)
                         {
                             Piece(railSteel, inner - Inset, inner + Inset, ledge - 0.22f, ledge - 0.02f, fy, sillTop, 0f, 0f, true, true);
-                            Piece(railSteel, inner - WoodDoorChance, inner + WoodDoorChance, ledge - 0.28f, ledge - 0.005f, sillTop - 0.02f, sillTop, 0f, 0f, false, true);
+                            Piece(railSteel, inner - 0.16f, inner + 0.16f, ledge - 0.28f, ledge - 0.005f, sillTop - 0.02f, sillTop, 0f, 0f, false, true);
                         }
                         else
                         {
-                            Piece(woodRail, inner - 0.08f, inner + 0.08f, ledge - WoodDoorChance, ledge - 0.005f, fy, shelf - 0.3f, 0f, 0f, true, true);
+                            Piece(woodRail, inner - 0.08f, inner + 0.08f, ledge - 0.16f, ledge - 0.005f, fy, shelf - 0.3f, 0f, 0f, true, true);
                         }
                     }
 

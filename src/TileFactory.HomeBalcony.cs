@@ -40,9 +40,9 @@ static partial class TileFactory {
         MeshBuilder rail = ctx.Mesh("home_rail_wood");     // the ramp's handrails and posts
         ctx.WallV = drop + height;
         floor.FlatRect(-halfW, -halfD, halfW, halfD, -drop, true, 2f);
-        SafeTag(ctx.Collider(new(0f, -drop - L0PillarChance, 0f), new(spec.W, 0.5f, spec.D), 0f).gameObject, biome.FloorTag); // the chasm floor, so footsteps sound as walked
+        SafeTag(ctx.Collider(new(0f, -drop - 0.25f, 0f), new(spec.W, 0.5f, spec.D), 0f).gameObject, biome.FloorTag); // the chasm floor, so footsteps sound as walked
         ceiling.FlatRect(-halfW, -halfD, halfW, halfD, height, false, 1.2f);
-        ctx.Collider(new(0f, height - RedTubeChance, 0f), new(spec.W, 0.12f, spec.D), 0f);
+        ctx.Collider(new(0f, height - 0.06f, 0f), new(spec.W, 0.12f, spec.D), 0f);
         // The same slab outline goes into the floor facing up at 0 and into the ceiling facing
         // down at -0.35, the slab's underside.
         foreach ((MeshBuilder mb, float dy, Vector3 nrm) in new[] {
@@ -81,12 +81,12 @@ static partial class TileFactory {
                 Vector3 perp = Vector3.Cross(Vector3.up, l / len);
                 // The offset side is flipped toward cpPath, so the slab and rails sit on the same
                 // side whichever way a segment runs.
-                if (Vector3.Dot(perp, cpPath - (ma + mb) / 2f) < 0f) perp = -perp; float l1 = Miter(i - 1, WoodDoorChance), l2 = Miter(i, WoodDoorChance);
-                Geo.Slab(ctx, wall, ma + perp * 0.08f - l / len * l1, mb + perp * 0.08f + l / len * l2, WoodDoorChance, -0.55f, 0.085f, 0.085f, false, ctx.WallV, -drop);
+                if (Vector3.Dot(perp, cpPath - (ma + mb) / 2f) < 0f) perp = -perp; float l1 = Miter(i - 1, 0.16f), l2 = Miter(i, 0.16f);
+                Geo.Slab(ctx, wall, ma + perp * 0.08f - l / len * l1, mb + perp * 0.08f + l / len * l2, 0.16f, -0.55f, 0.085f, 0.085f, false, ctx.WallV, -drop);
                 // The newest WallSegs entry is dropped straight after the Slab call, so keep these
                 // two lines together.
                 ctx.WallSegs.RemoveAt(ctx.WallSegs.Count - 1);
-                Vector3 a = ma - l / len * l1, b = mb + l / len * l2, o = perp * WoodDoorChance;
+                Vector3 a = ma - l / len * l1, b = mb + l / len * l2, o = perp * 0.16f;
                 wall.Quad(Underside(a + o), Underside(b + o), Underside(b), Underside(a), Vector3.down, Vector2.zero, new(len / 2f, 0f), new(len / 2f, 0.08f), new(0f, 0.08f));
                 float fyaw = -Mathf.Atan2(l.z, l.x) * Mathf.Rad2Deg;
                 // Pipe baluster with a flange near its foot and a plate and cap on top:
@@ -96,14 +96,14 @@ static partial class TileFactory {
                     rail.SolidBox(at + Vector3.up * 1.18f, new Vector3(0.17f, 0.04f, 0.17f), fyaw);
                     rail.Lathe(at + Vector3.up * 1.2f, new[]
                     {
-                        new Vector2(0.03f, 0f), new Vector2(0.045f, 0.03f), new Vector2(0.04f, RedTubeChance),
+                        new Vector2(0.03f, 0f), new Vector2(0.045f, 0.03f), new Vector2(0.04f, 0.06f),
                         new Vector2(0.015f, 0.085f), new Vector2(0.001f, 0.09f)
                     }, 14);
                 }
                 Vector3 ba = ma + perp * 0.08f, bb = mb + perp * 0.08f, d = l / len;
                 Geo.Bar(rail, ba - d * Miter(i - 1, Inset) + Vector3.up * 1f, bb + d * Miter(i, Inset) + Vector3.up * 1f, Inset, ShaftLip);
                 Geo.Bar(rail, ba - d * Miter(i - 1, 0.13f) + Vector3.up * 1.045f, bb + d * Miter(i, 0.13f) + Vector3.up * 1.045f, 0.13f, 0.025f);
-                Geo.Bar(rail, ba - d * Miter(i - 1, ShaftLip) + Vector3.up * 0.12f, bb + d * Miter(i, ShaftLip) + Vector3.up * 0.12f, ShaftLip, RedTubeChance);
+                Geo.Bar(rail, ba - d * Miter(i - 1, ShaftLip) + Vector3.up * 0.12f, bb + d * Miter(i, ShaftLip) + Vector3.up * 0.12f, ShaftLip, 0.06f);
                 // This places about one spindle every 0.18. Because j runs from 1 to segs-1, the
                 // ends are left to the posts. A 3.4-long segment gets 19 parts and 18 spindles,
                 // and one under 0.27 gets none.
@@ -207,7 +207,7 @@ static partial class TileFactory {
         BaseboardAround(new(HbBoxE, 0f, stairN), new(HbBoxE, 0f, 3.15f), Inset, landRoom);
         BaseboardAround(new(HbBoxE, 0f, 4.65f), new(HbBoxE, 0f, HbBoxN), Inset, landRoom);
         floor.FlatRect(-2.6f, 3.15f, HbBoxE, 4.65f, 0f, true, 2f);
-        SafeTag(ctx.Collider(new(HbBoxE, -0.1f, 3.9f), new(HomeDoorChance, HbFrontEndZ, 1.5f), 0f).gameObject, biome.FloorTag);
+        SafeTag(ctx.Collider(new(HbBoxE, -0.1f, 3.9f), new(0.24f, HbFrontEndZ, 1.5f), 0f).gameObject, biome.FloorTag);
 
         // ---- door frames ----
         float frameW = -6.3f, frameE = stairE, frameZ = HbBoxS - 0.11f, frameTop = -drop + 3.6f;
@@ -220,7 +220,7 @@ static partial class TileFactory {
         // The head is centred on 3.9, the opening's middle, and is 1.5 + 2·0.09 long so it covers
         // both jambs.
         trim.SolidBox(new(jambX, 3.645f, 3.9f), new(0.02f, 0.09f, 1.59f + 0.09f), 0f, 1f, true, false);
-        trim.SolidBox(new(GateH, -drop + HbFrontEndZ, -halfD + Inset + ShaftLip), new(1.7f, HomeDoorChance, 0.12f), 0f, 1f, true, false);
+        trim.SolidBox(new(GateH, -drop + HbFrontEndZ, -halfD + Inset + ShaftLip), new(1.7f, 0.24f, 0.12f), 0f, 1f, true, false);
         ctx.Mesh("furn_metal_black").SolidBox(new(GateH, -drop + 0.27f, -halfD + Inset + 0.132f), new(1.5f, 0.05f, 0.005f), 0f, 1f, true, false);
 
         // ---- fixtures and furniture ----

@@ -43,9 +43,9 @@ namespace BackroomsLevel0
             // UV repeat.
             ctx.WallV = drop + H;
             f.FlatRect(-hw, -hd, hw, hd, -drop, true, b.FloorUvScale);
-            SafeTag(ctx.Collider(new Vector3(0f, -drop - L0PillarChance, 0f), new Vector3(spec.W, 0.5f, spec.D)).gameObject, b.FloorTag);
+            SafeTag(ctx.Collider(new Vector3(0f, -drop - 0.25f, 0f), new Vector3(spec.W, 0.5f, spec.D)).gameObject, b.FloorTag);
             ceil.FlatRect(-hw, -hd, hw, hd, H, false, ceilC);
-            ctx.Collider(new Vector3(0f, H - RedTubeChance, 0f), new Vector3(spec.W, 0.12f, spec.D));
+            ctx.Collider(new Vector3(0f, H - 0.06f, 0f), new Vector3(spec.W, 0.12f, spec.D));
 
             // North end (z = +hd): floor and ceiling caps around the prow.
             var prow = new Vector2(8f, hd);
@@ -81,7 +81,7 @@ namespace BackroomsLevel0
                 if (Vector3.Dot(n, inside - (a + c) / 2f) < 0f) n = -n;
                 Vector3 p0 = a + n * Inset, p1 = c + n * Inset;
                 Geo.Bar(rail, p0 + Vector3.up * 1.05f, p1 + Vector3.up * 1.05f, Inset, ShaftLip);
-                Geo.Bar(rail, p0 + Vector3.up * 0.12f, p1 + Vector3.up * 0.12f, ShaftLip, RedTubeChance);
+                Geo.Bar(rail, p0 + Vector3.up * 0.12f, p1 + Vector3.up * 0.12f, ShaftLip, 0.06f);
                 // There is at least one division per run. Only the interior posts are placed here;
                 // each run's start post is placed after the loop.
                 int pk = Mathf.Max(1, Mathf.RoundToInt(len / HbFrontEndZ));
@@ -163,16 +163,16 @@ namespace BackroomsLevel0
                         // under the wall is visible.
                         if (y0 > 0.01f || y1 > 0.01f)
                             f.Quad(At(a0, 0f), At(a0, 0.32999998f), At(a1, 0.32999998f), At(a1, 0f), Vector3.up,
-                                new Vector2(u0 * 2f, 0f), new Vector2(u0 * 2f, L0PillarChance), new Vector2(u1 * 2f, L0PillarChance), new Vector2(u1 * 2f, 0f));
+                                new Vector2(u0 * 2f, 0f), new Vector2(u0 * 2f, 0.25f), new Vector2(u1 * 2f, 0.25f), new Vector2(u1 * 2f, 0f));
                         if (y0 > 0.01f || y1 > 0.01f)
                             ceil.Quad(At(a0, 0.08f) + Vector3.up * y0, At(a0, 0.32999998f) + Vector3.up * y0, At(a1, 0.32999998f) + Vector3.up * y1, At(a1, 0.08f) + Vector3.up * y1, Vector3.down,
-                                new Vector2(u0 * 2f, 0f), new Vector2(u0 * 2f, L0PillarChance), new Vector2(u1 * 2f, L0PillarChance), new Vector2(u1 * 2f, 0f));
+                                new Vector2(u0 * 2f, 0f), new Vector2(u0 * 2f, 0.25f), new Vector2(u1 * 2f, 0.25f), new Vector2(u1 * 2f, 0f));
                         float low = Mathf.Min(y0, y1);
                         Vector3 mid = (At(a0, 0.205f) + At(a1, 0.205f)) / 2f;
                         // The collider runs from the lower of the two base heights up to H. It is
                         // lengthened by 0.02 so neighbouring segments overlap.
                         ctx.Collider(mid + Vector3.up * ((low + H) / 2f),
-                            new Vector3(Vector3.Distance(At(a0, 0.205f), At(a1, 0.205f)) + 0.02f, H - low, L0PillarChance), rotY);
+                            new Vector3(Vector3.Distance(At(a0, 0.205f), At(a1, 0.205f)) + 0.02f, H - low, 0.25f), rotY);
                     }
                     acc += len;
                 }

@@ -22,13 +22,13 @@ namespace BackroomsLevel0
             float x0 = -half, x1 = half;
             Rect band = SideBand(ctx, side, depth, x0, x1);
             // A full-length band that hits interior geometry is retried only on planned tiles. The
-            // retries use shorter segments, up to ChasmStoreys times, and also require 0.3 of
+            // retries use shorter segments, up to 12 times, and also require 0.3 of
             // clearance around the band.
             if (!InteriorClear(ctx, band))
             {
                 if (!ctx.Spec.Tags.Contains("planned")) return false;
                 bool found = false;
-                for (int tries = 0; tries < ChasmStoreys && !found; tries++)
+                for (int tries = 0; tries < 12 && !found; tries++)
                 {
                     // Segment length never exceeds the wall length.
                     float len = Mathf.Min(ctx.Range(GateH, 8f), 2f * half);
@@ -329,10 +329,10 @@ namespace BackroomsLevel0
             float center = openings[oi];
             float lo = center - 1.7f, hi = center + 1.7f;
             // The first and last openings reach to 0.6 short of the wall end. Between two openings
-            // each one takes half the free gap less L0PillarChance: openings at 0 and 6 leave a
-            // 2.6 gap, so each gets 1.3 minus L0PillarChance.
-            float before = oi == 0 ? lo + half - 0.6f : (lo - (openings[oi - 1] + 1.7f)) / 2f - L0PillarChance;
-            float after = oi == openings.Count - 1 ? half - hi - 0.6f : (openings[oi + 1] - 1.7f - hi) / 2f - L0PillarChance;
+            // each one takes half the free gap less 0.25: openings at 0 and 6 leave a
+            // 2.6 gap, so each gets 1.3 minus 0.25.
+            float before = oi == 0 ? lo + half - 0.6f : (lo - (openings[oi - 1] + 1.7f)) / 2f - 0.25f;
+            float after = oi == openings.Count - 1 ? half - hi - 0.6f : (openings[oi + 1] - 1.7f - hi) / 2f - 0.25f;
             float reach = Mathf.Min(MaxZoneReach, Mathf.Min(before, after));
             // The wall face moved Inset into the room; proximity tests measure from here.
             Vector3 surf = face + inward * Inset;

@@ -50,7 +50,7 @@ namespace BackroomsLevel0
                 new Vector3(spec.W, drop, zs - zSouth)).gameObject, L.FloorTag);
             // Lower floor from the top of the flight to the north edge.
             floorM.FlatRect(-hw, zs, hw, hd, -drop, true, 2f);
-            SafeTag(ctx.Collider(new Vector3(0, -drop - L0PillarChance, (zs + hd) / 2f),
+            SafeTag(ctx.Collider(new Vector3(0, -drop - 0.25f, (zs + hd) / 2f),
                 new Vector3(spec.W, 0.5f, hd - zs)).gameObject, L.FloorTag);
 
             // ---- Window in the wall east of the stair lane ----
@@ -87,7 +87,7 @@ namespace BackroomsLevel0
             whiteM.SolidBox(new Vector3(bL - 0.03f, (bb + bt + 0.06f) / 2f, zs - 0.0075f), new Vector3(0.06f, bt - bb + 0.06f, 0.015f), 0, 1f, true, false);
             whiteM.SolidBox(new Vector3(winMid, bt + 0.03f, zs - 0.0075f), new Vector3(bw + 0.12f, 0.06f, 0.015f), 0, 1f, true, false);
             // Used as the segment count of two cylinders in the newel cap.
-            const int Storeys = ChasmStoreys;
+            const int Storeys = 12;
             // Small can light in the window head.
             ctx.Mesh("home_can_dead").Disc(winMid, zs + HbFrontEndZ, bt - 0.006f, 0.065f, 16, true);
             whiteM.Ring(winMid, zs + HbFrontEndZ, bt - 0.004f, 0.065f, 0.095f, 16, true);
@@ -149,8 +149,8 @@ namespace BackroomsLevel0
             ceilM.Quad(new Vector3(-hw, H, zs), new Vector3(-hw, roofY, ze), new Vector3(upOuter, roofY, ze), new Vector3(upOuter, H, zs),
                 -slopeN, Vector2.zero, new Vector2(0, roofM / 1.2f), new Vector2(2.5f, roofM / 1.2f), new Vector2(2.5f, 0));
             // The box is tilted by atan(drop / run) about x, about 36° for drop 3 and run 4.08. It
-            // is offset by RedTubeChance along -slopeN, the direction the quad faces.
-            ctx.Collider(new Vector3((-hw + upOuter) / 2, (H + roofY) / 2, (zs + ze) / 2) - slopeN * RedTubeChance,
+            // is offset by 0.06 along -slopeN, the direction the quad faces.
+            ctx.Collider(new Vector3((-hw + upOuter) / 2, (H + roofY) / 2, (zs + ze) / 2) - slopeN * 0.06f,
                 new Vector3(upOuter + hw, 0.12f, roofM)).transform.localRotation = Quaternion.Euler(Mathf.Atan2(drop, run) * Mathf.Rad2Deg, 0, 0);
             // With the slope, these two bands close the ceiling over the whole lower area. The
             // north collider spans the full width and overlaps the east one.
