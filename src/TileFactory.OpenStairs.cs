@@ -87,7 +87,7 @@ namespace BackroomsLevel0
             whiteM.SolidBox(new Vector3(bL - 0.03f, (bb + bt + 0.06f) / 2f, zs - 0.0075f), new Vector3(0.06f, bt - bb + 0.06f, 0.015f), 0, 1f, true, false);
             whiteM.SolidBox(new Vector3(winMid, bt + 0.03f, zs - 0.0075f), new Vector3(bw + 0.12f, 0.06f, 0.015f), 0, 1f, true, false);
             // Used as the segment count of two cylinders in the newel cap.
-            const int Storeys = 12;
+            const int Segments = 12;
             // Small can light in the window head.
             ctx.Mesh("home_can_dead").Disc(winMid, zs + HbFrontEndZ, bt - 0.006f, 0.065f, 16, true);
             whiteM.Ring(winMid, zs + HbFrontEndZ, bt - 0.004f, 0.065f, 0.095f, 16, true);
@@ -205,9 +205,9 @@ namespace BackroomsLevel0
             foreach (var dd in new[] { Vector3.forward, Vector3.back, Vector3.left, Vector3.right })
                 whiteM.SolidBox(pO + Vector3.up * 0.63f + dd * 0.081f, new Vector3(dd.x != 0 ? 0.004f : 0.1f, 0.6f, dd.z != 0 ? 0.004f : 0.1f));
             railM.SolidBox(pO + Vector3.up * 1.065f, new Vector3(0.2f, 0.05f, 0.2f));
-            railM.Cylinder(pO + Vector3.up * 1.09f, 0.06f, 0.05f, Storeys, true, false, 1f);
+            railM.Cylinder(pO + Vector3.up * 1.09f, 0.06f, 0.05f, Segments, true, false, 1f);
             railM.Cylinder(pO + Vector3.up * 1.14f, 0.075f, 0.08f, 14, true, true, 1f);
-            railM.Cylinder(pO + Vector3.up * 1.22f, 0.05f, 0.03f, Storeys, true, false, 1f);
+            railM.Cylinder(pO + Vector3.up * 1.22f, 0.05f, 0.03f, Segments, true, false, 1f);
 
             // ---- Wall-side handrail on brackets ----
             float NearEdge = upInner + 0.09f;
