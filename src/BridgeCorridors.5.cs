@@ -34,13 +34,13 @@ internal static partial class BridgeCorridors
 
 		public float TopB;
 	}
-	private sealed partial class wi
+	private sealed partial class RaisedHalfRoom
 	{
 		/// <summary>
 		/// True when q, grown by pad, overlaps a door zone, solid, ramp, the chamber square (only
 		/// when cham &gt;= 0) or the partition band.
 		/// </summary>
-		internal bool dmv(R2 q, float pad)
+		internal bool Blocked(R2 q, float pad)
 		{
 			foreach (R2 item in doorZones)
 			{
@@ -80,7 +80,7 @@ internal static partial class BridgeCorridors
 			return false;
 		}
 
-		internal Vector3 dmw(Vector3 p)
+		internal Vector3 SnapToPanels(Vector3 p)
 		{
 			wj grid;
 			grid.tile = (look != null) ? look.CeilingTile : 0f;
@@ -107,10 +107,10 @@ internal static partial class BridgeCorridors
 			{
 				b = d = grid.tile / 2f;
 			}
-			return new Vector3(aye(p.x, b, ref grid), p.y, aye(p.z, d, ref grid));
+			return new Vector3(SnapToGrid(p.x, b, ref grid), p.y, SnapToGrid(p.z, d, ref grid));
 		}
 
-		internal bool dmx(R2 q, float bottom)
+		internal bool HeadroomClear(R2 q, float bottom)
 		{
 			R2 item;
 			foreach (var solid in solids)
@@ -133,23 +133,23 @@ internal static partial class BridgeCorridors
 			return true;
 		}
 
-		internal void dmy(R2 q)
+		internal void DropLightsNear(R2 q)
 		{
 			// Drops every light within 0.45 of q on x or z.
 			lightPts.RemoveAll((Vector3 lp) => lp.x > q.x0 - 0.45f && lp.x < q.x1 + 0.45f && lp.z > q.z0 - 0.45f && lp.z < q.z1 + 0.45f);
 		}
 
-		internal Vector2 dmz(Vector3 p)
+		internal Vector2 FloorUv(Vector3 p)
 		{
 			return new Vector2(p.x / floorUv, p.z / floorUv);
 		}
 
-		internal Vector2 dna(Vector3 p)
+		internal Vector2 CeilingUv(Vector3 p)
 		{
 			return new Vector2(p.x / ceilUv, p.z / ceilUv);
 		}
 
-		internal void dnb(Doorway door, Vector3 a, Vector3 t, Vector3 o, Vector3 n, float uBase)
+		internal void FillAboveArch(Doorway door, Vector3 a, Vector3 t, Vector3 o, Vector3 n, float uBase)
 		{
 			wm frame;
 			frame.door = door;
@@ -184,11 +184,11 @@ internal static partial class BridgeCorridors
 					{
 						continue;
 					}
-					Vector3 lowA = ayh(u0, arc0, ref frame);
-					Vector3 lowB = ayh(u1, arc1, ref frame);
-					Vector3 topA = ayh(u0, shape.Item2, ref frame);
-					Vector3 topB = ayh(u1, shape.Item2, ref frame);
-					SafeQuad(wall, lowA, topA, topB, lowB, n, dnc(lowA, ref frame), dnc(topA, ref frame), dnc(topB, ref frame), dnc(lowB, ref frame));
+					Vector3 lowA = DoorwayWallPoint(u0, arc0, ref frame);
+					Vector3 lowB = DoorwayWallPoint(u1, arc1, ref frame);
+					Vector3 topA = DoorwayWallPoint(u0, shape.Item2, ref frame);
+					Vector3 topB = DoorwayWallPoint(u1, shape.Item2, ref frame);
+					SafeQuad(wall, lowA, topA, topB, lowB, n, ArchWallUv(lowA, ref frame), ArchWallUv(topA, ref frame), ArchWallUv(topB, ref frame), ArchWallUv(lowB, ref frame));
 				}
 			}
 			if (shape.Item4 > 0f)
@@ -196,20 +196,20 @@ internal static partial class BridgeCorridors
 				// The pier is centred between the end of the first arch and the start of the last.
 				// It spans Item4 to each side and runs from the floor to the top.
 				float center = (shape.Item3[0].Item2 + shape.Item3[shape.Item3.Count - 1].Item1) / 2f;
-				Vector3 vector5 = ayh(center - shape.Item4, 0f, ref frame);
-				Vector3 vector6 = ayh(center + shape.Item4, 0f, ref frame);
-				Vector3 vector7 = ayh(center - shape.Item4, shape.Item2, ref frame);
-				Vector3 vector8 = ayh(center + shape.Item4, shape.Item2, ref frame);
-				SafeQuad(wall, vector5, vector7, vector8, vector6, n, dnc(vector5, ref frame), dnc(vector7, ref frame), dnc(vector8, ref frame), dnc(vector6, ref frame));
+				Vector3 vector5 = DoorwayWallPoint(center - shape.Item4, 0f, ref frame);
+				Vector3 vector6 = DoorwayWallPoint(center + shape.Item4, 0f, ref frame);
+				Vector3 vector7 = DoorwayWallPoint(center - shape.Item4, shape.Item2, ref frame);
+				Vector3 vector8 = DoorwayWallPoint(center + shape.Item4, shape.Item2, ref frame);
+				SafeQuad(wall, vector5, vector7, vector8, vector6, n, ArchWallUv(vector5, ref frame), ArchWallUv(vector7, ref frame), ArchWallUv(vector8, ref frame), ArchWallUv(vector6, ref frame));
 			}
 		}
 
-		internal Vector2 dnc(Vector3 p, ref wm a)
+		internal Vector2 ArchWallUv(Vector3 p, ref wm a)
 		{
 			return new Vector2((a.uBase + Vector3.Dot(Flat2(p - a.o) - Flat2(a.a), a.t)) / 2f, (p.y - yL) / wallV);
 		}
 
-		internal void dnd(float s0, float s1, float y0, float y1, ref wn a, ref wo b)
+		internal void WallStrip(float s0, float s1, float y0, float y1, ref wn a, ref wo b)
 		{
 			// Clamp to the [c0, c1] window first; slivers under 5 mm are dropped.
 			s0 = Mathf.Max(s0, b.c0);
@@ -222,10 +222,10 @@ internal static partial class BridgeCorridors
 			Vector3 p2 = a.a + a.t * s1 + a.o;
 			// U is (uRun + s) / 2, so the texture repeats every 2 units along the run. V counts
 			// from yL in units of wallV.
-			SafeQuad(wall, ayf(p, y0), ayf(p, y1), ayf(p2, y1), ayf(p2, y0), a.n, new Vector2((uRun + s0) / 2f, (y0 - yL) / wallV), new Vector2((uRun + s0) / 2f, (y1 - yL) / wallV), new Vector2((uRun + s1) / 2f, (y1 - yL) / wallV), new Vector2((uRun + s1) / 2f, (y0 - yL) / wallV));
+			SafeQuad(wall, AtHeight(p, y0), AtHeight(p, y1), AtHeight(p2, y1), AtHeight(p2, y0), a.n, new Vector2((uRun + s0) / 2f, (y0 - yL) / wallV), new Vector2((uRun + s0) / 2f, (y1 - yL) / wallV), new Vector2((uRun + s1) / 2f, (y1 - yL) / wallV), new Vector2((uRun + s1) / 2f, (y0 - yL) / wallV));
 		}
 
-		internal void dne(float s0, float s1, ref wn a, ref wo b)
+		internal void Baseboard(float s0, float s1, ref wn a, ref wo b)
 		{
 			s0 = Mathf.Max(s0, b.c0);
 			s1 = Mathf.Min(s1, b.c1);
@@ -234,8 +234,8 @@ internal static partial class BridgeCorridors
 			{
 				return;
 			}
-			Vector3 vector = ayf(a.a + a.t * s0 + a.o, yL);
-			Vector3 vector2 = ayf(a.a + a.t * s1 + a.o, yL);
+			Vector3 vector = AtHeight(a.a + a.t * s0 + a.o, yL);
+			Vector3 vector2 = AtHeight(a.a + a.t * s1 + a.o, yL);
 			Vector3 vector3 = a.n * 0.02f;
 			Vector3 vector4 = Vector3.up * 0.135f;
 			// The board face sits 0.02 in front of the wall and is 0.135 tall. The second quad
@@ -244,17 +244,17 @@ internal static partial class BridgeCorridors
 			trim.Quad(vector + vector4, vector + vector3 + vector4, vector2 + vector3 + vector4, vector2 + vector4, Vector3.up, Vector2.zero, new Vector2(0f, 0.02f), new Vector2(1f, 0.02f), new Vector2(1f, 0f));
 		}
 
-		internal float dnf((R2, float, float, Vector3, bool) sd)
+		internal float SolidFloorY((R2, float, float, Vector3, bool) sd)
 		{
 			// The floor stays at yL unless the flag is set and walkable ground lies low near q.
-			if (!sd.Item5 || !dng(sd.Item1))
+			if (!sd.Item5 || !LowGroundNear(sd.Item1))
 			{
 				return yL;
 			}
 			return sd.Item3 - Tread;
 		}
 
-		internal bool dng(R2 q)
+		internal bool LowGroundNear(R2 q)
 		{
 			foreach (Vector3 item in walk)
 			{
@@ -274,25 +274,25 @@ internal static partial class BridgeCorridors
 			return false;
 		}
 
-		internal bool dnh(Vector2 c)
+		internal bool OnRoomEdge(Vector2 c)
 		{
 			return Mathf.Abs(c.x - r.V[0]) < 0.05f || Mathf.Abs(c.x - r.V[2]) < 0.05f || Mathf.Abs(c.y - r.V[1]) < 0.05f || Mathf.Abs(c.y - r.V[3]) < 0.05f;
 		}
 
-		internal void dni(float a0, float a1, float y0, float y1, ref wp a, ref wq b)
+		internal void SideWall(float a0, float a1, float y0, float y1, ref wp a, ref wq b)
 		{
 			if (!(a1 - a0 < 0.005f) && !(y1 - y0 < 0.005f))
 			{
-				SafeQuad(wall, ayi(b.d, a0, y0, ref a), ayi(b.d, a0, y1, ref a), ayi(b.d, a1, y1, ref a), ayi(b.d, a1, y0, ref a), b.n, new Vector2(a0 / 2f, (y0 - yL) / wallV), new Vector2(a0 / 2f, (y1 - yL) / wallV), new Vector2(a1 / 2f, (y1 - yL) / wallV), new Vector2(a1 / 2f, (y0 - yL) / wallV));
+				SafeQuad(wall, RunPoint(b.d, a0, y0, ref a), RunPoint(b.d, a0, y1, ref a), RunPoint(b.d, a1, y1, ref a), RunPoint(b.d, a1, y0, ref a), b.n, new Vector2(a0 / 2f, (y0 - yL) / wallV), new Vector2(a0 / 2f, (y1 - yL) / wallV), new Vector2(a1 / 2f, (y1 - yL) / wallV), new Vector2(a1 / 2f, (y0 - yL) / wallV));
 			}
 		}
 
-		internal Vector2 dnj(float u, float y)
+		internal Vector2 WallUv(float u, float y)
 		{
 			return new Vector2(u / 2f, (y - yL) / wallV);
 		}
 
-		internal GameObject dnk(string name)
+		internal GameObject NewChild(string name)
 		{
 			GameObject gameObject = new GameObject(name);
 			gameObject.layer = go.layer;
@@ -301,7 +301,7 @@ internal static partial class BridgeCorridors
 			return gameObject;
 		}
 
-		internal void dnl(GameObject g)
+		internal void TagFloor(GameObject g)
 		{
 			if (!string.IsNullOrEmpty(floorTag))
 			{
@@ -309,26 +309,26 @@ internal static partial class BridgeCorridors
 			}
 		}
 
-		internal void dnm(float a0, float a1, float y0, float y1, ref ws a)
+		internal void Divider(float a0, float a1, float y0, float y1, ref ws a)
 		{
 			// Dividers thinner than 1 cm in either extent are not created.
 			if (!(a1 - a0 < 0.01f) && !(y1 - y0 < 0.01f))
 			{
-				GameObject gameObject = dnk("Divider");
+				GameObject gameObject = NewChild("Divider");
 				gameObject.transform.position = a.dAx * pc + a.lAx * ((a0 + a1) / 2f) + Vector3.up * ((y0 + y1) / 2f);
 				gameObject.AddComponent<BoxCollider>().size = a.dAx * PierChance + a.lAx * (a1 - a0) + Vector3.up * (y1 - y0);
 			}
 		}
 
-		internal Vector3 dnn(Vector3 p, float drop)
+		internal Vector3 BelowCeiling(Vector3 p, float drop)
 		{
-			return new Vector3(p.x, dmu(p) - drop, p.z);
+			return new Vector3(p.x, CeilingAt(p) - drop, p.z);
 		}
 	}
 
-	// The fields and helpers of wi that its methods read. The raised-half room builder whose
+	// The fields and helpers of RaisedHalfRoom that its methods read. The raised-half room builder whose
 	// closure it is does not stand in this source, so nothing fills them.
-	private sealed partial class wi
+	private sealed partial class RaisedHalfRoom
 	{
 		internal List<R2> doorZones;
 		internal List<(R2, float, float, Vector3, bool)> solids;
@@ -350,18 +350,18 @@ internal static partial class BridgeCorridors
 		internal string floorTag;
 
 		// v snapped onto the panel grid, offset by half a panel.
-		internal float aye(float v, float half, ref wj a) => Snap(v, half, a.tile);
+		internal float SnapToGrid(float v, float half, ref wj a) => Snap(v, half, a.tile);
 
-		internal Vector3 ayf(Vector3 p, float y) => Bl(p, y);
+		internal Vector3 AtHeight(Vector3 p, float y) => Bl(p, y);
 
 		// A point of the doorway's wall: u across the doorway, y over its floor.
-		internal Vector3 ayh(float u, float y, ref wm a) =>
+		internal Vector3 DoorwayWallPoint(float u, float y, ref wm a) =>
 			Bl(a.door.transform.TransformPoint(new Vector3(u, 0f, 0f)) + a.o, a.door.transform.position.y + y);
 
-		internal Vector3 ayi(float d, float l, float y, ref wp a) => P(d, l, y, a.dAx, a.lAx);
+		internal Vector3 RunPoint(float d, float l, float y, ref wp a) => P(d, l, y, a.dAx, a.lAx);
 
 		// The ceiling's height over p.
-		internal float dmu(Vector3 p) => ceil;
+		internal float CeilingAt(Vector3 p) => ceil;
 	}
 
 	[StructLayout(LayoutKind.Auto)]
