@@ -82,7 +82,7 @@ internal static partial class BridgeCorridors
 
 		internal Vector3 SnapToPanels(Vector3 p)
 		{
-			wj grid;
+			PanelGrid grid;
 			grid.tile = (look != null) ? look.CeilingTile : 0f;
 			// A null look leaves tile at 0, so the check stops before look is read.
 			if (grid.tile <= 0.05f || look.NoCeilingLights)
@@ -151,7 +151,7 @@ internal static partial class BridgeCorridors
 
 		internal void FillAboveArch(Doorway door, Vector3 a, Vector3 t, Vector3 o, Vector3 n, float uBase)
 		{
-			wm frame;
+			ArchFrame frame;
 			frame.door = door;
 			frame.o = o;
 			frame.uBase = uBase;
@@ -204,43 +204,43 @@ internal static partial class BridgeCorridors
 			}
 		}
 
-		internal Vector2 ArchWallUv(Vector3 p, ref wm a)
+		internal Vector2 ArchWallUv(Vector3 p, ref ArchFrame frame)
 		{
-			return new Vector2((a.uBase + Vector3.Dot(Flat2(p - a.o) - Flat2(a.a), a.t)) / 2f, (p.y - yL) / wallV);
+			return new Vector2((frame.uBase + Vector3.Dot(Flat2(p - frame.o) - Flat2(frame.a), frame.t)) / 2f, (p.y - yL) / wallV);
 		}
 
-		internal void WallStrip(float s0, float s1, float y0, float y1, ref wn a, ref wo b)
+		internal void WallStrip(float s0, float s1, float y0, float y1, ref WallRun run, ref ClipWindow window)
 		{
 			// Clamp to the [c0, c1] window first; slivers under 5 mm are dropped.
-			s0 = Mathf.Max(s0, b.c0);
-			s1 = Mathf.Min(s1, b.c1);
+			s0 = Mathf.Max(s0, window.c0);
+			s1 = Mathf.Min(s1, window.c1);
 			if (s1 - s0 < 0.005f || y1 - y0 < 0.005f)
 			{
 				return;
 			}
-			Vector3 p = a.a + a.t * s0 + a.o;
-			Vector3 p2 = a.a + a.t * s1 + a.o;
+			Vector3 p = run.a + run.t * s0 + run.o;
+			Vector3 p2 = run.a + run.t * s1 + run.o;
 			// U is (uRun + s) / 2, so the texture repeats every 2 units along the run. V counts
 			// from yL in units of wallV.
-			SafeQuad(wall, AtHeight(p, y0), AtHeight(p, y1), AtHeight(p2, y1), AtHeight(p2, y0), a.n, new Vector2((uRun + s0) / 2f, (y0 - yL) / wallV), new Vector2((uRun + s0) / 2f, (y1 - yL) / wallV), new Vector2((uRun + s1) / 2f, (y1 - yL) / wallV), new Vector2((uRun + s1) / 2f, (y0 - yL) / wallV));
+			SafeQuad(wall, AtHeight(p, y0), AtHeight(p, y1), AtHeight(p2, y1), AtHeight(p2, y0), run.n, new Vector2((uRun + s0) / 2f, (y0 - yL) / wallV), new Vector2((uRun + s0) / 2f, (y1 - yL) / wallV), new Vector2((uRun + s1) / 2f, (y1 - yL) / wallV), new Vector2((uRun + s1) / 2f, (y0 - yL) / wallV));
 		}
 
-		internal void Baseboard(float s0, float s1, ref wn a, ref wo b)
+		internal void Baseboard(float s0, float s1, ref WallRun run, ref ClipWindow window)
 		{
-			s0 = Mathf.Max(s0, b.c0);
-			s1 = Mathf.Min(s1, b.c1);
+			s0 = Mathf.Max(s0, window.c0);
+			s1 = Mathf.Min(s1, window.c1);
 			// Baseboard runs shorter than 5 cm are skipped.
 			if (noBase || s1 - s0 < 0.05f)
 			{
 				return;
 			}
-			Vector3 vector = AtHeight(a.a + a.t * s0 + a.o, yL);
-			Vector3 vector2 = AtHeight(a.a + a.t * s1 + a.o, yL);
-			Vector3 vector3 = a.n * 0.02f;
+			Vector3 vector = AtHeight(run.a + run.t * s0 + run.o, yL);
+			Vector3 vector2 = AtHeight(run.a + run.t * s1 + run.o, yL);
+			Vector3 vector3 = run.n * 0.02f;
 			Vector3 vector4 = Vector3.up * 0.135f;
 			// The board face sits 0.02 in front of the wall and is 0.135 tall. The second quad
 			// caps its top.
-			trim.Quad(vector + vector3, vector + vector3 + vector4, vector2 + vector3 + vector4, vector2 + vector3, a.n, Vector2.zero, new Vector2(0f, 0.1f), new Vector2(1f, 0.1f), new Vector2(1f, 0f));
+			trim.Quad(vector + vector3, vector + vector3 + vector4, vector2 + vector3 + vector4, vector2 + vector3, run.n, Vector2.zero, new Vector2(0f, 0.1f), new Vector2(1f, 0.1f), new Vector2(1f, 0f));
 			trim.Quad(vector + vector4, vector + vector3 + vector4, vector2 + vector3 + vector4, vector2 + vector4, Vector3.up, Vector2.zero, new Vector2(0f, 0.02f), new Vector2(1f, 0.02f), new Vector2(1f, 0f));
 		}
 
@@ -279,11 +279,11 @@ internal static partial class BridgeCorridors
 			return Mathf.Abs(c.x - r.V[0]) < 0.05f || Mathf.Abs(c.x - r.V[2]) < 0.05f || Mathf.Abs(c.y - r.V[1]) < 0.05f || Mathf.Abs(c.y - r.V[3]) < 0.05f;
 		}
 
-		internal void SideWall(float a0, float a1, float y0, float y1, ref wp a, ref wq b)
+		internal void SideWall(float a0, float a1, float y0, float y1, ref RunAxes axes, ref SideFace face)
 		{
 			if (!(a1 - a0 < 0.005f) && !(y1 - y0 < 0.005f))
 			{
-				SafeQuad(wall, RunPoint(b.d, a0, y0, ref a), RunPoint(b.d, a0, y1, ref a), RunPoint(b.d, a1, y1, ref a), RunPoint(b.d, a1, y0, ref a), b.n, new Vector2(a0 / 2f, (y0 - yL) / wallV), new Vector2(a0 / 2f, (y1 - yL) / wallV), new Vector2(a1 / 2f, (y1 - yL) / wallV), new Vector2(a1 / 2f, (y0 - yL) / wallV));
+				SafeQuad(wall, RunPoint(face.d, a0, y0, ref axes), RunPoint(face.d, a0, y1, ref axes), RunPoint(face.d, a1, y1, ref axes), RunPoint(face.d, a1, y0, ref axes), face.n, new Vector2(a0 / 2f, (y0 - yL) / wallV), new Vector2(a0 / 2f, (y1 - yL) / wallV), new Vector2(a1 / 2f, (y1 - yL) / wallV), new Vector2(a1 / 2f, (y0 - yL) / wallV));
 			}
 		}
 
@@ -309,14 +309,14 @@ internal static partial class BridgeCorridors
 			}
 		}
 
-		internal void Divider(float a0, float a1, float y0, float y1, ref ws a)
+		internal void Divider(float a0, float a1, float y0, float y1, ref DividerAxes axes)
 		{
 			// Dividers thinner than 1 cm in either extent are not created.
 			if (!(a1 - a0 < 0.01f) && !(y1 - y0 < 0.01f))
 			{
 				GameObject gameObject = NewChild("Divider");
-				gameObject.transform.position = a.dAx * pc + a.lAx * ((a0 + a1) / 2f) + Vector3.up * ((y0 + y1) / 2f);
-				gameObject.AddComponent<BoxCollider>().size = a.dAx * PierChance + a.lAx * (a1 - a0) + Vector3.up * (y1 - y0);
+				gameObject.transform.position = axes.dAx * pc + axes.lAx * ((a0 + a1) / 2f) + Vector3.up * ((y0 + y1) / 2f);
+				gameObject.AddComponent<BoxCollider>().size = axes.dAx * PierChance + axes.lAx * (a1 - a0) + Vector3.up * (y1 - y0);
 			}
 		}
 
@@ -350,15 +350,15 @@ internal static partial class BridgeCorridors
 		internal string floorTag;
 
 		// v snapped onto the panel grid, offset by half a panel.
-		internal float SnapToGrid(float v, float half, ref wj a) => Snap(v, half, a.tile);
+		internal float SnapToGrid(float v, float half, ref PanelGrid grid) => Snap(v, half, grid.tile);
 
 		internal Vector3 AtHeight(Vector3 p, float y) => Bl(p, y);
 
 		// A point of the doorway's wall: u across the doorway, y over its floor.
-		internal Vector3 DoorwayWallPoint(float u, float y, ref wm a) =>
-			Bl(a.door.transform.TransformPoint(new Vector3(u, 0f, 0f)) + a.o, a.door.transform.position.y + y);
+		internal Vector3 DoorwayWallPoint(float u, float y, ref ArchFrame frame) =>
+			Bl(frame.door.transform.TransformPoint(new Vector3(u, 0f, 0f)) + frame.o, frame.door.transform.position.y + y);
 
-		internal Vector3 RunPoint(float d, float l, float y, ref wp a) => P(d, l, y, a.dAx, a.lAx);
+		internal Vector3 RunPoint(float d, float l, float y, ref RunAxes axes) => P(d, l, y, axes.dAx, axes.lAx);
 
 		// The ceiling's height over p.
 		internal float CeilingAt(Vector3 p) => ceil;
@@ -431,13 +431,13 @@ internal static partial class BridgeCorridors
 	}
 
 	[StructLayout(LayoutKind.Auto)]
-	private struct wj
+	private struct PanelGrid
 	{
 		public float tile;
 	}
 
 	[StructLayout(LayoutKind.Auto)]
-	private struct wm
+	private struct ArchFrame
 	{
 		public Doorway door;
 
@@ -451,7 +451,7 @@ internal static partial class BridgeCorridors
 	}
 
 	[StructLayout(LayoutKind.Auto)]
-	private struct wn
+	private struct WallRun
 	{
 		public Vector3 a;
 
@@ -463,7 +463,7 @@ internal static partial class BridgeCorridors
 	}
 
 	[StructLayout(LayoutKind.Auto)]
-	private struct wo
+	private struct ClipWindow
 	{
 		public float c0;
 
@@ -471,7 +471,7 @@ internal static partial class BridgeCorridors
 	}
 
 	[StructLayout(LayoutKind.Auto)]
-	private struct wp
+	private struct RunAxes
 	{
 		public Vector3 dAx;
 
@@ -479,7 +479,7 @@ internal static partial class BridgeCorridors
 	}
 
 	[StructLayout(LayoutKind.Auto)]
-	private struct wq
+	private struct SideFace
 	{
 		public float d;
 
@@ -487,7 +487,7 @@ internal static partial class BridgeCorridors
 	}
 
 	[StructLayout(LayoutKind.Auto)]
-	private struct ws
+	private struct DividerAxes
 	{
 		public Vector3 dAx;
 
