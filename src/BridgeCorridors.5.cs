@@ -61,10 +61,10 @@ internal static partial class BridgeCorridors
 			{
 				// Each ramp's box is stretched past both endpoints by half its Item4 plus one
 				// tread.
-				Vector3 vector = ramp.Item3 * (ramp.Item4 / 2f + Tread);
-				Vector3 vector2 = ramp.Item1 - vector;
-				Vector3 vector3 = ramp.Item2 + vector;
-				if (new R2(Mathf.Min(vector2.x, vector3.x), Mathf.Min(vector2.z, vector3.z), Mathf.Max(vector2.x, vector3.x), Mathf.Max(vector2.z, vector3.z)).Hits(q, pad))
+				Vector3 reach = ramp.Item3 * (ramp.Item4 / 2f + Tread);
+				Vector3 start = ramp.Item1 - reach;
+				Vector3 end = ramp.Item2 + reach;
+				if (new R2(Mathf.Min(start.x, end.x), Mathf.Min(start.z, end.z), Mathf.Max(start.x, end.x), Mathf.Max(start.z, end.z)).Hits(q, pad))
 				{
 					return true;
 				}
@@ -196,11 +196,11 @@ internal static partial class BridgeCorridors
 				// The pier is centred between the end of the first arch and the start of the last.
 				// It spans Item4 to each side and runs from the floor to the top.
 				float center = (shape.Item3[0].Item2 + shape.Item3[shape.Item3.Count - 1].Item1) / 2f;
-				Vector3 vector5 = DoorwayWallPoint(center - shape.Item4, 0f, ref frame);
-				Vector3 vector6 = DoorwayWallPoint(center + shape.Item4, 0f, ref frame);
-				Vector3 vector7 = DoorwayWallPoint(center - shape.Item4, shape.Item2, ref frame);
-				Vector3 vector8 = DoorwayWallPoint(center + shape.Item4, shape.Item2, ref frame);
-				SafeQuad(wall, vector5, vector7, vector8, vector6, n, ArchWallUv(vector5, ref frame), ArchWallUv(vector7, ref frame), ArchWallUv(vector8, ref frame), ArchWallUv(vector6, ref frame));
+				Vector3 lowL = DoorwayWallPoint(center - shape.Item4, 0f, ref frame);
+				Vector3 lowR = DoorwayWallPoint(center + shape.Item4, 0f, ref frame);
+				Vector3 topL = DoorwayWallPoint(center - shape.Item4, shape.Item2, ref frame);
+				Vector3 topR = DoorwayWallPoint(center + shape.Item4, shape.Item2, ref frame);
+				SafeQuad(wall, lowL, topL, topR, lowR, n, ArchWallUv(lowL, ref frame), ArchWallUv(topL, ref frame), ArchWallUv(topR, ref frame), ArchWallUv(lowR, ref frame));
 			}
 		}
 
@@ -218,11 +218,11 @@ internal static partial class BridgeCorridors
 			{
 				return;
 			}
-			Vector3 p = run.a + run.t * s0 + run.o;
-			Vector3 p2 = run.a + run.t * s1 + run.o;
+			Vector3 p0 = run.a + run.t * s0 + run.o;
+			Vector3 p1 = run.a + run.t * s1 + run.o;
 			// U is (uRun + s) / 2, so the texture repeats every 2 units along the run. V counts
 			// from yL in units of wallV.
-			SafeQuad(wall, AtHeight(p, y0), AtHeight(p, y1), AtHeight(p2, y1), AtHeight(p2, y0), run.n, new Vector2((uRun + s0) / 2f, (y0 - yL) / wallV), new Vector2((uRun + s0) / 2f, (y1 - yL) / wallV), new Vector2((uRun + s1) / 2f, (y1 - yL) / wallV), new Vector2((uRun + s1) / 2f, (y0 - yL) / wallV));
+			SafeQuad(wall, AtHeight(p0, y0), AtHeight(p0, y1), AtHeight(p1, y1), AtHeight(p1, y0), run.n, new Vector2((uRun + s0) / 2f, (y0 - yL) / wallV), new Vector2((uRun + s0) / 2f, (y1 - yL) / wallV), new Vector2((uRun + s1) / 2f, (y1 - yL) / wallV), new Vector2((uRun + s1) / 2f, (y0 - yL) / wallV));
 		}
 
 		internal void Baseboard(float s0, float s1, ref WallRun run, ref ClipWindow window)
@@ -234,14 +234,14 @@ internal static partial class BridgeCorridors
 			{
 				return;
 			}
-			Vector3 vector = AtHeight(run.a + run.t * s0 + run.o, yL);
-			Vector3 vector2 = AtHeight(run.a + run.t * s1 + run.o, yL);
-			Vector3 vector3 = run.n * 0.02f;
-			Vector3 vector4 = Vector3.up * 0.135f;
+			Vector3 start = AtHeight(run.a + run.t * s0 + run.o, yL);
+			Vector3 end = AtHeight(run.a + run.t * s1 + run.o, yL);
+			Vector3 proud = run.n * 0.02f;
+			Vector3 height = Vector3.up * 0.135f;
 			// The board face sits 0.02 in front of the wall and is 0.135 tall. The second quad
 			// caps its top.
-			trim.Quad(vector + vector3, vector + vector3 + vector4, vector2 + vector3 + vector4, vector2 + vector3, run.n, Vector2.zero, new Vector2(0f, 0.1f), new Vector2(1f, 0.1f), new Vector2(1f, 0f));
-			trim.Quad(vector + vector4, vector + vector3 + vector4, vector2 + vector3 + vector4, vector2 + vector4, Vector3.up, Vector2.zero, new Vector2(0f, 0.02f), new Vector2(1f, 0.02f), new Vector2(1f, 0f));
+			trim.Quad(start + proud, start + proud + height, end + proud + height, end + proud, run.n, Vector2.zero, new Vector2(0f, 0.1f), new Vector2(1f, 0.1f), new Vector2(1f, 0f));
+			trim.Quad(start + height, start + proud + height, end + proud + height, end + height, Vector3.up, Vector2.zero, new Vector2(0f, 0.02f), new Vector2(1f, 0.02f), new Vector2(1f, 0f));
 		}
 
 		internal float SolidFloorY((R2, float, float, Vector3, bool) sd)
@@ -294,11 +294,11 @@ internal static partial class BridgeCorridors
 
 		internal GameObject NewChild(string name)
 		{
-			GameObject gameObject = new GameObject(name);
-			gameObject.layer = go.layer;
+			GameObject child = new GameObject(name);
+			child.layer = go.layer;
 			// With worldPositionStays false, the child keeps its local transform under go.
-			gameObject.transform.SetParent(go.transform, worldPositionStays: false);
-			return gameObject;
+			child.transform.SetParent(go.transform, worldPositionStays: false);
+			return child;
 		}
 
 		internal void TagFloor(GameObject g)
@@ -314,9 +314,9 @@ internal static partial class BridgeCorridors
 			// Dividers thinner than 1 cm in either extent are not created.
 			if (!(a1 - a0 < 0.01f) && !(y1 - y0 < 0.01f))
 			{
-				GameObject gameObject = NewChild("Divider");
-				gameObject.transform.position = axes.dAx * pc + axes.lAx * ((a0 + a1) / 2f) + Vector3.up * ((y0 + y1) / 2f);
-				gameObject.AddComponent<BoxCollider>().size = axes.dAx * PierChance + axes.lAx * (a1 - a0) + Vector3.up * (y1 - y0);
+				GameObject divider = NewChild("Divider");
+				divider.transform.position = axes.dAx * pc + axes.lAx * ((a0 + a1) / 2f) + Vector3.up * ((y0 + y1) / 2f);
+				divider.AddComponent<BoxCollider>().size = axes.dAx * PierChance + axes.lAx * (a1 - a0) + Vector3.up * (y1 - y0);
 			}
 		}
 
