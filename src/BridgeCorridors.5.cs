@@ -51,8 +51,7 @@ internal static partial class BridgeCorridors
 			}
 			foreach (var solid in solids)
 			{
-				R2 item2 = solid.Item1;
-				if (item2.Hits(q, pad))
+				if (solid.Item1.Hits(q, pad))
 				{
 					return true;
 				}
@@ -112,20 +111,17 @@ internal static partial class BridgeCorridors
 
 		internal bool HeadroomClear(R2 q, float bottom)
 		{
-			R2 item;
 			foreach (var solid in solids)
 			{
-				item = solid.Item1;
 				// A solid blocks only if its Item3 plus 2.8 rises above bottom.
-				if (item.Hits(q, 0.1f) && solid.Item3 + 2.8f > bottom)
+				if (solid.Item1.Hits(q, 0.1f) && solid.Item3 + 2.8f > bottom)
 				{
 					return false;
 				}
 			}
 			foreach (var stub in stubs)
 			{
-				item = stub.Item1;
-				if (item.Hits(q, 0.05f) && stub.Item2 > bottom - 0.05f)
+				if (stub.Item1.Hits(q, 0.05f) && stub.Item2 > bottom - 0.05f)
 				{
 					return false;
 				}
