@@ -301,25 +301,25 @@ internal static partial class TileFactory
 
     private struct WindowPlan { public Dictionary<string, MeshBuilder> parts; }
 
-    static MeshBuilder app(string key, ref WindowPlan a)
+    static MeshBuilder PartFor(string key, ref WindowPlan plan)
     {
         // A builder is created and stored on first request for a key.
-        if (!a.parts.TryGetValue(key, out MeshBuilder b))
-            return a.parts[key] = new MeshBuilder();
+        if (!plan.parts.TryGetValue(key, out MeshBuilder b))
+            return plan.parts[key] = new MeshBuilder();
         return b;
     }
 
     private struct PanelContext { public float vBase, vScale; }
 
-    static Vector2 aqe(float h, float y, ref PanelContext a) => new(h / 2f, (y - a.vBase) / a.vScale);
+    static Vector2 PanelUv(float h, float y, ref PanelContext panel) => new(h / 2f, (y - panel.vBase) / panel.vScale);
 
     internal static readonly List<string> deeperBounds = new();
 
     private struct WallLetSpec { public System.Random rng; }
 
-    static float arj(ref WallLetSpec a) => (float)a.rng.NextDouble();
+    static float Roll(ref WallLetSpec spec) => (float)spec.rng.NextDouble();
 
-    static float ark(float lo, float hi, ref WallLetSpec a) => Mathf.Lerp(lo, hi, arj(ref a));
+    static float Range(float lo, float hi, ref WallLetSpec spec) => Mathf.Lerp(lo, hi, Roll(ref spec));
 
     static float Roll(System.Random rng) => (float)rng.NextDouble();
 
@@ -359,14 +359,14 @@ internal static partial class TileFactory
     /// <summary>
     /// One quad with UVs spanning uA..uB and vA..vB.
     /// </summary>
-    internal static void arr(MeshBuilder mb, Vector3 p0, Vector3 p1, Vector3 p2, Vector3 p3, Vector3 nn,
+    internal static void UvQuad(MeshBuilder mb, Vector3 p0, Vector3 p1, Vector3 p2, Vector3 p3, Vector3 nn,
         float uA, float uB, float vA, float vB)
         => mb.Quad(p0, p1, p2, p3, nn, new Vector2(uA, vA), new Vector2(uA, vB), new Vector2(uB, vB), new Vector2(uB, vA));
 
     /// <summary>Vertical quad at across-edge e spanning along-edge ua..ub; v is measured from yBase over R.</summary>
     static void BandFace(MeshBuilder mb, float ua, float ub, float e, float y0, float y1, float yBase,
         Vector3 f, Vector3 n, Vector3 a, float halfPerp)
-        => arr(mb, BandPoint(ua, e, y0, n, a, halfPerp), BandPoint(ua, e, y1, n, a, halfPerp), BandPoint(ub, e, y1, n, a, halfPerp), BandPoint(ub, e, y0, n, a, halfPerp),
+        => UvQuad(mb, BandPoint(ua, e, y0, n, a, halfPerp), BandPoint(ua, e, y1, n, a, halfPerp), BandPoint(ub, e, y1, n, a, halfPerp), BandPoint(ub, e, y0, n, a, halfPerp),
             f, ua / 2f, ub / 2f, (y0 - yBase) / HomeChasmRoomH, (y1 - yBase) / HomeChasmRoomH);
 
     /// <summary>The same quad facing the chasm, as over a doorway in the back wall.</summary>
@@ -377,7 +377,7 @@ internal static partial class TileFactory
     /// <summary>Vertical quad at along-edge u spanning across-edge ea..eb.</summary>
     static void BandEndWall(MeshBuilder mb, float u, float ea, float eb, float y0, float y1, float yBase,
         Vector3 f, Vector3 n, Vector3 a, float halfPerp)
-        => arr(mb, BandPoint(u, ea, y0, n, a, halfPerp), BandPoint(u, ea, y1, n, a, halfPerp), BandPoint(u, eb, y1, n, a, halfPerp), BandPoint(u, eb, y0, n, a, halfPerp),
+        => UvQuad(mb, BandPoint(u, ea, y0, n, a, halfPerp), BandPoint(u, ea, y1, n, a, halfPerp), BandPoint(u, eb, y1, n, a, halfPerp), BandPoint(u, eb, y0, n, a, halfPerp),
             f, ea / 2f, eb / 2f, (y0 - yBase) / HomeChasmRoomH, (y1 - yBase) / HomeChasmRoomH);
 
     /// <summary>Horizontal quad at height y facing up or down, UVs scaled by 1/uv.</summary>
