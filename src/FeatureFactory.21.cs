@@ -7,7 +7,7 @@ namespace BackroomsLevel0
 	internal static partial class FeatureFactory
 	{
 		// The locals of PlatformRoom that its local functions Box, Seg and WaterRise read.
-		private struct fj
+		private struct PlatformScope
 		{
 			public TileBuildContext ctx;
 
@@ -36,11 +36,12 @@ namespace BackroomsLevel0
 			MeshBuilder wood = ctx.Mesh(WoodKey);
 			MeshBuilder trim = ctx.Mesh(ctx.Biome.TrimKey);
 			// Box, Seg and WaterRise are this method's local functions. Their bodies are
-			// RaisedFloor, HalfWall and FrontWallBox, which read the captured locals through fj.
-			fj c = new fj { ctx = ctx, floor = floor, wall = wall, cap = wood, H = h };
-			void Box(float x0, float z0, float x1, float z1, float top) => RaisedFloor(x0, z0, x1, z1, top, ref c);
-			void Seg(Vector3 a, Vector3 b, float t0, float t1, bool hole, float capA = 0f, float capB = 0f) => HalfWall(a, b, t0, t1, hole, capA, capB, ref c);
-			void WaterRise(float x0, float x1, float y0, float y1) => FrontWallBox(x0, x1, y0, y1, ref c);
+			// RaisedFloor, HalfWall and FrontWallBox, which read the captured locals through
+			// PlatformScope.
+			PlatformScope scope = new PlatformScope { ctx = ctx, floor = floor, wall = wall, cap = wood, H = h };
+			void Box(float x0, float z0, float x1, float z1, float top) => RaisedFloor(x0, z0, x1, z1, top, ref scope);
+			void Seg(Vector3 a, Vector3 b, float t0, float t1, bool hole, float capA = 0f, float capB = 0f) => HalfWall(a, b, t0, t1, hole, capA, capB, ref scope);
+			void WaterRise(float x0, float x1, float y0, float y1) => FrontWallBox(x0, x1, y0, y1, ref scope);
 			Box(-4.5f, 1.5f, 4.5f, backZ, 0.44f);
 			Box(-1.6f, 1.05f, 1.6f, 1.5f, 0.22f);
 			Box(4.5f, 3.9f, 4.95f, 6.1f, 0.22f);
@@ -88,8 +89,8 @@ namespace BackroomsLevel0
 			}
 			fz0 = -halfD + 0.1f;
 			float fz1 = fz0 + 0.15f;
-			c.fz0 = fz0;
-			c.fz1 = fz1;
+			scope.fz0 = fz0;
+			scope.fz1 = fz1;
 			float runMin = 2.2f;
 			float runMax = 8.6f;
 			float sillY = 0.9f;
