@@ -352,7 +352,7 @@ namespace BackroomsLevel0
 			{
 				for (int j = 0; j < rows; j++)
 				{
-					ctx.Child("LightAnchor_S_amb" + (i * rows + j) + ((!skylit) ? "_fill" : "_sky_fill"), new Vector3((0f - ctx.HalfW) + ((float)i + 0.5f) * ctx.Spec.W / (float)cols, ctx.H - 0.25f, (0f - ctx.HalfD) + ((float)j + 0.5f) * ctx.Spec.D / (float)rows));
+					ctx.Child("LightAnchor_S_amb" + (i * rows + j) + ((!skylit) ? "_fill" : "_sky_fill"), new Vector3((0f - ctx.HalfW) + (i + 0.5f) * ctx.Spec.W / cols, ctx.H - 0.25f, (0f - ctx.HalfD) + (j + 0.5f) * ctx.Spec.D / rows));
 				}
 			}
 		}
@@ -391,20 +391,20 @@ namespace BackroomsLevel0
 			float width = Mathf.Min(2.4f, r.width - 0.4f);
 			float centerX = r.center.x;
 			int steps = Mathf.Max(2, Mathf.CeilToInt(d / 0.3f) - 1);
-			float rise = d / (float)(steps + 1);
+			float rise = d / (steps + 1);
 			// Run is capped so the whole flight takes at most 60% of the pool's length.
-			float run = Mathf.Min(0.45f, r.height * 0.6f / (float)steps);
+			float run = Mathf.Min(0.45f, r.height * 0.6f / steps);
 			MeshBuilder floorMesh = ctx.Mesh(PoolFloorKey(ctx));
 			for (int i = 0; i < steps; i++)
 			{
-				float top = (0f - d) + rise * (float)(i + 1);
+				float top = (0f - d) + rise * (i + 1);
 				// Each box runs from the pool floor up to its own top, starting at yMin. Lower
 				// steps are longer, so the boxes nest into a solid staircase.
-				float depthZ = run * (float)(steps - i);
+				float depthZ = run * (steps - i);
 				Vector3 center = new Vector3(centerX, ((0f - d) + top) / 2f, r.yMin + depthZ / 2f);
 				Vector3 size = new Vector3(width, top + d, depthZ);
 				floorMesh.SolidBox(center, size, 0f, PoolUv, true, false);
-				TileFactory.SafeTag(((Component)ctx.Collider(center, size)).gameObject, ctx.Biome.FloorTag);
+				TileFactory.SafeTag(ctx.Collider(center, size).gameObject, ctx.Biome.FloorTag);
 			}
 			FloorStain(ctx, new Vector3(r.center.x + ctx.Range(-1f, 1f), 0f - d, r.center.y + ctx.Range(-1f, 1f)), ctx.Range(0.6f, 1.2f), -1);
 			ctx.Mesh("feat_void").Disc(r.center.x, r.center.y + r.height * 0.25f, 0f - d + 0.004f, 0.09f, 12, false);
@@ -534,7 +534,7 @@ namespace BackroomsLevel0
 				for (int i = 0; i < 6; i++)
 				{
 					// Six bolts, 60° apart on a 0.13 ring, inside the 0.17 flange.
-					float angle = (float)i * 3.1415927f / 3f;
+					float angle = i * 3.1415927f / 3f;
 					Vector3 bolt = new Vector3(dropX + Mathf.Cos(angle) * 0.13f, h - 0.04f, z + Mathf.Sin(angle) * 0.13f);
 					metal.Tube(bolt, bolt + Vector3.down * 0.025f, 0.012f, 6, true);
 				}
@@ -578,7 +578,7 @@ namespace BackroomsLevel0
 			for (int i = 0; i < 8; i++)
 			{
 				// Eight bolts, 45° apart, just inside the flange rim.
-				float angle = (float)i * 3.1415927f / 4f;
+				float angle = i * 3.1415927f / 4f;
 				Vector3 bolt = at + new Vector3(Mathf.Cos(angle), 0f, Mathf.Sin(angle)) * (r + 0.06f) + Vector3.up * 0.05f;
 				metal.Tube(bolt, bolt + Vector3.up * 0.03f, 0.014f, 6, true);
 			}
