@@ -102,8 +102,7 @@ namespace BackroomsLevel0
 			// centred on each mullion. With these numbers: 2.2–3.05, 3.95–4.95, 5.85–6.85,
 			// 7.75–8.6.
 			float cursor = runMin;
-			float[] mullionList = mullions;
-			foreach (float mullion in mullionList)
+			foreach (float mullion in mullions)
 			{
 				WaterRise(cursor, mullion - 0.45f, sillY, headY);
 				cursor = mullion + 0.45f;
