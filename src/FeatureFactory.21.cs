@@ -515,20 +515,20 @@ namespace BackroomsLevel0
 				float mouthY = ctx.Range(1.7f, 2.3f);
 				float dropX = mouthX - 1.1f;
 				float runY = mouthY + 0.6f;
-				List<Vector3> path2 = new List<Vector3>
+				List<Vector3> path = new List<Vector3>
 				{
 					new Vector3(dropX, h, z),
 					new Vector3(dropX, runY + 0.3f, z)
 				};
-				path2.AddRange(MeshBuilder.Bend(new Vector3(dropX, runY + 0.3f, z), Vector3.down, Vector3.right, 0.3f));
+				path.AddRange(MeshBuilder.Bend(new Vector3(dropX, runY + 0.3f, z), Vector3.down, Vector3.right, 0.3f));
 				Vector3 elbow = new Vector3(mouthX - 0.3f, runY, z);
-				path2.Add(elbow);
-				path2.AddRange(MeshBuilder.Bend(elbow, Vector3.right, Vector3.down, 0.3f));
+				path.Add(elbow);
+				path.AddRange(MeshBuilder.Bend(elbow, Vector3.right, Vector3.down, 0.3f));
 				mouth = new Vector3(mouthX, mouthY + 0.06f, z);
-				path2.Add(mouth);
-				pipe.SweepTube(path2, radius, 16, false, true);
+				path.Add(mouth);
+				pipe.SweepTube(path, radius, 16, false, true);
 				pipe.Tube(new Vector3(dropX, h, z), new Vector3(dropX, h - 0.04f, z), 0.17f, 16, true);
-				Vector3 valveAt2;
+				Vector3 valveAt;
 				Vector3 hangerAt;
 				for (int i = 0; i < 6; i++)
 				{
@@ -540,10 +540,10 @@ namespace BackroomsLevel0
 				Vector3 ceilingAt = new Vector3(dropX, h, z);
 				Vector3 bendAt = new Vector3(dropX, runY + 0.3f, z);
 				Coupling(pipe, Vector3.Lerp(ceilingAt, bendAt, 0.3f), Vector3.down, radius);
-				valveAt2 = Vector3.Lerp(ceilingAt, bendAt, 0.65f);
-				pipe.Tube(valveAt2 - Vector3.up * 0.09f, valveAt2 + Vector3.up * 0.09f, radius + 0.035f, 14, true);
-				metal.Tube(valveAt2, valveAt2 + Vector3.right * 0.24f, 0.014f, 6, true);
-				ValveWheel(valve, valveAt2 + Vector3.right * 0.24f, Vector3.right, 0.13f);
+				valveAt = Vector3.Lerp(ceilingAt, bendAt, 0.65f);
+				pipe.Tube(valveAt - Vector3.up * 0.09f, valveAt + Vector3.up * 0.09f, radius + 0.035f, 14, true);
+				metal.Tube(valveAt, valveAt + Vector3.right * 0.24f, 0.014f, 6, true);
+				ValveWheel(valve, valveAt + Vector3.right * 0.24f, Vector3.right, 0.13f);
 				Vector3 runStart = new Vector3(dropX + 0.3f, runY, z);
 				Coupling(pipe, Vector3.Lerp(runStart, elbow, 0.5f), Vector3.right, radius);
 				hangerAt = Vector3.Lerp(runStart, elbow, 0.25f);
