@@ -302,7 +302,7 @@ internal static class TeldavexTextures
 				float num4 = (0.5f - num2) * 2f;
 				// After this scaling, 0.86 to 0.95 is the white rim and anything at 0.95 or above
 				// lies outside the octagon.
-				float num5 = bcc(num3, num4) / 0.9239f;
+				float num5 = OctagonRadius(num3, num4) / 0.9239f;
 				Color color = ((num5 > 0.86f && num5 < 0.95f) ? white : red);
 				if (num5 >= 0.95f)
 				{
@@ -384,7 +384,7 @@ internal static class TeldavexTextures
 					// Both passes wrap at the edges so the blurred texture still tiles. The
 					// weights 0.25,1,1,1,1,1,0.25 sum to 5.5, hence the division below.
 					Color32 color = px[y * w + ((i + k) % w + w) % w];
-					float num7 = bcd(k);
+					float num7 = BlurWeight(k);
 					num4 += (float)(int)color.r * num7;
 					num5 += (float)(int)color.g * num7;
 					num6 += (float)(int)color.b * num7;
@@ -416,7 +416,7 @@ internal static class TeldavexTextures
 				for (int l = -3; l <= 3; l++)
 				{
 					Color32 color2 = tmp[((y + l) % h + h) % h * w + j];
-					float num11 = bcd(l);
+					float num11 = BlurWeight(l);
 					num8 += (float)(int)color2.r * num11;
 					num9 += (float)(int)color2.g * num11;
 					num10 += (float)(int)color2.b * num11;
@@ -619,12 +619,12 @@ internal static class TeldavexTextures
 		return texture2D;
 	}
 
-	internal static float bcc(float x, float y)
+	internal static float OctagonRadius(float x, float y)
 	{
 		return Mathf.Max(Mathf.Max(Mathf.Abs(x), Mathf.Abs(y)), (Mathf.Abs(x) + Mathf.Abs(y)) / 1.4142f);
 	}
 
-	internal static float bcd(int k)
+	internal static float BlurWeight(int k)
 	{
 		if (k != -3 && k != 3)
 		{
