@@ -96,7 +96,7 @@ internal static class TeldavexTextures
 	public static void Register()
 	{
 		Vector2 tiling = new Vector2(0.5f, 1f);
-		Variants("l0_wallpaper", 0.12f, (string k, int v) => Chevron(k, new Color(0.863f, 0.812f, 0.665f) * Tone(v), 400 + v * 13, 0.06f + 0.04f * (float)v, 0f, 4.2f, 2048, soft: true, two: true), tiling);
+		Variants("l0_wallpaper", 0.12f, (string k, int v) => Chevron(k, new Color(0.863f, 0.812f, 0.665f) * Tone(v), 400 + v * 13, 0.06f + 0.04f * v, 0f, 4.2f, 2048, soft: true, two: true), tiling);
 		(string, Color, int, float, float, bool)[] array = new(string, Color, int, float, float, bool)[4]
 		{
 			("l0_stripes", L0Bg, 470, 0.06f, 0f, true),
@@ -116,7 +116,7 @@ internal static class TeldavexTextures
 			// Stripes versus dots is decided by the key name.
 			bool stripes = key == "l0_stripes" || key == "dark_stripes";
 			Texture2D cached = null;
-			MaterialLibrary.Register(key, () => cached ?? (cached = Chevron("BR_" + key, bg, seed, stain, mold, 4.2f, 2048, soft, two: true, stripes ? StripePrint() : DotPrint(), stripes ? 2.6f : 4.2f, stripes ? new Color?(FadedGrey(bg)) : ((Color?)null))), 0.12f);
+			MaterialLibrary.Register(key, () => cached ?? (cached = Chevron("BR_" + key, bg, seed, stain, mold, 4.2f, 2048, soft, two: true, stripes ? StripePrint() : DotPrint(), stripes ? 2.6f : 4.2f, stripes ? new Color?(FadedGrey(bg)) : null)), 0.12f);
 			MaterialLibrary.Spec(key).Tiling = tiling;
 		}
 		MaterialLibrary.Register(L0TallPaper, () => tallPaper ?? (tallPaper = Chevron("BR_l0_wallpaper_tall", new Color(0.863f, 0.812f, 0.665f) * Tone(0), 400, 0.06f, 0f, 7.6f, 3712, soft: true, two: true)), 0.12f);
@@ -223,14 +223,14 @@ internal static class TeldavexTextures
 			floralLum = new float[pixels.Length];
 			for (int i = 0; i < pixels.Length; i++)
 			{
-				floralLum[i] = (0.3f * (float)(int)pixels[i].r + 0.59f * (float)(int)pixels[i].g + 0.11f * (float)(int)pixels[i].b) / 255f;
+				floralLum[i] = (0.3f * pixels[i].r + 0.59f * pixels[i].g + 0.11f * pixels[i].b) / 255f;
 			}
 			float[] array2 = (float[])floralLum.Clone();
 			Array.Sort(array2);
 			// Percentiles of a sorted copy, which leaves floralLum in pixel order. With 100,000
 			// pixels, light is element 62,000 and dark is element 12,000.
-			floralLight = array2[(int)((float)array2.Length * 0.62f)];
-			floralDark = array2[(int)((float)array2.Length * 0.12f)];
+			floralLight = array2[(int)(array2.Length * 0.62f)];
+			floralDark = array2[(int)(array2.Length * 0.12f)];
 		}
 		float[] L = floralLum;
 		int W = floralW;
@@ -245,11 +245,11 @@ internal static class TeldavexTextures
 			// its row index is then mirrored within the image.
 			float num = 100f + Mathf.Repeat(u * 4f / 1f, 1f) * 239.5f;
 			float num2 = 100f + (1f - Mathf.Repeat(v * height / PH, 1f)) * 179.7f;
-			num2 = (float)(H - 1) - num2;
+			num2 = (H - 1) - num2;
 			int num3 = (int)num;
 			int num4 = (int)num2;
-			float t = num - (float)num3;
-			float t2 = num2 - (float)num4;
+			float t = num - num3;
+			float t2 = num2 - num4;
 			// Bilinear reads touch column num3+1 and row num4+1, so the image must be at least 341
 			// pixels wide and 281 tall.
 			float num5 = Mathf.Lerp(L[num4 * W + num3], L[num4 * W + num3 + 1], t);
@@ -296,8 +296,8 @@ internal static class TeldavexTextures
 		{
 			for (int i = 0; i < 512; i++)
 			{
-				float num = ((float)i + 0.5f) / 512f;
-				float num2 = ((float)y + 0.5f) / 512f;
+				float num = (i + 0.5f) / 512f;
+				float num2 = (y + 0.5f) / 512f;
 				float num3 = (num - 0.5f) * 2f;
 				float num4 = (0.5f - num2) * 2f;
 				// After this scaling, 0.86 to 0.95 is the white rim and anything at 0.95 or above
@@ -316,7 +316,7 @@ internal static class TeldavexTextures
 				if (num6 >= 0f && num6 < textW && num7 >= 0f && num7 < 0.3f)
 				{
 					int num8 = Mathf.FloorToInt(num6 / 0.14f);
-					float num9 = num6 - (float)num8 * 0.14f;
+					float num9 = num6 - num8 * 0.14f;
 					if (num8 < 4 && num9 < 0.105f)
 					{
 						int num10 = Mathf.Clamp(Mathf.FloorToInt(num9 / 0.105f * 5f), 0, 4);
@@ -385,9 +385,9 @@ internal static class TeldavexTextures
 					// weights 0.25,1,1,1,1,1,0.25 sum to 5.5, hence the division below.
 					Color32 color = px[y * w + ((i + k) % w + w) % w];
 					float num7 = BlurWeight(k);
-					num4 += (float)(int)color.r * num7;
-					num5 += (float)(int)color.g * num7;
-					num6 += (float)(int)color.b * num7;
+					num4 += color.r * num7;
+					num5 += color.g * num7;
+					num6 += color.b * num7;
 				}
 				tmp[y * w + i] = new Color32((byte)(num4 / 5.5f), (byte)(num5 / 5.5f), (byte)(num6 / 5.5f), byte.MaxValue);
 			}
@@ -403,9 +403,9 @@ internal static class TeldavexTextures
 		}
 		// The mean is taken from every 7th pixel, and count is that sample count, ceil(len / 7).
 		int count = (tmp.Length + 6) / 7;
-		float mr = (float)num / (float)count;
-		float mg = (float)num2 / (float)count;
-		float mb = (float)num3 / (float)count;
+		float mr = (float)num / count;
+		float mg = (float)num2 / count;
+		float mb = (float)num3 / count;
 		TexBake.Rows(h, delegate(int y)
 		{
 			for (int j = 0; j < w; j++)
@@ -417,9 +417,9 @@ internal static class TeldavexTextures
 				{
 					Color32 color2 = tmp[((y + l) % h + h) % h * w + j];
 					float num11 = BlurWeight(l);
-					num8 += (float)(int)color2.r * num11;
-					num9 += (float)(int)color2.g * num11;
-					num10 += (float)(int)color2.b * num11;
+					num8 += color2.r * num11;
+					num9 += color2.g * num11;
+					num10 += color2.b * num11;
 				}
 				float num12 = num8 / 5.5f;
 				float num13 = num9 / 5.5f;
@@ -442,9 +442,9 @@ internal static class TeldavexTextures
 		// 31 stripes across u. The world-unit widths (0.0095 half-width, 0.0035 edge) are divided
 		// by the 4/31 ≈ 0.129 pitch to get fractions of a cell.
 		int n = Mathf.Max(1, Mathf.RoundToInt(120f / 3.9f));
-		float num = 0.0095f / (4f / (float)n);
-		float edge = 0.0035f / (4f / (float)n);
-		return (float u, float v) => Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((num - Mathf.Abs(Mathf.Repeat(u * (float)n, 1f) - 0.5f)) / edge));
+		float num = 0.0095f / (4f / n);
+		float edge = 0.0035f / (4f / n);
+		return (float u, float v) => Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((num - Mathf.Abs(Mathf.Repeat(u * n, 1f) - 0.5f)) / edge));
 	}
 
 	private static Func<float, float, float> DotPrint()
@@ -455,13 +455,13 @@ internal static class TeldavexTextures
 		int ny = Mathf.Max(2, Mathf.RoundToInt(53.84615f) / 2 * 2);
 		return delegate(float u, float v)
 		{
-			float num = v * (float)ny;
+			float num = v * ny;
 			float num2 = Mathf.Floor(num);
 			float value = num - num2 - 0.5f;
 			// Offsets are converted to world units (4 across, 4.2 up), so the 0.012 radius gives
 			// round dots even though the cells are not square.
-			float num3 = (Mathf.Repeat(u * (float)nx + (((int)num2 % 2 != 0) ? 0.5f : 0f), 1f) - 0.5f) / (float)nx * 4f;
-			float y = value / (float)ny * 4.2f;
+			float num3 = (Mathf.Repeat(u * nx + (((int)num2 % 2 != 0) ? 0.5f : 0f), 1f) - 0.5f) / nx * 4f;
+			float y = value / ny * 4.2f;
 			float num4 = Mathf.Sqrt(num3 * num3 + y * y);
 			return Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((0.012f - num4) / 0.0035f));
 		};
@@ -501,16 +501,16 @@ internal static class TeldavexTextures
 		Color moldCol = new Color(0.22f, 0.24f, 0.16f);
 		TexBake.Rows(h, delegate(int y)
 		{
-			float v = ((float)y + 0.5f) / (float)h;
+			float v = (y + 0.5f) / h;
 			float num = v * height / SY;
 			int num2 = Mathf.FloorToInt(num / 0.0065f);
 			for (int i = 0; i < 2048; i++)
 			{
-				float num3 = ((float)i + 0.5f) / 2048f;
+				float num3 = (i + 0.5f) / 2048f;
 				float num4 = num3 * 4f / SX;
 				int num5 = Mathf.FloorToInt(num4 / 0.5f);
 				int num6 = Mathf.FloorToInt(num4 / StrokeW);
-				float value = num4 - (float)num5 * 0.5f;
+				float value = num4 - num5 * 0.5f;
 				float num7 = Mathf.Abs((!(value > 0.25f)) ? value : (value - 0.5f));
 				// Per-column, per-row-band jitter of ±0.005, shared by the strokes below.
 				float num8 = (TextureFactory.Hash(num2, num5, seed) - 0.5f) * 0.01f;
@@ -543,7 +543,7 @@ internal static class TeldavexTextures
 					}
 					else
 					{
-						float x = ((float)num5 + 0.5f) * 0.5f;
+						float x = (num5 + 0.5f) * 0.5f;
 						float num10 = Mathf.Abs(num4 - x);
 						// Odd columns are shifted by half of the 1.45 period, so neighbouring
 						// motifs sit at alternating heights.
@@ -554,7 +554,7 @@ internal static class TeldavexTextures
 							for (int j = 0; j < 3; j++)
 							{
 								float num12 = 1.12f;
-								float num13 = ((!two) ? ((float)j * 0.13f) : ((j == 1) ? 0.115f : ((j != 0) ? 0.285f : 0f)));
+								float num13 = ((!two) ? (j * 0.13f) : ((j == 1) ? 0.115f : ((j != 0) ? 0.285f : 0f)));
 								float num14 = num12 - num13 - num10 * 1.7f;
 								float num15 = x2 - num14 + num8 + (TextureFactory.Hash(num6, num5 * 7 + j, seed + 31) - 0.5f) * 0.035f;
 								float x3 = (two ? 0.062f : 0.048f) + ((j != 1 || two) ? 0f : 0.004f) + (TextureFactory.Hash(num6, num5 * 5 + j, seed + 37) - 0.5f) * 0.018f;
@@ -642,10 +642,10 @@ internal static class TeldavexTextures
 		Color wetCol = baseCol * 0.68f;
 		TexBake.Rows(1024, delegate(int y)
 		{
-			float num = ((float)y + 0.5f) / 1024f;
+			float num = (y + 0.5f) / 1024f;
 			for (int i = 0; i < 1024; i++)
 			{
-				float num2 = ((float)i + 0.5f) / 1024f;
+				float num2 = (i + 0.5f) / 1024f;
 				float num3 = TextureFactory.Hash(i, y, seed) - 0.5f;
 				float num4 = TextureFactory.Noise(num2, num, 256, 256, seed + 2) - 0.5f;
 				Color color = baseCol * (1f + num3 * 0.09f + num4 * 0.06f + (low.At(num2, num) - 0.5f) * 0.1f);
@@ -666,10 +666,10 @@ internal static class TeldavexTextures
 		Field low = new Field(32, 2, 3, seed);
 		TexBake.Rows(512, delegate(int y)
 		{
-			float num = ((float)y + 0.5f) / 512f;
+			float num = (y + 0.5f) / 512f;
 			for (int i = 0; i < 256; i++)
 			{
-				float num2 = ((float)i + 0.5f) / 256f;
+				float num2 = (i + 0.5f) / 256f;
 				Color color = baseCol * (1f + (low.At(num2, num) - 0.5f) * 0.04f + (TextureFactory.Hash(i, y, seed) - 0.5f) * 0.015f);
 				// The bottom 2.5% of rows, about 13 pixels, are darkened by 10%.
 				if (num < 0.025f)
@@ -690,10 +690,10 @@ internal static class TeldavexTextures
 		Color32[] px = new Color32[262144];
 		TexBake.Rows(512, delegate(int y)
 		{
-			float v = ((float)y + 0.5f) / 512f;
+			float v = (y + 0.5f) / 512f;
 			for (int i = 0; i < 512; i++)
 			{
-				float num = ((float)i + 0.5f) / 512f;
+				float num = (i + 0.5f) / 512f;
 				int num2 = i / 128;
 				int num3 = y / 128;
 				// Tiles are 128 pixels, a 4x4 grid. Neighbouring tiles alternate noise orientation
@@ -735,10 +735,10 @@ internal static class TeldavexTextures
 		});
 		TexBake.Rows(1024, delegate(int y)
 		{
-			float v = ((float)y + 0.5f) / 1024f;
+			float v = (y + 0.5f) / 1024f;
 			for (int i = 0; i < 512; i++)
 			{
-				float num = ((float)i + 0.5f) / 512f;
+				float num = (i + 0.5f) / 512f;
 				// Hashing on y/3 gives 1x3 pixel streaks.
 				float num2 = TextureFactory.Hash(i, y / 3, 7) - 0.5f;
 				Color color = value * (1f + Veneer.At(num * 1.5f, v * 3.3f) * 1.6f * grain + num2 * 0.01f * grain);
@@ -814,10 +814,10 @@ internal static class TeldavexTextures
 		Color steel = new Color(0.6f, 0.61f, 0.62f);
 		TexBake.Rows(512, delegate(int y)
 		{
-			float v = ((float)y + 0.5f) / 512f;
+			float v = (y + 0.5f) / 512f;
 			for (int i = 0; i < 256; i++)
 			{
-				float num = ((float)i + 0.5f) / 256f;
+				float num = (i + 0.5f) / 256f;
 				float value = TextureFactory.Noise(num + 0.01f * Mathf.Sin(v * 25f), v, 64, 3, 41) - 0.5f;
 				Color color = oak * (1f + value * 0.14f + (TextureFactory.Hash(i, y / 4, 3) - 0.5f) * 0.03f);
 				if (v < 0.07f)
@@ -854,7 +854,7 @@ internal static class TeldavexTextures
 			{
 				for (int col = 0; col < n; col++)
 				{
-					values[row * n + col] = TextureFactory.Fbm(((float)col + 0.5f) / (float)n, ((float)row + 0.5f) / (float)n, lattice, lattice, octaves, seed);
+					values[row * n + col] = TextureFactory.Fbm((col + 0.5f) / n, (row + 0.5f) / n, lattice, lattice, octaves, seed);
 				}
 			}
 		}
@@ -863,12 +863,12 @@ internal static class TeldavexTextures
 		{
 			// The -0.5 puts grid values at cell centres. Indices wrap, so At repeats with period 1
 			// in both u and v.
-			float x = u * (float)size - 0.5f;
-			float y = v * (float)size - 0.5f;
+			float x = u * size - 0.5f;
+			float y = v * size - 0.5f;
 			int ix = Mathf.FloorToInt(x);
 			int iy = Mathf.FloorToInt(y);
-			float tx = x - (float)ix;
-			float ty = y - (float)iy;
+			float tx = x - ix;
+			float ty = y - iy;
 			int x0 = (ix % size + size) % size;
 			int x1 = (x0 + 1) % size;
 			int y0 = (iy % size + size) % size;
