@@ -742,8 +742,7 @@ internal static class TeldavexTextures
 				// Hashing on y/3 gives 1x3 pixel streaks.
 				float num2 = TextureFactory.Hash(i, y / 3, 7) - 0.5f;
 				Color color = value * (1f + Veneer.At(num * 1.5f, v * 3.3f) * 1.6f * grain + num2 * 0.01f * grain);
-				Rect[] array = panels;
-				foreach (Rect rect in array)
+				foreach (Rect rect in panels)
 				{
 					if (rect.Contains(new Vector2(num, v)))
 					{
