@@ -473,12 +473,12 @@ internal static class TeldavexTextures
 		Color32[] px = new Color32[2048 * h];
 		Field damp = new Field(96, 6, 4, seed + 7);
 		Field moldMask = new Field(96, 9, 3, seed + 11);
-		float SX = (two ? 0.30769232f : 0.4f);
-		float SY = (two ? 0.28384614f : 0.369f);
-		// Divides the texture width in pattern units (4/SX: 13 in two-tone mode, 10 otherwise) by
+		float sx = (two ? 0.30769232f : 0.4f);
+		float sy = (two ? 0.28384614f : 0.369f);
+		// Divides the texture width in pattern units (4/sx: 13 in two-tone mode, 10 otherwise) by
 		// a whole number of cells near 0.006, so hash columns keyed on the stroke cell line up at
 		// the horizontal wrap. For two-tone: 13 / 2167 ≈ 0.0060.
-		float StrokeW = 4f / SX / Mathf.Round(4f / SX / 0.006f);
+		float strokeW = 4f / sx / Mathf.Round(4f / sx / 0.006f);
 		Color ink = new Color(bg.r * 0.94f, bg.g * 0.925f, bg.b * 0.895f);
 		ink = Color.LerpUnclamped(bg, ink, inkK);
 		if (inkColour.HasValue)
@@ -502,14 +502,14 @@ internal static class TeldavexTextures
 		TexBake.Rows(h, delegate(int y)
 		{
 			float v = (y + 0.5f) / h;
-			float num = v * height / SY;
+			float num = v * height / sy;
 			int num2 = Mathf.FloorToInt(num / 0.0065f);
 			for (int i = 0; i < 2048; i++)
 			{
 				float num3 = (i + 0.5f) / 2048f;
-				float num4 = num3 * 4f / SX;
+				float num4 = num3 * 4f / sx;
 				int num5 = Mathf.FloorToInt(num4 / 0.5f);
-				int num6 = Mathf.FloorToInt(num4 / StrokeW);
+				int num6 = Mathf.FloorToInt(num4 / strokeW);
 				float value = num4 - num5 * 0.5f;
 				float num7 = Mathf.Abs((!(value > 0.25f)) ? value : (value - 0.5f));
 				// Per-column, per-row-band jitter of ±0.005, shared by the strokes below.
@@ -757,8 +757,8 @@ internal static class TeldavexTextures
 						{
 							// Top and left bevels are lit, while bottom and right bevels are
 							// shaded.
-							bool num8 = num6 == num7 || num3 == num7;
-							color *= ((!num8) ? 0.72f : 1.12f);
+							bool lit = num6 == num7 || num3 == num7;
+							color *= ((!lit) ? 0.72f : 1.12f);
 						}
 						else
 						{
