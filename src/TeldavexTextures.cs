@@ -97,22 +97,22 @@ internal static class TeldavexTextures
 	{
 		Vector2 tiling = new Vector2(0.5f, 1f);
 		Variants("l0_wallpaper", 0.12f, (string k, int v) => Chevron(k, new Color(0.863f, 0.812f, 0.665f) * Tone(v), 400 + v * 13, 0.06f + 0.04f * v, 0f, 4.2f, 2048, soft: true, two: true), tiling);
-		(string, Color, int, float, float, bool)[] array = new(string, Color, int, float, float, bool)[4]
+		(string, Color, int, float, float, bool)[] printPapers = new(string, Color, int, float, float, bool)[4]
 		{
 			("l0_stripes", L0Bg, 470, 0.06f, 0f, true),
 			("dark_stripes", DarkBg, 480, 0.35f, 0.5f, false),
 			("l0_dots", L0Bg, 490, 0.06f, 0f, true),
 			("dark_dots", DarkBg, 500, 0.35f, 0.5f, false)
 		};
-		for (int i = 0; i < array.Length; i++)
+		for (int i = 0; i < printPapers.Length; i++)
 		{
-			(string, Color, int, float, float, bool) tuple = array[i];
-			string key = tuple.Item1;
-			Color bg = tuple.Item2;
-			int seed = tuple.Item3;
-			float stain = tuple.Item4;
-			float mold = tuple.Item5;
-			bool soft = tuple.Item6;
+			(string, Color, int, float, float, bool) entry = printPapers[i];
+			string key = entry.Item1;
+			Color bg = entry.Item2;
+			int seed = entry.Item3;
+			float stain = entry.Item4;
+			float mold = entry.Item5;
+			bool soft = entry.Item6;
 			// Stripes versus dots is decided by the key name.
 			bool stripes = key == "l0_stripes" || key == "dark_stripes";
 			Texture2D cached = null;
@@ -131,26 +131,26 @@ internal static class TeldavexTextures
 		MaterialLibrary.Spec(FloralKey("dark_wallpaper")).Tiling = tiling;
 		MaterialLibrary.Register(FloralKey(DarkTallPaper), () => floralDTall ?? (floralDTall = Chevron("BR_" + FloralKey(DarkTallPaper), new Color(0.614f, 0.56f, 0.416f) * Tone(0), 420, 0.35f, 0.5f, 7.6f, 3712, soft: false, two: true, FloralPrint(7.6f))), 0.12f);
 		MaterialLibrary.Spec(FloralKey(DarkTallPaper)).Tiling = tiling;
-		(string, Color, int, float, float)[] array2 = new(string, Color, int, float, float)[2]
+		(string, Color, int, float, float)[] balconyPapers = new(string, Color, int, float, float)[2]
 		{
 			("l0_wallpaper_balcony", new Color(0.863f, 0.812f, 0.665f), 400, 0.06f, 0f),
 			("dark_wallpaper_balcony", new Color(0.614f, 0.56f, 0.416f), 420, 0.35f, 0.5f)
 		};
-		for (int i = 0; i < array2.Length; i++)
+		for (int i = 0; i < balconyPapers.Length; i++)
 		{
-			(string, Color, int, float, float) tuple = array2[i];
-			string item2 = tuple.Item1;
-			Color col = tuple.Item2;
-			int seed = tuple.Item3;
-			float st = tuple.Item4;
-			float mo = tuple.Item5;
-			bool[] array3 = new bool[2] { false, true };
-			for (int j = 0; j < array3.Length; j++)
+			(string, Color, int, float, float) entry = balconyPapers[i];
+			string baseKey = entry.Item1;
+			Color col = entry.Item2;
+			int seed = entry.Item3;
+			float st = entry.Item4;
+			float mo = entry.Item5;
+			bool[] floralChoices = new bool[2] { false, true };
+			for (int j = 0; j < floralChoices.Length; j++)
 			{
-				bool floral = array3[j];
-				string key = (floral ? FloralKey(item2) : item2);
+				bool floral = floralChoices[j];
+				string key = (floral ? FloralKey(baseKey) : baseKey);
 				// Only the light balcony paper is softened.
-				bool soft = item2 == "l0_wallpaper_balcony";
+				bool soft = baseKey == "l0_wallpaper_balcony";
 				Texture2D cache = null;
 				// Rows per height unit stay near 488 across all sizes: 2048/4.2, 3712/7.6 and
 				// 4096/8.4.
@@ -206,31 +206,31 @@ internal static class TeldavexTextures
 	{
 		if (floralLum == null)
 		{
-			byte[] array = ModelLibrary.Bytes("floral_damask.png");
+			byte[] bytes = ModelLibrary.Bytes("floral_damask.png");
 			// LoadImage resizes this placeholder to the image size. It is only needed to read the
 			// pixels, so it is destroyed once they are copied.
-			Texture2D texture2D = new Texture2D(2, 2);
-			if (array == null || !ImageConversion.LoadImage(texture2D, array))
+			Texture2D image = new Texture2D(2, 2);
+			if (bytes == null || !ImageConversion.LoadImage(image, bytes))
 			{
 				// Nothing is cached on failure, so the next call tries to load again. Chevron
 				// treats a null pattern as drawing the chevrons.
 				return null;
 			}
-			Color32[] pixels = texture2D.GetPixels32();
-			floralW = texture2D.width;
-			floralH = texture2D.height;
-			UnityEngine.Object.Destroy(texture2D);
+			Color32[] pixels = image.GetPixels32();
+			floralW = image.width;
+			floralH = image.height;
+			UnityEngine.Object.Destroy(image);
 			floralLum = new float[pixels.Length];
 			for (int i = 0; i < pixels.Length; i++)
 			{
 				floralLum[i] = (0.3f * pixels[i].r + 0.59f * pixels[i].g + 0.11f * pixels[i].b) / 255f;
 			}
-			float[] array2 = (float[])floralLum.Clone();
-			Array.Sort(array2);
+			float[] sorted = (float[])floralLum.Clone();
+			Array.Sort(sorted);
 			// Percentiles of a sorted copy, which leaves floralLum in pixel order. With 100,000
 			// pixels, light is element 62,000 and dark is element 12,000.
-			floralLight = array2[(int)(array2.Length * 0.62f)];
-			floralDark = array2[(int)(array2.Length * 0.12f)];
+			floralLight = sorted[(int)(sorted.Length * 0.62f)];
+			floralDark = sorted[(int)(sorted.Length * 0.12f)];
 		}
 		float[] L = floralLum;
 		int W = floralW;
@@ -243,21 +243,21 @@ internal static class TeldavexTextures
 			// Samples a fixed window of the image, pixels 100 to 339.5 across and 100 to 279.7 up.
 			// The window repeats four times across u and once every PH units of wall height, and
 			// its row index is then mirrored within the image.
-			float num = 100f + Mathf.Repeat(u * 4f / 1f, 1f) * 239.5f;
-			float num2 = 100f + (1f - Mathf.Repeat(v * height / PH, 1f)) * 179.7f;
-			num2 = (H - 1) - num2;
-			int num3 = (int)num;
-			int num4 = (int)num2;
-			float t = num - num3;
-			float t2 = num2 - num4;
-			// Bilinear reads touch column num3+1 and row num4+1, so the image must be at least 341
+			float x = 100f + Mathf.Repeat(u * 4f / 1f, 1f) * 239.5f;
+			float y = 100f + (1f - Mathf.Repeat(v * height / PH, 1f)) * 179.7f;
+			y = (H - 1) - y;
+			int col = (int)x;
+			int row = (int)y;
+			float tx = x - col;
+			float ty = y - row;
+			// Bilinear reads touch column col+1 and row row+1, so the image must be at least 341
 			// pixels wide and 281 tall.
-			float num5 = Mathf.Lerp(L[num4 * W + num3], L[num4 * W + num3 + 1], t);
-			float num6 = Mathf.Lerp(L[(num4 + 1) * W + num3], L[(num4 + 1) * W + num3 + 1], t);
+			float lum0 = Mathf.Lerp(L[row * W + col], L[row * W + col + 1], tx);
+			float lum1 = Mathf.Lerp(L[(row + 1) * W + col], L[(row + 1) * W + col + 1], tx);
 			// Maps luminance to ink strength: 1 at or below the dark percentile, 0 at or above the
 			// light one, eased by smoothstep.
-			float num7 = Mathf.Clamp01((light - Mathf.Lerp(num5, num6, t2)) / (light - dark));
-			return num7 * num7 * (3f - 2f * num7);
+			float ink = Mathf.Clamp01((light - Mathf.Lerp(lum0, lum1, ty)) / (light - dark));
+			return ink * ink * (3f - 2f * ink);
 		};
 	}
 
@@ -296,40 +296,40 @@ internal static class TeldavexTextures
 		{
 			for (int i = 0; i < 512; i++)
 			{
-				float num = (i + 0.5f) / 512f;
-				float num2 = (y + 0.5f) / 512f;
-				float num3 = (num - 0.5f) * 2f;
-				float num4 = (0.5f - num2) * 2f;
+				float u = (i + 0.5f) / 512f;
+				float v = (y + 0.5f) / 512f;
+				float cx = (u - 0.5f) * 2f;
+				float cy = (0.5f - v) * 2f;
 				// After this scaling, 0.86 to 0.95 is the white rim and anything at 0.95 or above
 				// lies outside the octagon.
-				float num5 = OctagonRadius(num3, num4) / 0.9239f;
-				Color color = ((num5 > 0.86f && num5 < 0.95f) ? white : red);
-				if (num5 >= 0.95f)
+				float radius = OctagonRadius(cx, cy) / 0.9239f;
+				Color color = ((radius > 0.86f && radius < 0.95f) ? white : red);
+				if (radius >= 0.95f)
 				{
 					color = white * 0.85f;
 				}
 				// Four glyph cells 0.14 wide, each with 0.105 of lit columns and a 0.035 gap. 3 *
 				// 0.14 + 0.105 = 0.525 = textW, so the last glyph has no trailing gap. The text
 				// band spans v 0.35 to 0.65.
-				float num6 = num - (0.5f - textW / 2f);
-				float num7 = 0.65f - num2;
-				if (num6 >= 0f && num6 < textW && num7 >= 0f && num7 < 0.3f)
+				float textX = u - (0.5f - textW / 2f);
+				float textY = 0.65f - v;
+				if (textX >= 0f && textX < textW && textY >= 0f && textY < 0.3f)
 				{
-					int num8 = Mathf.FloorToInt(num6 / 0.14f);
-					float num9 = num6 - num8 * 0.14f;
-					if (num8 < 4 && num9 < 0.105f)
+					int glyph = Mathf.FloorToInt(textX / 0.14f);
+					float cellX = textX - glyph * 0.14f;
+					if (glyph < 4 && cellX < 0.105f)
 					{
-						int num10 = Mathf.Clamp(Mathf.FloorToInt(num9 / 0.105f * 5f), 0, 4);
-						int num11 = Mathf.Clamp(Mathf.FloorToInt(num7 / 0.3f * 7f), 0, 6);
+						int col = Mathf.Clamp(Mathf.FloorToInt(cellX / 0.105f * 5f), 0, 4);
+						int row = Mathf.Clamp(Mathf.FloorToInt(textY / 0.3f * 7f), 0, 6);
 						// Glyph strings are row-major with 5 columns per row. Row 0 is the top of
-						// the band, since num7 grows downward.
-						if (Glyphs[num8][num11 * 5 + num10] == '1')
+						// the band, since textY grows downward.
+						if (Glyphs[glyph][row * 5 + col] == '1')
 						{
 							color = white;
 						}
 					}
 				}
-				color *= 1f + (low.At(num, num2) - 0.5f) * 0.12f + (TextureFactory.Hash(i, y, 5) - 0.5f) * 0.03f;
+				color *= 1f + (low.At(u, v) - 0.5f) * 0.12f + (TextureFactory.Hash(i, y, 5) - 0.5f) * 0.03f;
 				px[y * 512 + i] = TextureFactory.ToC32(color);
 			}
 		});
@@ -376,65 +376,65 @@ internal static class TeldavexTextures
 		{
 			for (int i = 0; i < w; i++)
 			{
-				float num4 = 0f;
-				float num5 = 0f;
-				float num6 = 0f;
+				float r = 0f;
+				float g = 0f;
+				float b = 0f;
 				for (int k = -3; k <= 3; k++)
 				{
 					// Both passes wrap at the edges so the blurred texture still tiles. The
 					// weights 0.25,1,1,1,1,1,0.25 sum to 5.5, hence the division below.
 					Color32 color = px[y * w + ((i + k) % w + w) % w];
-					float num7 = BlurWeight(k);
-					num4 += color.r * num7;
-					num5 += color.g * num7;
-					num6 += color.b * num7;
+					float weight = BlurWeight(k);
+					r += color.r * weight;
+					g += color.g * weight;
+					b += color.b * weight;
 				}
-				tmp[y * w + i] = new Color32((byte)(num4 / 5.5f), (byte)(num5 / 5.5f), (byte)(num6 / 5.5f), byte.MaxValue);
+				tmp[y * w + i] = new Color32((byte)(r / 5.5f), (byte)(g / 5.5f), (byte)(b / 5.5f), byte.MaxValue);
 			}
 		});
-		long num = 0L;
-		long num2 = 0L;
-		long num3 = 0L;
+		long sumR = 0L;
+		long sumG = 0L;
+		long sumB = 0L;
 		for (int i = 0; i < tmp.Length; i += 7)
 		{
-			num += tmp[i].r;
-			num2 += tmp[i].g;
-			num3 += tmp[i].b;
+			sumR += tmp[i].r;
+			sumG += tmp[i].g;
+			sumB += tmp[i].b;
 		}
 		// The mean is taken from every 7th pixel, and count is that sample count, ceil(len / 7).
 		int count = (tmp.Length + 6) / 7;
-		float mr = (float)num / count;
-		float mg = (float)num2 / count;
-		float mb = (float)num3 / count;
+		float mr = (float)sumR / count;
+		float mg = (float)sumG / count;
+		float mb = (float)sumB / count;
 		TexBake.Rows(h, delegate(int y)
 		{
 			for (int j = 0; j < w; j++)
 			{
-				float num8 = 0f;
-				float num9 = 0f;
-				float num10 = 0f;
+				float r = 0f;
+				float g = 0f;
+				float b = 0f;
 				for (int l = -3; l <= 3; l++)
 				{
-					Color32 color2 = tmp[((y + l) % h + h) % h * w + j];
-					float num11 = BlurWeight(l);
-					num8 += color2.r * num11;
-					num9 += color2.g * num11;
-					num10 += color2.b * num11;
+					Color32 color = tmp[((y + l) % h + h) % h * w + j];
+					float weight = BlurWeight(l);
+					r += color.r * weight;
+					g += color.g * weight;
+					b += color.b * weight;
 				}
-				float num12 = num8 / 5.5f;
-				float num13 = num9 / 5.5f;
-				float num14 = num10 / 5.5f;
+				float blurR = r / 5.5f;
+				float blurG = g / 5.5f;
+				float blurB = b / 5.5f;
 				// Contrast is reduced to 85% around the sampled mean.
-				px[y * w + j] = new Color32((byte)Mathf.Clamp(mr + (num12 - mr) * 0.85f, 0f, 255f), (byte)Mathf.Clamp(mg + (num13 - mg) * 0.85f, 0f, 255f), (byte)Mathf.Clamp(mb + (num14 - mb) * 0.85f, 0f, 255f), byte.MaxValue);
+				px[y * w + j] = new Color32((byte)Mathf.Clamp(mr + (blurR - mr) * 0.85f, 0f, 255f), (byte)Mathf.Clamp(mg + (blurG - mg) * 0.85f, 0f, 255f), (byte)Mathf.Clamp(mb + (blurB - mb) * 0.85f, 0f, 255f), byte.MaxValue);
 			}
 		});
 	}
 
 	private static Color FadedGrey(Color bg)
 	{
-		float num = 0.3f * bg.r + 0.59f * bg.g + 0.11f * bg.b;
-		Color color = new Color(num, num, num) * 0.9f;
-		return Color.Lerp(bg * 0.93f, color, 0.65f);
+		float lum = 0.3f * bg.r + 0.59f * bg.g + 0.11f * bg.b;
+		Color grey = new Color(lum, lum, lum) * 0.9f;
+		return Color.Lerp(bg * 0.93f, grey, 0.65f);
 	}
 
 	private static Func<float, float, float> StripePrint()
@@ -442,9 +442,9 @@ internal static class TeldavexTextures
 		// 31 stripes across u. The world-unit widths (0.0095 half-width, 0.0035 edge) are divided
 		// by the 4/31 ≈ 0.129 pitch to get fractions of a cell.
 		int n = Mathf.Max(1, Mathf.RoundToInt(120f / 3.9f));
-		float num = 0.0095f / (4f / n);
+		float halfW = 0.0095f / (4f / n);
 		float edge = 0.0035f / (4f / n);
-		return (float u, float v) => Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((num - Mathf.Abs(Mathf.Repeat(u * n, 1f) - 0.5f)) / edge));
+		return (float u, float v) => Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((halfW - Mathf.Abs(Mathf.Repeat(u * n, 1f) - 0.5f)) / edge));
 	}
 
 	private static Func<float, float, float> DotPrint()
@@ -455,15 +455,15 @@ internal static class TeldavexTextures
 		int ny = Mathf.Max(2, Mathf.RoundToInt(53.84615f) / 2 * 2);
 		return delegate(float u, float v)
 		{
-			float num = v * ny;
-			float num2 = Mathf.Floor(num);
-			float value = num - num2 - 0.5f;
+			float rowPos = v * ny;
+			float row = Mathf.Floor(rowPos);
+			float value = rowPos - row - 0.5f;
 			// Offsets are converted to world units (4 across, 4.2 up), so the 0.012 radius gives
 			// round dots even though the cells are not square.
-			float num3 = (Mathf.Repeat(u * nx + (((int)num2 % 2 != 0) ? 0.5f : 0f), 1f) - 0.5f) / nx * 4f;
+			float x = (Mathf.Repeat(u * nx + (((int)row % 2 != 0) ? 0.5f : 0f), 1f) - 0.5f) / nx * 4f;
 			float y = value / ny * 4.2f;
-			float num4 = Mathf.Sqrt(num3 * num3 + y * y);
-			return Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((0.012f - num4) / 0.0035f));
+			float dist = Mathf.Sqrt(x * x + y * y);
+			return Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((0.012f - dist) / 0.0035f));
 		};
 	}
 
@@ -502,68 +502,68 @@ internal static class TeldavexTextures
 		TexBake.Rows(h, delegate(int y)
 		{
 			float v = (y + 0.5f) / h;
-			float num = v * height / sy;
-			int num2 = Mathf.FloorToInt(num / 0.0065f);
+			float patV = v * height / sy;
+			int band = Mathf.FloorToInt(patV / 0.0065f);
 			for (int i = 0; i < 2048; i++)
 			{
-				float num3 = (i + 0.5f) / 2048f;
-				float num4 = num3 * 4f / sx;
-				int num5 = Mathf.FloorToInt(num4 / 0.5f);
-				int num6 = Mathf.FloorToInt(num4 / strokeW);
-				float value = num4 - num5 * 0.5f;
-				float num7 = Mathf.Abs((!(value > 0.25f)) ? value : (value - 0.5f));
+				float u = (i + 0.5f) / 2048f;
+				float patU = u * 4f / sx;
+				int col = Mathf.FloorToInt(patU / 0.5f);
+				int stroke = Mathf.FloorToInt(patU / strokeW);
+				float value = patU - col * 0.5f;
+				float dist = Mathf.Abs((!(value > 0.25f)) ? value : (value - 0.5f));
 				// Per-column, per-row-band jitter of ±0.005, shared by the strokes below.
-				float num8 = (TextureFactory.Hash(num2, num5, seed) - 0.5f) * 0.01f;
+				float jitter = (TextureFactory.Hash(band, col, seed) - 0.5f) * 0.01f;
 				Color color = bg;
 				if (pat == null)
 				{
-					if (num7 < 0.062f)
+					if (dist < 0.062f)
 					{
-						if (num7 + num8 * 0.3f > 0.052f)
+						if (dist + jitter * 0.3f > 0.052f)
 						{
 							color = darkLine;
 						}
-						else if (num7 > 0.042f)
+						else if (dist > 0.042f)
 						{
 							color = bg;
 						}
-						else if (!two && num7 + num8 * 0.3f > 0.031f)
+						else if (!two && dist + jitter * 0.3f > 0.031f)
 						{
 							color = lightLine;
 						}
 						else if (two)
 						{
-							color = ((!(Mathf.Repeat(num - num7 * 1.3f + num8 + (TextureFactory.Hash(num6, num5 + 55, seed + 41) - 0.5f) * 0.028f, 0.24f) >= 0.16f)) ? ink : bg);
+							color = ((!(Mathf.Repeat(patV - dist * 1.3f + jitter + (TextureFactory.Hash(stroke, col + 55, seed + 41) - 0.5f) * 0.028f, 0.24f) >= 0.16f)) ? ink : bg);
 						}
 						else
 						{
-							float num9 = Mathf.Repeat(num - num7 * 1.3f + num8 + (TextureFactory.Hash(num6, num5 + 55, seed + 41) - 0.5f) * 0.028f, 0.12f);
-							color = ((num9 < 0.05f) ? grey : ((!(num9 < 0.1f)) ? pale : rose));
+							float shade = Mathf.Repeat(patV - dist * 1.3f + jitter + (TextureFactory.Hash(stroke, col + 55, seed + 41) - 0.5f) * 0.028f, 0.12f);
+							color = ((shade < 0.05f) ? grey : ((!(shade < 0.1f)) ? pale : rose));
 						}
 					}
 					else
 					{
-						float x = (num5 + 0.5f) * 0.5f;
-						float num10 = Mathf.Abs(num4 - x);
+						float centre = (col + 0.5f) * 0.5f;
+						float dx = Mathf.Abs(patU - centre);
 						// Odd columns are shifted by half of the 1.45 period, so neighbouring
 						// motifs sit at alternating heights.
-						float x2 = Mathf.Repeat(num + ((num5 & 1) == 0 ? 0f : 0.725f), 1.45f);
-						float num11 = 0.165f + (TextureFactory.Hash(num6, num5 + 977, seed) - 0.5f) * 0.06f;
-						if (num10 < num11)
+						float motifV = Mathf.Repeat(patV + ((col & 1) == 0 ? 0f : 0.725f), 1.45f);
+						float motifW = 0.165f + (TextureFactory.Hash(stroke, col + 977, seed) - 0.5f) * 0.06f;
+						if (dx < motifW)
 						{
 							for (int j = 0; j < 3; j++)
 							{
-								float num12 = 1.12f;
-								float num13 = ((!two) ? (j * 0.13f) : ((j == 1) ? 0.115f : ((j != 0) ? 0.285f : 0f)));
-								float num14 = num12 - num13 - num10 * 1.7f;
-								float num15 = x2 - num14 + num8 + (TextureFactory.Hash(num6, num5 * 7 + j, seed + 31) - 0.5f) * 0.035f;
-								float x3 = (two ? 0.062f : 0.048f) + ((j != 1 || two) ? 0f : 0.004f) + (TextureFactory.Hash(num6, num5 * 5 + j, seed + 37) - 0.5f) * 0.018f;
-								if (Mathf.Abs(num15) < x3)
+								float top = 1.12f;
+								float offset = ((!two) ? (j * 0.13f) : ((j == 1) ? 0.115f : ((j != 0) ? 0.285f : 0f)));
+								float strokeV = top - offset - dx * 1.7f;
+								float gap = motifV - strokeV + jitter + (TextureFactory.Hash(stroke, col * 7 + j, seed + 31) - 0.5f) * 0.035f;
+								float thick = (two ? 0.062f : 0.048f) + ((j != 1 || two) ? 0f : 0.004f) + (TextureFactory.Hash(stroke, col * 5 + j, seed + 37) - 0.5f) * 0.018f;
+								if (Mathf.Abs(gap) < thick)
 								{
 									color = ((j != 1) ? grey : rose);
 									// Outside two-tone mode, the outer strokes get a pale core
 									// within 0.012 of their centre.
-									if (!(Mathf.Abs(num15) < 0.012f) || j == 1 || two)
+									if (!(Mathf.Abs(gap) < 0.012f) || j == 1 || two)
 									{
 										break;
 									}
@@ -577,7 +577,7 @@ internal static class TeldavexTextures
 				if (pat != null)
 				{
 					// A pattern replaces whatever the chevron branch computed.
-					color = Color.Lerp(bg, ink, pat(num3, v));
+					color = Color.Lerp(bg, ink, pat(u, v));
 				}
 				// Pulls every pattern 30% toward the background, after the pattern is chosen and
 				// before stain and mould are added.
@@ -588,17 +588,17 @@ internal static class TeldavexTextures
 					// Adds extra staining near the bottom that fades out 0.16 * 4.2 = 0.672 height
 					// units up, whatever the texture height. At a height of 7.6 that is v ≈ 0.088.
 					// Row 0 is the bottom of a Unity texture.
-					float num16 = Mathf.Clamp01(1f - v * height / 4.2f / 0.16f);
-					float num17 = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((damp.At(num3, v) * 0.9f + num16 * 0.5f - 0.74f) * 3f));
-					color = Color.Lerp(color, stainCol, num17 * stain);
+					float bottomFade = Mathf.Clamp01(1f - v * height / 4.2f / 0.16f);
+					float stainAmt = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((damp.At(u, v) * 0.9f + bottomFade * 0.5f - 0.74f) * 3f));
+					color = Color.Lerp(color, stainCol, stainAmt * stain);
 				}
 				if (mold > 0f)
 				{
 					// Mould only grows in the bottom 20% and top 15% of v. Hashing on i/2 and y/2
 					// makes each speck a 2x2 pixel block.
-					float num18 = Mathf.Max(Mathf.Clamp01(1f - v / 0.2f), Mathf.Clamp01((v - 0.85f) / 0.15f));
-					float num19 = moldMask.At(num3, v) * num18;
-					if (num19 > 0.32f && TextureFactory.Hash(i / 2, y / 2, seed + 3) < (num19 - 0.32f) * 2.2f * mold)
+					float moldZone = Mathf.Max(Mathf.Clamp01(1f - v / 0.2f), Mathf.Clamp01((v - 0.85f) / 0.15f));
+					float moldAmt = moldMask.At(u, v) * moldZone;
+					if (moldAmt > 0.32f && TextureFactory.Hash(i / 2, y / 2, seed + 3) < (moldAmt - 0.32f) * 2.2f * mold)
 					{
 						color = Color.Lerp(color, moldCol, 0.5f);
 					}
@@ -642,14 +642,14 @@ internal static class TeldavexTextures
 		Color wetCol = baseCol * 0.68f;
 		TexBake.Rows(1024, delegate(int y)
 		{
-			float num = (y + 0.5f) / 1024f;
+			float v = (y + 0.5f) / 1024f;
 			for (int i = 0; i < 1024; i++)
 			{
-				float num2 = (i + 0.5f) / 1024f;
-				float num3 = TextureFactory.Hash(i, y, seed) - 0.5f;
-				float num4 = TextureFactory.Noise(num2, num, 256, 256, seed + 2) - 0.5f;
-				Color color = baseCol * (1f + num3 * 0.09f + num4 * 0.06f + (low.At(num2, num) - 0.5f) * 0.1f);
-				float t = wet.At(num2, num);
+				float u = (i + 0.5f) / 1024f;
+				float speck = TextureFactory.Hash(i, y, seed) - 0.5f;
+				float noise = TextureFactory.Noise(u, v, 256, 256, seed + 2) - 0.5f;
+				Color color = baseCol * (1f + speck * 0.09f + noise * 0.06f + (low.At(u, v) - 0.5f) * 0.1f);
+				float t = wet.At(u, v);
 				color = Color.Lerp(color, wetCol, Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((t - 0.56f) * 4f)) * damp);
 				px[y * 1024 + i] = TextureFactory.ToC32(color);
 			}
@@ -666,13 +666,13 @@ internal static class TeldavexTextures
 		Field low = new Field(32, 2, 3, seed);
 		TexBake.Rows(512, delegate(int y)
 		{
-			float num = (y + 0.5f) / 512f;
+			float v = (y + 0.5f) / 512f;
 			for (int i = 0; i < 256; i++)
 			{
-				float num2 = (i + 0.5f) / 256f;
-				Color color = baseCol * (1f + (low.At(num2, num) - 0.5f) * 0.04f + (TextureFactory.Hash(i, y, seed) - 0.5f) * 0.015f);
+				float u = (i + 0.5f) / 256f;
+				Color color = baseCol * (1f + (low.At(u, v) - 0.5f) * 0.04f + (TextureFactory.Hash(i, y, seed) - 0.5f) * 0.015f);
 				// The bottom 2.5% of rows, about 13 pixels, are darkened by 10%.
-				if (num < 0.025f)
+				if (v < 0.025f)
 				{
 					color *= 0.9f;
 				}
@@ -693,14 +693,14 @@ internal static class TeldavexTextures
 			float v = (y + 0.5f) / 512f;
 			for (int i = 0; i < 512; i++)
 			{
-				float num = (i + 0.5f) / 512f;
-				int num2 = i / 128;
-				int num3 = y / 128;
+				float u = (i + 0.5f) / 512f;
+				int tileX = i / 128;
+				int tileY = y / 128;
 				// Tiles are 128 pixels, a 4x4 grid. Neighbouring tiles alternate noise orientation
 				// in a checkerboard.
-				float value = ((num2 + num3) % 2 == 0) ? TextureFactory.Noise(num, v, 256, 24, seed) : TextureFactory.Noise(num, v, 24, 256, seed);
-				float num4 = 1f + (TextureFactory.Hash(num2, num3, seed + 1) - 0.5f) * 0.04f;
-				Color color = baseCol * num4 * (1f + (value - 0.5f) * 0.08f + (TextureFactory.Hash(i, y, seed) - 0.5f) * 0.06f);
+				float value = ((tileX + tileY) % 2 == 0) ? TextureFactory.Noise(u, v, 256, 24, seed) : TextureFactory.Noise(u, v, 24, 256, seed);
+				float tileTone = 1f + (TextureFactory.Hash(tileX, tileY, seed + 1) - 0.5f) * 0.04f;
+				Color color = baseCol * tileTone * (1f + (value - 0.5f) * 0.08f + (TextureFactory.Hash(i, y, seed) - 0.5f) * 0.06f);
 				// Only the first row and column of each tile darken, so every seam is one pixel
 				// wide, including the one across the wrap.
 				if (i % 128 == 0 || y % 128 == 0)
@@ -738,26 +738,26 @@ internal static class TeldavexTextures
 			float v = (y + 0.5f) / 1024f;
 			for (int i = 0; i < 512; i++)
 			{
-				float num = (i + 0.5f) / 512f;
+				float u = (i + 0.5f) / 512f;
 				// Hashing on y/3 gives 1x3 pixel streaks.
-				float num2 = TextureFactory.Hash(i, y / 3, 7) - 0.5f;
-				Color color = value * (1f + Veneer.At(num * 1.5f, v * 3.3f) * 1.6f * grain + num2 * 0.01f * grain);
+				float streak = TextureFactory.Hash(i, y / 3, 7) - 0.5f;
+				Color color = value * (1f + Veneer.At(u * 1.5f, v * 3.3f) * 1.6f * grain + streak * 0.01f * grain);
 				foreach (Rect rect in panels)
 				{
-					if (rect.Contains(new Vector2(num, v)))
+					if (rect.Contains(new Vector2(u, v)))
 					{
 						// The 0.025 u and 0.0125 v bevel widths are both 12.8 pixels on the
 						// 512x1024 texture.
-						float num3 = (num - rect.xMin) / 0.025f;
-						float num4 = (rect.xMax - num) / 0.025f;
-						float num5 = (v - rect.yMin) / 0.0125f;
-						float num6 = (rect.yMax - v) / 0.0125f;
-						float num7 = Mathf.Min(Mathf.Min(num3, num4), Mathf.Min(num5, num6));
-						if (num7 < 1f)
+						float left = (u - rect.xMin) / 0.025f;
+						float right = (rect.xMax - u) / 0.025f;
+						float bottom = (v - rect.yMin) / 0.0125f;
+						float top = (rect.yMax - v) / 0.0125f;
+						float nearest = Mathf.Min(Mathf.Min(left, right), Mathf.Min(bottom, top));
+						if (nearest < 1f)
 						{
 							// Top and left bevels are lit, while bottom and right bevels are
 							// shaded.
-							bool lit = num6 == num7 || num3 == num7;
+							bool lit = top == nearest || left == nearest;
 							color *= ((!lit) ? 0.72f : 1.12f);
 						}
 						else
@@ -768,17 +768,17 @@ internal static class TeldavexTextures
 						break;
 					}
 				}
-				if (!twoPanel && Mathf.Abs(num - 0.5f) < 0.004f && v > 0.08f && v < 0.9f)
+				if (!twoPanel && Mathf.Abs(u - 0.5f) < 0.004f && v > 0.08f && v < 0.9f)
 				{
 					color *= 0.85f;
 				}
-				if (Mathf.Min(Mathf.Min(num, 1f - num) * 2f, Mathf.Min(v, 1f - v)) < 0.012f)
+				if (Mathf.Min(Mathf.Min(u, 1f - u) * 2f, Mathf.Min(v, 1f - v)) < 0.012f)
 				{
 					color *= 0.8f;
 				}
 				// Darkening ramps in from u 0.78 to 0.9 and is strongest at v 0.415, at most 5%.
-				float num9 = Mathf.Clamp01((num - 0.78f) / 0.12f) * Mathf.Clamp01(1f - Mathf.Abs(v - 0.415f) / 0.09f);
-				color *= 1f - 0.05f * num9 * num9;
+				float shade = Mathf.Clamp01((u - 0.78f) / 0.12f) * Mathf.Clamp01(1f - Mathf.Abs(v - 0.415f) / 0.09f);
+				color *= 1f - 0.05f * shade * shade;
 				color *= 1f - 0.08f * Mathf.Clamp01(1f - v / 0.06f);
 				px[y * 512 + i] = TextureFactory.ToC32(color);
 			}
@@ -791,18 +791,18 @@ internal static class TeldavexTextures
 	internal static float WoodGrain(float u, float v, float aspect, int seed)
 	{
 		// Vertical noise frequency follows the aspect, rounded and at least 1. There are 26 rings
-		// across u, their spacing varied along u by num3 and bent by num2.
-		int num = Mathf.Max(1, Mathf.RoundToInt(aspect));
-		float num2 = (TextureFactory.Noise(u, v, 2, num, seed) - 0.5f) * 0.9f + (TextureFactory.Noise(u, v, 3, 2 * num, seed + 7) - 0.5f) * 0.35f;
-		float num3 = 0.75f + 0.5f * TextureFactory.Noise(u, 0f, 4, 1, seed + 13);
-		float num4 = u * 26f * num3 + num2 * 4f;
-		float num5 = num4 - Mathf.Floor(num4);
-		float num6 = Mathf.Min(num5, 1f - num5);
-		float num7 = Mathf.SmoothStep(1f, 0f, num6 / 0.06f);
-		float num8 = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(1f - num5 / 0.35f));
-		float num9 = 0.75f + 0.25f * TextureFactory.Noise(Mathf.Floor(num4) / 64f, v, 64, num, seed + 21);
-		float num10 = TextureFactory.Noise(u, v, 256, 6 * num, seed + 31) - 0.5f;
-		return (0f - (num7 * 0.75f + num8 * 0.25f)) * num9 + num10 * 0.08f;
+		// across u, their spacing varied along u by pitch and bent by warp.
+		int vFreq = Mathf.Max(1, Mathf.RoundToInt(aspect));
+		float warp = (TextureFactory.Noise(u, v, 2, vFreq, seed) - 0.5f) * 0.9f + (TextureFactory.Noise(u, v, 3, 2 * vFreq, seed + 7) - 0.5f) * 0.35f;
+		float pitch = 0.75f + 0.5f * TextureFactory.Noise(u, 0f, 4, 1, seed + 13);
+		float ring = u * 26f * pitch + warp * 4f;
+		float ringPos = ring - Mathf.Floor(ring);
+		float edgeDist = Mathf.Min(ringPos, 1f - ringPos);
+		float line = Mathf.SmoothStep(1f, 0f, edgeDist / 0.06f);
+		float falloff = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(1f - ringPos / 0.35f));
+		float tone = 0.75f + 0.25f * TextureFactory.Noise(Mathf.Floor(ring) / 64f, v, 64, vFreq, seed + 21);
+		float fibre = TextureFactory.Noise(u, v, 256, 6 * vFreq, seed + 31) - 0.5f;
+		return (0f - (line * 0.75f + falloff * 0.25f)) * tone + fibre * 0.08f;
 	}
 
 	private static Texture2D OfficeDoor(string name)
@@ -816,14 +816,14 @@ internal static class TeldavexTextures
 			float v = (y + 0.5f) / 512f;
 			for (int i = 0; i < 256; i++)
 			{
-				float num = (i + 0.5f) / 256f;
-				float value = TextureFactory.Noise(num + 0.01f * Mathf.Sin(v * 25f), v, 64, 3, 41) - 0.5f;
+				float u = (i + 0.5f) / 256f;
+				float value = TextureFactory.Noise(u + 0.01f * Mathf.Sin(v * 25f), v, 64, 3, 41) - 0.5f;
 				Color color = oak * (1f + value * 0.14f + (TextureFactory.Hash(i, y / 4, 3) - 0.5f) * 0.03f);
 				if (v < 0.07f)
 				{
 					color = steel * (1f + (TextureFactory.Hash(i / 6, y, 5) - 0.5f) * 0.08f);
 				}
-				if (Mathf.Min(Mathf.Min(num, 1f - num) * 2f, Mathf.Min(v, 1f - v)) < 0.01f)
+				if (Mathf.Min(Mathf.Min(u, 1f - u) * 2f, Mathf.Min(v, 1f - v)) < 0.01f)
 				{
 					color *= 0.85f;
 				}
