@@ -286,7 +286,7 @@ internal static class TeldavexTextures
 
 	private static Texture2D StopFace(string name)
 	{
-		Texture2D texture2D = TextureFactory.NewTex(512, 512, name, linear: false);
+		Texture2D tex = TextureFactory.NewTex(512, 512, name, linear: false);
 		Color32[] px = new Color32[262144];
 		Color red = new Color(0.62f, 0.07f, 0.06f);
 		Color white = new Color(0.9f, 0.89f, 0.85f);
@@ -333,9 +333,9 @@ internal static class TeldavexTextures
 				px[y * 512 + i] = TextureFactory.ToC32(color);
 			}
 		});
-		texture2D.SetPixels32(px);
-		texture2D.Apply(updateMipmaps: true, makeNoLongerReadable: true);
-		return texture2D;
+		tex.SetPixels32(px);
+		tex.Apply(updateMipmaps: true, makeNoLongerReadable: true);
+		return tex;
 	}
 
 	private static float Tone(int v)
@@ -469,7 +469,7 @@ internal static class TeldavexTextures
 
 	private static Texture2D Chevron(string name, Color bg, int seed, float stain, float mold, float height = 4.2f, int h = 2048, bool soft = false, bool two = false, Func<float, float, float> pat = null, float inkK = 1f, Color? inkColour = default(Color?))
 	{
-		Texture2D texture2D = TextureFactory.NewTex(2048, h, name, linear: false);
+		Texture2D tex = TextureFactory.NewTex(2048, h, name, linear: false);
 		Color32[] px = new Color32[2048 * h];
 		Field damp = new Field(96, 6, 4, seed + 7);
 		Field moldMask = new Field(96, 9, 3, seed + 11);
@@ -610,13 +610,13 @@ internal static class TeldavexTextures
 		{
 			Soften(px, 2048, h);
 		}
-		texture2D.SetPixels32(px);
+		tex.SetPixels32(px);
 		// Mips are built from the uncompressed pixels, then compressed while the data is still
 		// readable. The last Apply only drops the CPU copy and does not rebuild mips.
-		texture2D.Apply(updateMipmaps: true);
-		texture2D.Compress(highQuality: false);
-		texture2D.Apply(updateMipmaps: false, makeNoLongerReadable: true);
-		return texture2D;
+		tex.Apply(updateMipmaps: true);
+		tex.Compress(highQuality: false);
+		tex.Apply(updateMipmaps: false, makeNoLongerReadable: true);
+		return tex;
 	}
 
 	internal static float OctagonRadius(float x, float y)
@@ -635,7 +635,7 @@ internal static class TeldavexTextures
 
 	private static Texture2D Carpet(string name, Color baseCol, int seed, float damp)
 	{
-		Texture2D texture2D = TextureFactory.NewTex(1024, 1024, name, linear: false);
+		Texture2D tex = TextureFactory.NewTex(1024, 1024, name, linear: false);
 		Color32[] px = new Color32[1048576];
 		Field low = new Field(64, 3, 4, seed);
 		Field wet = new Field(64, 5, 4, seed + 5);
@@ -654,14 +654,14 @@ internal static class TeldavexTextures
 				px[y * 1024 + i] = TextureFactory.ToC32(color);
 			}
 		});
-		texture2D.SetPixels32(px);
-		texture2D.Apply(updateMipmaps: true, makeNoLongerReadable: true);
-		return texture2D;
+		tex.SetPixels32(px);
+		tex.Apply(updateMipmaps: true, makeNoLongerReadable: true);
+		return tex;
 	}
 
 	private static Texture2D Drywall(string name, Color baseCol, int seed)
 	{
-		Texture2D texture2D = TextureFactory.NewTex(256, 512, name, linear: false);
+		Texture2D tex = TextureFactory.NewTex(256, 512, name, linear: false);
 		Color32[] px = new Color32[131072];
 		Field low = new Field(32, 2, 3, seed);
 		TexBake.Rows(512, delegate(int y)
@@ -679,14 +679,14 @@ internal static class TeldavexTextures
 				px[y * 256 + i] = TextureFactory.ToC32(color);
 			}
 		});
-		texture2D.SetPixels32(px);
-		texture2D.Apply(updateMipmaps: true, makeNoLongerReadable: true);
-		return texture2D;
+		tex.SetPixels32(px);
+		tex.Apply(updateMipmaps: true, makeNoLongerReadable: true);
+		return tex;
 	}
 
 	private static Texture2D CarpetTiles(string name, Color baseCol, int seed)
 	{
-		Texture2D texture2D = TextureFactory.NewTex(512, 512, name, linear: false);
+		Texture2D tex = TextureFactory.NewTex(512, 512, name, linear: false);
 		Color32[] px = new Color32[262144];
 		TexBake.Rows(512, delegate(int y)
 		{
@@ -710,14 +710,14 @@ internal static class TeldavexTextures
 				px[y * 512 + i] = TextureFactory.ToC32(color);
 			}
 		});
-		texture2D.SetPixels32(px);
-		texture2D.Apply(updateMipmaps: true, makeNoLongerReadable: true);
-		return texture2D;
+		tex.SetPixels32(px);
+		tex.Apply(updateMipmaps: true, makeNoLongerReadable: true);
+		return tex;
 	}
 
 	private static Texture2D Door(string name, bool light, bool twoPanel = false, Color? colour = default(Color?), float grain = 1f)
 	{
-		Texture2D texture2D = TextureFactory.NewTex(512, 1024, name, linear: false);
+		Texture2D tex = TextureFactory.NewTex(512, 1024, name, linear: false);
 		Color32[] px = new Color32[524288];
 		Color value = colour ?? (light ? new Color(0.66f, 0.43f, 0.25f) : new Color(0.4f, 0.24f, 0.13f));
 		Rect[] panels = ((!twoPanel) ? new Rect[6]
@@ -783,9 +783,9 @@ internal static class TeldavexTextures
 				px[y * 512 + i] = TextureFactory.ToC32(color);
 			}
 		});
-		texture2D.SetPixels32(px);
-		texture2D.Apply(updateMipmaps: true, makeNoLongerReadable: true);
-		return texture2D;
+		tex.SetPixels32(px);
+		tex.Apply(updateMipmaps: true, makeNoLongerReadable: true);
+		return tex;
 	}
 
 	internal static float WoodGrain(float u, float v, float aspect, int seed)
@@ -807,7 +807,7 @@ internal static class TeldavexTextures
 
 	private static Texture2D OfficeDoor(string name)
 	{
-		Texture2D texture2D = TextureFactory.NewTex(256, 512, name, linear: false);
+		Texture2D tex = TextureFactory.NewTex(256, 512, name, linear: false);
 		Color32[] px = new Color32[131072];
 		Color oak = new Color(0.24f, 0.18f, 0.14f);
 		Color steel = new Color(0.6f, 0.61f, 0.62f);
@@ -830,9 +830,9 @@ internal static class TeldavexTextures
 				px[y * 256 + i] = TextureFactory.ToC32(color);
 			}
 		});
-		texture2D.SetPixels32(px);
-		texture2D.Apply(updateMipmaps: true, makeNoLongerReadable: true);
-		return texture2D;
+		tex.SetPixels32(px);
+		tex.Apply(updateMipmaps: true, makeNoLongerReadable: true);
+		return tex;
 	}
 
 	private sealed class Field
