@@ -34,13 +34,13 @@ internal static partial class BridgeCorridors
 
 		public float TopB;
 	}
-	private sealed partial class wi
+	private sealed partial class RaisedHalfRoom
 	{
 		/// <summary>
 		/// True when q, grown by pad, overlaps a door zone, solid, ramp, the chamber square (only
 		/// when cham &gt;= 0) or the partition band.
 		/// </summary>
-		internal bool dmv(R2 q, float pad)
+		internal bool Blocked(R2 q, float pad)
 		{
 			foreach (R2 item in doorZones)
 			{
@@ -51,8 +51,7 @@ internal static partial class BridgeCorridors
 			}
 			foreach (var solid in solids)
 			{
-				R2 item2 = solid.Item1;
-				if (item2.Hits(q, pad))
+				if (solid.Item1.Hits(q, pad))
 				{
 					return true;
 				}
@@ -61,10 +60,10 @@ internal static partial class BridgeCorridors
 			{
 				// Each ramp's box is stretched past both endpoints by half its Item4 plus one
 				// tread.
-				Vector3 vector = ramp.Item3 * (ramp.Item4 / 2f + Tread);
-				Vector3 vector2 = ramp.Item1 - vector;
-				Vector3 vector3 = ramp.Item2 + vector;
-				if (new R2(Mathf.Min(vector2.x, vector3.x), Mathf.Min(vector2.z, vector3.z), Mathf.Max(vector2.x, vector3.x), Mathf.Max(vector2.z, vector3.z)).Hits(q, pad))
+				Vector3 reach = ramp.Item3 * (ramp.Item4 / 2f + Tread);
+				Vector3 start = ramp.Item1 - reach;
+				Vector3 end = ramp.Item2 + reach;
+				if (new R2(Mathf.Min(start.x, end.x), Mathf.Min(start.z, end.z), Mathf.Max(start.x, end.x), Mathf.Max(start.z, end.z)).Hits(q, pad))
 				{
 					return true;
 				}
@@ -80,9 +79,9 @@ internal static partial class BridgeCorridors
 			return false;
 		}
 
-		internal Vector3 dmw(Vector3 p)
+		internal Vector3 SnapToPanels(Vector3 p)
 		{
-			wj grid;
+			PanelGrid grid;
 			grid.tile = (look != null) ? look.CeilingTile : 0f;
 			// A null look leaves tile at 0, so the check stops before look is read.
 			if (grid.tile <= 0.05f || look.NoCeilingLights)
@@ -107,25 +106,22 @@ internal static partial class BridgeCorridors
 			{
 				b = d = grid.tile / 2f;
 			}
-			return new Vector3(aye(p.x, b, ref grid), p.y, aye(p.z, d, ref grid));
+			return new Vector3(SnapToGrid(p.x, b, ref grid), p.y, SnapToGrid(p.z, d, ref grid));
 		}
 
-		internal bool dmx(R2 q, float bottom)
+		internal bool HeadroomClear(R2 q, float bottom)
 		{
-			R2 item;
 			foreach (var solid in solids)
 			{
-				item = solid.Item1;
 				// A solid blocks only if its Item3 plus 2.8 rises above bottom.
-				if (item.Hits(q, 0.1f) && solid.Item3 + 2.8f > bottom)
+				if (solid.Item1.Hits(q, 0.1f) && solid.Item3 + 2.8f > bottom)
 				{
 					return false;
 				}
 			}
 			foreach (var stub in stubs)
 			{
-				item = stub.Item1;
-				if (item.Hits(q, 0.05f) && stub.Item2 > bottom - 0.05f)
+				if (stub.Item1.Hits(q, 0.05f) && stub.Item2 > bottom - 0.05f)
 				{
 					return false;
 				}
@@ -133,25 +129,25 @@ internal static partial class BridgeCorridors
 			return true;
 		}
 
-		internal void dmy(R2 q)
+		internal void DropLightsNear(R2 q)
 		{
 			// Drops every light within 0.45 of q on x or z.
 			lightPts.RemoveAll((Vector3 lp) => lp.x > q.x0 - 0.45f && lp.x < q.x1 + 0.45f && lp.z > q.z0 - 0.45f && lp.z < q.z1 + 0.45f);
 		}
 
-		internal Vector2 dmz(Vector3 p)
+		internal Vector2 FloorUv(Vector3 p)
 		{
 			return new Vector2(p.x / floorUv, p.z / floorUv);
 		}
 
-		internal Vector2 dna(Vector3 p)
+		internal Vector2 CeilingUv(Vector3 p)
 		{
 			return new Vector2(p.x / ceilUv, p.z / ceilUv);
 		}
 
-		internal void dnb(Doorway door, Vector3 a, Vector3 t, Vector3 o, Vector3 n, float uBase)
+		internal void FillAboveArch(Doorway door, Vector3 a, Vector3 t, Vector3 o, Vector3 n, float uBase)
 		{
-			wm frame;
+			ArchFrame frame;
 			frame.door = door;
 			frame.o = o;
 			frame.uBase = uBase;
@@ -184,11 +180,11 @@ internal static partial class BridgeCorridors
 					{
 						continue;
 					}
-					Vector3 lowA = ayh(u0, arc0, ref frame);
-					Vector3 lowB = ayh(u1, arc1, ref frame);
-					Vector3 topA = ayh(u0, shape.Item2, ref frame);
-					Vector3 topB = ayh(u1, shape.Item2, ref frame);
-					SafeQuad(wall, lowA, topA, topB, lowB, n, dnc(lowA, ref frame), dnc(topA, ref frame), dnc(topB, ref frame), dnc(lowB, ref frame));
+					Vector3 lowA = DoorwayWallPoint(u0, arc0, ref frame);
+					Vector3 lowB = DoorwayWallPoint(u1, arc1, ref frame);
+					Vector3 topA = DoorwayWallPoint(u0, shape.Item2, ref frame);
+					Vector3 topB = DoorwayWallPoint(u1, shape.Item2, ref frame);
+					SafeQuad(wall, lowA, topA, topB, lowB, n, ArchWallUv(lowA, ref frame), ArchWallUv(topA, ref frame), ArchWallUv(topB, ref frame), ArchWallUv(lowB, ref frame));
 				}
 			}
 			if (shape.Item4 > 0f)
@@ -196,65 +192,65 @@ internal static partial class BridgeCorridors
 				// The pier is centred between the end of the first arch and the start of the last.
 				// It spans Item4 to each side and runs from the floor to the top.
 				float center = (shape.Item3[0].Item2 + shape.Item3[shape.Item3.Count - 1].Item1) / 2f;
-				Vector3 vector5 = ayh(center - shape.Item4, 0f, ref frame);
-				Vector3 vector6 = ayh(center + shape.Item4, 0f, ref frame);
-				Vector3 vector7 = ayh(center - shape.Item4, shape.Item2, ref frame);
-				Vector3 vector8 = ayh(center + shape.Item4, shape.Item2, ref frame);
-				SafeQuad(wall, vector5, vector7, vector8, vector6, n, dnc(vector5, ref frame), dnc(vector7, ref frame), dnc(vector8, ref frame), dnc(vector6, ref frame));
+				Vector3 lowL = DoorwayWallPoint(center - shape.Item4, 0f, ref frame);
+				Vector3 lowR = DoorwayWallPoint(center + shape.Item4, 0f, ref frame);
+				Vector3 topL = DoorwayWallPoint(center - shape.Item4, shape.Item2, ref frame);
+				Vector3 topR = DoorwayWallPoint(center + shape.Item4, shape.Item2, ref frame);
+				SafeQuad(wall, lowL, topL, topR, lowR, n, ArchWallUv(lowL, ref frame), ArchWallUv(topL, ref frame), ArchWallUv(topR, ref frame), ArchWallUv(lowR, ref frame));
 			}
 		}
 
-		internal Vector2 dnc(Vector3 p, ref wm a)
+		internal Vector2 ArchWallUv(Vector3 p, ref ArchFrame frame)
 		{
-			return new Vector2((a.uBase + Vector3.Dot(Flat2(p - a.o) - Flat2(a.a), a.t)) / 2f, (p.y - yL) / wallV);
+			return new Vector2((frame.uBase + Vector3.Dot(Flat2(p - frame.o) - Flat2(frame.a), frame.t)) / 2f, (p.y - yL) / wallV);
 		}
 
-		internal void dnd(float s0, float s1, float y0, float y1, ref wn a, ref wo b)
+		internal void WallStrip(float s0, float s1, float y0, float y1, ref WallRun run, ref ClipWindow window)
 		{
 			// Clamp to the [c0, c1] window first; slivers under 5 mm are dropped.
-			s0 = Mathf.Max(s0, b.c0);
-			s1 = Mathf.Min(s1, b.c1);
+			s0 = Mathf.Max(s0, window.c0);
+			s1 = Mathf.Min(s1, window.c1);
 			if (s1 - s0 < 0.005f || y1 - y0 < 0.005f)
 			{
 				return;
 			}
-			Vector3 p = a.a + a.t * s0 + a.o;
-			Vector3 p2 = a.a + a.t * s1 + a.o;
+			Vector3 p0 = run.a + run.t * s0 + run.o;
+			Vector3 p1 = run.a + run.t * s1 + run.o;
 			// U is (uRun + s) / 2, so the texture repeats every 2 units along the run. V counts
 			// from yL in units of wallV.
-			SafeQuad(wall, ayf(p, y0), ayf(p, y1), ayf(p2, y1), ayf(p2, y0), a.n, new Vector2((uRun + s0) / 2f, (y0 - yL) / wallV), new Vector2((uRun + s0) / 2f, (y1 - yL) / wallV), new Vector2((uRun + s1) / 2f, (y1 - yL) / wallV), new Vector2((uRun + s1) / 2f, (y0 - yL) / wallV));
+			SafeQuad(wall, AtHeight(p0, y0), AtHeight(p0, y1), AtHeight(p1, y1), AtHeight(p1, y0), run.n, new Vector2((uRun + s0) / 2f, (y0 - yL) / wallV), new Vector2((uRun + s0) / 2f, (y1 - yL) / wallV), new Vector2((uRun + s1) / 2f, (y1 - yL) / wallV), new Vector2((uRun + s1) / 2f, (y0 - yL) / wallV));
 		}
 
-		internal void dne(float s0, float s1, ref wn a, ref wo b)
+		internal void Baseboard(float s0, float s1, ref WallRun run, ref ClipWindow window)
 		{
-			s0 = Mathf.Max(s0, b.c0);
-			s1 = Mathf.Min(s1, b.c1);
+			s0 = Mathf.Max(s0, window.c0);
+			s1 = Mathf.Min(s1, window.c1);
 			// Baseboard runs shorter than 5 cm are skipped.
 			if (noBase || s1 - s0 < 0.05f)
 			{
 				return;
 			}
-			Vector3 vector = ayf(a.a + a.t * s0 + a.o, yL);
-			Vector3 vector2 = ayf(a.a + a.t * s1 + a.o, yL);
-			Vector3 vector3 = a.n * 0.02f;
-			Vector3 vector4 = Vector3.up * 0.135f;
+			Vector3 start = AtHeight(run.a + run.t * s0 + run.o, yL);
+			Vector3 end = AtHeight(run.a + run.t * s1 + run.o, yL);
+			Vector3 proud = run.n * 0.02f;
+			Vector3 height = Vector3.up * 0.135f;
 			// The board face sits 0.02 in front of the wall and is 0.135 tall. The second quad
 			// caps its top.
-			trim.Quad(vector + vector3, vector + vector3 + vector4, vector2 + vector3 + vector4, vector2 + vector3, a.n, Vector2.zero, new Vector2(0f, 0.1f), new Vector2(1f, 0.1f), new Vector2(1f, 0f));
-			trim.Quad(vector + vector4, vector + vector3 + vector4, vector2 + vector3 + vector4, vector2 + vector4, Vector3.up, Vector2.zero, new Vector2(0f, 0.02f), new Vector2(1f, 0.02f), new Vector2(1f, 0f));
+			trim.Quad(start + proud, start + proud + height, end + proud + height, end + proud, run.n, Vector2.zero, new Vector2(0f, 0.1f), new Vector2(1f, 0.1f), new Vector2(1f, 0f));
+			trim.Quad(start + height, start + proud + height, end + proud + height, end + height, Vector3.up, Vector2.zero, new Vector2(0f, 0.02f), new Vector2(1f, 0.02f), new Vector2(1f, 0f));
 		}
 
-		internal float dnf((R2, float, float, Vector3, bool) sd)
+		internal float SolidFloorY((R2, float, float, Vector3, bool) sd)
 		{
 			// The floor stays at yL unless the flag is set and walkable ground lies low near q.
-			if (!sd.Item5 || !dng(sd.Item1))
+			if (!sd.Item5 || !LowGroundNear(sd.Item1))
 			{
 				return yL;
 			}
 			return sd.Item3 - Tread;
 		}
 
-		internal bool dng(R2 q)
+		internal bool LowGroundNear(R2 q)
 		{
 			foreach (Vector3 item in walk)
 			{
@@ -274,34 +270,34 @@ internal static partial class BridgeCorridors
 			return false;
 		}
 
-		internal bool dnh(Vector2 c)
+		internal bool OnRoomEdge(Vector2 c)
 		{
 			return Mathf.Abs(c.x - r.V[0]) < 0.05f || Mathf.Abs(c.x - r.V[2]) < 0.05f || Mathf.Abs(c.y - r.V[1]) < 0.05f || Mathf.Abs(c.y - r.V[3]) < 0.05f;
 		}
 
-		internal void dni(float a0, float a1, float y0, float y1, ref wp a, ref wq b)
+		internal void SideWall(float a0, float a1, float y0, float y1, ref RunAxes axes, ref SideFace face)
 		{
 			if (!(a1 - a0 < 0.005f) && !(y1 - y0 < 0.005f))
 			{
-				SafeQuad(wall, ayi(b.d, a0, y0, ref a), ayi(b.d, a0, y1, ref a), ayi(b.d, a1, y1, ref a), ayi(b.d, a1, y0, ref a), b.n, new Vector2(a0 / 2f, (y0 - yL) / wallV), new Vector2(a0 / 2f, (y1 - yL) / wallV), new Vector2(a1 / 2f, (y1 - yL) / wallV), new Vector2(a1 / 2f, (y0 - yL) / wallV));
+				SafeQuad(wall, RunPoint(face.d, a0, y0, ref axes), RunPoint(face.d, a0, y1, ref axes), RunPoint(face.d, a1, y1, ref axes), RunPoint(face.d, a1, y0, ref axes), face.n, new Vector2(a0 / 2f, (y0 - yL) / wallV), new Vector2(a0 / 2f, (y1 - yL) / wallV), new Vector2(a1 / 2f, (y1 - yL) / wallV), new Vector2(a1 / 2f, (y0 - yL) / wallV));
 			}
 		}
 
-		internal Vector2 dnj(float u, float y)
+		internal Vector2 WallUv(float u, float y)
 		{
 			return new Vector2(u / 2f, (y - yL) / wallV);
 		}
 
-		internal GameObject dnk(string name)
+		internal GameObject NewChild(string name)
 		{
-			GameObject gameObject = new GameObject(name);
-			gameObject.layer = go.layer;
+			GameObject child = new GameObject(name);
+			child.layer = go.layer;
 			// With worldPositionStays false, the child keeps its local transform under go.
-			gameObject.transform.SetParent(go.transform, worldPositionStays: false);
-			return gameObject;
+			child.transform.SetParent(go.transform, worldPositionStays: false);
+			return child;
 		}
 
-		internal void dnl(GameObject g)
+		internal void TagFloor(GameObject g)
 		{
 			if (!string.IsNullOrEmpty(floorTag))
 			{
@@ -309,26 +305,26 @@ internal static partial class BridgeCorridors
 			}
 		}
 
-		internal void dnm(float a0, float a1, float y0, float y1, ref ws a)
+		internal void Divider(float a0, float a1, float y0, float y1, ref DividerAxes axes)
 		{
 			// Dividers thinner than 1 cm in either extent are not created.
 			if (!(a1 - a0 < 0.01f) && !(y1 - y0 < 0.01f))
 			{
-				GameObject gameObject = dnk("Divider");
-				gameObject.transform.position = a.dAx * pc + a.lAx * ((a0 + a1) / 2f) + Vector3.up * ((y0 + y1) / 2f);
-				gameObject.AddComponent<BoxCollider>().size = a.dAx * PierChance + a.lAx * (a1 - a0) + Vector3.up * (y1 - y0);
+				GameObject divider = NewChild("Divider");
+				divider.transform.position = axes.dAx * pc + axes.lAx * ((a0 + a1) / 2f) + Vector3.up * ((y0 + y1) / 2f);
+				divider.AddComponent<BoxCollider>().size = axes.dAx * PierChance + axes.lAx * (a1 - a0) + Vector3.up * (y1 - y0);
 			}
 		}
 
-		internal Vector3 dnn(Vector3 p, float drop)
+		internal Vector3 BelowCeiling(Vector3 p, float drop)
 		{
-			return new Vector3(p.x, dmu(p) - drop, p.z);
+			return new Vector3(p.x, CeilingAt(p) - drop, p.z);
 		}
 	}
 
-	// The fields and helpers of wi that its methods read. The raised-half room builder whose
+	// The fields and helpers of RaisedHalfRoom that its methods read. The raised-half room builder whose
 	// closure it is does not stand in this source, so nothing fills them.
-	private sealed partial class wi
+	private sealed partial class RaisedHalfRoom
 	{
 		internal List<R2> doorZones;
 		internal List<(R2, float, float, Vector3, bool)> solids;
@@ -350,18 +346,18 @@ internal static partial class BridgeCorridors
 		internal string floorTag;
 
 		// v snapped onto the panel grid, offset by half a panel.
-		internal float aye(float v, float half, ref wj a) => Snap(v, half, a.tile);
+		internal float SnapToGrid(float v, float half, ref PanelGrid grid) => Snap(v, half, grid.tile);
 
-		internal Vector3 ayf(Vector3 p, float y) => Bl(p, y);
+		internal Vector3 AtHeight(Vector3 p, float y) => Bl(p, y);
 
 		// A point of the doorway's wall: u across the doorway, y over its floor.
-		internal Vector3 ayh(float u, float y, ref wm a) =>
-			Bl(a.door.transform.TransformPoint(new Vector3(u, 0f, 0f)) + a.o, a.door.transform.position.y + y);
+		internal Vector3 DoorwayWallPoint(float u, float y, ref ArchFrame frame) =>
+			Bl(frame.door.transform.TransformPoint(new Vector3(u, 0f, 0f)) + frame.o, frame.door.transform.position.y + y);
 
-		internal Vector3 ayi(float d, float l, float y, ref wp a) => P(d, l, y, a.dAx, a.lAx);
+		internal Vector3 RunPoint(float d, float l, float y, ref RunAxes axes) => P(d, l, y, axes.dAx, axes.lAx);
 
 		// The ceiling's height over p.
-		internal float dmu(Vector3 p) => ceil;
+		internal float CeilingAt(Vector3 p) => ceil;
 	}
 
 	[StructLayout(LayoutKind.Auto)]
@@ -431,13 +427,13 @@ internal static partial class BridgeCorridors
 	}
 
 	[StructLayout(LayoutKind.Auto)]
-	private struct wj
+	private struct PanelGrid
 	{
 		public float tile;
 	}
 
 	[StructLayout(LayoutKind.Auto)]
-	private struct wm
+	private struct ArchFrame
 	{
 		public Doorway door;
 
@@ -451,7 +447,7 @@ internal static partial class BridgeCorridors
 	}
 
 	[StructLayout(LayoutKind.Auto)]
-	private struct wn
+	private struct WallRun
 	{
 		public Vector3 a;
 
@@ -463,7 +459,7 @@ internal static partial class BridgeCorridors
 	}
 
 	[StructLayout(LayoutKind.Auto)]
-	private struct wo
+	private struct ClipWindow
 	{
 		public float c0;
 
@@ -471,7 +467,7 @@ internal static partial class BridgeCorridors
 	}
 
 	[StructLayout(LayoutKind.Auto)]
-	private struct wp
+	private struct RunAxes
 	{
 		public Vector3 dAx;
 
@@ -479,7 +475,7 @@ internal static partial class BridgeCorridors
 	}
 
 	[StructLayout(LayoutKind.Auto)]
-	private struct wq
+	private struct SideFace
 	{
 		public float d;
 
@@ -487,7 +483,7 @@ internal static partial class BridgeCorridors
 	}
 
 	[StructLayout(LayoutKind.Auto)]
-	private struct ws
+	private struct DividerAxes
 	{
 		public Vector3 dAx;
 

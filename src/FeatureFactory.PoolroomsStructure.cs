@@ -7,7 +7,7 @@ namespace BackroomsLevel0
 	internal static partial class FeatureFactory
 	{
 		// The locals of PlatformRoom that its local functions Box, Seg and WaterRise read.
-		private struct fj
+		private struct PlatformScope
 		{
 			public TileBuildContext ctx;
 
@@ -36,11 +36,12 @@ namespace BackroomsLevel0
 			MeshBuilder wood = ctx.Mesh(WoodKey);
 			MeshBuilder trim = ctx.Mesh(ctx.Biome.TrimKey);
 			// Box, Seg and WaterRise are this method's local functions. Their bodies are
-			// RaisedFloor, HalfWall and FrontWallBox, which read the captured locals through fj.
-			fj c = new fj { ctx = ctx, floor = floor, wall = wall, cap = wood, H = h };
-			void Box(float x0, float z0, float x1, float z1, float top) => RaisedFloor(x0, z0, x1, z1, top, ref c);
-			void Seg(Vector3 a, Vector3 b, float t0, float t1, bool hole, float capA = 0f, float capB = 0f) => HalfWall(a, b, t0, t1, hole, capA, capB, ref c);
-			void WaterRise(float x0, float x1, float y0, float y1) => FrontWallBox(x0, x1, y0, y1, ref c);
+			// RaisedFloor, HalfWall and FrontWallBox, which read the captured locals through
+			// PlatformScope.
+			PlatformScope scope = new PlatformScope { ctx = ctx, floor = floor, wall = wall, cap = wood, H = h };
+			void Box(float x0, float z0, float x1, float z1, float top) => RaisedFloor(x0, z0, x1, z1, top, ref scope);
+			void Seg(Vector3 a, Vector3 b, float t0, float t1, bool hole, float capA = 0f, float capB = 0f) => HalfWall(a, b, t0, t1, hole, capA, capB, ref scope);
+			void WaterRise(float x0, float x1, float y0, float y1) => FrontWallBox(x0, x1, y0, y1, ref scope);
 			Box(-4.5f, 1.5f, 4.5f, backZ, 0.44f);
 			Box(-1.6f, 1.05f, 1.6f, 1.5f, 0.22f);
 			Box(4.5f, 3.9f, 4.95f, 6.1f, 0.22f);
@@ -88,8 +89,8 @@ namespace BackroomsLevel0
 			}
 			fz0 = -halfD + 0.1f;
 			float fz1 = fz0 + 0.15f;
-			c.fz0 = fz0;
-			c.fz1 = fz1;
+			scope.fz0 = fz0;
+			scope.fz1 = fz1;
 			float runMin = 2.2f;
 			float runMax = 8.6f;
 			float sillY = 0.9f;
@@ -101,8 +102,7 @@ namespace BackroomsLevel0
 			// centred on each mullion. With these numbers: 2.2–3.05, 3.95–4.95, 5.85–6.85,
 			// 7.75–8.6.
 			float cursor = runMin;
-			float[] mullionList = mullions;
-			foreach (float mullion in mullionList)
+			foreach (float mullion in mullions)
 			{
 				WaterRise(cursor, mullion - 0.45f, sillY, headY);
 				cursor = mullion + 0.45f;
@@ -351,7 +351,7 @@ namespace BackroomsLevel0
 			{
 				for (int j = 0; j < rows; j++)
 				{
-					ctx.Child("LightAnchor_S_amb" + (i * rows + j) + ((!skylit) ? "_fill" : "_sky_fill"), new Vector3((0f - ctx.HalfW) + ((float)i + 0.5f) * ctx.Spec.W / (float)cols, ctx.H - 0.25f, (0f - ctx.HalfD) + ((float)j + 0.5f) * ctx.Spec.D / (float)rows));
+					ctx.Child("LightAnchor_S_amb" + (i * rows + j) + ((!skylit) ? "_fill" : "_sky_fill"), new Vector3((0f - ctx.HalfW) + (i + 0.5f) * ctx.Spec.W / cols, ctx.H - 0.25f, (0f - ctx.HalfD) + (j + 0.5f) * ctx.Spec.D / rows));
 				}
 			}
 		}
@@ -390,20 +390,20 @@ namespace BackroomsLevel0
 			float width = Mathf.Min(2.4f, r.width - 0.4f);
 			float centerX = r.center.x;
 			int steps = Mathf.Max(2, Mathf.CeilToInt(d / 0.3f) - 1);
-			float rise = d / (float)(steps + 1);
+			float rise = d / (steps + 1);
 			// Run is capped so the whole flight takes at most 60% of the pool's length.
-			float run = Mathf.Min(0.45f, r.height * 0.6f / (float)steps);
+			float run = Mathf.Min(0.45f, r.height * 0.6f / steps);
 			MeshBuilder floorMesh = ctx.Mesh(PoolFloorKey(ctx));
 			for (int i = 0; i < steps; i++)
 			{
-				float top = (0f - d) + rise * (float)(i + 1);
+				float top = (0f - d) + rise * (i + 1);
 				// Each box runs from the pool floor up to its own top, starting at yMin. Lower
 				// steps are longer, so the boxes nest into a solid staircase.
-				float depthZ = run * (float)(steps - i);
+				float depthZ = run * (steps - i);
 				Vector3 center = new Vector3(centerX, ((0f - d) + top) / 2f, r.yMin + depthZ / 2f);
 				Vector3 size = new Vector3(width, top + d, depthZ);
 				floorMesh.SolidBox(center, size, 0f, PoolUv, true, false);
-				TileFactory.SafeTag(((Component)ctx.Collider(center, size)).gameObject, ctx.Biome.FloorTag);
+				TileFactory.SafeTag(ctx.Collider(center, size).gameObject, ctx.Biome.FloorTag);
 			}
 			FloorStain(ctx, new Vector3(r.center.x + ctx.Range(-1f, 1f), 0f - d, r.center.y + ctx.Range(-1f, 1f)), ctx.Range(0.6f, 1.2f), -1);
 			ctx.Mesh("feat_void").Disc(r.center.x, r.center.y + r.height * 0.25f, 0f - d + 0.004f, 0.09f, 12, false);
@@ -515,35 +515,35 @@ namespace BackroomsLevel0
 				float mouthY = ctx.Range(1.7f, 2.3f);
 				float dropX = mouthX - 1.1f;
 				float runY = mouthY + 0.6f;
-				List<Vector3> path2 = new List<Vector3>
+				List<Vector3> path = new List<Vector3>
 				{
 					new Vector3(dropX, h, z),
 					new Vector3(dropX, runY + 0.3f, z)
 				};
-				path2.AddRange(MeshBuilder.Bend(new Vector3(dropX, runY + 0.3f, z), Vector3.down, Vector3.right, 0.3f));
+				path.AddRange(MeshBuilder.Bend(new Vector3(dropX, runY + 0.3f, z), Vector3.down, Vector3.right, 0.3f));
 				Vector3 elbow = new Vector3(mouthX - 0.3f, runY, z);
-				path2.Add(elbow);
-				path2.AddRange(MeshBuilder.Bend(elbow, Vector3.right, Vector3.down, 0.3f));
+				path.Add(elbow);
+				path.AddRange(MeshBuilder.Bend(elbow, Vector3.right, Vector3.down, 0.3f));
 				mouth = new Vector3(mouthX, mouthY + 0.06f, z);
-				path2.Add(mouth);
-				pipe.SweepTube(path2, radius, 16, false, true);
+				path.Add(mouth);
+				pipe.SweepTube(path, radius, 16, false, true);
 				pipe.Tube(new Vector3(dropX, h, z), new Vector3(dropX, h - 0.04f, z), 0.17f, 16, true);
-				Vector3 valveAt2;
+				Vector3 valveAt;
 				Vector3 hangerAt;
 				for (int i = 0; i < 6; i++)
 				{
 					// Six bolts, 60° apart on a 0.13 ring, inside the 0.17 flange.
-					float angle = (float)i * 3.1415927f / 3f;
+					float angle = i * 3.1415927f / 3f;
 					Vector3 bolt = new Vector3(dropX + Mathf.Cos(angle) * 0.13f, h - 0.04f, z + Mathf.Sin(angle) * 0.13f);
 					metal.Tube(bolt, bolt + Vector3.down * 0.025f, 0.012f, 6, true);
 				}
 				Vector3 ceilingAt = new Vector3(dropX, h, z);
 				Vector3 bendAt = new Vector3(dropX, runY + 0.3f, z);
 				Coupling(pipe, Vector3.Lerp(ceilingAt, bendAt, 0.3f), Vector3.down, radius);
-				valveAt2 = Vector3.Lerp(ceilingAt, bendAt, 0.65f);
-				pipe.Tube(valveAt2 - Vector3.up * 0.09f, valveAt2 + Vector3.up * 0.09f, radius + 0.035f, 14, true);
-				metal.Tube(valveAt2, valveAt2 + Vector3.right * 0.24f, 0.014f, 6, true);
-				ValveWheel(valve, valveAt2 + Vector3.right * 0.24f, Vector3.right, 0.13f);
+				valveAt = Vector3.Lerp(ceilingAt, bendAt, 0.65f);
+				pipe.Tube(valveAt - Vector3.up * 0.09f, valveAt + Vector3.up * 0.09f, radius + 0.035f, 14, true);
+				metal.Tube(valveAt, valveAt + Vector3.right * 0.24f, 0.014f, 6, true);
+				ValveWheel(valve, valveAt + Vector3.right * 0.24f, Vector3.right, 0.13f);
 				Vector3 runStart = new Vector3(dropX + 0.3f, runY, z);
 				Coupling(pipe, Vector3.Lerp(runStart, elbow, 0.5f), Vector3.right, radius);
 				hangerAt = Vector3.Lerp(runStart, elbow, 0.25f);
@@ -577,7 +577,7 @@ namespace BackroomsLevel0
 			for (int i = 0; i < 8; i++)
 			{
 				// Eight bolts, 45° apart, just inside the flange rim.
-				float angle = (float)i * 3.1415927f / 4f;
+				float angle = i * 3.1415927f / 4f;
 				Vector3 bolt = at + new Vector3(Mathf.Cos(angle), 0f, Mathf.Sin(angle)) * (r + 0.06f) + Vector3.up * 0.05f;
 				metal.Tube(bolt, bolt + Vector3.up * 0.03f, 0.014f, 6, true);
 			}
