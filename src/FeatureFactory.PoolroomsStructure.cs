@@ -567,7 +567,7 @@ namespace BackroomsLevel0
 			audio.maxDistance = 11f;
 			audio.volume = 0.16f;
 			audio.dopplerLevel = 0f;
-			AudioCull.Add(spoutObj, 210);
+			AudioCull.Add(spoutObj, AudioCull.Priority.Water);
 			AudioOcclusion.Add(spoutObj, false);
 		}
 

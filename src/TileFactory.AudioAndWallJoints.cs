@@ -83,7 +83,7 @@ internal static partial class TileFactory
             lp.cutoffFrequency = b.HumCutoff;
         }
         hum.dopplerLevel = 0f;
-        AudioCull.Add(hg, 230);
+        AudioCull.Add(hg, AudioCull.Priority.Hum);
         AudioOcclusion.Add(hg, false, true); // muffled in other rooms
         // Flicker one-shot micro-pop close to the light
         if (b.Id is "L0D" or "L0" or "OFF" or "HOME"
@@ -128,7 +128,7 @@ internal static partial class TileFactory
         src.volume = Plugin.CfgAmbientVolume.Value * b.AmbientVolume;
         src.dopplerLevel = 0f;
         AudioOcclusion.Add(ag, false, false);
-        AudioCull.Add(ag, 240);
+        AudioCull.Add(ag, AudioCull.Priority.Ambient);
     }
 
 
