@@ -312,7 +312,7 @@ internal static partial class BridgeCorridors
 			{
 				GameObject divider = NewChild("Divider");
 				divider.transform.position = axes.dAx * pc + axes.lAx * ((a0 + a1) / 2f) + Vector3.up * ((y0 + y1) / 2f);
-				divider.AddComponent<BoxCollider>().size = axes.dAx * PierChance + axes.lAx * (a1 - a0) + Vector3.up * (y1 - y0);
+				divider.AddComponent<BoxCollider>().size = axes.dAx * 0.2f + axes.lAx * (a1 - a0) + Vector3.up * (y1 - y0);
 			}
 		}
 

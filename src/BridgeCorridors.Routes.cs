@@ -36,7 +36,7 @@ namespace BackroomsLevel0
         // Lengths, heights and chances shared by the corridors and the forced rooms.
         const float Tread = 0.3f;           // a step's depth, a slab's thickness, a small clearance
         const float MinStraight = 0.15f;    // half a slab; the thinnest partition
-        const float PierChance = 0.2f;      // chance of wall piers on a level corridor; a small margin
+        const float PierChance = 0.2f;      // chance of wall piers on a level corridor
         const float L0RoomDim = 0.6f;       // a floor lip's reach; the least inner run of a sloped route
         const float Clear = 0.1f;           // how far a fixture without a holder hangs
         const float StairW = 1.2f;          // ends of a raised stretch this near a mouth run on to it
