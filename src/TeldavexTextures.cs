@@ -96,7 +96,7 @@ internal static class TeldavexTextures
 	public static void Register()
 	{
 		Vector2 tiling = new Vector2(0.5f, 1f);
-		Variants("l0_wallpaper", 0.12f, (string k, int v) => Chevron(k, new Color(0.863f, 0.812f, 0.665f) * Tone(v), 400 + v * 13, 0.06f + 0.04f * v, 0f, 4.2f, 2048, soft: true, two: true), tiling);
+		Variants("l0_wallpaper", 0.12f, (string k, int v) => Chevron(k, new Color(0.863f, 0.812f, 0.665f) * Tone(v), 400 + v * 13, 0.06f + 0.04f * v, 0f, WallpaperHeight, 2048, soft: true, two: true), tiling);
 		(string, Color, int, float, float, bool)[] printPapers = new(string, Color, int, float, float, bool)[4]
 		{
 			("l0_stripes", L0Bg, 470, 0.06f, 0f, true),
@@ -116,20 +116,20 @@ internal static class TeldavexTextures
 			// Stripes versus dots is decided by the key name.
 			bool stripes = key == "l0_stripes" || key == "dark_stripes";
 			Texture2D cached = null;
-			MaterialLibrary.Register(key, () => cached ?? (cached = Chevron("BR_" + key, bg, seed, stain, mold, 4.2f, 2048, soft, two: true, stripes ? StripePrint() : DotPrint(), stripes ? 2.6f : 4.2f, stripes ? new Color?(FadedGrey(bg)) : null)), 0.12f);
+			MaterialLibrary.Register(key, () => cached ?? (cached = Chevron("BR_" + key, bg, seed, stain, mold, WallpaperHeight, 2048, soft, two: true, stripes ? StripePrint() : DotPrint(), stripes ? 2.6f : 4.2f, stripes ? new Color?(FadedGrey(bg)) : null)), 0.12f);
 			MaterialLibrary.Spec(key).Tiling = tiling;
 		}
-		MaterialLibrary.Register(L0TallPaper, () => tallPaper ?? (tallPaper = Chevron("BR_l0_wallpaper_tall", new Color(0.863f, 0.812f, 0.665f) * Tone(0), 400, 0.06f, 0f, 7.6f, 3712, soft: true, two: true)), 0.12f);
+		MaterialLibrary.Register(L0TallPaper, () => tallPaper ?? (tallPaper = Chevron("BR_l0_wallpaper_tall", new Color(0.863f, 0.812f, 0.665f) * Tone(0), 400, 0.06f, 0f, TallPaperHeight, 3712, soft: true, two: true)), 0.12f);
 		MaterialLibrary.Spec(L0TallPaper).Tiling = tiling;
-		MaterialLibrary.Register(DarkTallPaper, () => darkTallPaper ?? (darkTallPaper = Chevron("BR_dark_wallpaper_tall", new Color(0.614f, 0.56f, 0.416f) * Tone(0), 420, 0.35f, 0.5f, 7.6f, 3712, soft: false, two: true)), 0.12f);
+		MaterialLibrary.Register(DarkTallPaper, () => darkTallPaper ?? (darkTallPaper = Chevron("BR_dark_wallpaper_tall", new Color(0.614f, 0.56f, 0.416f) * Tone(0), 420, 0.35f, 0.5f, TallPaperHeight, 3712, soft: false, two: true)), 0.12f);
 		MaterialLibrary.Spec(DarkTallPaper).Tiling = tiling;
-		MaterialLibrary.Register(FloralKey("l0_wallpaper"), () => floral0 ?? (floral0 = Chevron("BR_" + FloralKey("l0_wallpaper"), new Color(0.863f, 0.812f, 0.665f) * Tone(0), 400, 0.06f, 0f, 4.2f, 2048, soft: true, two: true, FloralPrint(4.2f))), 0.12f);
+		MaterialLibrary.Register(FloralKey("l0_wallpaper"), () => floral0 ?? (floral0 = Chevron("BR_" + FloralKey("l0_wallpaper"), new Color(0.863f, 0.812f, 0.665f) * Tone(0), 400, 0.06f, 0f, WallpaperHeight, 2048, soft: true, two: true, FloralPrint(WallpaperHeight))), 0.12f);
 		MaterialLibrary.Spec(FloralKey("l0_wallpaper")).Tiling = tiling;
-		MaterialLibrary.Register(FloralKey(L0TallPaper), () => floral0Tall ?? (floral0Tall = Chevron("BR_" + FloralKey(L0TallPaper), new Color(0.863f, 0.812f, 0.665f) * Tone(0), 400, 0.06f, 0f, 7.6f, 3712, soft: true, two: true, FloralPrint(7.6f))), 0.12f);
+		MaterialLibrary.Register(FloralKey(L0TallPaper), () => floral0Tall ?? (floral0Tall = Chevron("BR_" + FloralKey(L0TallPaper), new Color(0.863f, 0.812f, 0.665f) * Tone(0), 400, 0.06f, 0f, TallPaperHeight, 3712, soft: true, two: true, FloralPrint(TallPaperHeight))), 0.12f);
 		MaterialLibrary.Spec(FloralKey(L0TallPaper)).Tiling = tiling;
-		MaterialLibrary.Register(FloralKey("dark_wallpaper"), () => floralD ?? (floralD = Chevron("BR_" + FloralKey("dark_wallpaper"), new Color(0.614f, 0.56f, 0.416f) * Tone(0), 420, 0.35f, 0.5f, 4.2f, 2048, soft: false, two: true, FloralPrint(4.2f))), 0.12f);
+		MaterialLibrary.Register(FloralKey("dark_wallpaper"), () => floralD ?? (floralD = Chevron("BR_" + FloralKey("dark_wallpaper"), new Color(0.614f, 0.56f, 0.416f) * Tone(0), 420, 0.35f, 0.5f, WallpaperHeight, 2048, soft: false, two: true, FloralPrint(WallpaperHeight))), 0.12f);
 		MaterialLibrary.Spec(FloralKey("dark_wallpaper")).Tiling = tiling;
-		MaterialLibrary.Register(FloralKey(DarkTallPaper), () => floralDTall ?? (floralDTall = Chevron("BR_" + FloralKey(DarkTallPaper), new Color(0.614f, 0.56f, 0.416f) * Tone(0), 420, 0.35f, 0.5f, 7.6f, 3712, soft: false, two: true, FloralPrint(7.6f))), 0.12f);
+		MaterialLibrary.Register(FloralKey(DarkTallPaper), () => floralDTall ?? (floralDTall = Chevron("BR_" + FloralKey(DarkTallPaper), new Color(0.614f, 0.56f, 0.416f) * Tone(0), 420, 0.35f, 0.5f, TallPaperHeight, 3712, soft: false, two: true, FloralPrint(TallPaperHeight))), 0.12f);
 		MaterialLibrary.Spec(FloralKey(DarkTallPaper)).Tiling = tiling;
 		(string, Color, int, float, float)[] balconyPapers = new(string, Color, int, float, float)[2]
 		{
@@ -154,7 +154,7 @@ internal static class TeldavexTextures
 				Texture2D cache = null;
 				// Rows per height unit stay near 488 across all sizes: 2048/4.2, 3712/7.6 and
 				// 4096/8.4.
-				MaterialLibrary.Register(key, () => cache ?? (cache = Chevron("BR_" + key, col * Tone(0), seed, st, mo, 8.4f, 4096, soft, two: true, floral ? FloralPrint(8.4f) : null)), 0.12f);
+				MaterialLibrary.Register(key, () => cache ?? (cache = Chevron("BR_" + key, col * Tone(0), seed, st, mo, BalconyPaperHeight, 4096, soft, two: true, floral ? FloralPrint(BalconyPaperHeight) : null)), 0.12f);
 				MaterialLibrary.Spec(key).Tiling = tiling;
 				MaterialLibrary.Spec(key).Offset = new Vector2(0f, 0.55f);
 			}
@@ -167,13 +167,13 @@ internal static class TeldavexTextures
 		Texture2D paleFloral = null;
 		Texture2D greyCarpet = null;
 		Color paleBg = Color.Lerp(L0Bg, new Color(0.8f, 0.79f, 0.76f), 0.6f);
-		MaterialLibrary.Register("l0_paper_pale", () => pale ?? (pale = Chevron("BR_l0_paper_pale", paleBg, 640, 0.08f, 0f, 4.2f, 2048, soft: true, two: true)), 0.12f);
+		MaterialLibrary.Register("l0_paper_pale", () => pale ?? (pale = Chevron("BR_l0_paper_pale", paleBg, 640, 0.08f, 0f, WallpaperHeight, 2048, soft: true, two: true)), 0.12f);
 		MaterialLibrary.Spec("l0_paper_pale").Tiling = tiling;
-		MaterialLibrary.Register("l0_floral_pale", () => paleFloral ?? (paleFloral = Chevron("BR_l0_floral_pale", paleBg * 0.97f, 650, 0.08f, 0f, 4.2f, 2048, soft: true, two: true, FloralPrint(4.2f))), 0.12f);
+		MaterialLibrary.Register("l0_floral_pale", () => paleFloral ?? (paleFloral = Chevron("BR_l0_floral_pale", paleBg * 0.97f, 650, 0.08f, 0f, WallpaperHeight, 2048, soft: true, two: true, FloralPrint(WallpaperHeight))), 0.12f);
 		MaterialLibrary.Spec("l0_floral_pale").Tiling = tiling;
 		Color greyCol = Color.Lerp(L0CarpetColour, new Color(0.52f, 0.51f, 0.49f), 0.65f);
 		MaterialLibrary.Register("l0_carpet_grey", () => greyCarpet ?? (greyCarpet = L0Carpet.Make("BR_l0_carpet_grey", greyCol, 1f, 6, patches: true) ?? Carpet("l0_carpet_grey", greyCol, 660, 0f)), 0.06f);
-		Variants("dark_wallpaper", 0.1f, (string k, int v) => Chevron(k, new Color(0.614f, 0.56f, 0.416f) * Tone(v), 420 + v * 13, 0.35f, 0.5f, 4.2f, 2048, soft: false, two: true), tiling);
+		Variants("dark_wallpaper", 0.1f, (string k, int v) => Chevron(k, new Color(0.614f, 0.56f, 0.416f) * Tone(v), 420 + v * 13, 0.35f, 0.5f, WallpaperHeight, 2048, soft: false, two: true), tiling);
 		// As with the light carpet, all three dark variants share one texture.
 		Variants("dark_carpet", 0.12f, (string k, int v) => darkCarpet ?? (darkCarpet = L0Carpet.Make("BR_dark_carpet_photo", new Color(0.443f, 0.41f, 0.319f), 1.35f, 3, patches: true) ?? Carpet(k, new Color(0.443f, 0.41f, 0.319f), 430, 0f)));
 		Variants("off_wall", 0.2f, (string k, int v) => Drywall(k, new Color(0.75f, 0.74f, 0.7f) * Tone(v), 440 + v * 13));
@@ -467,14 +467,14 @@ internal static class TeldavexTextures
 		};
 	}
 
-	private static Texture2D Chevron(string name, Color bg, int seed, float stain, float mold, float height = 4.2f, int h = 2048, bool soft = false, bool two = false, Func<float, float, float> pat = null, float inkK = 1f, Color? inkColour = default(Color?))
+	private static Texture2D Chevron(string name, Color bg, int seed, float stain, float mold, float height = WallpaperHeight, int h = 2048, bool soft = false, bool two = false, Func<float, float, float> pat = null, float inkK = 1f, Color? inkColour = default(Color?))
 	{
 		Texture2D tex = TextureFactory.NewTex(2048, h, name, linear: false);
 		Color32[] px = new Color32[2048 * h];
 		Field damp = new Field(96, 6, 4, seed + 7);
 		Field moldMask = new Field(96, 9, 3, seed + 11);
-		float sx = (two ? 0.30769232f : 0.4f);
-		float sy = (two ? 0.28384614f : 0.369f);
+		float sx = (two ? 0.30769232f : SX);
+		float sy = (two ? 0.28384614f : SY);
 		// Divides the texture width in pattern units (4/sx: 13 in two-tone mode, 10 otherwise) by
 		// a whole number of cells near 0.006, so hash columns keyed on the stroke cell line up at
 		// the horizontal wrap. For two-tone: 13 / 2167 ≈ 0.0060.
