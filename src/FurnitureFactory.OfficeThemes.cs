@@ -57,7 +57,7 @@ namespace BackroomsLevel0
             }
             if (area >= 120f)
             {
-                if (r < RoadSignDoorChance) return "openplan";
+                if (r < 0.25f) return "openplan";
                 if (r < 0.45f) return "cubicles";
                 if (r < 0.62f) return "meeting";
                 if (r < 0.78f) return "management";

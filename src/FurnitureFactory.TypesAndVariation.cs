@@ -227,7 +227,7 @@ internal static partial class FurnitureFactory
             case "ChairRoom":
                 (float, float, float, float)[] dig = {
                     (-4.6f, 4.3f, 175f, 1f), (-2.6f, 4.4f, 190f, .72f), (-5.2f, 1.6f, 100f, .42f),
-                    (CrtCandidateMax, CrtCandidateMax, 35f, 0.3f), (5f, 3.4f, 230f, 1f), (5.4f, 1.3f, 260f, .62f),
+                    (0.2f, 0.2f, 35f, 0.3f), (5f, 3.4f, 230f, 1f), (5.4f, 1.3f, 260f, .62f),
                     (2.4f, -3.6f, 10f, .85f)
                 };
                 // Tuples are x, z, yaw and extra scale.
