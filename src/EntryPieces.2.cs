@@ -274,15 +274,17 @@ namespace BackroomsLevel0
                 // floor, so the tip ends well above the 0.55 rim.
                 Vector3 tip = cp + lean * Vector3.up * 0.85f;
                 p.Rod(Black, cp, tip, 0.006f);
-                // closed canopy bundled below the tip
+                // closed canopy bundled below the tip, leaned with the shaft
                 Vector3 al = cp + lean * Vector3.up * 0.22f;
-                p.Lathe(fab, al, new[]
+                MeshBuilder furl = new MeshBuilder();
+                furl.Lathe(Vector3.zero, new[]
                 {
                     new Vector2(0.008f, 0f), new Vector2(0.040f, 0.10f), new Vector2(0.042f, 0.35f),
                     new Vector2(0.020f, 0.55f), new Vector2(0.008f, 0.60f),
                 }, 10);
                 // strap
-                p.Lathe(fab, al + Vector3.up * 0.30f, new[] { new Vector2(0.046f, 0f), new Vector2(0.046f, 0.020f) }, 10);
+                furl.Lathe(Vector3.up * 0.30f, new[] { new Vector2(0.046f, 0f), new Vector2(0.046f, 0.020f) }, 10);
+                p.Model(fab, furl, Matrix4x4.TRS(al, lean, Vector3.one));
                 // handle knob
                 p.Rod(Walnut, tip, tip + lean * new Vector3(0.05f, 0.05f, 0), 0.012f);
             }

@@ -288,15 +288,17 @@ namespace BackroomsLevel0
                 // The canopy starts 0.22 up the shaft and its 0.6 profile ends at 0.82, just below
                 // the tip at 0.85.
                 var canopy = butt + tilt * Vector3.up * 0.22f;
-                // furled canopy around the shaft, widest low and tapering upward
-                p.Lathe(fab, canopy,
+                // furled canopy around the shaft, widest low and tapering upward, tilted with the shaft
+                var furl = new MeshBuilder();
+                furl.Lathe(Vector3.zero,
                     new Vector2[] {
                         new Vector2(0.008f, 0f), new Vector2(0.040f, 0.100f), new Vector2(0.042f, 0.350f),
                         new Vector2(0.020f, 0.550f), new Vector2(0.008f, 0.600f),
                     }, 10);
                 // strap band around the furled canopy
-                p.Lathe(fab, canopy + Vector3.up * 0.3f,
+                furl.Lathe(Vector3.up * 0.3f,
                     new Vector2[] { new Vector2(0.046f, 0f), new Vector2(0.046f, 0.02f) }, 10);
+                p.Model(fab, furl, Matrix4x4.TRS(canopy, tilt, Vector3.one));
                 // wooden handle at the top
                 p.Rod(Walnut, tip, tip + tilt * new Vector3(0.05f, 0.05f, 0f), 0.012f);
             }

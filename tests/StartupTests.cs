@@ -122,6 +122,14 @@ namespace BackroomsLevel0.Tests
             Assert.Contains(feet, v => v.z < -0.5f);
         }
 
+        [Fact]
+        public void UmbrellasFurlAroundTheirLeaningShafts()
+        {
+            var ctx = new TileBuildContext(new TileSpec { Name = "hall", W = 16, D = 16, Height = 3.2f }, BiomeLibrary.Find("HOME"), new GameObject("hall"), 0, 7);
+            Vector3 butt = new Vector3(-0.04f, 0.05f, 0.02f), shaft = Quaternion.Euler(-8f, 0f, -4.8f) * Vector3.up;
+            Assert.All(EntryPieces.UmbrellaStand(ctx).Parts["furn_cloth_red"].Vertices, v => Assert.True(Vector3.Cross(v - butt, shaft).magnitude < 0.05f));
+        }
+
         // Gameplay spawn points and slots
         [Fact]
         public void SpawnPointsAreLaidAndTheEntranceIsPinnedToItsSlot()
